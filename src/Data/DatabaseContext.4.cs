@@ -1,0 +1,482 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using CharitySync.Data.Entities;
+using Microsoft.EntityFrameworkCore;
+
+namespace CharitySync.Data
+{
+    /// <summary>
+    /// Provides access to the SQLite database via EF Core.
+    /// </summary>
+    public partial class DatabaseContext : IAsyncDisposable
+    {
+        /// <summary>
+        /// Looks up the given userName in AccessRequests ordered by newest first.
+        /// Returns an empty list if there are no matching records.
+        /// </summary>
+        public async Task<List<AccessRequestDataViewEntity>> CheckForUserAccessAsync(string userName)
+        {
+            using var context = await _factory.CreateDbContextAsync();
+            return await context.AccessRequests
+                .AsNoTracking()
+                .Where(r => r.Username == userName)
+                .OrderByDescending(r => r.CreatedAt)
+                .ToListAsync();
+        }
+
+        /// <summary>
+        /// Returns every distinct non-deleted phone number, ordered by number.
+        /// </summary>
+        public virtual async Task<List<DistinctPhoneNumbersEntity>> SelectDistinctPhoneNumbersAsync()
+        {
+            using var context = await _factory.CreateDbContextAsync();
+            return await context.PhoneNumbers
+                .AsNoTracking()
+                .Where(x => !x.IsDeleted)
+                .OrderBy(x => x.PhoneNumber)
+                .GroupBy(x => EF.Functions.Collate(x.PhoneNumber, "C"))
+                .Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x.Key })
+                .ToListAsync();
+        }
+
+        /// <summary>
+        /// Returns non-deleted phone numbers belonging to members in the specified organization.
+        /// </summary>
+        public async Task<List<DistinctPhoneNumbersEntity>> SelectDistinctPhoneNumbersForOrganizationAsync(string organizationId)
+        {
+            using var context = await _factory.CreateDbContextAsync();
+            var rows = await context.PhoneNumberToMemberXrefs.AsNoTracking()
+                .Where(x => !x.IsDeleted && !x.PhoneNumber.IsDeleted
+                    && x.Member.OrganizationId == organizationId && !x.Member.IsDeleted)
+                .Select(x => x.PhoneNumber.PhoneNumber).Distinct().OrderBy(x => x).ToListAsync();
+            return rows.Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x }).ToList();
+        }
+
+        /// <summary>
+        /// Returns non-deleted phone numbers belonging to members in the specified group.
+        /// </summary>
+        public async Task<List<DistinctPhoneNumbersEntity>> SelectDistinctPhoneNumbersForGroupAsync(string groupId, string organizationId)
+        {
+            using var context = await _factory.CreateDbContextAsync();
+            // This is left as a query and not materialised, so Contains below becomes a subquery
+            // inside the same SQL statement.
+            var memberIds = context.GroupToMemberXrefs.AsNoTracking()
+                .Where(x => x.GroupId == groupId).Select(x => x.MemberId);
+            var rows = await context.PhoneNumberToMemberXrefs.AsNoTracking()
+                .Where(x => !x.IsDeleted && !x.PhoneNumber.IsDeleted
+                    && x.Member.OrganizationId == organizationId && !x.Member.IsDeleted
+                    && memberIds.Contains(x.MemberId))
+                .Select(x => x.PhoneNumber.PhoneNumber).Distinct().OrderBy(x => x).ToListAsync();
+            return rows.Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x }).ToList();
+        }
+
+        /// <summary>
+        /// Returns every distinct non-deleted e-mail address, ordered by address.
+        /// </summary>
+        public virtual async Task<List<DistinctEmailAddressesEntity>> SelectDistinctEmailAddressesAsync()
+        {
+            using var context = await _factory.CreateDbContextAsync();
+            return await context.EmailAddresses
+                .AsNoTracking()
+                .Where(x => !x.IsDeleted)
+                .OrderBy(x => x.EmailAddress)
+                .GroupBy(x => EF.Functions.Collate(x.EmailAddress, "C"))
+                .Select(x => new DistinctEmailAddressesEntity { EmailAddress = x.Key })
+                .ToListAsync();
+        }
+
+        /// <summary>
+        /// Returns non-deleted e-mail addresses belonging to members in the specified organization.
+        /// </summary>
+        public async Task<List<DistinctEmailAddressesEntity>> SelectDistinctEmailAddressesForOrganizationAsync(string organizationId)
+        {
+            using var context = await _factory.CreateDbContextAsync();
+            var rows = await context.EmailAddressToMemberXrefs.AsNoTracking()
+                .Where(x => !x.IsDeleted && !x.EmailAddress.IsDeleted
+                    && x.Member.OrganizationId == organizationId && !x.Member.IsDeleted)
+                .Select(x => x.EmailAddress.EmailAddress).Distinct().OrderBy(x => x).ToListAsync();
+            return rows.Select(x => new DistinctEmailAddressesEntity { EmailAddress = x }).ToList();
+        }
+
+        /// <summary>
+        /// Returns non-deleted e-mail addresses belonging to members in the specified group.
+        /// </summary>
+        public async Task<List<DistinctEmailAddressesEntity>> SelectDistinctEmailAddressesForGroupAsync(string groupId, string organizationId)
+        {
+            using var context = await _factory.CreateDbContextAsync();
+            // This is left as a query and not materialised, so Contains below becomes a subquery
+            // inside the same SQL statement.
+            var memberIds = context.GroupToMemberXrefs.AsNoTracking()
+                .Where(x => x.GroupId == groupId).Select(x => x.MemberId);
+            var rows = await context.EmailAddressToMemberXrefs.AsNoTracking()
+                .Where(x => !x.IsDeleted && !x.EmailAddress.IsDeleted
+                    && x.Member.OrganizationId == organizationId && !x.Member.IsDeleted
+                    && memberIds.Contains(x.MemberId))
+                .Select(x => x.EmailAddress.EmailAddress).Distinct().OrderBy(x => x).ToListAsync();
+            return rows.Select(x => new DistinctEmailAddressesEntity { EmailAddress = x }).ToList();
+        }
+
+        /// <summary>
+        /// Creates a new organization and adds the acting member to it via MemberToOrgXref.
+        /// Returns the new organization's id.
+        /// </summary>
+        public async Task<string> AddOrganizationAsync(string name, string city, string state, string description, string actingMemberId)
+        {
+            using var context = await _factory.CreateDbContextAsync();
+            // OrganizationId is read before SaveChangesAsync to build the link. This relies on the
+            // entity having its id before it is saved.
+            var org = new OrganizationEntity
+            {
+                Name = (name ?? string.Empty).Trim(), City = (city ?? string.Empty).Trim(),
+                State = (state ?? string.Empty).Trim(), Description = (description ?? string.Empty).Trim()
+            };
+            context.Organizations.Add(org);
+            // The organization and the creator's membership link are saved together in one
+            // SaveChangesAsync call.
+            context.MemberToOrgXrefs.Add(new MemberToOrgXrefEntity
+            {
+                MemberId = actingMemberId, OrganizationId = org.OrganizationId
+            });
+            await context.SaveChangesAsync();
+            return org.OrganizationId;
+        }
+
+        /// <summary>
+        /// Returns true if the given member holds an Application Administrator assignment.
+        /// </summary>
+        public async Task<bool> EnsureApplicationAdministratorOrganizationAccessAsync(string memberId)
+        {
+            if (string.IsNullOrWhiteSpace(memberId)) return false;
+            await using var db = await _factory.CreateDbContextAsync();
+            var assignments = await GetApplicationAdministratorAssignmentsAsync(db, memberId).ConfigureAwait(false);
+            return assignments.Count > 0;
+        }
+
+        private static Task<List<DatabaseContext.ApplicationAdministratorAssignment>> GetApplicationAdministratorAssignmentsAsync(
+            CharitySyncDbContext db, string memberId = null)
+        {
+            // The link, member and role lookups all ignore query filters. Soft-deleted rows
+            // therefore still count as assignments here.
+            var query =
+                from link in db.MemberToOrgXrefs.IgnoreQueryFilters()
+                join member in db.Members.IgnoreQueryFilters() on link.MemberId equals member.MemberId
+                join role in db.Roles.IgnoreQueryFilters() on link.RoleId equals role.RoleId
+                where role.RoleName == "Application Admin"
+                    && link.AdminAccessLevel == ViewAccessLevel.Administer
+                    && (memberId == null || link.MemberId == memberId)
+                orderby link.MemberId, link.OrganizationId
+                select new DatabaseContext.ApplicationAdministratorAssignment(
+                    link.MemberId, member.FirstName, member.LastName, link.OrganizationId);
+            return query.ToListAsync();
+        }
+
+        /// <summary>
+        /// Persists organization profile fields for the organization's <c>OrganizationId</c>.
+        /// Name, City, State, and Description are trimmed before save. Returns false if the row does not exist.
+        /// </summary>
+        public async Task<bool> UpdateOrganizationAsync(OrganizationEntity org)
+        {
+            // The row is found by the OrganizationId passed in; every other field on org is copied
+            // onto that loaded row.
+            if (string.IsNullOrWhiteSpace(org.OrganizationId)) return false;
+            await using var db = await _factory.CreateDbContextAsync();
+            var row = await db.Organizations.FindAsync(org.OrganizationId);
+            if (row == null) return false;
+            row.Name = (org.Name ?? string.Empty).Trim();
+            row.City = (org.City ?? string.Empty).Trim();
+            row.State = (org.State ?? string.Empty).Trim();
+            row.Description = (org.Description ?? string.Empty).Trim();
+            // The poll interval is stored in the range 30 to 3600 seconds. For example, 5 becomes
+            // 30 and 7200 becomes 3600.
+            row.SyncPollIntervalSeconds = Math.Clamp(org.SyncPollIntervalSeconds, 30, 3600);
+            db.Organizations.Update(row);
+            await db.SaveChangesAsync();
+            return true;
+        }
+
+        /// <summary>True when the member holds the Application Admin role.</summary>
+        public async Task<bool> IsApplicationAdminAsync(string memberId)
+        {
+            await using var db = await _factory.CreateDbContextAsync();
+            var adminRoleIds = db.Roles.AsNoTracking()
+                .Where(role => role.RoleName == "Application Admin")
+                .Select(role => role.RoleId);
+            // Only live links count here, unlike the assignment query, which ignores query
+            // filters.
+            return await db.RoleToMemberXrefs.AsNoTracking()
+                .AnyAsync(link => link.MemberId == memberId && adminRoleIds.Contains(link.RoleId));
+        }
+
+        /// <summary>
+        /// Grants or removes Application Administrator access for a member.
+        /// The acting member must already be an Application Administrator.
+        /// </summary>
+        public async Task<bool> SetApplicationAdministratorAsync(string actingMemberId, string memberId, bool enabled)
+        {
+            actingMemberId = (actingMemberId ?? string.Empty).Trim();
+            memberId = (memberId ?? string.Empty).Trim();
+            if (actingMemberId.Length == 0 || memberId.Length == 0)
+                throw new ArgumentException("The acting administrator and target member are required.");
+
+            // The scope is opened before the DbContext and is disposed after it. The save below
+            // therefore runs inside this mutation context.
+            using var scope = SyncMutationContext.Begin("OrganizationAccessView", null);
+            await using var db = await _factory.CreateDbContextAsync();
+
+            // More than one role can be named Application Admin. Every check below uses all of
+            // these ids, not just one of them.
+            var applicationAdminRoles = await db.Roles.AsNoTracking()
+                .Where(role => role.RoleName == "Application Admin")
+                .OrderBy(role => role.OrganizationId == string.Empty ? 0 : 1)
+                .ThenBy(role => role.RoleId)
+                .Select(role => role.RoleId)
+                .ToListAsync().ConfigureAwait(false);
+            // When no role is configured, an exception is thrown instead of returning false. That
+            // keeps "nothing to change" distinct from a setup problem.
+            if (applicationAdminRoles.Count == 0)
+                throw new InvalidOperationException("The Application Administrator role is not configured.");
+
+            var activeAdministrator = await db.RoleToMemberXrefs.AsNoTracking().AnyAsync(link =>
+                link.MemberId == actingMemberId && applicationAdminRoles.Contains(link.RoleId)).ConfigureAwait(false);
+            if (!activeAdministrator)
+                throw new UnauthorizedAccessException("Only an Application Administrator can change platform administrator access.");
+
+            if (!await db.Members.AsNoTracking().AnyAsync(member => member.MemberId == memberId).ConfigureAwait(false))
+                throw new InvalidOperationException("The selected member is no longer available.");
+
+            var assignments = await db.RoleToMemberXrefs.IgnoreQueryFilters()
+                .Where(link => link.MemberId == memberId && applicationAdminRoles.Contains(link.RoleId))
+                .ToListAsync().ConfigureAwait(false);
+            if (enabled)
+            {
+                // Granting is idempotent: if any undeleted link already exists, nothing is written
+                // and false is returned.
+                if (assignments.Any(link => !link.IsDeleted))
+                    return false;
+                // A soft-deleted link is restored in place instead of adding a second row. This is
+                // why the lookup above uses IgnoreQueryFilters.
+                var existing = assignments.FirstOrDefault();
+                // New links use the first role in the ordered list. That is the role whose
+                // OrganizationId is empty, if one exists, with RoleId breaking ties, so repeated
+                // calls choose the same role.
+                if (existing == null)
+                    db.RoleToMemberXrefs.Add(new RoleToMemberXrefEntity
+                    {
+                        MemberId = memberId, RoleId = applicationAdminRoles[0]
+                    });
+                else
+                {
+                    existing.IsDeleted = false;
+                    existing.DeletedAtUtc = null;
+                }
+            }
+            else
+            {
+                // The self-removal check runs before the last-administrator check. Removing your
+                // own access is rejected even when other administrators remain.
+                if (string.Equals(actingMemberId, memberId, StringComparison.Ordinal))
+                    throw new InvalidOperationException(
+                        "You cannot remove your own Application Administrator access.");
+                var active = assignments.Where(link => !link.IsDeleted).ToArray();
+                if (active.Length == 0)
+                    return false;
+                // The check runs on the same db instance before RemoveRange, so the link being
+                // removed still counts toward the total.
+                if (await IsLastApplicationAdministratorAsync(db, memberId).ConfigureAwait(false))
+                    throw new InvalidOperationException("The final Application Administrator cannot be removed.");
+                // Every active Application Admin link for the member is removed, so the member
+                // holds none of those roles afterwards.
+                db.RoleToMemberXrefs.RemoveRange(active);
+            }
+
+            await db.SaveChangesAsync().ConfigureAwait(false);
+            return true;
+        }
+
+        /// <summary>Determines whether removing this role from the member preserves administration.</summary>
+        public async Task<bool> CanRemoveGlobalRoleFromMemberAsync(string roleId, string memberId)
+        {
+            await using var db = await _factory.CreateDbContextAsync();
+            // A role that is not an Application Admin role can always be removed. Only the last
+            // holder of such a role is protected.
+            if (!await db.Roles.AsNoTracking()
+                    .AnyAsync(role => role.RoleId == roleId && role.RoleName == "Application Admin"))
+                return true;
+            bool isLast = await IsLastApplicationAdministratorAsync(db, memberId).ConfigureAwait(false);
+            return !isLast;
+        }
+
+        private static async Task<bool> IsLastApplicationAdministratorAsync(
+            CharitySyncDbContext db,
+            string memberId)
+        {
+            var adminRoleIds = db.Roles.AsNoTracking()
+                .Where(role => role.RoleName == "Application Admin")
+                .Select(role => role.RoleId);
+            var memberIds = await db.RoleToMemberXrefs.AsNoTracking()
+                .Where(link => adminRoleIds.Contains(link.RoleId))
+                .Select(link => link.MemberId)
+                .Distinct()
+                .ToListAsync().ConfigureAwait(false);
+            // The caller counts as last only when exactly one distinct member holds an Application
+            // Admin role and that member is this one. If there are no holders, or several, the
+            // result is false. Duplicate links for one member collapse through Distinct.
+            return memberIds.Count == 1 && string.Equals(memberIds[0], memberId, StringComparison.Ordinal);
+        }
+
+        private static Task<bool> IsOrganizationAdministrationViewAsync(CharitySyncDbContext db, string viewNameId)
+            => db.ViewNames.AsNoTracking().AnyAsync(view => view.ViewNameId == viewNameId
+                && view.ViewName == "OrganizationAccessView" && !view.IsDeleted);
+
+        private static async Task<bool> RoleCanEditOrganizationAdministrationAsync(
+            CharitySyncDbContext db, string roleId)
+        {
+            // The three access checks run concurrently on the same db. The role counts as able to
+            // administer if any one of them allows Edit.
+            var sources = new Task<ViewAccessResolution>[]
+            {
+                ViewAccessService.HasAccessAsync(db, OrganizationIdentityTag.FromEntity, CharitySyncDbContext.ActiveOrganizationId,
+                    ViewAccessEntityKind.Role, roleId, AccessProfileDefaults.OrganizationScopeViewNameId, ViewAccessLevel.Edit),
+                ViewAccessService.HasAccessAsync(db, OrganizationIdentityTag.FromEntity, CharitySyncDbContext.ActiveOrganizationId,
+                    ViewAccessEntityKind.Role, roleId, AccessProfileDefaults.OrganizationAccessViewNameId, ViewAccessLevel.Edit),
+                ViewAccessService.HasAccessAsync(db, OrganizationIdentityTag.FromEntity, CharitySyncDbContext.ActiveOrganizationId,
+                    ViewAccessEntityKind.Role, roleId, "EmailObjectView", ViewAccessLevel.Edit)
+            };
+            var results = await Task.WhenAll(sources).ConfigureAwait(false);
+            return results[0].Allowed
+                || results[1].Allowed
+                || results[2].Allowed;
+        }
+
+        private static async Task EnsureRoleAdministrationChangeIsSafeAsync(
+            CharitySyncDbContext db,
+            string roleId,
+            string selectedOrganizationId,
+            string actingMemberId)
+        {
+            // Roles without Edit on these views cannot affect administration, so the retention
+            // check is skipped for them.
+            var roleCanAdminister = await RoleCanEditOrganizationAdministrationAsync(db, roleId).ConfigureAwait(false);
+            if (!roleCanAdminister)
+                return;
+
+            // The check always uses the active organization; selectedOrganizationId is not read
+            // here.
+            await EnsureOrganizationAdministrationRetainedAsync(
+                    db, CharitySyncDbContext.ActiveOrganizationId, actingMemberId, excludedRoleId: roleId)
+                .ConfigureAwait(false);
+        }
+
+        private static async Task EnsureOrganizationAdministrationRetainedAsync(
+            CharitySyncDbContext db,
+            string organizationId,
+            string actingMemberId,
+            string excludedMemberId = null,
+            string excludedRoleId = null,
+            bool excludeRoleForAllMembers = false)
+        {
+            // This is the set of Administer links that would still exist after the change.
+            // Normally only the link matching both excludedMemberId and excludedRoleId is dropped.
+            // With excludeRoleForAllMembers, every link that carries excludedRoleId is dropped
+            // instead.
+            var remainingAdministrators = await db.MemberToOrgXrefs.AsNoTracking()
+                .Where(link => link.OrganizationId == organizationId
+                    && link.AdminAccessLevel == ViewAccessLevel.Administer
+                    && (excludeRoleForAllMembers
+                        ? link.RoleId != excludedRoleId
+                        : !(string.Equals(link.MemberId, excludedMemberId, StringComparison.Ordinal)
+                            && string.Equals(link.RoleId, excludedRoleId, StringComparison.Ordinal))))
+                .Select(link => new { link.MemberId, link.RoleId })
+                .ToListAsync()
+                .ConfigureAwait(false);
+            // The acting member's own access is checked before the organization-wide count. When
+            // both checks would fail, the caller therefore sees the self-lockout message.
+            var actingMemberHasAccess = remainingAdministrators.Any(
+                link => string.Equals(link.MemberId, actingMemberId, StringComparison.Ordinal));
+            if (!actingMemberHasAccess)
+                throw new InvalidOperationException(
+                    "This role assignment change would remove your own administer access.");
+            if (remainingAdministrators.Count == 0)
+                throw new InvalidOperationException(
+                    "This role assignment change would remove this organization's final administrator.");
+        }
+
+        public async Task<IReadOnlyList<string>> GetMemberIdsForGroupAsync(string groupId)
+        {
+            await using var db = await _factory.CreateDbContextAsync();
+            return await db.GroupToMemberXrefs.AsNoTracking()
+                .Where(x => x.GroupId == groupId)
+                .Select(x => x.MemberId)
+                .ToListAsync();
+        }
+
+        public async Task SaveGroupMembersAsync(string groupId, IEnumerable<string> memberIds)
+        {
+            await using var db = await _factory.CreateDbContextAsync();
+            var existing = await db.GroupToMemberXrefs.Where(x => x.GroupId == groupId)
+                .ToListAsync();
+            // This replaces the whole membership. Removals and additions are committed in one
+            // save, and an empty memberIds clears the group.
+            db.GroupToMemberXrefs.RemoveRange(existing);
+
+            // Distinct stops a repeated id from adding two identical link rows in the same save.
+            foreach (var memberId in memberIds.Distinct())
+                db.GroupToMemberXrefs.Add(new GroupToMemberXrefEntity { GroupId = groupId, MemberId = memberId });
+            await db.SaveChangesAsync();
+        }
+
+        public async Task<int> DeleteEventInstancesForDefinitionAsync(string eventDefinitionId)
+        {
+            await using var db = await _factory.CreateDbContextAsync();
+            var rows = await db.EventInstances.Where(i => i.EventDefinitionId == eventDefinitionId)
+                .ToListAsync();
+            // Returning early skips an empty save and reports zero rows removed.
+            if (rows.Count == 0)
+                return 0;
+            db.EventInstances.RemoveRange(rows);
+            await db.SaveChangesAsync().ConfigureAwait(false);
+            return rows.Count;
+        }
+
+        /// <summary>Returns every Role in the database, ordered by RoleName.</summary>
+        public async Task<List<RoleEntity>> GetRolesAsync()
+        {
+            await using var db = await _factory.CreateDbContextAsync();
+            return await db.Roles.AsNoTracking().OrderBy(r => r.RoleName).ToListAsync();
+        }
+
+        /// <summary>Returns every ViewName, ordered by name.</summary>
+        public async Task<List<ViewNameEntity>> GetViewNamesAsync()
+        {
+            await using var db = await _factory.CreateDbContextAsync();
+            return await db.ViewNames.AsNoTracking().OrderBy(v => v.ViewName).ToListAsync();
+        }
+
+        /// <summary>
+        /// Returns every active role permission grant joined with its Role and ViewName.
+        /// </summary>
+        public async Task<List<RoleToViewMapDto>> GetRoleToViewMappingsAsync()
+        {
+            await using var db = await _factory.CreateDbContextAsync();
+            var grants = await db.GetActiveGrants(CharitySync.Data.Entities.ViewAccessEntityKind.Role).ToListAsync();
+            // Each role that has a grant is paired with every ViewName. The access level is null
+            // where there is no grant for that pair.
+            return await db.Roles.AsNoTracking()
+                .Where(role => grants.Select(grant => grant.EntityId).Contains(role.RoleId))
+                .OrderBy(role => role.RoleName)
+                .SelectMany(role => db.ViewNames.Select(view => new RoleToViewMapDto(role.RoleId, role.RoleName, view.ViewNameId, view.ViewName,
+                    grants.Where(grant => grant.EntityId == role.RoleId && grant.ViewNameId == view.ViewNameId)
+                        .Select(grant => (ViewAccessLevel?)grant.AccessLevel).FirstOrDefault())))
+                .ToListAsync();
+        }
+
+        /// <summary>Grants a Role edit access to a ViewName.</summary>
+        public async Task<bool> AddRoleToViewMappingAsync(string roleId, string viewNameId)
+        {
+            return await SetRoleToViewAccessAsync(roleId, viewNameId, CharitySync.Data.Entities.ViewAccessLevel.Edit, null, null);
+        }
+
+    }
+}

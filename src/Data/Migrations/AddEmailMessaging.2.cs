@@ -1,0 +1,9 @@
+#nullable disable
+
+namespace CharitySync.Data.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddEmailMessaging : Microsoft.EntityFrameworkCore.Migrations.Migration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace CharitySync.Data.Migrations
+{
+    public partial class AddStatementPeriodStart : Migration
+    {
+    }
+}

@@ -1,0 +1,26 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace CharitySync.Data.Migrations;
+
+/// <inheritdoc />
+[DbContext(typeof(CharitySyncDbContext))]
+[Migration("20260715163225_AddSyncOutbox")]
+public partial class AddSyncOutbox : Migration
+{
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+     
+    }
+
+    /// <inheritdoc />
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+       
+    }
+}

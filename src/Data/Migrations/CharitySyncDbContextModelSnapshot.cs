@@ -1,0 +1,15 @@
+using CharitySync.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace CharitySync.Data.Migrations
+{
+    [DbContext(typeof(CharitySyncDbContext))]
+    partial class CharitySyncDbContextModelSnapshot : ModelSnapshot
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace CharitySync.Data.Migrations
+{
+    /// <inheritdoc />
+    public partial class NormalizeOrganizationMemberships : Migration
+    {
+    }
+}

@@ -1,0 +1,359 @@
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using CharitySync.Data;
+using CharitySync.Data.Checksum;
+using CharitySync.Data.Entities;
+
+namespace CharitySync.Services;
+
+public sealed partial class FinancialConflictGroupResolutionService : IFinancialConflictGroupResolutionService
+{
+    public Task SubmitProtectedHistoricalRepairAsync(FinancialProtectedHistoricalRepairReview review, CancellationToken cancellationToken = default)
+        => _coordinator.ExecuteAsync(async () =>
+        {
+            ArgumentNullException.ThrowIfNull(review);
+            EnsureSameMember(review.MemberId);
+            if (!review.CanSubmit || review.HasPendingCommand || review.Snapshot is null || review.LocalFingerprint is null)
+                throw new InvalidOperationException("Preview eligible protected-history source proof before submitting. No financial JSON can be supplied.");
+            await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+            // The first access check runs before the conflict, and therefore its organization, is
+            // known. The organization-specific check follows once the conflict is loaded.
+            await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken);
+            await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken);
+            var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken);
+            if (conflict.OrganizationId != review.OrganizationId)
+                throw new InvalidOperationException("The selected organization changed. Preview its original evidence again.");
+            var fresh = await BuildProtectedRepairReviewAsync(
+                db,
+                conflict,
+                review.MemberId,
+                review.SourceCommandId,
+                review.SourceReferences,
+                review.Reason,
+                review.RecoveryScope == "Group" ? null : review.RecoveryScope,
+                review.AdditionalSourceCommandIds,
+                cancellationToken);
+            // The review fingerprint covers the snapshot, local fingerprint, member, conflict ID
+            // and trimmed sources and reason. Any change to server proof, device rows or the typed
+            // text since preview rejects the submission.
+            if (fresh.ReviewFingerprint != review.ReviewFingerprint)
+                throw new InvalidOperationException("Protected server proof or device evidence changed after preview. No request was sent; preview again.");
+            await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
+            // Drop entities tracked while the preview was rebuilt, so the reload below reads rows
+            // through this transaction and not from cached copies.
+            db.ChangeTracker.Clear();
+            // The conflict is read again inside the transaction, because the instance above was
+            // loaded before the transaction began and before the server call.
+            conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken);
+            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken);
+            await RequireNoHistoricalRepairPendingAsync(db, review.OrganizationId, cancellationToken);
+            // The device fingerprint is recomputed under the transaction. If any local row changed
+            // between the fresh preview and now, the request is refused instead of saving evidence
+            // that is already out of date.
+            var currentLocal = await ProtectedLocalFingerprintAsync(db, conflict, fresh.Snapshot!, cancellationToken);
+            if (currentLocal != fresh.LocalFingerprint)
+                throw new InvalidOperationException("Device evidence changed during protected-history review. No request was sent.");
+            var commandId = Helpers.UlidGenerator.NewUlid();
+            var snapshot = fresh.Snapshot!;
+            var records = ProtectedGroups(snapshot).SelectMany(group => group.MissingRecords).Select(row => new { row.TableName, row.RecordId });
+            // The anonymous object is turned into a field dictionary so that optional fields can
+            // be added below. Clone gives each value its own copy, independent of the temporary
+            // element.
+            Dictionary<string, JsonElement> payloadFields = JsonSerializer.SerializeToElement(new
+            {
+                commandId,
+                organizationId = review.OrganizationId,
+                tableName = conflict.TableName,
+                recordId = conflict.RecordId,
+                kind = "RestoreProtectedHistoricalRecords",
+                expectedGroupKind = snapshot.Kind,
+                expectedGroupId = snapshot.GroupId,
+                sourceCommandId = snapshot.SourceCommandId,
+                sourceProofHash = snapshot.SourceProofHash,
+                expectedFingerprint = snapshot.Fingerprint,
+                recordKeys = records,
+                sourceReferences = fresh.SourceReferences,
+                reason = fresh.Reason,
+                resolutionSchemaVersion = 3,
+                clientVersion = FirebaseSyncContract.CurrentClientVersion,
+                clientSurface = "AdminDataExplorerView"
+            }).EnumerateObject().ToDictionary(field => field.Name, field => field.Value.Clone());
+            // Scope fields are added only when a scope exists, so single-group requests carry no
+            // recoveryScope or additionalSourceCommandIds keys.
+            if (snapshot.RecoveryScope is not null)
+                payloadFields["recoveryScope"] = JsonSerializer.SerializeToElement(snapshot.RecoveryScope);
+            if (snapshot.RecoveryScope == "MultiStatementBatch")
+                payloadFields["additionalSourceCommandIds"] = JsonSerializer.SerializeToElement(snapshot.AdditionalSourceCommandIds);
+            var payload = JsonSerializer.Serialize(payloadFields);
+            string commandEvidence;
+            FinancialGroupCommandEntity command;
+            // The command is created and committed while the read payload is held. If reading the
+            // payload throws, nothing has been written yet.
+            using (FinancialConflictGroupGateway.ReadProtectedRepairPayload(payload))
+            {
+                commandEvidence = JsonSerializer.Serialize(new
+                {
+                    evidenceVersion = 1,
+                    snapshot,
+                    proofJson = snapshot.RawProofJson,
+                    localFingerprint = currentLocal
+                });
+                // The limit is measured in UTF-8 bytes, not characters: 2097152 bytes is 2 MiB. A
+                // capture made mostly of multi-byte text reaches it with fewer characters.
+                if (System.Text.Encoding.UTF8.GetByteCount(commandEvidence) > 2097152)
+                    throw new InvalidOperationException("The immutable protected-history capture exceeds its safe bound. No partial request was sent.");
+                db.SuppressAuditInfo = true;
+                command = await FinancialGroupCommandStore.CreateAsync(db, new FinancialGroupCommandEntity
+                {
+                    CommandId = commandId,
+                    OrganizationId = review.OrganizationId,
+                    MemberId = review.MemberId,
+                    ConflictId = FinancialConflictGroupResolutionService.ProtectedRepairPrefix + review.ConflictId,
+                    Kind = snapshot.Kind,
+                    GroupId = snapshot.GroupId,
+                    PayloadJson = payload,
+                    LocalFingerprint = commandEvidence
+                }, cancellationToken);
+                // Commit before confirming, so the saved command remains even if confirmation
+                // fails. It can then be confirmed later through
+                // ConfirmProtectedHistoricalRepairAsync without building a new request.
+                await transaction.CommitAsync(cancellationToken);
+            }
+            // Confirmation runs after the transaction has ended and the payload read is disposed,
+            // so it works only from the committed command.
+            await ConfirmProtectedRepairCommandAsync(command, review.ConflictId, cancellationToken);
+        }, cancellationToken);
+
+    public Task ConfirmProtectedHistoricalRepairAsync(FinancialProtectedHistoricalRepairReview review, CancellationToken cancellationToken = default)
+        => _coordinator.ExecuteAsync(async () =>
+        {
+            ArgumentNullException.ThrowIfNull(review);
+            EnsureSameMember(review.MemberId);
+            if (!review.HasPendingCommand || review.CommandId is null || review.ExactSavedPayload is null)
+                throw new InvalidOperationException("Load the exact saved protected-history request before confirming it; newer source selections are not submitted.");
+            await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+            await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken);
+            await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken);
+            var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken);
+            if (conflict.OrganizationId != review.OrganizationId)
+                throw new InvalidOperationException("The selected protected-history organization changed.");
+            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken);
+            var pending = await ReadProtectedRepairCommandAsync(db, conflict, review.MemberId, cancellationToken)
+                ?? throw new InvalidOperationException("The exact protected-history request is no longer pending. Refresh its evidence.");
+            _ = PendingProtectedRepairReview(conflict, pending);
+            // Both the command ID and the exact payload text must match what was loaded. This
+            // ensures that only the saved request is confirmed, never one rebuilt from newer
+            // selections.
+            if (pending.CommandId != review.CommandId || pending.PayloadJson != review.ExactSavedPayload)
+                throw new InvalidOperationException("The immutable protected-history request changed. No request was sent.");
+            await ConfirmProtectedRepairCommandAsync(pending, review.ConflictId, cancellationToken);
+        }, cancellationToken);
+
+    private async Task<FinancialProtectedHistoricalRepairReview> BuildProtectedRepairReviewAsync(
+        CharitySyncDbContext db,
+        SyncConflictEntity conflict,
+        string member,
+        string sourceId,
+        string sources,
+        string reason,
+        string? recoveryScope,
+        IReadOnlyList<string>? additionalSourceCommandIds,
+        CancellationToken ct)
+    {
+        // Source references are limited to 2,000 characters and the reason to 1,000; both are
+        // measured before trimming.
+        if (!FinancialConflictGroupGateway.ProtectedIdentity(sourceId)
+            || string.IsNullOrWhiteSpace(sources) || sources.Length > 2000
+            || string.IsNullOrWhiteSpace(reason) || reason.Length > 1000)
+            throw new InvalidOperationException("Enter the original accepted statement command ID (up to 128 characters), source references (2,000 characters) and reason (1,000 characters). No monetary proposal is accepted.");
+        if (recoveryScope is not (null or "StatementBatch" or "MultiStatementBatch"))
+            throw new InvalidOperationException("Select one supported protected-history recovery scope.");
+        // Additional source IDs are used only for MultiStatementBatch; other scopes ignore any
+        // that were supplied.
+        var additionalIds = recoveryScope == "MultiStatementBatch"
+            ? FinancialConflictGroupGateway.NormalizeProtectedSourceIds(sourceId, additionalSourceCommandIds)
+            : [];
+        await RequireNoHistoricalRepairPendingAsync(db, conflict.OrganizationId, ct);
+        var evidence = EvidenceJson(conflict.LocalRecordJson, conflict.OrganizationId);
+        RequireEvidenceRow(conflict.TableName, conflict.RecordId, evidence, conflict.OrganizationId);
+        // Only Income and IncomeSplitFundAllocation rows are receipts; every other table is
+        // treated as a payment.
+        var kind = conflict.TableName is "Income" or "IncomeSplitFundAllocation" ? "Receipt" : "Payment";
+        var group = Text(evidence, kind == "Receipt" ? "IncomeGroupId" : "ExpenseTransactionId");
+        if (conflict.TableName == "IncomeSplitFundAllocation")
+        {
+            // A split allocation takes its group from its first income. If that income has no
+            // group, the allocation's own record ID is used.
+            var firstId = Text(evidence, "IncomeId1");
+            group = await db.Incomes.IgnoreQueryFilters().AsNoTracking()
+                .Where(row => row.OrganizationId == conflict.OrganizationId && row.IncomeId == firstId)
+                .Select(row => row.IncomeGroupId)
+                .SingleOrDefaultAsync(ct);
+            if (string.IsNullOrEmpty(group)) group = conflict.RecordId;
+        }
+        else if (conflict.TableName == "Income" && string.IsNullOrEmpty(group))
+        {
+            // Two rows are enough to tell one split from several. With more than one, the group is
+            // refused rather than picked.
+            var allocationGroups = await db.IncomeSplitFundAllocations.IgnoreQueryFilters().AsNoTracking()
+                .Where(row => row.OrganizationId == conflict.OrganizationId && !row.IsDeleted
+                    && (row.IncomeId1 == conflict.RecordId || row.IncomeId2 == conflict.RecordId))
+                .Select(row => row.IncomeSplitFundAllocationEntityId)
+                .Take(2).ToArrayAsync(ct);
+            if (allocationGroups.Length > 1)
+                throw new InvalidOperationException("The retained legacy receipt has ambiguous split identities. Preserve its original complete source; no group identity was guessed.");
+            if (allocationGroups.Length == 1) group = allocationGroups[0];
+        }
+        // When no group identity is found, the conflicting record's own ID serves as the group.
+        group = string.IsNullOrEmpty(group) ? conflict.RecordId : group;
+        var snapshot = recoveryScope == "MultiStatementBatch"
+            ? await _gateway.GetProtectedHistoricalMultiStatementRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, additionalIds, ct)
+            : recoveryScope == "StatementBatch"
+            ? await _gateway.GetProtectedHistoricalStatementRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, ct)
+            : await _gateway.GetProtectedHistoricalRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, ct);
+        await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, ct);
+        // The gateway call above may take time, so tracked state is cleared and the conflict
+        // reloaded before it is compared with the snapshot.
+        db.ChangeTracker.Clear();
+        conflict = await RequireConflictAsync(db, conflict.SyncConflictId, ct);
+        // && binds tighter than ||, so the ordinal comparison of additional source IDs applies
+        // only to MultiStatementBatch. Any mismatch in organization, kind, group or scope rejects
+        // every scope.
+        if (conflict.OrganizationId != snapshot.OrganizationId || snapshot.Kind != kind || snapshot.GroupId != group
+            || recoveryScope != snapshot.RecoveryScope
+            || recoveryScope == "MultiStatementBatch"
+            && (snapshot.AdditionalSourceCommandIds is null || !additionalIds.SequenceEqual(snapshot.AdditionalSourceCommandIds, StringComparer.Ordinal)))
+            throw new InvalidOperationException("The original source organization or group identity changed during protected-history review.");
+        ValidateProtectedSource(snapshot, conflict, sourceId);
+        var local = await ProtectedLocalFingerprintAsync(db, conflict, snapshot, ct);
+        await RequireNoHistoricalRepairPendingAsync(db, conflict.OrganizationId, ct);
+        await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, ct);
+        // Sources and reason are trimmed before hashing, so leading or trailing whitespace alone
+        // never changes the review fingerprint.
+        return ProtectedReview(conflict, member, snapshot, sources.Trim(), reason.Trim(),
+            HashHistorical(JsonSerializer.Serialize(new { snapshot, local, member, conflictId = conflict.SyncConflictId, sources = sources.Trim(), reason = reason.Trim() })), false) with
+        {
+            Snapshot = snapshot,
+            LocalFingerprint = local
+        };
+    }
+
+    /// <summary>
+    /// The overlay validates surviving and restored rows together, as if the restoration had
+    /// already been applied.
+    /// </summary>
+    private static FinancialConflictGroupSnapshot ProtectedOverlay(FinancialProtectedHistoricalSnapshot snapshot)
+        => new(
+            snapshot.SchemaVersion, snapshot.OrganizationId, snapshot.Kind, snapshot.GroupId, snapshot.Fingerprint, true,
+            snapshot.Records.Concat(snapshot.RestoreRecords).ToArray());
+
+    /// <summary>
+    /// Single-group scope is wrapped as one group so that validation and record keys follow the
+    /// same path for every scope.
+    /// </summary>
+    private static IReadOnlyList<FinancialProtectedHistoricalGroup> ProtectedGroups(FinancialProtectedHistoricalSnapshot snapshot)
+        => snapshot.RecoveryScope is "StatementBatch" or "MultiStatementBatch"
+            ? snapshot.RecoveryGroups
+            : [new FinancialProtectedHistoricalGroup(snapshot.Kind, snapshot.GroupId, snapshot.Records, snapshot.MissingRecords, snapshot.RestoreRecords, snapshot.Fingerprint)];
+
+    private static FinancialConflictGroupSnapshot ProtectedGroupOverlay(FinancialProtectedHistoricalSnapshot snapshot, FinancialProtectedHistoricalGroup group)
+        => new(
+            snapshot.SchemaVersion, snapshot.OrganizationId, group.Kind, group.GroupId, group.Fingerprint, true,
+            group.Records.Concat(group.RestoreRecords).ToArray());
+
+    private static void ValidateProtectedSource(FinancialProtectedHistoricalSnapshot snapshot, SyncConflictEntity conflict, string sourceId)
+    {
+        FinancialConflictGroupGateway.ValidateProtectedTransport(snapshot, conflict.OrganizationId, snapshot.Kind, snapshot.GroupId, sourceId);
+        var proof = snapshot.RawProofJson ?? throw new InvalidOperationException("The exact authenticated source packet is missing. A typed or locally assembled snapshot is not protected-history proof.");
+        var proofDocument = FinancialConflictGroupGateway.DecodeProtectedProof(proof);
+        var proofSnapshot = JsonSerializer.SerializeToElement(proofDocument);
+        var typedSnapshot = JsonSerializer.SerializeToElement(snapshot);
+        // The typed snapshot must equal the decoded authenticated packet in canonical JSON, so no
+        // displayed field can differ from what the server proved.
+        if (FinancialConflictGroupGateway.ProtectedCanonicalJson(proofSnapshot) != FinancialConflictGroupGateway.ProtectedCanonicalJson(typedSnapshot))
+            throw new InvalidOperationException("The displayed source records differ from their authenticated packet and source proof hash. Nothing was submitted.");
+        // Only the single-group scope requires the conflicting record to be among the surviving
+        // records. Statement scopes are checked per group below.
+        if (snapshot.RecoveryScope is null && !snapshot.Records.Any(row => row.TableName == conflict.TableName && row.RecordId == conflict.RecordId))
+            throw new InvalidOperationException("A surviving canonical anchor is required; an absent or moved transaction cannot be reconstructed from a selected source ID.");
+        IReadOnlyList<FinancialProtectedHistoricalGroup> sourceGroups = ProtectedGroups(snapshot);
+        foreach (var group in sourceGroups)
+        {
+            var presentKeys = group.Records.Select(FinancialConflictGroupResolutionService.Key).ToArray();
+            var absentKeys = group.MissingRecords.Select(row => row.TableName + "/" + row.RecordId).ToArray();
+            // Each group must satisfy all of the following. No key appears twice across present
+            // and missing rows, and the missing keys equal the restore keys as ordinal sets. No
+            // restore row is deleted, and each restore row's table fits the group kind. The
+            // single-group scope restores only Income or BudgetExpenses rows, and those monetary
+            // rows must be cleared and match the source statement.
+            if (presentKeys.Concat(absentKeys).Distinct(StringComparer.Ordinal).Count() != presentKeys.Length + absentKeys.Length
+                || !absentKeys.Order(StringComparer.Ordinal).SequenceEqual(group.RestoreRecords.Select(FinancialConflictGroupResolutionService.Key).Order(StringComparer.Ordinal), StringComparer.Ordinal)
+                || group.RestoreRecords.Any(row => FinancialConflictGroupResolutionService.Deleted(row)
+                    || (group.Kind == "Receipt"
+                        ? row.TableName is not ("Income" or "IncomeSplitFundAllocation")
+                        : row.TableName is not ("BudgetExpenses" or "ExpenseTransactions"))
+                    || (snapshot.RecoveryScope is null && row.TableName is not ("Income" or "BudgetExpenses"))
+                    || ((row.TableName is "Income" or "BudgetExpenses") && !ProtectedMonetaryRowMatches(snapshot, row))))
+                throw new InvalidOperationException("Protected restoration must identify each truly absent original exactly once with its original finalized-statement stamps and complete source group.");
+            var groupOverlay = ProtectedGroupOverlay(snapshot, group);
+            var first = groupOverlay.Records[0];
+            ValidateSnapshot(groupOverlay, new SyncConflictEntity
+            {
+                OrganizationId = snapshot.OrganizationId,
+                TableName = first.TableName,
+                RecordId = first.RecordId
+            }, false);
+            // Across several statements, every non-allocation row in the group, including
+            // surviving ones, must belong to a retained statement on the same bank account.
+            if (snapshot.RecoveryScope == "MultiStatementBatch" && groupOverlay.Records.Any(row =>
+                row.TableName != "IncomeSplitFundAllocation" && !ProtectedMonetaryRowMatches(snapshot, row)))
+                throw new InvalidOperationException("An original group does not match a retained statement's exact account and reconciliation identity. No cross-account values were inferred.");
+        }
+        ValidateSnapshot(ProtectedOverlay(snapshot), conflict, false);
+        // Amounts that fail to parse become -1 instead of being dropped, so they still reach
+        // TryTotal along with the valid amounts.
+        if (!FinancialCorrectionSourcePicker.TryTotal(sourceGroups
+            .SelectMany(group => group.RestoreRecords)
+            .Where(IsAllocation)
+            .Select(row => TryMoney(row.Record, "Amount", out var value) ? value : decimal.MinusOne), out _))
+            throw new InvalidOperationException("The original monetary amounts exceed supported exact-cent limits. No balance was inferred.");
+        // A period close ID seen twice fails the Add and is rejected. An empty period list passes
+        // this loop.
+        var periodIds = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var row in snapshot.ProtectedPeriods)
+        {
+            // A period close is accepted only if it is an object without duplicate keys, its ID
+            // and organization match, and it is neither deleted nor reopened. It must also use
+            // journal schema 5 with a 64-hex-digit seal, have a positive version, and have an end
+            // date that is not before its start.
+            if (row.TableName == "FinancialPeriodCloses" && periodIds.Add(row.RecordId)
+                && row.Record.ValueKind == JsonValueKind.Object && !HasDuplicatePropertyNames(row.Record)
+                && Text(row.Record, "FinancialPeriodCloseId") == row.RecordId
+                && Text(row.Record, "OrganizationId") == snapshot.OrganizationId
+                && !Deleted(row) && Property(row.Record, "IsReopened").ValueKind == JsonValueKind.False
+                && Property(row.Record, "JournalSchemaVersion") is { ValueKind: JsonValueKind.Number } journalVersion
+                && journalVersion.TryGetInt32(out var schema) && schema == 5
+                && Text(row.Record, "JournalSha256") is { Length: 64 } journal && journal.All(Uri.IsHexDigit)
+                && Property(row.Record, "Version") is { ValueKind: JsonValueKind.Number } version
+                && version.TryGetInt32(out var closeVersion) && closeVersion > 0
+                && DateTime.TryParse(Text(row.Record, "PeriodStart"), out var periodStart)
+                && DateTime.TryParse(Text(row.Record, "PeriodEnd"), out var periodEnd)
+                && periodEnd >= periodStart)
+                continue;
+            throw new InvalidOperationException("Protected accounting-period proof is incomplete, reopened, foreign or uses an unsupported journal seal. No lock was changed.");
+        }
+    }
+
+    /// <summary>
+    /// A monetary row matches when it is cleared and reconciled to the snapshot's source statement.
+    /// In MultiStatementBatch it may instead match any listed statement whose bank account is also
+    /// the row's.
+    /// </summary>
+    private static bool ProtectedMonetaryRowMatches(FinancialProtectedHistoricalSnapshot snapshot, FinancialConflictGroupRecord row)
+        => Property(row.Record, "Cleared").ValueKind == JsonValueKind.True
+            && (snapshot.RecoveryScope == "MultiStatementBatch"
+                ? snapshot.SourceStatements.Any(source => source.SourceStatementId == Text(row.Record, "ReconciledBankStatementCycleId")
+                    && source.BankAccountId == Text(row.Record, "BankAccountId"))
+                : Text(row.Record, "ReconciledBankStatementCycleId") == snapshot.SourceStatementId);
+}

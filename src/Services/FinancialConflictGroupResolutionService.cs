@@ -1,0 +1,203 @@
+using Microsoft.EntityFrameworkCore;
+using CharitySync.Data;
+using CharitySync.Data.Entities;
+using System.Text.Json;
+
+namespace CharitySync.Services;
+
+/// <summary>Atomically accepts or rejects one reviewed whole financial transaction.</summary>
+public sealed partial class FinancialConflictGroupResolutionService : IFinancialConflictGroupResolutionService
+{
+	private const string HistoricalChecklist =
+	      "Keep the original device database or encrypted recovery package. Find the complete original receipt/payment, its fund allocations and any missing account/fund/reference records. Compare the original source and retained request with the current complete Firebase transaction. A newer Firebase value is not the missing original, and an absent row is not proof of deletion or of a failed submission. Use saved-operation outcome checks when an exact request is retained; otherwise obtain an administrator/accountant review before a supported correction. This bounded review does not search all historical records or prove that every related accounting operation has been found.";
+	private const string ReferenceRepairPrefix = "repair:reference:";
+	private const string ReferenceGuidance =
+	      "Restore only missing original-ID, same-organization historical labels as archived, reference-only records. This never activates funds/accounts/vendors/categories, changes money, creates a donor/login or changes an existing reference. Source references are reviewer assertions, not app-verified documents. All device records, queues, conflicts, baselines and original evidence remain unchanged.";
+	private const string ReferenceProtection =
+	      "Posted/closed source history is read-only in this operation. Clearing, deposits, approvals, statements and accounting-period locks remain unchanged. Missing monetary members remain unresolved: use the separate source-backed financial repair only where eligible, or the authorized accounting correction/reopen workflow. No period or statement is automatically reopened or reconciled.";
+	private const string HistoricalRepairPrefix = "repair:";
+	private const string RepairGuidance =
+	      "Explicit source-backed repair adds only missing server records to an incomplete, unposted receipt or draft payment. Existing server business values are retained. Source references are the reviewer's assertions, not documents verified by the app. No originals are inferred, no balancing entry is created and no bank reconciliation is performed. Device drafts, queues, conflicts and frozen original evidence remain unchanged; synchronize/restore the cache and separately review the whole transaction afterward.";
+	private const string ProtectedRepairPrefix = "repair:posted:";
+	private const string ProtectedRepairGuidance = "Restore only absent exact original IDs from this administrator's retained accepted Finalize Statement results. Single-group recovery is limited to monetary allocations; explicit batch recovery can include entirely absent groups and source payment headers/legacy split bridges. Multi-statement recovery reviews two to four original sources from the same organization and administrator as one operation. The server proves every original finalized statement and affected supported closed-period journal seal without reopening or resealing them. Existing financial rows and their original versions, clearing, approvals, deposit links, reconciliation and locks are not edited. Source-document references are reviewer statements, not independent document verification. Device records, queues, conflicts, baselines and unknown originals remain unchanged; synchronize and separately review the whole transaction afterward.";
+	/// <summary>
+	/// 8 * 1024 * 1024 = 8,388,608 bytes (8 MiB).
+	/// </summary>
+	private const int EvidenceLimit = 8 * 1024 * 1024;
+	private const string EvidenceLimitations =
+	      "This is a bounded evidence review, not a repair or proof of bank reconciliation. Latest observed baselines and current Firebase values are not missing originals. Unavailable, absent or matching records do not prove an old request failed. Only this member's retained whole-operation requests are inspected; other members' private requests and all historical audit archives are outside this review. Recording source-document references records the reviewer's statement, not verification of those documents. All drafts, requests, queues, conflicts and original baselines remain unchanged and unresolved.";
+
+	private readonly IDbContextFactory<CharitySyncDbContext> dbFactory;
+	private readonly IFinancialConflictGroupGateway gateway;
+	private readonly ICurrentMemberContext currentMember;
+	private readonly IFirebaseSyncCoordinator syncCoordinator;
+	private readonly AuthService? evidenceAuthService;
+	public FinancialConflictGroupResolutionService(IDbContextFactory<CharitySyncDbContext> factory, IFinancialConflictGroupGateway gateway, ICurrentMemberContext currentMember, IFirebaseSyncCoordinator coordinator, AuthService? evidenceAuthService = null)
+	{ dbFactory = factory; this.gateway = gateway; this.currentMember = currentMember; syncCoordinator = coordinator; this.evidenceAuthService = evidenceAuthService; }
+
+	public Task AcceptLocalAsync(FinancialConflictGroupReview review, CancellationToken cancellationToken = default) => syncCoordinator.ExecuteAsync(async () =>
+	{
+		var ct = cancellationToken; var conflict = review.Conflict; var organizationId = conflict.OrganizationId; var memberId = currentMember.MemberId; if (organizationId is null || memberId is null || Kind(conflict) is null) throw new InvalidOperationException("Sign in and refresh access before choosing the local transaction.");
+		var snapshot = review.ServerSnapshot; await using var writeDb = await dbFactory.CreateDbContextAsync(ct);
+		var (_, localRecords, _) = await ReadLocalAsync(writeDb, snapshot, conflict, ct, includeRelated: true, includeEvents: false);
+		var command = NewHistoricalCommand(organizationId, memberId, Kind(conflict)!, snapshot.GroupId, snapshot.Records, $"Atomically propose {localRecords.Count} local {Kind(conflict)!.Replace("FinancialTransaction", "transaction").ToLowerInvariant()} allocation(s) notwithstanding an existing Firebase authorization");
+		string expectedMemberId = memberId;
+		// The command is staged and saved before it is sent. If the app stops mid-request, the
+		// exact payload is still available for an outcome check.
+		StageReviewRequested(writeDb, organizationId, expectedMemberId, conflict, command, review.BaselineSummary, review.Comparisons);
+		// EnsureSameMember runs after each save, so work staged for one member is not continued
+		// once a different member is signed in.
+		await writeDb.SaveChangesAsync(ct); EnsureSameMember(expectedMemberId);
+		FinancialGroupCommandResult result;
+		try
+		{
+			result = await gateway.SubmitCommandAsync(command, ct);
+			var staged = await writeDb.FinancialGroupCommands.SingleAsync(item => item.CommandId == command.CommandId, ct);
+			// Validation re-reads the staged command from the database and checks the reply
+			// against it, rather than against the in-memory command object.
+			ValidateCommandResult(writeDb, staged, result);
+			FinancialGroupCommandStore.MarkAccepted(staged, result);
+			await writeDb.SaveChangesAsync(ct); EnsureSameMember(expectedMemberId);
+		}
+		catch (Exception error)
+		{
+			var staged = await writeDb.FinancialGroupCommands.SingleAsync(item => item.CommandId == command.CommandId, ct);
+			// A failure counts as a clean rejection only when its message parses as the server's
+			// not-committed JSON for this command. Timeouts, transport errors and unparseable
+			// replies are marked uncertain instead, because the server may still have committed
+			// the request.
+			if (IsConfirmedRejection(staged, error.Message)) await CompleteRejectedAsync(writeDb, staged, "Firebase did not commit the reviewed whole transaction. No local allocations or queued messages were changed.", ct);
+			else FinancialGroupCommandStore.MarkUncertain(staged, error.Message);
+			// The staged command's rejected or uncertain state is saved before the original error
+			// is rethrown.
+			await writeDb.SaveChangesAsync(ct); throw;
+		}
+		// The group is fetched again after commit, so the device applies the server's current
+		// canonical rows and not the echoed reply.
+		var fresh = await gateway.GetGroupAsync(organizationId, snapshot.Kind, snapshot.GroupId, ct);
+		await ApplyConfirmedLocalAsync(command, result, fresh, review, ct);
+	}, cancellationToken);
+	private static async Task ValidateLocalChoiceAsync(CharitySyncDbContext db, LocalState state, FinancialConflictGroupSnapshot server, SyncConflictEntity conflict, CancellationToken ct)
+	{
+		// Every server allocation must also exist on the device. A row that is missing locally is
+		// never read as an instruction to delete it.
+		if (server.Records.Any(remote => !state.Records.Any(local => Key(local) == Key(remote)))) throw new InvalidOperationException("Firebase has an allocation missing from this device. Download or restore every canonical sibling before choosing local, or explicitly choose the complete Firebase version. Missing rows are never inferred to be deletion instructions.");
+		var resultingRecords = LocalProposalRecords(state, server);
+		var additions = resultingRecords.Where(row => !server.Records.Any(remote => Key(row) == Key(remote))).ToArray();
+		ValidateLocalAdditionChoice(state, additions);
+		var proposed = server with { Records = resultingRecords }; ValidateSnapshot(proposed, conflict, false);
+		// Both the proposed rows and the current server rows are checked. If either side is
+		// cleared, deposited, reconciled, or is a payment past Draft approval, the local choice is
+		// refused.
+		foreach (var row in resultingRecords.Concat(server.Records))
+			if (Property(row.Record, "Cleared").ValueKind == JsonValueKind.True || !string.IsNullOrEmpty(Text(row.Record, "DepositDate")) || !string.IsNullOrEmpty(Text(row.Record, "DepositBatchId")) || !string.IsNullOrEmpty(Text(row.Record, "ReconciledBankStatementCycleId")) || Property(row.Record, "ReconciledAtUtc").ValueKind == JsonValueKind.Number || (row.TableName == "ExpenseTransactions" && Text(row.Record, "ApprovalStatus") is { Length: > 0 } approvalStatus && approvalStatus != "Draft"))
+				throw new InvalidOperationException("Choosing local is limited to uncleared, unposted receipts and draft payments, including explicit reviewed tombstones. Deposits, approvals, reconciliations and closed periods require their accounting correction workflow.");
+		// An explicit local deletion of a live server row must differ from that row only in
+		// IsDeleted. To check this, the flag is set back to false before the business JSON is
+		// compared.
+		foreach (var local in resultingRecords.Where(Deleted))
+		{ var remote = server.Records.SingleOrDefault(row => Key(row) == Key(local)); if (remote != null && !Deleted(remote)) { var props = local.Record.EnumerateObject().ToDictionary(property => property.Name, property => property.Value.Clone(), StringComparer.OrdinalIgnoreCase); props["IsDeleted"] = JsonSerializer.SerializeToElement(false); if (BusinessJson(db, local with { Record = JsonSerializer.SerializeToElement(props) }) != BusinessJson(db, remote)) throw new InvalidOperationException("An explicit deletion also changes the canonical record's amounts or other business values. Preserve the canonical evidence first, then delete the complete unposted transaction; a conflict choice cannot rewrite its removed history."); } }
+		// A server tombstone may be kept only when the local row is also deleted with identical
+		// business values. Any other local state would resurrect or rewrite it.
+		foreach (var remote in server.Records.Where(Deleted))
+		{ var local = state.Records.Single(local => Key(local) == Key(remote)); if (!(Deleted(local) && BusinessJson(db, local) == BusinessJson(db, remote))) throw new InvalidOperationException("An existing Firebase tombstone cannot be changed or resurrected by a conflict choice. Restore its canonical history before making a new entry."); }
+		var relevantState = state with { Records = resultingRecords };
+		// Dependencies are checked against both the current server group and the proposed group,
+		// so the local choice must be consistent with each of them.
+		await ValidateDependenciesAsync(db, relevantState, server, ct, true); await ValidateDependenciesAsync(db, relevantState, proposed, ct, true);
+	}
+
+	// Choosing local must never relabel the server's new record or inherit ancient server evidence;
+	// unexpected records remain unresolved until reviewed.
+	private static void ValidateLocalAdditionChoice(LocalState state, IReadOnlyList<FinancialConflictGroupRecord> additions)
+	{
+		foreach (var row in additions)
+		{
+			var messages = state.Messages.Where(message => message.TableName + "/" + message.RecordId == Key(row)).ToArray();
+			var conflicts = state.Conflicts.Where(conflict => conflict.TableName + "/" + conflict.RecordId == Key(row)).ToArray();
+			var version = Property(row.Record, "Version"); bool retryCreate = version.ValueKind == JsonValueKind.Number && version.TryGetInt32(out var create) && create is >= 0 and <= 1;
+			// A row counts as a new allocation only when its Version is 0 or 1, it has no server
+			// baseline, it has at least one queued message, every message is a first-time
+			// Upsert/UpsertTable with no original server version or JSON, and no conflict on it
+			// holds prior server evidence. Any other added row throws, so a historical record
+			// cannot come back as a fresh one.
+			if (retryCreate && !state.Baselines.Any(baseline => baseline.TableName + "/" + baseline.RecordId == Key(row)) && messages.Length > 0 && messages.All(message => message.ExpectedVersion == 0 && message.Operation is "Upsert" or "UpsertTable" && !(message.OriginalServerVersion is > 0) && string.IsNullOrWhiteSpace(message.OriginalServerRecordJson)) && !conflicts.Any(conflict => conflict.OriginalServerVersion is > 0 || !string.IsNullOrWhiteSpace(conflict.OriginalServerRecordJson) || HasConflictEvidence(conflict.ServerRecordJson))) continue;
+			throw new InvalidOperationException(Key(row) + " has no safe new-allocation identity or contains prior server evidence. Restore the complete original group before choosing local; historical missing records are not recreated as new allocations.");
+		}
+	}
+	private static void ValidateCommandResult(CharitySyncDbContext db, FinancialGroupCommandEntity command, FinancialGroupCommandResult result)
+	{
+		// Confirmation needs the exact command ID, a positive commit time, a 64-character hex
+		// request hash, and a snapshot whose kind and group match the command. If any of these
+		// fails, the staged command stays saved for recovery.
+		if (!result.Accepted || result.CommandId != command.CommandId || result.CommittedAtUtc <= 0 || result.RequestHash is not { Length: 64 } || !result.RequestHash.All(Uri.IsHexDigit) || result.Snapshot is null || result.Snapshot.Kind != command.Kind || result.Snapshot.GroupId != command.GroupId) throw new InvalidOperationException("Firebase did not confirm this exact whole-transaction request. Its recovery evidence remains saved.");
+		using var document = JsonDocument.Parse(command.PayloadJson); string table = Text(document.RootElement, "tableName"), id = Text(document.RootElement, "recordId");
+		ValidateSnapshot(result.Snapshot, new SyncConflictEntity { OrganizationId = command.OrganizationId, TableName = table, RecordId = id }, false);
+		var submitted = Property(document.RootElement, "records").EnumerateArray().Select(item => new FinancialConflictGroupRecord(Text(item, "tableName"), Text(item, "recordId"), Property(item, "record"))).ToArray();
+		// Both the key sets and each record's business JSON must match what was submitted. A
+		// server that echoes a different or partial allocation set is rejected before any local
+		// row is replaced.
+		if (!submitted.Select(Key).Order().SequenceEqual(result.Snapshot.Records.Select(Key).Order()) || submitted.Any(row => BusinessJson(db, row) != BusinessJson(db, result.Snapshot.Records.Single(remote => Key(remote) == Key(row))))) throw new InvalidOperationException("Firebase's confirmation does not match the complete submitted allocation set. No local records were replaced; recover the saved request.");
+	}
+	private static bool IsConfirmedRejection(FinancialGroupCommandEntity command, string json)
+	{ try { using var document = JsonDocument.Parse(json); var root = document.RootElement; return Property(root, "notCommitted").ValueKind == JsonValueKind.True && Text(root, "commandId") == command.CommandId && Text(root, "requestHash") is { Length: 64 } hash && hash.All(Uri.IsHexDigit) && Text(root, "error") is { Length: > 0 } error && error != "command_id_reused"; } catch (JsonException) { return false; } }
+	private async Task ApplyConfirmedLocalAsync(FinancialGroupCommandEntity command, FinancialGroupCommandResult result, FinancialConflictGroupSnapshot fresh, FinancialConflictGroupReview review, CancellationToken ct)
+	{
+	// Applying the rows, retiring the messages, writing the audit entry and completing the command
+	// all share one transaction, so they commit together or not at all.
+	await using var db = await dbFactory.CreateDbContextAsync(ct); await using var tx = await db.Database.BeginTransactionAsync(ct);
+		// The command must still be pending for the same organization, member, kind and group.
+		// Otherwise nothing is applied.
+		var pending = await FinancialGroupCommandStore.GetPendingAsync(db, command.OrganizationId, command.MemberId, command.Kind, command.GroupId, ct) ?? throw new InvalidOperationException("The saved request's access or recovery state changed. Sign in and refresh access before continuing.");
+		var conflict = await RequireConflictAsync(db, command.ConflictId, ct); ValidateSnapshot(fresh, conflict, false);
+		if (fresh.Kind != command.Kind || fresh.GroupId != command.GroupId) throw new InvalidOperationException("The current Firebase group identity changed. The committed request remains saved for review.");
+		var state = await ReadLocalAsync(db, fresh, conflict, ct, true, false, true);
+		// A durable fingerprint of the complete reviewed/command-local group proves that the user has been
+		// editing this same unsent proposal. Do not cancel those edits and overwrite their queued messages
+		// with the old lineage; leave the already committed Firebase evidence in local history and require a
+		// fresh review.
+		var localChanged = Fingerprint(state) != command.LocalFingerprint;
+		// The local state is serialized before any change so the audit entry can record what the
+		// device held beforehand.
+		var original = JsonSerializer.Serialize(state);
+		if (!localChanged)
+		{
+		var localState = state with { Records = fresh.Records };
+		await ValidateDependenciesAsync(db, localState, fresh, ct, repairRelationshipsOnly: false);
+		// Rows are applied in a fixed order: ExpenseTransactions first (0),
+		// IncomeSplitFundAllocation last (2), all other tables between (1), so that parent headers
+		// are tracked before the allocations that belong to them.
+		foreach (var row in fresh.Records.OrderBy(row => row.TableName == "ExpenseTransactions" ? 0 : row.TableName == "IncomeSplitFundAllocation" ? 2 : 1))
+		{
+				var type = db.Model.GetEntityTypes().Single(type => type.GetTableName() == row.TableName);
+					var remote = JsonSerializer.Deserialize(row.Record.GetRawText(), type.ClrType, JsonOptions)!;
+					var existing = await FindGroupRowAsync(db, row.TableName, row.RecordId, ct);
+				if (existing is null)
+				{
+					db.Add(remote);
+				}
+					else
+				{
+					db.Entry(existing).CurrentValues.SetValues(remote);
+				}
+
+				// Each applied row also becomes the new server baseline, so later edits are
+				// compared against the committed version.
+				await SyncServerBaselineStore.RecordAsync(db, row.TableName, row.RecordId, row.Record, ct);
+			}
+			// No confirmed local edit remains to overwrite; retiring the old queued intent prevents the
+			// generic saver from racing this command.
+			long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(); foreach (var message in state.Messages) { message.ProcessedUtc = now; message.LastError = null; }
+			foreach (var resolved in state.Conflicts) resolved.ResolvedUtc = now;
+		}
+		db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = command.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = command.GroupId, Action = localChanged ? "SyncConflictGroupLocalAcceptedNewerEditsPreserved" : "SyncConflictGroupAcceptedLocal", Summary = localChanged ? "Firebase accepted the confirmed whole transaction; newer device edits and their pending commands were preserved for a fresh review." : "Firebase atomically accepted the reviewed local transaction; current canonical allocations were applied together.", BeforeJson = original, AfterJson = JsonSerializer.Serialize(new { command.CommandId, command.PayloadJson, result, fresh, review.BaselineSummary, review.Comparisons }), ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = command.MemberId, IsRestorable = false });
+		FinancialGroupCommandStore.Complete(pending);
+		// SuppressAuditInfo is set because this method writes its own ChangeHistory entry.
+		EnsureSameMember(command.MemberId); db.SuppressAuditInfo = true; await db.SaveChangesAsync(ct); await tx.CommitAsync(ct);
+		// This throw happens only after the commit, so the accepted command and its audit entry
+		// are kept while the caller is told to review again.
+		if (localChanged) throw new FinancialGroupLocalChangesPreservedException("Firebase accepted the previously confirmed transaction. Newer local edits were not overwritten or sent; refresh the whole-transaction review to decide what to keep next.");
+	}
+	private async Task CompleteRejectedAsync(CharitySyncDbContext db, FinancialGroupCommandEntity command, string explanation, CancellationToken ct)
+	{ await using var tx = await db.Database.BeginTransactionAsync(ct); EnsureSameMember(command.MemberId); FinancialGroupCommandStore.Complete(command); db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = command.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = command.GroupId, Action = "SyncConflictGroupLocalRejected", Summary = explanation, BeforeJson = command.PayloadJson, AfterJson = command.ServerResponseJson, ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = command.MemberId, IsRestorable = false }); db.SuppressAuditInfo = true; await db.SaveChangesAsync(ct); await tx.CommitAsync(ct); }
+}

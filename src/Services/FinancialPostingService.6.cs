@@ -1,0 +1,572 @@
+using System.Data;
+using System.Text.Json;
+using CharitySync.Data;
+using CharitySync.Data.Entities;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.DependencyInjection;
+using CharitySync.Helpers;
+
+namespace CharitySync.Services;
+
+public sealed partial class FinancialPostingService : IFinancialPostingService, IFinancialApprovalService
+    , IFinancialStatementService, IFinancialPeriodService, IFinancialAdjustmentPostingService
+{
+    /// <summary>
+    /// Saves one fixed posting command for a whole group, then submits it and waits for the backend
+    /// outcome. A failed check throws before anything is stored. Once the command row is saved, a
+    /// failure raises a pending or rejection error and nothing is rolled back, so the saved command
+    /// remains the only record to recover.
+    /// </summary>
+    private async Task<FinancialPostingResult> SaveAndSubmitAsync(
+        CharitySyncDbContext db, string org, Cohort group,
+        IReadOnlyList<FinancialConflictGroupRecord> proposed, string operation, string reason,
+        CancellationToken ct, string sourceView = "BankAccountView",
+        IReadOnlyDictionary<string, object>? extraPayload = null,
+        string? periodEvidenceJson = null)
+    {
+        // The proposal must hold at least one record and no more than the per-kind limit. An empty
+        // proposal is refused here, so it never gets as far as the seed lookup.
+        if (proposed.Count < 1 || proposed.Count > RecordLimit(group.Kind))
+            throw new InvalidOperationException("The complete posting exceeds its safe record limit. Nothing was changed.");
+        // Only non-period postings are blocked by a pending period command. A period command is
+        // checked by its own open-operation rule below instead.
+        if (group.Kind != "Period")
+            await FinancialPendingPostingGuard.RequireNoPendingPeriodAsync(db, org, ct).ConfigureAwait(false);
+        if (group.Kind == "Period")
+            await EnsurePeriodOperationOpenAsync(db, org, group, proposed, operation, ct).ConfigureAwait(false);
+        else if (group.Kind == "Statement")
+            await EnsureStatementOperationOpenAsync(db, org, group, proposed, operation, ct).ConfigureAwait(false);
+        else if (group.Kind == "Adjustment")
+            await EnsureAdjustmentOperationOpenAsync(db, org, group, proposed, operation, ct).ConfigureAwait(false);
+        else await EnsureOpenAsync(db, org, group.Records.Concat(proposed), ct).ConfigureAwait(false);
+        var actor = RequireActor(null!);
+        // Key must be unique across the current group. A duplicate key makes ToDictionary throw
+        // before any command is saved.
+        var originals = group.Records.ToDictionary(Key, StringComparer.Ordinal);
+        var commandId = UlidGenerator.NewUlid();
+        // A new deposit has no seed record yet, so the DepositBatches row is used as the seed. The
+        // proposal must then hold exactly one such row, or Single throws.
+        var seed = operation == "CreateDeposit"
+            ? proposed.Single(row => row.TableName == "DepositBatches")
+            : proposed.Single(row => row.TableName == group.SeedTable && row.RecordId == group.SeedId);
+        var payload = new Dictionary<string, object?>
+        {
+            ["commandId"] = commandId, ["organizationId"] = org, ["tableName"] = seed.TableName,
+            ["recordId"] = seed.RecordId, ["operation"] = operation, ["groupKind"] = group.Kind,
+            ["groupId"] = group.Id,
+            ["expectedVersions"] = proposed.Select(row => new { table = row.TableName, id = row.RecordId,
+                version = originals.TryGetValue(Key(row), out var original) ? Version(original.Record) : 0 }),
+            ["records"] = proposed.Select(row => new { table = row.TableName, id = row.RecordId, record = row.Record }),
+            ["reason"] = reason, ["sourceView"] = sourceView, ["schemaVersion"] = 3,
+            ["clientVersion"] = FirebaseSyncContract.CurrentClientVersion
+        };
+        // Extra metadata may only add keys. A key that already exists, such as commandId or
+        // records, is refused so the identity of the saved command cannot change.
+        if (extraPayload is not null)
+            foreach (var extra in extraPayload)
+                if (!payload.TryAdd(extra.Key, extra.Value))
+                    throw new InvalidOperationException("Financial metadata cannot replace the immutable posting identity.");
+        var payloadJson = JsonSerializer.Serialize(payload);
+        // The fingerprint holds the group records as they were read before posting. Later handling
+        // compares this capture with authoritative server records to detect drift.
+        var evidence = new Capture(1, group.Records, periodEvidenceJson);
+        db.SuppressAuditInfo = true;
+        // The command row is written before any submission. A crash or cancel after this point
+        // leaves a recoverable command instead of a lost posting.
+        var saved = await FinancialGroupCommandStore.CreateAsync(db, new FinancialGroupCommandEntity
+        {
+            CommandId = commandId, OrganizationId = org, MemberId = actor, Kind = group.Kind, GroupId = group.Id,
+            ConflictId = PendingPrefix + commandId, PayloadJson = payloadJson,
+            LocalFingerprint = JsonSerializer.Serialize(evidence)
+        }, ct).ConfigureAwait(false);
+        var submitted = await SubmitSavedAsync(saved, ct).ConfigureAwait(false);
+        // Completed with NeedsReview means the backend settled the command but did not commit it.
+        // The user must refresh before retrying.
+        if (submitted.Completed && submitted.NeedsReview)
+            throw new InvalidOperationException(submitted.Message ?? "Firebase proved this posting was not committed. Refresh the complete transaction before trying again.");
+        // Any other unfinished outcome keeps the saved command id. The user can then recover it
+        // through sync rather than create a duplicate.
+        if (!submitted.Completed || submitted.NeedsReview)
+            throw new FinancialPostingPendingException(submitted.Message ?? "Posting confirmation is pending. Use Sync now to recover the saved operation; do not create a replacement.", saved.CommandId);
+        return Summary(group.Kind, group.Id, proposed);
+    }
+
+    /// <summary>
+    /// Retries the same saved command about once a second until it completes or needs review.
+    /// Cancellation ends the loop by throwing from Task.Delay, or by exiting with the last
+    /// incomplete result.
+    /// </summary>
+    private async Task<FinancialGroupOutboxProcessResult> SubmitSavedAsync(FinancialGroupCommandEntity saved, CancellationToken ct)
+    {
+        var worker = new FinancialGroupOutboxProcessor(ruq);
+        var result = await worker.ProcessCommandAsync(saved.CommandId, ct);
+        while (!result.Completed && !result.NeedsReview && !ct.IsCancellationRequested)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1), ct);
+            result = await worker.ProcessCommandAsync(saved.CommandId, ct);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Applies an accepted command inside one local transaction. Either the command is completed,
+    /// or conflicts are recorded and committed, or everything is rolled back.
+    /// </summary>
+    private async Task<FinancialGroupOutboxProcessResult> ApplyAcceptedAsync(
+        FinancialGroupCommandEntity command, Capture capture, FinancialConflictGroupSnapshot fresh,
+        bool submitted, CancellationToken ct)
+    {
+        var db = await ruq.CreateDbContextAsync(ct);
+        await using (db.ConfigureAwait(false))
+        {
+            db.SuppressAuditInfo = true;
+            await using var tx = await db.Database.BeginTransactionAsync(ct);
+            // Only an incomplete command is read here. If the command was already completed,
+            // Single throws, so one acceptance is never applied twice.
+            var row = await db.FinancialGroupCommands.SingleAsync(item => item.CommandId == command.CommandId && item.CompletedUtc == null, ct);
+            FinancialGroupOutboxProcessResult Conflicted() => new(new HashSet<string>(), true, true, submitted,
+                "This posting was accepted, but newer financial changes must be reviewed before the local records are updated.",
+                row.CommandId, new HashSet<string>());
+
+            // Server-normalized records take precedence over the fresh local snapshot whenever the
+            // response lists them.
+            var response = row.ServerResponseJson is null
+                ? null : JsonSerializer.Deserialize<GroupCommandResponse>(row.ServerResponseJson);
+            var authoritative = response?.NormalizedRecords is null
+                ? fresh
+                : new FinancialConflictGroupSnapshot(await ConflictResolver.RecordsAsync(
+                    db, row.OrganizationId, response.NormalizedRecords.Select(item => item.Identity), ct));
+            var success = authoritative.Records
+                .Where(found => found.Identity.Table == row.GroupedTableName && found.Identity.Id == row.GroupedRecordId)
+                .ToDictionary(found => found.Identity);
+            // The grouped record's accepted state is taken from the captured snapshot, overwriting
+            // any authoritative row for that identity. The capture must contain that record
+            // exactly once.
+            success[new ConflictRecordIdentity(row.GroupedTableName, row.GroupedRecordId)] = capture.RecordSnapshots.Single(snapshot => snapshot.TableName == row.GroupedTableName && snapshot.RecordId == row.GroupedRecordId);
+            var localRows = await Rows(db, row.OrganizationId, capture.RecordSnapshots, ct);
+            // Several server conflicts build the overlay from local rows, falling back to the
+            // accepted set. A single conflict that carries a remote record builds a one-entry
+            // overlay pairing the remote state with the accepted one.
+            var overlay = response?.Conflicts is { Count: > 1 } snapshots
+                ? await FinancialSupersedingCommittedState.CreateAsync(db, row, snapshots,
+                    new FinancialConflictGroupSnapshot(localRows), ct)
+                        ?? new FinancialSupersedingCommittedState(snapshots, success)
+                : response?.Conflicts is [{ Remote: { } remote }]
+                    ? new FinancialSupersedingCommittedState(
+                        [new Service.GroupConflictSnapshot(ConflictKey(row.GroupedTableName, row.GroupedRecordId),
+                            new Service.GroupRecordSnapshot(row.GroupedTableName, row.GroupedRecordId, remote.Version, remote.Deleted, remote.Data),
+                            new Service.GroupRecordSnapshot(row.GroupedTableName, row.GroupedRecordId, Version(success[new ConflictRecordIdentity(row.GroupedTableName, row.GroupedRecordId)].Record), false, success[new ConflictRecordIdentity(row.GroupedTableName, row.GroupedRecordId)].Record))],
+                        success)
+                    : null;
+            if (overlay is not null
+                && await FinancialSupersedingCommittedState.RequireAsync(db, row, overlay, ct) is { } workflow)
+            {
+                // If impacted groups drifted locally, the conflicts are recorded and committed
+                // without applying the superseding state.
+                if (FinancialGroupOutboxProcessor.HasImpactedGroupDrift(localRows, overlay.AcceptedSnapshot))
+                {
+                    await MarkConflictsAsync(db, row, capture, localRows, overlay.AcceptedSnapshot, ct);
+                    await tx.CommitAsync(ct);
+                    return Conflicted();
+                }
+                try
+                {
+                    await FinancialSupersedingCommittedState.ApplyAsync(db, row, workflow, overlay, ct);
+                    // Period and adjustment workflows also rebuild funding allocations from the
+                    // captured period evidence. An adjustment requires that evidence to be
+                    // present.
+                    switch (workflow.Kind)
+                    {
+                        case "PeriodClosed":
+                            await FinancialPeriodFundingAllocationTemplate.ApplyClosedCommandAsync(
+                                db, row, capture.PeriodEvidenceJson, ct);
+                            break;
+                        case "PeriodReopened":
+                            await FinancialPeriodFundingAllocationTemplate.ApplyReopenedCommandAsync(
+                                db, row, capture.PeriodEvidenceJson, ct);
+                            break;
+                        case "AdjustmentPosted":
+                            await FinancialPeriodFundingAllocationTemplate.PostAdjustmentAsync(
+                                db, row, capture.PeriodEvidenceJson!, ct);
+                            break;
+                    }
+                    // The command is completed and its conflict marker cleared in the same
+                    // transaction as the applied state.
+                    FinancialGroupCommandStore.Complete(row);
+                    row.ConflictId = null;
+                    RequireMember(row.MemberId);
+                    await db.SaveChangesAsync(ct);
+                    await tx.CommitAsync(ct);
+                }
+                catch
+                {
+                    await tx.RollbackAsync(ct);
+                    throw;
+                }
+                return new FinancialGroupOutboxProcessResult(
+                    new HashSet<string>(), true, true, submitted,
+                    "This posting was accepted. Rolling financial state was recalculated from the accepted record.",
+                    row.CommandId, new HashSet<string>());
+            }
+
+            var freshRows = authoritative.Records.ToList();
+            // If the grouped record's version or deleted flag differs from the accepted snapshot,
+            // the server state moved on. The result is then a conflict rather than a completion.
+            if (freshRows.Any(item => item.Identity == new ConflictRecordIdentity(row.GroupedTableName, row.GroupedRecordId)
+                && (Version(item.Record) != Version(success[item.Identity].Record) || Deleted(item.Record) != Deleted(success[item.Identity].Record))))
+            {
+                await MarkConflictsAsync(db, row, capture, localRows, authoritative, ct);
+                await tx.CommitAsync(ct);
+                return Conflicted();
+            }
+            var previousSnapshots = capture.RecordSnapshots
+                .ToDictionary(item => new ConflictRecordIdentity(item.TableName, item.RecordId));
+            // Server-reported conflict keys are preferred. Without them, stale keys are any
+            // captured records whose version or deleted flag changed.
+            var stale = response?.Conflicts is { Count: > 0 } serverConflicts
+                ? serverConflicts.Select(item => item.Key).Distinct(StringComparer.Ordinal).ToHashSet(StringComparer.Ordinal)
+                : authoritative.Records
+                .Where(item => previousSnapshots.TryGetValue(item.Identity, out var old)
+                    && (Version(item.Record) != Version(old.Record) || Deleted(item.Record) != Deleted(old.Record)))
+                .Select(item => ConflictKey(item.Identity.Table, item.Identity.Id))
+                .Distinct(StringComparer.Ordinal).ToHashSet(StringComparer.Ordinal);
+            var conflicts = authoritative.Conflicts;
+            if (stale.Count > 0)
+            {
+                var changedKeys = authoritative.Records
+                    .Where(item => previousSnapshots.TryGetValue(item.Identity, out var old)
+                        && (Version(item.Record) != Version(old.Record) || Deleted(item.Record) != Deleted(old.Record)))
+                    .Select(item => ConflictKey(item.Identity.Table, item.Identity.Id)).ToHashSet(StringComparer.Ordinal);
+                // Only conflicts on records that really changed since the capture block
+                // completion. Server keys alone, with no local change behind them, still let the
+                // command complete.
+                conflicts = authoritative.Conflicts.Where(item => changedKeys.Contains(item.Key)).ToArray();
+                if (conflicts.Count > 0)
+                {
+                    // Local rows are kept except for the grouped record, which takes its
+                    // authoritative state.
+                    var staleOverlay = new FinancialConflictGroupSnapshot(
+                        localRows.Where(item => !(item.Identity.Table == row.GroupedTableName && item.Identity.Id == row.GroupedRecordId)).Concat(
+                            authoritative.Records.Where(item => item.Identity.Table == row.GroupedTableName && item.Identity.Id == row.GroupedRecordId)));
+                    await MarkConflictsAsync(db, row, capture, localRows, staleOverlay, ct,
+                        conflicts.Select(item => item.Key).ToHashSet(StringComparer.Ordinal));
+                    await tx.CommitAsync(ct);
+                    return Conflicted();
+                }
+            }
+            FinancialGroupCommandStore.Complete(row);
+            row.ConflictId = null;
+            await db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+            return new FinancialGroupOutboxProcessResult(new HashSet<string>(), true, true, submitted,
+                "Atomic financial posting succeeded and every updated record was committed to Firebase.",
+                row.CommandId, stale);
+        }
+    }
+
+    /// <summary>
+    /// Settles a rejected command by recording history that cannot be restored, then completing the
+    /// command. Local financial records are left unchanged.
+    /// </summary>
+    private async Task<FinancialGroupOutboxProcessResult> SettleRejectedAsync(
+        FinancialGroupCommandEntity command, string explanation, CancellationToken ct)
+    {
+        var db = await ruq.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using (db.ConfigureAwait(false))
+        {
+            db.SuppressAuditInfo = true;
+            await using var tx = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
+            // Single throws if the command is already completed, which stops a second rejection
+            // entry from being written.
+            var row = await db.FinancialGroupCommands.SingleAsync(item => item.CommandId == command.CommandId && item.CompletedUtc == null, ct).ConfigureAwait(false);
+            db.ChangeHistory.Add(new ChangeHistoryEntity
+            {
+                OrganizationId = command.OrganizationId, EntityType = "FinancialPosting", EntityId = command.GroupId,
+                Action = "AtomicFinancialPostingRejected", Summary = explanation, BeforeJson = command.PayloadJson,
+                AfterJson = command.ServerResponseJson, ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                ChangedByMemberId = command.MemberId, IsRestorable = false
+            });
+            FinancialGroupCommandStore.Complete(row);
+            RequireMember(command.MemberId);
+            await db.SaveChangesAsync(ct).ConfigureAwait(false);
+            await tx.CommitAsync(ct).ConfigureAwait(false);
+            return new FinancialGroupOutboxProcessResult(new HashSet<string>(), true, true, true, explanation, command.CommandId);
+        }
+    }
+
+    /// <summary>
+    /// Refuses a new posting while any grouped outbox row in the organization is pending, syncing
+    /// or failed.
+    /// </summary>
+    private async Task RequireCleanAsync(CharitySyncDbContext db, string org, Cohort group, CancellationToken ct)
+    {
+        var pending = await db.SyncOutbox.AsNoTracking().AnyAsync(
+            row => row.OrganizationId == org
+                && !string.IsNullOrWhiteSpace(row.GroupId) && !string.IsNullOrWhiteSpace(row.GroupKind)
+                && (row.Status == SyncOutboxStatus.PendingCreate || row.Status == SyncOutboxStatus.PendingUpdate
+                    || row.Status == SyncOutboxStatus.PendingDelete || row.Status == SyncOutboxStatus.Syncing
+                    || row.Status == SyncOutboxStatus.Failed), ct);
+        if (pending)
+            throw new InvalidOperationException("Finish fixing or confirming a pending financial posting before saving another one.");
+    }
+
+    private static async Task<Cohort> ReadCohortAsync(CharitySyncDbContext db, string org, string table, string id, CancellationToken ct)
+    {
+        var structure = await ConflictResolver.AggregateRecordsAsync(db, org, table, id, ct);
+        // Records that belong to no group are treated as an Income cohort. For a split allocation,
+        // the group id is taken from the seed's IncomeId1 when present.
+        return structure.Records.Any()
+            ? new Cohort(structure.Kind, structure.GroupId, table, id, structure.Records)
+            : new Cohort("Income", table == "IncomeSplitFundAllocation" ? Text(structure.Seed, "IncomeId1") ?? id : id,
+                structure.SeedTable, structure.SeedId, structure.Records);
+    }
+
+    /// <summary>
+    /// Statement, period and adjustment cohorts have their own validators. The rest check receipt,
+    /// payment and deposit balances. Deleted rows are left out of every sum.
+    /// </summary>
+    private static void ValidateCohort(Cohort group)
+    {
+        if (group.Kind == "Statement") { ValidateStatementCohort(group); return; }
+        if (group.Kind == "Period") { ValidatePeriodCohort(group); return; }
+        if (group.Kind == "Adjustment") { ValidateAdjustmentCohort(group); return; }
+        var income = group.Records.Where(row => row.TableName == "Income" && !Deleted(row.Record)).ToArray();
+        // A receipt or deposit needs at least one live income row. Every amount must be
+        // nonnegative and the total must be above zero, so a single 0.00 row fails.
+        if (group.Kind is "Receipt" or "Deposit")
+        {
+            if (income.Length == 0 || income.Any(row => Money(row.Record, "Amount") < 0)
+                || income.Sum(row => Money(row.Record, "Amount")) <= 0)
+                throw new InvalidOperationException("A posting requires a positive complete receipt total and nonnegative allocations with exact cent values.");
+            // Each income group's stored total and allocation count must match its live rows. For
+            // example, rows of 10.00 and 5.00 need an IncomeGroupTotal of 15.00 and a count of 2.
+            foreach (var receipt in income.Where(row => Text(row.Record, "IncomeGroupId") is { Length: > 0 }).GroupBy(row => Text(row.Record, "IncomeGroupId")))
+                if (receipt.Any(row => Money(row.Record, "IncomeGroupTotal") != receipt.Sum(item => Money(item.Record, "Amount"))
+                    || !(Property(row.Record, "IncomeGroupAllocationCount") is { ValueKind: JsonValueKind.Number } count
+                        && count.TryGetInt32(out var expected) && expected == receipt.Count())))
+                    throw new InvalidOperationException("The complete receipt allocation count and total do not balance. Refresh or repair the receipt before posting.");
+            foreach (var split in group.Records.Where(row => row.TableName == "IncomeSplitFundAllocation" && !Deleted(row.Record)))
+                foreach (var field in new[] { "IncomeId1", "IncomeId2" })
+                {
+                    var id = Text(split.Record, field);
+                    if (!string.IsNullOrEmpty(id) && !income.Any(row => row.RecordId == id))
+                        throw new InvalidOperationException("A legacy receipt allocation is missing or deleted.");
+                }
+        }
+        if (group.Kind == "Payment")
+        {
+            // A payment needs at most one header. Without a header it needs exactly one item. With
+            // a header, TotalAmount must equal the item sum.
+            var items = group.Records.Where(row => row.TableName == "BudgetExpenses" && !Deleted(row.Record)).ToArray();
+            var headers = group.Records.Where(row => row.TableName == "ExpenseTransactions" && !Deleted(row.Record)).ToArray();
+            if (items.Length == 0 || items.Any(row => Money(row.Record, "Amount") < 0) || items.Sum(row => Money(row.Record, "Amount")) <= 0
+                || headers.Length > 1 || (headers.Length == 0 && items.Length != 1)
+                || headers.Length == 1 && Money(headers[0].Record, "TotalAmount") != items.Sum(row => Money(row.Record, "Amount")))
+                throw new InvalidOperationException("The complete payment header and allocations do not balance.");
+        }
+        if (group.Kind == "Deposit")
+        {
+            if (group.Records.Any(row => row.TableName == "DepositBatches"))
+            {
+                var batch = group.Records.Single(row => row.TableName == "DepositBatches");
+                if (Deleted(batch.Record))
+                    throw new InvalidOperationException("A deleted deposit cannot be posted.");
+                var snapshots = group.Records.Where(row => row.TableName == "DepositBatchAllocations").ToArray();
+                // Slip rows must be live and belong to this batch, with one row per income that
+                // exists in the group. The snapshot amounts must add up to the batch total. An
+                // empty slip skips the total check.
+                if (snapshots.Any(row => Deleted(row.Record) || Text(row.Record, "DepositBatchId") != group.Id
+                        || !group.Records.Any(income => income.TableName == "Income" && income.RecordId == Text(row.Record, "IncomeId")))
+                    || snapshots.Select(row => Text(row.Record, "IncomeId")).Distinct().Count() != snapshots.Length
+                    || snapshots.Length > 0 && snapshots.Sum(row => Money(row.Record, "AmountSnapshot")) != Money(batch.Record, "TotalAmount"))
+                    throw new InvalidOperationException("The immutable deposit slip is incomplete or does not match its bank total.");
+                // Only an active deposit must have all its live income assigned to it, summing to
+                // the bank total and covered by the slip. A reversed batch is kept as history.
+                if (!Bool(batch.Record, "IsReversed"))
+                {
+                    var membership = income.Where(row => Text(row.Record, "DepositBatchId") == group.Id).ToArray();
+                    if (membership.Length != income.Length
+                        || membership.Sum(row => Money(row.Record, "Amount")) != Money(batch.Record, "TotalAmount")
+                        || snapshots.Length > 0 && membership.Any(row => !snapshots.Any(snapshot =>
+                            Text(snapshot.Record, "IncomeId") == row.RecordId)))
+                        throw new InvalidOperationException("The complete deposit membership does not match its bank total and slip.");
+                }
+            }
+        }
+    }
+
+    private static void EnsureActiveDeposit(Cohort group)
+    {
+        if (Bool(group.Records.Single(row => row.TableName == "DepositBatches").Record, "IsReversed"))
+            throw new InvalidOperationException("A reversed deposit is retained as history and cannot be changed or reversed again.");
+    }
+
+    /// <summary>
+    /// Creates slip snapshots for a deposit that has none, one per live income, copying the date,
+    /// notes and amount as they are now.
+    /// </summary>
+    private static void AddLegacyDepositSnapshots(CharitySyncDbContext db, Cohort group, List<FinancialConflictGroupRecord> proposed)
+    {
+        if (group.Kind != "Deposit" || group.Records.Any(row => row.TableName == "DepositBatchAllocations"))
+            return;
+        foreach (var income in group.Records.Where(row => row.TableName == "Income" && !Deleted(row.Record)))
+        {
+            var snapshot = new DepositBatchAllocationEntity
+            {
+                OrganizationId = Text(income.Record, "OrganizationId"), DepositBatchId = group.Id,
+                IncomeId = income.RecordId, DonationDate = Date(income.Record, "DonationDate"),
+                DescriptionSnapshot = Text(income.Record, "Notes"), AmountSnapshot = Money(income.Record, "Amount")
+            };
+            proposed.Add(Record(db, "DepositBatchAllocations", snapshot.DepositBatchAllocationId, snapshot));
+        }
+    }
+
+    /// <summary>
+    /// Refuses records that already have a pending outbox row. Income additionally must not belong
+    /// to an active monetary batch.
+    /// </summary>
+    private static async Task EnsureOpenAsync(CharitySyncDbContext db, string org, IEnumerable<FinancialConflictGroupRecord> records, CancellationToken ct)
+    {
+        var rows = records.ToArray();
+        foreach (var row in rows)
+            if (await db.SyncOutbox.AnyAsync(candidate => candidate.OrganizationId == org && candidate.TableName == row.TableName
+                && candidate.RecordId == row.RecordId && (candidate.Status == SyncOutboxStatus.PendingCreate || candidate.Status == SyncOutboxStatus.PendingUpdate
+                    || candidate.Status == SyncOutboxStatus.PendingDelete || candidate.Status == SyncOutboxStatus.Syncing || candidate.Status == SyncOutboxStatus.Failed), ct))
+                throw new InvalidOperationException("This financial record already has a pending local or sync change.");
+        if (rows.Any(row => row.TableName == "Income")) await RequireMonetaryIncomeAsync(db, org, rows, ct);
+    }
+
+    private static async Task RequireMonetaryIncomeAsync(CharitySyncDbContext db, string org, IReadOnlyList<FinancialConflictGroupRecord> records, CancellationToken ct)
+    {
+        ISet<string> protectedIds;
+        try { protectedIds = await IncomeIntegrityService.RequireNotMonetaryBatchMembersAsync(db, org, records.Where(row => row.TableName == "Income").Select(row => row.RecordId), missing => $"Missing income {missing}.", exact: true, ct); }
+        catch (InvalidOperationException ex) { throw new InvalidOperationException(Friendly(ex), ex); }
+        if (protectedIds.Count > 0)
+            throw new InvalidOperationException("A receipt linked to an active deposit or pending local deposit change must be reversed or has a pending deposit change. Reverse the deposit before editing or deleting the receipt.");
+    }
+
+    private static async Task<List<SyncOutboxMessageEntity>> PendingRowsAsync(CharitySyncDbContext db, string org, IReadOnlyList<FinancialConflictGroupRecord> records, CancellationToken ct)
+    {
+        var found = new List<SyncOutboxMessageEntity>();
+        foreach (var row in records)
+            if (await db.SyncOutbox.SingleOrDefaultAsync(candidate => candidate.OrganizationId == org && candidate.TableName == row.TableName
+                && candidate.RecordId == row.RecordId && (candidate.Status == SyncOutboxStatus.PendingCreate || candidate.Status == SyncOutboxStatus.PendingUpdate
+                    || candidate.Status == SyncOutboxStatus.PendingDelete || candidate.Status == SyncOutboxStatus.Syncing || candidate.Status == SyncOutboxStatus.Failed), ct) is { } active)
+                found.Add(active);
+        return found;
+    }
+
+    /// <summary>
+    /// Records conflicts for an accepted command. Where the superseding state can be applied in
+    /// full, the command completes instead.
+    /// </summary>
+    private static async Task MarkConflictsAsync(CharitySyncDbContext db, FinancialGroupCommandEntity command, Capture capture,
+        IReadOnlyList<FinancialConflictGroupRecord> localRows, FinancialConflictGroupSnapshot fresh, CancellationToken ct,
+        IReadOnlySet<string>? conflictKeys = null)
+    {
+        var resolver = new ConflictResolver(command.OrganizationId);
+        var pending = new List<SyncOutboxMessageEntity>();
+        var localByIdentity = localRows.ToDictionary(row => row.Identity);
+        var changed = fresh.Records.Where(row => localByIdentity.TryGetValue(row.Identity, out var local)
+            && (ConflictResolver.Version(row.Record) != ConflictResolver.Version(local.Record) || ConflictResolver.Deleted(row.Record) != ConflictResolver.Deleted(local.Record))).ToArray();
+        var requestedKeys = conflictKeys?.ToHashSet(StringComparer.Ordinal)
+            ?? changed.Select(row => ConflictKey(row.Identity.Table, row.Identity.Id)).ToHashSet(StringComparer.Ordinal);
+        // When competing grouped commands are found, those whose version differs are applied as
+        // superseding state. This only happens if none of the grouped records still matches its
+        // current version.
+        if (GroupedCompeting(db, command, changed) is { Count: > 0 } grouped)
+        {
+            var overlay = new FinancialConflictGroupSnapshot(localRows.Where(row => row.Identity.Table != command.GroupedTableName || row.Identity.Id != command.GroupedRecordId).Concat(
+                fresh.Records.Where(row => row.Identity.Table == command.GroupedTableName && row.Identity.Id == command.GroupedRecordId)));
+            var rejectedAccepted = grouped.Records.Where(row => row.Record.Version == ConflictResolver.Version(row.Record.Current.Data!.Value)).ToArray();
+            if (await FinancialSupersedingCommittedState.CreateAsync(db, command,
+                    grouped.Records.Where(row => row.Record.Version != ConflictResolver.Version(row.Record.Current.Data!.Value)).ToArray(),
+                    overlay, ct) is { } committed && rejectedAccepted.Length == 0)
+            {
+                await FinancialSupersedingCommittedState.ApplyAsync(db, command, committed, overlay, ct);
+                FinancialGroupCommandStore.Complete(command); command.ConflictId = null;
+                await db.SaveChangesAsync(ct);
+                return;
+            }
+            await resolver.SyncChangedFinancialRecordsAsync(db, new ConflictMutationContext(command.OrganizationId, pending),
+                changed.Concat(rejectedAccepted), PendingPrefix + command.CommandId, ct);
+            command.ConflictId = PendingPrefix + command.CommandId;
+            FinancialGroupCommandStore.Complete(command);
+            var groupedView = grouped.Records.Select(row => row.Record).ToList();
+            var overlayGroup = new FinancialConflictGroup(grouped.Kind, grouped.GroupId, DateTime.UtcNow, groupedView);
+            await FinancialImpactedGroupDriftTemplate.SettleAsync(db, command.OrganizationId,
+                await LocalPayloadTemplate.RecordsAsync(db, command.OrganizationId, ResolverCohort(grouped), ct), overlayGroup, ct);
+            foreach (var pendingRow in pending)
+                db.SyncOutbox.Add(pendingRow);
+            await db.SaveChangesAsync(ct);
+            return;
+        }
+        // Changed records outside the requested keys, or ones that could not be synced, become
+        // replacements in the overlay and are not resolved.
+        var replacements = new List<FinancialConflictGroupRecord>();
+        foreach (var pair in changed)
+        {
+            var current = pair.Record;
+            if (!requestedKeys.Contains(ConflictKey(pair.Identity.Table, pair.Identity.Id)))
+            {
+                replacements.Add(pair);
+                continue;
+            }
+            if (!localByIdentity.TryGetValue(pair.Identity, out var old) || !await resolver.SyncChangedFinancialRecordsAsync(db,
+                    new ConflictMutationContext(command.OrganizationId, pending), new[] { pair },
+                    PendingPrefix + command.CommandId, ct))
+            {
+                replacements.Add(pair);
+                continue;
+            }
+            db.ChangeHistory.AddRange(FinancialImpactedGroupDriftTemplate.CausalHistory(
+                new FinancialConflictGroup(pair.Identity.Kind, $"{pair.Identity.Table}:{pair.Identity.Id}", DateTime.UtcNow, [old.Record]), [current]));
+            db.ConflictCauses.AddRange(FinancialImpactedGroupDriftTemplate.CausalRows(
+                command.OrganizationId, [old.Record], [current], first: true));
+            pending.AddRange(ConflictResolver.CommitResolution(
+                new ConflictMutationContext(command.OrganizationId, pending), new[] { current }));
+        }
+        var overlayRecords = new Dictionary<ConflictRecordIdentity, FinancialConflictGroupRecord>(localByIdentity);
+        foreach (var replacement in replacements) overlayRecords[replacement.Identity] = replacement;
+        var overlaySnapshot = new FinancialConflictGroupSnapshot(overlayRecords.Values);
+        var ownedRows = pending.Where(row => localByIdentity.ContainsKey(new ConflictRecordIdentity(row.TableName, row.RecordId))).ToArray();
+        // Outbox rows owned by this group are tagged with the command marker. If there are none, a
+        // single group overlay row is added so the conflict stays visible to sync.
+        if (ownedRows.Length > 0)
+            foreach (var owned in ownedRows) owned.ErrorMessage = PendingPrefix + command.CommandId;
+        else
+            pending.Add(ConflictResolver.AppendGroupOverlay(
+                new MutationSession(command.OrganizationId, command.MemberId, pending), command.CommandId, overlaySnapshot));
+        var serverProof = JsonSerializer.Serialize(new
+        {
+            schemaVersion = 3, commandId = command.CommandId,
+            differentRecords = changed.Select(pair => new
+            {
+                tableName = pair.Identity.Table, pair.Identity.Id, version = ConflictResolver.Version(pair.Record)
+            })
+        });
+        command.ConflictId = PendingPrefix + command.CommandId;
+        // If the replacements whose version moved can be applied as committed state, the command
+        // completes instead of staying in conflict.
+        if (await FinancialSupersedingCommittedState.CreateAsync(db, command,
+                replacements.Where(row => ConflictResolver.Version(row.Record) != ConflictResolver.Version(localByIdentity[row.Identity].Record)).ToArray(),
+                overlaySnapshot, ct) is { } committedConflict)
+        {
+            await FinancialSupersedingCommittedState.ApplyAsync(db, command, committedConflict, overlaySnapshot, ct);
+            FinancialGroupCommandStore.Complete(command); command.ConflictId = null;
+            await db.SaveChangesAsync(ct);
+            return;
+        }
+        FinancialGroupCommandStore.MarkConflict(command, PostingAcceptanceCodec.Serialize(
+            new PostingAcceptance(serverProof, new FinancialConflictGroup(command.Kind, command.GroupId, DateTime.UtcNow,
+                replacements.Select(row => row.Record.Clone()).ToArray()))));
+        // Owned rows are resumed only when the conflict stays open, after the command is marked in
+        // conflict.
+        foreach (var row in ownedRows)
+            FinancialImpactedGroupDriftTemplate.ResumeSupersedingTransaction(row);
+        foreach (var pendingRow in pending)
+            db.SyncOutbox.Add(pendingRow);
+        await db.SaveChangesAsync(ct);
+    }
+}

@@ -1,0 +1,5 @@
+namespace CharitySync.Services;
+
+public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementalSyncService
+{
+}

@@ -1,0 +1,10 @@
+namespace CharitySync.Services;
+
+/// <summary>
+/// Hydrates the current member from Firebase after sign-in.
+/// </summary>
+public interface IFirebaseMemberBootstrapService
+{
+    Task<FirebaseMemberBootstrapResult> HydrateCurrentMemberAsync(
+        CancellationToken cancellationToken = default);
+}

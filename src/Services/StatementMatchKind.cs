@@ -1,0 +1,13 @@
+namespace CharitySync.Services;
+
+/// <summary>
+/// None is zero, so a default value means no statement match.
+/// </summary>
+public enum StatementMatchKind
+{
+    None = 0,
+    DepositBatch = 1,
+    IncomeTransaction = 2,
+    Expense = 3,
+    FinancialAdjustment = 4
+}

@@ -1,0 +1,10 @@
+using CharitySync.Models;
+using CharitySync.ViewModels;
+using Microsoft.Maui.Controls;
+namespace CharitySync.Views;
+public partial class AdminDataExplorerView : ContentPage
+{
+    private sealed partial class BrowseItem
+    {
+    }
+}

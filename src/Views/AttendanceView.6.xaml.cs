@@ -1,0 +1,10 @@
+using CharitySync.Models;
+using CharitySync.Services;
+using CharitySync.ViewModels;
+using Microsoft.EntityFrameworkCore;
+
+namespace CharitySync.Views;
+
+public partial class AttendanceView : ContentPage
+{
+}

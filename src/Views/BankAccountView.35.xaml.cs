@@ -1,0 +1,16 @@
+using CharitySync.Data;
+using CharitySync.Services;
+using CharitySync.ViewModels.Base;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Maui.Controls;
+using CommunityToolkit.Maui.Storage;
+using Microsoft.Maui.Storage;
+
+namespace CharitySync.Views;
+
+public partial class BankAccountView : ContentPage
+{
+    private sealed partial class dey
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.Maui.Controls;
+
+namespace CharitySync.Views;
+
+public partial class BankAccountView : ContentPage
+{
+    private sealed partial class ViewState
+    {
+    }
+}

@@ -1,0 +1,16 @@
+namespace CharitySync.Views;
+
+using Microsoft.Maui.Controls;
+
+public class BankAccountView : ContentPage
+{
+    /// <summary>
+    /// Private and sealed, so only this page can create or use it.
+    /// </summary>
+    private sealed class ViewState
+    {
+        public ViewState()
+        {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using CharitySync.Models;
+using CharitySync.Services;
+using CharitySync.ViewModels;
+
+namespace CharitySync.Views;
+
+public partial class BankAccountView : ContentPage
+{
+    public BankAccountView()
+    {
+        // Builds the XAML-declared controls; named elements are null until this runs.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,10 @@
+using CharitySync.Models;
+using CharitySync.ViewModels;
+using Microsoft.Maui.Graphics;
+using System.Runtime.CompilerServices;
+
+namespace CharitySync.Views;
+
+public partial class EventsCalendarView : ContentPage
+{
+}

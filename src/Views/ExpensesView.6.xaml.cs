@@ -1,0 +1,5 @@
+namespace CharitySync.Views;
+
+public partial class ExpensesView : ContentPage
+{
+}

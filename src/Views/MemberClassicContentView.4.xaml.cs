@@ -1,0 +1,9 @@
+using CharitySync.Models;
+using CharitySync.ViewModels;
+using Microsoft.Maui.Controls;
+
+namespace CharitySync.Views;
+
+public partial class MemberClassicContentView : ContentView
+{
+}

@@ -1,0 +1,4 @@
+namespace CharitySync.Views;
+public partial class UserDetailsView : ContentPage
+{
+}
