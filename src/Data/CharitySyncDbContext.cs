@@ -521,6 +521,7 @@ namespace CharitySync.Data
             modelBuilder.Entity<BankAccountEntity>().ToTable("BankAccounts").HasKey(b => b.BankAccountId);
             modelBuilder.Entity<BankAccountEntity>().Property(b => b.OrganizationId).HasDefaultValue(OrganizationIdFenrelor);
             modelBuilder.Entity<BankAccountEntity>().HasOne<OrganizationEntity>().WithMany().HasForeignKey(b => b.OrganizationId).OnDelete(DeleteBehavior.Cascade);
+            modelBuilder.Entity<BankAccountEntity>().HasIndex(b => new { b.OrganizationId, b.AccountName }).IsUnique().HasDatabaseName("UX_BankAccounts_Org_AccountName");
 
             modelBuilder.Entity<BankStatementCycleEntity>().ToTable("BankStatementCycles").HasKey(s => s.BankStatementCycleId);
             modelBuilder.Entity<BankStatementCycleEntity>().Property(s => s.OrganizationId).HasDefaultValue(OrganizationIdFenrelor);

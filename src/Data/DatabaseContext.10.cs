@@ -1,5 +1,4 @@
 using CharitySync.Data.Entities;
-using CharitySync.Interfaces;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Data

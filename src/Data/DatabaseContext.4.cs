@@ -154,24 +154,6 @@ namespace CharitySync.Data
             return assignments.Count > 0;
         }
 
-        private static Task<List<DatabaseContext.ApplicationAdministratorAssignment>> GetApplicationAdministratorAssignmentsAsync(
-            CharitySyncDbContext db, string memberId = null)
-        {
-            // The link, member and role lookups all ignore query filters. Soft-deleted rows
-            // therefore still count as assignments here.
-            var query =
-                from link in db.MemberToOrgXrefs.IgnoreQueryFilters()
-                join member in db.Members.IgnoreQueryFilters() on link.MemberId equals member.MemberId
-                join role in db.Roles.IgnoreQueryFilters() on link.RoleId equals role.RoleId
-                where role.RoleName == "Application Admin"
-                    && link.AdminAccessLevel == ViewAccessLevel.Administer
-                    && (memberId == null || link.MemberId == memberId)
-                orderby link.MemberId, link.OrganizationId
-                select new DatabaseContext.ApplicationAdministratorAssignment(
-                    link.MemberId, member.FirstName, member.LastName, link.OrganizationId);
-            return query.ToListAsync();
-        }
-
         /// <summary>
         /// Persists organization profile fields for the organization's <c>OrganizationId</c>.
         /// Name, City, State, and Description are trimmed before save. Returns false if the row does not exist.

@@ -88,14 +88,6 @@ public partial class DatabaseContext : IAsyncDisposable
     }
 
 
-    /// <summary>
-    /// Each operation creates and disposes its own context, so there is nothing to release here.
-    /// </summary>
-    public async ValueTask DisposeAsync()
-    {
-
-        // does nothing since we use a factory per operation
-    }
 
 
     public async Task<bool> ApplicationAdministratorExistsAsync(CancellationToken ct = default)

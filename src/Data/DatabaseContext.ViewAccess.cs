@@ -3,13 +3,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Data;
 
-public sealed record OrganizationMemberRoleAssignment(
-	string OrganizationMemberRoleId,
-	string OrganizationMembershipId,
-	string OrganizationId,
-	string MemberId,
-	string RoleId);
-
 public class RoleToViewMapDto
 {
 	public string RoleToViewXrefId { get; set; } = string.Empty;

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using CharitySync.Data.Entities;
 using Microsoft.EntityFrameworkCore;
-using CharitySync.Metadata;
 
 namespace CharitySync.Services;
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using CharitySync.Helper;
 
 namespace CharitySync.Services
 {

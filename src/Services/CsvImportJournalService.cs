@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using dbm = DocumentFormat.OpenXml.Spreadsheet;
-using CharitySync.Models;
 using Microsoft.EntityFrameworkCore;
 using System.IO.Compression;
 using System.Security.Cryptography;

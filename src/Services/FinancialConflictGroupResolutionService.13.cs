@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Security;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 

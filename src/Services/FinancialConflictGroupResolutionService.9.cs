@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using CharitySync.Data;
-using CharitySync.Data.Checksum;
 using CharitySync.Data.Entities;
 
 namespace CharitySync.Services;

@@ -1,5 +1,4 @@
 using CharitySync.Data;
-using CharitySync.Services.Diagnostics;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CharitySync.Data.Entities;
-using CharitySync.Coordination;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.ChangeTracking;

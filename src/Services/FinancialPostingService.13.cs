@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services;

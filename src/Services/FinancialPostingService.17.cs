@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services;

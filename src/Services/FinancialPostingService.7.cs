@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CharitySync.Behaviors;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
 using Microsoft.EntityFrameworkCore;

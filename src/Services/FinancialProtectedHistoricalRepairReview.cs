@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using CharitySync.Data;
-using CharitySync.Services.Security;
 
 namespace CharitySync.Services;
 

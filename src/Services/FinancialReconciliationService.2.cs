@@ -1,7 +1,6 @@
 using System.Text.Json;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services;

@@ -1,6 +1,5 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Models.Finance;
 using Microsoft.EntityFrameworkCore;
 using System.IO.Compression;
 using System.Security.Cryptography;

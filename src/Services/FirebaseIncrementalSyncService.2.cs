@@ -1,8 +1,6 @@
 using System.Text.Json;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Features.Authentication.Interfaces;
-using CharitySync.Services.Persistence;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Services.Firebase;
 namespace CharitySync.Services;
 public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementalSyncService
 {

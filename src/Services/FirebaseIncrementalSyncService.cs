@@ -1,4 +1,3 @@
-using CharitySync.Contracts;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
 using CharitySync.Messages;

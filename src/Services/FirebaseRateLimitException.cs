@@ -1,5 +1,4 @@
 using CharitySync.Data.Entities;
-using CharitySync.Data.Services;
 using Json = System.Text.Json;
 
 namespace CharitySync.Services;

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using CharitySync.Models;
 
 namespace CharitySync.Services;
 

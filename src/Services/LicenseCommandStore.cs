@@ -6,14 +6,6 @@ using System.Linq.Expressions;
 
 namespace CharitySync.Services;
 
-public interface IOrganizationLicenseCommandStore
-{
-    Task<OrganizationLicenseCommandEntity?> GetPendingAsync(string organizationId, string memberId, string uid, CancellationToken cancellationToken = default);
-    Task SaveAsync(OrganizationLicenseCommandEntity command, CancellationToken cancellationToken = default);
-    Task RecordOutcomeAsync(OrganizationLicenseCommandEntity command, string outcome, string proofJson, CancellationToken cancellationToken = default);
-    Task RecordUncertaintyAsync(OrganizationLicenseCommandEntity command, CancellationToken cancellationToken = default);
-}
-
 /// <summary>
 /// Stores licensing commands in SQLite; each method opens its own short-lived context, so entities
 /// passed in are never tracked and are matched against the stored row instead.

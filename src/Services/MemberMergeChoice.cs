@@ -1,6 +1,5 @@
 using CharitySync.Converters;
 using CharitySync.Data;
-using CharitySync.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Controls;
 

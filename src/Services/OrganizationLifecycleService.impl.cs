@@ -1,6 +1,5 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Data.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services

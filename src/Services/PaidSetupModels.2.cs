@@ -1,4 +1,3 @@
-using CharitySync.IdentityManagement;
 using System;
 
 namespace CharitySync.Services;

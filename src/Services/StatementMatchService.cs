@@ -1,4 +1,3 @@
-using CharitySync.Models;
 
 namespace CharitySync.Services;
 

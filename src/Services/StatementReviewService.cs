@@ -1,6 +1,5 @@
 using CharitySync.Data;
 using CharitySync.Helpers;
-using CharitySync.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services;

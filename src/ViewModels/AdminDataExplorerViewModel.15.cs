@@ -1,8 +1,5 @@
 using CharitySync.Views;
 using CharitySync.Services;
-using CharitySync.Localization;
-using CharitySync.Models;
-using CharitySync.Views.Administration;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;

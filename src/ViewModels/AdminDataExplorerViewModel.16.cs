@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using CharitySync.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CharitySync.ViewModels;

@@ -1,9 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Collections.Concurrent;
 using CharitySync.Data;
-using CharitySync.Models;
 using CharitySync.Services;
-using CharitySync.Services.Allocations;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using CommunityToolkit.Mvvm.ComponentModel;

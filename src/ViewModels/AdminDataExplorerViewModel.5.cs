@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Windows.Input;
-using CharitySync.Models;
 using CharitySync.Services;
 using CharitySync.Views;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using CharitySync.Data.Entities;
 using CharitySync.Services;
 using CharitySync.Messages;
-using CharitySync.Views.Dialogs;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

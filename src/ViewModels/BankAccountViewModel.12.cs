@@ -1,6 +1,5 @@
 using CharitySync.Data;
 using CharitySync.Messages;
-using CharitySync.Models;
 using CharitySync.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

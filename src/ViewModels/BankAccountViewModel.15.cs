@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Models;
 using CharitySync.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -5,7 +5,6 @@ using CharitySync.Data;
 using CharitySync.Data.Entities;
 using CharitySync.Messages;
 using CharitySync.Services;
-using CharitySync.Services.BankAccounts;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
 using System.Collections.ObjectModel;

@@ -1,6 +1,4 @@
 using CharitySync.Messages;
-using CharitySync.Models;
-using CharitySync.Resources.Strings;
 using CharitySync.Services;
 using CharitySync.Views;
 using Microsoft.Maui.ApplicationModel;

@@ -1,6 +1,5 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Resources.Strings;
 using CharitySync.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;

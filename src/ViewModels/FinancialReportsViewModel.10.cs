@@ -1,9 +1,7 @@
 using System.IO;
-using CharitySync.Configuration;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
 using CharitySync.Messages;
-using CharitySync.Presentation;
 using CharitySync.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

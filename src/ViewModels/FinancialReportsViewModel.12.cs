@@ -1,10 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using CharitySync.Data.Organization;
-using CharitySync.DTO;
 using CharitySync.Helpers;
 using CharitySync.Messages;
-using CharitySync.Models;
 using CharitySync.Services;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -1,5 +1,4 @@
 using CharitySync.Data.Entities;
-using CharitySync.Localization;
 using CharitySync.Data;
 using CharitySync.Messages;
 using CharitySync.Services;
@@ -11,7 +10,6 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
-using CharitySync.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;

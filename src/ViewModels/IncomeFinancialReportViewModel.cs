@@ -1,5 +1,3 @@
-using CharitySync.Data.Organization;
-using CharitySync.DTO;
 using CharitySync.Helpers;
 using CharitySync.Services;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using CharitySync.Models;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
 using CharitySync.Helpers;

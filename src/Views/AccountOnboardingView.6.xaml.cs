@@ -1,4 +1,3 @@
-using CharitySync.Models.Models;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Storage;

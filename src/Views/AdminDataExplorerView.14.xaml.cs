@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using CharitySync.Globalization;
 using CharitySync.Services;
 using CommunityToolkit.Maui.Extensions;
 

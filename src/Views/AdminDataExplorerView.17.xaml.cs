@@ -1,6 +1,4 @@
 using CharitySync.Services;
-using CharitySync.Services.Auth;
-using CharitySync.ViewModelling;
 using Microsoft.Maui.Controls;
 using System.Reflection;
 using System.Text;

@@ -1,10 +1,8 @@
 using Microsoft.Maui.Controls;
 using CharitySync.Services;
 using CharitySync.Data;
-using CharitySync.Models;
 using CharitySync.ViewModels;
 using CharitySync.Helpers;
-using CharitySync.Strings;
 
 namespace CharitySync.Views;
 

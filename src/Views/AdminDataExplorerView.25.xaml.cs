@@ -1,5 +1,4 @@
 using CharitySync.Helpers;
-using CharitySync.Navigation;
 using CharitySync.ViewModels;
 
 namespace CharitySync.Views;

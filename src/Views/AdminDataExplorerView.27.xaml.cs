@@ -1,4 +1,3 @@
-using CharitySync.Data.Services;
 using CharitySync.ViewModels;
 
 namespace CharitySync.Views;

@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using CharitySync.Data;
-using CharitySync.Models;
 using CharitySync.Services;
-using CharitySync.Services.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Views;

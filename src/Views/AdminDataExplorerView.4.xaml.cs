@@ -4,7 +4,6 @@ using CommunityToolkit.Maui.Converters;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CharitySync.Services;
-using CharitySync.Models;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Controls.Shapes;

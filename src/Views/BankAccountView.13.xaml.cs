@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CharitySync.Data.Models;
 using CharitySync.Services;
-using CharitySync.Services.HsbcAccountParsing;
 using Microsoft.Win32;
 
 namespace CharitySync.Views;

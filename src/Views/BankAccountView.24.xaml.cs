@@ -1,5 +1,4 @@
 using CharitySync.Data;
-using CharitySync.Models;
 using CharitySync.Services;
 using Microsoft.EntityFrameworkCore;
 

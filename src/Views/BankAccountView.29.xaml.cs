@@ -1,4 +1,3 @@
-using CharitySync.Components;
 using CharitySync.Views.Controls;
 
 namespace CharitySync.Views;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using CharitySync.Models;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 

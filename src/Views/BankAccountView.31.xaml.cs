@@ -1,4 +1,3 @@
-using CharitySync.PageModels;
 
 namespace CharitySync.Views;
 

@@ -1,6 +1,5 @@
 using CharitySync.Data;
 using CharitySync.Services;
-using CharitySync.ViewModels.Base;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Controls;
 using CommunityToolkit.Maui.Storage;

@@ -1,4 +1,3 @@
-using CharitySync.Models;
 using CharitySync.ViewModels;
 using CharitySync.Views.Controls;
 using Microsoft.Extensions.DependencyInjection;

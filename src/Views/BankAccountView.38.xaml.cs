@@ -1,4 +1,3 @@
-using CharitySync.Interfaces;
 using CharitySync.ViewModels;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Extensions;

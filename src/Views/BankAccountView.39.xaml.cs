@@ -1,5 +1,4 @@
 using CharitySync.Data;
-using CharitySync.Data.Services;
 using CharitySync.Views.Controls;
 using Microsoft.EntityFrameworkCore;
 using CharitySync.ViewModels;

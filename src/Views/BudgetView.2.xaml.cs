@@ -1,4 +1,3 @@
-using CharitySync.Models;
 using CharitySync.Views.Controls;
 using CharitySync.ViewModels;
 

@@ -2,7 +2,6 @@ using CharitySync.ViewModels;
 using CharitySync.Data.Entities;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls;
-using CharitySync.Models;
 using Microsoft.Maui.Storage;
 using CharitySync.Views.Controls;
 

@@ -1,7 +1,6 @@
 using CharitySync.Services;
 using Microsoft.Maui.Controls;
 using System.Runtime.CompilerServices;
-using CharitySync.Models;
 using CharitySync.ViewModels;
 
 namespace CharitySync.Views;

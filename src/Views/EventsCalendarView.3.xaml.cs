@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using CharitySync.Models;
-using CharitySync.Resources.Strings;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;

@@ -1,7 +1,5 @@
 using CharitySync.Data.Entities;
-using CharitySync.Models;
 using CharitySync.Services;
-using CharitySync.Services.Interfaces;
 using CharitySync.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 

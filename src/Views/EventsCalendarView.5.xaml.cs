@@ -1,4 +1,3 @@
-using CharitySync.Mobile.ViewModels;
 using CommunityToolkit.Maui.Views;
 
 namespace CharitySync.Views;

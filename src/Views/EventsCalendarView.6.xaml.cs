@@ -1,6 +1,4 @@
-using CharitySync.Commands;
 using CharitySync.Data;
-using CharitySync.Models;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using ClosedXML.Excel;

@@ -1,5 +1,4 @@
 using CharitySync.Helpers;
-using CharitySync.Models;
 using CharitySync.ViewModels;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;

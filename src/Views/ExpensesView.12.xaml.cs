@@ -2,7 +2,6 @@ using CharitySync.ViewModels;
 using CharitySync.Data.Entities;
 using CommunityToolkit.Maui.Core;
 using Microsoft.Maui.Graphics;
-using CharitySync.Utilities;
 
 namespace CharitySync.Views;
 

@@ -3,8 +3,6 @@ using CharitySync.Data.Entities;
 using CharitySync.Services;
 using CharitySync.Messages;
 using CharitySync.ViewModels;
-using CharitySync.Models;
-using CharitySync.ViewModels.Accounting;
 using CommunityToolkit.Maui.Behaviors;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Extensions;

@@ -1,7 +1,5 @@
-using CharitySync.Models;
 using CharitySync.Services;
 using CharitySync.ViewModels;
-using CharitySync.ViewModels.Base;
 
 namespace CharitySync.Views;
 

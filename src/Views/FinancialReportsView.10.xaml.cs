@@ -1,4 +1,3 @@
-using CharitySync.Database.Models;
 using CharitySync.Helpers;
 using CharitySync.Services;
 using CharitySync.ViewModels;

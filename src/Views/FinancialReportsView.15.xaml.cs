@@ -1,5 +1,4 @@
 using CharitySync.Controls;
-using CharitySync.Models;
 using CharitySync.ViewModels;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;

@@ -1,5 +1,4 @@
 using CharitySync.Data.Models;
-using CharitySync.Resources.Strings;
 using CharitySync.Helpers;
 using CharitySync.Services;
 using CharitySync.ViewModels;

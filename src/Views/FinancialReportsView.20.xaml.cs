@@ -1,6 +1,5 @@
 using CharitySync.Controls;
 using CharitySync.Data;
-using CharitySync.Models;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Graphics;

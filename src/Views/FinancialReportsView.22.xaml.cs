@@ -3,7 +3,6 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.Graphics;
 using CharitySync.Data;
-using CharitySync.Models;
 using CharitySync.Services;
 #if WINDOWS
 using Microsoft.Maui.Handlers;

@@ -1,8 +1,6 @@
 using CharitySync.Services;
 using Microsoft.Maui.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using CharitySync.Models.Views;
-using CharitySync.Models;
 using CharitySync.Data;
 
 namespace CharitySync.Views;

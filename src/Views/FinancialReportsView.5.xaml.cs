@@ -1,4 +1,3 @@
-using CharitySync.Dialogs;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using CommunityToolkit.Maui.Views;

@@ -1,5 +1,3 @@
-using CharitySync.HardwareAbstraction.Services;
-using CharitySync.Services.Reporting;
 using CharitySync.Views.Controls;
 
 namespace CharitySync.Views;

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Globalization;
-using CharitySync.Models;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Windows.Storage;

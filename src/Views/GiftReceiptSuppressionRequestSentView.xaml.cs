@@ -1,5 +1,4 @@
 using CharitySync.Data.Entities;
-using CharitySync.Data.Entities.Index;
 using CharitySync.Services;
 using System.Text.Json;
 

@@ -1,6 +1,4 @@
-using CharitySync.Configuration;
 using CharitySync.Data;
-using CharitySync.Data.Configuration;
 using CharitySync.Data.Entities;
 using CharitySync.Services;
 using CharitySync.ViewModels;

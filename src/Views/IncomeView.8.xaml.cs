@@ -1,5 +1,4 @@
 using CharitySync.Data.Entities;
-using CharitySync.Models;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Controls;
 using CharitySync.Views.Controls;

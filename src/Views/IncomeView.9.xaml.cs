@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
 using CharitySync.Data;
-using CharitySync.Models;
-using CharitySync.Resources.Strings;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 #if IOS || ANDROID || MACCATALYST

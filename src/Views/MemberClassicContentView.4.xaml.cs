@@ -1,4 +1,3 @@
-using CharitySync.Models;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Controls;
 

@@ -1,6 +1,4 @@
 using CharitySync.Data;
-using CharitySync.Models;
-using CharitySync.Resources.Strings;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Controls;

@@ -1,15 +1,8 @@
 using Windows.Gaming.Input.ForceFeedback;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Data.Entities.Queries;
 using CharitySync.Services;
-using CharitySync.Services.FileStorage;
-using CharitySync.Services.Receipts;
-using CharitySync.Views.Dialogs.Products;
-using CharitySync.Views.Shared;
 using CommunityToolkit.Maui.Behaviors;
-using CharitySync.Views.Dialogs.Shopping;
-using CharitySync.Views.Dialogs.Tax;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Controls.Shapes;
 using Windows.Storage.Streams;

@@ -1,7 +1,5 @@
 using CharitySync.Data.Entities;
-using CharitySync.Models.Messaging;
 using CharitySync.Services;
-using CharitySync.Services.Interfaces;
 using CharitySync.ViewModels;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;

@@ -1,5 +1,4 @@
 using CharitySync.Data.Entities;
-using CharitySync.Models.Participants;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.ApplicationModel;

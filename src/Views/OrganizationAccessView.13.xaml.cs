@@ -1,4 +1,3 @@
-using CharitySync.Models;
 using CharitySync.Services;
 
 namespace CharitySync.Views;

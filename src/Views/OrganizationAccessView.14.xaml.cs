@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Maui.Alerts;
-using CharitySync.Models;
-using CharitySync.Models.Entities;
 using CharitySync.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Controls;

@@ -1,4 +1,3 @@
-using CharitySync.Services.Auth;
 using CharitySync.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;

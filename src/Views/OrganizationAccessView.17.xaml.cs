@@ -1,8 +1,6 @@
 using CommunityToolkit.Maui.Views;
 using CharitySync.Data.Entities;
-using CharitySync.Models.Forms;
 using CharitySync.Services;
-using CharitySync.Views.Components;
 using CharitySync.Views.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

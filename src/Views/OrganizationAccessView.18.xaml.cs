@@ -1,7 +1,6 @@
 using CharitySync.Resources;
 using CharitySync.Services;
 using CharitySync.ViewModels;
-using CharitySync.Views.HostPanels;
 
 namespace CharitySync.Views;
 

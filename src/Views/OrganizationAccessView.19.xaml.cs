@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CharitySync.Data;
-using CharitySync.Models;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using CharitySync.Controls;
-using CharitySync.Models;
 using CharitySync.Services;
 
 namespace CharitySync.Views;

@@ -1,6 +1,5 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using CharitySync.Models;
 using CharitySync.Services;
 
 namespace CharitySync.Views

@@ -1,4 +1,3 @@
-using CharitySync.Models;
 using CharitySync.Resources.Styles;
 using CharitySync.Services;
 using CharitySync.ViewModels;

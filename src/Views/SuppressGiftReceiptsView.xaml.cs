@@ -1,4 +1,3 @@
-using CharitySync.Data.Entities.Index;
 using CharitySync.Services;
 using Microsoft.Maui.Controls.Shapes;
 using System.Linq;

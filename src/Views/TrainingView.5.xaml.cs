@@ -1,10 +1,6 @@
 using CharitySync.Services;
-using CharitySync.Services.Models;
-using CharitySync.Localization;
 using System.Text.Json;
-using CharitySync.Models;
 using CharitySync.ViewModels;
-using CharitySync.Pages;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;

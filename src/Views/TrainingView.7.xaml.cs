@@ -1,5 +1,4 @@
 using CharitySync.Data.Entities;
-using CharitySync.Models;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using CommunityToolkit.Mvvm.Input;

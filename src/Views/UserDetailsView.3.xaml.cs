@@ -1,5 +1,4 @@
 using CharitySync.Helpers;
-using CharitySync.Models;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
