@@ -75,7 +75,7 @@ internal static class DatabaseSecurityOptions
     }
 
     /// <summary>
-    /// Exports a plaintext database into a new encrypted file, verifies it, then swaps it in.
+    /// Copies a plaintext database into a new file, encrypts that copy, verifies it, then swaps it in.
     /// Returns true when there is nothing to do and false on any failure, leaving the original in
     /// place whenever its restore succeeds.
     /// </summary>
@@ -97,31 +97,18 @@ internal static class DatabaseSecurityOptions
             {
                 source.Open();
 
-                // Single quotes are doubled because the path and key are embedded in SQL text, not
-                // bound as parameters.
-                var escapedPath = encryptingPath.Replace("'", "''", StringComparison.Ordinal);
-                var escapedKey = encryptionKey.Replace("'", "''", StringComparison.Ordinal);
+                // A plaintext copy is written beside the original and then encrypted in place with
+                // rekey; the original is not touched until the encrypted copy has been verified.
+                using var export = source.CreateCommand();
+                export.CommandText = "VACUUM INTO $path;";
+                export.Parameters.AddWithValue("$path", encryptingPath);
+                export.ExecuteNonQuery();
+            }
 
-                using (var attach = source.CreateCommand())
-                {
-                    attach.CommandText = $"ATTACH DATABASE '{escapedPath}' AS encrypted KEY '{escapedKey}';";
-                    attach.ExecuteNonQuery();
-                }
-
-                try
-                {
-                    using var export = source.CreateCommand();
-                    export.CommandText = "SELECT sqlcipher_export('encrypted');";
-                    export.ExecuteScalar();
-                }
-                finally
-                {
-                    // Detached even when the export fails, so the file is released before the
-                    // finally block deletes it.
-                    using var detach = source.CreateCommand();
-                    detach.CommandText = "DETACH DATABASE encrypted;";
-                    detach.ExecuteNonQuery();
-                }
+            using (var encrypting = CreateUnencryptedConnection(encryptingPath))
+            {
+                encrypting.Open();
+                Rekey(encrypting, encryptionKey);
             }
 
             if (!CanOpenDatabase(encryptingPath, encryptionKey))
