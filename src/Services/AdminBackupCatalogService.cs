@@ -11,19 +11,6 @@ namespace CharitySync.Services;
 /// <summary>
 /// Administrative view and rescue operations for protected application data sets.
 /// </summary>
-public interface IAdminBackupCatalogService
-{
-    Task<AdminBackupCatalogSnapshot> LoadAsync(CancellationToken cancellationToken = default);
-
-    Task<AdminBackupCatalogItem> CreateManualAsync(
-        string reason,
-        CancellationToken cancellationToken = default);
-
-    Task PrepareRestoreAsync(string backupPath, CancellationToken cancellationToken = default);
-
-    Task<bool> CancelPendingRestoreAsync(CancellationToken cancellationToken = default);
-}
-
 public sealed class AdminBackupCatalogService : IAdminBackupCatalogService
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)

@@ -13,14 +13,6 @@ public sealed record FirebaseLoginResult(
     bool RequiresPasswordReset = false,
     string? Notice = null);
 
-public interface IFirebaseLoginWorkflow
-{
-    Task<FirebaseLoginResult> AuthenticateAsync(
-        string email,
-        string password,
-        CancellationToken cancellationToken = default);
-}
-
 public sealed class FirebaseLoginWorkflow : IFirebaseLoginWorkflow
 {
     private readonly DatabaseContext _context;

@@ -3,8 +3,6 @@ using System.Text.Json;
 namespace CharitySync.Services;
 
 /// <summary>Kind of change applied to one field between an outbox baseline and a side snapshot.</summary>
-public enum SyncThreeWayChangeKind { Unchanged, LocalOnly, ServerOnly, Divergent }
-
 /// <summary>
 /// Transport-neutral, format-neutral difference between the pre-edit committed server record,
 /// the queued client record, and the current authoritative server record for one tracked field.
