@@ -32,11 +32,11 @@ public sealed class AdminHealthService(
             databaseAvailable = await db.Database.CanConnectAsync(cancellationToken).ConfigureAwait(false);
             // Each count runs only after a successful connection, so a database that cannot be
             // reached yields zeros and not exceptions.
-            pending = databaseAvailable ? await db.SyncOutbox.CountAsync(item => !item.IsSynced, cancellationToken).ConfigureAwait(false) : 0;
-            // A NextRetryUtc of long.MaxValue marks an unsynced item as a dead letter. These items
-            // are a subset of the pending count above.
-            deadLetters = databaseAvailable ? await db.SyncOutbox.CountAsync(item => !item.IsSynced && item.NextRetryUtc == long.MaxValue, cancellationToken).ConfigureAwait(false) : 0;
-            conflicts = databaseAvailable ? await db.SyncConflicts.CountAsync(item => !item.IsResolved, cancellationToken).ConfigureAwait(false) : 0;
+            pending = databaseAvailable ? await db.SyncOutboxMessages.CountAsync(item => item.ProcessedUtc == null, cancellationToken).ConfigureAwait(false) : 0;
+            // Five failed attempts mark an unprocessed item as a dead letter (the limit the outbox
+            // service uses). These items are a subset of the pending count above.
+            deadLetters = databaseAvailable ? await db.SyncOutboxMessages.CountAsync(item => item.ProcessedUtc == null && item.AttemptCount >= 5, cancellationToken).ConfigureAwait(false) : 0;
+            conflicts = databaseAvailable ? await db.SyncConflicts.CountAsync(item => item.ResolvedUtc == null, cancellationToken).ConfigureAwait(false) : 0;
             if (databaseAvailable)
             {
                 pendingMigrations = (await db.Database.GetPendingMigrationsAsync(cancellationToken).ConfigureAwait(false)).Count();
@@ -58,7 +58,7 @@ public sealed class AdminHealthService(
         var usage = dailyUsage.GetSnapshot();
 
         var firebase = firebaseOptions.Value;
-        string appCheckStatus = appCheck.ConfigurationDescription;
+        string appCheckStatus = appCheck.Status;
 
         return AdminHealthEvaluator.Evaluate(new AdminHealthInputs(
             databaseAvailable,
@@ -66,11 +66,11 @@ public sealed class AdminHealthService(
             pending,
             deadLetters,
             conflicts,
-            firebase.EnableSync,
-            appCheckStatus,
-            syncMonitor.GetSnapshot(),
+            firebase.Enabled,
             usage,
-            syncMetrics.GetSnapshot()
+            syncMonitor.GetDiagnosticsSnapshot(),
+            syncMetrics.GetSnapshot(),
+            appCheckStatus
         ), DateTimeOffset.UtcNow);
     }
 }

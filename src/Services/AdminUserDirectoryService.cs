@@ -22,12 +22,12 @@ public sealed class AdminUserDirectoryService(IDbContextFactory<CharitySyncDbCon
         await using var context = await factory.CreateDbContextAsync(cancellationToken);
         // Ordering by Id after the names keeps the cut at MaximumUsers stable when several members
         // share the same first and last name.
-        var members = await context.Set<Member>()
+        var members = await context.Set<MemberEntity>()
             .AsNoTracking()
             .OrderBy(member => member.LastName)
             .ThenBy(member => member.FirstName)
-            .ThenBy(member => member.Id)
-            .Select(member => new { MemberId = member.Id, member.FirstName, member.LastName, member.UpdatedAtUtc })
+            .ThenBy(member => member.MemberId)
+            .Select(member => new { member.MemberId, member.FirstName, member.LastName, member.UpdatedAtUtc })
             .Take(MaximumUsers + 1)
             .ToListAsync(cancellationToken);
         // One row beyond MaximumUsers is fetched only to detect truncation; with exactly 500
@@ -35,31 +35,31 @@ public sealed class AdminUserDirectoryService(IDbContextFactory<CharitySyncDbCon
         var isLimited = members.Count > MaximumUsers;
         var visibleMembers = members.Take(MaximumUsers).ToArray();
         var memberIds = visibleMembers.Select(member => member.MemberId).ToArray();
-        var primaryEmails = await context.Set<MemberEmail>()
+        var primaryEmails = await context.Set<EmailAddressEntity>()
             .AsNoTracking()
-            .Where(email => memberIds.Contains(email.MemberId) && !email.IsSoftDeleted)
+            .Where(email => memberIds.Contains(email.MemberId) && !email.IsDeleted)
             .Select(email => new { email.MemberId, email.Email, email.IsPrimary })
             .OrderByDescending(email => email.IsPrimary)
             .ToListAsync(cancellationToken);
         var primaryEmailByMember = primaryEmails
             .GroupBy(email => email.MemberId)
             .ToDictionary(group => group.Key, group => group.First().Email?.Trim() ?? string.Empty);
-        var memberships = await context.Set<OrganizationMembership>()
+        var memberships = await context.Set<OrganizationMembershipEntity>()
             .AsNoTracking()
-            .Join(context.Set<Organization>(), membership => membership.OrganizationId, organization => organization.Id, (membership, organization) => new { OrganizationMembershipId = membership.Id, membership.MemberId, membership.Status, OrganizationName = organization.Name })
+            .Join(context.Set<OrganizationEntity>(), membership => membership.OrganizationId, organization => organization.OrganizationId, (membership, organization) => new { membership.OrganizationMembershipId, membership.MemberId, membership.Status, OrganizationName = organization.Name })
             .Where(row => memberIds.Contains(row.MemberId) && row.Status != OrganizationMembershipStatus.Rejected)
             .ToListAsync(cancellationToken);
         var membershipIds = memberships.Select(membership => membership.OrganizationMembershipId).ToArray();
-        var roleRows = await context.Set<OrganizationMembershipRole>()
+        var roleRows = await context.Set<OrganizationMemberRoleEntity>()
             .AsNoTracking()
-            .Join(context.Set<OrganizationRole>(), link => link.OrganizationRoleId, role => role.Id, (link, role) => new { link.OrganizationMembershipId, role.RoleName })
+            .Join(context.Set<RoleEntity>(), link => link.RoleId, role => role.RoleId, (link, role) => new { link.OrganizationMembershipId, role.RoleName })
             .Where(row => membershipIds.Contains(row.OrganizationMembershipId))
             .ToListAsync(cancellationToken);
         var rolesByMembership = roleRows.GroupBy(row => row.OrganizationMembershipId)
             .ToDictionary(group => group.Key, group => JoinDistinct(group.Select(row => row.RoleName)));
-        var globalRoleRows = await context.Set<MemberRole>()
+        var globalRoleRows = await context.Set<RoleToMemberXrefEntity>()
             .AsNoTracking()
-            .Join(context.Set<ApplicationRole>(), link => link.RoleId, role => role.Id, (link, role) => new { link.MemberId, role.RoleName })
+            .Join(context.Set<RoleEntity>(), link => link.RoleId, role => role.RoleId, (link, role) => new { link.MemberId, role.RoleName })
             .Where(row => memberIds.Contains(row.MemberId))
             .ToListAsync(cancellationToken);
         var globalRoles = globalRoleRows.GroupBy(row => row.MemberId).ToDictionary(group => group.Key, group => JoinDistinct(group.Select(row => row.RoleName)));

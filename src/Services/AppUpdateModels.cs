@@ -28,3 +28,15 @@ public sealed record AppUpdateProgress(long BytesReceived, long? TotalBytes)
 }
 
 public sealed record AppUpdateActionResult(bool Success, string Message);
+
+/// <summary>
+/// The running app as the About page shows it; Device is blank when the platform reports none.
+/// </summary>
+public sealed record AppRuntimeDetails(
+    string ApplicationName,
+    string PackageName,
+    string Version,
+    string Build,
+    string Platform,
+    string OperatingSystem,
+    string Device);

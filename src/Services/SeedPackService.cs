@@ -5,6 +5,7 @@ using CharitySync.Data;
 using CharitySync.Data.Entities;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace CharitySync.Services;
 
