@@ -1,0 +1,248 @@
+// Stand-in for the Firebase backend (not Firebase): the sync functions. Every organisation (and the
+// global plane, "__global__") keeps its rows with a version and a sequence number; commands check
+// the expected version, changes are the rows past a client's cursor, snapshots page the live rows.
+using System.Text.Json.Nodes;
+using static FirebaseStandIn.Store;
+
+namespace FirebaseStandIn;
+
+static class Sync
+{
+    const string OrganizationView = "MemberView";
+    const int ChangesPerPage = 500;
+
+    static JsonObject Contract(JsonObject reply)
+    {
+        reply["schemaVersion"] = 3;
+        reply["minimumClientVersion"] = "1.0.0";
+        reply["recommendedClientVersion"] = "1.0.0";
+        return reply;
+    }
+
+    /// <summary>SyncCommandEndpoint: one UpsertTable or Delete with its expected version.</summary>
+    public static IResult Command(Call call)
+    {
+        var (store, body) = (call.Store, call.Body);
+        var key = Key(Str(body, "OrganizationId"));
+        var (table, id, operation, commandId) = (Str(body, "Table"), Str(body, "RecordId"), Str(body, "Operation"), Str(body, "CommandId"));
+        if (string.IsNullOrWhiteSpace(table) || string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(commandId) ||
+            operation is not ("UpsertTable" or "Upsert" or "Delete"))
+            return Functions.Err(400, "invalid_sync_command");
+        if (key != Global && !Access.Allowed(store, call.Caller!, key)) return Functions.Err(403, "table_not_authorized");
+        var commands = Obj(store.Org(key), "commands");
+        if (commands[commandId] is JsonObject done) return Results.Json(done);
+        var existing = store.Row(key, table, id)?["record"]?.AsObject();
+        var current = Num(existing, "Version");
+        if (body["ExpectedVersion"] is JsonValue && Num(body, "ExpectedVersion") != current)
+            return Results.Json(Contract(new JsonObject
+            {
+                ["error"] = "version_conflict", ["current"] = existing?.DeepClone() ?? new JsonObject { ["Version"] = 0 },
+            }), statusCode: 409);
+        if (operation != "Delete" && body["Record"] is not JsonObject) return Functions.Err(400, "invalid_sync_command");
+        var record = (operation == "Delete" ? existing ?? body["Record"] as JsonObject ?? new JsonObject() : body["Record"]!).DeepClone().AsObject();
+        var now = Now();
+        if (operation == "Delete")
+        {
+            record["IsDeleted"] = true;
+            record["DeletedAtUtc"] = now / 1000;
+        }
+        record["Version"] = current + 1;
+        record["ServerUpdatedAtUtc"] = now / 1000;
+        record["LastCommandId"] = commandId;
+        var seq = store.Put(key, table, id, record, commandId, Str(body, "SourceView") ?? "", call.Caller!.MemberId, operation);
+        return Results.Json(commands[commandId] = Contract(new JsonObject
+        {
+            ["accepted"] = true, ["commandId"] = commandId, ["table"] = table, ["recordId"] = id, ["version"] = current + 1, ["cursor"] = Cursor(seq),
+        }));
+    }
+
+    /// <summary>SyncChangesEndpoint: per view, the table manifest, the changes past the client's
+    /// cursor, the view's current signal and its live record counts.</summary>
+    public static IResult Changes(Call call)
+    {
+        var (store, body) = (call.Store, call.Body);
+        var organizationId = Str(body, "organizationId");
+        var views = new List<(string View, string Key)>();
+        if (Flag(body, "includeGlobal")) views.Add(("Global", Global));
+        if (Flag(body, "includeOrganization") && !string.IsNullOrWhiteSpace(organizationId))
+        {
+            if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "organization_not_authorized");
+            views.Add((OrganizationView, organizationId));
+        }
+        if (Usage.Denied(store, call.Caller!)) return Functions.Err(429, "daily_sync_limit_exceeded");
+        var reply = Contract(new JsonObject { ["organizationId"] = organizationId, ["licenseRevision"] = 0, ["licenseRestricted"] = false });
+        var (tablesByView, changesByView, nextCursors, hasMoreByView, signals, counts) =
+            (new JsonObject(), new JsonObject(), new JsonObject(), new JsonObject(), new JsonObject(), new JsonObject());
+        foreach (var (view, key) in views)
+        {
+            var org = store.Org(key);
+            var rows = Rows(org).ToList();
+            var latest = (long)org["seq"]!;
+            tablesByView[view] = new JsonArray(rows.Select(row => (string)row["table"]!).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.Ordinal).Select(t => (JsonNode)t).ToArray());
+            counts[view] = new JsonObject(rows.Where(row => !Flag(row["record"], "IsDeleted")).GroupBy(row => (string)row["table"]!)
+                .Select(group => KeyValuePair.Create(group.Key, (JsonNode?)group.Count())));
+            var requested = Str(body["cursors"], view);
+            var changes = long.TryParse(requested, out var after)
+                ? rows.Where(row => (long)row["seq"]! > after).OrderBy(row => (long)row["seq"]!).Take(ChangesPerPage + 1).ToList()
+                : [];
+            var more = changes.Count > ChangesPerPage;
+            if (more) changes.RemoveAt(ChangesPerPage);
+            changesByView[view] = new JsonArray(changes.Select(row => (JsonNode)new JsonObject
+            {
+                ["cursor"] = Cursor((long)row["seq"]!), ["sourceCommandId"] = (string?)row["cmd"], ["tableName"] = (string?)row["table"],
+                ["recordId"] = (string?)row["id"], ["changedAtUtc"] = (long)row["at"]!, ["record"] = row["record"]!.DeepClone(),
+            }).ToArray());
+            nextCursors[view] = Cursor(more ? (long)changes[^1]["seq"]! : latest);
+            hasMoreByView[view] = more;
+            signals[view] = new JsonObject
+            {
+                ["currentCursor"] = Cursor(latest), ["updatedAtUtc"] = rows.Select(row => (long)row["at"]!).DefaultIfEmpty(0).Max(),
+                ["requiresSnapshot"] = false, ["snapshotTables"] = null,
+            };
+        }
+        reply["tablesByView"] = tablesByView;
+        reply["changesByView"] = changesByView;
+        reply["nextCursors"] = nextCursors;
+        reply["hasMoreByView"] = hasMoreByView;
+        reply["signals"] = signals;
+        reply["tableRecordCountsByView"] = counts;
+        reply["capabilities"] = new JsonObject { ["batchedSnapshots"] = true, ["maxSnapshotTablesPerRequest"] = 20 };
+        return Usage.Reply(call, "changes", reply, views.Select(v => v.View), []);
+    }
+
+    /// <summary>SyncSnapshotEndpoint: one table page, or a batch of first pages ("tables").</summary>
+    public static IResult Snapshot(Call call)
+    {
+        var (store, body) = (call.Store, call.Body);
+        var organizationId = Str(body, "organizationId");
+        var key = Key(organizationId);
+        if (key != Global && !Access.Allowed(store, call.Caller!, key)) return Functions.Err(403, "organization_not_authorized");
+        if (Usage.Denied(store, call.Caller!)) return Functions.Err(429, "daily_sync_limit_exceeded");
+        JsonObject Page(JsonObject request)
+        {
+            var after = Str(request, "afterRecordId");
+            var size = (int)Math.Clamp(Num(request, "batchSize"), 1, 500);
+            var rows = Rows(store.Org(key), Str(request, "tableName") ?? "")
+                .Where(row => !Flag(row["record"], "IsDeleted") && (after is null || string.CompareOrdinal((string)row["id"]!, after) > 0))
+                .OrderBy(row => (string)row["id"]!, StringComparer.Ordinal).Take(size + 1).ToList();
+            var more = rows.Count > size;
+            if (more) rows.RemoveAt(size);
+            return new JsonObject
+            {
+                ["tableName"] = Str(request, "tableName"), ["viewName"] = Str(request, "viewName"),
+                ["rows"] = new JsonArray(rows.Select(row => (JsonNode)new JsonObject { ["recordId"] = (string?)row["id"], ["record"] = row["record"]!.DeepClone() }).ToArray()),
+                ["nextRecordId"] = rows.Count > 0 ? (string?)rows[^1]["id"] : null, ["hasMore"] = more,
+            };
+        }
+        if (body["tables"] is JsonArray tables)
+        {
+            var pages = tables.OfType<JsonObject>().Select(Page).ToList();
+            return Usage.Reply(call, "snapshot", Contract(new JsonObject { ["tables"] = new JsonArray(pages.ToArray<JsonNode>()) }),
+                pages.Select(p => (string)p["viewName"]!), pages);
+        }
+        var page = Page(body);
+        return Usage.Reply(call, "snapshot", Contract(page), [Str(body, "viewName") ?? ""], [page]);
+    }
+
+    /// <summary>GenerationPublishEndpoint: writes a new generation of whole tables into the tree and
+    /// points activeGeneration at it, for the global plane and each organisation sent.</summary>
+    public static IResult Publish(Call call)
+    {
+        var (store, body) = (call.Store, call.Body);
+        var organizations = body["organizations"] as JsonObject ?? new JsonObject();
+        foreach (var (organizationId, _) in organizations)
+            if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "organization_not_authorized");
+        var generation = NewId();
+        void Write(string root, JsonNode? tables)
+        {
+            SetPath(store.Tree, $"{root}/generations/{generation}/Tables", tables?.DeepClone() ?? new JsonObject());
+            SetPath(store.Tree, $"{root}/activeGeneration", new JsonObject
+            {
+                ["GenerationId"] = generation, ["SchemaVersion"] = 3, ["MinimumClientVersion"] = Str(body, "minimumClientVersion") ?? "1.0.0",
+                ["PublishedAtUtc"] = Now(), ["PublishedByUid"] = call.Caller!.Uid,
+            });
+        }
+        Write("sync/v2/global", body["globalTables"]);
+        foreach (var (organizationId, publish) in organizations)
+            Write($"sync/v2/organizations/{organizationId}", publish?["tables"]);
+        return Results.Json(new JsonObject { ["published"] = true, ["generationId"] = generation });
+    }
+
+    /// <summary>FinancialConflictGroupEndpoint: the seed record and the records of its organisation
+    /// that refer to it, with a fingerprint over them.</summary>
+    public static IResult Group(Call call)
+    {
+        var (store, body) = (call.Store, call.Body);
+        var organizationId = Str(body, "organizationId") ?? "";
+        if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "organization_not_authorized");
+        var (table, id) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
+        if (store.Row(organizationId, table, id) is null) return Functions.Err(404, "financial_group_not_found");
+        return Results.Json(GroupSnapshot(store, organizationId, Str(body, "kind") ?? table, Str(body, "groupId") ?? id, table, id));
+    }
+
+    static JsonObject GroupSnapshot(Store store, string organizationId, string kind, string groupId, string table, string id)
+    {
+        var rows = Rows(store.Org(organizationId))
+            .Where(row => ((string)row["table"]! == table && (string)row["id"]! == id) ||
+                row["record"]!.AsObject().Any(field => field.Key != "OrganizationId" && Str(row["record"], field.Key) == id))
+            .OrderBy(row => (string)row["table"]!, StringComparer.Ordinal).ThenBy(row => (string)row["id"]!, StringComparer.Ordinal)
+            .Select(row => (JsonNode)new JsonObject { ["tableName"] = (string?)row["table"], ["recordId"] = (string?)row["id"], ["record"] = row["record"]!.DeepClone() })
+            .ToArray();
+        var records = new JsonArray(rows);
+        return new JsonObject
+        {
+            ["schemaVersion"] = 1, ["organizationId"] = organizationId, ["kind"] = kind, ["groupId"] = groupId,
+            ["fingerprint"] = Hash(Canonical.Write(records)), ["complete"] = true, ["records"] = records,
+        };
+    }
+
+    /// <summary>FinancialGroupCommandEndpoint: every record of one posting applied together, or none
+    /// when any expected version differs from the stored one.</summary>
+    public static IResult GroupCommand(Call call)
+    {
+        var (store, body) = (call.Store, call.Body);
+        var organizationId = Str(body, "organizationId") ?? "";
+        var commandId = Str(body, "commandId");
+        if (string.IsNullOrWhiteSpace(commandId)) return Functions.Err(400, "invalid_financial_group_command");
+        if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "table_not_authorized");
+        var done = Obj(store.Org(organizationId), "groupCommands");
+        if (done[commandId] is JsonObject earlier) return Results.Json(earlier);
+        static (string? Table, string? Id) Target(JsonNode? item) =>
+            (Str(item, "table") ?? Str(item, "tableName"), Str(item, "id") ?? Str(item, "recordId"));
+        var expected = (body["expectedVersions"] ?? body["clientVersions"])?.AsArray() ?? [];
+        foreach (var item in expected)
+        {
+            var (table, id) = Target(item);
+            var current = Num(store.Row(organizationId, table ?? "", id ?? "")?["record"], "Version");
+            if (Num(item, "version") != current)
+                return Results.Json(new JsonObject
+                {
+                    ["accepted"] = false, ["error"] = "version_conflict", ["commandId"] = commandId, ["table"] = table, ["recordId"] = id,
+                    ["current"] = store.Row(organizationId, table ?? "", id ?? "")?["record"]?.DeepClone(),
+                }, statusCode: 409);
+        }
+        var now = Now();
+        var records = body["records"]?.AsArray() ?? [];
+        foreach (var item in records)
+        {
+            var (table, id) = Target(item);
+            if (string.IsNullOrWhiteSpace(table) || string.IsNullOrWhiteSpace(id) || item!["record"] is not JsonObject)
+                return Functions.Err(400, "invalid_financial_group_command");
+        }
+        foreach (var item in records)
+        {
+            var (table, id) = Target(item);
+            var record = item!["record"]!.DeepClone().AsObject();
+            record["Version"] = Num(store.Row(organizationId, table!, id!)?["record"], "Version") + 1;
+            record["ServerUpdatedAtUtc"] = now / 1000;
+            record["LastCommandId"] = commandId;
+            store.Put(organizationId, table!, id!, record, commandId, Str(body, "sourceView") ?? "", call.Caller!.MemberId, Str(body, "operation") ?? "GroupCommand");
+        }
+        var (seedTable, seedId) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
+        return Results.Json(done[commandId] = new JsonObject
+        {
+            ["accepted"] = true, ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText), ["committedAtUtc"] = now,
+            ["snapshot"] = GroupSnapshot(store, organizationId, Str(body, "groupKind") ?? Str(body, "kind") ?? seedTable, Str(body, "groupId") ?? seedId, seedTable, seedId),
+        });
+    }
+}
