@@ -21,8 +21,8 @@ var app = builder.Build();
 
 app.MapPost("/identitytoolkit/v1/{operation}", async (HttpContext http, string operation) =>
     Identity.Toolkit(store, operation, http.Request.Query["key"].ToString(), await Functions.ReadObjectAsync(http)));
-app.MapPost("/securetoken/v1/token", async (HttpContext http) =>
-    Identity.Refresh(store, http.Request.Query["key"].ToString(), await http.Request.ReadFormAsync()));
+app.MapPost("/securetoken/v1/token", async (HttpRequest request) =>
+    Identity.Refresh(store, request.Query["key"].ToString(), await request.ReadFormAsync()));
 
 // Realtime Database REST: {BaseUrl}/{path}.json?auth=ID_TOKEN[&print=silent]
 app.MapMethods("/rtdb/{**path}", ["GET", "PUT", "PATCH", "DELETE"], async (HttpContext http, string? path) =>

@@ -142,7 +142,7 @@ sealed class Store
         string sourceView, string? memberId, string operation, JsonObject? tree = null)
     {
         var org = Org(state, key);
-        var seq = (long)org["seq"]! + 1;
+        var seq = Num(org, "seq") + 1;
         var now = Now();
         org["seq"] = seq;
         org["rows"]![table + "/" + id] = new JsonObject

@@ -77,26 +77,26 @@ static class Sync
         {
             var org = store.Org(key);
             var rows = Rows(org).ToList();
-            var latest = (long)org["seq"]!;
+            var latest = Num(org, "seq");
             tablesByView[view] = new JsonArray(rows.Select(row => (string)row["table"]!).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.Ordinal).Select(t => (JsonNode)t).ToArray());
             counts[view] = new JsonObject(rows.Where(row => !Flag(row["record"], "IsDeleted")).GroupBy(row => (string)row["table"]!)
                 .Select(group => KeyValuePair.Create(group.Key, (JsonNode?)group.Count())));
             var requested = Str(body["cursors"], view);
             var changes = long.TryParse(requested, out var after)
-                ? rows.Where(row => (long)row["seq"]! > after).OrderBy(row => (long)row["seq"]!).Take(ChangesPerPage + 1).ToList()
+                ? rows.Where(row => Num(row, "seq") > after).OrderBy(row => Num(row, "seq")).Take(ChangesPerPage + 1).ToList()
                 : [];
             var more = changes.Count > ChangesPerPage;
             if (more) changes.RemoveAt(ChangesPerPage);
             changesByView[view] = new JsonArray(changes.Select(row => (JsonNode)new JsonObject
             {
-                ["cursor"] = Cursor((long)row["seq"]!), ["sourceCommandId"] = (string?)row["cmd"], ["tableName"] = (string?)row["table"],
-                ["recordId"] = (string?)row["id"], ["changedAtUtc"] = (long)row["at"]!, ["record"] = row["record"]!.DeepClone(),
+                ["cursor"] = Cursor(Num(row, "seq")), ["sourceCommandId"] = (string?)row["cmd"], ["tableName"] = (string?)row["table"],
+                ["recordId"] = (string?)row["id"], ["changedAtUtc"] = Num(row, "at"), ["record"] = row["record"]!.DeepClone(),
             }).ToArray());
-            nextCursors[view] = Cursor(more ? (long)changes[^1]["seq"]! : latest);
+            nextCursors[view] = Cursor(more ? Num(changes[^1], "seq") : latest);
             hasMoreByView[view] = more;
             signals[view] = new JsonObject
             {
-                ["currentCursor"] = Cursor(latest), ["updatedAtUtc"] = rows.Select(row => (long)row["at"]!).DefaultIfEmpty(0).Max(),
+                ["currentCursor"] = Cursor(latest), ["updatedAtUtc"] = rows.Select(row => Num(row, "at")).DefaultIfEmpty(0).Max(),
                 ["requiresSnapshot"] = false, ["snapshotTables"] = null,
             };
         }
