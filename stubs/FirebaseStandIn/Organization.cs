@@ -93,15 +93,9 @@ static class Organization
     /// <summary>Adds the approved membership (and its first role) that an accepted invitation grants.</summary>
     static void Join(Store store, string memberId, string organizationId, string? roleId, string commandId)
     {
-        var now = Now();
         var membership = Access.Memberships(store, memberId, organizationId).FirstOrDefault();
         var membershipId = Str(membership, "OrganizationMembershipId") ?? NewId();
-        JsonObject Audit(JsonObject record)
-        {
-            record["Version"] = 1; record["Lamport"] = 1; record["CreatedAtUtc"] = now / 1000; record["UpdatedAtUtc"] = now / 1000;
-            record["ServerUpdatedAtUtc"] = now / 1000; record["IsDeleted"] = false; record["LastCommandId"] = commandId;
-            return record;
-        }
+        JsonObject Audit(JsonObject record) => Stamp(record, 1, commandId, created: true);
         if (membership is null)
             store.Put(organizationId, "OrganizationMemberships", membershipId, Audit(new JsonObject
             {
@@ -181,9 +175,8 @@ static class Organization
         row["LifecycleStatus"] = status;
         row[at] = Now() / 1000;
         row[by] = caller.MemberId;
-        row["Version"] = Num(row, "Version") + 1;
-        row["ServerUpdatedAtUtc"] = Now() / 1000;
-        store.Put(organizationId, "Organizations", organizationId, row, NewId(), "OrganizationAccessView", caller.MemberId, "UpsertTable");
+        var commandId = NewId();
+        store.Put(organizationId, "Organizations", organizationId, Stamp(row, Num(row, "Version") + 1, commandId), commandId, "OrganizationAccessView", caller.MemberId, "UpsertTable");
     }
 
     static readonly string[] DocumentTypes = [".pdf", ".docx", ".pptx", ".xlsx", ".png", ".jpg", ".jpeg", ".txt"];
@@ -345,9 +338,7 @@ static class Organization
             }));
         foreach (var (table, id, record) in records)
         {
-            record["Version"] = 1; record["Lamport"] = 1; record["CreatedAtUtc"] = now / 1000; record["UpdatedAtUtc"] = now / 1000;
-            record["ServerUpdatedAtUtc"] = now / 1000; record["IsDeleted"] = false; record["LastCommandId"] = commandId;
-            record["LastModifiedByUserId"] = actor;
+            Stamp(record, 1, commandId, created: true, at: now)["LastModifiedByUserId"] = actor;
             store.Put(organizationId!, table, id, (JsonObject)record.DeepClone(), commandId!, "MemberView", actor, "UpsertTable");
         }
         var accepted = new JsonObject

@@ -66,7 +66,7 @@ sealed class Store
     {
         var path = Path.Combine(Dir, folder);
         Directory.CreateDirectory(path);
-        File.WriteAllText(Path.Combine(path, id + ".json"), content.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(Path.Combine(path, id + ".json"), content.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     }
 
     JsonObject Seed(string seedPath)
@@ -95,6 +95,19 @@ sealed class Store
                     Put(state, org, table, id, record, "seed", "seed", null, "Seed", Tree);
                 }
         return state;
+    }
+
+    /// <summary>Sets the fields the server owns on a record it accepts (and, for a new record, its
+    /// creation fields).</summary>
+    public static JsonObject Stamp(JsonObject record, long version, string? commandId, bool created = false, long? at = null)
+    {
+        var seconds = (at ?? Now()) / 1000;
+        if (created)
+        {
+            record["Lamport"] = 1; record["CreatedAtUtc"] = seconds; record["UpdatedAtUtc"] = seconds; record["IsDeleted"] = false;
+        }
+        record["Version"] = version; record["ServerUpdatedAtUtc"] = seconds; record["LastCommandId"] = commandId;
+        return record;
     }
 
     public static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -46,10 +46,7 @@ static class Sync
             record["IsDeleted"] = true;
             record["DeletedAtUtc"] = now / 1000;
         }
-        record["Version"] = current + 1;
-        record["ServerUpdatedAtUtc"] = now / 1000;
-        record["LastCommandId"] = commandId;
-        var seq = store.Put(key, table, id, record, commandId, Str(body, "SourceView") ?? "", call.Caller!.MemberId, operation);
+        var seq = store.Put(key, table, id, Stamp(record, current + 1, commandId), commandId, Str(body, "SourceView") ?? "", call.Caller!.MemberId, operation);
         return Results.Json(commands[commandId] = Contract(new JsonObject
         {
             ["accepted"] = true, ["commandId"] = commandId, ["table"] = table, ["recordId"] = id, ["version"] = current + 1, ["cursor"] = Cursor(seq),
@@ -232,10 +229,7 @@ static class Sync
         foreach (var item in records)
         {
             var (table, id) = Target(item);
-            var record = item!["record"]!.DeepClone().AsObject();
-            record["Version"] = Num(store.Row(organizationId, table!, id!)?["record"], "Version") + 1;
-            record["ServerUpdatedAtUtc"] = now / 1000;
-            record["LastCommandId"] = commandId;
+            var record = Stamp(item!["record"]!.DeepClone().AsObject(), Num(store.Row(organizationId, table!, id!)?["record"], "Version") + 1, commandId);
             store.Put(organizationId, table!, id!, record, commandId, Str(body, "sourceView") ?? "", call.Caller!.MemberId, Str(body, "operation") ?? "GroupCommand");
         }
         var (seedTable, seedId) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
