@@ -44,7 +44,7 @@ public partial class DatabaseContext : IAsyncDisposable
         // 18 tomorrow is still a minor today, and on their 18th birthday they are an adult. The
         // time of day is dropped first, so the hour never changes the result.
         var isMinor = dateOfBirth is { } birthDate && birthDate > DateTime.Today.AddYears(-18);
-        var safeAdultRelationship = relationship is HouseholdRelationshipType.Head or HouseholdRelationshipType.Spouse or HouseholdRelationshipType.ParentGuardian;
+        var safeAdultRelationship = relationship is HouseholdRelationshipType.HeadOfHousehold or HouseholdRelationshipType.SpouseOrPartner or HouseholdRelationshipType.ParentOrGuardian;
         // The rules apply in order. With no household, the relationship and giving access are
         // reset. A minor or Child always gets OwnOnly. Wider access is allowed only for a known
         // adult in a head, spouse or parent/guardian role.

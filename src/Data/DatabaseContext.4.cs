@@ -13,20 +13,6 @@ namespace CharitySync.Data
     public partial class DatabaseContext : IAsyncDisposable
     {
         /// <summary>
-        /// Looks up the given userName in AccessRequests ordered by newest first.
-        /// Returns an empty list if there are no matching records.
-        /// </summary>
-        public async Task<List<AccessRequestDataViewEntity>> CheckForUserAccessAsync(string userName)
-        {
-            using var context = await _factory.CreateDbContextAsync();
-            return await context.AccessRequests
-                .AsNoTracking()
-                .Where(r => r.Username == userName)
-                .OrderByDescending(r => r.CreatedAt)
-                .ToListAsync();
-        }
-
-        /// <summary>
         /// Returns every distinct non-deleted phone number, ordered by number.
         /// </summary>
         public virtual async Task<List<DistinctPhoneNumbersEntity>> SelectDistinctPhoneNumbersAsync()
@@ -35,8 +21,8 @@ namespace CharitySync.Data
             return await context.PhoneNumbers
                 .AsNoTracking()
                 .Where(x => !x.IsDeleted)
-                .OrderBy(x => x.PhoneNumber)
-                .GroupBy(x => EF.Functions.Collate(x.PhoneNumber, "C"))
+                .OrderBy(x => x.Number)
+                .GroupBy(x => EF.Functions.Collate(x.Number, "C"))
                 .Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x.Key })
                 .ToListAsync();
         }
@@ -47,10 +33,10 @@ namespace CharitySync.Data
         public async Task<List<DistinctPhoneNumbersEntity>> SelectDistinctPhoneNumbersForOrganizationAsync(string organizationId)
         {
             using var context = await _factory.CreateDbContextAsync();
-            var rows = await context.PhoneNumberToMemberXrefs.AsNoTracking()
-                .Where(x => !x.IsDeleted && !x.PhoneNumber.IsDeleted
-                    && x.Member.OrganizationId == organizationId && !x.Member.IsDeleted)
-                .Select(x => x.PhoneNumber.PhoneNumber).Distinct().OrderBy(x => x).ToListAsync();
+            var rows = await context.PhoneNumbers.AsNoTracking()
+                .Where(x => !x.IsDeleted
+                    && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted)
+                .Select(x => x.Number).Distinct().OrderBy(x => x).ToListAsync();
             return rows.Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x }).ToList();
         }
 
@@ -64,11 +50,11 @@ namespace CharitySync.Data
             // inside the same SQL statement.
             var memberIds = context.GroupToMemberXrefs.AsNoTracking()
                 .Where(x => x.GroupId == groupId).Select(x => x.MemberId);
-            var rows = await context.PhoneNumberToMemberXrefs.AsNoTracking()
-                .Where(x => !x.IsDeleted && !x.PhoneNumber.IsDeleted
-                    && x.Member.OrganizationId == organizationId && !x.Member.IsDeleted
+            var rows = await context.PhoneNumbers.AsNoTracking()
+                .Where(x => !x.IsDeleted
+                    && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted
                     && memberIds.Contains(x.MemberId))
-                .Select(x => x.PhoneNumber.PhoneNumber).Distinct().OrderBy(x => x).ToListAsync();
+                .Select(x => x.Number).Distinct().OrderBy(x => x).ToListAsync();
             return rows.Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x }).ToList();
         }
 
@@ -81,8 +67,8 @@ namespace CharitySync.Data
             return await context.EmailAddresses
                 .AsNoTracking()
                 .Where(x => !x.IsDeleted)
-                .OrderBy(x => x.EmailAddress)
-                .GroupBy(x => EF.Functions.Collate(x.EmailAddress, "C"))
+                .OrderBy(x => x.Email)
+                .GroupBy(x => EF.Functions.Collate(x.Email, "C"))
                 .Select(x => new DistinctEmailAddressesEntity { EmailAddress = x.Key })
                 .ToListAsync();
         }
@@ -93,10 +79,10 @@ namespace CharitySync.Data
         public async Task<List<DistinctEmailAddressesEntity>> SelectDistinctEmailAddressesForOrganizationAsync(string organizationId)
         {
             using var context = await _factory.CreateDbContextAsync();
-            var rows = await context.EmailAddressToMemberXrefs.AsNoTracking()
-                .Where(x => !x.IsDeleted && !x.EmailAddress.IsDeleted
-                    && x.Member.OrganizationId == organizationId && !x.Member.IsDeleted)
-                .Select(x => x.EmailAddress.EmailAddress).Distinct().OrderBy(x => x).ToListAsync();
+            var rows = await context.EmailAddresses.AsNoTracking()
+                .Where(x => !x.IsDeleted
+                    && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted)
+                .Select(x => x.Email).Distinct().OrderBy(x => x).ToListAsync();
             return rows.Select(x => new DistinctEmailAddressesEntity { EmailAddress = x }).ToList();
         }
 
@@ -110,16 +96,16 @@ namespace CharitySync.Data
             // inside the same SQL statement.
             var memberIds = context.GroupToMemberXrefs.AsNoTracking()
                 .Where(x => x.GroupId == groupId).Select(x => x.MemberId);
-            var rows = await context.EmailAddressToMemberXrefs.AsNoTracking()
-                .Where(x => !x.IsDeleted && !x.EmailAddress.IsDeleted
-                    && x.Member.OrganizationId == organizationId && !x.Member.IsDeleted
+            var rows = await context.EmailAddresses.AsNoTracking()
+                .Where(x => !x.IsDeleted
+                    && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted
                     && memberIds.Contains(x.MemberId))
-                .Select(x => x.EmailAddress.EmailAddress).Distinct().OrderBy(x => x).ToListAsync();
+                .Select(x => x.Email).Distinct().OrderBy(x => x).ToListAsync();
             return rows.Select(x => new DistinctEmailAddressesEntity { EmailAddress = x }).ToList();
         }
 
         /// <summary>
-        /// Creates a new organization and adds the acting member to it via MemberToOrgXref.
+        /// Creates a new organization and adds the acting member to it via an approved OrganizationMembership.
         /// Returns the new organization's id.
         /// </summary>
         public async Task<string> AddOrganizationAsync(string name, string city, string state, string description, string actingMemberId)
@@ -135,9 +121,9 @@ namespace CharitySync.Data
             context.Organizations.Add(org);
             // The organization and the creator's membership link are saved together in one
             // SaveChangesAsync call.
-            context.MemberToOrgXrefs.Add(new MemberToOrgXrefEntity
+            context.OrganizationMemberships.Add(new OrganizationMembershipEntity
             {
-                MemberId = actingMemberId, OrganizationId = org.OrganizationId
+                MemberId = actingMemberId, OrganizationId = org.OrganizationId, Status = OrganizationMembershipStatus.Approved
             });
             await context.SaveChangesAsync();
             return org.OrganizationId;
@@ -312,78 +298,12 @@ namespace CharitySync.Data
             => db.ViewNames.AsNoTracking().AnyAsync(view => view.ViewNameId == viewNameId
                 && view.ViewName == "OrganizationAccessView" && !view.IsDeleted);
 
-        private static async Task<bool> RoleCanEditOrganizationAdministrationAsync(
+        private static Task<bool> RoleCanEditOrganizationAdministrationAsync(
             CharitySyncDbContext db, string roleId)
-        {
-            // The three access checks run concurrently on the same db. The role counts as able to
-            // administer if any one of them allows Edit.
-            var sources = new Task<ViewAccessResolution>[]
-            {
-                ViewAccessService.HasAccessAsync(db, OrganizationIdentityTag.FromEntity, CharitySyncDbContext.ActiveOrganizationId,
-                    ViewAccessEntityKind.Role, roleId, AccessProfileDefaults.OrganizationScopeViewNameId, ViewAccessLevel.Edit),
-                ViewAccessService.HasAccessAsync(db, OrganizationIdentityTag.FromEntity, CharitySyncDbContext.ActiveOrganizationId,
-                    ViewAccessEntityKind.Role, roleId, AccessProfileDefaults.OrganizationAccessViewNameId, ViewAccessLevel.Edit),
-                ViewAccessService.HasAccessAsync(db, OrganizationIdentityTag.FromEntity, CharitySyncDbContext.ActiveOrganizationId,
-                    ViewAccessEntityKind.Role, roleId, "EmailObjectView", ViewAccessLevel.Edit)
-            };
-            var results = await Task.WhenAll(sources).ConfigureAwait(false);
-            return results[0].Allowed
-                || results[1].Allowed
-                || results[2].Allowed;
-        }
-
-        private static async Task EnsureRoleAdministrationChangeIsSafeAsync(
-            CharitySyncDbContext db,
-            string roleId,
-            string selectedOrganizationId,
-            string actingMemberId)
-        {
-            // Roles without Edit on these views cannot affect administration, so the retention
-            // check is skipped for them.
-            var roleCanAdminister = await RoleCanEditOrganizationAdministrationAsync(db, roleId).ConfigureAwait(false);
-            if (!roleCanAdminister)
-                return;
-
-            // The check always uses the active organization; selectedOrganizationId is not read
-            // here.
-            await EnsureOrganizationAdministrationRetainedAsync(
-                    db, CharitySyncDbContext.ActiveOrganizationId, actingMemberId, excludedRoleId: roleId)
-                .ConfigureAwait(false);
-        }
-
-        private static async Task EnsureOrganizationAdministrationRetainedAsync(
-            CharitySyncDbContext db,
-            string organizationId,
-            string actingMemberId,
-            string excludedMemberId = null,
-            string excludedRoleId = null,
-            bool excludeRoleForAllMembers = false)
-        {
-            // This is the set of Administer links that would still exist after the change.
-            // Normally only the link matching both excludedMemberId and excludedRoleId is dropped.
-            // With excludeRoleForAllMembers, every link that carries excludedRoleId is dropped
-            // instead.
-            var remainingAdministrators = await db.MemberToOrgXrefs.AsNoTracking()
-                .Where(link => link.OrganizationId == organizationId
-                    && link.AdminAccessLevel == ViewAccessLevel.Administer
-                    && (excludeRoleForAllMembers
-                        ? link.RoleId != excludedRoleId
-                        : !(string.Equals(link.MemberId, excludedMemberId, StringComparison.Ordinal)
-                            && string.Equals(link.RoleId, excludedRoleId, StringComparison.Ordinal))))
-                .Select(link => new { link.MemberId, link.RoleId })
-                .ToListAsync()
-                .ConfigureAwait(false);
-            // The acting member's own access is checked before the organization-wide count. When
-            // both checks would fail, the caller therefore sees the self-lockout message.
-            var actingMemberHasAccess = remainingAdministrators.Any(
-                link => string.Equals(link.MemberId, actingMemberId, StringComparison.Ordinal));
-            if (!actingMemberHasAccess)
-                throw new InvalidOperationException(
-                    "This role assignment change would remove your own administer access.");
-            if (remainingAdministrators.Count == 0)
-                throw new InvalidOperationException(
-                    "This role assignment change would remove this organization's final administrator.");
-        }
+            => db.RoleToViewXrefs.AsNoTracking().AnyAsync(mapping => mapping.RoleId == roleId
+                && mapping.AccessLevel >= ViewAccessLevel.Edit
+                && db.ViewNames.Any(view => view.ViewNameId == mapping.ViewNameId
+                    && view.ViewName == "OrganizationAccessView" && !view.IsDeleted));
 
         public async Task<IReadOnlyList<string>> GetMemberIdsForGroupAsync(string groupId)
         {
@@ -442,15 +362,15 @@ namespace CharitySync.Data
         public async Task<List<RoleToViewMapDto>> GetRoleToViewMappingsAsync()
         {
             await using var db = await _factory.CreateDbContextAsync();
-            var grants = await db.GetActiveGrants(CharitySync.Data.Entities.ViewAccessEntityKind.Role).ToListAsync();
-            // Each role that has a grant is paired with every ViewName. The access level is null
-            // where there is no grant for that pair.
-            return await db.Roles.AsNoTracking()
-                .Where(role => grants.Select(grant => grant.EntityId).Contains(role.RoleId))
-                .OrderBy(role => role.RoleName)
-                .SelectMany(role => db.ViewNames.Select(view => new RoleToViewMapDto(role.RoleId, role.RoleName, view.ViewNameId, view.ViewName,
-                    grants.Where(grant => grant.EntityId == role.RoleId && grant.ViewNameId == view.ViewNameId)
-                        .Select(grant => (ViewAccessLevel?)grant.AccessLevel).FirstOrDefault())))
+            return await db.RoleToViewXrefs.AsNoTracking()
+                .Where(grant => grant.AccessLevel > ViewAccessLevel.None)
+                .Join(db.Roles.AsNoTracking(), grant => grant.RoleId, role => role.RoleId, (grant, role) => new { grant, role })
+                .Join(db.ViewNames.AsNoTracking(), item => item.grant.ViewNameId, view => view.ViewNameId, (item, view) => new RoleToViewMapDto
+                {
+                    RoleToViewXrefId = item.grant.RoleToViewXrefId, RoleId = item.role.RoleId, RoleName = item.role.RoleName,
+                    ViewNameId = view.ViewNameId, ViewName = view.ViewName, AccessLevel = item.grant.AccessLevel
+                })
+                .OrderBy(map => map.RoleName).ThenBy(map => map.ViewName)
                 .ToListAsync();
         }
 

@@ -14,7 +14,7 @@ public partial class DatabaseContext : IAsyncDisposable
         string? organizationId = null,
         string? actingMemberId = null)
     {
-        using var mutation = SyncMutationContext.Begin();
+        using var mutation = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
         await using var db = await _factory.CreateDbContextAsync();
 
         var role = await db.Roles.FindAsync(roleId);
@@ -45,7 +45,7 @@ public partial class DatabaseContext : IAsyncDisposable
         // The lock-out check runs before any row changes, so a throw from it leaves the mapping
         // untouched. Roles with no organization skip the check entirely.
         if (adminRemovalMayLockOut && role.OrganizationId is not null)
-            await EnsureRoleAdministrationChangeIsSafeAsync(db, roleId, role.OrganizationId, actingMemberId)
+            await EnsureEditRoleRetainsAdministratorAsync(db, roleId, role.OrganizationId, actingMemberId)
                 .ConfigureAwait(false);
 
         if (mapping is null)
@@ -101,7 +101,7 @@ public partial class DatabaseContext : IAsyncDisposable
         {
             // Here organizationId is passed as given and may be null, unlike
             // SetRoleToViewAccessAsync, which passes the role's own organization.
-            await EnsureRoleAdministrationChangeIsSafeAsync(db, row.RoleId, organizationId, actingMemberId)
+            await EnsureEditRoleRetainsAdministratorAsync(db, row.RoleId, organizationId, actingMemberId)
                 .ConfigureAwait(false);
         }
 
@@ -115,16 +115,20 @@ public partial class DatabaseContext : IAsyncDisposable
     {
         await using var db = await _factory.CreateDbContextAsync();
 
-        var query = db.MemberViewAccessRows.AsQueryable();
+        var query = from member in db.Members.AsNoTracking()
+                    join link in db.RoleToMemberXrefs.AsNoTracking() on member.MemberId equals link.MemberId
+                    join role in db.Roles.AsNoTracking() on link.RoleId equals role.RoleId
+                    join mapping in db.RoleToViewXrefs.AsNoTracking() on role.RoleId equals mapping.RoleId
+                    join view in db.ViewNames.AsNoTracking() on mapping.ViewNameId equals view.ViewNameId
+                    where string.IsNullOrWhiteSpace(organizationId) || role.OrganizationId == organizationId
+                    orderby member.FirstName, member.LastName, view.ViewName, role.RoleName
+                    select new AccessRequestDataViewEntity
+                    {
+                        MemberId = member.MemberId, FirstName = member.FirstName, LastName = member.LastName,
+                        RoleId = role.RoleId, RoleName = role.RoleName, ViewNameId = view.ViewNameId, ViewName = view.ViewName
+                    };
 
-        if (!string.IsNullOrWhiteSpace(organizationId))
-            query = query.Where(x => x.OrganizationId == organizationId);
-
-        return await query
-            .OrderBy(x => x.MemberName)
-            .ThenBy(x => x.ViewName)
-            .ThenBy(x => x.Source)
-            .ToListAsync();
+        return await query.ToListAsync();
     }
 
     public async Task<bool> GrantViewToMemberAsync(
@@ -211,7 +215,7 @@ public partial class DatabaseContext : IAsyncDisposable
         string viewNameId,
         string? organizationId)
     {
-        using var mutation = SyncMutationContext.Begin();
+        using var mutation = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
         await using var db = await _factory.CreateDbContextAsync();
 
         var view = await db.ViewNames.FirstOrDefaultAsync(v => v.ViewNameId == viewNameId);
@@ -388,7 +392,7 @@ public partial class DatabaseContext : IAsyncDisposable
         // lock-out check as removing that right view by view.
         if (await RoleCanEditOrganizationAdministrationAsync(db, roleId).ConfigureAwait(false))
         {
-            await EnsureRoleAdministrationChangeIsSafeAsync(db, roleId, organizationId, actingMemberId)
+            await EnsureEditRoleRetainsAdministratorAsync(db, roleId, organizationId, actingMemberId)
                 .ConfigureAwait(false);
         }
 

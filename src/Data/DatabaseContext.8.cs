@@ -22,7 +22,7 @@ public partial class DatabaseContext : IAsyncDisposable
 
         var memberships = await db.OrganizationMemberships.AsNoTracking()
             .Where(membership => membership.OrganizationId == organizationId &&
-                                 membership.Status == MembershipStatus.Active &&
+                                 membership.Status == OrganizationMembershipStatus.Approved &&
                                  !membership.IsDeleted)
             .Select(membership => new
             {
@@ -184,7 +184,7 @@ public partial class DatabaseContext : IAsyncDisposable
                 db,
                 organizationId,
                 roleId,
-                excludeRoleForAllMembers: false,
+                excludeRoleForAllMembers: true,
                 excludedMemberId: null,
                 actingMemberId).ConfigureAwait(false);
         }

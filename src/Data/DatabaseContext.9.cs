@@ -10,7 +10,7 @@ public partial class DatabaseContext : IAsyncDisposable
     /// Despite the name, this returns nothing; its effect is the retain call made for each
     /// organisation found.
     /// </summary>
-    private static async Task GetOrganizationIdsForAdministratorAsync(
+    private async Task GetOrganizationIdsForAdministratorAsync(
         CharitySyncDbContext db,
         string roleId,
         string? selectedOrganizationId,
@@ -58,7 +58,7 @@ public partial class DatabaseContext : IAsyncDisposable
         // and the selected organisation may repeat one. Case-insensitive distinct runs the retain
         // call once per organisation, so "ORG1" and "org1" count as one.
         foreach (var orgId in orgIds.Distinct(StringComparer.OrdinalIgnoreCase))
-            await EnsureOrganizationAdministrationRetainedAsync(db, orgId, actingMemberId, null, roleId, true).ConfigureAwait(false);
+            await EnsureOrganizationRemainsManageableAsync(db, orgId, roleId, true, null, actingMemberId).ConfigureAwait(false);
     }
 
     private static async Task<List<ApplicationAdministratorAssignment>> GetApplicationAdministratorAssignmentsAsync(CharitySyncDbContext db, string? memberId)

@@ -91,9 +91,9 @@ public partial class DatabaseContext
                 db.OrganizationMemberships.AsNoTracking(),
                 memberRole => memberRole.OrganizationMembershipId,
                 membership => membership.OrganizationMembershipId,
-                (memberRole, membership) => new { memberRole.RoleId, membership.MemberId, membership.OrganizationId, MemberRoleIsDeleted = memberRole.IsDeleted, MembershipIsDeleted = membership.IsDeleted, memberRole.Role })
+                (memberRole, membership) => new { memberRole.RoleId, membership.MemberId, membership.OrganizationId, MemberRoleIsDeleted = memberRole.IsDeleted, MembershipIsDeleted = membership.IsDeleted })
             .Where(r => r.MemberId == memberId && !r.MemberRoleIsDeleted && !r.MembershipIsDeleted)
-            .Select(r => new { r.OrganizationId, r.Role })
+            .Join(db.Roles.AsNoTracking(), r => r.RoleId, role => role.RoleId, (r, role) => new { r.OrganizationId, Role = role })
             .ToListAsync();
 
         // An organization appears once, with every role the member holds there. A member holding
@@ -284,7 +284,7 @@ public partial class DatabaseContext
                     row.RoleId,
                     role?.RoleName ?? "Member",
                     row.Status,
-                    member?.ImageUrl);
+                    null);
             })
             .OrderBy(r => r.MemberLastName)
             .ThenBy(r => r.MemberFirstName)
@@ -360,7 +360,7 @@ public partial class DatabaseContext
                     row.RoleId,
                     role?.RoleName ?? "Member",
                     row.Status,
-                    member?.ImageUrl);
+                    null);
             })
             .OrderBy(r => r.MemberLastName)
             .ThenBy(r => r.MemberFirstName)
@@ -462,13 +462,16 @@ public partial class DatabaseContext
                     .FirstOrDefault();
                 // A role is reported only for an approved membership. A name is shown as
                 // "Organization" when the organization row is missing.
-                return new MemberOrganizationMembershipSummary(
-                    row.OrganizationId,
-                    org?.Name ?? "Organization",
-                    row.Status,
-                    row.Status == OrganizationMembershipStatus.Approved ? resolvedRole : null);
+                return new MemberOrganizationMembershipSummary
+                {
+                    MemberId = memberId,
+                    OrganizationId = row.OrganizationId,
+                    OrganizationName = org?.Name ?? "Organization",
+                    Status = row.Status.ToString(),
+                    Roles = row.Status == OrganizationMembershipStatus.Approved ? resolvedRole?.RoleName ?? "" : ""
+                };
             })
-            .OrderByDescending(r => r.Role?.RoleName == "Admin")
+            .OrderByDescending(r => r.Roles == "Admin")
             .ThenBy(r => r.OrganizationName)
             .ToList();
     }

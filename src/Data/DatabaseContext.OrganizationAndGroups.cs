@@ -41,7 +41,7 @@ public partial class DatabaseContext
 
 		// Runs after the membership is confirmed but before anything is marked for removal. If
 		// this check throws, SaveChanges is never reached and nothing is deleted.
-		await EnsureOrganizationAdministrationRetainedAsync(db, organizationId, actingMemberId, memberId).ConfigureAwait(false);
+		await EnsureOrganizationRemainsManageableAsync(db, organizationId, null, false, memberId, actingMemberId).ConfigureAwait(false);
 
 		// Only roles that are not soft-deleted are collected. All of them are removed in the same
 		// SaveChanges as the membership, so a member is never left with roles but no membership.
@@ -138,7 +138,7 @@ public partial class DatabaseContext
 		// Receives the specific roleId so the check can judge the loss of this one role, not the
 		// whole membership. It runs after the row is found, so a missing role returns false
 		// without the check.
-		await EnsureOrganizationAdministrationRetainedAsync(db, organizationId, actingMemberId, memberId, roleId).ConfigureAwait(false);
+		await EnsureOrganizationRemainsManageableAsync(db, organizationId, roleId, false, memberId, actingMemberId).ConfigureAwait(false);
 
 		db.OrganizationMemberRoles.Remove(row);
 		await db.SaveChangesAsync();

@@ -33,7 +33,7 @@ public partial class DatabaseContext : IAsyncDisposable
 		if ((existing?.AccessLevel ?? ViewAccessLevel.None) >= ViewAccessLevel.Edit
 			&& accessLevel < ViewAccessLevel.Edit
 			&& await IsOrganizationAdministrationViewAsync(db, viewNameId).ConfigureAwait(false))
-			await EnsureRoleAdministrationChangeIsSafeAsync(db, roleId, organizationId, actingMemberId).ConfigureAwait(false);
+			await EnsureEditRoleRetainsAdministratorAsync(db, roleId, organizationId, actingMemberId).ConfigureAwait(false);
 
 		if (accessLevel == ViewAccessLevel.None)
 		{
