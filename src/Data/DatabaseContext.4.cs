@@ -22,7 +22,7 @@ namespace CharitySync.Data
                 .AsNoTracking()
                 .Where(x => !x.IsDeleted)
                 .OrderBy(x => x.Number)
-                .GroupBy(x => EF.Functions.Collate(x.Number, "C"))
+                .GroupBy(x => EF.Functions.Collate(x.Number, "BINARY"))
                 .Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x.Key })
                 .ToListAsync();
         }
@@ -68,7 +68,7 @@ namespace CharitySync.Data
                 .AsNoTracking()
                 .Where(x => !x.IsDeleted)
                 .OrderBy(x => x.Email)
-                .GroupBy(x => EF.Functions.Collate(x.Email, "C"))
+                .GroupBy(x => EF.Functions.Collate(x.Email, "BINARY"))
                 .Select(x => new DistinctEmailAddressesEntity { EmailAddress = x.Key })
                 .ToListAsync();
         }
