@@ -1,7 +1,6 @@
 using CharitySync.Data.Entities;
 using CharitySync.Messages;
 using CharitySync.Services;
-using CommunityToolkit.Maui.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;

@@ -3,7 +3,6 @@ using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using CommunityToolkit.Maui.Storage;
 using CharitySync.Messages;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;

@@ -5,7 +5,6 @@ using CharitySync.Data;
 using CharitySync.Data.Entities;
 using CharitySync.Helpers;
 using CharitySync.Services;
-using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
 using Microsoft.EntityFrameworkCore;
 using CharitySync.Views;

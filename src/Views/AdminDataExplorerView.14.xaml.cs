@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using CharitySync.Services;
-using CommunityToolkit.Maui.Extensions;
 
 namespace CharitySync.Views;
 

@@ -1,7 +1,6 @@
 using CharitySync.Controls;
 using CharitySync.ViewModels;
 using ClosedXML.Excel;
-using CommunityToolkit.Maui.Core.Extensions;
 
 namespace CharitySync.Views;
 

@@ -2,7 +2,6 @@ using CharitySync.Data;
 using CharitySync.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Controls;
-using CommunityToolkit.Maui.Storage;
 using Microsoft.Maui.Storage;
 
 namespace CharitySync.Views;

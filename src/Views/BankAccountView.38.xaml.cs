@@ -1,6 +1,5 @@
 using CharitySync.ViewModels;
 using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
 
 namespace CharitySync.Views;

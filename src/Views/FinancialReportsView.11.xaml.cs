@@ -6,7 +6,6 @@ using CharitySync;
 using CharitySync.Data;
 using CommunityToolkit.Maui.Alerts;
 using Microsoft.Win32;
-using CommunityToolkit.Maui.Storage;
 
 namespace CharitySync.Views;
 

@@ -1,6 +1,5 @@
 using CharitySync.Services;
 using CharitySync.ViewModels;
-using CommunityToolkit.Maui.Behaviors;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace CharitySync.Views;

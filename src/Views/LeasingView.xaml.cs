@@ -2,7 +2,6 @@ using CharitySync.Helpers;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
-using CommunityToolkit.Maui.Storage;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;

@@ -2,7 +2,6 @@ using Windows.Gaming.Input.ForceFeedback;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
 using CharitySync.Services;
-using CommunityToolkit.Maui.Behaviors;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Controls.Shapes;
 using Windows.Storage.Streams;

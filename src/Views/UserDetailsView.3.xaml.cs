@@ -2,7 +2,6 @@ using CharitySync.Helpers;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
-using CommunityToolkit.Maui.Storage;
 
 namespace CharitySync.Views;
 
