@@ -101,6 +101,7 @@ public partial class App : Application
         window.Resumed += (_, _) => _syncMonitor.SetAppActive(true);
         window.Destroying += (_, _) => _syncMonitor.SetAppActive(false);
 
+#if WINDOWS
         // Maximize on the Windows app window once the native handle exists.
         // Keep the MAUI-platform handle and the WinUI window distinct; the
         // former is not the native Microsoft.UI.Xaml.Window.
@@ -129,6 +130,7 @@ public partial class App : Application
                 // Swallow expected platform-specific failures.
             }
         };
+#endif
 
         return window;
     }

@@ -3,7 +3,6 @@ using CharitySync.Data.Entities;
 
 namespace CharitySync;
 
-[Microsoft.Maui.Controls.Xaml.XamlFilePath("AppShell.xaml")]
 public partial class AppShell : Shell
 {
     /// <summary>

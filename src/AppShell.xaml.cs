@@ -122,7 +122,7 @@ public partial class AppShell : Shell
                 return;
 
             _autoLoginAttempted = true;
-            await TryAutoLoginAsync();
+            await RestoreRememberedSessionAsync();
 
             try
             {
@@ -217,6 +217,21 @@ public partial class AppShell : Shell
         }
         catch { }
     }
+
+    // Both organization pickers show Organizations; choosing one selects it for the shell.
+    private void OnShellOrgChanged(object? sender, EventArgs e) => SelectOrganizationFromPicker(sender as Picker);
+
+    private void OnFlyoutOrganizationChanged(object? sender, EventArgs e) => SelectOrganizationFromPicker(sender as Picker);
+
+    private void SelectOrganizationFromPicker(Picker? picker)
+    {
+        if (picker?.SelectedItem is OrganizationEntity organization)
+            SelectedOrganization = organization;
+    }
+
+    // Focuses the search box of the visible page, when it has one.
+    private void OnTitleSearchClicked(object? sender, EventArgs e) =>
+        CurrentPage?.GetVisualTreeDescendants().OfType<SearchBar>().FirstOrDefault()?.Focus();
 
     private void OnOrgOverflowClickedInternal(object? sender, EventArgs e)
     {
@@ -437,7 +452,7 @@ public partial class AppShell : Shell
             if (SelectedOrganization is { } selectedOrganization)
             {
                 // Apply the newly cached plan before the remote synchronization runs.
-                await RefreshAccessForOrganizationAsync(selectedOrganization.OrganizationId, raiseFailures: false, showMenu: false, syncRuntime: false);
+                await RefreshAccessForOrganizationAsync(selectedOrganization.OrganizationId, enforceCurrentPage: false, persistSelection: false, notifyPages: false);
             }
 
             var result = await _syncMonitor.SynchronizeNowAsync();
@@ -604,7 +619,7 @@ public partial class AppShell : Shell
         _incrementalSync.SetActiveOrganization(SelectedOrganization?.OrganizationId);
         if (SelectedOrganization is not null)
         {
-            await RefreshAccessForOrganizationAsync(SelectedOrganization.OrganizationId, raiseFailures: false, showMenu: false, syncRuntime: true);
+            await RefreshAccessForOrganizationAsync(SelectedOrganization.OrganizationId, enforceCurrentPage: false, persistSelection: false, notifyPages: true);
         }
     }
 
@@ -632,17 +647,5 @@ public partial class AppShell : Shell
         Organizations = orderedOrganizations;
         SelectedOrganization = selected;
         _incrementalSync.SetActiveOrganization(selected?.OrganizationId);
-
-        // Both pickers get the new list directly, because their ItemsSource is not bound in XAML.
-        var shellPicker = this.FindByName("ShellOrgPicker") as Picker;
-        var flyoutPicker = this.FindByName("FlyoutOrganizationPicker") as Picker;
-        if (shellPicker is not null)
-        {
-            shellPicker.ItemsSource = Organizations;
-        }
-        if (flyoutPicker is not null)
-        {
-            flyoutPicker.ItemsSource = Organizations;
-        }
     }
 }
