@@ -9,7 +9,7 @@ namespace CharitySync.Services;
 /// </summary>
 public sealed record ParsedSeedPack(SeedPack Pack, string ChecksumSha256);
 
-public sealed record SeedPackImportResult(string PackId, int Added, int Skipped, int GroupsAdded, int EventsAdded, int LoginsUpdated);
+public sealed record SeedPackImportResult(string PackId, int RowsAdded, int RowsSkipped, int GroupsAdded, int EventsAdded, int LoginsUpdated);
 
 /// <summary>
 /// Reads a seed pack JSON document; property names match case-insensitively.

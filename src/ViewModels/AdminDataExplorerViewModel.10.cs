@@ -7,7 +7,6 @@ using CharitySync.Views;
 using CharitySync.Views.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ExportFileType = CharitySync.Services.ExportFileType;
 #if WINDOWS
 using MauiApplication = Microsoft.Maui.Controls.Application;
 #endif

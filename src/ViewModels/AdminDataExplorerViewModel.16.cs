@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using CharitySync.Data.Entities;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CharitySync.ViewModels;

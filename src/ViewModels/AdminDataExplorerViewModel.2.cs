@@ -38,8 +38,15 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     [ObservableProperty] private ObservableCollection<SyncOutboxQueueItem> _deadLetters = new();
     [ObservableProperty] private string _queueSummaryText = "No synchronization issues loaded.";
     [ObservableProperty] private string _retrySelectedText = "Retry selected";
+    [ObservableProperty] private int _loadedQueueIssueCount;
+    [ObservableProperty] private int _failedQueueIssueCount;
+    [ObservableProperty] private int _waitingQueueIssueCount;
+    [ObservableProperty] private int _selectedQueueIssueCount;
+    [ObservableProperty] private bool _canRetrySelected;
     [ObservableProperty] private ObservableCollection<SyncConflictQueueItem> _conflicts = new();
     [ObservableProperty] private string _conflictSummaryText = "No synchronization conflicts loaded.";
+    [ObservableProperty] private int _selectedConflictCount;
+    [ObservableProperty] private bool _canResolveSelectedConflicts;
     [ObservableProperty] private string _acceptFirebaseText = "Accept Firebase";
     [ObservableProperty] private string _retryLocalEditText = "Retry local edit";
     public OperationStatus OperationStatus { get; } = new();
@@ -145,11 +152,11 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     [ObservableProperty] private string _backupStatus = string.Empty;
 
     // Create Organization fields
-    [ObservableProperty] private string _newOrgName = string.Empty;
-    [ObservableProperty] private string _newOrgDescription = string.Empty;
-    [ObservableProperty] private string _newOrgCity = string.Empty;
-    [ObservableProperty] private string _newOrgState = string.Empty;
-    [ObservableProperty] private string _settingsStatus = string.Empty;
+    private string _newOrgName = string.Empty;
+    private string _newOrgDescription = string.Empty;
+    private string _newOrgCity = string.Empty;
+    private string _newOrgState = string.Empty;
+    private string _settingsStatus = string.Empty;
 
     /// <summary>
     /// Only the last five services are optional and default to null. Any code that uses them has to

@@ -113,9 +113,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     public partial string DiagnosticsStatus { get; set; }
 
     [ObservableProperty]
-    public partial ObservableCollection<AdminHealthCheck> HealthChecks { get; set; }
-
-    [ObservableProperty]
     public partial string HealthOverallText { get; set; }
 
     [ObservableProperty]
@@ -135,15 +132,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
 
     [ObservableProperty]
     public partial ObservableCollection<AdminUserDirectoryItem> AdminUsers { get; set; }
-
-    [ObservableProperty]
-    public partial AdminUserDirectoryItem? SelectedAdminUser { get; set; }
-
-    [ObservableProperty]
-    public partial string AdminUserSearchText { get; set; }
-
-    [ObservableProperty]
-    public partial string SelectedAdminUserFilter { get; set; }
 
     [ObservableProperty]
     public partial string AdminUserDirectoryStatus { get; set; }

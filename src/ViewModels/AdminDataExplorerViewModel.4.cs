@@ -11,7 +11,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     /// when the value changes. Each collection property is nullable, so bindings and readers must
     /// handle null as well as an empty list.
     /// </summary>
-    [ObservableProperty] public partial ObservableCollection<FirebaseSyncUsageUser>? SyncUsageUsers { get; set; }
     [ObservableProperty] public partial FirebaseSyncUsageUser? SelectedSyncUsageUser { get; set; }
     [ObservableProperty] public partial string SyncUsageStatus { get; set; }
     [ObservableProperty] public partial string SyncUsageUserCountText { get; set; }
@@ -44,8 +43,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
 
     [ObservableProperty] public partial ObservableCollection<AdminDataIntegrityIssue>? IntegrityIssues { get; set; }
     [ObservableProperty] public partial AdminDataIntegrityIssue? SelectedIntegrityIssue { get; set; }
-    [ObservableProperty] public partial string IntegritySearchText { get; set; }
-    [ObservableProperty] public partial string SelectedIntegrityFilter { get; set; }
     [ObservableProperty] public partial string IntegrityStatus { get; set; }
     [ObservableProperty] public partial string IntegrityOverallText { get; set; }
     [ObservableProperty] public partial string IntegrityCriticalText { get; set; }

@@ -15,9 +15,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     private string diagnosticSearchText = string.Empty;
 
     [ObservableProperty]
-    private string selectedDiagnosticLevel = "All levels";
-
-    [ObservableProperty]
     private string diagnosticEntryCountText = "0 entries";
 
     [ObservableProperty]

@@ -245,7 +245,7 @@ public partial class AdminDataExplorerViewModel : ObservableObject
             // instead.
             try { organizationId = (AppPage.Current as AppShell)?.SelectedOrganization?.OrganizationId; } catch { }
             await Access.RefreshAsync(organizationId);
-            if (Access.AccessLevel == Services.AccessLevel.NoAccess) { SyncUsageStatus = "This account does not have access to Data administration."; return; }
+            if (Access.AccessLevel == Data.Entities.ViewAccessLevel.None) { SyncUsageStatus = "This account does not have access to Data administration."; return; }
             // The uid is captured before the reload replaces the collection, so the same user can
             // be reselected afterwards. A blank uid leaves nothing selected.
             var selectedUid = SelectedSyncUsageUser?.Uid;

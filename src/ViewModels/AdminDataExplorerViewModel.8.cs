@@ -431,7 +431,7 @@ public partial class AdminDataExplorerViewModel : ObservableObject
                 .MakeGenericMethod(type).Invoke(db, null) is System.Collections.IEnumerable queryable)
             {
                 foreach (var item in queryable)
-                    Items.Add(EntityWrapper.From(item, allowEdit: true));
+                    Items.Add(EntityWrapper.From(item, isPersisted: true));
                 StatusMessage = $"{Items.Count} rows loaded.";
             }
             else
@@ -458,7 +458,7 @@ public partial class AdminDataExplorerViewModel : ObservableObject
         var created = Activator.CreateInstance(type!);
         // The new instance is not added to any context here; SaveItemAsync inserts it later
         // because it has no primary key value yet.
-        SelectedItem = EntityWrapper.From(created, allowEdit: false);
+        SelectedItem = EntityWrapper.From(created, isPersisted: false);
         StatusMessage = "New item ready.";
     }
 

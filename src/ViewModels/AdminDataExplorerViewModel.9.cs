@@ -278,7 +278,7 @@ public partial class AdminDataExplorerViewModel : ObservableObject
             //Columns
             foreach (var prop in et.GetProperties().OrderBy(p => p.GetColumnName() ?? p.Name))
             {
-                string typeName = SimplifyType(prop.ClrType);
+                string typeName = GetFriendlyTypeName(prop.ClrType);
                 string propName = prop.GetColumnName() ?? prop.Name;
                 var keys = new List<string>();
                 if (primaryKeys.Contains(prop)) keys.Add("PK");

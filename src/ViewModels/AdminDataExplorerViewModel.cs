@@ -82,8 +82,8 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     private string _historicalSourceRepairMember;
     private string _historicalSourceRepairConflict;
     private string _historicalSourceRepairOrganization;
-    private EntityWrapper _selectedEntity;
-    public EntityWrapper SelectedEntity { get => _selectedEntity; set => this.SetProperty(ref _selectedEntity, value); }
+    [ObservableProperty]
+    private EntityWrapper? _selectedItem;
     /// <summary>
     /// Sync counts for records created, updated and deleted locally, as shown on the sync summary.
     /// </summary>
@@ -143,13 +143,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
         set => this.SetProperty(ref _hasFirebaseCredentials, value);
     }
 
-    private FinancialConflictGroupReview _financialGroupReview;
-    public FinancialConflictGroupReview FinancialGroupReview
-    {
-        get => _financialGroupReview;
-        set => this.SetProperty(ref _financialGroupReview, value);
-    }
-
     /// <summary>
     /// Kept as a separate flag rather than derived from FinancialGroupReview, so it must be set
     /// together with that property or the view shows a stale state.
@@ -166,34 +159,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     {
         get => _hasSelectedConflict;
         set => this.SetProperty(ref _hasSelectedConflict, value);
-    }
-
-    private AdminUserDirectoryItem _selectedAdminUser;
-    public AdminUserDirectoryItem SelectedAdminUser
-    {
-        get => _selectedAdminUser;
-        set => this.SetProperty(ref _selectedAdminUser, value);
-    }
-
-    private FirebaseSyncUsageUser _selectedSyncUsageUser;
-    public FirebaseSyncUsageUser SelectedSyncUsageUser
-    {
-        get => _selectedSyncUsageUser;
-        set => this.SetProperty(ref _selectedSyncUsageUser, value);
-    }
-
-    private AdminDataIntegrityIssue _selectedIntegrityIssue;
-    public AdminDataIntegrityIssue SelectedIntegrityIssue
-    {
-        get => _selectedIntegrityIssue;
-        set => this.SetProperty(ref _selectedIntegrityIssue, value);
-    }
-
-    private AdminBackupCatalogItem _selectedBackup;
-    public AdminBackupCatalogItem SelectedBackup
-    {
-        get => _selectedBackup;
-        set => this.SetProperty(ref _selectedBackup, value);
     }
 
     private bool _isLoadingRemoteConflicts;
@@ -245,24 +210,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
         set => this.SetProperty(ref _selectedFinancialRecoveryEntry, value);
     }
 
-    private FinancialHistoricalRecoveryReview _historicalFinancialRecoveryReview;
-    public FinancialHistoricalRecoveryReview HistoricalFinancialRecoveryReview
-    {
-        get => _historicalFinancialRecoveryReview;
-        set => this.SetProperty(ref _historicalFinancialRecoveryReview, value);
-    }
-
-    /// <summary>
-    /// Must be kept in step with HistoricalFinancialRecoveryReview whenever that review is assigned
-    /// or cleared.
-    /// </summary>
-    private bool _hasHistoricalFinancialRecoveryReview;
-    public bool HasHistoricalFinancialRecoveryReview
-    {
-        get => _hasHistoricalFinancialRecoveryReview;
-        set => this.SetProperty(ref _hasHistoricalFinancialRecoveryReview, value);
-    }
-
     /// <summary>
     /// Busy flags such as this one let the view disable commands while a long operation runs, so a
     /// second request cannot start over the first.
@@ -281,13 +228,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
         set => this.SetProperty(ref _historicalReferenceRestoreReview, value);
     }
 
-    private FinancialHistoricalReferenceRecord _selectedHistoricalReferenceRecord;
-    public FinancialHistoricalReferenceRecord SelectedHistoricalReferenceRecord
-    {
-        get => _selectedHistoricalReferenceRecord;
-        set => this.SetProperty(ref _selectedHistoricalReferenceRecord, value);
-    }
-
     private bool _isHistoricalReferenceRestoreInProgress;
     public bool IsHistoricalReferenceRestoreInProgress
     {
@@ -304,13 +244,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     {
         get => _hasHistoricalReferenceRestorePreview;
         set => this.SetProperty(ref _hasHistoricalReferenceRestorePreview, value);
-    }
-
-    private FinancialHistoricalRepairReview _historicalSourceRepairReview;
-    public FinancialHistoricalRepairReview HistoricalSourceRepairReview
-    {
-        get => _historicalSourceRepairReview;
-        set => this.SetProperty(ref _historicalSourceRepairReview, value);
     }
 
     private FinancialHistoricalRepairRecord _selectedHistoricalReceipt;
@@ -345,13 +278,6 @@ public partial class AdminDataExplorerViewModel : ObservableObject
         set => this.SetProperty(ref _hasHistoricalSourceRepairReviewContext, value);
     }
 
-    private FinancialProtectedHistoricalRepairReview _protectedHistoricalRepairReview;
-    public FinancialProtectedHistoricalRepairReview ProtectedHistoricalRepairReview
-    {
-        get => _protectedHistoricalRepairReview;
-        set => this.SetProperty(ref _protectedHistoricalRepairReview, value);
-    }
-
     private FinancialHistoricalRepairRecord _selectedProtectedHistoricalReceipt;
     public FinancialHistoricalRepairRecord SelectedProtectedHistoricalReceipt
     {
@@ -367,7 +293,7 @@ public partial class AdminDataExplorerViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Raised to ask the view to rebuild the record editor, for example after SelectedEntity
+    /// Raised to ask the view to rebuild the record editor, for example after SelectedItem
     /// changes shape; the view model holds no reference to the editor controls.
     /// </summary>
     public event System.EventHandler EditorRebuildRequested;
