@@ -476,6 +476,23 @@ public sealed partial class FinancialAdjustmentService
         }
     }
 
+    /// <summary>
+    /// An income transaction is the income row and, when it was split across funds, every live row
+    /// of its income group.
+    /// </summary>
+    private static async Task<IReadOnlyList<IncomeEntity>> LoadIncomeTransactionAsync(
+        CharitySyncDbContext db, string organizationId, string incomeId, CancellationToken cancellationToken)
+    {
+        var income = await db.Incomes.AsNoTracking().SingleOrDefaultAsync(
+                item => item.OrganizationId == organizationId && item.IncomeId == incomeId && !item.IsDeleted, cancellationToken)
+            .ConfigureAwait(false) ?? throw new InvalidOperationException("The selected income transaction could not be found.");
+        if (string.IsNullOrWhiteSpace(income.IncomeGroupId))
+            return [income];
+        return await db.Incomes.AsNoTracking().Where(item => item.OrganizationId == organizationId
+                && item.IncomeGroupId == income.IncomeGroupId && !item.IsDeleted)
+            .ToListAsync(cancellationToken).ConfigureAwait(false);
+    }
+
     private static async Task<decimal> ActiveSourceAdjustmentTotalAsync(
         CharitySyncDbContext db,
         string organizationId,

@@ -88,7 +88,7 @@ internal static class FinancialQueueProvenance
         var ids = queueIds.Distinct(StringComparer.Ordinal).OrderBy(id => id, StringComparer.Ordinal).Take(MaximumQueues + 1).ToArray();
         if (ids.Length == 0) return;
         if (ids.Length > MaximumQueues || ids.Any(id => id.Length == 0 || id.Length > 128 || id != id.Trim())) throw new ConflictServiceException("Financial queue attempt provenance limit was exceeded.");
-        var messages = await db.SyncOutbox.IgnoreQueryFilters().Where(row => row.OrganizationId == organizationId && Enumerable.Contains(ids, row.SyncOutboxMessageId)).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var messages = await db.SyncOutboxMessages.IgnoreQueryFilters().Where(row => row.OrganizationId == organizationId && Enumerable.Contains(ids, row.SyncOutboxMessageId)).ToListAsync(cancellationToken).ConfigureAwait(false);
         foreach (var message in messages)
         {
             // Only financial-table "Upsert" rows for this organization pass. Because the first
@@ -101,8 +101,7 @@ internal static class FinancialQueueProvenance
             {
                 ChangeHistoryId = $"{AttemptedAction}:{commandId}:{message.SyncOutboxMessageId}",
                 OrganizationId = organizationId,
-                MemberId = memberId,
-                CommandId = commandId,
+                ChangedByMemberId = memberId,
                 EntityType = EntityType,
                 EntityId = message.SyncOutboxMessageId,
                 Action = AttemptedAction,
@@ -123,7 +122,7 @@ internal static class FinancialQueueProvenance
         if (witnesses.Length == 0) return;
         if (witnesses.Length > MaximumQueues) throw new ConflictServiceException("Financial queue attempt provenance limit was exceeded.");
         var recordIds = witnesses.Select(row => row.RecordId).Distinct(StringComparer.Ordinal).OrderBy(id => id, StringComparer.Ordinal).ToArray();
-        var messages = await db.SyncOutbox.IgnoreQueryFilters().Where(row => row.OrganizationId == organizationId && Tables.Contains(row.TableName) && recordIds.Contains(row.RecordId)).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var messages = await db.SyncOutboxMessages.IgnoreQueryFilters().Where(row => row.OrganizationId == organizationId && Tables.Contains(row.TableName) && recordIds.Contains(row.RecordId)).ToListAsync(cancellationToken).ConfigureAwait(false);
         var keys = witnesses.ToHashSet();
         // The query filters by record id alone, so rows are narrowed here to the exact table and
         // record pairs requested.
@@ -135,7 +134,7 @@ internal static class FinancialQueueProvenance
             db.ChangeHistory.Add(new ChangeHistoryEntity
             {
                 ChangeHistoryId = $"{AttemptedAction}:{commandId}:{message.SyncOutboxMessageId}",
-                OrganizationId = organizationId, MemberId = memberId, CommandId = commandId,
+                OrganizationId = organizationId, ChangedByMemberId = memberId,
                 EntityType = EntityType, EntityId = message.SyncOutboxMessageId, Action = AttemptedAction,
                 Summary = "Server submission request reached this logical financial record version.",
                 AfterJson = JsonSerializer.Serialize(Proof(message)), ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), IsRestorable = false
@@ -163,3 +162,5 @@ internal static class FinancialQueueProvenance
     /// </summary>
     private sealed record Creation(int FormatVersion, string QueueId, string OrganizationId, string TableName, string RecordId, string Operation, int ExpectedVersion, string PayloadSha256, string SourceView, long OccurredUtc);
 }
+
+internal sealed class ConflictServiceException(string message) : InvalidOperationException(message);

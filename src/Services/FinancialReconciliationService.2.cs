@@ -146,6 +146,79 @@ public sealed partial class FinancialReconciliationService
         return review.Preview;
     }
 
+    private static async Task<StatementReview> BuildStatementReviewAsync(
+        CharitySyncDbContext db,
+        BankStatementCycleEntity cycle,
+        CancellationToken cancellationToken)
+    {
+        // The statement runs from its saved start (else the first of its month) through the
+        // cycle date inclusive; the queries take the half-open range [start, end).
+        var start = cycle.StatementStartDate?.Date ?? new DateTime(cycle.CycleDate.Year, cycle.CycleDate.Month, 1);
+        var end = cycle.CycleDate.Date.AddDays(1);
+        var organizationId = cycle.OrganizationId;
+        var incomes = await StatementIncomeQuery(db, cycle, start, end).AsNoTracking().Where(item => !item.IsDeleted)
+            .OrderBy(item => item.DepositDate ?? item.DonationDate).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var expenses = await StatementExpenseQuery(db, cycle, start, end).AsNoTracking().Where(item => !item.IsDeleted)
+            .OrderBy(item => item.DateOccurred).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var adjustments = await StatementAdjustmentQuery(db, cycle, start, end).AsNoTracking()
+            .OrderBy(item => item.EffectiveDate).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var funds = await db.Funds.AsNoTracking().Where(item => item.OrganizationId == organizationId)
+            .ToDictionaryAsync(item => item.FundId, item => item.Name, cancellationToken).ConfigureAwait(false);
+        var categories = await db.BudgetCategories.AsNoTracking().Where(item => item.OrganizationId == organizationId)
+            .ToDictionaryAsync(item => item.BudgetCategoryId, item => item.Name, cancellationToken).ConfigureAwait(false);
+        var incomeTypes = await db.IncomeTypes.AsNoTracking().Where(item => item.OrganizationId == organizationId)
+            .ToDictionaryAsync(item => item.IncomeTypeId, item => item.Name, cancellationToken).ConfigureAwait(false);
+        var accountName = await db.BankAccounts.AsNoTracking()
+            .Where(item => item.OrganizationId == organizationId && item.BankAccountId == cycle.BankAccountId)
+            .Select(item => item.AccountName).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
+        bool Included(bool cleared, string? link) =>
+            cleared && (string.IsNullOrEmpty(link) || link == cycle.BankStatementCycleId);
+        StatementReviewRecord Line(string id, DateTime date, StatementReviewRecordKind kind, string description,
+            decimal amount, string? reference, IReadOnlyList<StatementReviewAllocation> allocations, IEnumerable<string> links) =>
+            new(id, date, kind, description, amount, allocations.Sum(item => item.IncludedAmount), allocations.Count,
+                allocations.Count(item => item.IncludedAmount != 0m), DescribeReconciliationLinks(links, cycle.BankStatementCycleId))
+            {
+                Reference = reference ?? string.Empty,
+                Allocations = allocations
+            };
+
+        var records = new List<StatementReviewRecord>();
+        records.AddRange(incomes.Select(item => Line(item.IncomeId, item.DepositDate ?? item.DonationDate, StatementReviewRecordKind.Income,
+            item.Notes ?? string.Empty, item.Amount, item.TransactionId,
+            [new StatementReviewAllocation(item.IncomeId, LookupName(funds, item.FundId), LookupName(incomeTypes, item.IncomeTypeId),
+                item.Amount, Included(item.Cleared, item.ReconciledBankStatementCycleId) ? item.Amount : 0m, item.ReconciledBankStatementCycleId ?? string.Empty)],
+            [item.ReconciledBankStatementCycleId ?? string.Empty])));
+        records.AddRange(expenses.Select(item => Line(item.BudgetExpenseId, item.DateOccurred, StatementReviewRecordKind.Expense,
+            item.Vendor ?? item.Description ?? string.Empty, -item.Amount, item.ExpenseTransactionId,
+            [new StatementReviewAllocation(item.BudgetExpenseId, LookupName(funds, item.FundId), LookupName(categories, item.BudgetCategoryId),
+                -item.Amount, Included(item.Cleared, item.ReconciledBankStatementCycleId) ? -item.Amount : 0m, item.ReconciledBankStatementCycleId ?? string.Empty)],
+            [item.ReconciledBankStatementCycleId ?? string.Empty])));
+        foreach (var adjustment in adjustments)
+            foreach (var leg in FinancialAdjustmentService.GetBankLegs(adjustment).Where(item => item.BankAccountId == cycle.BankAccountId
+                && (item.EffectiveDate.Date >= start && item.EffectiveDate.Date < end || item.ReconciledBankStatementCycleId == cycle.BankStatementCycleId)))
+                records.Add(Line(leg.FinancialAdjustmentId + "|" + leg.Leg, leg.EffectiveDate, StatementReviewRecordKind.Adjustment, leg.Description,
+                    leg.Amount, adjustment.Reason, BuildAdjustmentReviewAllocations(adjustment, leg, cycle.BankStatementCycleId, funds),
+                    [leg.ReconciledBankStatementCycleId ?? string.Empty]));
+
+        var clearedIncome = records.Where(item => item.Kind == StatementReviewRecordKind.Income).Sum(item => item.IncludedAmount);
+        var clearedExpenses = -records.Where(item => item.Kind == StatementReviewRecordKind.Expense).Sum(item => item.IncludedAmount);
+        var clearedAdjustments = records.Where(item => item.Kind == StatementReviewRecordKind.Adjustment).Sum(item => item.IncludedAmount);
+        var book = cycle.OpeningBalance + clearedIncome - clearedExpenses + clearedAdjustments;
+        var preview = new ReconciliationPreview(cycle.BankStatementCycleId, cycle.OpeningBalance, clearedIncome, clearedExpenses, book,
+            cycle.StatementTotal, cycle.StatementTotal - book,
+            records.Count(item => item.Kind == StatementReviewRecordKind.Income && item.IncludedAmount != 0m),
+            records.Count(item => item.Kind == StatementReviewRecordKind.Expense && item.IncludedAmount != 0m),
+            clearedAdjustments,
+            records.Count(item => item.Kind == StatementReviewRecordKind.Adjustment && item.IncludedAmount != 0m));
+        return new StatementReview(cycle.BankStatementCycleId, cycle.BankAccountId ?? string.Empty, accountName ?? string.Empty,
+            start, cycle.CycleDate.Date, cycle.IsReconciled, preview, records)
+        {
+            ReconciledAtUtc = cycle.ReconciledAtUtc,
+            ReconciledByMemberId = cycle.ReconciledByMemberId,
+            ReopenReason = cycle.ReopenReason
+        };
+    }
+
     // Materialise each fund-coded correction leg as fund-scoped bank-ledger
     // lines, so a correction allocated across several funds reconciles to
     // the statement one fund at a time rather than as one total-only line.
