@@ -58,3 +58,13 @@ public sealed record AttendanceCheckInReceipt(
     DateTime MeetingDate,
     bool AlreadyCheckedIn,
     int CheckedInCount = 1);
+
+/// <summary>
+/// A meeting's check-in code, its QR/NFC link and when the code stops working.
+/// </summary>
+public sealed record AttendanceCheckInSession(
+    string MeetingId,
+    string Code,
+    string CheckInLink,
+    DateTime ExpiresAtUtc,
+    bool IsRecurring);

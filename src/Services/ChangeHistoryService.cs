@@ -266,29 +266,22 @@ public sealed class ChangeHistoryService : IChangeHistoryService
 
         await using CharitySyncDbContext db =
             await _sessions.OpenAsync(cancellationToken);
-        // Access is granted by any one of these: an active, undeleted administrator membership; an
-        // unassigned-never administrator or system owner role; or an undeleted restore permission,
-        // all for this organization.
-        bool allowed = await db.Members.IgnoreQueryFilters()
-            .AnyAsync(member =>
-                member.MemberId == actorMemberId &&
-                member.OrganizationMemberships.Any(membership =>
-                    membership.OrganizationId == organizationId &&
-                    membership.IsActive &&
-                    membership.DeletedAtUtc == null &&
-                    membership.Role == CharitySyncRoles.Administrator) ||
-                member.Roles.Any(role =>
-                    role.OrganizationId == organizationId &&
-                    (role.RoleName == CharitySyncRoles.Administrator ||
-                     role.RoleName == CharitySyncRoles.SystemOwner) &&
-                    role.UnassignedOn == null) ||
-                member.UserPermissions.Any(permission =>
-                    permission.OrganizationId == organizationId &&
-                    permission.CanRestoreHistory && permission.DeletedAtUtc == null),
+        // Access is granted by an approved, undeleted membership in this organization that holds
+        // the Admin role.
+        bool allowed = await db.OrganizationMemberships
+            .AnyAsync(membership =>
+                membership.MemberId == actorMemberId &&
+                membership.OrganizationId == organizationId &&
+                membership.Status == OrganizationMembershipStatus.Approved &&
+                !membership.IsDeleted &&
+                db.OrganizationMemberRoles.Any(memberRole =>
+                    memberRole.OrganizationMembershipId == membership.OrganizationMembershipId &&
+                    !memberRole.IsDeleted &&
+                    db.Roles.Any(role => role.RoleId == memberRole.RoleId && role.RoleName == "Admin")),
                 cancellationToken);
         if (!allowed)
             throw new InvalidOperationException(
-                "Only system owners, organization administrators, or members with the restore permission can do this.");
+                "Only application administrators or organization administrators can do this.");
     }
 
     private static async Task<bool> RestoreEntityAsync<TEntity>(
@@ -310,21 +303,16 @@ public sealed class ChangeHistoryService : IChangeHistoryService
 
         // Only fields present in the snapshot are set; fields missing from it keep their current
         // values.
-        foreach (var field in history.BeforeJson!.FromJson<Dictionary<string, string?>>()!)
+        foreach (var field in System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(history.BeforeJson!)!)
         {
             var property = typeof(TEntity).GetProperty(field.Key);
             // Unknown or read-only snapshot keys are skipped rather than failing the whole
             // restore.
             if (property is null || !property.CanWrite)
                 continue;
-            // Values are stored as strings and converted to the property type with invariant
-            // culture; nullable types convert to their underlying type, and a null value clears
-            // the property.
-            object? converted = field.Value is null ? null
-                : Convert.ChangeType(field.Value,
-                    Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType,
-                    System.Globalization.CultureInfo.InvariantCulture);
-            property.SetValue(entity, converted);
+            // Each value is read back as the property's own type; a null value clears the
+            // property.
+            property.SetValue(entity, System.Text.Json.JsonSerializer.Deserialize(field.Value, property.PropertyType));
         }
         return true;
     }

@@ -374,7 +374,7 @@ namespace CharitySync.ViewModels
         private DateTime selectedDate;
 
         [ObservableProperty]
-        private CalendarViewMode viewMode = DeviceInfo.Idiom == DeviceIdiom.Phone ? CalendarViewMode.UpcomingEvents : CalendarViewMode.Month;
+        private CalendarViewMode viewMode = CalendarViewMode.Month;
 
         [ObservableProperty]
         private ObservableCollection<CalendarDay> daysInView = new();

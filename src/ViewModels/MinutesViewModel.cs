@@ -14,8 +14,10 @@ using CharitySync.Services;
 
 namespace CharitySync.ViewModels;
 
+#if WINDOWS
 [WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Data.INotifyPropertyChanged")]
 [WinRT.WinRTExposedType(typeof(WinRT.CharitySyncVtableClasses.CharitySync_Views_Controls_SearchFilterBarViewWinRTTypeDetails))]
+#endif
 public partial class MinutesViewModel : ObservableObject, IRecipient<SelectedOrganizationChangedMessage>
 {
     private readonly DatabaseContext _db;
@@ -398,7 +400,7 @@ public partial class MinutesViewModel : ObservableObject, IRecipient<SelectedOrg
             return;
         }
 
-        var list = await _db.GetMinutesRevisionsAsync(meetingId, _currentOrgId);
+        var list = await _db.GetMinutesRevisionsAsync(meetingId);
         // Revisions for an earlier meeting are discarded when the selection has moved on or a
         // newer revision load has started.
         if (version != _revisionLoadVersion || SelectedMeeting?.MeetingId != meetingId)

@@ -121,7 +121,7 @@ namespace CharitySync.ViewModels
             // If no shell or organization is available, _orgId stays null. Loads then run with a
             // null organization id, and saving shows the select-an-organization warning.
             try { if (AppPage.Current is AppShell a && a.SelectedOrganization is not null) _orgId = a.SelectedOrganization.OrganizationId; }
-            catch (Exception exception) { _taskErrors.ReportFailure(exception, operation: "detecting the selected organization for training", userMessage: "The selected organization could not be detected."); }
+            catch (Exception exception) { _taskErrors.ReportFailure(exception, null, "detecting the selected organization for training", "The selected organization could not be detected."); }
 
             WeakReferenceMessenger.Default.Register<SelectedOrganizationChangedMessage>(this, (r, m) => Receive(m));
         }
