@@ -193,9 +193,11 @@ namespace CharitySync.Services
                 .Select(i => new DonationEntry
                 {
                     Date = i.DonationDate.Date,
-                    Fund = i.DonationFund,
+                    Fund = db.Funds.Where(f => f.FundId == i.FundId).Select(f => f.Name).FirstOrDefault() ?? string.Empty,
                     Amount = i.Amount,
-                    Method = i.DonationMethodType
+                    PaymentMethod = db.PaymentMethods.Where(m => m.PaymentMethodId == i.PaymentMethodId).Select(m => m.Name).FirstOrDefault() ?? string.Empty,
+                    IncomeType = db.IncomeTypes.Where(t => t.IncomeTypeId == i.IncomeTypeId).Select(t => t.Name).FirstOrDefault() ?? string.Empty,
+                    Description = i.Notes ?? string.Empty
                 })
                 .ToListAsync();
         }

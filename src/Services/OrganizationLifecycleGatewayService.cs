@@ -29,7 +29,7 @@ public sealed class OrganizationLifecycleGatewayService : IOrganizationLifecycle
         // without reaching the token provider.
         if (string.IsNullOrWhiteSpace(_endpoint))
         {
-            return new OrganizationLifecycleRemoteState(null, 0, false, Configured: false);
+            return new OrganizationLifecycleRemoteState(null, 0, false, IsAvailable: false);
         }
 
         return await SendAsync(new { action = "status", organizationId }, allowUnavailable: true, cancellationToken).ConfigureAwait(false);
@@ -76,7 +76,7 @@ public sealed class OrganizationLifecycleGatewayService : IOrganizationLifecycle
         {
             if (allowUnavailable)
             {
-                return new OrganizationLifecycleRemoteState(null, 0, false, Configured: false);
+                return new OrganizationLifecycleRemoteState(null, 0, false, IsAvailable: false);
             }
 
             throw new InvalidOperationException("The organization lifecycle service is not configured.");
@@ -103,7 +103,7 @@ public sealed class OrganizationLifecycleGatewayService : IOrganizationLifecycle
             // as unavailable rather than as an error; mutating actions still throw on 404.
             if (allowUnavailable && response.StatusCode == HttpStatusCode.NotFound)
             {
-                return new OrganizationLifecycleRemoteState(null, 0, false, Configured: false);
+                return new OrganizationLifecycleRemoteState(null, 0, false, IsAvailable: false);
             }
 
             throw new InvalidOperationException(FriendlyFailure(response.StatusCode, responseBody));
@@ -113,7 +113,7 @@ public sealed class OrganizationLifecycleGatewayService : IOrganizationLifecycle
         // than as a default state.
         var payload = JsonSerializer.Deserialize<LifecyclePayload>(responseBody)
             ?? throw new InvalidOperationException("The organization lifecycle service returned an empty response.");
-        return new OrganizationLifecycleRemoteState(payload.Current, payload.HistoryCount, payload.ArchiveExecuted, Configured: true);
+        return new OrganizationLifecycleRemoteState(payload.Current, payload.HistoryCount, payload.ArchiveExecuted, IsAvailable: true);
     }
 
     private static void ValidateHash(string? value, string parameterName)

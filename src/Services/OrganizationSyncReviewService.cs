@@ -76,7 +76,7 @@ public sealed class OrganizationSyncReviewService(
         RequireCurrent(actor, organizationId, tableName);
         string? afterId = after?.AfterId;
         List<Metadata> rows;
-        if (source == OrganizationSyncReviewSource.Unsynced)
+        if (source == OrganizationSyncReviewSource.PendingChanges)
         {
             IQueryable<SyncOutboxMessageEntity> messages = db.SyncOutboxMessages
                 .AsNoTracking()
@@ -133,10 +133,10 @@ public sealed class OrganizationSyncReviewService(
                     : !row.Supported || row.Attempts is < 0
                         ? OrganizationSyncReviewStatus.Unsupported
                         : row.Attempts is >= 5
-                            ? OrganizationSyncReviewStatus.Failed
+                            ? OrganizationSyncReviewStatus.NeedsAttention
                             : row.Attempts is > 0
-                                ? OrganizationSyncReviewStatus.Retry
-                                : OrganizationSyncReviewStatus.Pending))
+                                ? OrganizationSyncReviewStatus.Retrying
+                                : OrganizationSyncReviewStatus.Queued))
             .ToArray();
         // A cursor is issued only when the query returned PageSize + 1 rows, so the extra row
         // proves another page exists without a count query. The cursor holds the last returned

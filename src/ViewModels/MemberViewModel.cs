@@ -1515,7 +1515,7 @@ namespace CharitySync.ViewModels
                 // After a licensing or member-limit refusal with nothing left pending, the command
                 // id is renewed, so the next attempt counts as a new submission. The && binds
                 // tighter than "or", so the id check applies only to the member-limit case.
-                if (!HasPendingPeopleIntake && error.Failure is PeopleIntakeFailure.NotLicensed or PeopleIntakeFailure.MemberLimitReached && _newPersonCommandId == editorCommandId)
+                if (!HasPendingPeopleIntake && error.Failure is PeopleIntakeFailure.Capacity or PeopleIntakeFailure.LicensedCapacity && _newPersonCommandId == editorCommandId)
                     _newPersonCommandId = Guid.NewGuid().ToString("N");
                 OperationStatus.ShowWarning(error.Message);
             }
@@ -2071,15 +2071,15 @@ namespace CharitySync.ViewModels
 
         private static bool IsMemberDirectoryTable(string tableName) => tableName switch
         {
-            nameof(ChurchSoftwareContext.Members) or
-            nameof(ChurchSoftwareContext.PhoneNumbers) or
-            nameof(ChurchSoftwareContext.EmailAddresses) or
+            nameof(CharitySyncDbContext.Members) or
+            nameof(CharitySyncDbContext.PhoneNumbers) or
+            nameof(CharitySyncDbContext.EmailAddresses) or
             "OrganizationMemberships" or
             "MembershipDefinitions" or
             "Households" or
-            nameof(ChurchSoftwareContext.PhoneCarriers) or
-            nameof(ChurchSoftwareContext.Organizations) or
-            nameof(ChurchSoftwareContext.TypesOfPhoneLines) => true,
+            nameof(CharitySyncDbContext.PhoneCarriers) or
+            nameof(CharitySyncDbContext.Organizations) or
+            nameof(CharitySyncDbContext.TypesOfPhoneLines) => true,
             _ => false
         };
 

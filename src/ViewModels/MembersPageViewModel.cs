@@ -21,21 +21,21 @@ public static class MemberListColumnCatalog
     public static IReadOnlyList<MemberListColumnOption> Defaults() =>
         new[]
         {
-            new MemberListColumnOption("firstName", "First name", nameof(Member.FirstName), 1, true),
-            new MemberListColumnOption("lastName", "Last name", nameof(Member.LastName), 1, true),
-            new MemberListColumnOption("household", "Household", nameof(Member.HouseholdName), 1.25, true),
-            new MemberListColumnOption("email", "Email address", nameof(Member.EmailAddress), 1.55, true),
-            new MemberListColumnOption("fullAddress", "Full address", nameof(Member.FullAddress), 1.7, true),
-            new MemberListColumnOption("address1", "Address line 1", nameof(Member.Address1), 1.4, false),
-            new MemberListColumnOption("address2", "Address line 2", nameof(Member.Address2), 1.2, false),
-            new MemberListColumnOption("city", "City", nameof(Member.City), 1, false),
-            new MemberListColumnOption("state", "State", nameof(Member.State), 0.65, false),
-            new MemberListColumnOption("zip", "ZIP code", nameof(Member.Zip), 0.75, false),
-            new MemberListColumnOption("phone", "Phone number", nameof(Member.PhoneNumber), 1.15, true),
-            new MemberListColumnOption("phoneType", "Phone type", nameof(Member.TypeOfPhone), 0.85, true),
-            new MemberListColumnOption("carrier", "Phone carrier", nameof(Member.CellCarrier), 1, true),
-            new MemberListColumnOption("membership", "Membership definition", nameof(Member.MembershipDefinitionName), 1.15, true),
-            new MemberListColumnOption("notify", "Send notification", nameof(Member.SendNotification), 0.9, true)
+            new MemberListColumnOption("firstName", "First name", nameof(MembersPrimaryInformationViewEntity.FirstName), 1, true),
+            new MemberListColumnOption("lastName", "Last name", nameof(MembersPrimaryInformationViewEntity.LastName), 1, true),
+            new MemberListColumnOption("household", "Household", nameof(MembersPrimaryInformationViewEntity.HouseholdName), 1.25, true),
+            new MemberListColumnOption("email", "Email address", nameof(MembersPrimaryInformationViewEntity.EmailAddress), 1.55, true),
+            new MemberListColumnOption("fullAddress", "Full address", nameof(MembersPrimaryInformationViewEntity.FullAddress), 1.7, true),
+            new MemberListColumnOption("address1", "Address line 1", nameof(MembersPrimaryInformationViewEntity.Address1), 1.4, false),
+            new MemberListColumnOption("address2", "Address line 2", nameof(MembersPrimaryInformationViewEntity.Address2), 1.2, false),
+            new MemberListColumnOption("city", "City", nameof(MembersPrimaryInformationViewEntity.City), 1, false),
+            new MemberListColumnOption("state", "State", nameof(MembersPrimaryInformationViewEntity.State), 0.65, false),
+            new MemberListColumnOption("zip", "ZIP code", nameof(MembersPrimaryInformationViewEntity.Zip), 0.75, false),
+            new MemberListColumnOption("phone", "Phone number", nameof(MembersPrimaryInformationViewEntity.PhoneNumber), 1.15, true),
+            new MemberListColumnOption("phoneType", "Phone type", nameof(MembersPrimaryInformationViewEntity.TypeOfPhone), 0.85, true),
+            new MemberListColumnOption("carrier", "Phone carrier", nameof(MembersPrimaryInformationViewEntity.CellCarrier), 1, true),
+            new MemberListColumnOption("membership", "Membership definition", nameof(MembersPrimaryInformationViewEntity.MembershipDefinitionName), 1.15, true),
+            new MemberListColumnOption("notify", "Send notification", nameof(MembersPrimaryInformationViewEntity.SendNotification), 0.9, true)
         };
 
     public static ObservableCollection<MemberListColumnOption> Load(string? memberId)
@@ -146,6 +146,21 @@ public static class MemberListColumnCatalog
     }
 
     private sealed record SavedColumn(string Key, bool IsVisible);
+}
+
+/// <summary>
+/// One People list column: the catalog gives key, label, bound Member property and width weight;
+/// only IsVisible changes (the column switches bind to it two-way).
+/// </summary>
+public sealed partial class MemberListColumnOption(string key, string label, string propertyName, double widthWeight, bool isVisible) : ObservableObject
+{
+    public string Key { get; } = key;
+    public string Label { get; } = label;
+    public string PropertyName { get; } = propertyName;
+    public double WidthWeight { get; } = widthWeight;
+
+    [ObservableProperty]
+    private bool _isVisible = isVisible;
 }
 
 public sealed record HouseholdRelationshipChoice(HouseholdRelationshipType Value, string Label);

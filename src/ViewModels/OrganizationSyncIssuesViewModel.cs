@@ -6,9 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace CharitySync.ViewModels;
 
-public sealed record OrganizationSyncReviewSourceOption(OrganizationSyncReviewSource Source, string Title);
-public sealed record OrganizationSyncReviewDisplayItem(string ItemId, string OccurredDisplay, string StatusDisplay, string AttemptsDisplay);
-
 public partial class OrganizationSyncIssuesViewModel : ObservableObject
 {
     private readonly ISynchronizationReviewService review;

@@ -7,6 +7,9 @@ using System.Globalization;
 
 namespace CharitySync.ViewModels;
 
+public sealed record OrganizationSyncReviewSourceOption(OrganizationSyncReviewSource Source, string Title);
+public sealed record OrganizationSyncReviewDisplayItem(string ItemId, string OccurredDisplay, string StatusDisplay, string AttemptsDisplay);
+
 public partial class OrganizationSyncReviewViewModel : ObservableObject
 {
     /// <summary>

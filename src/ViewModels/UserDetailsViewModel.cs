@@ -6,6 +6,7 @@ using CharitySync.Messages;
 using CharitySync.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.Controls;
 
 namespace CharitySync.ViewModels;
@@ -152,10 +153,10 @@ public class UserDetailsViewModel : ObservableObject
             Address = profile.Address ?? string.Empty; City = profile.City ?? string.Empty;
             State = profile.State ?? string.Empty; HouseholdName = profile.HouseholdName ?? string.Empty;
             // Household grouping needs both a household name and some access level other than
-            // None; viewing individual entries needs at least IndividualEntries, which relies on
+            // OwnOnly; viewing individual entries needs at least HouseholdDetails, which relies on
             // the enum's numeric order.
-            CanGroupByHousehold = !string.IsNullOrWhiteSpace(HouseholdName) && profile.HouseholdGivingAccess != HouseholdGivingAccess.None;
-            CanViewHouseholdDonationDetails = profile.HouseholdGivingAccess >= HouseholdGivingAccess.IndividualEntries;
+            CanGroupByHousehold = !string.IsNullOrWhiteSpace(HouseholdName) && profile.HouseholdGivingAccess != HouseholdGivingAccessLevel.OwnOnly;
+            CanViewHouseholdDonationDetails = profile.HouseholdGivingAccess >= HouseholdGivingAccessLevel.HouseholdDetails;
             // Forcing the toggle off here also reloads donations through its setter when it was
             // on.
             if (!CanGroupByHousehold) GroupByHousehold = false;
