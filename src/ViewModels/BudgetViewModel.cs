@@ -882,7 +882,7 @@ public partial class BudgetViewModel : ObservableObject, IRecipient<SelectedOrga
 
         try
         {
-            await _incrementalSyncService.SynchronizeActiveOrganizationAsync(forceFullSync: false)
+            await _incrementalSyncService.SynchronizeActiveOrganizationAsync()
                 .ConfigureAwait(false);
         }
         catch (Exception ex)

@@ -4,7 +4,7 @@ using CharitySync.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
 
-namespace CharitySync.ViewModels;
+namespace CharitySync.Services;
 
 /// <summary>
 /// Holds the budget categories, funds, bank accounts, and default fund used when
