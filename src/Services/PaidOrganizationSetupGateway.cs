@@ -92,6 +92,9 @@ public sealed class PaidOrganizationSetupGateway(HttpClient http, IFirebaseUserS
 
     public static string SerializeCheckout(PaidCheckoutRequest request) => Serialize(request, ParseCheckout);
 
+    /// <summary>A validated server result, serialized as stored proof.</summary>
+    public static string SerializeCheckout(PaidCheckoutResult result) => JsonSerializer.Serialize(result, Json);
+
     /// <summary>Round-trips through parse so nothing is saved that the gateway would refuse.</summary>
     internal static string Serialize<T>(T request, Func<string, T> parse)
     {
@@ -110,6 +113,8 @@ public sealed class PaidOrganizationSetupGateway(HttpClient http, IFirebaseUserS
     }
 
     public static string SerializeProvision(LicensedOrganizationRequest request) => Serialize(request, ParseProvision);
+
+    public static string SerializeProvision(LicensedOrganizationResult result) => JsonSerializer.Serialize(result, Json);
 
     public static LicensedOrganizationRequest ParseProvision(string json)
     {

@@ -98,7 +98,7 @@ public partial class OrganizationLicensingViewModel : ObservableObject {
         try {
             if (!await ReauthenticateAsync(scope, token)) return;
             var signature = FormSignature();
-            var reviewed = await gateway.GetContextAsync(scope.OrganizationId, includeInventory: true, token);
+            var reviewed = await gateway.GetContextAsync(scope.OrganizationId, preview: true, token);
             if (!Current(scope)) return;
             SetContext(reviewed);
             // The signature is taken before the fetch. If the form changed while the counts

@@ -366,30 +366,31 @@ public partial class PaidOrganizationSetupViewModel : ObservableObject
         {
             if (command.Kind == "Checkout")
             {
-                var response = await gateway.StartCheckoutAsync(PaidOrganizationSetupGateway.Deserialize<PaidCheckoutRequest>(command.PayloadJson), token);
+                var response = await gateway.CreateCheckoutAsync(command.PayloadJson, scope.Uid, scope.Revision, token);
                 if (!Current(scope)) return;
                 // The server response is recorded as Accepted before reloading, so the reload's
                 // GetPendingAsync no longer returns this command.
-                await commands.CompleteAsync(command.CommandId, null, PaidOrganizationSetupGateway.SerializeCheckout(response), "Accepted", token);
+                await commands.RecordProofAsync(command, "Accepted", PaidOrganizationSetupGateway.SerializeCheckout(response), token);
                 // The new order id is passed so SetContext selects the order just created instead
                 // of keeping the previous selection.
-                await ReloadAsync(scope, token, response.Order.OrderId);
+                await ReloadAsync(scope, token, response.OrderId);
                 if (Current(scope)) Status.Complete("Secure checkout is ready. Opening the browser does not verify payment or create a license; check the server status after completing payment.");
             }
             else
             {
-                var response = await gateway.ProvisionAsync(PaidOrganizationSetupGateway.Deserialize<LicensedOrganizationRequest>(command.PayloadJson), token);
+                var response = await gateway.CreateOrganizationAsync(command.PayloadJson, scope.Uid, scope.Revision, token);
                 if (!Current(scope)) return;
-                await commands.CompleteAsync(command.CommandId, null, PaidOrganizationSetupGateway.SerializeProvision(response), "Accepted", token);
+                // Access setup still Pending keeps the request pending with its proof; only Ready completes it.
+                await commands.RecordProofAsync(command, response.AuthSetupStatus == "Ready" ? "Accepted" : "Pending", PaidOrganizationSetupGateway.SerializeProvision(response), token);
                 await ReloadAsync(scope, token);
                 if (Current(scope)) Status.Complete("Organization setup was completed exactly once. Its license is now permanently assigned to this organization. Return to organization sign-in to use its owner access.");
             }
         }
-        catch (PaidSetupException error) when (error.Kind == PaidSetupErrorKind.InvalidRequest || error.Kind == PaidSetupErrorKind.Conflict || error.Kind == PaidSetupErrorKind.CommandUnavailable || error.Kind == PaidSetupErrorKind.AccessRevoked)
+        catch (PaidSetupException error) when (error.ProofJson is not null)
         {
-            // The stored outcome holds only the error kind and diagnostic id, passed through
-            // JsonLimit, not the exception message.
-            await commands.CompleteAsync(command.CommandId, null, PaidOrganizationSetupGateway.JsonLimit(System.Text.Json.JsonSerializer.Serialize(new { error = error.Kind.ToString(), diagnosticId = error.DiagnosticId })), "Rejected", token);
+            // The stored outcome is the server's own refusal of this exact request, passed
+            // through JsonLimit.
+            await commands.RecordProofAsync(command, "Rejected", PaidOrganizationSetupGateway.JsonLimit(error.ProofJson), token);
             if (Current(scope)) _pending.RemoveAll(pending => pending.CommandId == command.CommandId);
             if (Current(scope)) { await ReloadAsync(scope, token); Status.Fail(Failure(error)); }
         }
