@@ -6,18 +6,6 @@ namespace CharitySync.Views;
 
 public partial class PaidOrganizationSetupView : ContentPage
 {
-    public PaidOrganizationSetupView()
-    {
-        InitializeComponent();
-    }
-
-    private void Back_Clicked(object? sender, EventArgs e)
-    {
-        // The view model's command is started without awaiting because a click handler cannot
-        // await it, so failures surface through the command, not here.
-        if (BindingContext is PaidOrganizationSetupViewModel viewModel) _ = viewModel.BackToLoginCommand.ExecuteAsync(null);
-    }
-
     private void InitializeComponent()
     {
         Title = "Purchase and organization setup";
