@@ -148,20 +148,5 @@ public static class MemberListColumnCatalog
     private sealed record SavedColumn(string Key, bool IsVisible);
 }
 
-/// <summary>
-/// One People list column: the catalog gives key, label, bound Member property and width weight;
-/// only IsVisible changes (the column switches bind to it two-way).
-/// </summary>
-public sealed partial class MemberListColumnOption(string key, string label, string propertyName, double widthWeight, bool isVisible) : ObservableObject
-{
-    public string Key { get; } = key;
-    public string Label { get; } = label;
-    public string PropertyName { get; } = propertyName;
-    public double WidthWeight { get; } = widthWeight;
-
-    [ObservableProperty]
-    private bool _isVisible = isVisible;
-}
-
 public sealed record HouseholdRelationshipChoice(HouseholdRelationshipType Value, string Label);
 public sealed record HouseholdGivingAccessChoice(HouseholdGivingAccessLevel Value, string Label);
