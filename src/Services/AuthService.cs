@@ -566,7 +566,7 @@ public sealed class AuthService
 
         var membershipIds = ctx.OrganizationMemberships
             .AsNoTracking()
-            .Where(link => link.MemberId == memberId && link.Status == 1 && !link.IsDeleted);
+            .Where(link => link.MemberId == memberId && link.Status == OrganizationMembershipStatus.Approved && !link.IsDeleted);
 
         if (!string.IsNullOrWhiteSpace(organizationId))
             membershipIds = membershipIds.Where(link => link.OrganizationId == organizationId);

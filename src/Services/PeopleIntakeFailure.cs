@@ -11,5 +11,6 @@ public enum PeopleIntakeFailure
     Uncertain = 3,
     AccessChanged = 4,
     LocalChangesPreserved = 5,
-    Unavailable = 6
+    Unavailable = 6,
+    LicensedCapacity = 7
 }
