@@ -29,5 +29,26 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
     private sealed record SnapshotPage(int SchemaVersion, string MinimumClientVersion, string RecommendedClientVersion, List<SnapshotRow> Rows, string NextRecordId, bool HasMore);
     private sealed record SnapshotRow(string RecordId, JsonElement Record);
     private sealed record SnapshotBatchPage(int SchemaVersion, string MinimumClientVersion, string RecommendedClientVersion, List<SnapshotTablePage> Tables);
-    private sealed record SnapshotTablePage(string TableName, string ViewName, List<SnapshotRow> Rows, string NextRecordId, bool HasMore);
+
+    /// <summary>
+    /// SyncChangesEndpoint reply: per view, the table manifest, the changes past the sent cursor,
+    /// the next cursor, whether more pages follow, the view's signal and its live record counts.
+    /// </summary>
+    private sealed record ChangesEnvelope(
+        int SchemaVersion,
+        string MinimumClientVersion,
+        string RecommendedClientVersion,
+        string? OrganizationId,
+        Dictionary<string, List<SyncChange>> ChangesByView,
+        Dictionary<string, List<string>> TablesByView,
+        Dictionary<string, string?>? NextCursors,
+        Dictionary<string, bool>? HasMoreByView,
+        Dictionary<string, ChangesSignal> Signals,
+        Dictionary<string, Dictionary<string, int>>? TableRecordCountsByView,
+        long LicenseRevision,
+        long? AuthorizationRevision,
+        bool LicenseRestricted,
+        ChangesCapabilities? Capabilities);
+    private sealed record ChangesSignal(string? CurrentCursor, long UpdatedAtUtc, bool RequiresSnapshot, List<string>? SnapshotTables);
+    private sealed record ChangesCapabilities(bool BatchedSnapshots, int MaxSnapshotTablesPerRequest);
 }
