@@ -6,16 +6,6 @@ using CharitySync.ViewModels;
 public partial class AdminDataExplorerView : ContentPage
 {
     /// <summary>
-    /// The view model is injected rather than created here, so its lifetime and registration belong
-    /// to the caller; every binding path below resolves against it.
-    /// </summary>
-    public AdminDataExplorerView(AdminDataExplorerViewModel viewModel)
-    {
-        InitializeComponent();
-        BindingContext = viewModel;
-    }
-
-    /// <summary>
     /// Builds the evidence review section in code; all bindings are relative, so they resolve only
     /// once the section sits under a page whose BindingContext is the view model.
     /// </summary>

@@ -5,11 +5,6 @@ namespace CharitySync.Views;
 
 public partial class AdminDataExplorerView : ContentPage
 {
-    public AdminDataExplorerView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the recovery review UI from code. Every binding assumes the page's BindingContext is
     /// an AdminDataExplorerViewModel, and the nameof paths follow renames on that type.

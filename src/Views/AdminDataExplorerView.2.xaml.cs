@@ -34,6 +34,14 @@ public partial class AdminDataExplorerView : ContentPage
         _organizationAdministration = organizationAdministration!;
         BindingContext = vm;
         vm.EditorRebuildRequested += OnEditorRebuildRequested;
+        // The sections the builder pieces make are hosted in the tabs of the XAML.
+        AdminSyncUsageRoot.Content = BuildSyncUsageSection();
+        AdminTablesRoot.Children.Insert(0, BuildRecoveryAndQueueSection());
+        foreach (var section in new[] { CreateFinancialGroupReviewSection(), CreateHistoricalFinancialRecoverySection(), BuildFinancialEvidenceReviewSection(), BuildHistoricalSourceRepairSection(), CreateHistoricalReferenceRestoreSection(), CreateProtectedHistoricalRepairSection() })
+            AdminTablesRoot.Children.Add(section);
+        AdminSettingsRoot.Children.Add(CreateDebugFirebaseTestingSection());
+        BackupCatalogList.ItemTemplate = CreateBackupCatalogItemTemplate();
+        ConflictList.ItemTemplate = CreateConflictItemTemplate();
         // The handler casts the recipient instead of capturing "this", so the messenger's weak
         // registration does not keep the page alive.
         WeakReferenceMessenger.Default.Register<SelectedOrganizationChangedMessage>(this, (recipient, _) =>

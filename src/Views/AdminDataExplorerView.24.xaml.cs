@@ -8,11 +8,6 @@ namespace CharitySync.Views;
 
 public partial class AdminDataExplorerView : ContentPage
 {
-    public AdminDataExplorerView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row per queued outbox item: a checkbox followed by table name, attempt count,
     /// occurred time and status, all bound to the row's SyncOutboxQueueItem.

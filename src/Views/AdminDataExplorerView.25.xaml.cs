@@ -6,10 +6,6 @@ namespace CharitySync.Views;
 /// <summary>Admin-only manual search/export browser for non-HR data.</summary>
 public partial class AdminDataExplorerView : ContentPage
 {
-    /// <summary>Creates the explorer view and binds its view model.</summary>
-    public AdminDataExplorerView(AdminDataExplorerViewModel viewModel)
-    { InitializeComponent(); BindingContext = viewModel; }
-
     /// <summary>Maps conflict checkbox events to selection.</summary>
     private void OnConflictSelectionChanged(object? sender, EventArgs e)
     {

@@ -5,16 +5,6 @@ namespace CharitySync.Views;
 
 public partial class AdminDataExplorerView : ContentPage
 {
-    public AdminDataExplorerView()
-    {
-        // The view creates its own view model, so this page always binds to a fresh instance.
-        var vm = new AdminDataExplorerViewModel();
-        // BindingContext is set before InitializeComponent so bindings declared in XAML resolve
-        // against the view model as soon as they are created.
-        BindingContext = vm;
-        InitializeComponent();
-    }
-
     // Swipe right to navigate back (standardized UX pattern)
     private async void OnBackSwipe(object? sender, SwipedEventArgs e)
     {

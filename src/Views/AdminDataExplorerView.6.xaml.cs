@@ -20,11 +20,6 @@ public partial class AdminDataExplorerView : ContentPage
     /// </summary>
     private const string AccessCanEditPath = nameof(AdminDataExplorerViewModel.Access) + "." + nameof(PageAccessState.CanEdit);
 
-    public AdminDataExplorerView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// All bindings here resolve against the page's BindingContext, which must be an
     /// AdminDataExplorerViewModel. The nameof paths keep names in step when view model members are

@@ -111,15 +111,4 @@ public partial class AdminDataExplorerView : ContentPage
 
         return section;
     }
-
-    /// <summary>
-    /// Binds a label's text to a path on the inherited BindingContext, which must be the
-    /// AdminDataExplorerViewModel for these paths to resolve.
-    /// </summary>
-    private static Label CreateBoundLabel(string path)
-    {
-        var label = new Label();
-        label.SetBinding(Label.TextProperty, path);
-        return label;
-    }
 }

@@ -5,14 +5,6 @@ namespace CharitySync.Views;
 
 public partial class AdminDataExplorerView : ContentPage
 {
-    public AdminDataExplorerView()
-    {
-        InitializeComponent();
-        // The page creates its own view model; every binding built in this file resolves against
-        // this instance.
-        BindingContext = new AdminDataExplorerViewModel();
-    }
-
     private View CreateHistoricalReferenceRestoreSection()
     {
         var jsonHelpLabel = new Label();
