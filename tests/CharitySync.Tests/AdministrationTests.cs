@@ -209,7 +209,7 @@ public class AdministrationTests
         var none = new AppUpdateService(Options.Create(new AppUpdateOptions()), runtime, new HttpClient());
         Assert.Equal(AppUpdateState.NotConfigured, (await none.CheckAsync()).State);
 
-        var feed = new HttpClient(new ManifestHandler("""{ "version": "2.1.0", "build": "7", "releaseNotes": "Fixes" }"""));
+        var feed = new HttpClient(new JsonHandler(_ => (HttpStatusCode.OK, """{ "version": "2.1.0", "build": "7", "releaseNotes": "Fixes" }""")));
         var options = Options.Create(new AppUpdateOptions { ManifestUrl = "http://127.0.0.1:1/manifest.json", AndroidStoreUrl = "http://127.0.0.1:1/store" });
         var result = await new AppUpdateService(options, runtime, feed).CheckAsync();
 
@@ -222,10 +222,34 @@ public class AdministrationTests
         public string PlatformKey => "android";
     }
 
-    private sealed class ManifestHandler(string json) : HttpMessageHandler
+    [Fact]
+    public async Task AccountDataExportsWithTheSignInTokenAndDeletionNamesTheHandOverNeeded()
+    {
+        var handler = new JsonHandler(request => request.Headers.Authorization?.Parameter != "token-1"
+            ? (HttpStatusCode.Unauthorized, "{}")
+            : request.RequestUri!.AbsolutePath == "/export"
+                ? (HttpStatusCode.OK, """{ "profile": { "firstName": "Ada" } }""")
+                : (HttpStatusCode.Conflict, """{ "error": "final_application_administrator_transfer_required" }"""));
+        var options = Options.Create(new FirebaseSyncOptions { PersonalDataExportEndpoint = "http://127.0.0.1:1/export", AccountDeletionRequestEndpoint = "http://127.0.0.1:1/delete" });
+        var accountData = new AccountDataService(new HttpClient(handler), new FixedToken(), options);
+
+        Assert.Contains("Ada", await accountData.ExportAsync());
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => accountData.RequestDeletionAsync());
+        Assert.Equal("Assign another application administrator before deleting this account.", refused.Message);
+    }
+
+    private sealed class FixedToken : IFirebaseIdTokenProvider
+    {
+        public Task<string> GetIdTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult("token-1");
+    }
+
+    private sealed class JsonHandler(Func<HttpRequestMessage, (HttpStatusCode Status, string Json)> answer) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
+        {
+            var (status, json) = answer(request);
+            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
+        }
     }
 }
 
