@@ -3,6 +3,8 @@ using CharitySync.Data;
 using CharitySync.Data.Entities;
 using Microsoft.EntityFrameworkCore;
 
+using CharitySync.ViewModels;
+
 namespace CharitySync.Services;
 
 /// <summary>

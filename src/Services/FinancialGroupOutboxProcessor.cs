@@ -13,15 +13,6 @@ namespace CharitySync.Services;
 /// receipt or payment must be accepted, applied locally, or explicitly parked
 /// as one unit; never as an unrelated pile of independent outbox rows.
 /// </summary>
-public interface IFinancialGroupOutboxProcessor
-{
-    /// <summary>Processes multiple saved groups without returning control after any one accepted or rejected save.</summary>
-    Task<IReadOnlyList<FinancialGroupOutboxProcessResult>> ProcessPendingAsync(string organizationId, string memberId, int maximumGroups = 4, CancellationToken cancellationToken = default);
-
-    /// <summary>Sends or recovers the saved receipt or payment group addressed by <paramref name="seedMessageId"/>.</summary>
-    Task<FinancialGroupOutboxProcessResult> ProcessAsync(string organizationId, string memberId, string seedMessageId, CancellationToken cancellationToken = default);
-}
-
 public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcessor
 {
     public FinancialGroupOutboxProcessor(IDbContextFactory<CharitySyncDbContext> factory, IFinancialConflictGroupGateway gateway, ICurrentMemberContext currentMember)

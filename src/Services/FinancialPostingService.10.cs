@@ -240,7 +240,4 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
                 row = Set(row, (side + "ReconciledBankStatementCycleId", null), (side + "ReconciledAtUtc", null));
         return row;
     }
-
-    public Task<FinancialSavedOperationOutcomeReview> ReviewSavedOperationOutcomeAsync(string organizationId, string memberId, string commandId, CancellationToken cancellationToken = default)
-        => rut.ExecuteAsync(() => FinalizeSavedOperationOutcomeAsync(organizationId, memberId, commandId, cancellationToken), cancellationToken);
 }

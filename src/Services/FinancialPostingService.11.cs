@@ -32,9 +32,9 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         }
         // With no current-user service there is no member or permission check; only the page name
         // is validated.
-        if (ruv is not null)
+        if (authService is not null)
         {
-            if (ruv.GetCurrentMemberId() != memberId)
+            if (authService.GetCurrentMemberId() != memberId)
             {
                 throw new InvalidOperationException(
                     "Sign in as the original member before checking a saved operation.");
@@ -47,7 +47,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
                 ? candidates
                 : [sourceView])
             {
-                if (await ruv.CanEditViewAsync(
+                if (await authService.CanEditViewAsync(
                         memberId,
                         view,
                         organizationId).ConfigureAwait(false))
@@ -134,20 +134,4 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         "BudgetExpenses", "DepositBatches", "DepositBatchAllocations", "FinancialAdjustments",
         "BankStatementIncomeXrefs", "BankStatementImportSessions"
     ];
-    /// <summary>
-    /// Each match becomes an anonymous wire object; only the date part of the statement date is
-    /// kept, and the reference number is always null.
-    /// </summary>
-    private static void ApplyWire(StatementMatchSuggestion match,
-        StatementMatchKind kind, string id, ref FinancialPostingService.WireBuild build) =>
-        build.wireMatches.Add(new
-        {
-            StatementRowNumber = match.StatementRow.RowNumber,
-            StatementDate = match.StatementRow.TransactionDate.Date,
-            StatementAmount = match.StatementRow.Amount,
-            StatementDescription = match.StatementRow.Description,
-            StatementReferenceNumber = (string?)null,
-            MatchKind = kind.ToString(),
-            TargetId = id
-        });
 }

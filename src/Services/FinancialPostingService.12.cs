@@ -62,5 +62,4 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
 		// rather than the in-memory object.
 		return await ReadPostedAdjustmentAsync(organizationId, reversal.FinancialAdjustmentId, cancellationToken).ConfigureAwait(false);
 	}
-	Task<FinancialSavedOperationOutcomeReview?> IFinancialPeriodService.ReviewSavedOperationOutcomeAsync(string organizationId, string commandId, string memberId, CancellationToken cancellationToken)=>ReviewSavedOperationOutcomeAsync(organizationId, commandId, memberId, cancellationToken);
 }

@@ -22,7 +22,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // Blank ids and command ids over 128 characters are refused before the database is opened.
         if (string.IsNullOrWhiteSpace(organizationId) || string.IsNullOrWhiteSpace(commandId) || commandId.Length > 128)
             throw new InvalidOperationException("Select the original saved operation in this organization before checking its outcome.");
-        await using var database = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var database = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var row = await database.FinancialGroupCommands.AsNoTracking()
             .SingleOrDefaultAsync(row => row.CommandId == commandId && row.OrganizationId == organizationId && row.MemberId == memberId, cancellationToken)
             .ConfigureAwait(false);
@@ -56,7 +56,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // A payload without a sourceView is checked for access as AdminDataExplorerView.
         var sourceView = Text(root, "sourceView") ?? "AdminDataExplorerView";
         await RequireInspectionAccessAsync(organizationId, memberId, sourceView).ConfigureAwait(false);
-        var inspected = await gateway.InspectSavedCommandAsync(row.PayloadJson, cancellationToken).ConfigureAwait(false);
+        var inspected = await conflictGateway.InspectSavedCommandAsync(row.PayloadJson, cancellationToken).ConfigureAwait(false);
         RequireMember(memberId);
         var committedRow = await database.FinancialGroupCommands.AsNoTracking().SingleOrDefaultAsync(
             current => current.CommandId == commandId && current.OrganizationId == organizationId && current.MemberId == memberId, cancellationToken).ConfigureAwait(false);

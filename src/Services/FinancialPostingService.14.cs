@@ -4,11 +4,12 @@ namespace CharitySync.Services;
 
 public sealed partial class FinancialPostingService : IFinancialPostingService, IFinancialApprovalService, IFinancialStatementService, IFinancialPeriodService, IFinancialAdjustmentPostingService
 {
-    public async Task<FinancialPostingResult> ReopenPeriodAsync(string memberId, string organizationId, string closeId, string? reason, CancellationToken cancellationToken)
+    public Task<FinancialPostingResult> ReopenPeriodAsync(string organizationId, string closeId, string reason, string memberId, CancellationToken cancellationToken = default) =>
+        syncCoordinator.ExecuteAsync(async () =>
     {
         // Both checks run before any database context is opened.
         RequireActor(memberId); RequirePeriodReason(reason);
-        await using CharitySyncDbContext db = await _dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using CharitySyncDbContext db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         Cohort cohort = await ReadPeriodCohortAsync(db, organizationId, closeId, cancellationToken).ConfigureAwait(false);
         // Single throws unless the cohort holds exactly one close row with this id, so a missing
         // or duplicated close fails here.
@@ -25,5 +26,5 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         FinancialConflictGroupRecord reopened = Set(close, ("IsReopened", true), ("ReopenReason", reason!.Trim()), ("ReopenedAtUtc", null), ("ReopenedByMemberId", null));
         // The same trimmed reason is passed again for the submission.
         return await SaveAndSubmitAsync(db, organizationId, cohort, new(reopened), "ReopenPeriod", reason!.Trim(), cancellationToken, "BankAccountView", null, SerializePeriodEvidence(evidence)).ConfigureAwait(false);
-    }
+    }, cancellationToken);
 }

@@ -8,7 +8,7 @@ namespace CharitySync.Services;
 public sealed partial class FinancialPostingService : IFinancialPostingService, IFinancialApprovalService,
     IFinancialStatementService, IFinancialPeriodService, IFinancialAdjustmentPostingService
 {
-    public async Task<FinancialPostingResult> SetClearedAsync(string organizationId, string tableName, string recordId,
+    private async Task<FinancialPostingResult> SetClearedCoreAsync(string organizationId, string tableName, string recordId,
         bool cleared, CancellationToken cancellationToken = default)
     {
         if (tableName is not ("Income" or "BudgetExpenses" or "ExpenseTransactions"))

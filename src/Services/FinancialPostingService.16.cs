@@ -17,7 +17,7 @@ namespace CharitySync.Services;
 /// </summary>
 public sealed partial class FinancialPostingService : IFinancialPostingService, IFinancialApprovalService, IFinancialStatementService, IFinancialPeriodService, IFinancialAdjustmentPostingService
 {
-    public async Task<FinancialPostingResult> CreateDepositAsync(string actor, string organizationId, string bankAccountId, DateTime depositDate, string? reference, IEnumerable<string>? selectedIncomeIds, CancellationToken cancellationToken)
+    private async Task<FinancialPostingResult> CreateDepositCoreAsync(string? actor, string organizationId, string bankAccountId, DateTime depositDate, string? reference, IEnumerable<string>? selectedIncomeIds, CancellationToken cancellationToken)
     {
         RequireActor(actor);
 
@@ -27,7 +27,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // once.
         if (incomeIds.Length is < 1 or > MaximumRecords) throw new InvalidOperationException("Select between one and 100 income allocations for a bounded deposit.");
 
-        await using CharitySyncDbContext context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using CharitySyncDbContext context = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         Dictionary<string, FinancialConflictGroupRecord> records = new(StringComparer.Ordinal);
         foreach (string id in incomeIds)
         {
@@ -60,7 +60,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
             Reference = Normalize(reference),
             TotalAmount = selected.Sum(row => Money(row.Record, "Amount")),
             PostedAtUtc = 0,
-            PostedByMemberId = session.MemberId,
+            PostedByMemberId = memberContext.MemberId,
         };
 
         // Every live income row in the merged cohorts gets the batch id and the date-only deposit
@@ -96,10 +96,10 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
             "BankAccountView").ConfigureAwait(false);
     }
 
-    public async Task<FinancialPostingResult> UpdateDepositAsync(string actor, string organizationId, string batchId, DateTime depositDate, string? reference, CancellationToken cancellationToken)
+    private async Task<FinancialPostingResult> UpdateDepositCoreAsync(string? actor, string organizationId, string batchId, DateTime depositDate, string? reference, CancellationToken cancellationToken)
     {
         RequireActor(actor);
-        await using CharitySyncDbContext context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using CharitySyncDbContext context = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         Cohort cohort = await ReadCohortAsync(context, organizationId, "DepositBatches", batchId, cancellationToken).ConfigureAwait(false);
         await RequireCleanAsync(context, organizationId, cohort, cancellationToken).ConfigureAwait(false);
         EnsureActiveDeposit(cohort);
@@ -114,25 +114,5 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // within the same submission.
         AddLegacyDepositSnapshots(context, cohort, operations);
         return await SaveAndSubmitAsync(context, organizationId, cohort, operations, "UpdateDeposit", "Correct the deposit date or bank reference without changing its immutable allocation slip.", cancellationToken, "BankAccountView").ConfigureAwait(false);
-    }
-
-    public async Task<FinancialPostingResult> ReverseDepositAsync(string actor, string organizationId, string batchId, string reason, CancellationToken cancellationToken)
-    {
-        RequireActor(actor);
-        // A blank reason is refused before any database work; the stored reason is trimmed.
-        if (string.IsNullOrWhiteSpace(reason)) throw new InvalidOperationException("Enter the reason for reversing this deposit.");
-        await using CharitySyncDbContext context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        Cohort cohort = await ReadCohortAsync(context, organizationId, "DepositBatches", batchId, cancellationToken).ConfigureAwait(false);
-        await RequireCleanAsync(context, organizationId, cohort, cancellationToken).ConfigureAwait(false);
-        EnsureActiveDeposit(cohort);
-        // Reversal marks the batch rather than deleting it. Its receipts lose batch id, deposit
-        // date and cleared flag, which makes them eligible for a new deposit under the check in
-        // CreateDepositAsync.
-        List<FinancialConflictGroupRecord> operations = [.. cohort.Records.Select(row => row.TableName == "DepositBatches"
-            ? Set(row, ("IsReversed", true), ("ReversalReason", reason.Trim()), ("ReversedByMemberId", session.MemberId))
-            : row.TableName == "Income" && !Deleted(row.Record) && Text(row.Record, "DepositBatchId") == batchId
-                ? Set(row, ("DepositBatchId", (object?)null), ("DepositDate", (object?)null), ("Cleared", false))
-                : row)];
-        return await SaveAndSubmitAsync(context, organizationId, cohort, operations, nameof(IFinancialPostingService.ReverseDepositAsync), "Reverse the exact deposit and return its receipt allocations to undeposited funds.", cancellationToken, "BankAccountView").ConfigureAwait(false);
     }
 }

@@ -11,14 +11,14 @@ namespace CharitySync.Services;
 /// <summary>EF-backed local financial publication with optimistic whole-graph concurrency.</summary>
 public sealed partial class FinancialPostingService : IFinancialPostingService, IFinancialApprovalService, IFinancialStatementService, IFinancialPeriodService, IFinancialAdjustmentPostingService
 {
-    public async Task<FinancialPostingResult> ReverseDepositAsync(string organizationId, string actor, string batchId, string reason, CancellationToken cancellationToken = default)
+    private async Task<FinancialPostingResult> ReverseDepositCoreAsync(string organizationId, string? actor, string batchId, string reason, CancellationToken cancellationToken = default)
     {
         RequireActor(actor);
         // The reason is trimmed before its length check, and the same trimmed text is stored and
         // submitted, so leading and trailing spaces never count or persist. The length limit
         // reuses MaximumStatementRecords.
         if (string.IsNullOrWhiteSpace(reason) || reason.Trim().Length > MaximumStatementRecords) throw new InvalidOperationException("Enter a deposit reversal reason of at most 1,000 characters.");
-        await using CharitySyncDbContext db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using CharitySyncDbContext db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         Cohort g = await ReadCohortAsync(db, organizationId, "DepositBatches", batchId, cancellationToken).ConfigureAwait(false);
         // The cohort must be free of unresolved conflicts and the deposit still active before
         // anything is changed, so a second reversal fails here instead of rewriting rows.
@@ -27,7 +27,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // reason and the session member, and only live Income rows still pointing at this batch
         // are detached and uncleared. Deleted rows and rows for other batches pass through
         // unchanged.
-        List<FinancialConflictGroupRecord> records = g.Records.Select(row => row.TableName == "DepositBatches" ? Set(row, ("IsReversed", true), ("ReversalReason", reason.Trim()), ("ReversedByMemberId", _session.MemberId)) : row.TableName == "Income" && !Deleted(row.Record) && Text(row.Record, "DepositBatchId") == batchId ? Set(row, ("DepositBatchId", null), ("DepositDate", null), ("Cleared", false)) : row).ToList();
+        List<FinancialConflictGroupRecord> records = g.Records.Select(row => row.TableName == "DepositBatches" ? Set(row, ("IsReversed", true), ("ReversalReason", reason.Trim()), ("ReversedByMemberId", memberContext.MemberId)) : row.TableName == "Income" && !Deleted(row.Record) && Text(row.Record, "DepositBatchId") == batchId ? Set(row, ("DepositBatchId", null), ("DepositDate", null), ("Cleared", false)) : row).ToList();
         AddLegacyDepositSnapshots(db, g, records);
         return await SaveAndSubmitAsync(db, organizationId, g, Ordered(records), "ReverseDeposit", reason.Trim(), cancellationToken, "BankAccountView", null, null).ConfigureAwait(false);
     }
@@ -37,7 +37,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     public async Task<FinancialGroupOutboxProcessResult> ProcessPendingGroupOperationAsync(string organizationId, string memberId, string commandId, CancellationToken cancellationToken = default)
     {
         RequireMember(memberId);
-        await using CharitySyncDbContext db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using CharitySyncDbContext db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         db.SuppressAuditInfo = true;
         // The command must match the organization, the signed-in member, still be incomplete and
         // carry the pending conflict prefix. Any other command is reported as unavailable rather
@@ -54,10 +54,10 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     }
 
     // Inspection carries saved proof only; it does not retry or submit anything.
-    public async Task<IReadOnlyList<FinancialPostingPendingItem>> GetPendingPostingsAsync(string organizationId, string memberId, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<FinancialPostingPendingItem>> LoadPendingAsync(string organizationId, string memberId, CancellationToken cancellationToken = default)
     {
         RequireMember(memberId);
-        await using CharitySyncDbContext db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using CharitySyncDbContext db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         db.SuppressAuditInfo = true;
         List<FinancialGroupCommandEntity> rows = await db.FinancialGroupCommands.AsNoTracking().Where(row => row.OrganizationId == organizationId && row.MemberId == memberId && row.CompletedUtc == null && row.ConflictId.StartsWith(PendingPrefix)).OrderBy(row => row.CreatedUtc).ThenBy(row => row.Rowid).ToListAsync(cancellationToken).ConfigureAwait(false);
         return rows.Select(command =>

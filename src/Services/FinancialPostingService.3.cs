@@ -18,7 +18,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     /// </summary>
     public Task<FinancialPostingResult> ClosePeriodAsync(string organizationId, DateTime periodStart, DateTime periodEnd, string reason,
         string memberId, CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () => {
+        syncCoordinator.ExecuteAsync(async () => {
         RequireActor(memberId); RequirePeriodReason(reason);
         // The MaxValue date is refused because the coverage check advances a cursor with
         // AddDays(1) past the period end, and that would overflow on the last representable day.
@@ -26,7 +26,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // The new close row is built before any read because its generated id names the cohort and
         // the evidence set, and it is passed on as the proposed close.
         var close = new FinancialPeriodCloseEntity { OrganizationId = organizationId, PeriodStart = periodStart.Date, PeriodEnd = periodEnd.Date, Reason = reason.Trim() };
-        await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // The proposed close lets the cohort read succeed while the row does not yet exist in
         // SQLite; the cohort is then empty.
         var group = await ReadPeriodCohortAsync(db, organizationId, close.FinancialPeriodCloseId, cancellationToken, close).ConfigureAwait(false);
@@ -35,7 +35,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // unposted source is reported ahead of coverage gaps.
         await RequirePeriodCleanAsync(db, organizationId, evidence, cancellationToken).ConfigureAwait(false);
         ValidatePeriodCloseReadiness(evidence, close); ValidatePeriodFinancialGroups(evidence);
-        var journal = await new FinancialAccountingControlService(ruq, null, null).BuildGeneralLedgerAsync(organizationId, close.PeriodStart, close.PeriodEnd, cancellationToken).ConfigureAwait(false);
+        var journal = await new FinancialAccountingControlService(dbContextFactory, null, null).BuildGeneralLedgerAsync(organizationId, close.PeriodStart, close.PeriodEnd, cancellationToken).ConfigureAwait(false);
         // The totals must be exactly equal. Any difference, however small, stops the close before
         // anything is written.
         if (journal.DebitTotal != journal.CreditTotal) throw new InvalidOperationException("The derived general ledger is not balanced. No accounting period was closed.");
@@ -47,29 +47,6 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         return await SaveAndSubmitAsync(db, organizationId, group, new[] { closeRecord }, "ClosePeriod", close.Reason, cancellationToken,
             "BankAccountView", new Dictionary<string, object> { ["periodJournal"] = new { journal.JournalSchemaVersion, journal.Lines.Count, journal.DebitTotal, journal.CreditTotal, journal.Sha256 } },
             SerializePeriodEvidence(evidence)).ConfigureAwait(false);
-        }, cancellationToken);
-
-    /// <summary>
-    /// Reopens a closed period. Only the existing close row changes, and the same cleanliness
-    /// checks as a close must still pass.
-    /// </summary>
-    public Task<FinancialPostingResult> ReopenPeriodAsync(string organizationId, string closeId, string reason, string memberId,
-        CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () => {
-        RequireActor(memberId); RequirePeriodReason(reason);
-        await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        var group = await ReadPeriodCohortAsync(db, organizationId, closeId, cancellationToken).ConfigureAwait(false);
-        var evidence = await ReadPeriodEvidenceAsync(db, organizationId, closeId, cancellationToken).ConfigureAwait(false);
-        // Single throws unless the cohort holds exactly one close row. A reopen therefore needs
-        // the close present locally.
-        var close = group.Records.Single(row => row.TableName == "FinancialPeriodCloses");
-        // A record that is not a JSON object is treated like an already reopened one.
-        if (close.Record.ValueKind != JsonValueKind.Object || Bool(close.Record, "IsReopened")) throw new InvalidOperationException("This accounting period is already open.");
-        await RequirePeriodCleanAsync(db, organizationId, evidence, cancellationToken).ConfigureAwait(false);
-        // The reopen time and actor are sent as null. The confirmed record must come back with a
-        // positive timestamp and the command's member, which ValidatePeriodAccepted checks.
-        return await SaveAndSubmitAsync(db, organizationId, group, new[] { close with { Record = Clone(close.Record, ("IsReopened", true), ("ReopenReason", reason.Trim()), ("ReopenedAtUtc", (long?)null), ("ReopenedByMemberId", (string?)null)) } },
-            "ReopenPeriod", reason.Trim(), cancellationToken, "BankAccountView", null, SerializePeriodEvidence(evidence)).ConfigureAwait(false);
         }, cancellationToken);
 
     private static void RequirePeriodReason(string reason)
@@ -467,7 +444,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // A change counts as accepted if it was submitted in this run, or if the server has
         // already stamped its close or reopen time, which covers recovery after a lost connection.
         var accepted = submitted || Property(fresh.Records.Single().Record, operation == "ClosePeriod" ? "ClosedAtUtc" : "ReopenedAtUtc").ValueKind == JsonValueKind.Number;
-        await using var db = await ruq.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await dbContextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         db.ChangeTracker.QueryTrackingBehavior = QueryTrackingBehavior.NoTracking;
         await using var transaction = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
         // The serialized compare-delete must succeed before anything else in the transaction.
@@ -512,9 +489,9 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
 
     public Task<FinancialPostingRecoveryReview> ReviewAcceptedRecoveryAsync(string organizationId, string memberId, string commandId,
             CancellationToken cancellationToken = default) =>
-            rut.ExecuteAsync(async () => {
+            syncCoordinator.ExecuteAsync(async () => {
                 RequireMember(memberId);
-                await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+                await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
                 var command = await RequireRecoveryCommandAsync(db, organizationId, memberId, commandId, cancellationToken).ConfigureAwait(false);
                 await RequireRecoveryAccessAsync(command).ConfigureAwait(false);
                 var fresh = await ReadRecoveryCanonicalAsync(db, command, cancellationToken).ConfigureAwait(false);

@@ -14,14 +14,14 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     #region Accepted-operation recovery
 
     /// <summary>Apply the exact reviewed confirmed group. The caller must have refreshed its saved operation outcomes and owns the current edit-access proof. A later conflict for any record causes a conflict, not a partial replacement.</summary>
-    public Task<FinancialGroupOutboxProcessResult> ApplyAcceptedRecoveryAsync(FinancialPostingRecoveryReview review, string reason, CancellationToken cancellationToken = default) => _syncCoordinator.ExecuteAsync(async () =>
+    public Task<FinancialGroupOutboxProcessResult> ApplyAcceptedRecoveryAsync(FinancialPostingRecoveryReview review, string reason, CancellationToken cancellationToken = default) => syncCoordinator.ExecuteAsync(async () =>
     {
         ArgumentNullException.ThrowIfNull(review);
         // The reason is trimmed before the length check and is stored trimmed in both the audit
         // summary and the after JSON.
         if (string.IsNullOrWhiteSpace(reason) || reason.Trim().Length > MaximumStatementRecords) throw new InvalidOperationException("Enter a recovery audit reason of at most 1,000 characters after reviewing the differences.");
         RequireMember(review.MemberId);
-        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false); db.SuppressAuditInfo = true;
+        await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false); db.SuppressAuditInfo = true;
         FinancialGroupCommandEntity command = await RequireRecoveryCommandAsync(db, review.OrganizationId, review.MemberId, review.CommandId, cancellationToken).ConfigureAwait(false);
         await RequireRecoveryAccessAsync(command).ConfigureAwait(false);
         // The server read runs before the transaction opens, so the transaction never spans the
@@ -75,7 +75,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false); await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         // The notification is sent only after commit, and its failure is swallowed, so a committed
         // recovery is never reported as failed.
-        var changedTables = fresh.Records.Concat(retired).Select(record => record.TableName).ToHashSet(StringComparer.OrdinalIgnoreCase); try { (_messenger ?? WeakReferenceMessenger.Default).Send(new RemoteDataChangedMessage(command.OrganizationId, changedTables, false)); } catch (Exception) { }
+        var changedTables = fresh.Records.Concat(retired).Select(record => record.TableName).ToHashSet(StringComparer.OrdinalIgnoreCase); try { (messenger ?? WeakReferenceMessenger.Default).Send(new RemoteDataChangedMessage(command.OrganizationId, changedTables, false)); } catch (Exception) { }
         return new(new HashSet<string>(), false, true, false, period ? "The current server period lock is confirmed. Newer financial source drafts and their sync issues were retained unchanged; review and correct those separately. This did not re-close or re-validate the ledger." : "The current complete server transaction is applied. Superseded local drafts, queued versions and conflicts are preserved in the recovery audit; no replacement operation was sent.", command.CommandId, changedTables);
     }, cancellationToken);
 
@@ -84,7 +84,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         RequireMember(command.MemberId); using var request = JsonDocument.Parse(command.PayloadJson); string source = Text(request.RootElement, "sourceView");
         // The permission check applies only to operations that started on these two views, and
         // only when an auth service is present. Otherwise no view permission is required.
-        if (source is "BankAccountView" or "ExpensesView" && (_auth is not null && (_auth.GetCurrentMemberId() != command.MemberId || !await _auth.CanEditViewAsync(command.MemberId, source, command.OrganizationId).ConfigureAwait(false)))) throw new InvalidOperationException("Current edit permission for this operation's original page is required before replacing device drafts. The accepted request and all drafts remain retained.");
+        if (source is "BankAccountView" or "ExpensesView" && (authService is not null && (authService.GetCurrentMemberId() != command.MemberId || !await authService.CanEditViewAsync(command.MemberId, source, command.OrganizationId).ConfigureAwait(false)))) throw new InvalidOperationException("Current edit permission for this operation's original page is required before replacing device drafts. The accepted request and all drafts remain retained.");
         RequireMember(command.MemberId);
     }
 
@@ -109,7 +109,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         using var request = JsonDocument.Parse(command.PayloadJson); var capture = ReadCapture(command);
         // Statement groups are fetched through the statement confirmation. An unmatch operation
         // also passes its unmatch list. Other kinds are fetched by the request's table and record.
-        var fresh = command.Kind == "Statement" ? await _conflictGroupGateway.GetStatementConfirmationAsync(command.OrganizationId, command.GroupId, capture.Originals.SingleOrDefault(row => row.TableName == "BankStatementCycles" && row.RecordId == command.GroupId)?.Record, (Text(request.RootElement, "operation") == "UnmatchStatement") ? Property(request.RootElement, "statementUnmatches") : null, ct).ConfigureAwait(false) : await _conflictGroupGateway.GetAsync(command.OrganizationId, Text(request.RootElement, "tableName"), Text(request.RootElement, "recordId"), null, ct).ConfigureAwait(false);
+        var fresh = command.Kind == "Statement" ? await conflictGateway.GetStatementConfirmationAsync(command.OrganizationId, command.GroupId, capture.Originals.SingleOrDefault(row => row.TableName == "BankStatementCycles" && row.RecordId == command.GroupId)?.Record, (Text(request.RootElement, "operation") == "UnmatchStatement") ? Property(request.RootElement, "statementUnmatches") : null, ct).ConfigureAwait(false) : await conflictGateway.GetAsync(command.OrganizationId, Text(request.RootElement, "tableName"), Text(request.RootElement, "recordId"), null, ct).ConfigureAwait(false);
         ValidateSnapshot(command, fresh); var accepted = JsonSerializer.Deserialize<FinancialGroupCommandResult>(command.ServerResponseJson!, JsonOptions)!.Snapshot;
         // Every accepted record must still be present on the server, either at a higher version or
         // at the same version with identical business fields. A lower version, or a same-version

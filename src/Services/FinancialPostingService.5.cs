@@ -241,21 +241,6 @@ public sealed partial class FinancialPostingService
         }
     }
 
-    public FinancialPostingService(
-        IDbContextFactory<CharitySyncDbContext> factory,
-        IFinancialConflictGroupGateway gateway, ICurrentMemberContext currentMember,
-        IFirebaseSyncCoordinator coordinator,
-        IMessenger? messenger = null,
-        AuthService? authService = null)
-    {
-        ruq = factory;
-        rur = gateway;
-        rus = currentMember;
-        rut = coordinator;
-        ruu = messenger;
-        ruv = authService;
-    }
-
     /// <summary>
     /// A Period command carries exactly one record, the period close. Statement commands use their
     /// own limit, and every other kind uses the general limit.
@@ -270,34 +255,32 @@ public sealed partial class FinancialPostingService
     public Task<FinancialPostingResult> SetClearedAsync(
         string organizationId, string tableName, string recordId, bool cleared,
         CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () => FinancialPostingResult.Applied(
-            await SetClearedCoreAsync(organizationId, tableName, recordId, cleared, cancellationToken).ConfigureAwait(false)), cancellationToken);
+        syncCoordinator.ExecuteAsync(() => SetClearedCoreAsync(organizationId, tableName, recordId, cleared, cancellationToken), cancellationToken);
 
     public Task<FinancialPostingResult> CreateDepositAsync(
         string organizationId, string bankAccountId, DateTime depositDate, string reference,
         IEnumerable<string> selectedIncomeIds, string? actor,
         CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(() => CreateDepositCoreAsync(
-            organizationId, bankAccountId, depositDate, reference, selectedIncomeIds, actor, cancellationToken).AsTask(), cancellationToken);
+        syncCoordinator.ExecuteAsync(() => CreateDepositCoreAsync(
+            actor, organizationId, bankAccountId, depositDate, reference, selectedIncomeIds, cancellationToken), cancellationToken);
 
     public Task<FinancialPostingResult> UpdateDepositAsync(
         string organizationId, string batchId, DateTime depositDate, string reference,
         CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(() => UpdateDepositCoreAsync(
-            organizationId, batchId, depositDate, reference, cancellationToken).AsTask(), cancellationToken);
+        syncCoordinator.ExecuteAsync(() => UpdateDepositCoreAsync(
+            null, organizationId, batchId, depositDate, reference, cancellationToken), cancellationToken);
 
     public Task<FinancialPostingResult> ReverseDepositAsync(
         string organizationId, string batchId, string reason, string? actor,
         CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () => FinancialPostingResult.Applied(
-            await ReverseDepositCoreAsync(organizationId, batchId, reason, actor, cancellationToken).ConfigureAwait(false)), cancellationToken);
+        syncCoordinator.ExecuteAsync(() => ReverseDepositCoreAsync(organizationId, actor, batchId, reason, cancellationToken), cancellationToken);
 
     public async Task<IReadOnlyList<FinancialGroupOutboxProcessResult>> ProcessPendingAsync(
         string organizationId, string memberId, int maximumGroups = 4,
         CancellationToken cancellationToken = default)
     {
         RequireMember(memberId);
-        await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // Only unfinished pending commands below 5 retries are picked. They are taken oldest
         // first, with the command id breaking ties, so the order is deterministic.
         var rows = await db.FinancialGroupCommands.AsNoTracking()
@@ -316,13 +299,13 @@ public sealed partial class FinancialPostingService
     public Task<FinancialGroupOutboxProcessResult> RetryPendingAsync(
         string organizationId, string memberId, string commandId,
         CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             RequireMember(memberId);
             FinancialGroupCommandEntity row;
             // The context is disposed before submission, so SubmitSavedAsync works from the
             // untracked row snapshot.
-            await using (var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false))
+            await using (var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false))
             {
                 // A manual retry is not limited by the 5-attempt cap or by completion. It requires
                 // only a matching pending command for this member.

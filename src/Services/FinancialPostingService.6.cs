@@ -99,7 +99,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     /// </summary>
     private async Task<FinancialGroupOutboxProcessResult> SubmitSavedAsync(FinancialGroupCommandEntity saved, CancellationToken ct)
     {
-        var worker = new FinancialGroupOutboxProcessor(ruq);
+        var worker = new FinancialGroupOutboxProcessor(dbContextFactory);
         var result = await worker.ProcessCommandAsync(saved.CommandId, ct);
         while (!result.Completed && !result.NeedsReview && !ct.IsCancellationRequested)
         {
@@ -117,7 +117,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         FinancialGroupCommandEntity command, Capture capture, FinancialConflictGroupSnapshot fresh,
         bool submitted, CancellationToken ct)
     {
-        var db = await ruq.CreateDbContextAsync(ct);
+        var db = await dbContextFactory.CreateDbContextAsync(ct);
         await using (db.ConfigureAwait(false))
         {
             db.SuppressAuditInfo = true;
@@ -272,7 +272,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     private async Task<FinancialGroupOutboxProcessResult> SettleRejectedAsync(
         FinancialGroupCommandEntity command, string explanation, CancellationToken ct)
     {
-        var db = await ruq.CreateDbContextAsync(ct).ConfigureAwait(false);
+        var db = await dbContextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         await using (db.ConfigureAwait(false))
         {
             db.SuppressAuditInfo = true;

@@ -225,7 +225,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
 
     private string RequireActor(string? actor)
     {
-        var member = rus.MemberId;
+        var member = memberContext.MemberId;
         // The actor is optional. When one is given, it must equal the signed-in member.
         if (string.IsNullOrWhiteSpace(member) || (!string.IsNullOrWhiteSpace(actor) && actor != member)) throw new InvalidOperationException("Sign in as the current posting member before changing financial records.");
         return member;

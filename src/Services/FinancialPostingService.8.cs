@@ -173,7 +173,7 @@ public sealed partial class FinancialPostingService
     /// </summary>
     public Task<FinancialPostingResult> SaveStatementAsync(string organizationId,
         BankStatementCycleEntity statement, CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             if (statement is null || statement.OrganizationId != organizationId ||
                 string.IsNullOrWhiteSpace(statement.BankStatementCycleId))
@@ -181,7 +181,7 @@ public sealed partial class FinancialPostingService
             // A JSON round trip detaches the draft from the caller's instance, so normalizing it
             // further down never mutates the object that was passed in.
             var draft = JsonSerializer.Deserialize<BankStatementCycleEntity>(JsonSerializer.Serialize(statement));
-            await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var group = await ReadStatementCohortAsync(db, organizationId, draft.BankStatementCycleId,
                 cancellationToken, draft).ConfigureAwait(false);
             await RequireStatementCleanAsync(db, organizationId, group, draft, cancellationToken).ConfigureAwait(false);
@@ -210,9 +210,9 @@ public sealed partial class FinancialPostingService
         string bankStatementCycleId, IEnumerable<StatementMatchSuggestion> suggestions,
         BankStatementImportDocument document = null,
         string fileName = null, CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
-            await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var group = await ReadStatementCohortAsync(db, organizationId, bankStatementCycleId,
                 cancellationToken).ConfigureAwait(false);
             var cycle = StatementCycle(group);
@@ -630,9 +630,9 @@ public sealed partial class FinancialPostingService
     /// </summary>
     public Task<FinancialPostingResult> FinalizeStatementAsync(string organizationId,
         string bankStatementCycleId, CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
-            await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var group = await ReadStatementCohortAsync(db, organizationId, bankStatementCycleId,
                 cancellationToken).ConfigureAwait(false);
             var cycle = StatementCycle(group);
@@ -662,7 +662,7 @@ public sealed partial class FinancialPostingService
     /// </summary>
     public Task<FinancialPostingResult> UnmatchStatementAsync(string organizationId, string bankStatementCycleId,
         IEnumerable<FinancialStatementTarget> targets, CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(() =>
+        syncCoordinator.ExecuteAsync(() =>
         {
             var requested = (targets ?? []).Select(row => string.IsNullOrWhiteSpace(row.EntityType) ||
                 !row.EntityId.HasValue ? null : row.EntityType + ":" + row.EntityId.Value).OrderBy(value => value, StringComparer.Ordinal).ToArray();
@@ -680,11 +680,11 @@ public sealed partial class FinancialPostingService
     /// </summary>
     public Task<FinancialPostingResult> ReopenStatementAsync(string organizationId, string bankStatementCycleId,
         string reason, CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             if (string.IsNullOrWhiteSpace(reason) || reason.Trim().Length > MaximumStatementRecords)
                 throw new InvalidOperationException("Enter a statement reopen reason of at most 1,000 characters.");
-            await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var group = await ReadStatementCohortAsync(db, organizationId, bankStatementCycleId,
                 cancellationToken).ConfigureAwait(false);
             var cycle = StatementCycle(group);

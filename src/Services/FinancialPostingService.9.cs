@@ -14,12 +14,12 @@ public sealed partial class FinancialPostingService :
     IFinancialAdjustmentPostingService
 {
     public Task<FinancialPostingResult> DeleteStatementAsync(string organizationId, string bankStatementCycleId, string reason, CancellationToken cancellationToken = default) =>
-        rut.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             // The reason is required and trimmed before its length is checked; the trimmed text is
             // the one recorded.
             if (string.IsNullOrWhiteSpace(reason) || reason.Trim().Length > MaximumStatementRecords) throw new InvalidOperationException("Enter a statement deletion reason of at most 1,000 characters.");
-            await using var db = await ruq.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var group = await ReadStatementCohortAsync(db, organizationId, bankStatementCycleId, cancellationToken).ConfigureAwait(false);
             var cycle = StatementCycle(group);
             // The range is resolved before the cleanliness and deletion checks, which rely on the

@@ -30,14 +30,14 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         IFinancialConflictGroupGateway conflictGateway,
         ICurrentMemberContext memberContext,
         IFirebaseSyncCoordinator syncCoordinator,
-        IMessenger messenger,
+        IMessenger? messenger,
         AuthService? authService = null)
     {
         this.dbContextFactory = dbContextFactory;
         this.conflictGateway = conflictGateway;
         this.memberContext = memberContext;
         this.syncCoordinator = syncCoordinator;
-        this.messenger = messenger;
+        this.messenger = messenger ?? WeakReferenceMessenger.Default;
         this.authService = authService;
     }
     public Task<FinancialPostingResult> UpdateExpenseEvidenceAsync(

@@ -1,5 +1,7 @@
 using CharitySync.Data.Entities;
 
+using CharitySync.ViewModels;
+
 namespace CharitySync.Services;
 
 /// <summary>

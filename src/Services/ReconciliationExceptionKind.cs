@@ -9,5 +9,8 @@ public enum ReconciliationExceptionKind
     UnreconciledDeposit = 1,
     ClearedUnreconciledIncome = 2,
     ClearedUnreconciledExpense = 3,
-    ClearedUnreconciledAdjustment = 4
+    ClearedUnreconciledAdjustment = 4,
+    UndepositedIncome = 5,
+    StaleDepositBatch = 6,
+    StaleFinancialAdjustment = 7
 }

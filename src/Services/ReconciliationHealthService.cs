@@ -1,14 +1,5 @@
 namespace CharitySync.Services;
 
-public enum ReconciliationExceptionKind
-{
-    BankTransactionWithoutFinanceLink,
-    StatementImportRowNeedsReview,
-    OfflineUploadNeedsAttention,
-    UnrecognisedGiftForEvent,
-    UndepositedAged
-}
-
 public sealed record ReconciliationExceptionItem(
     ReconciliationExceptionKind Kind,
     string RecordId,

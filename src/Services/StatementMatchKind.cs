@@ -9,5 +9,8 @@ public enum StatementMatchKind
     DepositBatch = 1,
     IncomeTransaction = 2,
     Expense = 3,
-    FinancialAdjustment = 4
+    FinancialAdjustment = 4,
+    Income = 5,
+    ExpenseGroup = 6,
+    ExpenseTransaction = 7
 }

@@ -1,14 +1,6 @@
 
 namespace CharitySync.Services;
 
-public enum StatementMatchKind
-{
-    None,
-    ExistingTransaction,
-    ExistingSplitAllocation,
-    PaymentCandidate
-}
-
 /// <summary>
 /// Confidence is free text, not an enum, so callers compare it as a string.
 /// </summary>
