@@ -7,20 +7,6 @@ using System.Security.Cryptography;
 namespace CharitySync.Services;
 
 /// <summary>
-/// Statement readiness of every active account for one accounting period; open statements on
-/// inactive accounts and statements naming no known account also keep the period from closing.
-/// </summary>
-public sealed record PeriodStatementReadiness(
-    DateTime StartDate,
-    DateTime EndDate,
-    IReadOnlyList<PeriodAccountReadiness> Accounts,
-    int OtherOpenStatementCount,
-    int OtherInvalidStatementCount)
-{
-    public bool IsReady => Accounts.All(item => item.IsReady) && OtherOpenStatementCount == 0 && OtherInvalidStatementCount == 0;
-}
-
-/// <summary>
 /// Coverage defaults to complete, so callers that skip the date check only need counts.
 /// </summary>
 public sealed record PeriodAccountReadiness(
