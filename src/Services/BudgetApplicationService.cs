@@ -30,19 +30,20 @@ public sealed class BudgetApplicationService : IBudgetApplicationService
             .OrderBy(item => item.Category)
             .ToListAsync(cancellationToken);
 
-        // Only accounts of the Expense type count, and both ends of the date range are inclusive.
+        // Only live expenses count, and both ends of the date range are inclusive.
         // A blank organisation id means all organisations.
         var expenseQuery =
-            db.Expenses.AsNoTracking()
-                .Where(expense => expense.ExpenseAccount.Type == ExpenseAccountType.Expense
-                    && expense.ExpenseDate >= start
-                    && expense.ExpenseDate <= end
+            db.BudgetExpenses.AsNoTracking()
+                .Where(expense => !expense.IsDeleted
+                    && expense.DateOccurred >= start
+                    && expense.DateOccurred <= end
                     && (string.IsNullOrWhiteSpace(organizationId) || expense.OrganizationId == organizationId))
                 .Select(expense => new
                 {
-                    CategoryName = expense.ExpenseAccount.Category.CategoryName,
+                    CategoryName = db.BudgetCategories.Where(category => category.BudgetCategoryId == expense.BudgetCategoryId)
+                        .Select(category => category.Name).FirstOrDefault(),
                     Amount = expense.Amount,
-                    BudgetCategoryId = expense.ExpenseAccount.Category.BudgetCategoryId,
+                    BudgetCategoryId = expense.BudgetCategoryId,
                     OrganizationId = expense.OrganizationId,
                 })
                 .AsQueryable();
@@ -90,7 +91,7 @@ public sealed class BudgetApplicationService : IBudgetApplicationService
             item.Nov = Math.Round(budget, 2);
             item.Dec = Math.Round(budget, 2);
             // Runs after the months are set, against the expense total for the whole date range.
-            item.ComputeRemaining(expenseTotal);
+            item.ExpenseYTD = expenseTotal;
         }
 
         return items;

@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using CharitySync.Helpers;
 using Microsoft.EntityFrameworkCore;
 
 using CharitySync.ViewModels;
@@ -272,16 +273,16 @@ public sealed class ExpenseApplicationService(
         var normalizedVendor = transaction.Vendor.Trim();
         var header = existingHeader;
         var isNewHeader = header is null;
-        header ??= ExpenseTransactionEntity.New(transaction.OrganizationId);
+        header ??= new ExpenseTransactionEntity { OrganizationId = transaction.OrganizationId };
         header.TransactionDate = transaction.TransactionDate;
         header.Vendor = normalizedVendor;
         header.TotalAmount = decimal.Round(transaction.TotalAmount, 2);
         header.BankAccountId = transaction.BankAccountId;
-        header.CategoryId = transaction.CategoryId;
-        header.FundId = transaction.FundId;
-        header.PaymentMethodId = transaction.PaymentMethodId;
-        header.ExpenseRuleId = transaction.ExpenseRuleId;
-        header.Notes = string.IsNullOrWhiteSpace(transaction.Notes) ? null : transaction.Notes.Trim();
+        header.ExpenseVendorId = transaction.ExpenseVendorId;
+        header.Description = transaction.Description;
+        header.Memo = string.IsNullOrWhiteSpace(transaction.Memo) ? null : transaction.Memo.Trim();
+        header.ReceiptUri = transaction.ReceiptUri;
+        header.ReceiptDescription = transaction.ReceiptDescription;
 
         if (isNewHeader)
         {
@@ -308,20 +309,27 @@ public sealed class ExpenseApplicationService(
             {
                 // New allocations take the header's id, which may have just been generated, so
                 // they join this group.
-                draft.ExpenseTransactionId = header.ExpenseTransactionId;
-                db.BudgetExpenses.Add(ExpenseTransactionAllocation.Create(
-                    transaction.OrganizationId, draft));
+                db.BudgetExpenses.Add(new BudgetExpenseEntity
+                {
+                    BudgetExpenseId = string.IsNullOrWhiteSpace(draft.BudgetExpenseId) ? UlidGenerator.NewUlid() : draft.BudgetExpenseId,
+                    OrganizationId = transaction.OrganizationId, ExpenseTransactionId = header.ExpenseTransactionId,
+                    BudgetCategoryId = draft.BudgetCategoryId, FundId = draft.FundId, BankAccountId = transaction.BankAccountId,
+                    DateOccurred = transaction.TransactionDate, Vendor = normalizedVendor, Amount = draft.Amount,
+                    IsDesignated = draft.IsDesignated, Memo = draft.AllocationMemo, Description = transaction.Description,
+                    ReceiptUri = transaction.ReceiptUri, ReceiptDescription = transaction.ReceiptDescription,
+                    ExpenseVendorId = transaction.ExpenseVendorId
+                });
                 continue;
             }
             original.BudgetCategoryId = draft.BudgetCategoryId;
             original.FundId = draft.FundId;
-            // A null bank account or date in the draft keeps the stored value instead of clearing
-            // it.
-            original.BankAccountId = draft.BankAccountId ?? original.BankAccountId;
+            // Every allocation follows the payment's bank account and date.
+            original.BankAccountId = transaction.BankAccountId;
             original.Vendor = normalizedVendor;
-            original.DateOccurred = draft.DateOccurred ?? original.DateOccurred;
+            original.DateOccurred = transaction.TransactionDate;
             original.Amount = draft.Amount;
-            original.Justification = draft.Notes;
+            original.IsDesignated = draft.IsDesignated;
+            original.Memo = draft.AllocationMemo;
             // The updated values are checked again after they are assigned, so moving a row into a
             // closed period is blocked as well as editing a row that is already in one.
             await FinancialReconciliationService.EnsurePeriodOpenAsync(db,
@@ -439,15 +447,16 @@ public sealed class ExpenseApplicationService(
         string[] recordIds,
         CancellationToken ct)
     {
-        // Only reconciliation units with a posting group count as blocking. recordIds may mix
-        // allocation ids with the header id, and both are matched against OriginIdRaw.
-        if (await db.FinancialBankReconciliationUnits.AsNoTracking()
-            .AnyAsync(unit => unit.OrganizationId == organizationId
-                && unit.PostingGroupId != null
-                && recordIds.Contains(unit.OriginIdRaw), ct)
+        // A live correction (void or vendor credit) naming the payment blocks it. recordIds may mix
+        // allocation ids with the header id, and both are matched against SourceRecordId.
+        if (await db.FinancialAdjustments.AsNoTracking()
+            .AnyAsync(adjustment => adjustment.OrganizationId == organizationId
+                && !adjustment.IsDeleted
+                && adjustment.SourceRecordId != null
+                && recordIds.Contains(adjustment.SourceRecordId), ct)
             .ConfigureAwait(false))
             throw new InvalidOperationException(
-                "This posted payment is already reconciled to the bank. Refresh and complete its exact bank round trip when the statement arrives.");
+                "This payment has a posted accounting correction. Review the correction instead of editing or deleting the payment.");
     }
 
     private static void EnsurePaymentComplete(

@@ -30,5 +30,8 @@ namespace CharitySync.Services
         IReadOnlyList<ExpenseAllocationDraft> Allocations,
         string? ReceiptUri = null,
         string? ReceiptDescription = null,
-        string? ExpenseVendorId = null);
+        string? ExpenseVendorId = null)
+    {
+        public decimal TotalAmount => Allocations.Sum(item => item.Amount);
+    }
 }
