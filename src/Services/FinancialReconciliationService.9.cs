@@ -4,14 +4,14 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services;
 
-public sealed partial class FinancialReconciliationService(IDbContextFactory<CharitySyncDbContext> dbContextFactory)
+public sealed partial class FinancialReconciliationService
 {
     /// <summary>
     /// Returns the undeposited, stale-batch, and cleared-but-unreconciled items for one bank
     /// account, oldest first. Undeposited income also gets aging buckets, a count, a total and an
     /// oldest date. Only items dated on or before asOfDate minus staleAfterDays count as stale.
     /// </summary>
-    public async Task<ReconciliationHealthReview> GetReconciliationHealthReviewAsync(
+    public async Task<ReconciliationHealthReview> LoadHealthReviewAsync(
         string organizationId,
         string bankAccountId,
         DateTime asOfDate,
@@ -28,7 +28,7 @@ public sealed partial class FinancialReconciliationService(IDbContextFactory<Cha
         // Truncating to midnight makes every age a whole number of calendar days, whatever time of
         // day the caller passes.
         var asOf = asOfDate.Date;
-        await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var essentialIncomes = await db.Incomes.AsNoTracking()
             .Where(item => item.OrganizationId == organizationId
                 && item.BankAccountId == bankAccountId
@@ -84,18 +84,16 @@ public sealed partial class FinancialReconciliationService(IDbContextFactory<Cha
             .Where(group => group.All(item => item.ReconciledBankStatementCycleId != null))
             .Select(group => group.Key)
             .ToHashSet(StringComparer.Ordinal);
-        // A batch with no expected total is listed with amount zero, so it still shows up even
-        // though it adds nothing to the sum.
+        // A batch is listed with its posted total.
         queue.AddRange(staleBatches
             .Where(item => !reconciledBatchSet.Contains(item.DepositBatchId))
             .Select(item => new ReconciliationExceptionItem(
                 ReconciliationExceptionKind.StaleDepositBatch,
                 item.DepositBatchId,
                 item.DepositDate,
-                item.ReferenceNumber ?? "Deposit batch",
-                item.ExpectedTotalAmount ?? decimal.Zero,
-                AgeInDays(asOf, item.DepositDate),
-                item.Memo)));
+                item.Reference ?? "Deposit batch",
+                item.TotalAmount,
+                AgeInDays(asOf, item.DepositDate))));
 
         // Deposited income is aged from its deposit date and undeposited income from its donation
         // date.
@@ -148,11 +146,11 @@ public sealed partial class FinancialReconciliationService(IDbContextFactory<Cha
             .Where(item => item.BankAccountId == bankAccountId)
             .Select(item => new ReconciliationExceptionItem(
                 ReconciliationExceptionKind.StaleFinancialAdjustment,
-                item.RecordId,
-                item.TransactionDate,
+                item.FinancialAdjustmentId,
+                item.EffectiveDate,
                 item.Description,
                 item.Amount,
-                AgeInDays(asOf, item.TransactionDate))));
+                AgeInDays(asOf, item.EffectiveDate))));
 
         // Bucket bounds are inclusive and meet without gaps from 0 upward. An item dated after
         // asOf would have a negative age.
@@ -175,5 +173,21 @@ public sealed partial class FinancialReconciliationService(IDbContextFactory<Cha
             essentialGroups.Count,
             essentialGroups.Sum(item => item.Amount),
             essentialGroups.Count == 0 ? null : essentialGroups.Min(item => item.TransactionDate));
+    }
+
+    /// <summary>
+    /// One cleared, unreconciled payment: its lines' total as a bank debit, dated by its earliest
+    /// line.
+    /// </summary>
+    private static ReconciliationExceptionItem CreateExpenseQueueItem(IReadOnlyList<BudgetExpenseEntity> lines, DateTime asOf)
+    {
+        var first = lines.OrderBy(item => item.DateOccurred).First();
+        return new ReconciliationExceptionItem(
+            ReconciliationExceptionKind.ClearedUnreconciledExpense,
+            first.ExpenseTransactionId ?? first.BudgetExpenseId,
+            first.DateOccurred,
+            $"Cleared payment: {first.Vendor ?? first.Description ?? "Expense"}",
+            -lines.Sum(item => item.Amount),
+            AgeInDays(asOf, first.DateOccurred));
     }
 }
