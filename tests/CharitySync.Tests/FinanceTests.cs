@@ -1,0 +1,144 @@
+using CharitySync.Data;
+using CharitySync.Data.Entities;
+using CharitySync.Services;
+using Microsoft.EntityFrameworkCore;
+
+namespace CharitySync.Tests;
+
+public class FinanceTests
+{
+    private sealed record Books(IDbContextFactory<CharitySyncDbContext> Factory, string OrganizationId, string AccountId, string CategoryId, string FundId);
+
+    private static async Task<Books> CreateBooksAsync()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var organization = new OrganizationEntity { Name = "Test charity" };
+        var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = organization.OrganizationId };
+        var category = new BudgetCategoryEntity { Name = "Supplies", OrganizationId = organization.OrganizationId };
+        var fund = new FundEntity { Name = "General", OrganizationId = organization.OrganizationId };
+        await using var db = await factory.CreateDbContextAsync();
+        db.AddRange(organization, account, category, fund);
+        await db.SaveChangesAsync();
+        return new(factory, organization.OrganizationId, account.BankAccountId, category.BudgetCategoryId, fund.FundId);
+    }
+
+    private static ExpenseTransactionDraft Payment(Books books, DateTime date, params decimal[] amounts) => new(
+        null!, books.OrganizationId, books.AccountId, date, "Hardware store", "Repairs", "", false,
+        amounts.Select(amount => new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, amount, false)).ToList());
+
+    private static async Task<IncomeEntity> AddIncomeAsync(Books books, decimal amount, DateTime date)
+    {
+        await using var db = await books.Factory.CreateDbContextAsync();
+        var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = books.OrganizationId };
+        var method = new PaymentMethodEntity { Name = "Cash", OrganizationId = books.OrganizationId };
+        var income = new IncomeEntity
+        {
+            OrganizationId = books.OrganizationId, DonorTypeId = donorType.DonorTypeId, PaymentMethodId = method.PaymentMethodId,
+            BankAccountId = books.AccountId, FundId = books.FundId, Amount = amount, DonationDate = date, Notes = "Sunday offering"
+        };
+        db.AddRange(donorType, method, income);
+        await db.SaveChangesAsync();
+        return income;
+    }
+
+    [Fact]
+    public async Task ExpensePaymentIsSavedWithItsAllocationsAndClosedPeriodRefusesIt()
+    {
+        var books = await CreateBooksAsync();
+        var expenses = new ExpenseApplicationService(books.Factory);
+
+        var id = await expenses.SaveTransactionAsync(Payment(books, new DateTime(2026, 3, 5), 40m, 60m));
+
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            Assert.Equal(100m, (await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == id)).TotalAmount);
+            Assert.Equal(2, await db.BudgetExpenses.CountAsync(row => row.ExpenseTransactionId == id && row.BankAccountId == books.AccountId));
+            db.FinancialPeriodCloses.Add(new FinancialPeriodCloseEntity { OrganizationId = books.OrganizationId, PeriodStart = new DateTime(2026, 4, 1), PeriodEnd = new DateTime(2026, 4, 30), Reason = "April" });
+            await db.SaveChangesAsync();
+        }
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => expenses.SaveTransactionAsync(Payment(books, new DateTime(2026, 4, 10), 25m)));
+        Assert.Contains("closed accounting period", refused.Message);
+        Assert.Equal(2, (await expenses.LoadExpensesAsync(books.OrganizationId)).Count);
+    }
+
+    [Fact]
+    public async Task BankStatementCsvIsMatchedToTheBooksAndTheMonthIsReviewed()
+    {
+        var books = await CreateBooksAsync();
+        var income = await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 3));
+        var paymentId = await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(Payment(books, new DateTime(2026, 3, 5), 40m));
+        var reconciliation = new FinancialReconciliationService(books.Factory);
+        var document = new BankStatementImportService().Analyze(
+            "Date,Description,Amount\n2026-03-03,Deposit,100.00\n2026-03-05,Hardware store,-40.00\n2026-03-06,Service fee,-2.00\n", "march.csv");
+
+        var suggestions = await reconciliation.SuggestStatementMatchesAsync(books.OrganizationId, books.AccountId, document.Rows);
+
+        Assert.Equal([(StatementMatchKind.IncomeTransaction, income.IncomeId), (StatementMatchKind.ExpenseTransaction, paymentId), (StatementMatchKind.None, null)],
+            suggestions.Select(item => (item.MatchKind, item.MatchId)));
+        Assert.Equal("High", suggestions[0].Confidence);
+
+        // Once both items are cleared, the month's review balances them against the statement.
+        var cycle = new BankStatementCycleEntity { OrganizationId = books.OrganizationId, BankAccountId = books.AccountId, StatementStartDate = new DateTime(2026, 3, 1), CycleDate = new DateTime(2026, 3, 31), StatementTotal = 58m };
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BankStatementCycles.Add(cycle);
+            await db.Incomes.Where(row => row.IncomeId == income.IncomeId).ExecuteUpdateAsync(row => row.SetProperty(item => item.Cleared, true));
+            await db.BudgetExpenses.Where(row => row.ExpenseTransactionId == paymentId).ExecuteUpdateAsync(row => row.SetProperty(item => item.Cleared, true));
+            await db.SaveChangesAsync();
+        }
+        var preview = await reconciliation.PreviewAsync(books.OrganizationId, cycle.BankStatementCycleId);
+        Assert.Equal((100m, 40m, 60m, -2m), (preview.ClearedIncome, preview.ClearedExpenses, preview.BookEndingBalance, preview.Difference));
+    }
+
+    [Fact]
+    public async Task UndepositedIncomeIsListedInTheReconciliationHealthReview()
+    {
+        var books = await CreateBooksAsync();
+        var income = await AddIncomeAsync(books, 75m, new DateTime(2026, 1, 10));
+
+        var review = await new FinancialReconciliationService(books.Factory).LoadHealthReviewAsync(books.OrganizationId, books.AccountId, new DateTime(2026, 3, 1));
+
+        var item = Assert.Single(review.Exceptions);
+        Assert.Equal((ReconciliationExceptionKind.UndepositedIncome, income.IncomeId, 75m, 50), (item.Kind, item.RecordId, item.Amount, item.AgeDays));
+    }
+
+    [Fact]
+    public async Task PeriodIsNotReadyToCloseUntilItsStatementIsReconciled()
+    {
+        var books = await CreateBooksAsync();
+        var controls = new FinancialAccountingControlService(books.Factory);
+        var (start, end) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
+
+        Assert.False((await controls.LoadPeriodStatementReadinessAsync(books.OrganizationId, start, end)).IsReady);
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BankStatementCycles.Add(new BankStatementCycleEntity { OrganizationId = books.OrganizationId, BankAccountId = books.AccountId, StatementStartDate = start, CycleDate = new DateTime(2026, 3, 15), IsReconciled = true });
+            await db.SaveChangesAsync();
+        }
+        var partial = await controls.LoadPeriodStatementReadinessAsync(books.OrganizationId, start, end);
+        Assert.Equal((false, "Statement dates have a gap or overlap"), (partial.IsReady, partial.Accounts.Single().Detail));
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BankStatementCycles.Add(new BankStatementCycleEntity { OrganizationId = books.OrganizationId, BankAccountId = books.AccountId, StatementStartDate = new DateTime(2026, 3, 16), CycleDate = end, IsReconciled = true });
+            await db.SaveChangesAsync();
+        }
+        Assert.True((await controls.LoadPeriodStatementReadinessAsync(books.OrganizationId, start, end)).IsReady);
+    }
+
+    [Fact]
+    public async Task BudgetLinesCarryTheYearsSpendingInTheirCategory()
+    {
+        var books = await CreateBooksAsync();
+        await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(Payment(books, new DateTime(2026, 3, 5), 40m));
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BudgetItems.Add(new BudgetItemEntity { OrganizationId = books.OrganizationId, BudgetCategoryId = books.CategoryId, Category = "Supplies", Year = 2026, FrequencyPaid = "Annual", BudgetAnnualAmount = 1200m });
+            await db.SaveChangesAsync();
+        }
+
+        var line = Assert.Single(await new BudgetApplicationService(books.Factory).LoadAsync(2026, new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), books.OrganizationId));
+
+        Assert.Equal((40m, 1160m, 1200m), (line.ExpenseYTD, line.UnderOver, line.Jan));
+    }
+}
