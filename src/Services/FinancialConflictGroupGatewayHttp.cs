@@ -1,5 +1,9 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Options;
 
 namespace CharitySync.Services;
 
@@ -7,8 +11,106 @@ namespace CharitySync.Services;
 /// HTTP gateway to the FinancialConflictGroupEndpoint (group reads) and the
 /// FinancialGroupCommandEndpoint (whole-group commands) functions.
 /// </summary>
-public sealed class FinancialConflictGroupGateway
+public sealed class FinancialConflictGroupGateway(
+    HttpClient httpClient,
+    IFirebaseIdTokenProvider tokenProvider,
+    IOptions<FirebaseSyncOptions> options) : IFinancialConflictGroupGateway
 {
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private readonly FirebaseSyncOptions _options = options.Value;
+
+    /// <summary>
+    /// Reads the complete server group that holds one record. With an expected fingerprint the
+    /// server answers only while the group is still that version.
+    /// </summary>
+    public async Task<FinancialConflictGroupSnapshot> GetAsync(
+        string organizationId,
+        string tableName,
+        string recordId,
+        string? expectedFingerprint = null,
+        CancellationToken cancellationToken = default)
+    {
+        var body = JsonSerializer.Serialize(new { action = "get", organizationId, tableName, recordId, expectedFingerprint }, JsonOptions);
+        var (status, reply) = await PostAsync(_options.FinancialConflictGroupEndpoint, nameof(FirebaseSyncOptions.FinancialConflictGroupEndpoint), body, cancellationToken).ConfigureAwait(false);
+        if (status != HttpStatusCode.OK)
+            throw new InvalidOperationException($"The financial group could not be read from the server ({(int)status}). Nothing was changed.");
+        var snapshot = JsonSerializer.Deserialize<FinancialConflictGroupSnapshot>(reply, JsonOptions);
+        // The server must answer for the organization asked about; callers judge Complete.
+        if (snapshot is null || snapshot.OrganizationId != organizationId || snapshot.Records is null)
+            throw new InvalidOperationException("The server returned no financial group for this organization. Nothing was changed.");
+        return snapshot;
+    }
+
+    /// <summary>
+    /// Sends the saved request bytes unchanged, so the server's request hash is the hash of the
+    /// exact saved payload. A refusal the server states is a rejection; any other failure leaves
+    /// the outcome unknown.
+    /// </summary>
+    public async Task<FinancialGroupCommandResult> SubmitAsync(string exactPayloadJson, CancellationToken cancellationToken = default)
+    {
+        using (ReadInspectionPayload(exactPayloadJson)) { }
+        var (status, reply) = await PostAsync(_options.FinancialGroupCommandEndpoint, nameof(FirebaseSyncOptions.FinancialGroupCommandEndpoint), exactPayloadJson, cancellationToken).ConfigureAwait(false);
+        if (status is HttpStatusCode.Conflict or HttpStatusCode.UnprocessableEntity)
+            throw new FinancialGroupCommandRejectedException(ServerMessage(reply) ?? "The server rejected the financial operation.", reply);
+        if (status != HttpStatusCode.OK)
+            throw new InvalidOperationException($"The financial operation's outcome is unknown ({(int)status}). Keep the saved request and retry it unchanged.");
+        var result = JsonSerializer.Deserialize<FinancialGroupCommandResult>(reply, JsonOptions)
+            ?? throw new InvalidOperationException("The server's answer to the financial operation was empty. Keep the saved request and retry it unchanged.");
+        if (!result.Accepted || result.RequestHash != RequestHash(exactPayloadJson))
+            throw new InvalidOperationException("The server's answer does not belong to this exact saved request. Keep the saved request for review.");
+        return result;
+    }
+
+    public async Task<FinancialSavedCommandStatus> InspectSavedCommandAsync(string exactPayloadJson, CancellationToken cancellationToken = default)
+    {
+        using var payload = ReadInspectionPayload(exactPayloadJson);
+        var root = payload.RootElement;
+        var body = JsonSerializer.Serialize(new
+        {
+            action = "inspect",
+            commandId = root.GetProperty("commandId").GetString(),
+            organizationId = root.GetProperty("organizationId").GetString(),
+            requestHash = RequestHash(exactPayloadJson)
+        }, JsonOptions);
+        var (status, reply) = await PostAsync(_options.FinancialGroupCommandEndpoint, nameof(FirebaseSyncOptions.FinancialGroupCommandEndpoint), body, cancellationToken).ConfigureAwait(false);
+        if (status != HttpStatusCode.OK)
+            throw new InvalidOperationException($"The saved operation could not be checked ({(int)status}). Keep the original request; do not recreate it.");
+        return JsonSerializer.Deserialize<FinancialSavedCommandStatus>(reply, JsonOptions)
+            ?? throw new InvalidOperationException("The server's check of the saved operation was empty. Keep the original request.");
+    }
+
+    /// <summary>Lower-case hex SHA-256 of the exact UTF-8 request text.</summary>
+    internal static string RequestHash(string exactPayloadJson)
+        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(exactPayloadJson))).ToLowerInvariant();
+
+    private async Task<(HttpStatusCode Status, string Body)> PostAsync(string endpoint, string setting, string json, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(endpoint))
+            throw new InvalidOperationException($"FirebaseSync:{setting} is required for financial group operations. Nothing was sent.");
+        var idToken = await tokenProvider.GetIdTokenAsync(cancellationToken).ConfigureAwait(false);
+        if (string.IsNullOrWhiteSpace(idToken))
+            throw new InvalidOperationException("Sign in again before sending financial operations. Nothing was sent.");
+        using var request = new HttpRequestMessage(HttpMethod.Post, endpoint);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
+        request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        using var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        return (response.StatusCode, await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
+    }
+
+    private static string? ServerMessage(string body)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(body);
+            return document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("error", out var error)
+                && error.ValueKind == JsonValueKind.String ? error.GetString() : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// Parses a saved whole-operation request for read-only checks: one JSON object within the
     /// statement size limit that names its command, organization, kind and group.
