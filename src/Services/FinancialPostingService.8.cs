@@ -202,426 +202,69 @@ public sealed partial class FinancialPostingService
         }, cancellationToken);
 
     /// <summary>
-    /// Records statement-to-income cross-references for the supplied suggestions. A reconciled
-    /// statement is reopened here only when each supplied link already exists as a cleared match;
-    /// any other change to a reconciled statement throws instead.
+    /// Clears every book item the selected suggestions name, whole (a deposit with all its
+    /// receipts, a payment with all its lines, one bank leg of an adjustment), and records the
+    /// import of the statement file, all in one statement submission. Returns the number of
+    /// matches applied.
     /// </summary>
     public Task<int> MatchStatementAsync(string organizationId, string bankAccountId,
-        string bankStatementCycleId, IEnumerable<StatementMatchSuggestion> suggestions,
-        BankStatementImportDocument document = null,
-        string fileName = null, CancellationToken cancellationToken = default) =>
+        string? bankStatementCycleId, IEnumerable<StatementMatchSuggestion> suggestions,
+        BankStatementImportDocument? document = null,
+        string? fileName = null, CancellationToken cancellationToken = default) =>
         syncCoordinator.ExecuteAsync(async () =>
         {
+            if (string.IsNullOrWhiteSpace(bankAccountId) || string.IsNullOrWhiteSpace(bankStatementCycleId))
+                throw new InvalidOperationException("Select the statement and its bank account before matching.");
+            var selected = suggestions.Where(item => item.HasMatch).ToArray();
             await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            var group = await ReadStatementCohortAsync(db, organizationId, bankStatementCycleId,
-                cancellationToken).ConfigureAwait(false);
+            var group = await ReadStatementCohortAsync(db, organizationId, bankStatementCycleId, cancellationToken).ConfigureAwait(false);
             var cycle = StatementCycle(group);
             await ResolveStatementRangeAsync(db, cycle, cancellationToken).ConfigureAwait(false);
             await RequireStatementCleanAsync(db, organizationId, group, cycle, cancellationToken).ConfigureAwait(false);
-            if (string.IsNullOrWhiteSpace(bankAccountId))
-                throw new InvalidOperationException("Select the statement bank account before matching.");
-            var rows = suggestions.ToArray();
-            var statementRange = StatementRange(cycle);
-            // Transaction ids must already be trimmed and non-blank, and amounts must be positive
-            // whole cents. For example, " T1" or 10.005 rejects the entire batch.
-            if (rows.Any(item => item.BankTransactionId != item.BankTransactionId.Trim()
-                || string.IsNullOrWhiteSpace(item.BankTransactionId)
-                || item.Amount <= 0
-                || Math.Round(item.Amount, 2) != item.Amount))
-                throw new InvalidOperationException("Select valid sanitized bank transactions for this statement.");
-            // An empty selection is a no-op only when the statement is unreconciled and has no
-            // income or cross-reference links; otherwise it falls through, so existing links are
-            // still validated and replaced.
-            if (rows.Length == 0)
+            if (cycle.IsReconciled || cycle.BankAccountId != bankAccountId)
+                throw new InvalidOperationException("Matches can only be applied to an open statement of the selected account. No bank records were changed.");
+            var proposed = group.Records.ToList();
+            foreach (var match in selected)
             {
-                var existingIncomeLinks = group.Records.Any(row => row.TableName == "BankStatementIncomeXrefs")
-                    || group.Records.Any(row => row.TableName == "Income"
-                        && (Text(row.Record, "ReconciledBankStatementCycleId") == cycle.BankStatementCycleId
-                            || Text(row.Record, "ReconciledBankTransactionId") is not null));
-                var existingXrefLinks = group.Records.Any(row => row.TableName == "BankStatementIncomeXrefs" && !Deleted(row.Record));
-                if (!cycle.IsReconciled && !existingIncomeLinks && !existingXrefLinks) return 0;
-            }
-            // An import document is accepted only against an unreconciled page with the same
-            // account and display dates. Interest is compared only when both sides report a value,
-            // and a blank document account is treated as unspecified.
-            if (document is not null
-                && ((document.BankAccountId != cycle.BankAccountId && !string.IsNullOrWhiteSpace(document.BankAccountId))
-                    || StatementDisplayKey(document.StatementStartDate) != StatementDisplayKey(cycle.StatementStartDate)
-                    || StatementDisplayKey(document.StatementEndDate) != StatementDisplayKey(cycle.CycleDate)
-                    || (cycle.InterestEarned.HasValue && document.InterestEarned.HasValue
-                        && document.InterestEarned != cycle.InterestEarned)
-                    || cycle.IsReconciled))
-                throw new InvalidOperationException("The transaction file must match this selected statement account and the saved statement page.");
-            if (cycle.IsReconciled && !rows.Any(item => item.IsSuggestedMatch &&
-                Candidate(Object(db, FindAsync(db, "Income", item.IncomeId, cancellationToken)), item.BankTransactionId)))
-                throw new InvalidOperationException("Reopen the matched statement before replacing its statement-only reconciliation links.");
-
-            // Existing cross-references and import sessions are left out here and rebuilt below,
-            // so links that are not re-supplied drop out of the submission.
-            var proposed = group.Records.Where(row =>
-                row.TableName is not ("BankStatementIncomeXrefs" or "BankStatementImportSessions")).ToList();
-            var now = DateTime.UtcNow;
-            // A manual clear on the selected statement is still proof of the page
-            // the member is reconciling; rejecting it creates a retry deadlock.
-            // Settled rows stay immutable, and any previously saved match for a
-            // different account, date range, interest page, or transaction blocks.
-            int PreviousPageConflicts(IncomeEntity income) =>
-                income.ReconciledBankStatementCycleId != cycle.BankStatementCycleId
-                    ? 0
-                    : !StatementDatesMatch(income.FinalizedBankStatementCycleId, cycle) ||
-                        cycle.IsReconciled ||
-                        income.BankAccountId != cycle.BankAccountId ||
-                        StatementDate(income.DepositDate ?? income.DonationDate) < statementRange.Start ||
-                        StatementDate(income.DepositDate ?? income.DonationDate) >= statementRange.EndUtc ||
-                        income.DepositDisbursed ||
-                        rows.Any(row => row.BankTransactionId == income.ReconciledBankTransactionId)
-                            ? 1 : 0;
-
-            // Repairing a reconciled statement: it is unreconciled with a reopen stamp, the
-            // matching cross-references are marked deleted, and any remaining conflict aborts the
-            // whole call before income is touched.
-            if (cycle.IsReconciled)
-            {
-                var candidates = group.Records.Where(row =>
-                    row.TableName == "BankStatementIncomeXrefs" && !Deleted(row.Record) &&
-                    rows.Any(item => Text(row.Record, "BankTransactionId") == item.BankTransactionId &&
-                        Guid.TryParse(item.IncomeId, out var id) && Text(row.Record, "SourceEntityId") == "Income:" + id)).ToArray();
-                proposed[proposed.FindIndex(row => row.TableName == "BankStatementCycles")] = Set(group.Records.Single(row => row.TableName == "BankStatementCycles"),
-                    ("IsReconciled", false), ("ReconciledAtUtc", null), ("ReconciledByMemberId", null), ("ReopenCount", cycle.ReopenCount + 1),
-                    ("ReopenedAtUtc", now), ("ReopenedByMemberId", RequireActor(null)), ("ReopenReason", "Changed statement match"));
-                foreach (var row in candidates) proposed = ReplaceDeleted(proposed, row, true, RequireActor(null));
-                int xrefConflicts;
-                try
+                var (kind, id) = (match.MatchKind, match.MatchId!);
+                var side = kind == StatementMatchKind.FinancialAdjustment ? id[(id.IndexOf('|') + 1)..] : null;
+                var targetId = side is null ? id : id[..id.IndexOf('|')];
+                var hits = 0;
+                for (var index = 0; index < proposed.Count; index++)
                 {
-                    xrefConflicts = FindConflictingXrefCandidates(group.Records, proposed).Length;
-                }
-                catch (InvalidOperationException ex) when (
-                    ex.Message == "This bank transaction already supports another income source.")
-                {
-                    throw new InvalidOperationException(
-                        "Reopen the matched statement so its bank cross-reference is replaced atomically.", ex);
-                }
-
-                var clearedLinks = group.Records.Count(row => row.TableName == "Income" &&
-                    !Deleted(row.Record) && Text(row.Record, "ReconciledBankTransactionId") is not null &&
-                    rows.Any(item => Text(row.Record, "ReconciledBankTransactionId") == item.BankTransactionId &&
-                        Guid.TryParse(item.IncomeId, out var id) && Text(row.Record, "IncomeId") == id.ToString()));
-                var suppliedClearedLinks = rows.Count(item => group.Records.Any(row =>
-                    row.TableName == "Income" && !Deleted(row.Record) &&
-                    Text(row.Record, "ReconciledBankTransactionId") == item.BankTransactionId &&
-                    Text(row.Record, "IncomeId") == item.IncomeId));
-                var conflicts = clearedLinks + xrefConflicts +
-                    proposed.Count(row => row.TableName == "Income" && !Deleted(row.Record) && PreviousPageConflicts(Object(db, FindAsync(db, "Income", row.RecordId, cancellationToken))) != 0);
-                // Every supplied row must correspond to an existing cleared income link; a single
-                // unmatched row aborts the call.
-                if (conflicts != 0 || suppliedClearedLinks != rows.Length)
-                    throw new InvalidOperationException("Reopen the matched statement before replacing its statement-only reconciliation links. No income was changed.");
-            }
-
-            var newXrefs = new List<FirebaseSyncRecord>();
-            var matchedStatementIds = new HashSet<string>(StringComparer.Ordinal);
-            var suppliedTransactionIds = new HashSet<string>(StringComparer.Ordinal);
-            var targetIncomeIds = rows.Select(item => Parse(item.IncomeId)).ToArray();
-            // Candidate incomes: cleared bank-method income on this account, dated inside the
-            // statement range (start inclusive, end exclusive), not disbursed, not a transfer or
-            // internal adjustment, not already on a reconciled cycle, and without a ledger bank
-            // entry in range that lacks a withdrawal link.
-            var availableIncomes = (await db.Incomes.IgnoreQueryFilters()
-                .Where(row => !row.IsDeleted && row.OrganizationId == organizationId
-                    && row.BankAccountId == cycle.BankAccountId && row.Cleared
-                    && ((row.DepositDate ?? row.DonationDate) >= statementRange.Start
-                        && (row.DepositDate ?? row.DonationDate) < statementRange.EndUtc)
-                    && row.PaymentMethodTypeId == BankPaymentMethodTypeId
-                    && !row.DepositDisbursed
-                    && !row.InternalTransferId.HasValue
-                    && row.DonationSource != DonationSourceKind.InternalAdjustment.ToString()
-                    && row.IncomeTypes == null
-                    && (row.ReconciledBankStatementCycleId == null
-                        || targetIncomeIds.Contains(row.IncomeId)
-                        || (row.ReconciledBankStatementCycleId != cycle.BankStatementCycleId
-                            && StatementDisplayKey(cycle.StatementStartDate) == StatementDisplayKey(row.FinalizedStatementStartDate)
-                            && StatementDisplayKey(cycle.CycleDate) == StatementDisplayKey(row.FinalizedStatementEndDate)
-                            && cycle.InterestEarned == null))
-                    && !db.BankStatementCycles.IgnoreQueryFilters().Any(cycle => !cycle.IsDeleted
-                        && cycle.OrganizationId == organizationId
-                        && cycle.BankStatementCycleId == row.ReconciledBankStatementCycleId
-                        && cycle.IsReconciled)
-                    && !db.BankAccountLedgerEntries.IgnoreQueryFilters().Any(entry =>
-                        !entry.IsDeleted && entry.OrganizationId == organizationId &&
-                        entry.BankAccountId == row.BankAccountId &&
-                        entry.SourceType == "Income" &&
-                        entry.SourceId == row.IncomeId &&
-                        entry.EntryType == BankLedgerEntryTypeKind.BankTransaction &&
-                        entry.EffectiveDateUtc >= statementRange.Start && entry.EffectiveDateUtc < statementRange.EndUtc &&
-                        !db.WithdrawalIncomes.IgnoreQueryFilters().Any(link => !link.IsDeleted &&
-                            link.OrganizationId == organizationId && link.IncomeId == row.IncomeId &&
-                            link.WithdrawalRecordId == entry.ReferenceRecordId)))
-                .AsNoTracking().ToArrayAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(income => income.IncomeId);
-            // Identity stored on the saved cycle record wins over the in-memory cycle. The
-            // caller's fileName replaces the stored name only when it is non-blank.
-            var statementIdentities = group.Records.Where(row => row.TableName == "BankStatementCycles")
-                .Select(row =>
-                    (Lineage: Text(row.Record, "StatementLineageId"), FileHash: Text(row.Record, "ImportFileHash"),
-                        FileName: Text(row.Record, "ImportFileName")))
-                .FirstOrDefault() is var (trustedLineage, fileHash, trustedFileName) && trustedLineage is not null
-                    ? (trustedLineage, fileHash, string.IsNullOrWhiteSpace(fileName) ? trustedFileName : fileName)
-                    : (cycle.StatementLineageId is { } sourceLineage ? sourceLineage.ToString("N") : null,
-                        cycle.ImportFileHash, fileName);
-            var sessions = await db.BankStatementImportSessions.IgnoreQueryFilters().Where(row =>
-                !row.IsDeleted && row.OrganizationId == organizationId &&
-                row.BankStatementCycleId == cycle.BankStatementCycleId).AsNoTracking()
-                .ToArrayAsync(cancellationToken).ConfigureAwait(false);
-            var sessionTransactionIds = new HashSet<string>(sessions.Select(row => row.BankTransactionId), StringComparer.Ordinal);
-            var sourceFingerprints = sessions.Where(row => !string.IsNullOrWhiteSpace(row.FileEncryption))
-                .ToDictionary(row => row.BankTransactionId,
-                    row => (row.ImportBasisHash, row.FileHash, row.ImportSourceFingerprintHash), StringComparer.Ordinal);
-            // Sessions older than 15 minutes whose transaction is not in the current session set
-            // are soft-deleted below. Because sessionTransactionIds is built from these same
-            // sessions, this set is always empty as the code stands.
-            var staleAfter = now.AddMinutes(-15);
-            var staleSessions = sessions.Where(row => row.SavedAtUtc < staleAfter && !sessionTransactionIds.Contains(row.BankTransactionId)).ToArray();
-            foreach (var item in rows.Where(item => item.IsSuggestedMatch))
-            {
-                // A duplicate transaction id among the suggested rows fails the batch instead of
-                // producing two links.
-                if (!suppliedTransactionIds.Add(item.BankTransactionId))
-                    throw new InvalidOperationException("Each selected bank transaction may be linked only once in this match.");
-                var candidateId = Parse(item.IncomeId);
-                var existing = group.Records.SingleOrDefault(row => row.TableName == "BankStatementIncomeXrefs" &&
-                    Text(row.Record, "BankTransactionId") == item.BankTransactionId &&
-                    Text(row.Record, "SourceEntityId") == "Income:" + candidateId);
-                // On a reconciled statement, links just deleted by the repair step are skipped and
-                // not recreated.
-                if (existing is { } && Deleted(existing.Record) && cycle.IsReconciled) continue;
-                if (RequiresCurrentIdentity(document) && (string.IsNullOrWhiteSpace(item.BankStatementCycleId)
-                    || string.IsNullOrWhiteSpace(item.ImportBasisHash))) throw new InvalidOperationException(
-                        "The selected statement transaction is missing its verified signed identity.");
-                if (item.BankStatementCycleId is not null && item.BankStatementCycleId != cycle.BankStatementCycleId)
-                    throw new InvalidOperationException("The selected statement transaction belongs to another statement.");
-                // The selection must come from the same import: every session uses this account
-                // and file hash, previously imported ids keep their fingerprints and the set of
-                // ids stays the same, and a new id's fingerprint may not already sit under another
-                // cycle for the same file.
-                if (sessions.Any(row => row.BankAccountId != cycle.BankAccountId || row.FileHash != fileHash) ||
-                    (sessionTransactionIds.Contains(item.BankTransactionId) &&
-                    (!sessionTransactionIds.SetEquals(rows.Select(row => row.BankTransactionId)) ||
-                    !sourceFingerprints.TryGetValue(item.BankTransactionId, out var oldIdentity) ||
-                    oldIdentity != (item.ImportBasisHash, item.BankStatementFileHash, item.ImportSourceFingerprintHash))) ||
-                    (!sessionTransactionIds.Contains(item.BankTransactionId) && document is not null && fileHash is not null &&
-                    db.BankStatementImportSessions.IgnoreQueryFilters().Any(row =>
-                        !row.IsDeleted && row.OrganizationId == organizationId &&
-                        row.BankStatementCycleId != cycle.BankStatementCycleId &&
-                        row.FileHash == fileHash &&
-                        row.ImportSourceFingerprintHash == item.ImportSourceFingerprintHash)))
-                    throw new InvalidOperationException("The selected transactions do not belong to this exact statement import file.");
-                if (!availableIncomes.TryGetValue(candidateId, out var candidate))
-                    throw new InvalidOperationException("Every matched income must still be cleared, unlocked, unallocated, and available.");
-                // All candidates may carry at most one distinct prior cycle id, so links from two
-                // other statements can never be merged into one match.
-                if ((candidate.ReconciledBankStatementCycleId is not null && !matchedStatementIds.Add(candidate.ReconciledBankStatementCycleId)) ||
-                    (cycle.IsReconciled && item.IsSuggestedMatch &&
-                    candidate.ReconciledBankStatementCycleId != cycle.BankStatementCycleId))
-                    throw new InvalidOperationException("Only one imported statement may supply cleared-income matches.");
-                if (!string.Equals(candidate.BankPaymentMethodNumber, item.BankPaymentMethodNumber, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidOperationException("A match must use the selected income's trusted bank route.");
-                // Exact agreement is required on the normalized reference, the statement date,
-                // cash plus in-kind equalling the bank amount, and an account id in canonical Guid
-                // "D" format.
-                if (!BankStatementCatalog.AreCharacterEquivalent(
-                    NormalizedBankReferenceNumber(candidate.BankReferenceNumber),
-                    NormalizedBankReferenceNumber(item.BankReferenceNumber))
-                    || StatementDate(candidate.DepositDate ?? candidate.DonationDate) != StatementDate(item.BankTransactionDate)
-                    || candidate.DonationAmountCash + candidate.DonationAmountInKind != item.Amount
-                    || candidate.BankAccountId is not { } suppliedBankAccountId
-                    || !Guid.TryParse(suppliedBankAccountId, out var suppliedBankGuid)
-                    || suppliedBankGuid.ToString() != suppliedBankAccountId)
-                    throw new InvalidOperationException("A statement match must agree exactly on route, check, date, amount, and account.");
-                if (item.BankStatementFileHash is null && (document?.Hash is { Length: > 0 } || fileName is not null ||
-                    sessionTransactionIds.Contains(item.BankTransactionId)))
-                    throw new InvalidOperationException("The verified statement file does not contain this transaction.");
-                // Both ids are derived deterministically from the organization, file hash,
-                // transaction and income, so a retry of the same match reproduces the same record
-                // ids.
-                var allocationId = BankStatementCatalog.Guid(organizationId,
-                    "BankStatementAllocation", item.BankStatementFileHash, item.BankTransactionId, candidateId.ToString()).ToString("N");
-                var requestId = BankStatementCatalog.Guid(organizationId, "BankStatementMatchItem",
-                    bankStatementCycleId, BankTransactionRevisionHash(item), candidateId.ToString()).ToString("N");
-                // An existing link is revived in place, keeping its sync RowVersion, instead of
-                // being added as a new row.
-                if (existing is { } && (Deleted(existing.Record) || !cycle.IsReconciled))
-                {
-                    var rowVersion = Convert.FromBase64String(Text(existing.Record, "RowVersion") ??
-                        throw new InvalidOperationException("An active statement match is missing its sync RowVersion."));
-                    proposed = ReplaceDeleted(proposed, Set(existing,
-                        ("BankTransactionId", item.BankTransactionId),
-                        ("BankAccountLineageId", cycle.StatementLineageId?.ToString("D") ??
-                            throw new InvalidOperationException("Save or refresh this statement before restoring its match.")),
-                        ("BankStatementCycleId", cycle.BankStatementCycleId), ("ImportSourceFingerprintHash", item.ImportSourceFingerprintHash),
-                        ("SourceEntityId", "Income:" + candidateId), ("AllocationId", allocationId), ("ImportRequestId", requestId),
-                        ("AmountCents", checked((long)(item.Amount * 100m))), ("ReferenceNumber", item.BankReferenceNumber),
-                        ("IsDeleted", false), ("DeletedAtUtc", default(DateTime?)), ("DeletedByMemberId", null)));
-                    continue;
-                }
-                var snapshot = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize((object)new
-                {
-                    IncomeId = candidate.IncomeId, TransactionId = item.BankTransactionId,
-                    ImportBasisHash = item.ImportBasisHash, ImportSourceFingerprintHash = item.ImportSourceFingerprintHash }));
-                newXrefs.Add(Record(db, "BankStatementIncomeXrefs", allocationId,
-                    new BankStatementIncomeXrefEntity
+                    var row = proposed[index];
+                    if (Deleted(row.Record)) continue;
+                    var hit = kind switch
                     {
-                        BankStatementIncomeXrefId = new(allocationId), BankTransactionId = item.BankTransactionId,
-                        BankAccountLineageId = cycle.StatementLineageId?.ToString("D") ??
-                            throw new InvalidOperationException("Save or refresh this statement before attaching income."),
-                        BankStatementCycleId = cycle.BankStatementCycleId,
-                        ImportSourceFingerprintHash = item.ImportSourceFingerprintHash,
-                        SourceEntityId = "Income:" + candidateId, AllocationId = allocationId, ImportRequestId = requestId,
-                        OrganizationId = organizationId, AmountCents = checked((long)(item.Amount * 100m)),
-                        OperationId = BankStatementCatalog.Guid(organizationId,
-                            cycle.IsReconciled ? "BankStatementMatchRepairOperation" : "BankStatementMatchOperation",
-                            requestId, bankStatementCycleId, BankTransactionRevisionHash(item), candidateId.ToString()), ReferenceNumber = item.BankReferenceNumber,
-                        DateRecorded = candidate.DateRecorded, IsDeleted = false, AuditRecordState = "Active",
-                        Metadata = JsonSerializer.Serialize(new
-                        { runtimeDuplicateOperationId = BankStatementCatalog.Guid(organizationId,
-                            cycle.IsReconciled ? "BankStatementMatchRepairOperation" : "BankStatementMatchOperation",
-                            requestId, bankStatementCycleId, BankTransactionRevisionHash(item), candidateId.ToString()), importState = snapshot,
-                            bankAccountSyncLineageId = cycle.StatementLineageId?.ToString("D") ??
-                                throw new InvalidOperationException("Save or refresh this statement before attaching income.") },
-                            new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, Encoder =
-                                System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping })
-                    }));
-            }
-            // When candidates came from a prior cycle, exactly one income must carry that cycle
-            // id; Single throws on zero or several.
-            var selectedIncome = cycle.IsReconciled ? null : matchedStatementIds.Count == 0 ? null :
-                db.Incomes.IgnoreQueryFilters().Single(row => row.OrganizationId == organizationId &&
-                    row.ReconciledBankStatementCycleId == matchedStatementIds.Single());
-            proposed[proposed.FindIndex(row => row.TableName == "BankStatementCycles")] =
-                Set(BankStatementCycleRecord(db, organizationId, document, cycle), ("IsReconciled",
-                    cycle.IsReconciled || (matchedStatementIds.Count != 0 && rows.Length == ExpectedLinkCount(db, cycle,
-                        selectedIncome ?? throw new InvalidOperationException("Select the cleared income first."),
-                        user: RequireActor(null)))));
-            if (selectedIncome is not null)
-            {
-                // Rounding here is away from zero; the sum of the supplied rows must equal this
-                // total, and all rows must share one reference, date and amount.
-                var cashTotal = new[] { decimal.Round(selectedIncome.DonationAmountCash, 2, MidpointRounding.AwayFromZero) };
-                var kindTotal = decimal.Round(selectedIncome.DonationAmountInKind, 2, MidpointRounding.AwayFromZero);
-                var amount = decimal.Round(cashTotal[0] + kindTotal, 2, MidpointRounding.AwayFromZero);
-                if (amount != rows.Select(row => row.Amount).Sum() ||
-                    rows.Select(row => new { row.BankReferenceNumber, Date = StatementDate(row.BankTransactionDate), row.Amount })
-                        .Distinct().Count() != 1)
-                    throw new InvalidOperationException("The selected income must match its supplied check, date, and amount.");
-            }
-            // A reconciled statement may only have existing links revived; new links or stale
-            // sessions require an explicit reopen first.
-            if (cycle.IsReconciled && (newXrefs.Any() || staleSessions.Any()))
-                throw new InvalidOperationException("Reopen the matched statement before changing statement-only links.");
-            proposed.AddRange(newXrefs);
-            var statementSessions = document?.Transactions.Where(item => !item.NeedsReview).ToArray();
-            // Every reviewed transaction in the document must correspond one-to-one with a
-            // supplied row on reference, date, amount and all three hashes.
-            if (statementSessions != null && (statementSessions.Length != rows.Length || statementSessions.Any(item =>
-                    NormalizedBankReferenceNumber(item.ReferenceNumber) != NormalizedBankReferenceNumber(rows.SingleOrDefault(row =>
-                        string.Equals(row.BankTransactionId, item.BankTransactionId, StringComparison.Ordinal)).BankReferenceNumber) ||
-                    StatementDate(item.Date) != StatementDate(rows.SingleOrDefault(row =>
-                        string.Equals(row.BankTransactionId, item.BankTransactionId, StringComparison.Ordinal)).BankTransactionDate) ||
-                        item.Amount != rows.SingleOrDefault(row =>
-                            string.Equals(row.BankTransactionId, item.BankTransactionId, StringComparison.Ordinal))?.Amount ||
-                    item.ImportBasisHash != rows.SingleOrDefault(row =>
-                            string.Equals(row.BankTransactionId, item.BankTransactionId, StringComparison.Ordinal))?.ImportBasisHash ||
-                    item.BankStatementFileHash != rows.SingleOrDefault(row =>
-                            string.Equals(row.BankTransactionId, item.BankTransactionId, StringComparison.Ordinal))?.BankStatementFileHash ||
-                    item.ImportSourceFingerprintHash != rows.SingleOrDefault(row =>
-                            string.Equals(row.BankTransactionId, item.BankTransactionId, StringComparison.Ordinal))?.ImportSourceFingerprintHash)))
-                throw new InvalidOperationException("The transaction file must exactly correspond to the selected statement links.");
-            // Transaction ids and basis hashes must each be unique across the rows, and the
-            // document must carry the cycle's lineage.
-            if (statementSessions != null && (statementSessions.Select(row => row.BankTransactionId).ToHashSet(StringComparer.Ordinal).Count != rows.Length ||
-                statementSessions.Select(row => row.ImportBasisHash).ToHashSet(StringComparer.Ordinal).Count != rows.Length ||
-                document!.StatementLineageId != cycle.StatementLineageId))
-                throw new InvalidOperationException("Each imported statement transaction and its signed source hash may appear only once.");
-            foreach (var row in staleSessions) proposed = ReplaceDeleted(proposed, row, true);
-            // Only transactions without a session are written; session ids are derived from the
-            // organization and transaction, so repeats map to the same record.
-            foreach (var item in (statementSessions ?? [])
-                .Where(item => !sessionTransactionIds.Contains(item.BankTransactionId)))
-                proposed.Add(Record(db, "BankStatementImportSessions",
-                    StatementRecordId("sessions", organizationId, item.BankTransactionId),
-                    new BankStatementImportSessionEntity
-                    {
-                        BankStatementImportSessionId = StatementRecordId("sessions", organizationId, item.BankTransactionId),
-                        BankTransactionId = item.BankTransactionId,
-                        OrganizationId = organizationId,
-                        BankStatementCycleId = cycle.BankStatementCycleId,
-                        BankAccountId = cycle.BankAccountId,
-                        FileHash = fileHash,
-                        FileEncryption = document.FileEncryption,
-                        FileEncryptedBytes = document.EncryptedBytes,
-                        ImportBasisHash = item.ImportBasisHash,
-                        ImportSourceFingerprintHash = item.ImportSourceFingerprintHash,
-                        SavedAtUtc = now,
-                        NeedsReview = false,
-                        IsDeleted = false
-                    }));
-            var job = new FinancialPostingJobEntity { FinancialPostingJobId = Guid.NewGuid(), OrganizationId = organizationId,
-                OperationId = Guid.NewGuid(), FinalCommandKind = selectedIncome is null ? null : FinancialPostingCommandKind.RestoreDamagedIncome,
-                OperationKind = selectedIncome is null ? FinancialPostingOperationKind.BankActivity : FinancialPostingOperationKind.IncomeCorrection,
-                SourceTable = "BankStatementCycles", TargetTable = selectedIncome is null ? "BankStatementCycles" : "Income",
-                SourceRecordId = cycle.BankStatementCycleId, TargetRecordId = selectedIncome?.IncomeId.ToString() ?? cycle.BankStatementCycleId,
-                SourceVersion = cycle.SyncVersion, BaseTargetVersion = selectedIncome?.SyncVersion ?? cycle.SyncVersion, ActorMemberId = RequireActor(null) };
-            // A success trailer still clears the residual dirty row while LoadAsync
-            // recovers the already-durable SQLite row and NDJSON log.
-            if (db.Database.CurrentTransaction is null) db.FinancialPostingJobs.Add(job);
-            var proposedRows = new List<FirebaseSyncRecord>(proposed.Count + 1);
-            if (db.Database.CurrentTransaction is null)
-                foreach (var row in proposed)
-                {
-                    var candidate = row.TableName == job.SourceTable && row.RecordId == job.SourceRecordId
-                        ? Set(row, ("ClientOperationId", job.OperationId), ("FinancialPostingJobId", job.FinancialPostingJobId),
-                            ("SourceDateUtc", now)) : row;
-                    var entityType = EntityType(db, candidate.TableName);
-                    var entity = JsonSerializer.Deserialize(candidate.Record.GetRawText(), entityType.ClrType, JsonOptions);
-                    // For the cycle row, interest presence must line up with whether this row was
-                    // re-stamped, and a prior null interest is rejected. Either mismatch returns a
-                    // manual-correction result instead of committing.
-                    if (candidate.TableName == "BankStatementCycles" && entity is BankStatementCycleEntity validated &&
-                        (validated.InterestEarned.HasValue != (candidate == row) ||
-                        validated.InterestEarned.HasValue && row.Record.TryGetProperty("InterestEarned", out var oldValue) &&
-                        oldValue.ValueKind == JsonValueKind.Null)) return FinancialPostingResult.NeedsManualCorrection(
-                            "The statement's signed value cannot be decoded uniquely before the workflow commit.");
-                    var executor = db.Model.FindEntityType(entityType.ClrType)!.FindPrimaryKey()!.Properties[0];
-                    // The deserialized primary key must equal the record id that was submitted, or
-                    // the commit is refused.
-                    if (Convert.ToString(executor.PropertyInfo!.GetValue(entity), System.Globalization.CultureInfo.InvariantCulture) != candidate.RecordId)
-                        return FinancialPostingResult.NeedsManualCorrection("The statement's signed value cannot be decoded to its authenticated record.");
-                    EnsureOrganization(db, entity, organizationId);
-                    var entityEntry = candidate == row && job.FinalCommandKind is null
-                        ? db.Add(entity) : db.Update(entity);
-                    // Sync and row versions are excluded from the update so the stored concurrency
-                    // values are kept.
-                    entityEntry.Property("SyncVersion").IsModified = false;
-                    entityEntry.Property("RowVersion").IsModified = false;
-                    db.Entry(entity).Property("IntegrityHash").CurrentValue =
-                        candidate.Record.GetProperty("IntegrityHash").GetString()!;
-                    db.Entry(entity).Property("SourceDateUtc").CurrentValue = now;
-                    if (candidate.TableName == "BankStatementCycles")
-                    {
-                        var entry = db.Entry((BankStatementCycleEntity)entity);
-                        entry.Property(item => item.IncomeReconciliationState).CurrentValue =
-                            ((BankStatementCycleEntity)(object)entity).IncomeReconciliationState;
-                        entry.Property(item => item.BankTransferReconciliationState).CurrentValue =
-                            ((BankStatementCycleEntity)(object)entity).BankTransferReconciliationState;
-                        entry.Property(item => item.FeeReconciliationState).CurrentValue =
-                            ((BankStatementCycleEntity)(object)entity).FeeReconciliationState;
-                    }
-                    proposedRows.Add(candidate == row && job.FinalCommandKind is null ? candidate
-                        : await ExecutorRecordAsync(candidate, cancellationToken).ConfigureAwait(false));
+                        StatementMatchKind.DepositBatch => row.TableName == "Income" && Text(row.Record, "DepositBatchId") == targetId,
+                        StatementMatchKind.IncomeTransaction or StatementMatchKind.Income => row.TableName == "Income"
+                            && (row.RecordId == targetId || Text(row.Record, "IncomeGroupId") == targetId),
+                        StatementMatchKind.ExpenseTransaction => row.TableName == "ExpenseTransactions" && row.RecordId == targetId
+                            || row.TableName == "BudgetExpenses" && Text(row.Record, "ExpenseTransactionId") == targetId,
+                        StatementMatchKind.Expense => row.TableName == "BudgetExpenses" && row.RecordId == targetId,
+                        StatementMatchKind.FinancialAdjustment => row.TableName == "FinancialAdjustments" && row.RecordId == targetId,
+                        _ => false
+                    };
+                    if (!hit) continue;
+                    hits++;
+                    proposed[index] = Set(row, (side is null ? "Cleared" : side + "Cleared", true));
                 }
-            return await SaveAndSubmitAsync(db, organizationId, group, Ordered(proposedRows),
-                "FinishStatement", selectedIncome is null
-                    ? "Record only exact statement matches without changing income settlement or deposit state." :
-                    "Finish statement matching only when supplied matches exactly equal the selected income.",
-                cancellationToken, job is null ? BalanceApplyKey(bankStatementCycleId) : null, job).ConfigureAwait(false);
+                if (hits == 0)
+                    throw new InvalidOperationException("A selected match is no longer an open item of this statement. Refresh the statement; no bank records were changed.");
+            }
+            if (document is not null)
+            {
+                var session = new BankStatementImportSessionEntity
+                {
+                    OrganizationId = organizationId, BankAccountId = bankAccountId, FileFingerprint = document.FileFingerprint,
+                    ProfileName = document.ProfileName, FileName = string.IsNullOrWhiteSpace(fileName) ? null! : Path.GetFileName(fileName),
+                    RowCount = document.Rows.Count, AppliedMatchCount = selected.Length
+                };
+                proposed.Add(Record(db, "BankStatementImportSessions", session.BankStatementImportSessionId, session));
+            }
+            await SaveAndSubmitAsync(db, organizationId, group, Ordered(proposed), "MatchStatement",
+                "Clear the bank items matched to the imported statement rows.", cancellationToken).ConfigureAwait(false);
+            return selected.Length;
         }, cancellationToken);
 
     /// <summary>
