@@ -1,0 +1,117 @@
+using CharitySync.Data.Entities;
+using CharitySync.Helpers;
+using CharitySync.Services;
+using Microsoft.Extensions.Options;
+
+namespace CharitySync.Tests;
+
+/// <summary>Account setup, paid setup, licensing and entitlements, all from behind the stand-in's refusals.</summary>
+public class CommerceTests
+{
+    private static CommerceSetupCommandEntity Checkout(string uid, out PaidCheckoutRequest request)
+    {
+        request = new PaidCheckoutRequest(1, "checkout-" + UlidGenerator.NewUlid(), "2026-10-24-draft-1", "people_100", ["people", "finance"], "Initial");
+        return new CommerceSetupCommandEntity { CommandId = request.CommandId, ActorUid = uid, Kind = "Checkout", PayloadJson = PaidOrganizationSetupGateway.SerializeCheckout(request), CreatedUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+    }
+
+    [Fact]
+    public async Task SavedCheckoutIsKeptWhileUnreachableAndResolvedByTheUnpaidAnswer()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var standIn = await StandIn.GetAsync();
+        var session = await standIn.SignInAsync();
+        var store = new SqliteCommerceSetupCommandStore(factory);
+        var command = Checkout(session.UserId, out _);
+        await store.SaveAsync(command);
+
+        var offline = new PaidOrganizationSetupGateway(StandIn.Http, session, standIn.Options($"http://127.0.0.1:{StandIn.FreePort()}"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => offline.CreateCheckoutAsync(command.PayloadJson, session.UserId, session.SessionRevision));
+        await store.RecordUncertaintyAsync(command);
+        Assert.NotNull(Assert.Single(await store.GetPendingAsync(session.UserId)).LastError);
+
+        var gateway = new PaidOrganizationSetupGateway(StandIn.Http, session, standIn.Options());
+        var unpaid = await Assert.ThrowsAsync<PaidSetupException>(() => gateway.CreateCheckoutAsync(command.PayloadJson, session.UserId, session.SessionRevision));
+        Assert.Equal("payment_not_available", unpaid.Code);
+        await store.RecordProofAsync(command, "Rejected", unpaid.ProofJson!);
+        Assert.Empty(await store.GetPendingAsync(session.UserId));
+        Assert.Equal("Rejected", (await store.GetLatestAsync(session.UserId, "Checkout"))!.Outcome);
+
+        var status = await Assert.ThrowsAsync<PaidSetupException>(() => gateway.GetContextAsync("order-1", true));
+        Assert.Null(status.ProofJson);
+        Assert.StartsWith("The server has not confirmed a usable payment", status.Message);
+    }
+
+    [Fact]
+    public async Task CommandStoreRefusesASecondRequestAndProofOfAnotherRequest()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var store = new SqliteCommerceSetupCommandStore(factory);
+        var first = Checkout("uid-1", out _);
+        await store.SaveAsync(first);
+        await store.SaveAsync(first);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => store.SaveAsync(Checkout("uid-1", out _)));
+
+        var foreignProof = $$"""{"accepted":false,"commandId":"checkout-other","error":"payment_not_available"}""";
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => store.RecordProofAsync(first, "Rejected", foreignProof));
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => store.RecordProofAsync(first, "Accepted", foreignProof));
+        Assert.Equal("Pending", Assert.Single(await store.GetPendingAsync("uid-1")).Outcome);
+    }
+
+    [Fact]
+    public async Task LicensingIsRefusedAndAnIssuedCommandStaysSaved()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var standIn = await StandIn.GetAsync();
+        var session = await standIn.SignInAsync();
+        var gateway = new OrganizationLicensingGateway(StandIn.Http, session, standIn.Options());
+        const string organizationId = "01J9ZQ3T5C8M0R6G2V4XK7D1A0";
+
+        var refused = await Assert.ThrowsAsync<OrganizationLicenseRejectedException>(() => gateway.GetContextAsync(organizationId, preview: true));
+        Assert.Equal("organization_licensing_unavailable", refused.Code);
+
+        var request = new OrganizationLicenseIssueRequest(1, "issue", UlidGenerator.NewUlid(), organizationId, session.UserId, "people_100", ["people"], "Pilot",
+            DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeMilliseconds(), "Observe", "fingerprint-1", 0, "Pilot review", "Ticket 1");
+        var command = new OrganizationLicenseCommandEntity
+        {
+            CommandId = request.CommandId, OrganizationId = organizationId, MemberId = "01J9ZQ3T5C8M0R6G2V4XK7D1B1", ActorUid = session.UserId,
+            CreatedUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), PayloadJson = OrganizationLicensingGateway.SerializeRequest(request), ReviewJson = "{}"
+        };
+        var store = new SqliteOrganizationLicenseCommandStore(factory);
+        await store.SaveAsync(command);
+        await Assert.ThrowsAsync<HttpRequestException>(() => gateway.IssueAsync(command.PayloadJson));
+        await store.RecordUncertaintyAsync(command);
+        var pending = await store.GetPendingAsync(organizationId, command.MemberId, session.UserId);
+        Assert.Equal(command.PayloadJson, pending!.PayloadJson);
+        Assert.NotNull(pending.LastError);
+    }
+
+    [Fact]
+    public async Task EntitlementRefreshIsRefusedAndPlanAccessFailsClosed()
+    {
+        TestPlatform.NewDataFolder();
+        var standIn = await StandIn.GetAsync();
+        var session = await standIn.SignInAsync();
+        var enabled = new OrganizationEntitlementService(Options.Create(new OrganizationEntitlementOptions { Enabled = true }), standIn.Options(), StandIn.Http, session);
+
+        var refused = await Assert.ThrowsAsync<AccountOnboardingException>(() => enabled.RefreshAsync("01J9ZQ3T5C8M0R6G2V4XK7D1B1"));
+        Assert.Equal("organization_entitlements_unavailable", refused.Code);
+        Assert.True(enabled.RequiresRefresh);
+        Assert.Equal(ViewAccessLevel.None, enabled.RestrictCached("01J9ZQ3T5C8M0R6G2V4XK7D1B1", "01J9ZQ3T5C8M0R6G2V4XK7D1A0", "MemberView", ViewAccessLevel.Edit));
+
+        var disabled = new OrganizationEntitlementService(Options.Create(new OrganizationEntitlementOptions()), standIn.Options(), StandIn.Http, session);
+        Assert.Equal(ViewAccessLevel.Edit, disabled.RestrictCached("01J9ZQ3T5C8M0R6G2V4XK7D1B1", "01J9ZQ3T5C8M0R6G2V4XK7D1A0", "MemberView", ViewAccessLevel.Edit));
+    }
+
+    [Fact]
+    public async Task AccountSetupContextIsRefused()
+    {
+        TestPlatform.NewDataFolder();
+        var standIn = await StandIn.GetAsync();
+        var session = await standIn.SignInAsync();
+        var gateway = new AccountOnboardingGateway(StandIn.Http, session, standIn.Options());
+
+        var refused = await Assert.ThrowsAsync<AccountOnboardingException>(() => gateway.GetContextAsync());
+        Assert.Equal("account_onboarding_unavailable", refused.Code);
+        Assert.StartsWith("The server declined this account setup request", refused.Message);
+    }
+}
