@@ -1,6 +1,10 @@
+using CharitySync.Data;
 using CharitySync.Data.Entities;
 using CharitySync.Helpers;
 using CharitySync.Services;
+using CharitySync.ViewModels;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 
 namespace CharitySync.Tests;
@@ -102,16 +106,51 @@ public class CommerceTests
         Assert.Equal(ViewAccessLevel.Edit, disabled.RestrictCached("01J9ZQ3T5C8M0R6G2V4XK7D1B1", "01J9ZQ3T5C8M0R6G2V4XK7D1A0", "MemberView", ViewAccessLevel.Edit));
     }
 
-    [Fact]
-    public async Task AccountSetupContextIsRefused()
-    {
-        TestPlatform.NewDataFolder();
-        var standIn = await StandIn.GetAsync();
-        var session = await standIn.SignInAsync();
-        var gateway = new AccountOnboardingGateway(StandIn.Http, session, standIn.Options());
+    private static AuthService Auth(IDbContextFactory<CharitySyncDbContext> factory, StandIn standIn, FirebaseUserSession session, IOrganizationEntitlementService? entitlements = null) =>
+        new(new DatabaseContext(factory), factory, null, session, new FirebaseIdentityLinkService(StandIn.Http, session, standIn.Options()),
+            new FirebaseMemberBootstrapService(StandIn.Http, session, factory, standIn.Options()), null, null, standIn.Options(), new MemoryAuthState(), null, entitlements);
 
-        var refused = await Assert.ThrowsAsync<AccountOnboardingException>(() => gateway.GetContextAsync());
-        Assert.Equal("account_onboarding_unavailable", refused.Code);
+    [Fact]
+    public async Task AccountSetupIsRefusedAndPaidSetupStaysClosed()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var standIn = await StandIn.GetAsync();
+        var session = new FirebaseUserSession(StandIn.Http, standIn.Options(), new SecureFirebaseCredentialStore(), NullLogger<FirebaseUserSession>.Instance);
+        var onboarding = new AccountOnboardingService(session, new AccountOnboardingGateway(StandIn.Http, session, standIn.Options()), Auth(factory, standIn, session));
+
+        var refused = await Assert.ThrowsAsync<AccountOnboardingException>(() => onboarding.SignInAsync(StandIn.AdminEmail, StandIn.AdminPassword));
         Assert.StartsWith("The server declined this account setup request", refused.Message);
+        Assert.Null(onboarding.Current);
+        Assert.Null(session.UserId);
+
+        var paidSetup = new PaidOrganizationSetupViewModel(new PaidOrganizationSetupGateway(StandIn.Http, session, standIn.Options()),
+            new SqliteCommerceSetupCommandStore(factory), session, onboarding, new ExternalPaidCheckoutLauncher(), null!);
+        await paidSetup.ActivateAsync();
+        Assert.Equal("Sign in to verified account setup before purchasing or creating an organization.", paidSetup.Status.Message);
+        Assert.False(paidSetup.RefreshCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task SignInIsRefusedWhenThePlanCannotBeVerified()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var standIn = await StandIn.GetAsync();
+        var session = new FirebaseUserSession(StandIn.Http, standIn.Options(), new SecureFirebaseCredentialStore(), NullLogger<FirebaseUserSession>.Instance);
+        var entitlements = new OrganizationEntitlementService(Options.Create(new OrganizationEntitlementOptions { Enabled = true }), standIn.Options(), StandIn.Http, session);
+        var auth = Auth(factory, standIn, session, entitlements);
+
+        var (signedIn, views, _) = await auth.AuthenticateUser(StandIn.AdminEmail, StandIn.AdminPassword);
+        Assert.False(signedIn);
+        Assert.Empty(views);
+        Assert.Contains("the current plan and access could not be verified", auth.FirebaseIdentityNotice);
+        Assert.Null(session.UserId);
+    }
+
+    private sealed class MemoryAuthState : IAuthStateStore
+    {
+        public bool IsAuthenticated { get; set; }
+        public bool RememberMe { get; set; }
+        public string? MemberId { get; set; }
+        public void Clear() => (IsAuthenticated, RememberMe, MemberId) = (false, false, null);
     }
 }

@@ -30,7 +30,7 @@ internal sealed class StandIn
         root ??= Root;
         var options = new FirebaseSyncOptions
         {
-            Enabled = true, ApiKey = "stand-in-api-key", FirebaseProjectId = "charitysync-stand-in", BaseUrl = root + "/rtdb",
+            Enabled = true, FirebaseAuthoritativeAuthentication = true, ApiKey = "stand-in-api-key", FirebaseProjectId = "charitysync-stand-in", BaseUrl = root + "/rtdb",
             IdentityToolkitBaseUrl = root + "/identitytoolkit/v1", SecureTokenBaseUrl = root + "/securetoken/v1"
         };
         foreach (var property in typeof(FirebaseSyncOptions).GetProperties().Where(property => property.Name.EndsWith("Endpoint") && property.CanWrite))
