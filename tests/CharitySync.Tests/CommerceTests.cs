@@ -62,31 +62,33 @@ public class CommerceTests
     }
 
     [Fact]
-    public async Task LicensingIsRefusedAndAnIssuedCommandStaysSaved()
+    public async Task PlanIsRefusedAndASavedLicenceCommandIsKept()
     {
         var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
         var standIn = await StandIn.GetAsync();
-        var session = await standIn.SignInAsync();
-        var gateway = new OrganizationLicensingGateway(StandIn.Http, session, standIn.Options());
+        var session = new FirebaseUserSession(StandIn.Http, standIn.Options(), new SecureFirebaseCredentialStore(), NullLogger<FirebaseUserSession>.Instance);
+        var auth = Auth(factory, standIn, session);
+        Assert.True((await auth.AuthenticateUser(StandIn.AdminEmail, StandIn.AdminPassword)).IsSuccess);
+        var licensing = new OrganizationLicensingSession(auth, session);
+        var store = new SqliteOrganizationLicenseCommandStore(factory);
         const string organizationId = "01J9ZQ3T5C8M0R6G2V4XK7D1A0";
-
-        var refused = await Assert.ThrowsAsync<OrganizationLicenseRejectedException>(() => gateway.GetContextAsync(organizationId, preview: true));
-        Assert.Equal("organization_licensing_unavailable", refused.Code);
-
         var request = new OrganizationLicenseIssueRequest(1, "issue", UlidGenerator.NewUlid(), organizationId, session.UserId, "people_100", ["people"], "Pilot",
             DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeMilliseconds(), "Observe", "fingerprint-1", 0, "Pilot review", "Ticket 1");
-        var command = new OrganizationLicenseCommandEntity
+        await store.SaveAsync(new OrganizationLicenseCommandEntity
         {
-            CommandId = request.CommandId, OrganizationId = organizationId, MemberId = "01J9ZQ3T5C8M0R6G2V4XK7D1B1", ActorUid = session.UserId,
+            CommandId = request.CommandId, OrganizationId = organizationId, MemberId = licensing.MemberId, ActorUid = session.UserId,
             CreatedUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), PayloadJson = OrganizationLicensingGateway.SerializeRequest(request), ReviewJson = "{}"
-        };
-        var store = new SqliteOrganizationLicenseCommandStore(factory);
-        await store.SaveAsync(command);
-        await Assert.ThrowsAsync<HttpRequestException>(() => gateway.IssueAsync(command.PayloadJson));
-        await store.RecordUncertaintyAsync(command);
-        var pending = await store.GetPendingAsync(organizationId, command.MemberId, session.UserId);
-        Assert.Equal(command.PayloadJson, pending!.PayloadJson);
-        Assert.NotNull(pending.LastError);
+        });
+        var viewModel = new OrganizationLicensingViewModel(new OrganizationLicensingGateway(StandIn.Http, session, standIn.Options()), licensing, store, null!);
+
+        await viewModel.ActivateAsync(organizationId, "First Charity");
+        Assert.Equal("The licensing server declined this request. No licence was read or changed.", viewModel.Status.Message);
+        Assert.True(viewModel.HasPendingCommand);
+
+        // The saved command stays; it can be confirmed only once the plan itself can be read.
+        Assert.Contains("Organization: " + organizationId, viewModel.PendingSummary);
+        Assert.False(viewModel.ConfirmSavedCommand.CanExecute(null));
+        Assert.NotNull(await store.GetPendingAsync(organizationId, licensing.MemberId!, session.UserId));
     }
 
     [Fact]
