@@ -78,6 +78,8 @@ public class AdministrationTests
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT Name FROM Organizations";
         Assert.Equal("Portable charity", command.ExecuteScalar());
+        var catalog = new AdminBackupCatalogService(sessions, keys, new VerifiedDatabaseBackupService(sessions, keys));
+        Assert.Contains((await catalog.LoadAsync()).Backups, backup => backup.FullPath == imported && backup.CanPrepareRestore);
     }
 
     [Fact]
