@@ -176,7 +176,7 @@ public partial class BudgetView : ContentPage
 
     private void OnAccessPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(BudgetAccessViewModel.CanEdit))
+        if (e.PropertyName != nameof(PageAccessState.CanEdit))
             return;
 
         // Access can change off the UI thread, so toolbar updates are marshalled through the
