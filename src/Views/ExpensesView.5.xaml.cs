@@ -6,24 +6,14 @@ namespace CharitySync.Views;
 public partial class ExpensesView : ContentPage
 {
     /// <summary>
-    /// Page is built with its view model injected; charts are sized before the binding context is
-    /// set so the first layout pass uses these sizes.
+    /// Page is built with its view model injected; the code-built expense list and approval
+    /// sections go into their host before the binding context is set.
     /// </summary>
     public ExpensesView(ExpensesViewModel viewModel)
     {
         InitializeComponent();
 
-        // WidthRequest and HeightRequest of -1 clear any fixed size, so each chart fills the width
-        // and takes its height from layout; a minimum height of 0 lets it shrink.
-        foreach (var chart in new[] { ExpenseCashflowChart, ExpenseCategoryChart })
-        {
-            chart.HorizontalOptions = LayoutOptions.Fill;
-            chart.MinimumHeightRequest = 0;
-            chart.WidthRequest = -1;
-            chart.HeightRequest = -1;
-        }
-
-        ConfigurePositionHistoryUi();
+        ExpensesSectionHost.Content = BuildExpensesSection();
         BindingContext = viewModel;
     }
 

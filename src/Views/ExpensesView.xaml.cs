@@ -36,17 +36,7 @@ public partial class ExpensesView : ContentPage
         loadPendingButton.SetBinding(Button.CommandProperty, nameof(ExpensesViewModel.LoadPendingApprovalOperationsCommand));
         pendingSection.Children.Add(loadPendingButton);
 
-        var pendingList = new CollectionView
-        {
-            ItemTemplate = new DataTemplate(() =>
-            {
-                var label = new Label();
-                // Binding to "." shows each item's ToString(), so what appears in the list depends
-                // on how the item type formats itself.
-                label.SetBinding(Label.TextProperty, ".");
-                return label;
-            })
-        };
+        var pendingList = new CollectionView { ItemTemplate = CreatePendingApprovalItemTemplate() };
         pendingList.SetBinding(ItemsView.ItemsSourceProperty, nameof(ExpensesViewModel.PendingApprovalOperations));
         // The list's visibility follows a separate flag rather than the collection, so the flag
         // must be raised whenever PendingApprovalOperations changes or the list can stay hidden or
@@ -98,15 +88,7 @@ public partial class ExpensesView : ContentPage
         recoveryGuidanceLabel.SetBinding(Label.TextProperty, "AcceptedApprovalRecoveryReview.Guidance");
         recoverySection.Children.Add(recoveryGuidanceLabel);
 
-        var differencesList = new CollectionView
-        {
-            ItemTemplate = new DataTemplate(() =>
-            {
-                var label = new Label();
-                label.SetBinding(Label.TextProperty, ".");
-                return label;
-            })
-        };
+        var differencesList = new CollectionView { ItemTemplate = CreateRecoveryDifferenceTemplate() };
         differencesList.SetBinding(ItemsView.ItemsSourceProperty, "AcceptedApprovalRecoveryReview.Differences");
         recoverySection.Children.Add(differencesList);
 
@@ -150,12 +132,7 @@ public partial class ExpensesView : ContentPage
         {
             SelectionMode = SelectionMode.Single,
             Header = sortHeader,
-            ItemTemplate = new DataTemplate(() =>
-            {
-                var label = new Label();
-                label.SetBinding(Label.TextProperty, ".");
-                return label;
-            })
+            ItemTemplate = new DataTemplate(new ExpenseItemTemplate().LoadDataTemplate)
         };
         expensesList.SetBinding(ItemsView.ItemsSourceProperty, nameof(ExpensesViewModel.FilteredExpenses));
         expensesList.SetBinding(SelectableItemsView.SelectedItemProperty, nameof(ExpensesViewModel.SelectedExpense), BindingMode.TwoWay);
