@@ -10,7 +10,6 @@ using CharitySync.Messages;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using static CharitySync.Services.OrgSeeder;
 using CharitySync.Helpers;
 
 
@@ -22,6 +21,11 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
     public partial BankAccountEntity? SelectedBankAccount { get; set; }
 
     [ObservableProperty] public partial string BusyText { get; set; } = "Working...";
+    [ObservableProperty] public partial bool IsBusy { get; set; }
+    [ObservableProperty] public partial IncomeTypeEntity? SelectedIncomeType { get; set; }
+    [ObservableProperty] public partial bool IsNewFundMode { get; set; }
+    [ObservableProperty] public partial bool ShowFundAllocations { get; set; }
+    [ObservableProperty] public partial bool CanSaveIncome { get; set; }
 
     [ObservableProperty] public partial string? DonorTypeError { get; set; }
     [ObservableProperty] public partial string? DonorError { get; set; }
@@ -32,7 +36,6 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
     [ObservableProperty] public partial string? BankAccountError { get; set; }
 
     public PageAccessState Access { get; }
-    [ObservableProperty] public partial ObservableCollection<BankAccountEntity> BankAccounts { get; set; } = new();
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanEditReceipt)), NotifyPropertyChangedFor(nameof(HasReceiptEditIssue)), NotifyPropertyChangedFor(nameof(HasSourceIncomeType))]
     public partial string? ReceiptEditIssue { get; private set; }
@@ -261,6 +264,11 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
         UpdateCanSave();
     }
 
+    void ClearErrors()
+    {
+        DonorTypeError = DonorError = IncomeTypeError = FundError = AmountError = PaymentMethodError = BankAccountError = string.Empty;
+    }
+
     void UpdateCanSave()
     {
         bool donorTypeSelected = HasValidDonorType;
@@ -295,12 +303,7 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
 
         await ExecuteAsync(async () =>
         {
-            if (Access.CanViewFinance)
-            {
-                await LoadBankAccountsAsync();
-            }
-
-            var canReadReceipts = Access.CanViewFinance || Access.CanCreateFinance;
+            var canReadReceipts = Access.AccessLevel != ViewAccessLevel.None;
             if (!canReadReceipts)
             {
                 Incomes.Clear();
@@ -312,20 +315,11 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
                 return;
             }
 
-            var incomeDataAccess = new IncomeDataAccess(_currentOrgId ?? "1");
-            List<IncomeModelViewEntity>? data = await incomeDataAccess.GetIncomeEntityAsync();
-            data = [.. data];
-
             IncomeModelViewEntity? previousSelection = SelectedIncome;
             // This flag stays set while the list is rebuilt, so SelectedDonorTypeChoice ignores
             // binding writes until the selection and donor policy have been restored.
             _restoringIncomeSelection = true;
-            Incomes.Clear();
-            foreach (IncomeModelViewEntity item in data)
-            {
-                await EnrichSourceIncomeTypeAsync(item);
-                Incomes.Add(item);
-            }
+            await LoadRowsAsync(preserveSort, prevCol, prevAsc);
 
             if (preserveSort || prevCol != null)
             {
@@ -341,7 +335,7 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
                 {
                     _currentSortColumn = prevCol;
                     _currentSortAscending = prevAsc;
-                    SortIncomes();
+                    ApplySort();
                 }
             }
             else
@@ -391,105 +385,17 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
         var draft = SelectedIncome!;
         await ExecuteAsync(async () =>
         {
-            // Both changes are measured against the split allocation before it is modified below.
-            // The fund is compared with the override when there is one, otherwise with the
-            // original.
-            var donorChanged = _editingSplitAllocation is not null
-                && !string.Equals(draft.DonorTypeId, _editingSplitAllocation.DonorTypeId, StringComparison.Ordinal);
-            var fundChanged = _editingSplitAllocation is not null
-                && !string.Equals(draft.FundId, _editingSplitAllocation.OverrideFundId1 ?? _editingSplitAllocation.OriginalFundId1, StringComparison.Ordinal);
-            var income = new IncomeEntity
-            {   
-                IncomeId = draft.IncomeId,
-                Amount = draft.Amount,
-                CheckNo = draft.CheckNo,
-                FundId = draft.FundId,
-                ReceiptDate = draft.ReceiptDate,
-                OrgId = orgId,
-                DonorId = draft.DonorId,
-                BankAccountID = draft.BankAccountID,
-                EventId = draft.EventId,           
-                IncomeTypeId = draft.IncomeTypeId,
-                PaymentMethodId = draft.PaymentMethodId,
-                // Preserve the existing deposit link so updating an income row
-                // (amount/donor/etc.) doesn't orphan it out of its deposit.
-                DepositBatchId = draft.DepositBatchId,
-                RequiresReconciliationReview = false
-            };
-
-            // A member and an explicit, separate "no member" state are mutually
-            // exclusive. Do not inherit a previously loaded member when changing
-            // either side.
-            var memberId = SelectedDonor?.MemberId;
-            var memberType = SelectedDonor?.MemberType;
-            var memberFirstName = SelectedDonor?.FirstName;
-            var memberLastName = SelectedDonor?.LastName;
-
-            // When no donor type is chosen, the row's stored type is kept. The member fields,
-            // however, are always replaced by the current donor picker, even when they are null.
-            income.DonorTypeId = string.IsNullOrWhiteSpace(SelectedDonorType?.DonorTypeId)
-                ? draft.DonorTypeId
-                : SelectedDonorType.DonorTypeId;
-            income.MemberId = memberId;
-            income.MemberType = memberType;
-            income.MemberFirstName = memberFirstName;
-            income.MemberLastName = memberLastName;
-            if (_editingSplitAllocation is not null)
-            {
-                if (donorChanged)
-                {
-                    _editingSplitAllocation.DonorTypeId = income.DonorTypeId;
-                    _editingSplitAllocation.DonorId = income.DonorId;
-                    // An override is recorded only when the value differs from the original.
-                    // Reverting to the original clears the override.
-                    if (!string.Equals(_editingSplitAllocation.OriginalDonorTypeId, income.DonorTypeId, StringComparison.Ordinal)
-                        || !string.Equals(_editingSplitAllocation.OriginalDonorId ?? "", income.DonorId ?? "", StringComparison.Ordinal))
-                    {
-                        _editingSplitAllocation.OverrideDonorTypeId = income.DonorTypeId;
-                        _editingSplitAllocation.OverrideDonorId = income.DonorId;
-                    }
-                    else
-                    {
-                        _editingSplitAllocation.OverrideDonorTypeId = null;
-                        _editingSplitAllocation.OverrideDonorId = null;
-                    }
-                }
-
-                if (fundChanged)
-                {
-                    _editingSplitAllocation.FundId1 = income.FundId;
-                    if (!string.Equals(_editingSplitAllocation.OriginalFundId1, income.FundId, StringComparison.Ordinal))
-                    {
-                        _editingSplitAllocation.OverrideFundId1 = income.FundId;
-                    }
-                    else
-                    {
-                        _editingSplitAllocation.OverrideFundId1 = null;
-                    }
-                }
-
-                await _editingSplitAllocation.SaveReceiptEdit(_orgDb, draft.Amount);
-            }
-            else
-            {
-                income = await income.SaveIncome();
-            }
-
-            // Sync the new/updated income to the server immediately.
-            if (_editingSplitAllocation is not null)
-            {
-                await RunOfflineSafeSaveAsync(async () =>
-                    await _apiClient.PostIncomeSplitFundAllocationAsync(_editingSplitAllocation));
-            }
-
-            // For plain income, a failed upload marks the receipt for review. For a split, an
-            // existing ledger review flag short-circuits the upload, so it is skipped. Otherwise
-            // the upload result decides.
-            needsReview = _editingSplitAllocation is null
-                ? !await RunOfflineSafeSaveAsync(async () => await _apiClient.PostIncomeAsync(income), 1)
-                : _editingSplitAllocation.LedgerRequiresReconciliationReview
-                    || await RunOfflineSafeSaveAsync(async () => await _editingSplitAllocation.UploadSavedSplitAsync(_apiClient));
-
+            // A single-fund receipt is saved as one allocation of the same receipt service, so a
+            // fund's automatic allocation rule and the receipt checks apply to it as well.
+            var shared = new IncomeEntity();
+            MapToEntity(shared, draft);
+            shared.BankAccountId = SelectedBankAccount?.BankAccountId ?? draft.BankAccountId ?? string.Empty;
+            await using var db = await _sessions.OpenAsync();
+            await IncomeFundAllocationService.SaveAsync(
+                db, orgId, shared,
+                [new IncomeFundAmount(draft.FundId ?? string.Empty, draft.IncomeTypeId ?? string.Empty, draft.Amount)],
+                draft.IncomeGroupId,
+                requireExistingReceipt: !string.IsNullOrWhiteSpace(draft.IncomeId));
         }, string.IsNullOrWhiteSpace(SelectedIncome?.IncomeId) ? "Adding income..." : "Updating income...");
         await RefreshAfterIncomeSaveAsync(needsReview);
     }

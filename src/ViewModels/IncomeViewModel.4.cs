@@ -98,15 +98,16 @@ namespace CharitySync.ViewModels
 			// reports a warning and doesn't undo the deletion.
 			try
 			{
-				await LoadPageAsync(forceRefresh: true);
+				await LoadPageAsync(true);
 				ClearEntry();
 			}
 			catch (Exception ex)
 			{
 				_organizationLoads.ReportFailure(
 					ex,
-					operation: "refreshing income after deleting",
-					userMessage: "The saved income list could not be refreshed.");
+					null,
+					"refreshing income after deleting",
+					"The saved income list could not be refreshed.");
 				OperationStatus.ShowWarning(
 					"Income was deleted on this device. Reopen Income to refresh the list.");
 				return;
@@ -174,18 +175,16 @@ namespace CharitySync.ViewModels
 			// Both funds must belong to this organization and be active and not deleted. The two
 			// checks throw separately so the message names the side that failed.
 			var sourceExists = await db.Funds.AnyAsync(f =>
-				f.FundId == allocation.FundId
+				f.FundId == allocation.SelectedFundId
 				&& f.OrganizationId == organizationId
-				&& f.IsActive
 				&& !f.IsDeleted);
 			if (!sourceExists)
 			{
 				throw new InvalidOperationException("The automatic allocation source fund is not available in this organization.");
 			}
 			var targetExists = await db.Funds.AnyAsync(f =>
-				f.FundId == allocation.DestinationFundId
+				f.FundId == allocation.ConvertedFundId1
 				&& f.OrganizationId == organizationId
-				&& f.IsActive
 				&& !f.IsDeleted);
 			if (!targetExists)
 			{
@@ -212,10 +211,7 @@ namespace CharitySync.ViewModels
 			{
 				throw new InvalidOperationException("Enter a positive receipt total with no more than two decimal places.");
 			}
-			await IncomeFundAllocationService.RequireIncomeNormalOperationUnpostedAsync(
-				db,
-				first.OrganizationId,
-				second is null ? [first] : [first, second]);
+			EnsureIncomeRowsAreEditable(second is null ? [first] : [first, second]);
 			first.FundId = targetFundId;
 			first.Amount = transactionTotal;
 			first.Notes = notes;
@@ -257,52 +253,34 @@ namespace CharitySync.ViewModels
 				return;
 			}
 
-			// A transaction is needed only for grouped income, because the split header and its
-			// linked rows must change together. An ungrouped row is saved on its own.
+			// A transaction is needed only for grouped income, because its rows and any legacy
+			// split header must change together. An ungrouped row is saved on its own.
 			await using var ownedTransaction = db.Database.CurrentTransaction == null
 				? await db.Database.BeginTransactionAsync()
 				: null;
 			var groupId = income.IncomeGroupId;
-			var split = await db.IncomeSplitAllocations.FirstOrDefaultAsync(s =>
+			var split = await db.IncomeSplitFundAllocations.FirstOrDefaultAsync(s =>
 				s.OrganizationId == income.OrganizationId
-				&& s.IncomeSplitFundAllocationEntityId == groupId)
-				?? throw new InvalidOperationException("Split allocation group was not found.");
+				&& s.IncomeSplitFundAllocationEntityId == groupId);
 			var linked = await db.Incomes
 				.Where(i => i.IncomeGroupId == groupId)
 				.ToListAsync();
 			// Every row in the group is checked, not only the selected one. One cleared, deposited
 			// or reconciled row blocks the delete for the whole group.
 			EnsureIncomeRowsAreEditable(linked);
-			if (split.AllocationMode == AllocationMode.Percentage)
+			// The whole transaction goes: every row of the group, and the legacy split header
+			// when the group still has one.
+			var deletedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+			foreach (var row in linked)
 			{
-				await using var operation = IncomeFundAllocationOperation.Begin(db.Database.CurrentTransaction);
-				// Percentage groups are handed to the balance service, which is told whether this
-				// method owns the transaction. The service's result decides whether that owned
-				// transaction is committed here.
-				var committed = await IncomePercentageBalanceService.ValidateIncomeGroupAsync(
-					db,
-					linked,
-					ownedTransaction is not null,
-					operation.Create);
-				if (committed)
-				{
-					// With a caller-owned transaction, ownedTransaction is null, and committing
-					// stays with the caller.
-					await ownedTransaction?.CommitAsync()!;
-				}
-				return;
+				row.IsDeleted = true;
+				row.DeletedAtUtc = deletedAt;
 			}
-			// A fixed-amount group with more than one row is refused here, so deleting one row can
-			// never leave the other fixed amounts stranded.
-			if (linked.Count > 1)
+			if (split is not null)
 			{
-				throw new InvalidOperationException(
-					"Remove a fixed split row with the row command. Delete the whole transaction only from the transaction header.");
+				split.IsDeleted = true;
+				split.DeletedAtUtc = deletedAt;
 			}
-			income.IsDeleted = true;
-			income.DeletedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-			split.IsDeleted = true;
-			split.DeletedAtUtc = income.DeletedAtUtc;
 			await db.SaveChangesAsync();
 			if (ownedTransaction is not null)
 			{
@@ -354,7 +332,7 @@ namespace CharitySync.ViewModels
 					(i.TransactionId?.ToLower().Contains(lower) ?? false) ||
 					(i.InKind?.ToLower().Contains(lower) ?? false) ||
 					(i.Notes?.ToLower().Contains(lower) ?? false) ||
-					(i.DonationDate?.ToString().ToLower().Contains(lower) ?? false);
+					i.DonationDate.ToString().ToLower().Contains(lower);
 
 				var filteredSource = Incomes.Where(Matches).ToList();
 				// If any row of a split transaction matches the search, all its sibling rows are
@@ -538,7 +516,7 @@ namespace CharitySync.ViewModels
 				async (organizationId, _) =>
 				{
 					_currentOrgId = organizationId;
-					await LoadPageAsync(forceRefresh: false);
+					await LoadPageAsync();
 				},
 				OperationStatus,
 				"loading income after an organization change",
@@ -564,8 +542,9 @@ namespace CharitySync.ViewModels
 			{
 				_organizationLoads.ReportFailure(
 					ex,
-					operation: "detecting the selected organization for income",
-					userMessage: "The selected organization could not be detected.");
+					null,
+					"detecting the selected organization for income",
+					"The selected organization could not be detected.");
 			}
 		}
 	}

@@ -6,6 +6,7 @@ using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -30,8 +31,9 @@ namespace CharitySync.ViewModels
                 IncomeTypeEntity? exactIncomeType = null;
                 if (!string.IsNullOrWhiteSpace(incomeId))
                 {
-                    await using var dataHandle = await _dataWorkCoordinator.AcquireReadAsync();
-                    exactIncomeType = await _incomeService.GetIncomeTypeForIncomeAsync(incomeId);
+                    await using var db = await _sessions.OpenAsync();
+                    var storedTypeId = await db.Incomes.Where(i => i.IncomeId == incomeId).Select(i => i.IncomeTypeId).FirstOrDefaultAsync();
+                    exactIncomeType = await db.IncomeTypes.FirstOrDefaultAsync(t => t.IncomeTypeId == storedTypeId);
                 }
 
                 // The selection may have moved to another income during the await. Writing to it
@@ -54,9 +56,6 @@ namespace CharitySync.ViewModels
                     return;
             }
 
-            // The stale id is kept before it is cleared, so the missing-data flag can still report
-            // which reference was lost.
-            var staleIncomeTypeId = SelectedIncome.IncomeTypeId;
             var incomeTypeName = SelectedIncome.IncomeTypeName;
             SelectedIncomeType = null;
             // Clearing the id stops a save from writing back a reference that no longer resolves.
@@ -80,7 +79,6 @@ namespace CharitySync.ViewModels
             }
 
             SelectedIncome.HasMissingReferenceData = true;
-            SelectedIncome.MissingReferenceDataReferenceId = staleIncomeTypeId;
             // This overwrites any donor type or payment method message set by
             // UpdateReferenceDataStatus, so only the income type problem is shown.
             SelectedIncome.MissingReferenceDataMessage =

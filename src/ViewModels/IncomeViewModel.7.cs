@@ -385,4 +385,51 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
         }
         ApplySort();
     }
+
+    /// <summary>
+    /// Reads the organization's income rows with the donor, donor type, payment method and fund
+    /// names they show; a blank organization id matches every organization, as the bank account
+    /// query above does.
+    /// </summary>
+    private static async Task<List<IncomeModelViewEntity>> LoadIncomeRowsAsync(CharitySyncDbContext db, string? organizationId)
+    {
+        var rows = await db.Incomes.AsNoTracking()
+            .Where(i => string.IsNullOrWhiteSpace(organizationId) || i.OrganizationId == organizationId)
+            .ToListAsync();
+        var donorIds = rows.Select(i => i.DonorId).Where(id => !string.IsNullOrWhiteSpace(id)).Distinct().ToList();
+        var donors = await db.Members.AsNoTracking().Where(m => donorIds.Contains(m.MemberId))
+            .ToDictionaryAsync(m => m.MemberId, m => (m.FirstName + " " + m.LastName).Trim());
+        var donorTypes = await db.DonorTypes.AsNoTracking().ToDictionaryAsync(d => d.DonorTypeId, d => d.Name);
+        var paymentMethods = await db.PaymentMethods.AsNoTracking().ToDictionaryAsync(p => p.PaymentMethodId, p => p.Name);
+        var funds = await db.Funds.AsNoTracking().ToDictionaryAsync(f => f.FundId, f => f.Name);
+        return rows.Select(i => new IncomeModelViewEntity
+        {
+            IncomeId = i.IncomeId,
+            DonorId = i.DonorId,
+            DonorFullName = i.DonorId is not null && donors.TryGetValue(i.DonorId, out var donor) ? donor : null,
+            DonorTypeId = i.DonorTypeId,
+            DonorTypeName = donorTypes.GetValueOrDefault(i.DonorTypeId),
+            Amount = i.Amount,
+            PaymentMethodId = i.PaymentMethodId,
+            PaymentMethodName = paymentMethods.GetValueOrDefault(i.PaymentMethodId),
+            TransactionId = i.TransactionId,
+            IncomeGroupId = i.IncomeGroupId,
+            EnteredFundId = i.EnteredFundId,
+            IncomeGroupTotal = i.IncomeGroupTotal,
+            IncomeGroupAllocationCount = i.IncomeGroupAllocationCount,
+            FundId = i.FundId,
+            FundName = i.FundId is not null ? funds.GetValueOrDefault(i.FundId) : null,
+            Restriction = i.Restriction,
+            Cleared = i.Cleared,
+            Notes = i.Notes,
+            InKind = i.InKind,
+            DonationDate = i.DonationDate,
+            DepositDate = i.DepositDate,
+            DepositBatchId = i.DepositBatchId,
+            ReconciledBankStatementCycleId = i.ReconciledBankStatementCycleId,
+            ReconciledAtUtc = i.ReconciledAtUtc,
+            IncomeTypeId = i.IncomeTypeId,
+            BankAccountId = i.BankAccountId,
+        }).ToList();
+    }
 }

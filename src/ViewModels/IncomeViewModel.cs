@@ -286,6 +286,6 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
         await using var db = await _sessions.OpenAsync();
         await IncomeFundAllocationService.SaveAsync(
             db, org, shared, inputs, groupId,
-            isUpdate: !string.IsNullOrWhiteSpace(SelectedIncome.IncomeId));
+            requireExistingReceipt: !string.IsNullOrWhiteSpace(SelectedIncome.IncomeId));
     }
 }
