@@ -30,7 +30,7 @@ public partial class IncomeView : ContentPage
         readOnlyLabel.SetBinding(VisualElement.IsVisibleProperty, "Access.IsReadOnly");
         readOnlyLabel.SetBinding(Label.TextProperty, "Access.ReadOnlyMessage");
 
-        var multiFundCheckBox = new CheckBox();
+        var multiFundCheckBox = new CheckBox { AutomationId = "MultiFundCheckBox" };
         multiFundCheckBox.SetBinding(CheckBox.IsCheckedProperty, nameof(IncomeViewModel.IsMultiFundMode));
         // The checkbox is gated twice: by CanChangeFundMode here and by CanEditReceipt on its
         // parent layout, since a disabled parent disables its children.
@@ -44,14 +44,14 @@ public partial class IncomeView : ContentPage
 
         // ItemDisplayBinding reads Name from each item, so ItemsSource must hold
         // DonorTypeEntity-shaped objects or the picker shows blank rows.
-        var donorTypePicker = new Picker { ItemDisplayBinding = new Binding(nameof(DonorTypeEntity.Name)) };
+        var donorTypePicker = new Picker { AutomationId = "DonorTypePicker", ItemDisplayBinding = new Binding(nameof(DonorTypeEntity.Name)) };
         donorTypePicker.SetBinding(Picker.ItemsSourceProperty, nameof(IncomeViewModel.DonorTypeChoices));
         donorTypePicker.SetBinding(Picker.SelectedItemProperty, nameof(IncomeViewModel.SelectedDonorTypeChoice));
 
         var donorTypeErrorLabel = new Label();
         donorTypeErrorLabel.SetBinding(Label.TextProperty, nameof(IncomeViewModel.DonorTypeError));
 
-        var donorPicker = new Picker { ItemDisplayBinding = new Binding(nameof(MemberEntity.FullName)) };
+        var donorPicker = new Picker { AutomationId = "DonorPicker", ItemDisplayBinding = new Binding(nameof(MemberEntity.FullName)) };
         donorPicker.SetBinding(Picker.ItemsSourceProperty, nameof(IncomeViewModel.Donors));
         donorPicker.SetBinding(Picker.SelectedItemProperty, nameof(IncomeViewModel.SelectedDonor));
         // Only the donor picker is hidden by ShowDonorPicker; its error label stays visible so a
@@ -61,7 +61,7 @@ public partial class IncomeView : ContentPage
         var donorErrorLabel = new Label();
         donorErrorLabel.SetBinding(Label.TextProperty, nameof(IncomeViewModel.DonorError));
 
-        var incomeTypePicker = new Picker { ItemDisplayBinding = new Binding(nameof(IncomeTypeEntity.Name)) };
+        var incomeTypePicker = new Picker { AutomationId = "IncomeTypePicker", ItemDisplayBinding = new Binding(nameof(IncomeTypeEntity.Name)) };
         incomeTypePicker.SetBinding(Picker.ItemsSourceProperty, nameof(IncomeViewModel.IncomeTypes));
         incomeTypePicker.SetBinding(Picker.SelectedItemProperty, nameof(IncomeViewModel.SelectedIncomeType));
 
@@ -85,12 +85,12 @@ public partial class IncomeView : ContentPage
         // disappear together.
         incomeTypeLayout.SetBinding(VisualElement.IsVisibleProperty, nameof(IncomeViewModel.ShowSingleFundFields));
 
-        var fundPicker = new Picker { ItemDisplayBinding = new Binding(nameof(FundEntity.Name)) };
+        var fundPicker = new Picker { AutomationId = "FundPicker", ItemDisplayBinding = new Binding(nameof(FundEntity.Name)) };
         fundPicker.SetBinding(Picker.ItemsSourceProperty, nameof(IncomeViewModel.Funds));
         fundPicker.SetBinding(Picker.SelectedItemProperty, nameof(IncomeViewModel.SelectedFund));
         fundPicker.SetBinding(VisualElement.IsVisibleProperty, nameof(IncomeViewModel.ShowFundPicker));
 
-        var newFundEntry = new Entry();
+        var newFundEntry = new Entry { AutomationId = "NewFundEntry" };
         newFundEntry.SetBinding(Entry.TextProperty, nameof(IncomeViewModel.NewFundName));
         // The new-fund entry and the fund picker use separate flags, so both, either or neither
         // may show at once depending on the view model.

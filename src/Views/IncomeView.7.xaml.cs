@@ -1,3 +1,4 @@
+using CharitySync.Platforms.Windows;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Controls;
 
@@ -12,6 +13,8 @@ public partial class IncomeView : ContentPage
     public IncomeView(IncomeViewModel vm)
     {
         InitializeComponent();
+        ReceiptEditHost.Content = BuildReceiptEditSection();
+        IncomeList.ItemTemplate = IncomeRowTemplate.Create();
         BindingContext = vm;
     }
 }
