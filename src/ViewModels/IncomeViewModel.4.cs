@@ -211,7 +211,10 @@ namespace CharitySync.ViewModels
 			{
 				throw new InvalidOperationException("Enter a positive receipt total with no more than two decimal places.");
 			}
-			EnsureIncomeRowsAreEditable(second is null ? [first] : [first, second]);
+			await IncomeFundAllocationService.RequireIncomeNormalOperationUnpostedAsync(
+				db,
+				first.OrganizationId,
+				second is null ? [first] : [first, second]);
 			first.FundId = targetFundId;
 			first.Amount = transactionTotal;
 			first.Notes = notes;
