@@ -18,139 +18,96 @@ namespace CharitySync.Services
         /// added.
         /// </summary>
         private const int MaximumListedMembers = 500;
+        private const string AdministrationView = "OrganizationAccessView";
 
         public async Task<OrganizationLifecycleAssessment> AssessAsync(
             string organizationId,
             CancellationToken cancellationToken = default)
         {
-            // The data comes from the app-wide database context, while the session factory
-            // supplies only the current user.
-            CharitySyncDbContext db = await App.GetDatabaseAsync().ConfigureAwait(false);
+            await using CharitySyncDbContext db = await sessions.OpenAsync(cancellationToken).ConfigureAwait(false);
             OrganizationEntity? organization =
                 await db.Organizations.AsNoTracking().SingleOrDefaultAsync(
-                    item => item.Id == organizationId, cancellationToken).ConfigureAwait(false);
+                    item => item.OrganizationId == organizationId, cancellationToken).ConfigureAwait(false);
             // An unknown id is reported to the caller instead of producing an empty assessment.
             if (organization == null)
-                throw new OperationException(
+                throw new InvalidOperationException(
                     "The selected organization is not stored on this device.");
 
-            // The financial total is contributions plus payments. For example, 12 contributions
-            // and 3 payments give 15.
-            int financialRecordCount = await db.Contributions.AsNoTracking()
+            // The financial total is income plus expense records. For example, 12 income records
+            // and 3 expenses give 15.
+            int financialRecordCount = await db.Incomes.AsNoTracking()
                 .CountAsync(item => item.OrganizationId == organizationId, cancellationToken)
                 .ConfigureAwait(false) +
-                await db.Payments.AsNoTracking().CountAsync(
+                await db.ExpenseTransactions.AsNoTracking().CountAsync(
                     item => item.OrganizationId == organizationId, cancellationToken)
                     .ConfigureAwait(false);
-            int activityRecordCount = await db.Events.AsNoTracking().CountAsync(
+            int activityRecordCount = await db.EventInstances.AsNoTracking().CountAsync(
                 item => item.OrganizationId == organizationId, cancellationToken)
                 .ConfigureAwait(false) +
-                await db.Attendance.AsNoTracking().CountAsync(
+                await db.AttendanceRecords.AsNoTracking().CountAsync(
                     item => item.OrganizationId == organizationId, cancellationToken)
                     .ConfigureAwait(false);
-            // Failed queue entries are counted with pending ones, because neither has reached the
-            // server yet.
-            int pendingSyncCount = await db.ChangeQueue.AsNoTracking().CountAsync(
-                item => item.OrganizationId == organizationId && (
-                    item.Status == ChangeQueueStatuses.Pending ||
-                    item.Status == ChangeQueueStatuses.Failed), cancellationToken)
-                .ConfigureAwait(false);
+            // Unprocessed outbox messages, failed or not, have not reached the server yet.
+            int pendingSyncCount = await db.SyncOutboxMessages.AsNoTracking().CountAsync(
+                item => item.OrganizationId == organizationId && item.ProcessedUtc == null,
+                cancellationToken).ConfigureAwait(false);
             int unresolvedConflictCount = await db.SyncConflicts.AsNoTracking().CountAsync(
-                item => item.OrganizationId == organizationId &&
-                    item.Status == SyncConflictStatuses.Unresolved,
+                item => item.OrganizationId == organizationId && item.ResolvedUtc == null,
                 cancellationToken).ConfigureAwait(false);
 
-            ApplicationDataSession session = await sessions.GetCurrentAsync(cancellationToken)
-                .ConfigureAwait(false);
-            // These are roles named as organization administrator and scoped to this organization.
-            string[] administratorRoleIds = await db.Roles.AsNoTracking()
+            // Administrator roles are this organization's roles with Edit access to the
+            // administration view, ordered by name.
+            var administratorRoleRows = await db.RoleToViewXrefs.AsNoTracking()
+                .Where(item => item.Role!.OrganizationId == organizationId &&
+                    item.ViewName!.ViewName == AdministrationView &&
+                    item.AccessLevel == ViewAccessLevel.Edit)
+                .Select(item => new { item.RoleId, item.Role!.RoleName })
+                .Distinct()
+                .ToListAsync(cancellationToken).ConfigureAwait(false);
+            IReadOnlyList<OrganizationLifecycleRoleOption> administratorRoles = administratorRoleRows
+                .Select(item => new OrganizationLifecycleRoleOption(item.RoleId, item.RoleName))
+                .OrderBy(item => item.RoleName, StringComparer.OrdinalIgnoreCase)
+                .ToArray();
+            string[] administratorRoleIds = administratorRoles.Select(item => item.RoleId).ToArray();
+
+            var approvedMemberships = db.OrganizationMemberships.AsNoTracking()
                 .Where(item => item.OrganizationId == organizationId &&
-                    item.Name == BuiltInRoles.OrganizationAdministrator)
-                .Select(item => item.Id)
-                .ToArrayAsync(cancellationToken).ConfigureAwait(false);
-            // These are administrator-named roles with no organization, shared across
-            // organizations.
-            string[] globalRoleIds = await db.Roles.AsNoTracking()
-                .Where(item => item.OrganizationId == null &&
-                    item.Name == BuiltInRoles.OrganizationAdministrator)
-                .Select(item => item.Id)
-                .ToArrayAsync(cancellationToken).ConfigureAwait(false);
-            // This resolves to null when the administration view is not stored locally.
-            // Assignments to shared roles then grant nothing below.
-            string? organizationAdminViewId = await db.Views.AsNoTracking()
-                .Where(item => item.Id == ViewIds.OrganizationAdmin)
-                .Select(item => item.Id)
-                .SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-            List<OrganizationRoleAssignmentEntity> assignments = [];
-            // The assignment query is skipped when no administrator-named role exists at all,
-            // which leaves the list empty.
-            if (administratorRoleIds.Length + globalRoleIds.Length > 0)
-            {
-                // This loads only assignments visible to the current user. For this organization,
-                // the user must own it or be an approved member. An assignment with no
-                // organization also qualifies when the current user has an approved membership.
-                assignments = await db.OrganizationRoleAssignments.Where(item =>
-                    (item.OrganizationId == organizationId && (
-                        item.Organization!.OwnerUserId == session.UserId ||
-                        item.Organization.MemberRoles.Any(member =>
-                            member.UserId == session.UserId &&
-                            member.OrganizationId == organizationId &&
-                            member.ApprovalStatus == MemberApprovalStatuses.Approved))) ||
-                    item.Organization == null && item.User.MemberRoles.Any(member =>
-                        member.UserId == session.UserId &&
-                        member.ApprovalStatus == MemberApprovalStatuses.Approved))
-                    .ToListAsync(cancellationToken).ConfigureAwait(false);
-            }
+                    item.Status == OrganizationMembershipStatus.Approved);
+            var assignments = await (
+                    from membership in approvedMemberships
+                    join assignment in db.OrganizationMemberRoles.AsNoTracking()
+                        on membership.OrganizationMembershipId equals assignment.OrganizationMembershipId
+                    where administratorRoleIds.Contains(assignment.RoleId)
+                    select new { membership.MemberId, assignment.RoleId })
+                .ToListAsync(cancellationToken).ConfigureAwait(false);
 
             Dictionary<string, HashSet<string>> rolesByMember = new(
                 StringComparer.OrdinalIgnoreCase);
-            foreach (OrganizationRoleAssignmentEntity assignment in assignments)
+            foreach (var assignment in assignments)
             {
-                // Assignments with no organization reach this branch and count under their own
-                // role name, without the role-id checks below.
-                if (!string.Equals(assignment.OrganizationId, organizationId,
-                        StringComparison.Ordinal))
-                {
-                    AddRole(rolesByMember, assignment.UserId, assignment.Role.Name);
-                    continue;
-                }
-                // A role listed in both arrays is added only once, since the role set ignores
-                // duplicates by name.
-                if (administratorRoleIds.Contains(
-                        assignment.RoleId, StringComparer.Ordinal))
-                    AddRole(rolesByMember, assignment.UserId, assignment.Role.Name);
-                // A shared administrator role counts for this organization only while the
-                // administration view exists.
-                if (organizationAdminViewId != null &&
-                    globalRoleIds.Contains(assignment.RoleId, StringComparer.Ordinal))
-                {
-                    AddRole(rolesByMember, assignment.UserId,
-                        assignment.Role.Name);
-                }
+                AddRole(rolesByMember, assignment.MemberId,
+                    administratorRoles.First(item => item.RoleId == assignment.RoleId).RoleName);
             }
 
-            // The order by last name, first name, then user id keeps the cut at the cap stable
+            // The order by last name, first name, then member id keeps the cut at the cap stable
             // between runs.
-            string[] displayMemberIds = await db.OrganizationMembers.AsNoTracking()
-                .Where(item => item.OrganizationId == organizationId &&
-                    item.ApprovalStatus == MemberApprovalStatuses.Approved)
-                .OrderBy(item => item.LastName)
-                .ThenBy(item => item.FirstName)
-                .ThenBy(item => item.UserId)
+            var displayMembers = await (
+                    from membership in approvedMemberships
+                    join member in db.Members.AsNoTracking()
+                        on membership.MemberId equals member.MemberId
+                    orderby member.LastName, member.FirstName, member.MemberId
+                    select new { member.MemberId, member.FirstName, member.LastName })
                 .Take(MaximumListedMembers)
-                .Select(item => item.UserId)
-                .ToArrayAsync(cancellationToken).ConfigureAwait(false);
-            // Administrators outside the first page still get names looked up.
+                .ToListAsync(cancellationToken).ConfigureAwait(false);
+            string[] displayMemberIds = displayMembers.Select(item => item.MemberId).ToArray();
+            // Administrators outside the first page still get names looked up. A member with an
+            // empty first or last name gets no stray space, for example "Ann" instead of "Ann ".
             string[] memberIds = rolesByMember.Keys
                 .Union(displayMemberIds, StringComparer.Ordinal).ToArray();
-            // A member with an empty first or last name gets no stray space, for example "Ann"
-            // instead of "Ann ".
-            Dictionary<string, string> memberNames = await db.OrganizationMembers
-                .AsNoTracking()
-                .Where(item => item.OrganizationId == organizationId &&
-                    memberIds.Contains(item.UserId))
-                .Select(item => new { item.UserId, item.FirstName, item.LastName })
-                .ToDictionaryAsync(item => item.UserId,
+            Dictionary<string, string> memberNames = await db.Members.AsNoTracking()
+                .Where(item => memberIds.Contains(item.MemberId))
+                .Select(item => new { item.MemberId, item.FirstName, item.LastName })
+                .ToDictionaryAsync(item => item.MemberId,
                     item => $"{item.FirstName} {item.LastName}".Trim(),
                     StringComparer.Ordinal, cancellationToken).ConfigureAwait(false);
 
@@ -165,46 +122,15 @@ namespace CharitySync.Services
                 .OrderBy(item => item.DisplayName, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
 
-            int approvedMemberCount = await db.OrganizationMembers.AsNoTracking().CountAsync(
+            int approvedMemberCount = await approvedMemberships.CountAsync(cancellationToken)
+                .ConfigureAwait(false);
+            int pendingMemberCount = await db.OrganizationMemberships.AsNoTracking().CountAsync(
                 item => item.OrganizationId == organizationId &&
-                    item.ApprovalStatus == MemberApprovalStatuses.Approved,
+                    item.Status == OrganizationMembershipStatus.Pending,
                 cancellationToken).ConfigureAwait(false);
-            int pendingMemberCount = await db.OrganizationMembers.AsNoTracking().CountAsync(
-                item => item.OrganizationId == organizationId &&
-                    item.ApprovalStatus == MemberApprovalStatuses.Pending,
-                cancellationToken).ConfigureAwait(false);
-            // Every id here came from the same member table and filter used for the name lookup,
-            // so the indexer finds a name for each.
             IReadOnlyList<OrganizationLifecycleMemberOption> successors =
                 displayMemberIds.Select(memberId => new OrganizationLifecycleMemberOption(memberId,
                     memberNames[memberId])).ToArray();
-            // Offers roles that grant write access to the administration view, whether
-            // organization-scoped or shared. When several roles share a name, ignoring case, the
-            // organization-scoped one wins, with ties broken by lowest id. The administrator role
-            // is listed first.
-            IReadOnlyList<OrganizationLifecycleRoleOption> administratorRoles =
-                (await db.Roles.AsNoTracking()
-                    .Where(item => (item.OrganizationId == organizationId ||
-                        item.OrganizationId == null) &&
-                        item.ViewPermissions.Any(permission =>
-                            permission.ViewId == ViewIds.OrganizationAdmin &&
-                            permission.CanWrite))
-                    .OrderByDescending(item =>
-                        item.Name == BuiltInRoles.OrganizationAdministrator)
-                    .ThenBy(item => item.OrganizationId == null)
-                    .ThenBy(item => item.Name)
-                    .Select(item => new { item.Id, item.Name, item.OrganizationId })
-                    .ToArrayAsync(cancellationToken).ConfigureAwait(false))
-                .GroupBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
-                .Select(group => group.OrderByDescending(item =>
-                        string.Equals(item.OrganizationId, organizationId,
-                            StringComparison.Ordinal))
-                    .ThenBy(item => item.Id).First())
-                .Select(item => new OrganizationLifecycleRoleOption(item.Id, item.Name))
-                .OrderByDescending(item =>
-                    item.RoleName == BuiltInRoles.OrganizationAdministrator)
-                .ThenBy(item => item.RoleName, StringComparer.OrdinalIgnoreCase)
-                .ToArray();
 
             // The administrator count is the number of distinct user ids in the role map. The
             // truncation flag is set when more approved members exist than were listed.

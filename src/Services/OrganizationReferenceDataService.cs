@@ -1,5 +1,6 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using CharitySync.Views;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services;
@@ -98,6 +99,7 @@ public sealed class OrganizationReferenceDataService(
             // A null levels map means the user is signed out. In that case the All check passes
             // and the full data is loaded.
             var levels = await _auth.GetTableAccessLevelsForCurrentUserAsync(
+                    ReferenceTables,
                     organizationId,
                     cancellationToken);
 
@@ -141,10 +143,6 @@ public sealed class OrganizationReferenceDataService(
                     m => m.OrganizationId == organizationId);
             maintenanceAreasQuery = maintenanceAreasQuery.Where(
                     a => a.OrganizationId == organizationId);
-            typesOfPhoneLinesQuery = typesOfPhoneLinesQuery.Where(
-                    l => l.OrganizationId == organizationId);
-            phoneCarriersQuery = phoneCarriersQuery.Where(
-                    c => c.OrganizationId == organizationId);
             householdsQuery = householdsQuery.Where(
                     h => h.OrganizationId == organizationId);
         }
@@ -170,23 +168,22 @@ public sealed class OrganizationReferenceDataService(
                               OrganizationId = organizationId ?? string.Empty
                       };
         var budgetCategories = await budgetCategoriesQuery
-                .OrderBy(c => c.Category)
-                .ToListAsync(cancellationToken);
-        var maintenanceTypes = await maintenanceTypesQuery
-                .OrderBy(m => m.TypeOfMaintenance)
-                .ToListAsync(cancellationToken);
-        var maintenanceAreas = await maintenanceAreasQuery
-                .OrderBy(a => a.AreaInHouse)
-                .ToListAsync(cancellationToken);
-        var typesOfPhoneLines = await typesOfPhoneLinesQuery
-                .OrderBy(l => l.Type)
-                .ThenBy(l => l.Description)
-                .ToListAsync(cancellationToken);
-        var phoneCarriers = await phoneCarriersQuery
                 .OrderBy(c => c.Name)
                 .ToListAsync(cancellationToken);
+        var maintenanceTypes = await maintenanceTypesQuery
+                .OrderBy(m => m.Name)
+                .ToListAsync(cancellationToken);
+        var maintenanceAreas = await maintenanceAreasQuery
+                .OrderBy(a => a.Name)
+                .ToListAsync(cancellationToken);
+        var typesOfPhoneLines = await typesOfPhoneLinesQuery
+                .OrderBy(l => l.TypeOfPhone)
+                .ToListAsync(cancellationToken);
+        var phoneCarriers = await phoneCarriersQuery
+                .OrderBy(c => c.CellCarrier)
+                .ToListAsync(cancellationToken);
         var households = await householdsQuery
-                .OrderBy(h => h.HouseLocation)
+                .OrderBy(h => h.Name)
                 .ToListAsync(cancellationToken);
 
         return new OrganizationReferenceData(
@@ -281,8 +278,8 @@ public sealed class OrganizationReferenceDataService(
 
             // Closed months and reconciliation cycles are read through the normal query filters. A
             // row hidden by a filter does not lock its income.
-            var closedPeriods = await db.MonthlyClosures
-                    .Where(c => c.IsClosed)
+            var closedPeriods = await db.FinancialPeriodCloses
+                    .Where(c => !c.IsReopened)
                     .Select(c => new
                     {
                             c.PeriodStart,
@@ -290,8 +287,8 @@ public sealed class OrganizationReferenceDataService(
                     })
                     .ToListAsync(cancellationToken)
                     .ConfigureAwait(false);
-            var reconciledCycles = await db.BankReconciliations
-                    .Where(r => r.IsCovered)
+            var reconciledCycles = await db.BankStatementCycles
+                    .Where(r => r.IsReconciled)
                     .Select(r => new
                     {
                             r.BankAccountId,
@@ -313,7 +310,7 @@ public sealed class OrganizationReferenceDataService(
                 bool IsCovered(DateTime date) => reconciledCycles.Any(
                         cycle => cycle.BankAccountId == income.BankAccountId &&
                                  cycle.CycleDate.Date >= date);
-                if (IsPeriodClosed(income.Date) || IsCovered(income.Date))
+                if (IsPeriodClosed(income.DonationDate) || IsCovered(income.DonationDate))
                 {
                     continue;
                 }
@@ -742,10 +739,10 @@ public sealed class OrganizationReferenceDataService(
     {
         if (!string.IsNullOrWhiteSpace(organizationId) &&
             db.Entry(entity).Metadata.FindProperty(
-                    nameof(IOrganizationScopedEntity.OrganizationId)) is not null)
+                    nameof(OrganizationEntity.OrganizationId)) is not null)
         {
             db.Entry(entity).Property(
-                    nameof(IOrganizationScopedEntity.OrganizationId)).CurrentValue =
+                    nameof(OrganizationEntity.OrganizationId)).CurrentValue =
                     organizationId;
         }
     }
@@ -959,8 +956,8 @@ public sealed class OrganizationReferenceDataService(
                     $"The selected {referenceName} does not exist.");
         }
 
-        if (db.Entry(entity).Metadata.FindProperty(nameof(IOrganizationScopedEntity.OrganizationId)) is null ||
-            db.Entry(entity).Property(nameof(IOrganizationScopedEntity.OrganizationId)).CurrentValue is not string value ||
+        if (db.Entry(entity).Metadata.FindProperty(nameof(OrganizationEntity.OrganizationId)) is null ||
+            db.Entry(entity).Property(nameof(OrganizationEntity.OrganizationId)).CurrentValue is not string value ||
             value != organizationId)
         {
             throw AccessUnavailable();
@@ -1200,7 +1197,7 @@ public sealed class OrganizationReferenceDataService(
         var entry = db.Entry(entity);
         var keyProperties = entry.Metadata.FindPrimaryKey()?.Properties;
         if (keyProperties is not { Count: 1 } ||
-            entry.Metadata.FindProperty(nameof(IOrganizationScopedEntity.OrganizationId)) is null)
+            entry.Metadata.FindProperty(nameof(OrganizationEntity.OrganizationId)) is null)
         {
             throw AccessUnavailable();
         }
@@ -1216,7 +1213,7 @@ public sealed class OrganizationReferenceDataService(
         // or removed through the selected organization.
         if (await db.Set<T>().IgnoreQueryFilters().AnyAsync(
                     row => EF.Property<string>(row, keyName) == id &&
-                           EF.Property<string>(row, nameof(IOrganizationScopedEntity.OrganizationId)) != organizationId,
+                           EF.Property<string>(row, nameof(OrganizationEntity.OrganizationId)) != organizationId,
                     token))
         {
             throw AccessUnavailable();
