@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CharitySync.Services;
 using CharitySync.ViewModels;
+using CharitySync.Data.Entities;
 
 using ToolbarItem = Microsoft.Maui.Controls.ToolbarItem;
 
@@ -160,7 +161,7 @@ public partial class MemberClassicContentView : ContentView
 
     private void OnMemberViewPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(MemberView.MemberId))
+        if (e.PropertyName == nameof(MembersPrimaryInformationViewEntity.MemberId))
         {
             UpdateSaveToolbarText();
             UpdateDeleteToolbarVisibility();
@@ -328,8 +329,8 @@ public partial class MemberClassicContentView : ContentView
                 // bound as its raw text.
                 IValueConverter? converter = column.PropertyName switch
                 {
-                    nameof(MemberView.PhoneNumber) => new PhoneNumberFormatConverter(),
-                    nameof(MemberView.SendNotification) => NotificationDisplayConverter.Instance,
+                    nameof(MembersPrimaryInformationViewEntity.PhoneNumber) => new PhoneNumberFormatConverter(),
+                    nameof(MembersPrimaryInformationViewEntity.SendNotification) => NotificationDisplayConverter.Instance,
                     _ => null,
                 };
                 cell.SetBinding(Label.TextProperty, new Binding(column.PropertyName, converter: converter));
