@@ -157,12 +157,7 @@ namespace CharitySync.Views
 			var yearList = new VerticalStackLayout();
 			yearList.SetBinding(BindableLayout.ItemsSourceProperty, "DonationsByYear");
 			var yearCard = CreateCard(yearStack);
-			var yearTemplate = new DataTemplate();
-			yearTemplate.LoadTemplate = new YearDonationTemplate
-			{
-				root = this,
-				parentValues = new object[] { yearTemplate, yearList, yearStack, yearCard, mainStack, scrollView, this },
-			}.LoadDataTemplate;
+			var yearTemplate = LoadDataTemplate();
 			BindableLayout.SetItemTemplate(yearList, yearTemplate);
 			yearStack.Children.Add(yearList);
 			mainStack.Children.Add(yearCard);
@@ -189,11 +184,7 @@ namespace CharitySync.Views
 			entriesList.SetBinding(BindableLayout.ItemsSourceProperty, "DonationEntries");
 			var entriesCard = CreateCard(entriesStack);
 			var entryTemplate = new DataTemplate();
-			entryTemplate.LoadTemplate = new DonationEntryTemplate
-			{
-				root = this,
-				parentValues = new object[] { entryTemplate, entriesList, entriesStack, entriesCard, mainStack, scrollView, this },
-			}.LoadDataTemplate;
+			entryTemplate.LoadTemplate = new dtt().LoadDataTemplate;
 			BindableLayout.SetItemTemplate(entriesList, entryTemplate);
 			entriesStack.Children.Add(entriesList);
 			mainStack.Children.Add(entriesCard);
@@ -204,9 +195,9 @@ namespace CharitySync.Views
 
 		private static Frame CreateCard(View content)
 		{
-			var card = new Frame { Padding = new Thickness(12), CornerRadius = 8, Content = content };
+			var card = new Microsoft.Maui.Controls.Frame { Padding = new Thickness(12), CornerRadius = 8, Content = content };
 			card.SetDynamicResource(VisualElement.BackgroundColorProperty, "ThemePageBackground");
-			card.SetDynamicResource(Frame.BorderColorProperty, "MembersCardBorder");
+			card.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "MembersCardBorder");
 			return card;
 		}
 

@@ -6,6 +6,42 @@ namespace CharitySync.Views;
 
 public partial class UserDetailsView
 {
+    private DataTemplate LoadDataTemplate()
+    {
+        return new DataTemplate(() =>
+        {
+            var grid = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Auto)
+                },
+                Padding = new Thickness(6)
+            };
+
+            var yearLabel = new Label();
+            yearLabel.SetBinding(Label.TextProperty, "Year");
+            // A dynamic resource, not a fixed colour, so rows recolour whenever MembersTextColor
+            // is replaced at runtime.
+            yearLabel.SetDynamicResource(Label.TextColorProperty, "MembersTextColor");
+            grid.Children.Add(yearLabel);
+
+            var amountLabel = new Label
+            {
+                FontAttributes = FontAttributes.Bold
+            };
+            // The "C" format uses the current culture's currency symbol and decimals, so the
+            // amount follows the machine's locale.
+            amountLabel.SetBinding(Label.TextProperty, "TotalAmount", stringFormat: "{0:C}");
+            amountLabel.SetDynamicResource(Label.TextColorProperty, "MembersTextColor");
+            grid.Children.Add(amountLabel);
+            Grid.SetColumn(amountLabel, 1);
+
+            return grid;
+        });
+    }
+
     private sealed partial class dtt
     {
         /// <summary>
@@ -14,7 +50,7 @@ public partial class UserDetailsView
         /// </summary>
         internal object LoadDataTemplate()
         {
-            var card = new Frame
+            var card = new Microsoft.Maui.Controls.Frame
             {
                 Padding = new Thickness(12.0),
                 CornerRadius = 8.0f
@@ -22,7 +58,7 @@ public partial class UserDetailsView
             // Dynamic resources follow theme changes at runtime; a key missing from resources
             // leaves the default colour.
             card.SetDynamicResource(VisualElement.BackgroundColorProperty, "ThemeSurface");
-            card.SetDynamicResource(Frame.BorderColorProperty, "MembersCardBorder");
+            card.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "MembersCardBorder");
 
             var stack = new VerticalStackLayout
             {
