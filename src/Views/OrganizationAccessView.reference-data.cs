@@ -52,12 +52,6 @@ namespace CharitySync.Views
         private IReadOnlyDictionary<string, ViewAccessLevel> _referenceAccess =
             new Dictionary<string, ViewAccessLevel>(StringComparer.Ordinal);
 
-        private sealed record ReferenceUiScope(
-            string Table,
-            string OrganizationId,
-            AuthAccessScope Actor,
-            int Generation,
-            CancellationToken CancellationToken);
 
         public OrganizationAccessView(
             DatabaseContext db,
