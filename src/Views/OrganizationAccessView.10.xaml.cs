@@ -101,7 +101,7 @@ public partial class OrganizationAccessView : ContentPage
         var isLandline = (FindByName("NewPhoneTypeIsLandline") as Switch)?.IsToggled ?? false;
         // The inputs are reset only after a successful commit, so a failed add leaves the text in
         // place for another try.
-        if (!await CommitReferenceChangeAsync(refScope, (id, _) => _db.AddPhoneTypeReferenceAsync(id, name, isLandline)))
+        if (!await CommitReferenceChangeAsync(refScope, (id, token) => _referenceData.AddAsync(new TypeOfPhoneLineEntity { TypeOfPhone = name, IsLandLine = isLandline }, id, token)))
             return;
 
         if (FindByName("NewPhoneTypeEntry") is Entry e1)
@@ -110,33 +110,6 @@ public partial class OrganizationAccessView : ContentPage
             s1.IsToggled = false;
         await LoadReferenceDataAsync();
     }
-    private async void OnAddAttendanceTypeClicked(object? sender, EventArgs e)
-    {
-        var refScope = await RequireReferenceDataEditAsync("add an attendance type");
-        if (refScope == null)
-            return;
-
-        var name = (FindByName("NewAttendanceTypeEntry") as Entry)?.Text?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(name))
-        {
-            await DisplayAlert("Attendance type", "Enter an attendance type.", "OK");
-            return;
-        }
-
-        // Falls back to 9:30 when the picker is missing; the reset below uses the same value so
-        // the form returns to its default.
-        var defaultWhen = (FindByName("NewAttendanceTypeDefaultWhen") as TimePicker)?.Time ?? new TimeSpan(9, 30, 0);
-        if (!await CommitReferenceChangeAsync(refScope,
-                (id, _) => _db.AddAttendanceTypeReferenceAsync(id, name, _selectedOrgId, defaultWhen)))
-            return;
-
-        if (FindByName("NewAttendanceTypeEntry") is Entry e2)
-            e2.Text = string.Empty;
-        if (FindByName("NewAttendanceTypeDefaultWhen") is TimePicker tp2)
-            tp2.Time = new TimeSpan(9, 30, 0);
-        await LoadReferenceDataAsync();
-    }
-
     private async void OnAddRoleAccessClicked(object? sender, EventArgs e)
     {
         if (!RequireOrganizationEdit("add role access"))
@@ -163,7 +136,7 @@ public partial class OrganizationAccessView : ContentPage
     {
         // The cast compares underlying enum values, so this check depends on Edit ranking above
         // lower levels in SystemAccessLevel.
-        if ((int)Access.AccessLevel < (int)SystemAccessLevel.Edit)
+        if ((int)Access.AccessLevel < (int)ViewAccessLevel.Edit)
             return;
         if (string.IsNullOrWhiteSpace(_selectedOrgId))
             return;

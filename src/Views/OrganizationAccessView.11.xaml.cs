@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.ApplicationModel;
 using QRCoder;
 using Microsoft.Maui.Storage;
-using System.Diagnostics;
 using CharitySync.Services;
 using System.Linq;
 
@@ -30,7 +29,7 @@ public partial class OrganizationAccessView : ContentPage
 
         item.Name = name;
         item.SelectMembers = (FindByName("DonorTypeSelectMembersSwitch") as Switch)?.IsToggled ?? false;
-        if (!await CommitReferenceChangeAsync(referenceScope, async (reason, token) => await _db.UpdateDonorTypeAsync(item)))
+        if (!await CommitReferenceChangeAsync(referenceScope, (org, token) => _referenceData.UpdateAsync(item, referenceScope.OrganizationId, token)))
             return;
 
         await LoadReferenceDataAsync();
@@ -54,7 +53,7 @@ public partial class OrganizationAccessView : ContentPage
 
         item.TypeOfPhone = name;
         item.IsLandLine = (FindByName("NewPhoneTypeIsLandline") as Switch)?.IsToggled ?? false;
-        if (!await CommitReferenceChangeAsync(referenceScope, async (reason, token) => await _db.UpdateTypeOfPhoneLineAsync(item)))
+        if (!await CommitReferenceChangeAsync(referenceScope, (org, token) => _referenceData.UpdateAsync(item, referenceScope.OrganizationId, token)))
             return;
 
         await LoadReferenceDataAsync();

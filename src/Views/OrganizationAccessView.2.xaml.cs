@@ -122,7 +122,7 @@ public partial class OrganizationAccessView
         // _activeTabName records the overview so the refresh loads that instead.
         if (_auth.LicensedAccessEnabled &&
             tabName == "TabReferenceDataRoot" &&
-            !ReferenceTableNames.Any(table => ReferenceLevel(table) >= AccessLevel.Read))
+            !ReferenceTableNames.Any(table => ReferenceLevel(table) >= ViewAccessLevel.Read))
         {
             OperationStatus.ShowWarning("Reference settings need scoped module permissions before they can be opened. Saved records remain on this device.");
             tabName = "TabOverviewRoot";
@@ -260,7 +260,7 @@ public partial class OrganizationAccessView
             // nothing from the previous organization shows during the reload.
             if (!string.Equals(_selectedOrgId, organization.OrganizationId, StringComparison.Ordinal))
             {
-                ClearReferenceDataState(refreshDisplayedList: true);
+                ClearReferenceDataState();
                 ClearUserUsageUi();
                 _orgMembers.Clear();
                 UpdateTempPasswordMembersUI();
@@ -289,7 +289,7 @@ public partial class OrganizationAccessView
     private void HandleOrganizationChanged(string organizationId)
     {
         _selectedOrgId = organizationId;
-        ClearReferenceDataState(refreshDisplayedList: true);
+        ClearReferenceDataState();
         ApplyReferenceDataAvailability();
         _orgMembers.Clear();
         if (FindByName("TempPasswordMemberPicker") is Picker temporaryPasswordPicker)
@@ -533,11 +533,11 @@ public partial class OrganizationAccessView
         var selectedGroup = picker?.SelectedItem as CharitySync.Data.Entities.GroupEntity;
         if (selectedGroup != null)
         {
-            await UpdateGroupCoreAsync(selectedGroup);
+            await SaveGroupChangesAsync(selectedGroup);
             return;
         }
 
-        await AddGroupCoreAsync();
+        await SaveNewGroupAsync();
     }
 
     private async System.Threading.Tasks.Task DeleteSelectedGroupAsync()

@@ -116,7 +116,7 @@ namespace CharitySync.Views
                 // Only pages at View level or higher are listed; anything at Edit or above reads
                 // "Can edit", so a page at exactly View reads "Read only". Sorting is by the
                 // friendly name, case-insensitive in the current culture.
-                var names = permissions.Where(permission => permission.Value >= ViewAccessLevel.View).Select(permission => $"{GetFriendlyViewName(permission.Key)} — {(permission.Value >= ViewAccessLevel.Edit ? "Can edit" : "Read only")}").OrderBy(name => name, StringComparer.CurrentCultureIgnoreCase).ToList();
+                var names = permissions.Where(permission => permission.Value >= ViewAccessLevel.Read).Select(permission => $"{GetFriendlyViewName(permission.Key)} — {(permission.Value >= ViewAccessLevel.Edit ? "Can edit" : "Read only")}").OrderBy(name => name, StringComparer.CurrentCultureIgnoreCase).ToList();
                 if (FindByName("EffectiveAccessList") is CollectionView list)
                     list.ItemsSource = names;
                 if (FindByName("EffectiveAccessSummary") is Label summary)

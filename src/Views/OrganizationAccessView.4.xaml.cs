@@ -86,25 +86,29 @@ public partial class OrganizationAccessView
         FundDefaultIncomeTypePicker.SelectedIncomeType = null;
         if (fundsPicker is not null)
         {
+            var selectedFundId = (fundsPicker.SelectedItem as FundEntity)?.FundId;
             fundsPicker.ItemsSource = _funds;
             // The previous selection is restored by id. If that fund no longer exists, the picker
             // is left with no selection.
-            fundsPicker.SelectedItem = _funds.FirstOrDefault(x => x.FundId == _data.SelectedFundId);
+            fundsPicker.SelectedItem = _funds.FirstOrDefault(x => x.FundId == selectedFundId);
         }
         if (FindByName("IncomeTypesPicker") is IncomeTypePicker incomeTypesPicker)
         {
+            var selectedIncomeTypeId = incomeTypesPicker.SelectedIncomeType?.IncomeTypeId;
             incomeTypesPicker.IncomeTypes = _incomeTypes;
-            incomeTypesPicker.SelectedIncomeType = _incomeTypes.FirstOrDefault(x => x.IncomeTypeId == _data.SelectedIncomeTypeId);
+            incomeTypesPicker.SelectedIncomeType = _incomeTypes.FirstOrDefault(x => x.IncomeTypeId == selectedIncomeTypeId);
         }
         if (FindByName("PaymentMethodsPicker") is Picker paymentMethodsPicker)
         {
+            var selectedPaymentMethodId = (paymentMethodsPicker.SelectedItem as PaymentMethodEntity)?.PaymentMethodId;
             paymentMethodsPicker.ItemsSource = _paymentMethods;
-            paymentMethodsPicker.SelectedItem = _paymentMethods.FirstOrDefault(x => x.PaymentMethodId == _data.SelectedPaymentMethodId);
+            paymentMethodsPicker.SelectedItem = _paymentMethods.FirstOrDefault(x => x.PaymentMethodId == selectedPaymentMethodId);
         }
         if (FindByName("DonorTypesPicker") is Picker donorTypesPicker)
         {
+            var selectedDonorTypeId = (donorTypesPicker.SelectedItem as DonorTypeEntity)?.DonorTypeId;
             donorTypesPicker.ItemsSource = _donorTypes;
-            donorTypesPicker.SelectedItem = _donorTypes.FirstOrDefault(x => x.DonorTypeId == _data.SelectedDonorTypeId);
+            donorTypesPicker.SelectedItem = _donorTypes.FirstOrDefault(x => x.DonorTypeId == selectedDonorTypeId);
         }
         UpdateFinancialDefaultButtonText();
         if (FindByName("BudgetCategoriesPicker") is Picker budgetCategoriesPicker)
@@ -134,7 +138,7 @@ public partial class OrganizationAccessView
         // The stored column layout is read only when licensing is off or the user has at least
         // ViewOwn on Organizations. Otherwise null is passed to FromJson.
         string? peopleListColumnsJson =
-            !_auth.LicensedAccessEnabled || ReferenceLevel("Organizations") >= LicensedTableAccessLevel.ViewOwn
+            !_auth.LicensedAccessEnabled || ReferenceLevel("Organizations") >= ViewAccessLevel.Read
                 ? await _db.GetPeopleListColumnsJsonAsync(organizationId)
                 : null;
         // The same stale-load guard applies after the column query, which is another await.

@@ -269,8 +269,9 @@ public partial class OrganizationAccessView : ContentPage
                     {
                         using (Access.BeginMutation())
                         {
-                            await _db.SetRoleToViewMapAsync(role.RoleId, view.ViewNameId,
-                                args.Value ? levelPicker.SelectedIndex == 1 ? ViewAccessLevel.Edit : ViewAccessLevel.Read : ViewAccessLevel.None);
+                            await _db.SetRoleToViewAccessAsync(role.RoleId, view.ViewNameId,
+                                args.Value ? levelPicker.SelectedIndex == 1 ? ViewAccessLevel.Edit : ViewAccessLevel.Read : ViewAccessLevel.None,
+                                _selectedOrgId, _auth.GetCurrentMemberId());
                             // The picker is shown and enabled only after the database call
                             // returns, so a failed write leaves it as it was.
                             levelPicker.IsVisible = args.Value;
@@ -314,8 +315,8 @@ public partial class OrganizationAccessView : ContentPage
                         {
                             // Only Read or Edit can be written here; switching access off is left
                             // to the switch handler.
-                            await _db.SetRoleToViewMapAsync(role.RoleId, view.ViewNameId,
-                                levelPicker.SelectedIndex == 1 ? ViewAccessLevel.Edit : ViewAccessLevel.Read);
+                            await _db.SetRoleToViewAccessAsync(role.RoleId, view.ViewNameId,
+                                levelPicker.SelectedIndex == 1 ? ViewAccessLevel.Edit : ViewAccessLevel.Read, _selectedOrgId, _auth.GetCurrentMemberId());
                         }
                         await LoadRoleViewMappingsAsync();
                         await RefreshPermissionsChangedAsync();

@@ -124,7 +124,7 @@ public partial class OrganizationAccessView
         if (_incrementalSync == null && _firebaseSync == null) return;
         try
         {
-            await SyncIncrementalOrLegacyAsync("OrganizationMemberships", "OrganizationMemberRoles");
+            await SyncIncrementalOrLegacyAsync(new[] { "OrganizationMemberships", "OrganizationMemberRoles" });
         }
         catch (System.Exception ex)
         {
@@ -219,7 +219,7 @@ public partial class OrganizationAccessView
             await _db.AddOrUpdateOrganizationRoleAsync(_selectedOrgId, member.MemberId, role.RoleId);
             try
             {
-                await SyncIncrementalOrLegacyAsync("OrganizationMemberships", "OrganizationMemberRoles");
+                await SyncIncrementalOrLegacyAsync(new[] { "OrganizationMemberships", "OrganizationMemberRoles" });
                 OperationStatus.Complete($"{member.DisplayName} now has the {role.RoleName} role. The change was synchronized.");
             }
             catch (System.Exception syncEx)

@@ -99,14 +99,14 @@ public partial class OrganizationAccessView
     /// Saving needs at least AddOnly on the table; any level ranked below AddOnly returns false.
     /// </summary>
     private bool CanSaveReferenceTable(string table) =>
-        ReferenceLevel(table) >= OrganizationPermissionLevel.AddOnly;
+        ReferenceLevel(table) >= ViewAccessLevel.Edit;
 
     /// <summary>
     /// Deleting uses the same AddOnly threshold as saving, so a user who may save a reference table
     /// may also delete from it.
     /// </summary>
     private bool CanDeleteReferenceTable(string table) =>
-        ReferenceLevel(table) >= OrganizationPermissionLevel.AddOnly;
+        ReferenceLevel(table) >= ViewAccessLevel.Edit;
 
     /// <summary>
     /// Captures the organization, generation, acting user, cancellation token, action and table at
@@ -266,14 +266,6 @@ public partial class OrganizationAccessView
         MemberMergeChoice? merge) =>
         merge is null ? default : (merge.DisplayText, true);
 
-    private static void SetSelectedMergeDisplayName(
-        MemberMergeChoice? merge, string? displayText)
-    {
-        if (merge is not null)
-        {
-            merge.DisplayText = displayText!;
-        }
-    }
 
     private static object? GetSelectedMergeDisplaySource(MemberMergeChoice? merge) => merge;
 
@@ -285,14 +277,6 @@ public partial class OrganizationAccessView
         MemberMergeChoice? merge) =>
         merge is null ? default : (merge.DisplayText, true);
 
-    private static void SetSelectedMergeTargetDisplayName(
-        MemberMergeChoice? merge, string? displayText)
-    {
-        if (merge is not null)
-        {
-            merge.DisplayText = displayText!;
-        }
-    }
 
     private static object? GetSelectedMergeTargetDisplaySource(MemberMergeChoice? merge) =>
         merge;
@@ -492,14 +476,6 @@ public partial class OrganizationAccessView
         OrganizationLifecycleMemberOption? member) =>
         member is null ? default : (member.DisplayName, true);
 
-    private static void SetLifecycleSuccessorDisplayName(
-        OrganizationLifecycleMemberOption? member, string? name)
-    {
-        if (member is not null)
-        {
-            member.DisplayName = name!;
-        }
-    }
 
     private static object? GetLifecycleSuccessorSource(
         OrganizationLifecycleMemberOption? member) => member;
@@ -512,14 +488,6 @@ public partial class OrganizationAccessView
             OrganizationLifecycleRoleOption? role) =>
         role is null ? default : (role.RoleName, true);
 
-    private static void SetLifecycleHandoffManageableRoleName(
-        OrganizationLifecycleRoleOption? role, string? roleName)
-    {
-        if (role is not null)
-        {
-            role.RoleName = roleName!;
-        }
-    }
 
     private static object? GetLifecycleHandoffManageableRoleSource(
         OrganizationLifecycleRoleOption? role) => role;
@@ -531,4 +499,48 @@ public partial class OrganizationAccessView
         member is null ? default : (member.FullName, true);
 
     private static object? GetSelectedMemberDisplaySource(MemberEntity? member) => member;
+    /// <summary>
+    /// Captures the scope of one reference-data change: the selected organization, the load
+    /// generation, the acting user and the table the action touches. Null, with a warning, when
+    /// the page or (under licensing) the table does not allow editing.
+    /// </summary>
+    private async Task<ReferenceUiScope?> RequireReferenceDataEditAsync(string action)
+    {
+        var organizationId = _selectedOrgId ?? string.Empty;
+        var table = ReferenceActionTable(action);
+        if (!string.IsNullOrWhiteSpace(organizationId))
+            await Access.RefreshAsync(organizationId);
+        if (!RequireOrganizationEdit(action))
+            return null;
+        var actor = _auth.CaptureAccessScope();
+        if (_auth.LicensedAccessEnabled && (actor is null || !CanSaveReferenceTable(table)))
+        {
+            OperationStatus.ShowWarning($"You cannot {action} with the current role or plan.");
+            return null;
+        }
+        return new ReferenceUiScope(organizationId, _loadGeneration, actor!,
+            _loadCancellation?.Token ?? CancellationToken.None, action, table);
+    }
+
+    /// <summary>
+    /// A load stays current while the same organization is selected, no newer load has started,
+    /// its token is live and (under licensing) the same user is signed in.
+    /// </summary>
+    private bool IsCurrentLoad(string organizationId, int generation, AuthAccessScope? actor,
+        CancellationToken cancellationToken) =>
+        generation == Volatile.Read(ref _loadGeneration) &&
+        !cancellationToken.IsCancellationRequested &&
+        string.Equals(organizationId, _selectedOrgId, StringComparison.Ordinal) &&
+        (!_auth.LicensedAccessEnabled || actor != null && _auth.IsCurrentAccessScope(actor));
+
+    /// <summary>
+    /// After a role's page access changed, the signed-in user's own access to this page is read
+    /// again so the edit controls follow it.
+    /// </summary>
+    private async Task RefreshPermissionsChangedAsync()
+    {
+        if (!string.IsNullOrWhiteSpace(_selectedOrgId))
+            await Access.RefreshAsync(_selectedOrgId);
+        ApplyEditAccessUi();
+    }
 }

@@ -480,6 +480,7 @@ public partial class OrganizationAccessView
         // Invalidating the scope marks every earlier audit as stale; each await below is followed
         // by CurrentIdentityAudit so an older, slower request cannot overwrite this one's results.
         var audit = _identityAuditScope.Invalidate();
+        bool CurrentIdentityAudit() => _identityAuditScope.IsCurrent(audit, organizationId, _selectedOrgId);
         var cancellation = new CancellationTokenSource();
         // Publish this request's token so a newer request or a tab change can cancel it; the
         // finally block only clears it if it is still this one.

@@ -46,6 +46,39 @@ namespace CharitySync.Views
         private List<OrganizationSentInvitationSummary> _sentOrganizationInvitations = new();
         private List<MemberWithRolesToggle> _memberRoleToggles = new();
         private string _activeTabName = "TabOverviewRoot";
+        private readonly DatabaseContext _db;
+        private readonly AuthService _auth;
+        private readonly IOrganizationReferenceDataService _referenceData;
+        private readonly IMemberAdministrationService _memberAdministration;
+        private readonly IAdminActionConfirmationService _adminConfirmation;
+        private readonly IVerifiedDatabaseBackupService _verifiedBackup;
+        private readonly IOrganizationLifecycleService _organizationLifecycle;
+        private readonly IOrganizationLifecycleGatewayService _organizationLifecycleGateway;
+        private readonly ILocalDataCleanupService? _cleanupService;
+        private readonly IFirebaseSyncService? _firebaseSync;
+        private readonly IFirebaseMemberIdentityService? _memberIdentityService;
+        private readonly IFirebaseIdentityAdministrationService? _identityAdministration;
+        private readonly IOperationErrorReporter? _errorReporter;
+        private readonly IFirebaseIncrementalSyncService? _incrementalSync;
+        private readonly IRemoteSyncMonitorService? _syncMonitor;
+        private readonly IOrganizationInvitationService? _organizationInvitationService;
+        private readonly IBackendAuditActivityService? _backendAuditActivity;
+        private readonly ToolbarItem _saveToolbarItem;
+        private readonly ToolbarItem _deleteToolbarItem;
+        private readonly ToolbarItem _clearToolbarItem;
+        private string? _selectedOrgId;
+        private string? _memberId;
+        private bool _isApplicationAdmin;
+        private bool _canEditOrganizationAccess;
+        private int _loadGeneration;
+        private CancellationTokenSource? _loadCancellation;
+        private CancellationTokenSource? _identityAuditCancellation;
+        private string? _identityAuditOrganizationId;
+        private OrganizationFinancialDefaultsEntity? _financialDefaults;
+        private OrganizationLifecycleAssessment? _lifecycleAssessment;
+        private OrganizationLifecycleRemoteState? _remoteLifecycleState;
+        private string? _preparedLifecycleBackupSha256;
+        private string? _preparedLifecycleAssessmentSha256;
 
         public OperationStatus OperationStatus { get; } = new();
 
@@ -128,7 +161,7 @@ namespace CharitySync.Views
         {
             // Opening licensing needs only view access and a selected organization, not edit
             // access.
-            if (Access.AccessLevel < ViewAccessLevel.View || string.IsNullOrWhiteSpace(_selectedOrgId))
+            if (Access.AccessLevel < ViewAccessLevel.Read || string.IsNullOrWhiteSpace(_selectedOrgId))
             {
                 return;
             }
@@ -249,7 +282,7 @@ namespace CharitySync.Views
                     }
                     catch (Exception)
                     {
-                        ClearReferenceDataState(showStatus: true);
+                        ClearReferenceDataState();
                     }
                 }
 
@@ -275,16 +308,16 @@ namespace CharitySync.Views
         /// </summary>
         private bool ReferenceReadPermissionsCurrent() =>
             !_auth.LicensedAccessEnabled ||
-            _referenceAccess.All(pair => pair.Value < ViewAccessLevel.View ||
+            _referenceAccess.All(pair => pair.Value < ViewAccessLevel.Read ||
                 _auth.LimitCachedTableAccess(
-                    pair.Key, _selectedOrgId, pair.Value) >= ViewAccessLevel.View);
+                    pair.Key, _selectedOrgId, pair.Value) >= ViewAccessLevel.Read);
 
         private void ApplyReferenceDataAvailability()
         {
             // Without licensing the reference tab is always offered, and per-panel gating below is
             // skipped entirely.
             bool anyReferenceData = !_auth.LicensedAccessEnabled ||
-                ReferenceTableNames.Any(table => ReferenceLevel(table) >= ViewAccessLevel.View);
+                ReferenceTableNames.Any(table => ReferenceLevel(table) >= ViewAccessLevel.Read);
 
             if (FindByName("TabReferenceDataBtn") is View tabButton)
             {
@@ -333,7 +366,7 @@ namespace CharitySync.Views
                 var level = ReferenceLevel(table);
                 if (FindByName(panelName) is View referencePanel)
                 {
-                    referencePanel.IsVisible = level >= ViewAccessLevel.View;
+                    referencePanel.IsVisible = level >= ViewAccessLevel.Read;
                 }
 
                 // Phone types and carriers are never editable here, even with Edit access. Their
@@ -355,7 +388,7 @@ namespace CharitySync.Views
                 }
             }
 
-            const ViewAccessLevel canRead = ViewAccessLevel.View;
+            const ViewAccessLevel canRead = ViewAccessLevel.Read;
             const ViewAccessLevel canEdit = ViewAccessLevel.Edit;
             bool financialReferenceVisible =
                 new[] { "Funds", "IncomeTypes", "PaymentMethods", "DonorTypes", "BudgetCategories" }
@@ -378,8 +411,8 @@ namespace CharitySync.Views
                 }
             }
             bool phoneReferenceVisible =
-                ReferenceLevel("TypesOfPhoneLines") >= ViewAccessLevel.View ||
-                ReferenceLevel("PhoneCarriers") >= ViewAccessLevel.View;
+                ReferenceLevel("TypesOfPhoneLines") >= ViewAccessLevel.Read ||
+                ReferenceLevel("PhoneCarriers") >= ViewAccessLevel.Read;
             foreach (string name in new[] { "PhoneReferenceHeading", "PhoneReferenceNote" })
             {
                 if (FindByName(name) is View phoneHeading)

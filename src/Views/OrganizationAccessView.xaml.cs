@@ -48,7 +48,7 @@ public partial class OrganizationAccessView : ContentPage
         // Archive and restore share one method; true archives and false restores.
         if (FindByName("ArchiveOrganizationBtn") is Button archiveOrganizationBtn) archiveOrganizationBtn.Clicked += async (_, __) => await ChangeOrganizationArchiveStateAsync(true);
         if (FindByName("RestoreOrganizationBtn") is Button restoreOrganizationBtn) restoreOrganizationBtn.Clicked += async (_, __) => await ChangeOrganizationArchiveStateAsync(false);
-        if (FindByName("AddRoleViewMappingBtn") is Button addRoleViewMappingBtn) addRoleViewMappingBtn.Clicked += AddRoleViewMappingBtn_Clicked;
+        if (FindByName("AddRoleViewMappingBtn") is Button addRoleViewMappingBtn) addRoleViewMappingBtn.Clicked += OnAddRoleAccessClicked;
         if (FindByName("RemoveRoleViewMappingBtn") is Button removeRoleViewMappingBtn) removeRoleViewMappingBtn.Clicked += RemoveRoleViewMappingBtn_Clicked;
         if (FindByName("GrantMemberViewBtn") is Button grantMemberViewBtn) grantMemberViewBtn.Clicked += GrantMemberViewBtn_Clicked;
         if (FindByName("GrantMemberEditViewBtn") is Button grantMemberEditViewBtn) grantMemberEditViewBtn.Clicked += GrantMemberEditViewBtn_Clicked;
@@ -100,9 +100,9 @@ public partial class OrganizationAccessView : ContentPage
         if (FindByName("AddPaymentMethodBtn") is Button addPaymentMethodBtn) addPaymentMethodBtn.Clicked += AddPaymentMethodBtn_Clicked;
         if (FindByName("RemovePaymentMethodBtn") is Button removePaymentMethodBtn) removePaymentMethodBtn.Clicked += RemovePaymentMethodBtn_Clicked;
         if (FindByName("RenamePaymentMethodBtn") is Button renamePaymentMethodBtn) renamePaymentMethodBtn.Clicked += RenamePaymentMethodBtn_Clicked;
-        if (FindByName("AddDonorTypeBtn") is Button addDonorTypeBtn) addDonorTypeBtn.Clicked += AddDonorTypeBtn_Clicked;
+        if (FindByName("AddDonorTypeBtn") is Button addDonorTypeBtn) addDonorTypeBtn.Clicked += OnAddDonorTypeClicked;
         if (FindByName("RemoveDonorTypeBtn") is Button removeDonorTypeBtn) removeDonorTypeBtn.Clicked += RemoveDonorTypeBtn_Clicked;
-        if (FindByName("RenameDonorTypeBtn") is Button renameDonorTypeBtn) renameDonorTypeBtn.Clicked += RenameDonorTypeBtn_Clicked;
+        if (FindByName("RenameDonorTypeBtn") is Button renameDonorTypeBtn) renameDonorTypeBtn.Clicked += BtnUpdateDonorType_Clicked;
         if (FindByName("SetDefaultFundBtn") is Button setDefaultFundBtn) setDefaultFundBtn.Clicked += SetDefaultFundBtn_Clicked;
         // These two buttons are used through their generated fields rather than FindByName, so
         // unlike the guarded lookups above they must exist in the markup or this line throws. Both
@@ -115,9 +115,9 @@ public partial class OrganizationAccessView : ContentPage
         if (FindByName("AddBudgetCategoryBtn") is Button addBudgetCategoryBtn) addBudgetCategoryBtn.Clicked += AddBudgetCategoryBtn_Clicked;
         if (FindByName("RemoveBudgetCategoryBtn") is Button removeBudgetCategoryBtn) removeBudgetCategoryBtn.Clicked += RemoveBudgetCategoryBtn_Clicked;
         if (FindByName("RenameBudgetCategoryBtn") is Button renameBudgetCategoryBtn) renameBudgetCategoryBtn.Clicked += RenameBudgetCategoryBtn_Clicked;
-        if (FindByName("AddPhoneTypeBtn") is Button addPhoneTypeBtn) addPhoneTypeBtn.Clicked += AddPhoneTypeBtn_Clicked;
+        if (FindByName("AddPhoneTypeBtn") is Button addPhoneTypeBtn) addPhoneTypeBtn.Clicked += OnAddPhoneTypeClicked;
         if (FindByName("RemovePhoneTypeBtn") is Button removePhoneTypeBtn) removePhoneTypeBtn.Clicked += RemovePhoneTypeBtn_Clicked;
-        if (FindByName("UpdatePhoneTypeBtn") is Button updatePhoneTypeBtn) updatePhoneTypeBtn.Clicked += UpdatePhoneTypeBtn_Clicked;
+        if (FindByName("UpdatePhoneTypeBtn") is Button updatePhoneTypeBtn) updatePhoneTypeBtn.Clicked += BtnUpdatePhoneType_Clicked;
         if (FindByName("AddPhoneCarrierBtn") is Button addPhoneCarrierBtn) addPhoneCarrierBtn.Clicked += AddPhoneCarrierBtn_Clicked;
         if (FindByName("RemovePhoneCarrierBtn") is Button removePhoneCarrierBtn) removePhoneCarrierBtn.Clicked += RemovePhoneCarrierBtn_Clicked;
         if (FindByName("UpdatePhoneCarrierBtn") is Button updatePhoneCarrierBtn) updatePhoneCarrierBtn.Clicked += UpdatePhoneCarrierBtn_Clicked;
