@@ -1,11 +1,5 @@
 namespace CharitySync.Services;
 
-/// <summary>
-/// A deliberate, modal confirmation boundary for an explicitly requested server-side administrative action.
-/// It does not submit the action; callers retain ownership of cancellation and the completion report.
-/// </summary>
-public sealed record AdminActionConfirmation(string Password);
-
 public sealed class AdminActionConfirmationService : IAdminActionConfirmationService
 {
     public Task<AdminActionConfirmation?> RequestAsync(
