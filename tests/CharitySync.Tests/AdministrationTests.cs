@@ -123,6 +123,40 @@ public class AdministrationTests
     }
 
     [Fact]
+    public async Task HealthMarksRepeatedlyFailedChangesAndOpenConflicts()
+    {
+        var (factory, _, _) = await CreateAsync();
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.SyncOutboxMessages.AddRange(
+                new SyncOutboxMessageEntity { TableName = "Members", AttemptCount = 5 },
+                new SyncOutboxMessageEntity { TableName = "Members" });
+            db.SyncConflicts.Add(new SyncConflictEntity { TableName = "Members", RecordId = "m1", CommandId = "c1" });
+            await db.SaveChangesAsync();
+        }
+        var health = new AdminHealthService(factory, Options.Create(new FirebaseSyncOptions()), new IdleMonitor(),
+            new FirebaseSyncMetricsService(), new FirebaseDailyUsageGuard(), new UnavailableFirebaseAppCheckTokenProvider());
+
+        var snapshot = await health.CaptureAsync();
+
+        var queue = snapshot.Checks.Single(check => check.Key == "queue");
+        Assert.Equal((AdminHealthState.Critical, "1 change failed repeatedly.", "2 total local changes remain queued."), (queue.State, queue.Summary, queue.Detail));
+        Assert.NotEqual(AdminHealthState.Healthy, snapshot.Checks.Single(check => check.Key == "conflicts").State);
+        Assert.Equal(AdminHealthState.Healthy, snapshot.Checks.Single(check => check.Key == "database").State);
+    }
+
+    private sealed class IdleMonitor : IRemoteSyncMonitorService
+    {
+        public void Start() { }
+        public Task StopAsync() => Task.CompletedTask;
+        public void SetAppActive(bool isActive) { }
+        public void SetSessionReady(bool isReady) { }
+        public void UpdateOrganizationPollInterval(string? organizationId, int intervalSeconds) { }
+        public Task<RemoteSyncManualResult> SynchronizeNowAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public RemoteSyncMonitorSnapshot GetDiagnosticsSnapshot() => new(true, true, "", false, false, "none", null, null, null, null, 0);
+    }
+
+    [Fact]
     public async Task AppearanceSettingsSurviveARestart()
     {
         TestPlatform.NewDataFolder();
