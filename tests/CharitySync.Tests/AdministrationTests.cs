@@ -274,6 +274,21 @@ public class AdministrationTests
         Assert.Equal("Assign another application administrator before deleting this account.", refused.Message);
     }
 
+    [Fact]
+    public async Task SyncUsageReportLoadsAndAnOutOfRangeLimitIsRefused()
+    {
+        var handler = new JsonHandler(request => request.Content!.ReadAsStringAsync().Result.Contains("\"report\"")
+            ? (HttpStatusCode.OK, """{ "generatedAtUtc": 1, "utcDay": "2026-12-13", "defaultDailyRequestLimit": 2400, "defaultDailyResponseByteLimit": 134217728, "debugDailyRequestLimit": 10, "debugDailyResponseByteLimit": 10, "users": [ { "uid": "u1", "email": "ada@example.org", "todayRequestCount": 12, "dailyRequestLimit": 2400, "dailyResponseByteLimit": 134217728 } ] }""")
+            : (HttpStatusCode.BadRequest, """{ "error": "invalid_sync_usage_limit" }"""));
+        var usage = new FirebaseSyncUsageAdministrationService(new HttpClient(handler), new FixedToken(), Options.Create(new FirebaseSyncOptions { SyncUsageAdministrationEndpoint = "http://127.0.0.1:1/usage" }));
+
+        var user = Assert.Single((await usage.LoadAsync()).Users);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => usage.SetLimitAsync("u1", 0, 0, useDefault: false));
+
+        Assert.Equal(("u1", 12), (user.Uid, user.TodayRequestCount));
+        Assert.Equal("The selected limit is outside the supported administrator range.", refused.Message);
+    }
+
     private sealed class FixedToken : IFirebaseIdTokenProvider
     {
         public Task<string> GetIdTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult("token-1");
