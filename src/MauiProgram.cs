@@ -12,6 +12,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.Maui.Storage;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Core;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace CharitySync;
 
@@ -294,15 +295,19 @@ public static class MauiProgram
 		builder.Services.AddSingleton<IFinancialConflictGroupGateway, FinancialConflictGroupGateway>();
 		builder.Services.AddSingleton<IFinancialConflictGroupResolutionService, FinancialConflictGroupResolutionService>();
 		builder.Services.AddSingleton<IFinancialGroupOutboxProcessor, FinancialGroupOutboxProcessor>();
-		builder.Services.AddSingleton<IFinancialPostingService, FinancialPostingService>();
+		// The posting service reports changes through the app-wide messenger the pages listen on.
+		builder.Services.AddSingleton<IMessenger>(WeakReferenceMessenger.Default);
+		builder.Services.AddSingleton<FinancialPostingService>();
+		builder.Services.AddSingleton<IFinancialPostingService>(services =>
+			services.GetRequiredService<FinancialPostingService>());
 		// The approval, statement and period interfaces all resolve to the one posting service
 		// instance and share its state.
 		builder.Services.AddSingleton<IFinancialApprovalService>(services =>
-			services.GetRequiredService<IFinancialPostingService>());
+			services.GetRequiredService<FinancialPostingService>());
 		builder.Services.AddSingleton<IFinancialStatementService>(services =>
-			services.GetRequiredService<IFinancialPostingService>());
+			services.GetRequiredService<FinancialPostingService>());
 		builder.Services.AddSingleton<IFinancialPeriodService>(services =>
-			services.GetRequiredService<IFinancialPostingService>());
+			services.GetRequiredService<FinancialPostingService>());
 		builder.Services.AddSingleton<ISyncOutboxService, SyncOutboxService>();
 		builder.Services.AddSingleton<IGlobalSyncStatusService, GlobalSyncStatusService>();
 		builder.Services.AddSingleton<IRemoteRefreshPolicy, RemoteRefreshPolicy>();
