@@ -183,7 +183,7 @@ internal sealed class HostFilePicker : IFilePicker
         return string.IsNullOrWhiteSpace(path) ? null : new FileResult(Path.GetFullPath(path.Trim()));
     }
 
-    public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null)
+    public async Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null)
     {
         var file = await PickAsync(options);
         return file is null ? [] : [file];

@@ -75,7 +75,7 @@ public sealed class Screen(Window window)
         RadioButton radio => $"radio{Tag(radio)}: {(radio.IsChecked ? "(o)" : "( )")} {radio.Content}",
         Button button => $"button{Tag(button)}: \"{button.Text}\"{Disabled(button)}",
         ImageButton image => $"button{Tag(image)}: <{SemanticProperties.GetDescription(image) ?? image.Source?.ToString()}>{Disabled(image)}",
-        ItemsView or ListView => $"list{Tag(element)}: {Items(element).Count} rows",
+        ItemsView => $"list{Tag(element)}: {Items(element).Count} rows",
         _ => null,
     };
 
@@ -89,7 +89,7 @@ public sealed class Screen(Window window)
 
     private static IEnumerable<Element> Children(Element element)
     {
-        if (element is ItemsView or ListView)
+        if (element is ItemsView)
         {
             var rows = Items(element);
             for (var index = 0; index < rows.Count; index++)
@@ -105,7 +105,7 @@ public sealed class Screen(Window window)
     }
 
     private static List<object> Items(Element list) =>
-        ((list as ItemsView)?.ItemsSource ?? (list as ListView)?.ItemsSource)?.Cast<object>().ToList() ?? [];
+        (list as ItemsView)?.ItemsSource?.Cast<object>().ToList() ?? [];
 
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, Element> Rows = new();
 
@@ -114,16 +114,11 @@ public sealed class Screen(Window window)
     {
         if (Rows.TryGetValue(item, out var existing) && existing.Parent == list)
             return existing;
-        var template = (list as ItemsView)?.ItemTemplate ?? (list as ListView)?.ItemTemplate;
+        var template = (list as ItemsView)?.ItemTemplate;
         if (template is DataTemplateSelector selector)
             template = selector.SelectTemplate(item, list);
         var content = template?.CreateContent();
-        Element row = content switch
-        {
-            ViewCell cell => cell.View,
-            Element view => view,
-            _ => new Label { Text = item.ToString() },
-        };
+        var row = content as Element ?? new Label { Text = item.ToString() };
         row.BindingContext = item;
         row.Parent = list;
         Rows.AddOrUpdate(item, row);
@@ -274,7 +269,16 @@ public sealed class Screen(Window window)
                         return null;
                     }
 
-        switch (Find<VisualElement>(key))
+        var target = Find<VisualElement>(key);
+        // A label or image inside a tappable card or a button: the tap goes to that container.
+        for (var container = target; container is not null && target is not (IButton or CheckBox); container = container.Parent as VisualElement)
+            if (container is IButton || container is View { GestureRecognizers.Count: > 0 } && ((View)container).GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+            {
+                target = container;
+                break;
+            }
+
+        switch (target)
         {
             case null:
                 return $"nothing to click named '{key}'";
@@ -324,8 +328,8 @@ public sealed class Screen(Window window)
     private string? Select(string name, string row)
     {
         var list = Find<View>(name) as Element;
-        if (list is not (ItemsView or ListView))
-            list = All().FirstOrDefault(element => element is ItemsView or ListView && string.Equals(Name(element), name, StringComparison.OrdinalIgnoreCase));
+        if (list is not ItemsView)
+            list = All().FirstOrDefault(element => element is ItemsView && string.Equals(Name(element), name, StringComparison.OrdinalIgnoreCase));
         if (list is null) return $"no list '{name}'";
         var items = Items(list);
         var item = int.TryParse(row, out var number) && number >= 1 && number <= items.Count
@@ -339,10 +343,6 @@ public sealed class Screen(Window window)
                 break;
             case SelectableItemsView selectable:
                 selectable.SelectedItem = item;
-                break;
-            case ListView listView:
-                listView.SelectedItem = item;
-                listView.NotifyRowTapped(items.IndexOf(item), null);
                 break;
             default:
                 return $"{name} does not select rows";
