@@ -511,7 +511,7 @@ public partial class AppShell : Shell
     {
         // Returning early leaves the caller's current page in place when the member chose Home at
         // startup.
-        if (string.IsNullOrWhiteSpace(memberId) || _pageUsage.GetStartupDestination(memberId) == StartupDestination.Home)
+        if (string.IsNullOrWhiteSpace(memberId) || _pageUsage.GetStartupDestination(memberId) == AppStartupDestination.Dashboard)
         {
             return;
         }

@@ -8,7 +8,7 @@ using Microsoft.Maui.Controls;
 
 namespace CharitySync.Host;
 
-public sealed class Screen(Window window)
+public sealed partial class Screen(Window window)
 {
     public Page? Page => HostPlatform.VisiblePage(window);
 
@@ -53,8 +53,12 @@ public sealed class Screen(Window window)
             Write(text, child, depth + (line is null ? 0 : 1), area);
     }
 
+    // AutomationId (MAUI gives it the x:Name) or StyleId; the ids MAUI makes up ("Page.Label.3") are no names.
     private static string Name(Element element) =>
-        element.AutomationId ?? element.StyleId ?? string.Empty;
+        new[] { element.AutomationId, element.StyleId }.FirstOrDefault(id => !string.IsNullOrEmpty(id) && !MadeUpId().IsMatch(id)) ?? string.Empty;
+
+    [System.Text.RegularExpressions.GeneratedRegex(@"^\w+\.\w+\.\d+$")]
+    private static partial System.Text.RegularExpressions.Regex MadeUpId();
 
     private static string Tag(Element element) => Name(element) is { Length: > 0 } name ? $" [{name}]" : string.Empty;
 
@@ -151,12 +155,13 @@ public sealed class Screen(Window window)
     }
 
     /// <summary>Finds a control by its name, automation id, text, placeholder or title.</summary>
-    private T? Find<T>(string key) where T : class
+    private T? Find<T>(string key, Func<T, bool>? accept = null) where T : class
     {
+        accept ??= _ => true;
         foreach (var scope in new Element?[] { Page, Shell })
-            if (scope?.FindByName(key) is T named)
+            if (scope?.FindByName(key) is T named && accept(named))
                 return named;
-        var candidates = All().OfType<T>().ToList();
+        var candidates = All().OfType<T>().Where(accept).ToList();
         return candidates.FirstOrDefault(element => element is Element e && string.Equals(Name(e), key, StringComparison.OrdinalIgnoreCase))
             ?? candidates.FirstOrDefault(element => string.Equals(Text(element), key, StringComparison.OrdinalIgnoreCase))
             ?? candidates.FirstOrDefault(element => Text(element)?.Contains(key, StringComparison.OrdinalIgnoreCase) == true);
@@ -269,16 +274,7 @@ public sealed class Screen(Window window)
                         return null;
                     }
 
-        var target = Find<VisualElement>(key);
-        // A label or image inside a tappable card or a button: the tap goes to that container.
-        for (var container = target; container is not null && target is not (IButton or CheckBox); container = container.Parent as VisualElement)
-            if (container is IButton || container is View { GestureRecognizers.Count: > 0 } && ((View)container).GestureRecognizers.OfType<TapGestureRecognizer>().Any())
-            {
-                target = container;
-                break;
-            }
-
-        switch (target)
+        switch (Tappable(Find<VisualElement>(key, element => Tappable(element) is not null)))
         {
             case null:
                 return $"nothing to click named '{key}'";
@@ -299,6 +295,15 @@ public sealed class Screen(Window window)
             default:
                 return $"'{key}' cannot be clicked";
         }
+    }
+
+    /// <summary>The control a click on this element reaches: itself, or the tappable card or button around it.</summary>
+    private static VisualElement? Tappable(VisualElement? element)
+    {
+        for (var container = element; container is not null; container = container.Parent as VisualElement)
+            if (container is IButton or CheckBox || container is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                return container;
+        return null;
     }
 
     private string? Pick(string name, string choice)
