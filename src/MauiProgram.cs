@@ -23,7 +23,7 @@ public static class MauiProgram
 		// The bundled SQLite provider must be initialised before any Entity Framework or SQLite
 		// call, including those made while services are built, so this stays the first statement.
 		SQLitePCL.Batteries_V2.Init();
-		var builder = MauiApp.CreateBuilder(useEmbeddedDefaultSettings: true);
+		var builder = MauiApp.CreateBuilder(useDefaults: true);
 
 		builder
 			.UseMauiApp<App>()
