@@ -401,7 +401,7 @@ public partial class AppShell : Shell
                         await financialReports.LoadAsync();
                         break;
                     case MaintenanceViewModel maintenance:
-                        await maintenance.InitializeAsync(selectedOrganizationId);
+                        await maintenance.InitializeAsync(selectedOrganizationId, maintenance.GroupId);
                         break;
                 }
 

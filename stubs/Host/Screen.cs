@@ -19,7 +19,7 @@ public sealed partial class Screen(Window window)
     {
         var text = new StringBuilder();
         var page = Page;
-        text.AppendLine($"== {page?.Title} ({page?.GetType().Name}) ==");
+        text.AppendLine($"== {page?.Title} ({page?.GetType().Name}) {Shell?.CurrentState?.Location} ==");
         if (Shell is { } shell)
         {
             if (Shell.GetTitleView(shell) is View titleView)

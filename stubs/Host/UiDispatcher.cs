@@ -65,13 +65,31 @@ public sealed class UiDispatcher : IDispatcher, IDispatcherProvider
     public void WaitForIdle(TimeSpan quiet, TimeSpan timeout)
     {
         var end = Environment.TickCount64 + (long)timeout.TotalMilliseconds;
+        var poolWork = ThreadPool.CompletedWorkItemCount;
+        var poolQuietSince = Environment.TickCount64;
         while (Environment.TickCount64 < end)
         {
-            if (_queue.Count == 0 && Volatile.Read(ref _running) == 0 && HttpActivity.InFlight == 0
-                && Environment.TickCount64 - Interlocked.Read(ref _lastActivity) >= quiet.TotalMilliseconds)
+            // Background work (database, network continuations) counts as activity too.
+            if (ThreadPool.CompletedWorkItemCount != poolWork || ThreadPool.PendingWorkItemCount > 0 || BusyPoolThreads() > 0 || HttpActivity.InFlight > 0)
+            {
+                poolWork = ThreadPool.CompletedWorkItemCount;
+                poolQuietSince = Environment.TickCount64;
+            }
+
+            if (_queue.Count == 0 && Volatile.Read(ref _running) == 0
+                && Environment.TickCount64 - Interlocked.Read(ref _lastActivity) >= quiet.TotalMilliseconds
+                && Environment.TickCount64 - poolQuietSince >= quiet.TotalMilliseconds)
                 return;
             Thread.Sleep(20);
         }
+    }
+
+    /// <summary>Pool threads running work now, not counting the caller.</summary>
+    private static int BusyPoolThreads()
+    {
+        ThreadPool.GetMaxThreads(out var maximum, out _);
+        ThreadPool.GetAvailableThreads(out var available, out _);
+        return maximum - available - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
     }
 
     private void Loop()
