@@ -65,16 +65,12 @@ public sealed class UiDispatcher : IDispatcher, IDispatcherProvider
     public void WaitForIdle(TimeSpan quiet, TimeSpan timeout)
     {
         var end = Environment.TickCount64 + (long)timeout.TotalMilliseconds;
-        var poolWork = ThreadPool.CompletedWorkItemCount;
         var poolQuietSince = Environment.TickCount64;
         while (Environment.TickCount64 < end)
         {
             // Background work (database, network continuations) counts as activity too.
-            if (ThreadPool.CompletedWorkItemCount != poolWork || ThreadPool.PendingWorkItemCount > 0 || BusyPoolThreads() > 0 || HttpActivity.InFlight > 0)
-            {
-                poolWork = ThreadPool.CompletedWorkItemCount;
+            if (ThreadPool.PendingWorkItemCount > 0 || BusyPoolThreads() > IdlePoolThreads || HttpActivity.InFlight > 0)
                 poolQuietSince = Environment.TickCount64;
-            }
 
             if (_queue.Count == 0 && Volatile.Read(ref _running) == 0
                 && Environment.TickCount64 - Interlocked.Read(ref _lastActivity) >= quiet.TotalMilliseconds
@@ -83,6 +79,9 @@ public sealed class UiDispatcher : IDispatcher, IDispatcherProvider
             Thread.Sleep(20);
         }
     }
+
+    /// <summary>Pool threads the process keeps busy before the app runs (a test runner's own).</summary>
+    public int IdlePoolThreads { get; } = BusyPoolThreads();
 
     /// <summary>Pool threads running work now, not counting the caller.</summary>
     private static int BusyPoolThreads()

@@ -11,6 +11,7 @@ public class StartTests
         HostPlatform.Install(Path.Combine(Path.GetTempPath(), "charitysync-tests", Guid.NewGuid().ToString("N")));
         var app = HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp);
         var window = HostPlatform.Open(app);
+        HostPlatform.Dispatcher.WaitForIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(30));
 
         var (page, shell) = HostPlatform.Dispatcher.Invoke(() => (HostPlatform.VisiblePage(window), (AppShell)window.Page!));
         Assert.IsType<LoginView>(page);
