@@ -876,7 +876,7 @@ namespace CharitySync.Data
                         var baselineMessage = new SyncOutboxMessageEntity
                         {
                             TableName = tableName,
-                            Operation = GetBoolProperty(entry, "IsDeleted", false) ? "Delete" : "Upsert",
+                            Operation = GetBoolProperty(entry, "IsDeleted", false) ? "Delete" : "UpsertTable",
                             OrganizationId = GetStringProperty(entry, "OrganizationId", false)
                                 ?? GetStringProperty(entry, "OrganizationId", true)
                                 ?? (CanInheritMutationOrganization(tableName) ? SyncMutationContext.CurrentOrganizationId : null),

@@ -64,7 +64,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                 group => group.Key,
                 group => group.Select(item => item.ViewName).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
                 StringComparer.OrdinalIgnoreCase);
-        zac.LogInformation(
+        logger.LogInformation(
             "Applying one deduplicated snapshot for {TableCount} tables across {ViewCount} authorized views in organization {OrganizationId}.",
             viewsByTable.Count,
             states.Count,
@@ -85,6 +85,41 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
         // The server's limit is honored but never allowed below one table or above the client
         // maximum.
         var maximumBatchSize = Math.Clamp(serverMaximumTablesPerBatch, 1, MaximumSnapshotTablesPerBatch);
+
+        // Caches one page of a table under the scope of its source view and counts its rows.
+        async Task ApplySnapshotTablePageAsync(
+            CharitySyncDbContext db,
+            SnapshotTableWork work,
+            SnapshotTablePage page,
+            SnapshotTableAccumulator accumulator,
+            CancellationToken cancellationToken,
+            string? requestedCursor = null)
+        {
+            EnsureSnapshotPageProgress(work.TableName, page.HasMore, page.NextRecordId, requestedCursor, page.Rows.Count);
+            var rows = page.Rows.ToDictionary(row => row.RecordId, row => row.Record, StringComparer.OrdinalIgnoreCase);
+            if (accumulator.RecordIds.Overlaps(rows.Keys))
+                throw new InvalidOperationException($"Firebase snapshot for {work.TableName} repeated records from an earlier page. The existing cache was retained.");
+            accumulator.RecordIds.UnionWith(rows.Keys);
+            var rowScope = work.SourceView.Equals("Global", StringComparison.OrdinalIgnoreCase) ? GlobalScope : organizationId;
+            accumulator.AppliedCount += await ApplyRowsAsync(db, work.TableName, rows, rowScope, work.GrantViews, cancellationToken)
+                .ConfigureAwait(false);
+        }
+
+        // Downloads and caches the later pages of one table, from the cursor its last page gave.
+        async Task ContinueBatchedSnapshotAsync(SnapshotTableWork work, string? afterRecordId, int initialPageNumber)
+        {
+            var pageNumber = initialPageNumber;
+            while (!string.IsNullOrWhiteSpace(afterRecordId))
+            {
+                var download = await DownloadSnapshotPageAsync(
+                    organizationId, work, token, syncSessionId, afterRecordId, pageNumber, pullBudget, cancellationToken).ConfigureAwait(false);
+                syncMetrics.RecordResponse(download.Page.Rows.Count, download.ResponseKeyBytes, snapshot: true);
+                await ApplySnapshotTablePageAsync(db, work, download.Page, accumulators[work.TableName], cancellationToken, afterRecordId)
+                    .ConfigureAwait(false);
+                afterRecordId = download.Page.HasMore ? download.Page.NextRecordId : null;
+                pageNumber++;
+            }
+        }
 
         for (var index = 0; index < workItems.Length;)
         {
@@ -144,10 +179,10 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                 }
                 // Batch responses can carry key bytes even when all pages are empty, which this
                 // flag permits.
-                yzy.RecordResponse(
+                syncMetrics.RecordResponse(
                     currentBatch.Tables.Sum(page => page.Rows.Count),
                     responseKeyBytes,
-                    allowKeyBytesWithoutPageRows: true);
+                    snapshot: true);
 
                 foreach (var tablePage in currentBatch.Tables)
                 {
@@ -185,10 +220,10 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                 pullBudget,
                 cancellationToken).ConfigureAwait(false);
             var firstPage = firstDownload.Page;
-            yzy.RecordResponse(
+            syncMetrics.RecordResponse(
                 firstPage.Rows.Count,
                 firstDownload.ResponseKeyBytes,
-                allowKeyBytesWithoutPageRows: true);
+                snapshot: true);
             await ApplySnapshotTablePageAsync(
                     db,
                     work,
@@ -233,7 +268,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
             orphanCandidates.AddRange(orphans);
             if (orphans.Count > 0)
             {
-                yzy.RecordCacheReconciliation(
+                syncMetrics.RecordCacheReconciliation(
                     orphans.Count,
                     0,
                     "snapshot reconciliation for " + reconciliationOrganization + "/" + work.TableName);
@@ -252,7 +287,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
         var deletedOrphans = await DeleteOrphanedCachedRecordsAsync(db, orphanCandidates, cancellationToken).ConfigureAwait(false);
         if (deletedOrphans > 0)
         {
-            yzy.RecordCacheReconciliation(
+            syncMetrics.RecordCacheReconciliation(
                 0,
                 deletedOrphans,
                 "snapshot records no longer authorized by any cached view");
@@ -351,7 +386,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
         // The schema is checked on every page, since compatibility can change during a paged
         // download.
         FirebaseSyncContract.EnsureReadable(data.SchemaVersion, data.MinimumClientVersion);
-        yzy.RecordCompatibility(data.MinimumClientVersion, data.RecommendedClientVersion);
+        syncMetrics.RecordCompatibility(data.MinimumClientVersion, data.RecommendedClientVersion);
         return (
             new SnapshotTablePage(work.TableName, work.SourceView, data.Rows, data.NextRecordId, data.HasMore),
             responseKeyBytes);
@@ -396,7 +431,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
 
         var (data, batchResponseKeyBytes) = await ReadBudgetedJsonAsync<SnapshotBatchPage>(response, pullBudget, cancellationToken).ConfigureAwait(false);
         FirebaseSyncContract.EnsureReadable(data.SchemaVersion, data.MinimumClientVersion);
-        yzy.RecordCompatibility(data.MinimumClientVersion, data.RecommendedClientVersion);
+        syncMetrics.RecordCompatibility(data.MinimumClientVersion, data.RecommendedClientVersion);
         return (data, batchResponseKeyBytes);
     }
 

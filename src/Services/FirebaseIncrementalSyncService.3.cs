@@ -286,9 +286,9 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                     var grantId = GrantId(organizationId, viewName, tableName, recordId);
                     // The grant for this view itself is excluded and then counted as 1. Removed
                     // scopes are ignored.
-                    counts[tableName] = 1 + await db.FirestoreRecordScopes.CountAsync(row =>
-                        row.GrantId != grantId && row.TableName.ToLower() == tableName.ToLower()
-                        && row.RecordId == recordId && row.FirestoreRemovedAtUtc == null, ct);
+                    counts[tableName] = 1 + await db.SyncCacheGrants.CountAsync(row =>
+                        row.SyncCacheGrantId != grantId && row.TableName.ToLower() == tableName.ToLower()
+                        && row.RecordId == recordId, ct);
                 }
         }
         return counts;

@@ -44,7 +44,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
         Dictionary<string, string?>? NextCursors,
         Dictionary<string, bool>? HasMoreByView,
         Dictionary<string, ChangesSignal> Signals,
-        Dictionary<string, Dictionary<string, int>>? TableRecordCountsByView,
+        Dictionary<string, Dictionary<string, long>>? TableRecordCountsByView,
         long LicenseRevision,
         long? AuthorizationRevision,
         bool LicenseRestricted,

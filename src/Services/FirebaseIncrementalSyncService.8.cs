@@ -37,7 +37,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
         pullBudget ??= new PullCircuitBreaker(
             MaximumPullRequestsPerSynchronization,
             MaximumPullResponseBytesPerSynchronization,
-            _environment);
+            dailyUsageGuard);
 
         settledSnapshotSignals ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         requestedCursorStates ??= new HashSet<string>(StringComparer.Ordinal);
@@ -107,15 +107,15 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
         if (response.StatusCode == HttpStatusCode.Forbidden)
         {
             if (allowAuthorizationRetry &&
-                _userSession is IFirebaseUserSession firebaseSession)
+                tokenProvider is IFirebaseUserSession firebaseSession)
             {
-                _logger.LogInformation(
+                logger.LogInformation(
                     "Firebase denied the first delta request for organization {OrganizationId}; refreshing the identity token and retrying once.",
                     organizationId);
 
                 await firebaseSession.ForceRefreshAsync(cancellationToken).ConfigureAwait(false);
 
-                var refreshedToken = await _userSession.GetIdTokenAsync(cancellationToken).ConfigureAwait(false);
+                var refreshedToken = await tokenProvider.GetIdTokenAsync(cancellationToken).ConfigureAwait(false);
 
                 if (!string.IsNullOrWhiteSpace(refreshedToken))
                 {
@@ -146,7 +146,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
             // The retry window settled after a bounded refresh attempt. Leave
             // this organization offline for the session instead of turning one
             // authorization pass into an unbounded UI pull loop.
-            _logger.LogWarning(
+            logger.LogWarning(
                 "Firebase still denied organization {OrganizationId}. Existing offline data and synchronization cursors were retained while access is refreshed.",
                 organizationId);
 
@@ -169,9 +169,9 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
         // write step uses the envelope.
         ValidateDeltaEnvelope(envelope, organizationId, cursors);
 
-        if (_entitlements?.Enabled == true)
+        if (entitlements?.Enabled == true)
         {
-            await _entitlements.ObserveLicenseRevisionAsync(
+            await entitlements.ObserveLicenseRevisionAsync(
                     organizationId,
                     envelope.LicenseRevision,
                     cancellationToken)
@@ -179,22 +179,22 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
 
             if (envelope.AuthorizationRevision is { } authorizationRevision)
             {
-                await _entitlements.ObserveAuthorizationRevisionAsync(
+                await entitlements.ObserveAuthorizationRevisionAsync(
                         authorizationRevision,
                         cancellationToken)
                     .ConfigureAwait(false);
             }
 
-            if (_entitlements.RequiresRefresh && !string.IsNullOrWhiteSpace(_currentUser?.MemberId))
+            if (entitlements.RequiresRefresh && !string.IsNullOrWhiteSpace(currentMember?.MemberId))
             {
-                await _entitlements.RefreshAsync(_currentUser.MemberId, cancellationToken).ConfigureAwait(false);
+                await entitlements.RefreshAsync(currentMember.MemberId, cancellationToken).ConfigureAwait(false);
             }
         }
 
         var dataPlaneChangeCount = envelope.ChangesByView.Values.Sum(changes => changes.Count);
-        _startupBenchmark.RecordResponse(dataPlaneChangeCount, responseBytes);
+        syncMetrics.RecordResponse(dataPlaneChangeCount, responseBytes, snapshot: false);
         FirebaseSyncContract.EnsureReadable(envelope.SchemaVersion, envelope.MinimumClientVersion);
-        _startupBenchmark.RecordCompatibility(
+        syncMetrics.RecordCompatibility(
             envelope.MinimumClientVersion,
             envelope.RecommendedClientVersion);
 
@@ -218,7 +218,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                     envelope.LicenseRestricted)
                 .ConfigureAwait(false);
 
-            _startupBenchmark.RecordCacheReconciliation(
+            syncMetrics.RecordCacheReconciliation(
                 cacheRemoval.Item1,
                 cacheRemoval.Item2,
                 $"view access revoked in organization {organizationId}");
@@ -250,7 +250,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
 
                 changedTables.UnionWith(revokedTables.Select(row => row.Item1));
 
-                _startupBenchmark.RecordCacheReconciliation(
+                syncMetrics.RecordCacheReconciliation(
                     revokedTables.Count,
                     removedRows,
                     "tables no longer included in the authorized license manifest");
@@ -277,7 +277,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                 .ToDictionaryAsync(item => item.TableName, item => item.Count, StringComparer.OrdinalIgnoreCase, cancellationToken)
                 .ConfigureAwait(false));
 
-            Dictionary<string, int>? envelopeTableCounts = null;
+            Dictionary<string, long>? envelopeTableCounts = null;
 
             envelope.TableRecordCountsByView?.TryGetValue(view, out envelopeTableCounts);
 
@@ -398,14 +398,14 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
             {
                 if (needsSnapshot)
                 {
-                    _logger.LogWarning(
+                    logger.LogWarning(
                         "Authorized cache for {ViewName} in organization {OrganizationId} is incomplete; a scoped repair snapshot will be applied.",
                         view,
                         cursorOrganization);
                 }
                 else
                 {
-                    _logger.LogWarning(
+                    logger.LogWarning(
                         "Authorized cache for {ViewName} in organization {OrganizationId} is incomplete; repair is deferred until delta paging reaches the current signal.",
                         view,
                         cursorOrganization);
@@ -414,7 +414,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
 
             if (needsSnapshot)
             {
-                _logger.LogInformation(
+                logger.LogInformation(
                     "Authorized snapshot selected for {TableCount} tables in view {ViewName} for organization {OrganizationId}. Reason: {SnapshotReason}.",
                     settledSnapshotTables.Count,
                     view,
@@ -542,7 +542,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                         tableName,
                         tableChanges,
                         organizationId,
-                        new { viewName },
+                        new[] { viewName },
                         cancellationToken)
                     .ConfigureAwait(false);
 
@@ -584,7 +584,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                     "Firebase delta synchronization did not reach the current signal after 5 pages.");
             }
 
-            _logger.LogInformation(
+            logger.LogInformation(
                 "Firebase delta page {PageNumber} did not reach every view signal; requesting the next page.",
                 pageNumber);
 

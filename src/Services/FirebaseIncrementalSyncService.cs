@@ -174,27 +174,47 @@ public sealed partial class FirebaseIncrementalSyncService(
         bool includeGlobal,
         CancellationToken cancellationToken)
     {
+        // One database context, sync scope and identity token serve the push and the pull.
+        var token = await tokenProvider.GetIdTokenAsync(cancellationToken).ConfigureAwait(false);
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            return;
+        }
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var scope = await scopeProvider.BuildCurrentAsync(db, cancellationToken).ConfigureAwait(false);
         var pushResult = await PushOutboxAsync(
+                db,
+                includeOrganization ? scope : scope with { OrganizationIds = Array.Empty<string>() },
                 organizationId,
-                includeOrganization,
                 includeGlobal,
+                token,
                 cancellationToken)
             .ConfigureAwait(false);
-        var pulled = await PullChangesAsync(
+        var pulled = await PullOrganizationAsync(
+                db,
                 organizationId,
+                token,
+                cancellationToken,
                 includeOrganization,
                 includeGlobal,
-                cancellationToken)
+                pushResult.Count,
+                Guid.NewGuid().ToString("N"),
+                allowAuthorizationRetry: true,
+                pageNumber: 1,
+                pullBudget: null,
+                settledSnapshotSignals: null,
+                requestedCursorStates: null)
             .ConfigureAwait(false);
         // A notification is sent only when something was uploaded or pulled, so an idle cycle does
         // not make listeners reload.
-        if (pushResult.CommandsSubmitted || pulled.Changed)
-        {
-            WeakReferenceMessenger.Default.Send(CreateRemoteChangeNotification(
+        if ((pushResult.Count > 0 || pulled.ChangedTables.Count > 0 || pulled.ContainsExternalChanges)
+            && CreateRemoteChangeNotification(
                 organizationId,
-                pulled.Tables,
-                pushResult.CommandsSubmitted,
-                pushResult.AppliedFinancialTables));
+                pulled.ChangedTables,
+                pulled.ContainsExternalChanges,
+                null) is { } notification)
+        {
+            WeakReferenceMessenger.Default.Send(notification);
         }
     }
 
@@ -344,7 +364,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                         // the old casual membership disappears. Preserve it and stop later rows from cascading.
                         var review = await db.SyncConflicts
                             .FirstOrDefaultAsync(
-                                conflict => conflict.CommandId == message.CommandId
+                                conflict => conflict.CommandId == message.SyncOutboxMessageId
                                     && conflict.ResolvedUtc == null,
                                 cancellationToken)
                             .ConfigureAwait(false);
@@ -352,7 +372,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                         {
                             db.SyncConflicts.Add(new SyncConflictEntity
                             {
-                                CommandId = message.CommandId,
+                                CommandId = message.SyncOutboxMessageId,
                                 OrganizationId = message.OrganizationId,
                                 TableName = message.TableName,
                                 RecordId = message.RecordId,
@@ -382,7 +402,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                         logger.LogWarning(
                             exception,
                             "Deferred cascading member-membership command {CommandId}; local override role recognition became false.",
-                            message.CommandId);
+                            message.SyncOutboxMessageId);
                         continue;
                     }
                     catch (ProducerRevalidationCoverageException exception)
@@ -396,7 +416,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                         logger.LogWarning(
                             exception,
                             "Preserved roster member {CommandId} because a production display/update deletion cannot rely entirely on the bounded producer command scan.",
-                            message.CommandId);
+                            message.SyncOutboxMessageId);
                         continue;
                     }
                     catch (CurrentUserMissingException)
@@ -407,7 +427,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                         }
                         logger.LogWarning(
                             "Preserved roster member {CommandId} because the guarded producer no longer matched this Firebase user.",
-                            message.CommandId);
+                            message.SyncOutboxMessageId);
                         continue;
                     }
                 }
@@ -440,7 +460,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                     await SendCommandWithVersionRebaseAsync(
                             db,
                             message,
-                            message.CommandId,
+                            message.SyncOutboxMessageId,
                             messageOrganizationId,
                             recordPayload,
                             token,
@@ -491,7 +511,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                     await SendCommandWithVersionRebaseAsync(
                             db,
                             message,
-                            message.CommandId,
+                            message.SyncOutboxMessageId,
                             messageOrganizationId,
                             CreateDeletePayload(message),
                             token,
@@ -509,7 +529,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                         continue;
                     }
                 }
-                submitted.Add(new SubmittedCommand(message.TableName, message.RecordId!, operation));
+                submitted.Add(new SubmittedCommand(message.SyncOutboxMessageId, message.TableName, message.RecordId!));
 
                 // Setting the processed time and clearing the error before Remove keeps the entity
                 // consistent if anything reads it before the save.
@@ -541,7 +561,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                 // posted twice in a cycle.
                 foreach (var sibling in messages.Where(candidate =>
                                  candidate.SyncOutboxMessageId != message.SyncOutboxMessageId
-                                 && string.Equals(candidate.CommandId, message.CommandId, StringComparison.Ordinal)))
+                                 && string.Equals(candidate.SyncOutboxMessageId, message.SyncOutboxMessageId, StringComparison.Ordinal)))
                 {
                     skippedMessageIds.Add(sibling.SyncOutboxMessageId);
                 }
@@ -553,7 +573,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                 // is left as is.
                 var messageWasUploaded = await db.Database
                     .SqlQuery<bool>(
-                        $"SELECT SubmissionRecorded FROM SyncOutboxMessages WHERE SyncOutboxMessageId = {message.SyncOutboxMessageId}")
+                        $"SELECT ProcessedUtc IS NOT NULL AS Value FROM SyncOutboxMessages WHERE SyncOutboxMessageId = {message.SyncOutboxMessageId}")
                     .SingleOrDefaultAsync(cancellationToken)
                     .ConfigureAwait(false);
                 if (messageWasUploaded)
@@ -752,7 +772,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                         skippedMessageIds.Add(message.SyncOutboxMessageId);
                         logger.LogInformation(
                             "Preserved old automatic Member role intent {CommandId}; {Table} remains resolvable through explicit login access.",
-                            message.CommandId,
+                            message.SyncOutboxMessageId,
                             message.TableName);
                     }
                 }
@@ -923,7 +943,7 @@ public sealed partial class FirebaseIncrementalSyncService(
                 skippedMessageIds.Add(message.SyncOutboxMessageId);
                 logger.LogInformation(
                     "Deferred queued change {CommandId} because the app dispatcher stopped while it was in transit.",
-                    message.CommandId);
+                    message.SyncOutboxMessageId);
                 // Stopping the loop after a cancellation leaves every later message untouched for
                 // the next cycle.
                 break;
@@ -964,7 +984,7 @@ public sealed partial class FirebaseIncrementalSyncService(
         // nothing was uploaded and no financial table was applied.
         return changed.Count > 0
             ? new RemoteDataChangedMessage(organizationId, changed,
-                HasOnlyRoutineJunctionTables: !containsExternalChanges
+                IsLocalEchoOnly: !containsExternalChanges
                     && (appliedFinancialTables?.Count ?? 0) == 0)
             : null;
     }

@@ -57,6 +57,25 @@ public sealed class FirebaseSyncMetricsService : IFirebaseSyncMetricsService
         UpdateRecommended: false,
         Result: "Not started");
 
+    private readonly Dictionary<string, DateTimeOffset> _warningsRecordedUtc = new(StringComparer.Ordinal);
+
+    public void RecordDegradedOperation(int deferredCount)
+    {
+        lock (_gate) _snapshot = _snapshot with { Result = $"Connection unavailable; {Math.Max(0, deferredCount)} changes remain queued" };
+    }
+
+    public Task<bool> ShouldRecordWarningMetricAsync(string name, TimeSpan window, CancellationToken cancellationToken = default)
+    {
+        lock (_gate)
+        {
+            var now = DateTimeOffset.UtcNow;
+            if (_warningsRecordedUtc.TryGetValue(name, out var last) && now - last < window)
+                return Task.FromResult(true);
+            _warningsRecordedUtc[name] = now;
+            return Task.FromResult(false);
+        }
+    }
+
     public FirebaseSyncMetricsSnapshot GetSnapshot()
     {
         lock (_gate) return _snapshot;

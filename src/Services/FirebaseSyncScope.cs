@@ -26,6 +26,22 @@ public sealed record FirebaseSyncScope(
         MaintenanceTaskIds: Array.Empty<string>(),
         RoleIds: Array.Empty<string>());
 
+    /// <summary>
+    /// A record without an organization belongs to the global plane, which every scope may send.
+    /// </summary>
+    public bool AllowsOrganization(string? organizationId) =>
+        string.IsNullOrWhiteSpace(organizationId) ||
+        OrganizationIds.Contains(organizationId.Trim(), StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The organization a record is sent under: "__global__" for a record without one, the scope's
+    /// own spelling of an approved organization, or null when the scope does not hold it.
+    /// </summary>
+    public string? ResolveOrganizationId(string? organizationId) =>
+        string.IsNullOrWhiteSpace(organizationId)
+            ? "__global__"
+            : OrganizationIds.FirstOrDefault(id => string.Equals(id, organizationId.Trim(), StringComparison.OrdinalIgnoreCase));
+
     public bool HasMember => !string.IsNullOrWhiteSpace(MemberId);
     /// <summary>
     /// Counts only organisation IDs, so a scope with a member but no organisations reports false;

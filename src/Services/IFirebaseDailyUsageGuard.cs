@@ -16,4 +16,12 @@ public interface IFirebaseDailyUsageGuard
     void CheckDeclaredResponseSize(long? contentLength);
 
     void RecordResponse(long responseBytes);
+
+    /// <summary>
+    /// Reserves one of today's record deletions before the delete is sent; a key already reserved
+    /// is not counted twice.
+    /// </summary>
+    Task ReserveDeleteOperationAsync(string organizationId, string tableName, string recordId, CancellationToken cancellationToken = default);
+
+    void ReleaseDeleteOperation(string organizationId, string tableName, string recordId);
 }

@@ -34,4 +34,14 @@ public interface IFirebaseSyncMetricsService
     void Cancel();
 
     void Fail();
+
+    /// <summary>
+    /// Counts changes left queued because the connection was lost mid-upload.
+    /// </summary>
+    void RecordDegradedOperation(int deferredCount);
+
+    /// <summary>
+    /// True when the named warning was already recorded within the window, so a repeat is skipped.
+    /// </summary>
+    Task<bool> ShouldRecordWarningMetricAsync(string name, TimeSpan window, CancellationToken cancellationToken = default);
 }

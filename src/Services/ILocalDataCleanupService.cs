@@ -1,3 +1,5 @@
+using CharitySync.Data;
+
 namespace CharitySync.Services;
 
 /// <summary>
@@ -16,4 +18,15 @@ public interface ILocalDataCleanupService
         CancellationToken cancellationToken = default);
 
     Task ClearLocalCacheForLogoutAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Gives queued changes that stopped at the attempt limit for a reason the server may lift
+    /// (such as a suspended organization) a fresh set of attempts.
+    /// </summary>
+    Task RequeueRetryableLocalWorkAsync(CharitySyncDbContext db, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Leaves the change queued without spending an attempt, noting why it waits.
+    /// </summary>
+    Task DeferAttemptAsync(CharitySyncDbContext db, string reasonCode, string message, CancellationToken cancellationToken = default);
 }

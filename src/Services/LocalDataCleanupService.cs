@@ -26,6 +26,23 @@ public sealed class LocalDataCleanupService : ILocalDataCleanupService
     /// <summary>
     /// Does nothing when no member id is stored, e.g. before sign-in or after logout.
     /// </summary>
+    public async Task RequeueRetryableLocalWorkAsync(CharitySyncDbContext db, CancellationToken cancellationToken = default)
+    {
+        foreach (var message in await db.SyncOutboxMessages
+                     .Where(message => message.ProcessedUtc == null && message.AttemptCount >= ISyncOutboxService.MaximumAttempts
+                         && message.LastError != null && message.LastError.Contains("organization_suspended"))
+                     .ToListAsync(cancellationToken).ConfigureAwait(false))
+            message.AttemptCount = 0;
+    }
+
+    public Task DeferAttemptAsync(CharitySyncDbContext db, string reasonCode, string message, CancellationToken cancellationToken = default)
+    {
+        foreach (var entry in db.ChangeTracker.Entries<SyncOutboxMessageEntity>()
+                     .Where(entry => entry.Entity.ProcessedUtc == null && entry.State == EntityState.Unchanged))
+            entry.Entity.LastError ??= $"{reasonCode}: {message}";
+        return Task.CompletedTask;
+    }
+
     public async Task PurgeRevokedOrganizationCachesForCurrentUserAsync(CancellationToken cancellationToken = default)
     {
         var memberId = Microsoft.Maui.Storage.Preferences.Default.Get<string?>(MemberIdKey, null);
