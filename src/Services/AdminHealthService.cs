@@ -68,7 +68,7 @@ public sealed class AdminHealthService(
             conflicts,
             firebase.EnableSync,
             appCheckStatus,
-            syncMonitor.GetSnapshot(),
+            syncMonitor.GetDiagnosticsSnapshot(),
             usage,
             syncMetrics.GetSnapshot()
         ), DateTimeOffset.UtcNow);

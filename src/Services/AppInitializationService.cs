@@ -77,7 +77,7 @@ public sealed class AppInitializationService : IAppInitializationService
                 // Without a change probe the sync always runs, since changes cannot be ruled out.
                 var change = changeProbe is null
                     ? FirebaseSyncChangeProbeResult.Synchronize("change detection is unavailable")
-                    : await changeProbe.CheckAsync(organizationId, forceFullSynchronization: true, cancellationToken).ConfigureAwait(false);
+                    : await changeProbe.CheckAsync(organizationId, includeGlobal: true, cancellationToken).ConfigureAwait(false);
 
                 if (!change.ShouldSynchronize)
                 {
@@ -87,7 +87,7 @@ public sealed class AppInitializationService : IAppInitializationService
 
                 _logger.LogInformation("Post-login delta requested: {Reason}.", change.Reason);
                 await incrementalSync.SynchronizeActiveOrganizationAsync(
-                    forceFullSynchronization: true,
+                    includeGlobal: true,
                     cancellationToken).ConfigureAwait(false);
 
                 // The cursor is acknowledged only after a successful sync; if the sync throws, the
@@ -98,7 +98,7 @@ public sealed class AppInitializationService : IAppInitializationService
                     {
                         await changeProbe.AcknowledgeCurrentAsync(
                             organizationId,
-                            forceFullSynchronization: true,
+                            includeGlobal: true,
                             cancellationToken).ConfigureAwait(false);
                     }
                     catch (Exception cursorException)
