@@ -185,7 +185,7 @@ public sealed class FirebaseRemoteSnapshotService : IFirebaseRemoteSnapshotServi
             if ((canonicalLocal is null || !MappedValuesMatch(entityType, canonicalLocal, remoteEntity))
                 && ((financial && remoteVersion > canonicalLocalVersion)
                     || !remoteUpdatedUtc.HasValue
-                    || _conflictPolicy.Resolve(TryGetUpdatedUtc(canonicalLocal), remoteUpdatedUtc, false) == SyncConflictResolution.RemoteWins))
+                    || _conflictPolicy.Resolve(TryGetUpdatedUtc(canonicalLocal), remoteUpdatedUtc, false) == SyncConflictDecision.UseRemote))
             {
                 if (remoteUpdatedUtc.HasValue)
                     maxRemoteTimestamp = maxRemoteTimestamp.HasValue ? Math.Max(maxRemoteTimestamp.Value, remoteUpdatedUtc.Value) : remoteUpdatedUtc.Value;

@@ -132,7 +132,7 @@ public sealed class FirebaseSyncService : IFirebaseSyncService
 
         var localSyncStates = await LoadLocalSyncTableStatesAsync(db, cancellationToken).ConfigureAwait(false);
         var remoteSyncStates = await LoadRemoteSyncTableStatesAsync(cancellationToken).ConfigureAwait(false);
-        var outboxBatch = await _outbox.CapturePendingBatchAsync(limit: 250, cancellationToken).ConfigureAwait(false);
+        var outboxBatch = await _outbox.CapturePendingBatchAsync(maximumMessages: 250, cancellationToken).ConfigureAwait(false);
         // Messages for device-local tables are marked processed without ever being uploaded.
         // Otherwise they would stay pending and be captured again on every run.
         var excludedMessages = new SyncOutboxBatch(outboxBatch.Messages
@@ -1179,7 +1179,7 @@ public sealed class FirebaseSyncService : IFirebaseSyncService
             var remoteUpdated = TryGetUpdatedUtc(remoteElement);
 
             var resolution = _conflictPolicy.Resolve(localUpdated, remoteUpdated, RemoteMatchesLocal(remoteElement, kvp.Value));
-            if (resolution == SyncConflictResolution.ApplyLocal)
+            if (resolution == SyncConflictDecision.KeepLocal)
             {
                 merged[kvp.Key] = kvp.Value;
                 if (!localUpdated.HasValue && !remoteUpdated.HasValue)

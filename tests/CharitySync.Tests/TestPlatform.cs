@@ -15,6 +15,8 @@ internal static class TestPlatform
         Directory.CreateDirectory(folder);
         Set(typeof(FileSystem), "SetCurrent", new FolderFileSystem(folder));
         Set(typeof(SecureStorage), "SetDefault", new MemorySecureStorage());
+        Set(typeof(Preferences), "SetDefault", new MemoryPreferences());
+        Set(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", new OnlineConnectivity());
         return folder;
     }
 
@@ -36,5 +38,23 @@ internal static class TestPlatform
         public Task SetAsync(string key, string value) { _values[key] = value; return Task.CompletedTask; }
         public bool Remove(string key) => _values.Remove(key);
         public void RemoveAll() => _values.Clear();
+    }
+
+    private sealed class MemoryPreferences : IPreferences
+    {
+        private readonly Dictionary<string, object?> _values = new();
+        public bool ContainsKey(string key, string? sharedName = null) => _values.ContainsKey(sharedName + "|" + key);
+        public void Remove(string key, string? sharedName = null) => _values.Remove(sharedName + "|" + key);
+        public void Clear(string? sharedName = null) => _values.Clear();
+        public void Set<T>(string key, T value, string? sharedName = null) => _values[sharedName + "|" + key] = value;
+        public T Get<T>(string key, T defaultValue, string? sharedName = null) =>
+            _values.TryGetValue(sharedName + "|" + key, out var value) && value is T typed ? typed : defaultValue;
+    }
+
+    private sealed class OnlineConnectivity : Microsoft.Maui.Networking.IConnectivity
+    {
+        public IEnumerable<Microsoft.Maui.Networking.ConnectionProfile> ConnectionProfiles => [Microsoft.Maui.Networking.ConnectionProfile.Ethernet];
+        public Microsoft.Maui.Networking.NetworkAccess NetworkAccess => Microsoft.Maui.Networking.NetworkAccess.Internet;
+        public event EventHandler<Microsoft.Maui.Networking.ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
     }
 }

@@ -1,0 +1,117 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using CharitySync.Data;
+using CharitySync.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace CharitySync.Tests;
+
+/// <summary>
+/// The stand-in Firebase backend (stubs/FirebaseStandIn) started on a free 127.0.0.1 port with a
+/// fresh data folder, and an install of the app: its sign-in and sync services wired as
+/// MauiProgram wires them, over a data folder of its own.
+/// </summary>
+internal sealed class StandInBackend : IDisposable
+{
+    private readonly Process _process;
+    public string BaseUrl { get; }
+
+    public StandInBackend()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        BaseUrl = $"http://127.0.0.1:{port}";
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "FirebaseStandIn")))
+            root = root.Parent!;
+        var dll = Directory.GetFiles(Path.Combine(root.FullName, "stubs", "FirebaseStandIn", "bin"), "FirebaseStandIn.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        var data = Path.Combine(Path.GetTempPath(), "charitysync-standin", Guid.NewGuid().ToString("N"));
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{data}\"")
+        {
+            RedirectStandardOutput = true,
+            WorkingDirectory = Path.GetDirectoryName(dll)!
+        })!;
+        _process.StandardOutput.ReadLine();
+    }
+
+    public void Dispose()
+    {
+        _process.Kill(entireProcessTree: true);
+        _process.Dispose();
+    }
+}
+
+internal static class StandInApp
+{
+    public const string AdminEmail = "admin@charitysync.test";
+    public const string AdminPassword = "StandIn-Admin-1";
+
+    /// <summary>
+    /// An install on the current test data folder; a second call on the same folder is the same
+    /// install started again.
+    /// </summary>
+    public static async Task<ServiceProvider> StartAsync(StandInBackend backend)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.Configure<FirebaseSyncOptions>(options =>
+        {
+            options.Enabled = true;
+            options.FirebaseAuthoritativeAuthentication = true;
+            options.ApiKey = "stand-in-api-key";
+            options.FirebaseProjectId = "charitysync-stand-in";
+            options.IdentityToolkitBaseUrl = backend.BaseUrl + "/identitytoolkit/v1";
+            options.SecureTokenBaseUrl = backend.BaseUrl + "/securetoken/v1";
+            options.BaseUrl = backend.BaseUrl + "/rtdb";
+            foreach (var property in typeof(FirebaseSyncOptions).GetProperties().Where(p => p.Name.EndsWith("Endpoint") && p.PropertyType == typeof(string)))
+                property.SetValue(options, $"{backend.BaseUrl}/functions/{char.ToLowerInvariant(property.Name[0])}{property.Name[1..^"Endpoint".Length]}");
+        });
+        services.Configure<OrganizationEntitlementOptions>(_ => { });
+        services.AddSingleton<ISecureValueStore, MauiSecureValueStore>();
+        services.AddSingleton<IDatabaseEncryptionKeyProvider, SecureStorageDatabaseEncryptionKeyProvider>();
+        services.AddSingleton<IDbContextFactory<CharitySyncDbContext>, SecureCharitySyncDbContextFactory>();
+        services.AddSingleton<DatabaseContext>();
+        services.AddSingleton<AuthService>();
+        services.AddSingleton<HttpClient>();
+        services.AddSingleton<IFirebaseCredentialStore, SecureFirebaseCredentialStore>();
+        services.AddSingleton<IAuthStateStore, PreferencesAuthStateStore>();
+        services.AddSingleton<IOrganizationEntitlementService, OrganizationEntitlementService>();
+        services.AddSingleton<IFirebaseUserSession, FirebaseUserSession>();
+        services.AddSingleton<IFirebaseIdentityLinkService, FirebaseIdentityLinkService>();
+        services.AddSingleton<IFirebaseIdTokenProvider>(provider => provider.GetRequiredService<IFirebaseUserSession>());
+        services.AddSingleton<IFirebaseRestClient, FirebaseRestClient>();
+        services.AddSingleton<IFirebaseSyncChangeProbe, FirebaseSyncChangeProbe>();
+        services.AddSingleton<IFirebaseMemberBootstrapService, FirebaseMemberBootstrapService>();
+        services.AddSingleton<IFirebaseLoginWorkflow, FirebaseLoginWorkflow>();
+        services.AddSingleton<IFirebasePasswordResetPolicyService, FirebasePasswordResetPolicyService>();
+        services.AddSingleton<ISyncConflictPolicy, LatestUpdateWinsConflictPolicy>();
+        services.AddSingleton<ISyncConflictResolutionService, SyncConflictResolutionService>();
+        services.AddSingleton<IFirebaseSyncCoordinator, FirebaseSyncCoordinator>();
+        services.AddSingleton<ISyncTableDomainHandler, GlobalSyncTableDomainHandler>();
+        services.AddSingleton<ISyncTableDomainHandler, OrganizationSyncTableDomainHandler>();
+        services.AddSingleton<ISyncTableDomainHandler, MemberOrganizationSyncTableDomainHandler>();
+        services.AddSingleton<ISyncTableDomainHandler, MeetingSyncTableDomainHandler>();
+        services.AddSingleton<ISyncTableDomainHandler, TrainingSyncTableDomainHandler>();
+        services.AddSingleton<SyncTableDomainRegistry>();
+        services.AddSingleton<ICurrentMemberContext, PreferencesCurrentMemberContext>();
+        services.AddSingleton<IFirebaseSyncScopeProvider, FirebaseSyncScopeProvider>();
+        services.AddSingleton<IFirebaseRemoteSnapshotService, FirebaseRemoteSnapshotService>();
+        services.AddSingleton<IFirebaseSyncMetricsService, FirebaseSyncMetricsService>();
+        services.AddSingleton<IFirebaseDailyUsageGuard>(_ => new FirebaseDailyUsageGuard());
+        services.AddSingleton<IGlobalSyncStatusService, GlobalSyncStatusService>();
+        services.AddSingleton<IFirebaseIncrementalSyncService, FirebaseIncrementalSyncService>();
+        services.AddSingleton<IRemoteSyncMonitorService, RemoteSyncMonitorService>();
+        services.AddSingleton<ILocalDataCleanupService, LocalDataCleanupService>();
+        services.AddSingleton<IAppInitializationService, AppInitializationService>();
+        var provider = services.BuildServiceProvider();
+        await provider.GetRequiredService<IAppInitializationService>().EnsureDatabaseReadyAsync();
+        return provider;
+    }
+}
