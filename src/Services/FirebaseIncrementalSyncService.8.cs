@@ -55,8 +55,10 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
         var cursors = await db.SyncCursors
             .AsNoTracking()
             .Where(cursor =>
-                (includeOrganization && cursor.OrganizationId == organizationId) ||
-                (includeGlobal && cursor.OrganizationId == GlobalScope))
+                ((includeOrganization && cursor.OrganizationId == organizationId) ||
+                 (includeGlobal && cursor.OrganizationId == GlobalScope)) &&
+                // The change probe keeps its signal cursors in the same table; they are not views.
+                !cursor.SyncCursorId.StartsWith("__signal__:"))
             .ToDictionaryAsync(
                 cursor => cursor.ViewName,
                 cursor => cursor.LastCursor,

@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using CharitySync.Data;
+using CharitySync.Messages;
+using CommunityToolkit.Mvvm.Messaging;
 using CharitySync.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,6 +21,7 @@ namespace CharitySync.Tests;
 internal sealed class StandInBackend : IDisposable
 {
     private readonly Process _process;
+    private readonly string _data;
     public string BaseUrl { get; }
 
     public StandInBackend()
@@ -32,13 +36,25 @@ internal sealed class StandInBackend : IDisposable
             root = root.Parent!;
         var dll = Directory.GetFiles(Path.Combine(root.FullName, "stubs", "FirebaseStandIn", "bin"), "FirebaseStandIn.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
-        var data = Path.Combine(Path.GetTempPath(), "charitysync-standin", Guid.NewGuid().ToString("N"));
-        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{data}\"")
+        _data = Path.Combine(Path.GetTempPath(), "charitysync-standin", Guid.NewGuid().ToString("N"));
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{_data}\"")
         {
             RedirectStandardOutput = true,
             WorkingDirectory = Path.GetDirectoryName(dll)!
         })!;
         _process.StandardOutput.ReadLine();
+    }
+
+    /// <summary>
+    /// Does what the person does with the verification mail the stand-in recorded: confirms it.
+    /// </summary>
+    public async Task VerifyEmailAsync(string email)
+    {
+        var code = Directory.GetFiles(Path.Combine(_data, "mail"))
+            .Select(file => System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file))!)
+            .Last(mail => (string?)mail["to"] == email && (string?)mail["requestType"] == "VERIFY_EMAIL")["oobCode"]!.ToString();
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync($"{BaseUrl}/identitytoolkit/v1/accounts:update?key=stand-in-api-key", new { oobCode = code })).EnsureSuccessStatusCode();
     }
 
     public void Dispose()
@@ -52,6 +68,23 @@ internal static class StandInApp
 {
     public const string AdminEmail = "admin@charitysync.test";
     public const string AdminPassword = "StandIn-Admin-1";
+    public const string FirstCharity = "01J9ZQ3T5C8M0R6G2V4XK7D1A0";
+
+    /// <summary>
+    /// A fresh install (its own data folder) signed in as the administrator with the first
+    /// organisation selected, as the shell leaves it after sign-in.
+    /// </summary>
+    public static async Task<ServiceProvider> SignedInInstallAsync(StandInBackend backend)
+    {
+        TestPlatform.NewDataFolder();
+        var app = await StandInApp.StartAsync(backend);
+        app.GetRequiredService<IRemoteSyncMonitorService>().Start();
+        var auth = app.GetRequiredService<AuthService>();
+        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
+        await app.GetRequiredService<IAppInitializationService>().RunPostLoginTasksAsync(auth.GetCurrentMemberId()!, FirstCharity);
+        WeakReferenceMessenger.Default.Send(new SelectedOrganizationChangedMessage(FirstCharity));
+        return app;
+    }
 
     /// <summary>
     /// An install on the current test data folder; a second call on the same folder is the same
@@ -110,6 +143,8 @@ internal static class StandInApp
         services.AddSingleton<IRemoteSyncMonitorService, RemoteSyncMonitorService>();
         services.AddSingleton<ILocalDataCleanupService, LocalDataCleanupService>();
         services.AddSingleton<IAppInitializationService, AppInitializationService>();
+        services.AddSingleton<IAccountOnboardingGateway, AccountOnboardingGateway>();
+        services.AddSingleton<IAccountOnboardingService, AccountOnboardingService>();
         var provider = services.BuildServiceProvider();
         await provider.GetRequiredService<IAppInitializationService>().EnsureDatabaseReadyAsync();
         return provider;
