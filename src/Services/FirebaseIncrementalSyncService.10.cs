@@ -12,7 +12,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
     /// context and are saved once at the end.
     /// </summary>
     public async Task ReconcilePendingMemberOutboxOrganizationScopesAsync(
-        CharityDbContext db,
+        CharitySyncDbContext db,
         CancellationToken cancellationToken = default)
     {
         // Only unprocessed member messages that failed for lack of an organisation scope are
@@ -22,7 +22,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
             .Where(message =>
                 message.ProcessedUtc == null &&
                 message.OrganizationId == null &&
-                message.TableName == nameof(CharityDbContext.Members) &&
+                message.TableName == nameof(CharitySyncDbContext.Members) &&
                 message.RecordId != null &&
                 message.LastError == OrganizationScopeResolutionError)
             .Select(message => message.RecordId!)
@@ -114,10 +114,10 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
             var unresolvedCandidateWrites = await db.SyncOutboxMessages
                 .Where(message =>
                     message.ProcessedUtc == null &&
-                    ((message.TableName == nameof(CharityDbContext.Members) &&
+                    ((message.TableName == nameof(CharitySyncDbContext.Members) &&
                       message.RecordId == candidateMemberId) ||
-                     ((message.TableName == nameof(CharityDbContext.EmailAddresses) ||
-                       message.TableName == nameof(CharityDbContext.PhoneNumbers)) &&
+                     ((message.TableName == nameof(CharitySyncDbContext.EmailAddresses) ||
+                       message.TableName == nameof(CharitySyncDbContext.PhoneNumbers)) &&
                       message.RecordId != null &&
                       candidateContactDetailIds.Contains(message.RecordId))))
                 .ToListAsync(cancellationToken)

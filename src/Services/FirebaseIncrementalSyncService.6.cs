@@ -111,7 +111,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                     cancellationToken).ConfigureAwait(false);
                 // Every page, including empty ones, is counted against telemetry with its quota
                 // cost.
-                telemetry.RecordResponse(page.Rows.Count, quotaCost, cached: true);
+                syncMetrics.RecordResponse(page.Rows.Count, quotaCost, snapshot: true);
                 await ApplySnapshotPageAsync(work, page, currentAfterRecordId).ConfigureAwait(false);
                 // The loop ends when the server reports no more rows or gives a blank cursor.
                 currentAfterRecordId = page.HasMore ? page.NextRecordId : null;
@@ -131,7 +131,7 @@ public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementa
                 1,
                 pullBudget,
                 cancellationToken).ConfigureAwait(false);
-            telemetry.RecordResponse(firstPage.Rows.Count, firstQuotaCost, cached: true);
+            syncMetrics.RecordResponse(firstPage.Rows.Count, firstQuotaCost, snapshot: true);
             await ApplySnapshotPageAsync(work, firstPage).ConfigureAwait(false);
             // Later pages are numbered from 2 and start after the first page's cursor; with no
             // further page the call does nothing.
