@@ -259,39 +259,30 @@ public class AdministrationTests
     }
 
     [Fact]
-    public async Task AccountDataExportsWithTheSignInTokenAndDeletionNamesTheHandOverNeeded()
+    public async Task AccountDataExportsTheSignedInAccountAndRefusesToDeleteTheLastAdministrator()
     {
-        var handler = new JsonHandler(request => request.Headers.Authorization?.Parameter != "token-1"
-            ? (HttpStatusCode.Unauthorized, "{}")
-            : request.RequestUri!.AbsolutePath == "/export"
-                ? (HttpStatusCode.OK, """{ "profile": { "firstName": "Ada" } }""")
-                : (HttpStatusCode.Conflict, """{ "error": "final_application_administrator_transfer_required" }"""));
-        var options = Options.Create(new FirebaseSyncOptions { PersonalDataExportEndpoint = "http://127.0.0.1:1/export", AccountDeletionRequestEndpoint = "http://127.0.0.1:1/delete" });
-        var accountData = new AccountDataService(new HttpClient(handler), new FixedToken(), options);
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var accountData = ActivatorUtilities.CreateInstance<AccountDataService>(app);
 
-        Assert.Contains("Ada", await accountData.ExportAsync());
+        Assert.Contains(StandInApp.AdminEmail, await accountData.ExportAsync());
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => accountData.RequestDeletionAsync());
         Assert.Equal("Assign another application administrator before deleting this account.", refused.Message);
     }
 
     [Fact]
-    public async Task SyncUsageReportLoadsAndAnOutOfRangeLimitIsRefused()
+    public async Task SyncUsageLimitIsSavedCentrallyAndAnOutOfRangeOneIsRefused()
     {
-        var handler = new JsonHandler(request => request.Content!.ReadAsStringAsync().Result.Contains("\"report\"")
-            ? (HttpStatusCode.OK, """{ "generatedAtUtc": 1, "utcDay": "2026-12-13", "defaultDailyRequestLimit": 2400, "defaultDailyResponseByteLimit": 134217728, "debugDailyRequestLimit": 10, "debugDailyResponseByteLimit": 10, "users": [ { "uid": "u1", "email": "ada@example.org", "todayRequestCount": 12, "dailyRequestLimit": 2400, "dailyResponseByteLimit": 134217728 } ] }""")
-            : (HttpStatusCode.BadRequest, """{ "error": "invalid_sync_usage_limit" }"""));
-        var usage = new FirebaseSyncUsageAdministrationService(new HttpClient(handler), new FixedToken(), Options.Create(new FirebaseSyncOptions { SyncUsageAdministrationEndpoint = "http://127.0.0.1:1/usage" }));
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var usage = ActivatorUtilities.CreateInstance<FirebaseSyncUsageAdministrationService>(app);
+        var admin = (await usage.LoadAsync()).Users.Single(user => user.Email == StandInApp.AdminEmail);
 
-        var user = Assert.Single((await usage.LoadAsync()).Users);
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => usage.SetLimitAsync("u1", 0, 0, useDefault: false));
+        await usage.SetLimitAsync(admin.Uid, 500, 1024 * 1024, useDefault: false);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => usage.SetLimitAsync(admin.Uid, 0, 0, useDefault: false));
 
-        Assert.Equal(("u1", 12), (user.Uid, user.TodayRequestCount));
+        Assert.Equal(500, (await usage.LoadAsync()).Users.Single(user => user.Uid == admin.Uid).DailyRequestLimit);
         Assert.Equal("The selected limit is outside the supported administrator range.", refused.Message);
-    }
-
-    private sealed class FixedToken : IFirebaseIdTokenProvider
-    {
-        public Task<string> GetIdTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult("token-1");
     }
 
     private sealed class JsonHandler(Func<HttpRequestMessage, (HttpStatusCode Status, string Json)> answer) : HttpMessageHandler
