@@ -123,6 +123,17 @@ public class AdministrationTests
     }
 
     [Fact]
+    public void TablePermissionCatalogGrantsEachTableThroughItsPages()
+    {
+        var views = new Dictionary<string, ViewAccessLevel> { ["IncomeView"] = ViewAccessLevel.Edit, ["MemberView"] = ViewAccessLevel.Edit };
+
+        Assert.Equal(ViewAccessLevel.Edit, OrganizationTableAccessPolicy.LocalAccess("Income", views));
+        Assert.Equal(ViewAccessLevel.Read, OrganizationTableAccessPolicy.LocalAccess("PhoneCarriers", views));
+        Assert.Equal(ViewAccessLevel.None, OrganizationTableAccessPolicy.LocalAccess("ExpenseTransactions", views));
+        Assert.Contains("MaintenanceTasks", OrganizationTableAccessPolicy.KnownTableNames);
+    }
+
+    [Fact]
     public async Task HealthMarksRepeatedlyFailedChangesAndOpenConflicts()
     {
         var (factory, _, _) = await CreateAsync();
