@@ -307,24 +307,13 @@ public class AdministrationTests
 }
 
 /// <summary>
-/// Preferences in memory and fixed app details, through the internal hooks a platform uses.
+/// Fixed app details, through the internal hook a platform uses.
 /// </summary>
 internal static class AdminPlatform
 {
     public static void Use()
     {
-        typeof(Preferences).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new MemoryPreferences()]);
         typeof(AppInfo).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new TestAppInfo()]);
-    }
-
-    private sealed class MemoryPreferences : IPreferences
-    {
-        private readonly Dictionary<string, object?> _values = new();
-        public bool ContainsKey(string key, string? sharedName = null) => _values.ContainsKey(key);
-        public void Remove(string key, string? sharedName = null) => _values.Remove(key);
-        public void Clear(string? sharedName = null) => _values.Clear();
-        public void Set<T>(string key, T value, string? sharedName = null) => _values[key] = value;
-        public T Get<T>(string key, T defaultValue, string? sharedName = null) => _values.TryGetValue(key, out var value) && value is T typed ? typed : defaultValue;
     }
 
     private sealed class TestAppInfo : IAppInfo
