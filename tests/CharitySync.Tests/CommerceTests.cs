@@ -113,14 +113,20 @@ public class CommerceTests
             new FirebaseMemberBootstrapService(StandIn.Http, session, factory, standIn.Options()), null, null, standIn.Options(), new MemoryAuthState(), null, entitlements);
 
     [Fact]
-    public async Task AccountSetupIsRefusedAndPaidSetupStaysClosed()
+    public async Task SignInIsRegisteredButAccountSetupIsRefusedAndPaidSetupStaysClosed()
     {
         var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
         var standIn = await StandIn.GetAsync();
         var session = new FirebaseUserSession(StandIn.Http, standIn.Options(), new SecureFirebaseCredentialStore(), NullLogger<FirebaseUserSession>.Instance);
         var onboarding = new AccountOnboardingService(session, new AccountOnboardingGateway(StandIn.Http, session, standIn.Options()), Auth(factory, standIn, session));
 
-        var refused = await Assert.ThrowsAsync<AccountOnboardingException>(() => onboarding.SignInAsync(StandIn.AdminEmail, StandIn.AdminPassword));
+        var email = "new-" + Guid.NewGuid().ToString("N")[..8] + "@charitysync.test";
+        Assert.False((await onboarding.RegisterAsync(email, "weak")).Success);
+        var registered = await onboarding.RegisterAsync(email, "NewAccount-1");
+        Assert.True(registered.Success, registered.Message);
+        Assert.Null(session.UserId);
+
+        var refused = await Assert.ThrowsAsync<AccountOnboardingException>(() => onboarding.SignInAsync(email, "NewAccount-1"));
         Assert.StartsWith("The server declined this account setup request", refused.Message);
         Assert.Null(onboarding.Current);
         Assert.Null(session.UserId);
