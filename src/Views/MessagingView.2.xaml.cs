@@ -15,12 +15,6 @@ public partial class MessagingView : ContentPage
     private Picker FromPhoneNumbers;
     private Picker Groups;
 
-    public MessagingView(MessagingViewModel viewModel)
-    {
-        InitializeComponent();
-        BindingContext = viewModel;
-    }
-
     /// <summary>
     /// Tells the nullable analysis that these three fields are set here, so they can stay
     /// non-nullable without being assigned in the constructor.
@@ -219,7 +213,7 @@ public partial class MessagingView : ContentPage
         var noPhoneRecipientsLabel = new Label { Text = "No eligible phone recipients were found." };
         noPhoneRecipientsLabel.SetDynamicResource(Label.TextColorProperty, "ThemeTextSecondary");
         phoneRecipients.EmptyView = noPhoneRecipientsLabel;
-        phoneRecipients.ItemTemplate = new DataTemplate(LoadPhoneRecipientTemplate);
+        phoneRecipients.ItemTemplate = CreatePhoneNumberItemTemplate();
         contentStack.Children.Add(phoneRecipients);
 
         var emailRecipients = new CollectionView
@@ -235,7 +229,7 @@ public partial class MessagingView : ContentPage
         };
         noEmailRecipientsLabel.SetDynamicResource(Label.TextColorProperty, "ThemeTextSecondary");
         emailRecipients.EmptyView = noEmailRecipientsLabel;
-        emailRecipients.ItemTemplate = new DataTemplate(LoadEmailRecipientTemplate);
+        emailRecipients.ItemTemplate = CreateRecipientTemplate();
         contentStack.Children.Add(emailRecipients);
 
         var emailPrivacyLabel = new Label
@@ -313,41 +307,5 @@ public partial class MessagingView : ContentPage
             Value = new Microsoft.Maui.Controls.Internals.DynamicResource("ThemeTextPrimary")
         });
         return trigger;
-    }
-
-    /// <summary>
-    /// This mirrors the two-way SelectedItem binding. It only assigns a non-null group, so clearing
-    /// the selection leaves the view model's group unchanged.
-    /// </summary>
-    private void Groups_SelectedIndexChanged(object? sender, EventArgs e)
-    {
-        if (BindingContext is MessagingViewModel viewModel &&
-            Groups.SelectedItem is CharitySync.Data.Entities.GroupEntity group)
-        {
-            viewModel.SelectedGroup = group;
-        }
-    }
-
-    /// <summary>
-    /// This only assigns a non-null number. A cleared selection keeps the previous sender.
-    /// </summary>
-    private void FromPhoneNumbers_SelectedIndexChanged(object? sender, EventArgs e)
-    {
-        if (BindingContext is MessagingViewModel viewModel &&
-            FromPhoneNumbers.SelectedItem is CharitySync.Data.Entities.GroupPhoneNumberEntity fromPhoneNumber)
-        {
-            viewModel.SelectedGroupPhoneNumber = fromPhoneNumber;
-        }
-    }
-
-    /// <summary>
-    /// This pushes the same value as the two-way IsToggled binding.
-    /// </summary>
-    private void OrganizationOverride_Toggled(object? sender, ToggledEventArgs e)
-    {
-        if (BindingContext is MessagingViewModel viewModel)
-        {
-            viewModel.UseOrganizationOverride = e.Value;
-        }
     }
 }

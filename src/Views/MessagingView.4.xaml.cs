@@ -6,11 +6,6 @@ namespace CharitySync.Views;
 
 public partial class MessagingView : ContentPage
 {
-    public MessagingView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Three columns: checkbox, contact details filling the remaining width, then right-aligned
     /// type and status.

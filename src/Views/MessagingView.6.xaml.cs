@@ -9,14 +9,6 @@ namespace CharitySync.Views;
 
 public partial class MessagingView : ContentPage
 {
-    public MessagingView()
-    {
-        // The view model is assigned before InitializeComponent, so bindings declared in the XAML
-        // resolve against it on their first evaluation.
-        BindingContext = this.Resolve<MessagingViewModel>();
-        InitializeComponent();
-    }
-
     private static DataTemplate CreateRecipientTemplate()
     {
         return new DataTemplate(() =>
