@@ -20,7 +20,7 @@ public partial class MaintenanceViewModel: CommunityToolkit.Mvvm.ComponentModel.
     public MaintenanceViewModel(CharitySync.Data.DatabaseContext db, CharitySync.Services.AuthService? authService = null, CharitySync.Services.LatestOrganizationTaskRunner? taskErrors = null) { this._db = db; this._taskErrors = taskErrors ?? new(null); this.Access = new(authService, "MaintenanceView", "Maintenance"); }
     public CharitySync.Services.PageAccessState Access { get; }
 
-    public async System.Threading.Tasks.Task InitializeAsync(string? orgId, string? groupId) {
+    public async System.Threading.Tasks.Task InitializeAsync(string? orgId, string? groupId = null) {
         // Access is refreshed before the organization check, so edit rights follow the current
         // selection even when it is empty.
         this.OrganizationId = orgId; this.GroupId = groupId; await this.Access.RefreshAsync(this.OrganizationId);
