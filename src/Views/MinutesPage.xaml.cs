@@ -81,7 +81,7 @@ public partial class MinutesPage : ContentPage
 
     private void OnAccessPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(EditorAccessState.CanEdit))
+        if (e.PropertyName == nameof(PageAccessState.CanEdit))
         {
             // Access changes may be raised off the UI thread, so the toolbar update is marshalled
             // through the dispatcher.
