@@ -4,8 +4,6 @@ namespace CharitySync.Views;
 
 public partial class EventsCalendarView : ContentPage
 {
-    public EventsCalendarView() => InitializeComponent();
-
     /// <summary>
     /// Factory builds a fresh Entry/Label tree for each item; the bindings use compiled lambda
     /// paths, so the item's BindingContext must be an EventDefinitionEntity.

@@ -1,4 +1,4 @@
-using CommunityToolkit.Maui.Views;
+using CharitySync.ViewModels;
 
 namespace CharitySync.Views;
 
@@ -12,5 +12,16 @@ public partial class EventsCalendarView : ContentPage
         InitializeComponent();
         // Bindings in the XAML resolve against this view model.
         BindingContext = viewModel;
+        // The XAML hosts the parts the page builds in code.
+        ToolbarHost.Content = DeviceInfo.Idiom == DeviceIdiom.Phone ? CreateNarrowToolbar() : CreateWideToolbar();
+        StatusHost.Content = CreateStatusArea();
+        EditorHost.Content = CreateEditorPanel();
+        EditorActionsHost.Content = CreateEditorActions();
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await ((EventsCalendarViewModel)BindingContext).LoadAsync();
     }
 }
