@@ -40,6 +40,7 @@ static class Functions
         ["auditActivity"] = (true, Organization.AuditActivity),
         ["personIntake"] = (true, Organization.PersonIntake),
         ["notifications"] = (true, Organization.Notify),
+        ["attendanceCheckIn"] = (true, Attendance.CheckIn),
         ["accountOnboarding"] = (true, _ => Err(403, "account_onboarding_unavailable")),
         ["organizationLicensing"] = (true, _ => Err(403, "organization_licensing_unavailable")),
         ["organizationEntitlements"] = (true, _ => Err(403, "organization_entitlements_unavailable")),
