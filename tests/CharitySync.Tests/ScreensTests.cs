@@ -1,0 +1,282 @@
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Text.Json.Nodes;
+using CharitySync.Data;
+using CharitySync.Data.Entities;
+using CharitySync.Messages;
+using CharitySync.Services;
+using CharitySync.ViewModels;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
+using PdfSharp.Fonts;
+
+namespace CharitySync.Tests;
+
+/// <summary>
+/// The attendance, check-in, events, minutes, training, maintenance, messaging and change-history
+/// jobs, through their view models and services on a real encrypted database.
+/// </summary>
+public class ScreensTests
+{
+    private static async Task<(IDbContextFactory<CharitySyncDbContext> Factory, DatabaseContext Db, string OrgId, string GroupId, string[] MemberIds)> SeedAsync()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        // View models post their updates through MainThread; here the test thread is the UI thread.
+        typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
+        lock (typeof(MachineFonts)) GlobalFontSettings.FontResolver ??= new MachineFonts();
+        typeof(DeviceInfo).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new DesktopDevice()]);
+        var organization = new OrganizationEntity { Name = "Test charity" };
+        var group = new GroupEntity { GroupName = "Choir", GroupDescription = "", GroupAddress1 = "", GroupCity = "", GroupState = "", GroupZip = "", OrganizationId = organization.OrganizationId };
+        var members = new[] { new MemberEntity { FirstName = "Ada", LastName = "Lovelace" }, new MemberEntity { FirstName = "Alan", LastName = "Turing" } };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(organization, group);
+            db.AddRange(members);
+            foreach (var member in members)
+            {
+                db.OrganizationMemberships.Add(new OrganizationMembershipEntity { OrganizationId = organization.OrganizationId, MemberId = member.MemberId, Status = OrganizationMembershipStatus.Approved });
+                db.EmailAddresses.Add(new EmailAddressEntity { MemberId = member.MemberId, Email = member.FirstName.ToLowerInvariant() + "@example.org" });
+            }
+            await db.SaveChangesAsync();
+        }
+        return (factory, new DatabaseContext(factory), organization.OrganizationId, group.GroupId, members.Select(m => m.MemberId).ToArray());
+    }
+
+    private static async Task Eventually(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public async Task AttendanceIsTakenForANewMeetingAndSaved()
+    {
+        var (factory, db, orgId, groupId, memberIds) = await SeedAsync();
+        var vm = new AttendanceViewModel(db);
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => vm.Groups.Count == 1);
+
+        vm.SelectedGroup = vm.Groups[0];
+        vm.MeetingName = "Rehearsal";
+        vm.MeetingDateTime = new DateTime(2026, 12, 6, 10, 0, 0);
+        await vm.CreateOrLoadMeetingAsync();
+        await Eventually(() => vm.Members.Count == 2);
+        vm.MarkAllPresentCommand.Execute(null);
+        vm.Members.Single(m => m.MemberId == memberIds[1]).IsPresent = false;
+        vm.SelectedAttendanceFilter = "Present";
+        Assert.Equal(memberIds[0], Assert.Single(vm.FilteredMembers).MemberId);
+        await vm.SaveAttendanceAsync();
+
+        await using var check = await factory.CreateDbContextAsync();
+        var rows = await check.AttendanceRecords.Where(r => r.MeetingId == vm.SelectedMeeting!.MeetingId).ToListAsync();
+        Assert.Equal([memberIds[0]], rows.Where(r => r.Present).Select(r => r.MemberId));
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(groupId, (await check.Meetings.SingleAsync()).GroupId);
+    }
+
+    [Fact]
+    public async Task SelfCheckInResolvesTheCodeThenChecksTheChosenHouseholdIn()
+    {
+        var backend = new RecordingBackend(body => (string?)body["action"] switch
+        {
+            "resolve" => """{"selectionRequired":false,"meetingId":"m1","meetings":[{"meetingId":"m1","displayName":"Choir","meetingDate":"2026-12-06T10:00:00"}],"householdMembers":[{"memberId":"a","displayName":"Ada","isSelf":true},{"memberId":"b","displayName":"Ben","isSelf":false}]}""",
+            _ => """{"meetingId":"m1","groupName":"Choir","meetingDate":"2026-12-06T10:00:00","alreadyCheckedIn":false,"checkedInCount":2}""",
+        });
+        var service = new AttendanceCheckInService(new HttpClient(backend), new FixedToken(),
+            Options.Create(new FirebaseSyncOptions { AttendanceCheckInEndpoint = "http://127.0.0.1:1/functions/attendanceCheckIn" }));
+        var vm = new SelfCheckInViewModel(service);
+        vm.ApplyCheckInLink("org1", "abcd2345");
+        vm.SetOrganization("other", "Test charity");
+
+        await vm.CheckInCommand.ExecuteAsync(null);
+        Assert.Equal("Choose who is here from your household, then confirm attendance.", vm.StatusMessage);
+        vm.HouseholdMembers[1].IsSelected = true;
+        await vm.CheckInCommand.ExecuteAsync(null);
+
+        Assert.True(vm.IsComplete);
+        Assert.StartsWith("2 household member(s) checked in for Choir", vm.StatusMessage);
+        var checkIn = backend.Bodies[1];
+        Assert.Equal(("check_in", "org1", "m1"), ((string?)checkIn["action"], (string?)checkIn["organizationId"], (string?)checkIn["meetingId"]));
+        Assert.Equal(["a", "b"], checkIn["memberIds"]!.AsArray().Select(id => (string?)id));
+    }
+
+    [Fact]
+    public async Task AnEventNeedsANameAndASavedEventCanBeDeleted()
+    {
+        var (factory, db, orgId, _, _) = await SeedAsync();
+        var vm = new EventsCalendarViewModel(db);
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => !vm.IsBusy && vm.Access.CanEdit);
+
+        await vm.SaveDefinitionAsync();
+        Assert.Equal("Event name is required.", vm.NameError);
+
+        vm.EditingName = "Food drive";
+        vm.EditorRecurrenceType = "Weekly";
+        vm.EditorRecurrenceEndMode = "AfterOccurrences";
+        vm.EditorRecurrenceOccurrenceCount = 4;
+        await vm.SaveDefinitionAsync();
+        await using (var check = await factory.CreateDbContextAsync())
+            Assert.Equal("Weekly", (await check.EventDefinitions.SingleAsync(e => e.Name == "Food drive")).RecurrenceType);
+
+        vm.SelectedDefinition = vm.EventDefinitions.Single(e => e.Name == "Food drive");
+        await vm.DeleteDefinitionAsync();
+        await using (var check = await factory.CreateDbContextAsync())
+            Assert.False(await check.EventDefinitions.AnyAsync(e => e.Name == "Food drive" && !e.IsDeleted));
+    }
+
+    [Fact]
+    public async Task MinutesAreSavedAsRevisionsAndExportToFilesThatOpen()
+    {
+        var (_, db, orgId, _, _) = await SeedAsync();
+        var vm = new MinutesViewModel(db, new DocumentExportService(), new PdfSharpExportService());
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => vm.Groups.Count == 1);
+        vm.SelectedGroup = vm.Groups[0];
+        vm.MeetingName = "December meeting";
+        await vm.CreateOrLoadMeetingAsync();
+        await vm.SaveRevisionAsync("<p>Budget <b>approved</b>.</p>");
+
+        Assert.Equal(2, vm.Revisions.Count);
+        Assert.Contains("approved", vm.SelectedRevisionHtml);
+        var pdf = new PdfSharpExportService().ExportMinutes("Minutes", "Budget approved.");
+        Assert.True(PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdf)).PageCount > 0);
+        var rtf = await new DocumentExportService().ExportRtfAsync(vm.SelectedRevisionHtml, "minutes");
+        Assert.StartsWith(@"{\rtf", await File.ReadAllTextAsync(rtf));
+        var html = await new DocumentExportService().ExportHtmlAsync(vm.SelectedRevisionHtml, "minutes");
+        Assert.Contains("<b>approved</b>", await File.ReadAllTextAsync(html));
+    }
+
+    [Fact]
+    public async Task MaintenanceWorkOrdersAreAddedFilteredAndDeleted()
+    {
+        var (_, db, orgId, _, _) = await SeedAsync();
+        var vm = new MaintenanceViewModel(db);
+        await vm.InitializeAsync(orgId);
+        var leakId = await vm.AddTaskAsync(new MaintenanceTaskEntity { TaskNumber = "WO-1", Reason = "Roof leak", Status = MaintenanceTaskStatus.New });
+        await vm.AddTaskAsync(new MaintenanceTaskEntity { TaskNumber = "WO-2", Reason = "Paint hall", Status = MaintenanceTaskStatus.Closed });
+        Assert.Equal(2, vm.Tasks.Count);
+        Assert.Equal(1, vm.OpenTaskCount);
+
+        await vm.RefreshTasksAsync(quickSearch: "leak");
+        Assert.Equal("WO-1", Assert.Single(vm.Tasks).TaskNumber);
+        await vm.RefreshTasksAsync(status: MaintenanceTaskStatus.Closed);
+        Assert.Equal("WO-2", Assert.Single(vm.Tasks).TaskNumber);
+
+        Assert.True(await vm.DeleteTaskAsync(leakId!));
+        await vm.RefreshTasksAsync();
+        Assert.Equal("WO-2", Assert.Single(vm.Tasks).TaskNumber);
+    }
+
+    [Fact]
+    public async Task AMessageNeedsARecipientAndAnEmailGoesThroughTheGateway()
+    {
+        var (factory, db, orgId, _, memberIds) = await SeedAsync();
+        var backend = new RecordingBackend(_ => """{"accepted":true}""");
+        var gateway = new FirebaseNotificationGateway(new HttpClient(backend), new FixedToken(),
+            Options.Create(new NotificationGatewayOptions { Enabled = true, Endpoint = "http://127.0.0.1:1/functions/notifications" }));
+        var vm = new MessagingViewModel(db, new MessageLogService(factory), gateway);
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => vm.Groups.Count == 1);
+        vm.UseOrganizationOverride = true;
+        await vm.RefreshRecipientsAsync();
+        Assert.Equal(2, vm.ToEmailAddresses.Count);
+        vm.ShowEmailChannelCommand.Execute(null);
+        vm.EmailSubject = "Rehearsal moved";
+        vm.MessageText = "Rehearsal is at 7pm.";
+
+        await vm.SendMessageCommand.ExecuteAsync(null);
+        Assert.Equal("Select at least one eligible recipient.", vm.RecipientsError);
+
+        await gateway.SendEmailAsync(orgId, memberIds[0], "ada@example.org", "Rehearsal moved", "Rehearsal is at 7pm.");
+        var sent = Assert.Single(backend.Bodies);
+        Assert.Equal(("email", "ada@example.org", orgId), ((string?)sent["kind"], (string?)sent["to"], (string?)sent["organizationId"]));
+    }
+
+    [Fact]
+    public async Task TrainingSessionIsSavedWithItsAttendeeAndPrintsASignInSheet()
+    {
+        var (factory, _, orgId, _, memberIds) = await SeedAsync();
+        var vm = new TrainingViewModel(new TrainingApplicationService(factory), new PdfSharpExportService());
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => vm.OrgMembers.Count == 2);
+        vm.Session.Course = "First aid";
+        vm.AddRowCommand.Execute(null);
+        vm.AssignAttendeeMember(vm.Attendees[0], vm.OrgMembers.Single(m => m.MemberId == memberIds[0]));
+        vm.Attendees[0].Agency = "Red Cross";
+        await vm.SaveAsync();
+
+        await using var check = await factory.CreateDbContextAsync();
+        var session = await check.TrainingSessions.SingleAsync();
+        Assert.Equal("First aid", session.Course);
+        Assert.Equal(memberIds[0], (await check.TrainingAttendances.SingleAsync(a => a.TrainingSessionId == session.TrainingSessionId)).MemberId);
+        Assert.True(PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(new PdfSharpExportService().ExportTraining(vm))).PageCount > 0);
+    }
+
+    [Fact]
+    public async Task AnOrganizationAdministratorRestoresAnEarlierVersion()
+    {
+        var (factory, db, orgId, _, memberIds) = await SeedAsync();
+        var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = orgId };
+        await using (var edit = await factory.CreateDbContextAsync())
+        {
+            var admin = new RoleEntity { RoleName = "Admin", OrganizationId = orgId };
+            var membership = await edit.OrganizationMemberships.SingleAsync(m => m.MemberId == memberIds[0]);
+            edit.AddRange(admin, account, new OrganizationMemberRoleEntity { OrganizationMembershipId = membership.OrganizationMembershipId, RoleId = admin.RoleId });
+            await edit.SaveChangesAsync();
+            account.AccountName = "Renamed by mistake";
+            edit.Update(account);
+            await edit.SaveChangesAsync();
+        }
+        var history = new ChangeHistoryService(new ApplicationDataSessionFactory(factory), db);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => history.GetRecentAsync(orgId, memberIds[1], null));
+        var change = Assert.Single(await history.GetRecentAsync(orgId, memberIds[0], "BankAccount"), h => h.IsRestorable);
+        await history.RestoreAsync(change.ChangeHistoryId, memberIds[0]);
+
+        await using var check = await factory.CreateDbContextAsync();
+        Assert.Equal("Operating", (await check.BankAccounts.SingleAsync()).AccountName);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => history.RestoreAsync(change.ChangeHistoryId, memberIds[0]));
+    }
+
+    /// <summary>Answers each JSON request through the given function and keeps the request bodies.</summary>
+    private sealed class RecordingBackend(Func<JsonObject, string> answer) : HttpMessageHandler
+    {
+        public List<JsonObject> Bodies { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var body = JsonNode.Parse(await request.Content!.ReadAsStringAsync(cancellationToken))!.AsObject();
+            Bodies.Add(body);
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(answer(body), Encoding.UTF8, "application/json") };
+        }
+    }
+
+    private sealed class FixedToken : IFirebaseIdTokenProvider
+    {
+        public Task<string> GetIdTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult("test-token");
+    }
+
+    /// <summary>PDF pages are set in this machine's DejaVu fonts.</summary>
+    private sealed class MachineFonts : IFontResolver
+    {
+        public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic) => new(bold ? "DejaVuSans-Bold" : "DejaVuSans");
+        public byte[]? GetFont(string faceName) => File.ReadAllBytes($"/usr/share/fonts/truetype/dejavu/{faceName}.ttf");
+    }
+
+    private sealed class DesktopDevice : IDeviceInfo
+    {
+        public string Model => "Test";
+        public string Manufacturer => "Test";
+        public string Name => "Test";
+        public string VersionString => "1.0";
+        public Version Version => new(1, 0);
+        public DevicePlatform Platform => DevicePlatform.Unknown;
+        public DeviceIdiom Idiom => DeviceIdiom.Desktop;
+        public DeviceType DeviceType => DeviceType.Physical;
+    }
+}
