@@ -154,7 +154,7 @@ public partial class EventsCalendarView
         // model, and setting it from code moves the highlight in the list.
         definitionsView.SetBinding(SelectableItemsView.SelectedItemProperty, nameof(EventsCalendarViewModel.SelectedDefinition), BindingMode.TwoWay);
 
-        Entry nameEntry = new() { Placeholder = "Event name" };
+        Entry nameEntry = new() { Placeholder = "Event name", AutomationId = "EventNameEntry" };
         nameEntry.SetBinding(VisualElement.IsEnabledProperty, "Access.CanEdit");
         nameEntry.SetBinding(Entry.TextProperty, nameof(EventsCalendarViewModel.EditingName), BindingMode.TwoWay);
 
