@@ -148,7 +148,7 @@ public partial class EventsCalendarView
 
     private View CreateEditorPanel()
     {
-        CollectionView definitionsView = new() { SelectionMode = SelectionMode.Single };
+        CollectionView definitionsView = new() { SelectionMode = SelectionMode.Single, ItemTemplate = CreateEventDefinitionTemplate() };
         definitionsView.SetBinding(ItemsView.ItemsSourceProperty, nameof(EventsCalendarViewModel.EventDefinitions));
         // SelectedDefinition is bound two-way, so picking an item writes it back to the view
         // model, and setting it from code moves the highlight in the list.
