@@ -1,0 +1,152 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using CharitySync.Data;
+using CharitySync.Messages;
+using CommunityToolkit.Mvvm.Messaging;
+using CharitySync.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace CharitySync.Tests;
+
+/// <summary>
+/// The stand-in Firebase backend (stubs/FirebaseStandIn) started on a free 127.0.0.1 port with a
+/// fresh data folder, and an install of the app: its sign-in and sync services wired as
+/// MauiProgram wires them, over a data folder of its own.
+/// </summary>
+internal sealed class StandInBackend : IDisposable
+{
+    private readonly Process _process;
+    private readonly string _data;
+    public string BaseUrl { get; }
+
+    public StandInBackend()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        BaseUrl = $"http://127.0.0.1:{port}";
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "FirebaseStandIn")))
+            root = root.Parent!;
+        var dll = Directory.GetFiles(Path.Combine(root.FullName, "stubs", "FirebaseStandIn", "bin"), "FirebaseStandIn.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        _data = Path.Combine(Path.GetTempPath(), "charitysync-standin", Guid.NewGuid().ToString("N"));
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{_data}\"")
+        {
+            RedirectStandardOutput = true,
+            WorkingDirectory = Path.GetDirectoryName(dll)!
+        })!;
+        _process.StandardOutput.ReadLine();
+    }
+
+    /// <summary>
+    /// Does what the person does with the verification mail the stand-in recorded: confirms it.
+    /// </summary>
+    public async Task VerifyEmailAsync(string email)
+    {
+        var code = Directory.GetFiles(Path.Combine(_data, "mail"))
+            .Select(file => System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file))!)
+            .Last(mail => (string?)mail["to"] == email && (string?)mail["requestType"] == "VERIFY_EMAIL")["oobCode"]!.ToString();
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync($"{BaseUrl}/identitytoolkit/v1/accounts:update?key=stand-in-api-key", new { oobCode = code })).EnsureSuccessStatusCode();
+    }
+
+    public void Dispose()
+    {
+        _process.Kill(entireProcessTree: true);
+        _process.Dispose();
+    }
+}
+
+internal static class StandInApp
+{
+    public const string AdminEmail = "admin@charitysync.test";
+    public const string AdminPassword = "StandIn-Admin-1";
+    public const string FirstCharity = "01J9ZQ3T5C8M0R6G2V4XK7D1A0";
+
+    /// <summary>
+    /// A fresh install (its own data folder) signed in as the administrator with the first
+    /// organisation selected, as the shell leaves it after sign-in.
+    /// </summary>
+    public static async Task<ServiceProvider> SignedInInstallAsync(StandInBackend backend)
+    {
+        TestPlatform.NewDataFolder();
+        var app = await StandInApp.StartAsync(backend);
+        app.GetRequiredService<IRemoteSyncMonitorService>().Start();
+        var auth = app.GetRequiredService<AuthService>();
+        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
+        await app.GetRequiredService<IAppInitializationService>().RunPostLoginTasksAsync(auth.GetCurrentMemberId()!, FirstCharity);
+        WeakReferenceMessenger.Default.Send(new SelectedOrganizationChangedMessage(FirstCharity));
+        return app;
+    }
+
+    /// <summary>
+    /// An install on the current test data folder; a second call on the same folder is the same
+    /// install started again.
+    /// </summary>
+    public static async Task<ServiceProvider> StartAsync(StandInBackend backend)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.Configure<FirebaseSyncOptions>(options =>
+        {
+            options.Enabled = true;
+            options.FirebaseAuthoritativeAuthentication = true;
+            options.ApiKey = "stand-in-api-key";
+            options.FirebaseProjectId = "charitysync-stand-in";
+            options.IdentityToolkitBaseUrl = backend.BaseUrl + "/identitytoolkit/v1";
+            options.SecureTokenBaseUrl = backend.BaseUrl + "/securetoken/v1";
+            options.BaseUrl = backend.BaseUrl + "/rtdb";
+            foreach (var property in typeof(FirebaseSyncOptions).GetProperties().Where(p => p.Name.EndsWith("Endpoint") && p.PropertyType == typeof(string)))
+                property.SetValue(options, $"{backend.BaseUrl}/functions/{char.ToLowerInvariant(property.Name[0])}{property.Name[1..^"Endpoint".Length]}");
+        });
+        services.Configure<OrganizationEntitlementOptions>(_ => { });
+        services.AddSingleton<ISecureValueStore, MauiSecureValueStore>();
+        services.AddSingleton<IDatabaseEncryptionKeyProvider, SecureStorageDatabaseEncryptionKeyProvider>();
+        services.AddSingleton<IDbContextFactory<CharitySyncDbContext>, SecureCharitySyncDbContextFactory>();
+        services.AddSingleton<DatabaseContext>();
+        services.AddSingleton<AuthService>();
+        services.AddSingleton<HttpClient>();
+        services.AddSingleton<IFirebaseCredentialStore, SecureFirebaseCredentialStore>();
+        services.AddSingleton<IAuthStateStore, PreferencesAuthStateStore>();
+        services.AddSingleton<IOrganizationEntitlementService, OrganizationEntitlementService>();
+        services.AddSingleton<IFirebaseUserSession, FirebaseUserSession>();
+        services.AddSingleton<IFirebaseIdentityLinkService, FirebaseIdentityLinkService>();
+        services.AddSingleton<IFirebaseIdTokenProvider>(provider => provider.GetRequiredService<IFirebaseUserSession>());
+        services.AddSingleton<IFirebaseRestClient, FirebaseRestClient>();
+        services.AddSingleton<IFirebaseSyncChangeProbe, FirebaseSyncChangeProbe>();
+        services.AddSingleton<IFirebaseMemberBootstrapService, FirebaseMemberBootstrapService>();
+        services.AddSingleton<IFirebaseLoginWorkflow, FirebaseLoginWorkflow>();
+        services.AddSingleton<IFirebasePasswordResetPolicyService, FirebasePasswordResetPolicyService>();
+        services.AddSingleton<ISyncConflictPolicy, LatestUpdateWinsConflictPolicy>();
+        services.AddSingleton<ISyncConflictResolutionService, SyncConflictResolutionService>();
+        services.AddSingleton<IFirebaseSyncCoordinator, FirebaseSyncCoordinator>();
+        services.AddSingleton<ISyncTableDomainHandler, GlobalSyncTableDomainHandler>();
+        services.AddSingleton<ISyncTableDomainHandler, OrganizationSyncTableDomainHandler>();
+        services.AddSingleton<ISyncTableDomainHandler, MemberOrganizationSyncTableDomainHandler>();
+        services.AddSingleton<ISyncTableDomainHandler, MeetingSyncTableDomainHandler>();
+        services.AddSingleton<ISyncTableDomainHandler, TrainingSyncTableDomainHandler>();
+        services.AddSingleton<SyncTableDomainRegistry>();
+        services.AddSingleton<ICurrentMemberContext, PreferencesCurrentMemberContext>();
+        services.AddSingleton<IFirebaseSyncScopeProvider, FirebaseSyncScopeProvider>();
+        services.AddSingleton<IFirebaseRemoteSnapshotService, FirebaseRemoteSnapshotService>();
+        services.AddSingleton<IFirebaseSyncMetricsService, FirebaseSyncMetricsService>();
+        services.AddSingleton<IFirebaseDailyUsageGuard>(_ => new FirebaseDailyUsageGuard());
+        services.AddSingleton<IGlobalSyncStatusService, GlobalSyncStatusService>();
+        services.AddSingleton<IFirebaseIncrementalSyncService, FirebaseIncrementalSyncService>();
+        services.AddSingleton<IRemoteSyncMonitorService, RemoteSyncMonitorService>();
+        services.AddSingleton<ILocalDataCleanupService, LocalDataCleanupService>();
+        services.AddSingleton<IAppInitializationService, AppInitializationService>();
+        services.AddSingleton<IAccountOnboardingGateway, AccountOnboardingGateway>();
+        services.AddSingleton<IAccountOnboardingService, AccountOnboardingService>();
+        var provider = services.BuildServiceProvider();
+        await provider.GetRequiredService<IAppInitializationService>().EnsureDatabaseReadyAsync();
+        return provider;
+    }
+}
