@@ -39,24 +39,51 @@ public sealed class SignInTests : IDisposable
         Assert.True(string.IsNullOrWhiteSpace(auth.FirebaseIdentityNotice));
     }
 
-    [Fact]
-    public async Task NewSignInOfAListedPersonIsCreatedAndSignsIn()
+    /// <summary>
+    /// The administrator lists a person with this e-mail and synchronizes, signs out, and the
+    /// person creates a sign-in and confirms the verification mail.
+    /// </summary>
+    private async Task<AuthService> ListedPersonCreatesSignInAsync(ServiceProvider app, string email)
     {
-        const string email = "new.person@charitysync.test";
-        await using var app = await StandInApp.SignedInInstallAsync(_backend);
         using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
             await app.GetRequiredService<DatabaseContext>().AddMemberAsync(new MemberEntity { FirstName = "New", LastName = "Person" }, null,
                 new EmailAddressEntity { Email = email, IsPrimary = true }, StandInApp.FirstCharity);
         Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
         var auth = app.GetRequiredService<AuthService>();
         auth.Logout();
-
         var created = await app.GetRequiredService<IAccountOnboardingService>().RegisterAsync(email, "New-Person-7a");
-        await _backend.VerifyEmailAsync(email);
-        var (signedIn, _, _) = await auth.AuthenticateUser(email, "New-Person-7a", false);
-
         Assert.True(created.Success, created.Message);
+        await _backend.FollowMailAsync(email, "VERIFY_EMAIL");
+        return auth;
+    }
+
+    [Fact]
+    public async Task NewSignInOfAListedPersonIsCreatedAndSignsIn()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var auth = await ListedPersonCreatesSignInAsync(app, "new.person@charitysync.test");
+
+        var (signedIn, _, _) = await auth.AuthenticateUser("new.person@charitysync.test", "New-Person-7a", false);
+
         Assert.True(signedIn, auth.FirebaseIdentityNotice);
+    }
+
+    [Fact]
+    public async Task InvitationsAreListedToTheInviteeAndAcceptedOrDeclined()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var invitations = app.GetRequiredService<IOrganizationInvitationService>();
+        await invitations.RequestAsync("invited@charitysync.test", StandInApp.FirstCharity);
+        await invitations.RequestAsync("invited@charitysync.test", StandInApp.FirstCharity);
+        var auth = await ListedPersonCreatesSignInAsync(app, "invited@charitysync.test");
+        Assert.True((await auth.AuthenticateUser("invited@charitysync.test", "New-Person-7a", false)).IsSuccess);
+
+        var pending = await invitations.GetPendingAsync();
+        Assert.Equal(2, pending.Count);
+        Assert.True(await invitations.RespondAsync(pending[0].InvitationId, accept: true));
+        Assert.False(await invitations.RespondAsync(pending[1].InvitationId, accept: false));
+
+        Assert.Empty(await invitations.GetPendingAsync());
     }
 
     [Fact]
@@ -72,6 +99,20 @@ public sealed class SignInTests : IDisposable
         Assert.True(changed, message);
         Assert.False((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
         Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, "Changed-Pass-8!", false)).IsSuccess);
+    }
+
+    [Fact]
+    public async Task PasswordResetMailSetsANewPassword()
+    {
+        TestPlatform.NewDataFolder();
+        await using var app = await StandInApp.StartAsync(_backend);
+        var auth = app.GetRequiredService<AuthService>();
+
+        var (sent, message) = await auth.SendPasswordResetEmailAsync(StandInApp.AdminEmail);
+        await _backend.FollowMailAsync(StandInApp.AdminEmail, "PASSWORD_RESET", "Reset-Pass-8!");
+
+        Assert.True(sent, message);
+        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, "Reset-Pass-8!", false)).IsSuccess);
     }
 
     [Fact]

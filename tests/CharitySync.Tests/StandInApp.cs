@@ -46,15 +46,18 @@ internal sealed class StandInBackend : IDisposable
     }
 
     /// <summary>
-    /// Does what the person does with the verification mail the stand-in recorded: confirms it.
+    /// Does what the person does with the mail the stand-in recorded for this address: confirms
+    /// the e-mail, or sets the new password the reset link asks for.
     /// </summary>
-    public async Task VerifyEmailAsync(string email)
+    public async Task FollowMailAsync(string email, string requestType, string? newPassword = null)
     {
         var code = Directory.GetFiles(Path.Combine(_data, "mail"))
             .Select(file => System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file))!)
-            .Last(mail => (string?)mail["to"] == email && (string?)mail["requestType"] == "VERIFY_EMAIL")["oobCode"]!.ToString();
+            .Last(mail => (string?)mail["to"] == email && (string?)mail["requestType"] == requestType)["oobCode"]!.ToString();
         using var http = new HttpClient();
-        (await http.PostAsJsonAsync($"{BaseUrl}/identitytoolkit/v1/accounts:update?key=stand-in-api-key", new { oobCode = code })).EnsureSuccessStatusCode();
+        var operation = requestType == "PASSWORD_RESET" ? "resetPassword" : "update";
+        (await http.PostAsJsonAsync($"{BaseUrl}/identitytoolkit/v1/accounts:{operation}?key=stand-in-api-key", new { oobCode = code, newPassword }))
+            .EnsureSuccessStatusCode();
     }
 
     public void Dispose()
@@ -145,6 +148,7 @@ internal static class StandInApp
         services.AddSingleton<IAppInitializationService, AppInitializationService>();
         services.AddSingleton<IAccountOnboardingGateway, AccountOnboardingGateway>();
         services.AddSingleton<IAccountOnboardingService, AccountOnboardingService>();
+        services.AddSingleton<IOrganizationInvitationService, OrganizationInvitationService>();
         var provider = services.BuildServiceProvider();
         await provider.GetRequiredService<IAppInitializationService>().EnsureDatabaseReadyAsync();
         return provider;
