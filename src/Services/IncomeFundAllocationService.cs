@@ -140,6 +140,17 @@ public static partial class IncomeFundAllocationService
     }
 
     /// <summary>
+    /// Ordinary income edits stop while a saved financial posting or repair that names any of these
+    /// rows awaits confirmation.
+    /// </summary>
+    public static Task RequireIncomeNormalOperationUnpostedAsync(
+        CharitySyncDbContext db,
+        string organizationId,
+        IReadOnlyCollection<IncomeEntity> incomes)
+        => FinancialPendingPostingGuard.RequireNoPendingAsync(
+            db, organizationId, incomes.Select(income => ("Income", income.IncomeId)));
+
+    /// <summary>
     /// Saves one monetary receipt as a group of income rows that share the group id, total and
     /// allocation count, with the donor, account and date copied from the shared entity.
     /// </summary>

@@ -53,7 +53,7 @@ public sealed class OrganizationReferenceDataService(
 
         // The mutation context is opened before the DbContext is created and stays open until
         // SaveChanges finishes.
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
         var db = await _factory.CreateDbContextAsync(cancellationToken);
         await using var __ = db;
 
@@ -98,6 +98,7 @@ public sealed class OrganizationReferenceDataService(
             // A null levels map means the user is signed out. In that case the All check passes
             // and the full data is loaded.
             var levels = await _auth.GetTableAccessLevelsForCurrentUserAsync(
+                    ReferenceTables,
                     organizationId,
                     cancellationToken);
 
@@ -141,10 +142,6 @@ public sealed class OrganizationReferenceDataService(
                     m => m.OrganizationId == organizationId);
             maintenanceAreasQuery = maintenanceAreasQuery.Where(
                     a => a.OrganizationId == organizationId);
-            typesOfPhoneLinesQuery = typesOfPhoneLinesQuery.Where(
-                    l => l.OrganizationId == organizationId);
-            phoneCarriersQuery = phoneCarriersQuery.Where(
-                    c => c.OrganizationId == organizationId);
             householdsQuery = householdsQuery.Where(
                     h => h.OrganizationId == organizationId);
         }
@@ -170,23 +167,22 @@ public sealed class OrganizationReferenceDataService(
                               OrganizationId = organizationId ?? string.Empty
                       };
         var budgetCategories = await budgetCategoriesQuery
-                .OrderBy(c => c.Category)
-                .ToListAsync(cancellationToken);
-        var maintenanceTypes = await maintenanceTypesQuery
-                .OrderBy(m => m.TypeOfMaintenance)
-                .ToListAsync(cancellationToken);
-        var maintenanceAreas = await maintenanceAreasQuery
-                .OrderBy(a => a.AreaInHouse)
-                .ToListAsync(cancellationToken);
-        var typesOfPhoneLines = await typesOfPhoneLinesQuery
-                .OrderBy(l => l.Type)
-                .ThenBy(l => l.Description)
-                .ToListAsync(cancellationToken);
-        var phoneCarriers = await phoneCarriersQuery
                 .OrderBy(c => c.Name)
                 .ToListAsync(cancellationToken);
+        var maintenanceTypes = await maintenanceTypesQuery
+                .OrderBy(m => m.Name)
+                .ToListAsync(cancellationToken);
+        var maintenanceAreas = await maintenanceAreasQuery
+                .OrderBy(a => a.Name)
+                .ToListAsync(cancellationToken);
+        var typesOfPhoneLines = await typesOfPhoneLinesQuery
+                .OrderBy(l => l.TypeOfPhone)
+                .ToListAsync(cancellationToken);
+        var phoneCarriers = await phoneCarriersQuery
+                .OrderBy(c => c.CellCarrier)
+                .ToListAsync(cancellationToken);
         var households = await householdsQuery
-                .OrderBy(h => h.HouseLocation)
+                .OrderBy(h => h.Name)
                 .ToListAsync(cancellationToken);
 
         return new OrganizationReferenceData(
@@ -222,7 +218,7 @@ public sealed class OrganizationReferenceDataService(
         // Every change made by the repair is saved inside this one mutation context, in a single
         // SaveChanges.
         using (SyncMutationContext.Begin(
-                       nameof(OrganizationAccessView),
+                       "OrganizationAccessView",
                        organizationId))
         {
             var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
@@ -281,8 +277,8 @@ public sealed class OrganizationReferenceDataService(
 
             // Closed months and reconciliation cycles are read through the normal query filters. A
             // row hidden by a filter does not lock its income.
-            var closedPeriods = await db.MonthlyClosures
-                    .Where(c => c.IsClosed)
+            var closedPeriods = await db.FinancialPeriodCloses
+                    .Where(c => !c.IsReopened)
                     .Select(c => new
                     {
                             c.PeriodStart,
@@ -290,8 +286,8 @@ public sealed class OrganizationReferenceDataService(
                     })
                     .ToListAsync(cancellationToken)
                     .ConfigureAwait(false);
-            var reconciledCycles = await db.BankReconciliations
-                    .Where(r => r.IsCovered)
+            var reconciledCycles = await db.BankStatementCycles
+                    .Where(r => r.IsReconciled)
                     .Select(r => new
                     {
                             r.BankAccountId,
@@ -313,7 +309,7 @@ public sealed class OrganizationReferenceDataService(
                 bool IsCovered(DateTime date) => reconciledCycles.Any(
                         cycle => cycle.BankAccountId == income.BankAccountId &&
                                  cycle.CycleDate.Date >= date);
-                if (IsPeriodClosed(income.Date) || IsCovered(income.Date))
+                if (IsPeriodClosed(income.DonationDate) || IsCovered(income.DonationDate))
                 {
                     continue;
                 }
@@ -449,7 +445,7 @@ public sealed class OrganizationReferenceDataService(
         // Signed-out local use remains unchanged. Signed-in remote reference-data
         // writes must carry an Edit capability for the selected organization/table.
         var permission = await RequireMutationAsync(TableFor<T>(), organizationId, cancellationToken);
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
 
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var __ = db;
@@ -512,7 +508,7 @@ public sealed class OrganizationReferenceDataService(
                     cancellationToken);
         }
 
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var __ = db;
 
@@ -573,7 +569,7 @@ public sealed class OrganizationReferenceDataService(
             CancellationToken cancellationToken = default) where T : class
     {
         var permission = await RequireMutationAsync(TableFor<T>(), organizationId, cancellationToken);
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
 
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var __ = db;
@@ -742,10 +738,10 @@ public sealed class OrganizationReferenceDataService(
     {
         if (!string.IsNullOrWhiteSpace(organizationId) &&
             db.Entry(entity).Metadata.FindProperty(
-                    nameof(IOrganizationScopedEntity.OrganizationId)) is not null)
+                    nameof(FundEntity.OrganizationId)) is not null)
         {
             db.Entry(entity).Property(
-                    nameof(IOrganizationScopedEntity.OrganizationId)).CurrentValue =
+                    nameof(FundEntity.OrganizationId)).CurrentValue =
                     organizationId;
         }
     }
@@ -822,7 +818,7 @@ public sealed class OrganizationReferenceDataService(
                 defaults.OrganizationId,
                 cancellationToken);
         using var _ = SyncMutationContext.Begin(
-                nameof(OrganizationAccessView),
+                "OrganizationAccessView",
                 defaults.OrganizationId);
 
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
@@ -959,8 +955,8 @@ public sealed class OrganizationReferenceDataService(
                     $"The selected {referenceName} does not exist.");
         }
 
-        if (db.Entry(entity).Metadata.FindProperty(nameof(IOrganizationScopedEntity.OrganizationId)) is null ||
-            db.Entry(entity).Property(nameof(IOrganizationScopedEntity.OrganizationId)).CurrentValue is not string value ||
+        if (db.Entry(entity).Metadata.FindProperty(nameof(FundEntity.OrganizationId)) is null ||
+            db.Entry(entity).Property(nameof(FundEntity.OrganizationId)).CurrentValue is not string value ||
             value != organizationId)
         {
             throw AccessUnavailable();
@@ -983,7 +979,7 @@ public sealed class OrganizationReferenceDataService(
         }
 
         var permission = await RequireMutationAsync(nameof(CharitySyncDbContext.Organizations), organizationId, cancellationToken);
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var __ = db;
 
@@ -1073,7 +1069,7 @@ public sealed class OrganizationReferenceDataService(
 
         var actor = _auth!.CaptureAccessScope() ?? throw AccessUnavailable();
         var organizationAccess = await _auth.GetViewAccessLevelForCurrentUserAsync(
-                nameof(OrganizationAccessView),
+                "OrganizationAccessView",
                 organizationId);
         if (organizationAccess < ViewAccessLevel.Edit)
         {
@@ -1166,7 +1162,7 @@ public sealed class OrganizationReferenceDataService(
         }
 
         var access = _auth?.LimitCachedViewAccess(
-                nameof(OrganizationAccessView),
+                "OrganizationAccessView",
                 permission.OrganizationId,
                 ViewAccessLevel.Edit) ?? ViewAccessLevel.None;
         // The null-conditional call on _auth gives null, and null >= Edit is false, so a missing
@@ -1200,7 +1196,7 @@ public sealed class OrganizationReferenceDataService(
         var entry = db.Entry(entity);
         var keyProperties = entry.Metadata.FindPrimaryKey()?.Properties;
         if (keyProperties is not { Count: 1 } ||
-            entry.Metadata.FindProperty(nameof(IOrganizationScopedEntity.OrganizationId)) is null)
+            entry.Metadata.FindProperty(nameof(FundEntity.OrganizationId)) is null)
         {
             throw AccessUnavailable();
         }
@@ -1216,7 +1212,7 @@ public sealed class OrganizationReferenceDataService(
         // or removed through the selected organization.
         if (await db.Set<T>().IgnoreQueryFilters().AnyAsync(
                     row => EF.Property<string>(row, keyName) == id &&
-                           EF.Property<string>(row, nameof(IOrganizationScopedEntity.OrganizationId)) != organizationId,
+                           EF.Property<string>(row, nameof(FundEntity.OrganizationId)) != organizationId,
                     token))
         {
             throw AccessUnavailable();
