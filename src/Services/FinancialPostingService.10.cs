@@ -84,18 +84,14 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
                     throw new InvalidOperationException("The complete payment is partly cleared, unapproved or does not balance with its header.");
             }
         }
-        // A receipt counts as an interest receipt only if it is live, cleared, has an
-        // AnonymousDonor property that is not the string "1", and has no general or
-        // ministry-specific income amount. Its DonatedBy name must also match an interest name.
-        var interestLinks = group.Records.Where(row => row.TableName == "Income" && !Deleted(row.Record) && Bool(row.Record, "Cleared")
-                                                       && row.Record.TryGetProperty("AnonymousDonor", out var anonymous) && (anonymous.ValueKind != JsonValueKind.String || anonymous.GetString() != "1")
-                                                       && DecimalText(row.Record, TransactionAllocationCalculator.GeneralIncomeField) is null
-                                                       && DecimalText(row.Record, TransactionAllocationCalculator.MinistrySpecificIncomeField) is null
-                                                       && IsInterestName(Text(row.Record, "DonatedBy") ?? string.Empty)).ToArray();
-        // Interest must agree both ways: a positive InterestEarned needs exactly one qualifying
-        // receipt, and that receipt's id must also appear among the settlement splits. Zero
-        // interest allows no such receipt, and two or more candidates always fail.
-        if (interestLinks.Length > 1 || cycle.InterestEarned > 0m && (interestLinks.Length != 1 || !settlements.Any(row => row.RecordId == interestLinks[0].RecordId)) || cycle.InterestEarned == 0m && interestLinks.Length > 0)
+        // The statement's interest receipt is the live receipt its live interest link names.
+        var interestLinks = group.Records.Where(row => row.TableName == "Income" && !Deleted(row.Record)
+            && group.Records.Any(link => link.TableName == "BankStatementIncomeXrefs" && !Deleted(link.Record)
+                && Text(link.Record, "BankStatementCycleId") == cycle.BankStatementCycleId && Text(link.Record, "IncomeId") == row.RecordId)).ToArray();
+        // Interest must agree both ways: a positive InterestEarned needs exactly one cleared
+        // receipt of that amount. Zero interest allows no such receipt, and two or more
+        // candidates always fail.
+        if (interestLinks.Length > 1 || cycle.InterestEarned > 0m && (interestLinks.Length != 1 || !Bool(interestLinks[0].Record, "Cleared") || Money(interestLinks[0].Record, "Amount") != cycle.InterestEarned) || cycle.InterestEarned == 0m && interestLinks.Length > 0)
             throw new InvalidOperationException("Save the statement's actual reported interest and its one complete interest receipt before finalizing.");
     }
 

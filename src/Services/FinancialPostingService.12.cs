@@ -54,7 +54,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
 		{ throw new InvalidOperationException("This adjustment already has retained reversal evidence. Review it instead of creating another reversal."); }
 		PrepareAdjustmentSource(cohort, reversal);
 		ValidateAdjustmentTimeline(cohort, reversal);
-		await RequireAdjustmentCleanAsync(db, organizationId, cohort, cancellationToken).ConfigureAwait(false);
+		await RequireCleanAsync(db, organizationId, cohort, cancellationToken).ConfigureAwait(false);
 		// The reversal record is appended last and the whole set is ordered before saving, so it
 		// is submitted together with the cohort it was checked against.
 		await SaveAndSubmitAsync(db, organizationId, cohort, Ordered(cohort.Records.Append(Record(db, "FinancialAdjustments", reversal.FinancialAdjustmentId, reversal))), "ReverseAdjustment", reason.Trim(), cancellationToken, "BankAccountView").ConfigureAwait(false);

@@ -25,6 +25,6 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // ReopenedByMemberId are passed as null, so they are not filled from the caller.
         FinancialConflictGroupRecord reopened = Set(close, ("IsReopened", true), ("ReopenReason", reason!.Trim()), ("ReopenedAtUtc", null), ("ReopenedByMemberId", null));
         // The same trimmed reason is passed again for the submission.
-        return await SaveAndSubmitAsync(db, organizationId, cohort, new(reopened), "ReopenPeriod", reason!.Trim(), cancellationToken, "BankAccountView", null, SerializePeriodEvidence(evidence)).ConfigureAwait(false);
+        return await SaveAndSubmitAsync(db, organizationId, cohort, [reopened], "ReopenPeriod", reason!.Trim(), cancellationToken, "BankAccountView", null, SerializePeriodEvidence(evidence)).ConfigureAwait(false);
     }, cancellationToken);
 }

@@ -97,6 +97,6 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
             AddLegacyDepositSnapshots(database, cohort, values);
         }
         return await SaveAndSubmitAsync(database, organizationId, cohort, values,
-            "SetCleared", cleared ? "Mark the complete receipt, payment or deposit cleared." : "Remove clearing from the complete receipt, payment or deposit.", cancellationToken, screenKey: "BankAccountView").ConfigureAwait(false);
+            "SetCleared", cleared ? "Mark the complete receipt, payment or deposit cleared." : "Remove clearing from the complete receipt, payment or deposit.", cancellationToken, sourceView: "BankAccountView").ConfigureAwait(false);
     }
 }

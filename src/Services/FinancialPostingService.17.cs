@@ -59,7 +59,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         RequireMember(memberId);
         await using CharitySyncDbContext db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         db.SuppressAuditInfo = true;
-        List<FinancialGroupCommandEntity> rows = await db.FinancialGroupCommands.AsNoTracking().Where(row => row.OrganizationId == organizationId && row.MemberId == memberId && row.CompletedUtc == null && row.ConflictId.StartsWith(PendingPrefix)).OrderBy(row => row.CreatedUtc).ThenBy(row => row.Rowid).ToListAsync(cancellationToken).ConfigureAwait(false);
+        List<FinancialGroupCommandEntity> rows = await db.FinancialGroupCommands.AsNoTracking().Where(row => row.OrganizationId == organizationId && row.MemberId == memberId && row.CompletedUtc == null && row.ConflictId.StartsWith(PendingPrefix)).OrderBy(row => row.CreatedUtc).ThenBy(row => row.CommandId).ToListAsync(cancellationToken).ConfigureAwait(false);
         return rows.Select(command =>
         {
             try

@@ -76,7 +76,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // The notification is sent only after commit, and its failure is swallowed, so a committed
         // recovery is never reported as failed.
         var changedTables = fresh.Records.Concat(retired).Select(record => record.TableName).ToHashSet(StringComparer.OrdinalIgnoreCase); try { (messenger ?? WeakReferenceMessenger.Default).Send(new RemoteDataChangedMessage(command.OrganizationId, changedTables, false)); } catch (Exception) { }
-        return new(new HashSet<string>(), false, true, false, period ? "The current server period lock is confirmed. Newer financial source drafts and their sync issues were retained unchanged; review and correct those separately. This did not re-close or re-validate the ledger." : "The current complete server transaction is applied. Superseded local drafts, queued versions and conflicts are preserved in the recovery audit; no replacement operation was sent.", command.CommandId, changedTables);
+        return new FinancialGroupOutboxProcessResult(new HashSet<string>(), false, true, false, period ? "The current server period lock is confirmed. Newer financial source drafts and their sync issues were retained unchanged; review and correct those separately. This did not re-close or re-validate the ledger." : "The current complete server transaction is applied. Superseded local drafts, queued versions and conflicts are preserved in the recovery audit; no replacement operation was sent.", command.CommandId, changedTables);
     }, cancellationToken);
 
     private async Task RequireRecoveryAccessAsync(FinancialGroupCommandEntity command)

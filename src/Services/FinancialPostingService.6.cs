@@ -6,6 +6,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using CharitySync.Helpers;
+using CharitySync.Messages;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace CharitySync.Services;
 
@@ -99,14 +101,60 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     /// </summary>
     private async Task<FinancialGroupOutboxProcessResult> SubmitSavedAsync(FinancialGroupCommandEntity saved, CancellationToken ct)
     {
-        var worker = new FinancialGroupOutboxProcessor(dbContextFactory);
-        var result = await worker.ProcessCommandAsync(saved.CommandId, ct);
-        while (!result.Completed && !result.NeedsReview && !ct.IsCancellationRequested)
+        FinancialGroupCommandResult result;
+        string response;
+        try
         {
-            await Task.Delay(TimeSpan.FromSeconds(1), ct);
-            result = await worker.ProcessCommandAsync(saved.CommandId, ct);
+            result = await conflictGateway.SubmitAsync(saved.PayloadJson, ct).ConfigureAwait(false);
+            response = JsonSerializer.Serialize(result);
         }
-        return result;
+        catch (FinancialGroupCommandRejectedException rejection)
+        {
+            await using (var db = await dbContextFactory.CreateDbContextAsync(ct).ConfigureAwait(false))
+            {
+                db.SuppressAuditInfo = true;
+                var row = await db.FinancialGroupCommands.SingleAsync(item => item.CommandId == saved.CommandId, ct).ConfigureAwait(false);
+                await FinancialGroupCommandStore.RecordResponseAsync(db, row, string.IsNullOrWhiteSpace(rejection.ServerResponseJson) ? "{}" : rejection.ServerResponseJson, ct).ConfigureAwait(false);
+                saved = row;
+            }
+            return await SettleRejectedAsync(saved, rejection.Message, ct).ConfigureAwait(false);
+        }
+        catch (Exception failure) when (failure is InvalidOperationException or HttpRequestException or TaskCanceledException)
+        {
+            // The outcome is unknown: the saved command stays pending with its error, for a retry
+            // of the same exact request.
+            await using var db = await dbContextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+            db.SuppressAuditInfo = true;
+            var row = await db.FinancialGroupCommands.SingleAsync(item => item.CommandId == saved.CommandId, ct).ConfigureAwait(false);
+            row.RetryAttemptCount++;
+            row.LastError = failure.Message;
+            await db.SaveChangesAsync(ct).ConfigureAwait(false);
+            return new FinancialGroupOutboxProcessResult(new HashSet<string>(), true, false, false, failure.Message, saved.CommandId);
+        }
+        // The accepted records replace the local copies in one transaction with the command's
+        // completion, so the books never hold half an accepted posting.
+        await using (var db = await dbContextFactory.CreateDbContextAsync(ct).ConfigureAwait(false))
+        {
+            db.SuppressAuditInfo = true;
+            await using var tx = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
+            var row = await db.FinancialGroupCommands.SingleAsync(item => item.CommandId == saved.CommandId && item.CompletedUtc == null, ct).ConfigureAwait(false);
+            ValidateAccepted(db, row, result);
+            foreach (var accepted in result.Snapshot.Records)
+            {
+                var type = EntityType(db, accepted.TableName).ClrType;
+                var value = accepted.Record.Deserialize(type, JsonOptions)!;
+                var current = await FindAsync(db, accepted.TableName, accepted.RecordId, ct).ConfigureAwait(false);
+                if (current is null) db.Add(value);
+                else db.Entry(current).CurrentValues.SetValues(value);
+            }
+            await FinancialGroupCommandStore.RecordResponseAsync(db, row, response, ct).ConfigureAwait(false);
+            FinancialGroupCommandStore.Complete(row);
+            await db.SaveChangesAsync(ct).ConfigureAwait(false);
+            await tx.CommitAsync(ct).ConfigureAwait(false);
+        }
+        var tables = result.Snapshot.Records.Select(row => row.TableName).ToHashSet(StringComparer.Ordinal);
+        messenger.Send(new RemoteDataChangedMessage(saved.OrganizationId, tables));
+        return new FinancialGroupOutboxProcessResult(new HashSet<string>(), true, true, false, null, saved.CommandId, tables);
     }
 
     /// <summary>
@@ -140,30 +188,15 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     }
 
     /// <summary>
-    /// Refuses a new posting while any grouped outbox row in the organization is pending, syncing
-    /// or failed.
+    /// Refuses a new posting while any record of the group has an unsent change or an unresolved
+    /// conflict.
     /// </summary>
     private async Task RequireCleanAsync(CharitySyncDbContext db, string org, Cohort group, CancellationToken ct)
     {
-        var pending = await db.SyncOutbox.AsNoTracking().AnyAsync(
-            row => row.OrganizationId == org
-                && !string.IsNullOrWhiteSpace(row.GroupId) && !string.IsNullOrWhiteSpace(row.GroupKind)
-                && (row.Status == SyncOutboxStatus.PendingCreate || row.Status == SyncOutboxStatus.PendingUpdate
-                    || row.Status == SyncOutboxStatus.PendingDelete || row.Status == SyncOutboxStatus.Syncing
-                    || row.Status == SyncOutboxStatus.Failed), ct);
+        var pending = (await PendingRowsAsync(db, org, group.Records, ct).ConfigureAwait(false)).Count > 0
+            || await HasUnresolvedConflictsAsync(db, org, group.Records, ct).ConfigureAwait(false);
         if (pending)
             throw new InvalidOperationException("Finish fixing or confirming a pending financial posting before saving another one.");
-    }
-
-    private static async Task<Cohort> ReadCohortAsync(CharitySyncDbContext db, string org, string table, string id, CancellationToken ct)
-    {
-        var structure = await ConflictResolver.AggregateRecordsAsync(db, org, table, id, ct);
-        // Records that belong to no group are treated as an Income cohort. For a split allocation,
-        // the group id is taken from the seed's IncomeId1 when present.
-        return structure.Records.Any()
-            ? new Cohort(structure.Kind, structure.GroupId, table, id, structure.Records)
-            : new Cohort("Income", table == "IncomeSplitFundAllocation" ? Text(structure.Seed, "IncomeId1") ?? id : id,
-                structure.SeedTable, structure.SeedId, structure.Records);
     }
 
     /// <summary>
@@ -274,29 +307,30 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
     {
         var rows = records.ToArray();
         foreach (var row in rows)
-            if (await db.SyncOutbox.AnyAsync(candidate => candidate.OrganizationId == org && candidate.TableName == row.TableName
-                && candidate.RecordId == row.RecordId && (candidate.Status == SyncOutboxStatus.PendingCreate || candidate.Status == SyncOutboxStatus.PendingUpdate
-                    || candidate.Status == SyncOutboxStatus.PendingDelete || candidate.Status == SyncOutboxStatus.Syncing || candidate.Status == SyncOutboxStatus.Failed), ct))
+            if (await db.SyncOutboxMessages.AnyAsync(candidate => candidate.OrganizationId == org && candidate.TableName == row.TableName
+                && candidate.RecordId == row.RecordId && candidate.ProcessedUtc == null, ct))
                 throw new InvalidOperationException("This financial record already has a pending local or sync change.");
         if (rows.Any(row => row.TableName == "Income")) await RequireMonetaryIncomeAsync(db, org, rows, ct);
     }
 
     private static async Task RequireMonetaryIncomeAsync(CharitySyncDbContext db, string org, IReadOnlyList<FinancialConflictGroupRecord> records, CancellationToken ct)
     {
-        ISet<string> protectedIds;
-        try { protectedIds = await IncomeIntegrityService.RequireNotMonetaryBatchMembersAsync(db, org, records.Where(row => row.TableName == "Income").Select(row => row.RecordId), missing => $"Missing income {missing}.", exact: true, ct); }
-        catch (InvalidOperationException ex) { throw new InvalidOperationException(Friendly(ex), ex); }
-        if (protectedIds.Count > 0)
-            throw new InvalidOperationException("A receipt linked to an active deposit or pending local deposit change must be reversed or has a pending deposit change. Reverse the deposit before editing or deleting the receipt.");
+        // Every receipt must exist locally and be money: an in-kind gift never reaches the bank.
+        var ids = records.Where(row => row.TableName == "Income").Select(row => row.RecordId).Distinct().ToArray();
+        var incomes = await db.Incomes.IgnoreQueryFilters().AsNoTracking().Where(row => row.OrganizationId == org && ids.Contains(row.IncomeId))
+            .Select(row => new { row.IncomeId, row.InKind }).ToListAsync(ct).ConfigureAwait(false);
+        if (incomes.Count != ids.Length)
+            throw new InvalidOperationException("A receipt of this posting is missing locally. Synchronize before posting.");
+        if (incomes.Any(row => !string.IsNullOrWhiteSpace(row.InKind)))
+            throw new InvalidOperationException("An in-kind gift is not bank money and cannot be deposited or cleared.");
     }
 
     private static async Task<List<SyncOutboxMessageEntity>> PendingRowsAsync(CharitySyncDbContext db, string org, IReadOnlyList<FinancialConflictGroupRecord> records, CancellationToken ct)
     {
         var found = new List<SyncOutboxMessageEntity>();
         foreach (var row in records)
-            if (await db.SyncOutbox.SingleOrDefaultAsync(candidate => candidate.OrganizationId == org && candidate.TableName == row.TableName
-                && candidate.RecordId == row.RecordId && (candidate.Status == SyncOutboxStatus.PendingCreate || candidate.Status == SyncOutboxStatus.PendingUpdate
-                    || candidate.Status == SyncOutboxStatus.PendingDelete || candidate.Status == SyncOutboxStatus.Syncing || candidate.Status == SyncOutboxStatus.Failed), ct) is { } active)
+            if (await db.SyncOutboxMessages.FirstOrDefaultAsync(candidate => candidate.OrganizationId == org && candidate.TableName == row.TableName
+                && candidate.RecordId == row.RecordId && candidate.ProcessedUtc == null, ct) is { } active)
                 found.Add(active);
         return found;
     }

@@ -184,7 +184,7 @@ public sealed partial class FinancialPostingService
             await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var group = await ReadStatementCohortAsync(db, organizationId, draft.BankStatementCycleId,
                 cancellationToken, draft).ConfigureAwait(false);
-            await RequireStatementCleanAsync(db, organizationId, group, draft, cancellationToken).ConfigureAwait(false);
+            await RequireCleanAsync(db, organizationId, group, cancellationToken).ConfigureAwait(false);
             var current = group.Records.SingleOrDefault(row => row.TableName == "BankStatementCycles");
             var cycle = current is not null
                 // Preserve reviewed cleared pages and statement-only Ignore choices; only statement identity and balance fields change.
@@ -220,7 +220,7 @@ public sealed partial class FinancialPostingService
             var group = await ReadStatementCohortAsync(db, organizationId, bankStatementCycleId, cancellationToken).ConfigureAwait(false);
             var cycle = StatementCycle(group);
             await ResolveStatementRangeAsync(db, cycle, cancellationToken).ConfigureAwait(false);
-            await RequireStatementCleanAsync(db, organizationId, group, cycle, cancellationToken).ConfigureAwait(false);
+            await RequireCleanAsync(db, organizationId, group, cancellationToken).ConfigureAwait(false);
             if (cycle.IsReconciled || cycle.BankAccountId != bankAccountId)
                 throw new InvalidOperationException("Matches can only be applied to an open statement of the selected account. No bank records were changed.");
             var proposed = group.Records.ToList();
@@ -280,7 +280,7 @@ public sealed partial class FinancialPostingService
                 cancellationToken).ConfigureAwait(false);
             var cycle = StatementCycle(group);
             await ResolveStatementRangeAsync(db, cycle, cancellationToken).ConfigureAwait(false);
-            await RequireStatementCleanAsync(db, organizationId, group, cycle, cancellationToken).ConfigureAwait(false);
+            await RequireCleanAsync(db, organizationId, group, cancellationToken).ConfigureAwait(false);
             ValidateStatementFinalizationReadiness(group, cycle);
             var pendingIncomes = group.Records.Where(row => row.TableName == "Income" &&
                 !Deleted(row.Record) &&
@@ -305,16 +305,28 @@ public sealed partial class FinancialPostingService
     /// </summary>
     public Task<FinancialPostingResult> UnmatchStatementAsync(string organizationId, string bankStatementCycleId,
         IEnumerable<FinancialStatementTarget> targets, CancellationToken cancellationToken = default) =>
-        syncCoordinator.ExecuteAsync(() =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
-            var requested = (targets ?? []).Select(row => string.IsNullOrWhiteSpace(row.EntityType) ||
-                !row.EntityId.HasValue ? null : row.EntityType + ":" + row.EntityId.Value).OrderBy(value => value, StringComparer.Ordinal).ToArray();
-            return ReconcileAsync(organizationId, bankStatementCycleId,
-                "UnmatchStatement", "Remove selected cleared-income links while preserving immutable transaction imports.",
-                group => Values(group.Records.Where(row => row.TableName == "Income" && !Deleted(row.Record) &&
-                    Text(row.Record, "ReconciledBankStatementCycleId") == bankStatementCycleId &&
-                    (requested.Length == 0 || requested.Contains("Income:" + Text(row.Record, "IncomeId")))), "BackStatementMatchRemoved", "False", null),
-                cancellationToken);
+            var requested = (targets ?? []).Where(row => row.MatchKind != StatementMatchKind.None && !string.IsNullOrWhiteSpace(row.MatchId)).ToArray();
+            await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            var group = await ReadStatementCohortAsync(db, organizationId, bankStatementCycleId, cancellationToken).ConfigureAwait(false);
+            var cycle = StatementCycle(group);
+            await RequireCleanAsync(db, organizationId, group, cancellationToken).ConfigureAwait(false);
+            if (cycle.IsReconciled)
+                throw new InvalidOperationException("Reopen the finalized statement before removing its matches.");
+            // A target names a receipt or receipt group, a deposit or a payment; its live rows
+            // linked to this statement lose the link and their clearing.
+            bool Targeted(FinancialConflictGroupRecord row) => requested.Length == 0 || requested.Any(target => target.MatchKind switch
+            {
+                StatementMatchKind.DepositBatch => Text(row.Record, "DepositBatchId") == target.MatchId,
+                StatementMatchKind.Expense or StatementMatchKind.ExpenseTransaction => row.RecordId == target.MatchId || Text(row.Record, "ExpenseTransactionId") == target.MatchId,
+                _ => row.RecordId == target.MatchId || Text(row.Record, "IncomeGroupId") == target.MatchId
+            });
+            var unmatched = group.Records.Select(row => row.TableName is "Income" or "BudgetExpenses" or "ExpenseTransactions" && !Deleted(row.Record)
+                && Text(row.Record, "ReconciledBankStatementCycleId") == bankStatementCycleId && Targeted(row)
+                    ? Set(row, ("ReconciledBankStatementCycleId", null), ("ReconciledAtUtc", null), ("Cleared", false)) : row).ToArray();
+            return await SaveAndSubmitAsync(db, organizationId, group, unmatched, "UnmatchStatement",
+                "Remove selected statement matches while preserving immutable transaction imports.", cancellationToken).ConfigureAwait(false);
         }, cancellationToken);
 
     /// <summary>
@@ -332,7 +344,7 @@ public sealed partial class FinancialPostingService
                 cancellationToken).ConfigureAwait(false);
             var cycle = StatementCycle(group);
             await ResolveStatementRangeAsync(db, cycle, cancellationToken).ConfigureAwait(false);
-            await RequireStatementCleanAsync(db, organizationId, group, cycle, cancellationToken).ConfigureAwait(false);
+            await RequireCleanAsync(db, organizationId, group, cancellationToken).ConfigureAwait(false);
             var reopened = group.Records.Select(row => row.TableName == "BankStatementCycles" ? Set(row,
                     ("IsReconciled", false), ("ReconciledAtUtc", null), ("ReconciledByMemberId", null),
                     ("ReopenCount", cycle.ReopenCount + 1), ("ReopenedAtUtc", null),

@@ -25,7 +25,7 @@ public sealed partial class FinancialPostingService :
             // The range is resolved before the cleanliness and deletion checks, which rely on the
             // statement start.
             await ResolveStatementRangeAsync(db, cycle, cancellationToken).ConfigureAwait(false);
-            await RequireStatementCleanAsync(db, organizationId, group, cycle, cancellationToken).ConfigureAwait(false);
+            await RequireCleanAsync(db, organizationId, group, cancellationToken).ConfigureAwait(false);
             var proposed = await PrepareStatementDeletionAsync(db, organizationId, group, cycle, cancellationToken).ConfigureAwait(false);
             return await SaveAndSubmitAsync(db, organizationId, group, proposed, "DeleteStatement", reason.Trim(), cancellationToken, "BankAccountView").ConfigureAwait(false);
         }, cancellationToken);

@@ -1064,4 +1064,44 @@ public sealed partial class FinancialPostingService
                     "Finish statement matching only when supplied matches exactly equal the selected income.",
                 cancellationToken, job is null ? BalanceApplyKey(bankStatementCycleId) : null, job).ConfigureAwait(false);
         }, cancellationToken);
+
+    // From FinancialPostingService.6.cs (FinancialGroupOutboxProcessor.ProcessCommandAsync of another version)
+    private async Task<FinancialGroupOutboxProcessResult> SubmitSavedAsync(FinancialGroupCommandEntity saved, CancellationToken ct)
+    {
+        var worker = new FinancialGroupOutboxProcessor(dbContextFactory);
+        var result = await worker.ProcessCommandAsync(saved.CommandId, ct);
+        while (!result.Completed && !result.NeedsReview && !ct.IsCancellationRequested)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1), ct);
+            result = await worker.ProcessCommandAsync(saved.CommandId, ct);
+        }
+        return result;
+    }
+
+    // From FinancialPostingService.6.cs (ConflictResolver of another version)
+    private static async Task<Cohort> ReadCohortAsync(CharitySyncDbContext db, string org, string table, string id, CancellationToken ct)
+    {
+        var structure = await ConflictResolver.AggregateRecordsAsync(db, org, table, id, ct);
+        // Records that belong to no group are treated as an Income cohort. For a split allocation,
+        // the group id is taken from the seed's IncomeId1 when present.
+        return structure.Records.Any()
+            ? new Cohort(structure.Kind, structure.GroupId, table, id, structure.Records)
+            : new Cohort("Income", table == "IncomeSplitFundAllocation" ? Text(structure.Seed, "IncomeId1") ?? id : id,
+                structure.SeedTable, structure.SeedId, structure.Records);
+    }
+
+    // From FinancialPostingService.8.cs: body of UnmatchStatementAsync on another FinancialStatementTarget (EntityType, EntityId) and ReconcileAsync
+    private Task<FinancialPostingResult> UnmatchStatementOtherVersionAsync(string organizationId, string bankStatementCycleId,
+        IEnumerable<FinancialStatementTarget> targets, CancellationToken cancellationToken = default) =>
+        syncCoordinator.ExecuteAsync(() =>
+        {
+            var requested = (targets ?? []).Select(row => string.IsNullOrWhiteSpace(row.EntityType) ||
+                !row.EntityId.HasValue ? null : row.EntityType + ":" + row.EntityId.Value).OrderBy(value => value, StringComparer.Ordinal).ToArray();
+            return ReconcileAsync(organizationId, bankStatementCycleId,
+                "UnmatchStatement", "Remove selected cleared-income links while preserving immutable transaction imports.",
+                group => Values(group.Records.Where(row => row.TableName == "Income" && !Deleted(row.Record) &&
+                    Text(row.Record, "ReconciledBankStatementCycleId") == bankStatementCycleId &&
+                    (requested.Length == 0 || requested.Contains("Income:" + Text(row.Record, "IncomeId")))), "BackStatementMatchRemoved", "False", null),
+                cancellationToken);
+        }, cancellationToken);
 }

@@ -246,6 +246,13 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         var original = ReadCapture(command).Originals.Single(row => row.TableName == "ExpenseTransactions").Record;
         var submitted = RequestRecords(command).Single(row => row.TableName == "ExpenseTransactions").Record;
         var accepted = result.Snapshot.Records.Single(row => row.TableName == "ExpenseTransactions").Record;
+        // The server stamps {prefix}AtUtc with its time and {prefix}ByMemberId with the command's
+        // member; an accepted stamp equals the original; a cleared one is empty.
+        bool ServerStamp(string prefix)
+            => PositiveTimestamp(accepted, prefix + "AtUtc") && Text(accepted, prefix + "ByMemberId") == command.MemberId;
+        bool AcceptedStamp(string field)
+            => Property(accepted, field).GetRawText() == Property(original, field).GetRawText();
+        bool ClearedByServer(string field) => EmptyField(accepted, field);
         // A normal non-evidence update must not restamp its approval provenance. Changing evidence
         // instead produces a complete Draft header with system-cleared decision proof.
         bool Submitted()
@@ -289,15 +296,15 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // stored trimmed and limited to 1,000 characters.
         var actor = RequireActor(draft.PostedByMemberId); RequireAdjustmentReason(draft.Reason);
         if (!Enum.IsDefined(draft.Type) || string.IsNullOrWhiteSpace(draft.OrganizationId)) throw new InvalidOperationException("Select an organization and a supported adjustment type.");
-        FinancialAdjustmentEntity record = new() { OrganizationId = draft.OrganizationId, AdjustmentType = draft.Type.ToString(), EffectiveDate = draft.EffectiveDate.Date, Amount = draft.Amount, SourceBankAccountId = Normalize(draft.SourceBankAccountId), DestinationBankAccountId = Normalize(draft.DestinationBankAccountId), SourceRecordId = Normalize(draft.SourceRecordId), SourceRecordType = draft.Type == FinancialAdjustmentType.DonorRefund ? "Income" : draft.Type is FinancialAdjustmentType.ExpenseCorrection or FinancialAdjustmentType.ExpenseVoid ? "ExpenseTransaction" : null, FundId = Normalize(draft.SourceFundId), DestinationFundId = Normalize(draft.DestinationFundId), Description = Normalize(draft.Description) ?? draft.Type.ToString(), Reason = draft.Reason.Trim(), PostedByMemberId = actor };
+        FinancialAdjustmentEntity record = new() { OrganizationId = draft.OrganizationId, AdjustmentType = draft.Type.ToString(), EffectiveDate = draft.EffectiveDate.Date, Amount = draft.Amount, SourceBankAccountId = Normalize(draft.SourceBankAccountId), DestinationBankAccountId = Normalize(draft.DestinationBankAccountId), SourceRecordId = Normalize(draft.SourceRecordId), SourceRecordType = draft.Type == FinancialAdjustmentType.DonorRefund ? "Income" : draft.Type is FinancialAdjustmentType.VendorCredit or FinancialAdjustmentType.ExpenseVoid ? "ExpenseTransaction" : null, FundId = Normalize(draft.SourceFundId), DestinationFundId = Normalize(draft.DestinationFundId), Description = Normalize(draft.Description) ?? draft.Type.ToString(), Reason = draft.Reason.Trim(), PostedByMemberId = actor };
         if (draft.FundAllocations is not null)
             record.FundAllocationsJson = FinancialAdjustmentFundAllocations.Serialize(draft.FundAllocations, draft.Type == FinancialAdjustmentType.ExpenseVoid ? draft.FundAllocations.Sum(row => row.Amount) : draft.Amount);
-        if (draft.Type is FinancialAdjustmentType.BankTransfer or FinancialAdjustmentType.FundTransfer)
+        if (draft.Type is FinancialAdjustmentType.Transfer or FinancialAdjustmentType.FundTransfer)
         {
             // Transfers never reference a source record. A bank transfer drops both fund ids, and
             // a fund transfer drops both bank ids, so only the relevant pair is stored.
             record.SourceRecordId = null; record.SourceRecordType = null;
-            if (draft.Type == FinancialAdjustmentType.BankTransfer) { record.FundId = null; record.DestinationFundId = null; }
+            if (draft.Type == FinancialAdjustmentType.Transfer) { record.FundId = null; record.DestinationFundId = null; }
             else { record.SourceBankAccountId = null; record.DestinationBankAccountId = null; }
         }
         await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
@@ -308,7 +315,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         // A donor refund must trace back to monetary income; this check runs before the
         // cleanliness check and the save.
         if (draft.Type == FinancialAdjustmentType.DonorRefund) await RequireMonetaryIncomeAsync(db, draft.OrganizationId, snapshot.Records, cancellationToken).ConfigureAwait(false);
-        await RequireAdjustmentCleanAsync(db, draft.OrganizationId, snapshot, cancellationToken).ConfigureAwait(false);
+        await RequireCleanAsync(db, draft.OrganizationId, snapshot, cancellationToken).ConfigureAwait(false);
         // The new adjustment row is appended to the cohort and then put in order, so the atomic
         // command carries every record in one sequence.
         var records = snapshot.Records.Append(Record(db, "FinancialAdjustments", record.FinancialAdjustmentId, record)).ToArray();
@@ -330,7 +337,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         var member = RequireActor(null); if (authService is not null && !await authService.CanEditViewAsync(member, "BankAccountView", organizationId).ConfigureAwait(false)) throw new InvalidOperationException("Current account-information edit permission is required to review a correction's source funds.");
         // Only refunds and expense corrections or voids have a source record whose funds can be
         // reviewed.
-        if (type is not FinancialAdjustmentType.DonorRefund and not FinancialAdjustmentType.ExpenseCorrection and not FinancialAdjustmentType.ExpenseVoid) throw new InvalidOperationException("Select a receipt or payment correction before reviewing its source funds.");
+        if (type is not FinancialAdjustmentType.DonorRefund and not FinancialAdjustmentType.VendorCredit and not FinancialAdjustmentType.ExpenseVoid) throw new InvalidOperationException("Select a receipt or payment correction before reviewing its source funds.");
         await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var proposed = new FinancialAdjustmentEntity { OrganizationId = organizationId, SourceRecordId = sourceRecordId, AdjustmentType = type.ToString() };
         IReadOnlyList<FinancialAdjustmentFundLeg> funds = SourceAdjustmentFunds(await ReadAdjustmentCohortAsync(db, organizationId, proposed.FinancialAdjustmentId, cancellationToken, proposedAdjustment: proposed).ConfigureAwait(false), type == FinancialAdjustmentType.DonorRefund);

@@ -11,13 +11,13 @@ public sealed partial class FinancialReconciliationService
     /// Rejects a statement period for an account that shares any calendar day with another live
     /// period of the same account and organization.
     /// </summary>
-    private static async Task EnsureStatementCycleDoesNotOverlapAsync(
+    internal static async Task ValidateStatementRangeAsync(
+        CharitySyncDbContext db,
         string organizationId,
         string bankAccountId,
         string bankStatementCycleId,
         DateTime statementStartDate,
         DateTime statementEndDate,
-        CharitySyncDbContext db,
         CancellationToken cancellationToken)
     {
         // Comparing dates without time lets a period ending on a day and one starting that same
