@@ -1,5 +1,6 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using CharitySync.Views;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services;
@@ -738,10 +739,10 @@ public sealed class OrganizationReferenceDataService(
     {
         if (!string.IsNullOrWhiteSpace(organizationId) &&
             db.Entry(entity).Metadata.FindProperty(
-                    nameof(FundEntity.OrganizationId)) is not null)
+                    nameof(OrganizationEntity.OrganizationId)) is not null)
         {
             db.Entry(entity).Property(
-                    nameof(FundEntity.OrganizationId)).CurrentValue =
+                    nameof(OrganizationEntity.OrganizationId)).CurrentValue =
                     organizationId;
         }
     }
@@ -955,8 +956,8 @@ public sealed class OrganizationReferenceDataService(
                     $"The selected {referenceName} does not exist.");
         }
 
-        if (db.Entry(entity).Metadata.FindProperty(nameof(FundEntity.OrganizationId)) is null ||
-            db.Entry(entity).Property(nameof(FundEntity.OrganizationId)).CurrentValue is not string value ||
+        if (db.Entry(entity).Metadata.FindProperty(nameof(OrganizationEntity.OrganizationId)) is null ||
+            db.Entry(entity).Property(nameof(OrganizationEntity.OrganizationId)).CurrentValue is not string value ||
             value != organizationId)
         {
             throw AccessUnavailable();
@@ -1196,7 +1197,7 @@ public sealed class OrganizationReferenceDataService(
         var entry = db.Entry(entity);
         var keyProperties = entry.Metadata.FindPrimaryKey()?.Properties;
         if (keyProperties is not { Count: 1 } ||
-            entry.Metadata.FindProperty(nameof(FundEntity.OrganizationId)) is null)
+            entry.Metadata.FindProperty(nameof(OrganizationEntity.OrganizationId)) is null)
         {
             throw AccessUnavailable();
         }
@@ -1212,7 +1213,7 @@ public sealed class OrganizationReferenceDataService(
         // or removed through the selected organization.
         if (await db.Set<T>().IgnoreQueryFilters().AnyAsync(
                     row => EF.Property<string>(row, keyName) == id &&
-                           EF.Property<string>(row, nameof(FundEntity.OrganizationId)) != organizationId,
+                           EF.Property<string>(row, nameof(OrganizationEntity.OrganizationId)) != organizationId,
                     token))
         {
             throw AccessUnavailable();
