@@ -57,9 +57,9 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
             ["commandId"] = commandId, ["organizationId"] = org, ["tableName"] = seed.TableName,
             ["recordId"] = seed.RecordId, ["operation"] = operation, ["groupKind"] = group.Kind,
             ["groupId"] = group.Id,
-            ["expectedVersions"] = proposed.Select(row => new { table = row.TableName, id = row.RecordId,
+            ["expectedVersions"] = proposed.Select(row => new { tableName = row.TableName, recordId = row.RecordId,
                 version = originals.TryGetValue(Key(row), out var original) ? Version(original.Record) : 0 }),
-            ["records"] = proposed.Select(row => new { table = row.TableName, id = row.RecordId, record = row.Record }),
+            ["records"] = proposed.Select(row => new { tableName = row.TableName, recordId = row.RecordId, record = row.Record }),
             ["reason"] = reason, ["sourceView"] = sourceView, ["schemaVersion"] = 3,
             ["clientVersion"] = FirebaseSyncContract.CurrentClientVersion
         };

@@ -119,7 +119,10 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
                 var row = result.Snapshot.Records.Single(server => Key(server) == Key(item));
                 var serverVersion = Version(row.Record);
                 var expected = Math.Max(1, versions.GetValueOrDefault(Key(row)));
-                var unchanged = BusinessJson(db, row) == BusinessJson(db, item);
+                // Fields the server stamps for this operation are checked on their own below.
+                string[] stamped = [.. ApprovalServerFields(row.TableName, operation!), .. row.TableName == "DepositBatches"
+                    ? new[] { "PostedAtUtc", "PostedByMemberId", "ReversedAtUtc", "ReversedByMemberId" } : []];
+                var unchanged = BusinessJson(db, row, stamped) == BusinessJson(db, item, stamped);
                 return serverVersion != expected && !unchanged;
             }))
             throw new InvalidOperationException("The posting confirmation does not match its complete saved request. Recovery evidence remains retained.");

@@ -188,10 +188,19 @@ static class Sync
         var records = new JsonArray(rows);
         return new JsonObject
         {
-            ["schemaVersion"] = 1, ["organizationId"] = organizationId, ["kind"] = kind, ["groupId"] = groupId,
+            ["schemaVersion"] = 3, ["organizationId"] = organizationId, ["kind"] = kind, ["groupId"] = groupId,
             ["fingerprint"] = Hash(Canonical.Write(records)), ["complete"] = true, ["records"] = records,
         };
     }
+
+    static readonly Dictionary<(string Operation, string Table), string> ServerStamps = new()
+    {
+        [("CreateDeposit", "DepositBatches")] = "Posted", [("ReverseDeposit", "DepositBatches")] = "Reversed",
+        [("SubmitExpense", "ExpenseTransactions")] = "Submitted", [("ApproveExpense", "ExpenseTransactions")] = "Approved",
+        [("RejectExpense", "ExpenseTransactions")] = "Approved", [("FinalizeStatement", "BankStatementCycles")] = "Reconciled",
+        [("ReopenStatement", "BankStatementCycles")] = "Reopened", [("ClosePeriod", "FinancialPeriodCloses")] = "Closed",
+        [("ReopenPeriod", "FinancialPeriodCloses")] = "Reopened", [("MatchStatement", "BankStatementImportSessions")] = "Imported",
+    };
 
     /// <summary>FinancialGroupCommandEndpoint: every record of one posting applied together, or none
     /// when any expected version differs from the stored one.</summary>
@@ -226,17 +235,27 @@ static class Sync
             if (string.IsNullOrWhiteSpace(table) || string.IsNullOrWhiteSpace(id) || item!["record"] is not JsonObject)
                 return Functions.Err(400, "invalid_financial_group_command");
         }
+        var written = new JsonArray();
         foreach (var item in records)
         {
             var (table, id) = Target(item);
             var record = Stamp(item!["record"]!.DeepClone().AsObject(), Num(store.Row(organizationId, table!, id!)?["record"], "Version") + 1, commandId);
+            // The server's own time and the caller stand in the fields the operation leaves to it.
+            if (ServerStamps.TryGetValue((Str(body, "operation") ?? "", table!), out var prefix))
+                (record[prefix + "AtUtc"], record[prefix + "ByMemberId"]) = (now / 1000, call.Caller!.MemberId);
             store.Put(organizationId, table!, id!, record, commandId, Str(body, "sourceView") ?? "", call.Caller!.MemberId, Str(body, "operation") ?? "GroupCommand");
+            written.Add(new JsonObject { ["tableName"] = table, ["recordId"] = id, ["record"] = record.DeepClone() });
         }
         var (seedTable, seedId) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
         return Results.Json(done[commandId] = new JsonObject
         {
             ["accepted"] = true, ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText), ["committedAtUtc"] = now,
-            ["snapshot"] = GroupSnapshot(store, organizationId, Str(body, "groupKind") ?? Str(body, "kind") ?? seedTable, Str(body, "groupId") ?? seedId, seedTable, seedId),
+            // The accepted group is exactly the records this command wrote.
+            ["snapshot"] = new JsonObject
+            {
+                ["schemaVersion"] = 3, ["organizationId"] = organizationId, ["kind"] = Str(body, "groupKind") ?? Str(body, "kind") ?? seedTable,
+                ["groupId"] = Str(body, "groupId") ?? seedId, ["fingerprint"] = Hash(Canonical.Write(written)), ["complete"] = true, ["records"] = written,
+            },
         });
     }
 }

@@ -142,3 +142,51 @@ public class FinanceTests
         Assert.Equal((40m, 1160m, 1200m), (line.ExpenseYTD, line.UnderOver, line.Jan));
     }
 }
+
+public class FinancialPostingTests
+{
+    private const string OrganizationId = "01J9ZQ3T5C8M0R6G2V4XK7D1A0", MemberId = "01J9ZQ3T5C8M0R6G2V4XK7D1B1";
+
+    private sealed class SignedInMember : ICurrentMemberContext
+    {
+        public string? MemberId => FinancialPostingTests.MemberId;
+    }
+
+    [Fact]
+    public async Task DepositIsPostedThroughTheServerAndReversed()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var standIn = await StandIn.GetAsync();
+        var session = await standIn.SignInAsync();
+        await new FirebaseIdentityLinkService(StandIn.Http, session, standIn.Options()).LinkCurrentUserAsync();
+        var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = OrganizationId };
+        var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = OrganizationId };
+        var method = new PaymentMethodEntity { Name = "Cash", OrganizationId = OrganizationId };
+        var income = new IncomeEntity { OrganizationId = OrganizationId, DonorTypeId = donorType.DonorTypeId, PaymentMethodId = method.PaymentMethodId, BankAccountId = account.BankAccountId, Amount = 120m, DonationDate = new DateTime(2026, 3, 1) };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(new OrganizationEntity { OrganizationId = OrganizationId, Name = "First Charity" }, account, donorType, method, income);
+            await db.SaveChangesAsync();
+            // The receipt is not on the server yet and has no queued change: the deposit's command
+            // creates it there at its first version.
+            await db.SyncOutboxMessages.ExecuteUpdateAsync(row => row.SetProperty(item => item.ProcessedUtc, 1L));
+            await db.Incomes.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
+        }
+        var posting = new FinancialPostingService(factory, new FinancialConflictGroupGateway(StandIn.Http, session, standIn.Options()),
+            new SignedInMember(), new FirebaseSyncCoordinator(), null);
+
+        var deposit = await posting.CreateDepositAsync(OrganizationId, account.BankAccountId, new DateTime(2026, 3, 2), "Slip 1", [income.IncomeId], MemberId);
+
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            Assert.Equal(120m, (await db.DepositBatches.SingleAsync(row => row.DepositBatchId == deposit.GroupId)).TotalAmount);
+            Assert.Equal(deposit.GroupId, (await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).DepositBatchId);
+        }
+        await posting.ReverseDepositAsync(OrganizationId, deposit.GroupId, "Wrong slip", MemberId);
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            Assert.True((await db.DepositBatches.SingleAsync(row => row.DepositBatchId == deposit.GroupId)).IsReversed);
+            Assert.Null((await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).DepositBatchId);
+        }
+    }
+}
