@@ -152,41 +152,91 @@ public class FinancialPostingTests
         public string? MemberId => FinancialPostingTests.MemberId;
     }
 
-    [Fact]
-    public async Task DepositIsPostedThroughTheServerAndReversed()
+    private sealed record Books(IDbContextFactory<CharitySyncDbContext> Factory, FinancialPostingService Posting, string AccountId, string CategoryId, string FundId);
+
+    /// <summary>The stand-in's first organisation, signed in as its administrator, with one account.</summary>
+    private static async Task<Books> OpenBooksAsync()
     {
         var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
         var standIn = await StandIn.GetAsync();
         var session = await standIn.SignInAsync();
         await new FirebaseIdentityLinkService(StandIn.Http, session, standIn.Options()).LinkCurrentUserAsync();
         var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = OrganizationId };
-        var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = OrganizationId };
-        var method = new PaymentMethodEntity { Name = "Cash", OrganizationId = OrganizationId };
-        var income = new IncomeEntity { OrganizationId = OrganizationId, DonorTypeId = donorType.DonorTypeId, PaymentMethodId = method.PaymentMethodId, BankAccountId = account.BankAccountId, Amount = 120m, DonationDate = new DateTime(2026, 3, 1) };
+        var category = new BudgetCategoryEntity { Name = "Supplies", OrganizationId = OrganizationId };
+        var fund = new FundEntity { Name = "General", OrganizationId = OrganizationId };
         await using (var db = await factory.CreateDbContextAsync())
         {
-            db.AddRange(new OrganizationEntity { OrganizationId = OrganizationId, Name = "First Charity" }, account, donorType, method, income);
+            db.AddRange(new OrganizationEntity { OrganizationId = OrganizationId, Name = "First Charity" }, account, category, fund);
             await db.SaveChangesAsync();
-            // The receipt is not on the server yet and has no queued change: the deposit's command
-            // creates it there at its first version.
-            await db.SyncOutboxMessages.ExecuteUpdateAsync(row => row.SetProperty(item => item.ProcessedUtc, 1L));
-            await db.Incomes.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
         }
         var posting = new FinancialPostingService(factory, new FinancialConflictGroupGateway(StandIn.Http, session, standIn.Options()),
             new SignedInMember(), new FirebaseSyncCoordinator(), null);
+        return new(factory, posting, account.BankAccountId, category.BudgetCategoryId, fund.FundId);
+    }
 
-        var deposit = await posting.CreateDepositAsync(OrganizationId, account.BankAccountId, new DateTime(2026, 3, 2), "Slip 1", [income.IncomeId], MemberId);
+    /// <summary>
+    /// Local records not yet on the server and with no queued change: a posting's command creates
+    /// them there at their first version.
+    /// </summary>
+    private static async Task AsUnsentAsync(Books books)
+    {
+        await using var db = await books.Factory.CreateDbContextAsync();
+        await db.SyncOutboxMessages.ExecuteUpdateAsync(row => row.SetProperty(item => item.ProcessedUtc, 1L));
+        await db.Incomes.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
+        await db.ExpenseTransactions.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
+        await db.BudgetExpenses.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
+    }
 
-        await using (var db = await factory.CreateDbContextAsync())
+    private static async Task<IncomeEntity> AddIncomeAsync(Books books, decimal amount, DateTime date)
+    {
+        await using var db = await books.Factory.CreateDbContextAsync();
+        var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = OrganizationId };
+        var method = new PaymentMethodEntity { Name = "Cash", OrganizationId = OrganizationId };
+        var income = new IncomeEntity { OrganizationId = OrganizationId, DonorTypeId = donorType.DonorTypeId, PaymentMethodId = method.PaymentMethodId, BankAccountId = books.AccountId, FundId = books.FundId, Amount = amount, DonationDate = date };
+        db.AddRange(donorType, method, income);
+        await db.SaveChangesAsync();
+        return income;
+    }
+
+    [Fact]
+    public async Task DepositIsPostedThroughTheServerAndReversed()
+    {
+        var books = await OpenBooksAsync();
+        var income = await AddIncomeAsync(books, 120m, new DateTime(2026, 3, 1));
+        await AsUnsentAsync(books);
+
+        var deposit = await books.Posting.CreateDepositAsync(OrganizationId, books.AccountId, new DateTime(2026, 3, 2), "Slip 1", [income.IncomeId], MemberId);
+
+        await using (var db = await books.Factory.CreateDbContextAsync())
         {
             Assert.Equal(120m, (await db.DepositBatches.SingleAsync(row => row.DepositBatchId == deposit.GroupId)).TotalAmount);
             Assert.Equal(deposit.GroupId, (await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).DepositBatchId);
         }
-        await posting.ReverseDepositAsync(OrganizationId, deposit.GroupId, "Wrong slip", MemberId);
-        await using (var db = await factory.CreateDbContextAsync())
+        await books.Posting.ReverseDepositAsync(OrganizationId, deposit.GroupId, "Wrong slip", MemberId);
+        await using (var db = await books.Factory.CreateDbContextAsync())
         {
             Assert.True((await db.DepositBatches.SingleAsync(row => row.DepositBatchId == deposit.GroupId)).IsReversed);
             Assert.Null((await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).DepositBatchId);
         }
+    }
+
+    [Fact]
+    public async Task SubmittedExpenseIsPendingAndItsSubmitterCannotDecideIt()
+    {
+        var books = await OpenBooksAsync();
+        var paymentId = await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
+            null!, OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
+        await AsUnsentAsync(books);
+
+        await books.Posting.SubmitExpenseAsync(OrganizationId, paymentId, MemberId);
+
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            var header = await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId);
+            Assert.Equal(("Pending", MemberId), (header.ApprovalStatus, header.SubmittedByMemberId));
+        }
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => books.Posting.DecideExpenseAsync(OrganizationId, paymentId, true, null, MemberId));
+        Assert.Contains("submitted this payment cannot approve", refused.Message);
     }
 }
