@@ -243,6 +243,11 @@ static class Sync
             // The server's own time and the caller stand in the fields the operation leaves to it.
             if (ServerStamps.TryGetValue((Str(body, "operation") ?? "", table!), out var prefix))
                 (record[prefix + "AtUtc"], record[prefix + "ByMemberId"]) = (now / 1000, call.Caller!.MemberId);
+            // Finalising a statement also dates every record it reconciles.
+            if (Str(body, "operation") == "FinalizeStatement")
+                foreach (var side in new[] { "", "Source", "Destination" })
+                    if (Str(record, side + "ReconciledBankStatementCycleId") is { } cycle && cycle == Str(body, "groupId") && Num(record, side + "ReconciledAtUtc") == 0)
+                        record[side + "ReconciledAtUtc"] = now / 1000;
             store.Put(organizationId, table!, id!, record, commandId, Str(body, "sourceView") ?? "", call.Caller!.MemberId, Str(body, "operation") ?? "GroupCommand");
             written.Add(new JsonObject { ["tableName"] = table, ["recordId"] = id, ["record"] = record.DeepClone() });
         }

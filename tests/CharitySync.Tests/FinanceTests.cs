@@ -239,4 +239,31 @@ public class FinancialPostingTests
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => books.Posting.DecideExpenseAsync(OrganizationId, paymentId, true, null, MemberId));
         Assert.Contains("submitted this payment cannot approve", refused.Message);
     }
+
+    [Fact]
+    public async Task StatementMonthIsImportedMatchedFinalisedAndReopened()
+    {
+        var books = await OpenBooksAsync();
+        await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 3));
+        await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
+            null!, OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
+        await AsUnsentAsync(books);
+        var cycle = new BankStatementCycleEntity { OrganizationId = OrganizationId, BankAccountId = books.AccountId, StatementStartDate = new DateTime(2026, 3, 1), CycleDate = new DateTime(2026, 3, 31), StatementTotal = 60m };
+        await books.Posting.SaveStatementAsync(OrganizationId, cycle);
+        var reconciliation = new FinancialReconciliationService(books.Factory, books.Posting);
+        var document = new BankStatementImportService().Analyze("Date,Description,Amount\n2026-03-03,Deposit,100.00\n2026-03-05,Hardware store,-40.00\n", "march.csv");
+
+        var applied = await reconciliation.ApplyStatementImportAsync(OrganizationId, books.AccountId, document, "march.csv",
+            await reconciliation.SuggestStatementMatchesAsync(OrganizationId, books.AccountId, document.Rows), MemberId, default, cycle.BankStatementCycleId);
+
+        Assert.Equal(2, applied);
+        Assert.True(await reconciliation.HasImportedStatementAsync(OrganizationId, books.AccountId, document.FileFingerprint));
+        Assert.Equal(0m, (await reconciliation.PreviewAsync(OrganizationId, cycle.BankStatementCycleId)).Difference);
+        await books.Posting.FinalizeStatementAsync(OrganizationId, cycle.BankStatementCycleId);
+        Assert.True((await reconciliation.LoadStatementReviewAsync(OrganizationId, cycle.BankStatementCycleId)).IsReconciled);
+        await books.Posting.ReopenStatementAsync(OrganizationId, cycle.BankStatementCycleId, "Bank corrected a fee");
+        var reopened = await reconciliation.LoadStatementReviewAsync(OrganizationId, cycle.BankStatementCycleId);
+        Assert.Equal((false, "Bank corrected a fee"), (reopened.IsReconciled, reopened.ReopenReason));
+    }
 }
