@@ -162,8 +162,9 @@ public sealed partial class FinancialPostingService
     }
 
     /// <summary>
-    /// A period's evidence is its close row and every financial record dated in the period, so the
-    /// submission carries what the close locks.
+    /// A period's evidence is its stored close row, the organisation's bank accounts and other
+    /// closes, and every financial record dated in the period, so the submission carries what the
+    /// close locks.
     /// </summary>
     private static async Task<IReadOnlyList<FinancialConflictGroupRecord>> ReadPeriodEvidenceAsync(CharitySyncDbContext db, string org, string closeId,
         CancellationToken ct, FinancialPeriodCloseEntity? proposedClose = null, bool periodMetadataOnly = false)
@@ -171,7 +172,8 @@ public sealed partial class FinancialPostingService
         var group = await ReadPeriodCohortAsync(db, org, closeId, ct, proposedClose).ConfigureAwait(false);
         var close = proposedClose ?? group.Records.Single(row => row.TableName == "FinancialPeriodCloses").Record.Deserialize<FinancialPeriodCloseEntity>(JsonOptions)!;
         var records = new List<FinancialConflictGroupRecord>(group.Records);
-        if (proposedClose is not null) records.Insert(0, Record(db, "FinancialPeriodCloses", closeId, proposedClose));
+        foreach (var account in await db.BankAccounts.AsNoTracking().Where(row => row.OrganizationId == org).ToListAsync(ct).ConfigureAwait(false))
+            records.Add(Record(db, "BankAccounts", account.BankAccountId, account));
         var (start, end) = (close.PeriodStart.Date, close.PeriodEnd.Date.AddDays(1));
         foreach (var other in await db.FinancialPeriodCloses.AsNoTracking()
                      .Where(row => row.OrganizationId == org && row.FinancialPeriodCloseId != closeId).ToListAsync(ct).ConfigureAwait(false))

@@ -200,6 +200,7 @@ static class Sync
         [("RejectExpense", "ExpenseTransactions")] = "Approved", [("FinalizeStatement", "BankStatementCycles")] = "Reconciled",
         [("ReopenStatement", "BankStatementCycles")] = "Reopened", [("ClosePeriod", "FinancialPeriodCloses")] = "Closed",
         [("ReopenPeriod", "FinancialPeriodCloses")] = "Reopened", [("MatchStatement", "BankStatementImportSessions")] = "Imported",
+        [("PostAdjustment", "FinancialAdjustments")] = "Posted", [("ReverseAdjustment", "FinancialAdjustments")] = "Posted",
     };
 
     /// <summary>FinancialGroupCommandEndpoint: every record of one posting applied together, or none
@@ -241,7 +242,7 @@ static class Sync
             var (table, id) = Target(item);
             var record = Stamp(item!["record"]!.DeepClone().AsObject(), Num(store.Row(organizationId, table!, id!)?["record"], "Version") + 1, commandId);
             // The server's own time and the caller stand in the fields the operation leaves to it.
-            if (ServerStamps.TryGetValue((Str(body, "operation") ?? "", table!), out var prefix))
+            if (ServerStamps.TryGetValue((Str(body, "operation") ?? "", table!), out var prefix) && Num(record, prefix + "AtUtc") == 0)
                 (record[prefix + "AtUtc"], record[prefix + "ByMemberId"]) = (now / 1000, call.Caller!.MemberId);
             // Finalising a statement also dates every record it reconciles.
             if (Str(body, "operation") == "FinalizeStatement")

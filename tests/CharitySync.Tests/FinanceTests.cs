@@ -266,4 +266,45 @@ public class FinancialPostingTests
         var reopened = await reconciliation.LoadStatementReviewAsync(OrganizationId, cycle.BankStatementCycleId);
         Assert.Equal((false, "Bank corrected a fee"), (reopened.IsReconciled, reopened.ReopenReason));
     }
+
+    [Fact]
+    public async Task BankTransferAdjustmentIsRecordedThroughTheServer()
+    {
+        var books = await OpenBooksAsync();
+        var savings = new BankAccountEntity { AccountName = "Savings", AccountType = "Savings", BankName = "First Bank", OrganizationId = OrganizationId };
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BankAccounts.Add(savings);
+            await db.SaveChangesAsync();
+        }
+        await AsUnsentAsync(books);
+
+        var adjustment = await new FinancialAdjustmentService(books.Factory, books.Posting).PostAsync(new FinancialAdjustmentDraft(
+            FinancialAdjustmentType.Transfer, OrganizationId, new DateTime(2026, 3, 10), 50m, books.AccountId, savings.BankAccountId,
+            null!, "Move to savings", "Funding the savings account", MemberId));
+
+        Assert.Equal([(books.AccountId, -50m), (savings.BankAccountId, 50m)],
+            FinancialAdjustmentService.GetBankLegs(adjustment).Select(leg => (leg.BankAccountId, leg.Amount)));
+        Assert.Single(await new FinancialAdjustmentService(books.Factory, books.Posting).LoadAsync(OrganizationId, savings.BankAccountId));
+    }
+
+    [Fact]
+    public async Task PeriodIsClosedOnlyWhenReadyAndCanBeReopened()
+    {
+        var books = await OpenBooksAsync();
+        var controls = new FinancialAccountingControlService(books.Factory, books.Posting, books.Posting);
+        var (start, end) = (new DateTime(2026, 2, 1), new DateTime(2026, 2, 28));
+        await AsUnsentAsync(books);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => controls.ClosePeriodAsync(OrganizationId, start, end, "February books", MemberId));
+        Assert.Contains("statement", refused.Message, StringComparison.OrdinalIgnoreCase);
+        var cycle = new BankStatementCycleEntity { OrganizationId = OrganizationId, BankAccountId = books.AccountId, StatementStartDate = start, CycleDate = end };
+        await books.Posting.SaveStatementAsync(OrganizationId, cycle);
+        await books.Posting.FinalizeStatementAsync(OrganizationId, cycle.BankStatementCycleId);
+
+        var close = await controls.ClosePeriodAsync(OrganizationId, start, end, "February books", MemberId);
+        Assert.False(close.IsReopened);
+        await controls.ReopenPeriodAsync(OrganizationId, close.FinancialPeriodCloseId, "Late invoice", MemberId);
+        Assert.True((await controls.LoadPeriodClosesAsync(OrganizationId)).Single().IsReopened);
+    }
 }
