@@ -54,7 +54,7 @@ public sealed class OrganizationReferenceDataService(
 
         // The mutation context is opened before the DbContext is created and stays open until
         // SaveChanges finishes.
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
         var db = await _factory.CreateDbContextAsync(cancellationToken);
         await using var __ = db;
 
@@ -219,7 +219,7 @@ public sealed class OrganizationReferenceDataService(
         // Every change made by the repair is saved inside this one mutation context, in a single
         // SaveChanges.
         using (SyncMutationContext.Begin(
-                       nameof(OrganizationAccessView),
+                       "OrganizationAccessView",
                        organizationId))
         {
             var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
@@ -446,7 +446,7 @@ public sealed class OrganizationReferenceDataService(
         // Signed-out local use remains unchanged. Signed-in remote reference-data
         // writes must carry an Edit capability for the selected organization/table.
         var permission = await RequireMutationAsync(TableFor<T>(), organizationId, cancellationToken);
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
 
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var __ = db;
@@ -509,7 +509,7 @@ public sealed class OrganizationReferenceDataService(
                     cancellationToken);
         }
 
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var __ = db;
 
@@ -570,7 +570,7 @@ public sealed class OrganizationReferenceDataService(
             CancellationToken cancellationToken = default) where T : class
     {
         var permission = await RequireMutationAsync(TableFor<T>(), organizationId, cancellationToken);
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
 
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var __ = db;
@@ -819,7 +819,7 @@ public sealed class OrganizationReferenceDataService(
                 defaults.OrganizationId,
                 cancellationToken);
         using var _ = SyncMutationContext.Begin(
-                nameof(OrganizationAccessView),
+                "OrganizationAccessView",
                 defaults.OrganizationId);
 
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
@@ -980,7 +980,7 @@ public sealed class OrganizationReferenceDataService(
         }
 
         var permission = await RequireMutationAsync(nameof(CharitySyncDbContext.Organizations), organizationId, cancellationToken);
-        using var _ = SyncMutationContext.Begin(nameof(OrganizationAccessView), organizationId);
+        using var _ = SyncMutationContext.Begin("OrganizationAccessView", organizationId);
         var db = await _factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using var __ = db;
 
@@ -1070,7 +1070,7 @@ public sealed class OrganizationReferenceDataService(
 
         var actor = _auth!.CaptureAccessScope() ?? throw AccessUnavailable();
         var organizationAccess = await _auth.GetViewAccessLevelForCurrentUserAsync(
-                nameof(OrganizationAccessView),
+                "OrganizationAccessView",
                 organizationId);
         if (organizationAccess < ViewAccessLevel.Edit)
         {
@@ -1163,7 +1163,7 @@ public sealed class OrganizationReferenceDataService(
         }
 
         var access = _auth?.LimitCachedViewAccess(
-                nameof(OrganizationAccessView),
+                "OrganizationAccessView",
                 permission.OrganizationId,
                 ViewAccessLevel.Edit) ?? ViewAccessLevel.None;
         // The null-conditional call on _auth gives null, and null >= Edit is false, so a missing
