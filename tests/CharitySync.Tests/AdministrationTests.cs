@@ -307,25 +307,12 @@ public class AdministrationTests
 }
 
 /// <summary>
-/// Fixed app details, through the internal hook a platform uses.
+/// The host's app details, through the internal hook a platform uses.
 /// </summary>
 internal static class AdminPlatform
 {
     public static void Use()
     {
-        typeof(AppInfo).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new TestAppInfo()]);
-    }
-
-    private sealed class TestAppInfo : IAppInfo
-    {
-        public string PackageName => "org.charitysync";
-        public string Name => "CharitySync";
-        public string VersionString => "1.0.0";
-        public Version Version => new(1, 0, 0);
-        public string BuildString => "1";
-        public void ShowSettingsUI() { }
-        public AppTheme RequestedTheme => AppTheme.Light;
-        public AppPackagingModel PackagingModel => AppPackagingModel.Unpackaged;
-        public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+        typeof(AppInfo).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new CharitySync.Host.HostAppInfo()]);
     }
 }
