@@ -1,0 +1,115 @@
+using CharitySync.Data;
+using CharitySync.Data.Entities;
+using CharitySync.Data.Repositories;
+using CharitySync.Messages;
+using CharitySync.ViewModels;
+using Microsoft.EntityFrameworkCore;
+
+namespace CharitySync.Tests;
+
+public class PeopleTests
+{
+    private static async Task<(IDbContextFactory<CharitySyncDbContext> Factory, MemberViewModel People, string OrganizationId)> OpenPeopleAsync()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var organization = new OrganizationEntity { Name = "Grace Fellowship" };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.Add(organization);
+            await db.SaveChangesAsync();
+        }
+        var people = new MemberViewModel(new MemberRepository(new DatabaseContext(factory)));
+        people.Receive(new SelectedOrganizationChangedMessage(organization.OrganizationId));
+        await people.LoadMembersAsync();
+        return (factory, people, organization.OrganizationId);
+    }
+
+    [Fact]
+    public async Task AddingAPersonSavesThemInTheOrganizationAndListsThem()
+    {
+        var (factory, people, organizationId) = await OpenPeopleAsync();
+
+        people.StartNewPerson();
+        people.MemberView.FirstName = "Ann";
+        people.MemberView.LastName = "Lee";
+        people.MemberView.EmailAddress = "ann@example.org";
+        people.MemberView.Address1 = "1 Main St";
+        people.MemberView.City = "Springfield";
+        await people.SaveMemberCommand.ExecuteAsync(null);
+
+        await using var db = await factory.CreateDbContextAsync();
+        var member = await db.Members.SingleAsync();
+        Assert.Equal("Springfield", member.Address!.City);
+        Assert.True(await db.OrganizationMemberships.AnyAsync(link => link.MemberId == member.MemberId && link.OrganizationId == organizationId));
+        await people.LoadMembersAsync();
+        people.SearchQuery = "lee";
+        Assert.Equal("ann@example.org", Assert.Single(people.FilteredMembersView).EmailAddress);
+    }
+
+    [Fact]
+    public async Task APersonWithoutANameIsNotSaved()
+    {
+        var (factory, people, _) = await OpenPeopleAsync();
+
+        people.StartNewPerson();
+        people.MemberView.EmailAddress = "not-an-address";
+        await people.SaveMemberCommand.ExecuteAsync(null);
+
+        Assert.Equal("First name is required.", people.FirstNameError);
+        Assert.Equal("Last name is required.", people.LastNameError);
+        Assert.True(people.HasEmailError);
+        await using var db = await factory.CreateDbContextAsync();
+        Assert.False(await db.Members.AnyAsync());
+    }
+    private static async Task AddPersonAsync(MemberViewModel people, string first, string last)
+    {
+        people.StartNewPerson();
+        people.MemberView.FirstName = first;
+        people.MemberView.LastName = last;
+        await people.SaveMemberCommand.ExecuteAsync(null);
+        await people.LoadMembersAsync();
+    }
+
+    [Fact]
+    public async Task EditingAPersonSavesAddressAndHouseholdAndKeepsAMinorsGivingPrivate()
+    {
+        var (factory, people, organizationId) = await OpenPeopleAsync();
+        await AddPersonAsync(people, "Ann", "Lee");
+
+        people.SelectMemberForEditing(people.FilteredMembersView.Single());
+        people.EditCurrentPersonCommand.Execute(null);
+        people.MemberView.City = "Shelbyville";
+        people.NewHouseholdName = "Lee household";
+        await people.CreateHouseholdCommand.ExecuteAsync(null);
+        people.SetHouseholdDateOfBirthCommand.Execute(null);
+        people.HouseholdDateOfBirth = new DateTime(2012, 5, 1);
+        people.SelectedHouseholdRelationship = people.HouseholdRelationshipChoices.Single(choice => choice.Value == HouseholdRelationshipType.Child);
+        people.SelectedHouseholdGivingAccess = people.HouseholdGivingAccessChoices.Single(choice => choice.Value == HouseholdGivingAccessLevel.HouseholdSummary);
+        await people.SaveMemberCommand.ExecuteAsync(null);
+
+        await using var db = await factory.CreateDbContextAsync();
+        Assert.Equal("Shelbyville", (await db.Members.SingleAsync()).Address!.City);
+        var membership = await db.OrganizationMemberships.SingleAsync(link => link.OrganizationId == organizationId);
+        Assert.Equal("Lee household", (await db.Households.SingleAsync(h => h.HouseholdId == membership.HouseholdId)).Name);
+        Assert.Equal(new DateTime(2012, 5, 1), membership.DateOfBirth);
+        Assert.True(membership.IsMinorOn(new DateTime(2026, 12, 13)));
+        Assert.Equal(HouseholdRelationshipType.Child, membership.HouseholdRelationship);
+        // A minor sees only their own giving, whatever was chosen.
+        Assert.Equal(HouseholdGivingAccessLevel.OwnOnly, membership.HouseholdGivingAccess);
+    }
+
+    [Fact]
+    public async Task RemovingAPersonFromTheOrganizationKeepsTheirRecord()
+    {
+        var (factory, people, organizationId) = await OpenPeopleAsync();
+        await AddPersonAsync(people, "Bob", "Ray");
+
+        people.SelectMemberForEditing(people.FilteredMembersView.Single());
+        await people.RemoveMemberFromCurrentOrganizationAsync();
+
+        Assert.Empty(people.FilteredMembersView);
+        await using var db = await factory.CreateDbContextAsync();
+        Assert.True(await db.Members.AnyAsync(member => member.FirstName == "Bob"));
+        Assert.False(await db.OrganizationMemberships.AnyAsync(link => link.OrganizationId == organizationId));
+    }
+}
