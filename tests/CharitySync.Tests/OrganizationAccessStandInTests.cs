@@ -1,0 +1,84 @@
+using CharitySync.Data;
+using CharitySync.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+
+namespace CharitySync.Tests;
+
+/// <summary>
+/// Organisation administration jobs that reach the backend, run against the stand-in with the
+/// seeded administrator signed in.
+/// </summary>
+public sealed class OrganizationAccessStandInTests : IDisposable
+{
+    private readonly StandInBackend _backend = new();
+
+    public void Dispose() => _backend.Dispose();
+
+    private static (HttpClient Http, IFirebaseIdTokenProvider Tokens, IOptions<FirebaseSyncOptions> Options) Remote(IServiceProvider app) =>
+        (app.GetRequiredService<HttpClient>(), app.GetRequiredService<IFirebaseIdTokenProvider>(), app.GetRequiredService<IOptions<FirebaseSyncOptions>>());
+
+    [Fact]
+    public async Task ClosureRequestIsRecordedAndCanBeCancelled()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var (http, tokens, options) = Remote(app);
+        var lifecycle = new OrganizationLifecycleGatewayService(http, tokens, options);
+
+        var state = await lifecycle.GetAsync(StandInApp.FirstCharity);
+        Assert.True(state.IsAvailable);
+        Assert.Null(state.Current);
+
+        state = await lifecycle.RequestClosureAsync(StandInApp.FirstCharity, new string('a', 64), new string('b', 64), "Merging with a neighbouring charity");
+        Assert.Equal("Pending", state.Current!.Status);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            lifecycle.RequestClosureAsync(StandInApp.FirstCharity, new string('a', 64), new string('b', 64), "again"));
+
+        state = await lifecycle.CancelAsync(StandInApp.FirstCharity, state.Current.RequestId);
+        Assert.Equal("Cancelled", state.Current!.Status);
+        Assert.Equal(1, state.HistoryCount);
+    }
+
+    [Fact]
+    public async Task LoginSupportAuditsIdentitiesAndRepairsTheAdministratorsSignIn()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var (http, tokens, options) = Remote(app);
+        var memberId = app.GetRequiredService<AuthService>().GetCurrentMemberId()!;
+
+        var audit = await new FirebaseIdentityAdministrationService(http, tokens, options).AuditAsync(StandInApp.FirstCharity);
+        Assert.Contains(audit, item => item.MemberId == memberId && item.Email == StandInApp.AdminEmail);
+
+        var repaired = await new FirebaseMemberIdentityService(http, tokens, app.GetRequiredService<IFirebaseUserSession>(), options)
+            .RepairAndSendPasswordResetAsync(memberId, StandInApp.AdminEmail);
+        Assert.Equal(memberId, repaired.MemberId);
+        Assert.True(repaired.ResetEmailRequested);
+    }
+    [Fact]
+    public async Task RetiringAPersonGloballyNeedsThePasswordAndMakesABackupFirst()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var database = app.GetRequiredService<DatabaseContext>();
+        var member = new Data.Entities.MemberEntity { FirstName = "Bob", LastName = "Ray" };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.Add(member);
+            db.Add(new Data.Entities.OrganizationMembershipEntity { OrganizationId = StandInApp.FirstCharity, MemberId = member.MemberId, Status = Data.Entities.OrganizationMembershipStatus.Approved });
+            await db.SaveChangesAsync();
+        }
+        var retirement = new MemberRetirementService(database, app.GetRequiredService<AuthService>(),
+            new VerifiedDatabaseBackupService(new ApplicationDataSessionFactory(factory), app.GetRequiredService<IDatabaseEncryptionKeyProvider>()));
+
+        var refused = await retirement.RetireAsync(member.MemberId, "not-the-password");
+        Assert.False(refused.Success);
+        Assert.Contains("re-authentication", refused.Message);
+
+        var retired = await retirement.RetireAsync(member.MemberId, StandInApp.AdminPassword);
+        Assert.True(retired.Success, retired.Message);
+        Assert.True(File.Exists(retired.BackupPath));
+        await using var check = await factory.CreateDbContextAsync();
+        Assert.False(await check.OrganizationMemberships.AnyAsync(link => link.MemberId == member.MemberId));
+    }
+}
