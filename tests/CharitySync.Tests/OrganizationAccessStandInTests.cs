@@ -81,4 +81,18 @@ public sealed class OrganizationAccessStandInTests : IDisposable
         await using var check = await factory.CreateDbContextAsync();
         Assert.False(await check.OrganizationMemberships.AnyAsync(link => link.MemberId == member.MemberId));
     }
+    [Fact]
+    public async Task AnInvitationIsSentListedAndCancelled()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var (http, tokens, options) = Remote(app);
+        var invitations = new OrganizationInvitationService(http, tokens, options);
+
+        await invitations.RequestAsync("carol@example.org", StandInApp.FirstCharity);
+        var sent = Assert.Single(await invitations.GetSentAsync(StandInApp.FirstCharity));
+        Assert.Equal("Pending", sent.Status);
+
+        await invitations.CancelAsync(StandInApp.FirstCharity, sent.InvitationId);
+        Assert.Equal("Cancelled", Assert.Single(await invitations.GetSentAsync(StandInApp.FirstCharity)).Status);
+    }
 }

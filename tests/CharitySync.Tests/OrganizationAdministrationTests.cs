@@ -71,4 +71,31 @@ public class OrganizationAdministrationTests
         Assert.Equal("Kitchen", Assert.Single(loaded.MaintenanceAreas).Name);
         Assert.Equal(organizationId, loaded.FinancialDefaults.OrganizationId);
     }
+    [Fact]
+    public async Task DuplicatePeopleAreFoundAndMergedByAnApplicationAdministrator()
+    {
+        var (factory, organizationId) = await SeedOrganizationAsync(("Ann", "Lee", true), ("Ann", "Lee", false));
+        string actor;
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            var admin = new MemberEntity { FirstName = "Ada", LastName = "Admin" };
+            var role = new RoleEntity { RoleName = "Application Admin" };
+            db.AddRange(admin, role, new RoleToMemberXrefEntity { RoleId = role.RoleId, MemberId = admin.MemberId });
+            foreach (var member in await db.Members.Where(m => m.FirstName == "Ann").ToListAsync())
+                db.Add(new EmailAddressEntity { MemberId = member.MemberId, Email = "Ann@Example.org " });
+            await db.SaveChangesAsync();
+            actor = admin.MemberId;
+        }
+        var administration = new MemberAdministrationService(factory);
+
+        var candidate = Assert.Single(await administration.FindPotentialDuplicatesAsync());
+        Assert.Equal(["same email", "same name (review)"], candidate.MatchReasons);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
+            administration.MergeAsync(candidate.FirstMemberId, candidate.FirstMemberId, candidate.SecondMemberId));
+        await administration.MergeAsync(actor, candidate.FirstMemberId, candidate.SecondMemberId);
+
+        await using var check = await factory.CreateDbContextAsync();
+        Assert.Single(await check.Members.Where(m => m.FirstName == "Ann").ToListAsync());
+        Assert.Single(await check.OrganizationMemberships.Where(link => link.MemberId == candidate.FirstMemberId && link.OrganizationId == organizationId).ToListAsync());
+    }
 }
