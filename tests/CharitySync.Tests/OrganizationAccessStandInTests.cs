@@ -95,4 +95,20 @@ public sealed class OrganizationAccessStandInTests : IDisposable
         await invitations.CancelAsync(StandInApp.FirstCharity, sent.InvitationId);
         Assert.Equal("Cancelled", Assert.Single(await invitations.GetSentAsync(StandInApp.FirstCharity)).Status);
     }
+    [Fact]
+    public async Task PersonIntakeStaysBehindTheLicenceGate()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var (http, _, options) = Remote(app);
+        var auth = app.GetRequiredService<AuthService>();
+        var intake = new PeopleIntakeService(app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>(), auth,
+            new PeopleIntakeGateway(http, app.GetRequiredService<IFirebaseUserSession>(), auth, options),
+            app.GetRequiredService<IFirebaseSyncCoordinator>());
+        var draft = new PeopleIntakeDraft(new PeopleIntakePerson("Cy", "Doe", null, null),
+            new PeopleIntakeMembership("Active", null, 0, null, 0), null, null);
+
+        var refused = await Assert.ThrowsAsync<PeopleIntakeException>(() => intake.SubmitNewAsync(StandInApp.FirstCharity, draft, "cmd-1"));
+        Assert.Equal(PeopleIntakeFailure.Unavailable, refused.Failure);
+        await Assert.ThrowsAsync<PeopleIntakeException>(() => intake.ResumeAsync(StandInApp.FirstCharity));
+    }
 }
