@@ -81,6 +81,10 @@ namespace CharitySync.Services
             // saving.
             member.FirstName = (profile.FirstName ?? string.Empty).Trim();
             member.LastName = (profile.LastName ?? string.Empty).Trim();
+            member.Address ??= new Address();
+            member.Address.Address1 = (profile.Address ?? string.Empty).Trim();
+            member.Address.City = (profile.City ?? string.Empty).Trim();
+            member.Address.State = (profile.State ?? string.Empty).Trim();
 
             // A fresh primary phone and email are built from the profile each time; a null phone
             // number or line type becomes an empty string, while a null carrier id is kept as
