@@ -186,6 +186,77 @@ internal static partial class FinancialCorrectionSourcePicker
             .ThenBy(row => row.RecordId, StringComparer.Ordinal)], string.Join(" ", notices));
     }
 
+    /// <summary>
+    /// Completes every seed receipt with all rows of its income group and every split naming it,
+    /// then builds one source per receipt lineage.
+    /// </summary>
+    private static async Task<IReadOnlyList<FinancialCorrectionSource>> LoadReceiptsAsync(
+        CharitySyncDbContext db,
+        string org,
+        string bank,
+        IReadOnlyList<IncomeEntity> seeds,
+        CancellationToken cancellationToken)
+    {
+        string?[] groupIds = [.. seeds.Select(row => row.IncomeGroupId).Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.Ordinal)];
+        string[] seedIds = [.. seeds.Select(row => row.IncomeId)];
+        List<IncomeSplitFundAllocationEntity> splits = await db.IncomeSplitFundAllocations.AsNoTracking().IgnoreQueryFilters()
+            .Where(row => row.OrganizationId == org && (seedIds.Contains(row.IncomeId1) || seedIds.Contains(row.IncomeId2!)))
+            .Take(EvidenceLimit + 1).Select(SplitProjection)
+            .ToListAsync(cancellationToken).ConfigureAwait(false);
+        string[] splitIds = [.. splits.SelectMany(row => new[] { row.IncomeId1, row.IncomeId2 }).Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value!)];
+        List<IncomeEntity> incomes = await db.Incomes.AsNoTracking().IgnoreQueryFilters()
+            .Where(row => row.OrganizationId == org
+                          && (seedIds.Contains(row.IncomeId) || splitIds.Contains(row.IncomeId) || groupIds.Contains(row.IncomeGroupId)))
+            .Take(EvidenceLimit + 1).Select(IncomeProjection)
+            .ToListAsync(cancellationToken).ConfigureAwait(false);
+        if (incomes.Count > EvidenceLimit || splits.Count > EvidenceLimit)
+            throw new IncompleteSourceException("Receipts hold more retained rows than one review can read. Receipts were not listed; "
+                                                + "use Income to locate the original receipt.");
+        return BuildReceipts(org, bank, incomes, splits);
+    }
+
+    /// <summary>
+    /// A payment with a header is offered whole: its live header on this bank must equal the sum of
+    /// its live lines, each on this bank with a fund and an exact amount. A line without a header is
+    /// its own payment. Incomplete payments are returned with no allocations.
+    /// </summary>
+    private static async Task<IReadOnlyList<FinancialCorrectionSource>> LoadPaymentsAsync(
+        CharitySyncDbContext db,
+        string org,
+        string bank,
+        IReadOnlyList<BudgetExpenseEntity> lineSeeds,
+        IReadOnlyList<ExpenseTransactionEntity> headerSeeds,
+        CancellationToken cancellationToken)
+    {
+        string[] transactionIds = [.. lineSeeds.Select(row => row.ExpenseTransactionId).Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value!)
+            .Concat(headerSeeds.Select(row => row.ExpenseTransactionId)).Distinct(StringComparer.Ordinal)];
+        List<ExpenseTransactionEntity> headers = await db.ExpenseTransactions.AsNoTracking().IgnoreQueryFilters()
+            .Where(row => row.OrganizationId == org && transactionIds.Contains(row.ExpenseTransactionId))
+            .Select(HeaderProjection).ToListAsync(cancellationToken).ConfigureAwait(false);
+        List<BudgetExpenseEntity> lines = await db.BudgetExpenses.AsNoTracking().IgnoreQueryFilters()
+            .Where(row => row.OrganizationId == org && transactionIds.Contains(row.ExpenseTransactionId!))
+            .Take(EvidenceLimit + 1).Select(ExpenseProjection)
+            .ToListAsync(cancellationToken).ConfigureAwait(false);
+        if (lines.Count > EvidenceLimit)
+            throw new IncompleteSourceException("Payments hold more retained rows than one review can read. Payments were not listed; "
+                                                + "use Expenses to locate the original payment.");
+        List<FinancialCorrectionSource> records = [];
+        foreach (ExpenseTransactionEntity header in headers.Where(row => !row.IsDeleted && row.BankAccountId == bank))
+        {
+            BudgetExpenseEntity[] active = [.. lines.Where(row => row.ExpenseTransactionId == header.ExpenseTransactionId && !row.IsDeleted)];
+            bool complete = active.Length is > 0 and <= SourceRecordLimit
+                && active.All(row => row.OrganizationId == org && row.BankAccountId == bank && IsMoney(row.Amount) && !string.IsNullOrWhiteSpace(row.FundId))
+                && TryTotal(active.Select(row => row.Amount), out decimal total) && total > 0m && total == header.TotalAmount;
+            records.Add(new FinancialCorrectionSource(header.ExpenseTransactionId, "Expense", header.TransactionDate,
+                Description(header.Vendor, header.Description, "Payment"), header.TotalAmount, complete ? active.Length : 0));
+        }
+        foreach (BudgetExpenseEntity line in lineSeeds.Where(row => string.IsNullOrWhiteSpace(row.ExpenseTransactionId)))
+            records.Add(new FinancialCorrectionSource(line.BudgetExpenseId, "Expense", line.DateOccurred,
+                Description(line.Vendor, line.Description, "Payment"), line.Amount,
+                IsMoney(line.Amount) && line.Amount > 0m && !string.IsNullOrWhiteSpace(line.FundId) ? 1 : 0));
+        return records;
+    }
+
     private static IReadOnlyList<FinancialCorrectionSource> BuildReceipts(
         string org,
         string bank,
