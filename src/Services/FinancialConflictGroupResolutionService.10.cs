@@ -39,10 +39,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     public Task<FinancialRecoveryEvidenceReview> ReviewEvidenceAsync(
         string conflictId,
         CancellationToken cancellationToken = default)
-        => utb.ExecuteAsync(async () =>
+        => syncCoordinator.ExecuteAsync(async () =>
         {
             var member = RequireMember();
-            await using var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             await RequireEvidenceAccessAsync(db, string.Empty, member, cancellationToken).ConfigureAwait(false);
             await RequireEvidenceSizeAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
             var safeConflict = await RequireConflictAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
@@ -59,7 +59,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         string sourceReferences,
         string reason,
         CancellationToken cancellationToken = default)
-        => utb.ExecuteAsync(async () =>
+        => syncCoordinator.ExecuteAsync(async () =>
         {
             ArgumentNullException.ThrowIfNull(review);
             // Length limits count characters before trimming. Whitespace-only input is rejected.
@@ -70,7 +70,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             }
 
             EnsureSameMember(review.MemberId);
-            await using var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken).ConfigureAwait(false);
             await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
             var safeConflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
@@ -269,7 +269,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     {
         try
         {
-            var server = await usz.GetAsync(
+            var server = await gateway.GetAsync(
                 conflict.OrganizationId, conflict.TableName, conflict.RecordId, null, ct).ConfigureAwait(false);
             ValidateHistoricalSnapshot(server, conflict);
             return server;

@@ -13,12 +13,12 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     {
         // The member is captured before any database work so later checks can compare against it.
         var member = RequireMember();
-        await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var conflict = await RequireConflictAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
         try
         {
             // Null is passed in place of a specific snapshot version.
-            var snapshot = await snapshotStore.GetAsync(
+            var snapshot = await gateway.GetAsync(
                 conflict.OrganizationId,
                 conflict.TableName,
                 conflict.RecordId,

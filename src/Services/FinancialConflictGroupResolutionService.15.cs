@@ -33,9 +33,9 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 
         var denied = !isApplicationAdmin
             || !await db.Members.AsNoTracking().AnyAsync(row => row.MemberId == member, ct).ConfigureAwait(false)
-            || (_permissionService != null
-                && (_permissionService.GetCurrentMemberId() != member
-                    || !await _permissionService.CanEditViewAsync(member, "AdminDataExplorerView", org).ConfigureAwait(false)));
+            || (evidenceAuthService != null
+                && (evidenceAuthService.GetCurrentMemberId() != member
+                    || !await evidenceAuthService.CanEditViewAsync(member, "AdminDataExplorerView", org).ConfigureAwait(false)));
 
         if (denied)
         {

@@ -10,10 +10,10 @@ namespace CharitySync.Services;
 public sealed partial class FinancialConflictGroupResolutionService : IFinancialConflictGroupResolutionService
 {
     public Task<FinancialConflictGroupReview> ReviewAsync(string conflictId, CancellationToken cancellationToken = default) =>
-        utb.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             var memberId = RequireMember();
-            await using var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var conflict = await RequireConflictAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
             await FinancialPendingPostingGuard.RequireNoPendingAsync(
                 db,
@@ -31,7 +31,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 return recovery;
             }
             var seed = await ReadReviewSeedAsync(db, conflict, cancellationToken).ConfigureAwait(false);
-            var snapshot = await usz.GetAsync(
+            var snapshot = await gateway.GetAsync(
                 conflict.OrganizationId,
                 seed.TableName,
                 seed.RecordId,
@@ -257,10 +257,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     }
 
     public Task AcceptServerAsync(FinancialConflictGroupReview review, CancellationToken cancellationToken = default) =>
-        utb.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             var memberId = RequireMember();
-            await using var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var conflict = await RequireConflictAsync(db, review.SyncConflictId, cancellationToken).ConfigureAwait(false);
             // The review object comes from the caller. The conflict row must still identify the
             // same group as the reviewed snapshot before anything is replayed or replaced.
@@ -325,7 +325,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 {
                     // The saved payload is resent unchanged, with the same command ID, so that the
                     // server can recognise a replay instead of creating a second transaction.
-                    saved = await usz.ResolveAsync(new JsonDocument[] { JsonDocument.Parse(pending.PayloadJson) }, cancellationToken).ConfigureAwait(false);
+                    saved = await gateway.ResolveAsync(new JsonDocument[] { JsonDocument.Parse(pending.PayloadJson) }, cancellationToken).ConfigureAwait(false);
                 }
                 catch (InvalidOperationException ex) when (FinancialConflictGroupGateway.IsUnknownCommandOutcome(ex))
                 {
@@ -343,7 +343,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 if (response != review.Snapshot.GroupId
                     || (review.Snapshot.Kind == "Receipt" && saved.AllocationIds.Any(id => id != review.Snapshot.GroupId))
                     || (review.Snapshot.Kind == "Payment" && saved.AllocationIds.Skip(1).Any(id => id != review.Snapshot.GroupId) && saved.AllocationIds.Count != 1)
-                    || (await usz.GetAsync(review.Snapshot.OrganizationId, review.Snapshot.GroupTableName, review.Snapshot.GroupId, cancellationToken: cancellationToken).ConfigureAwait(false)).Fingerprint != saved.ServerFingerprint)
+                    || (await gateway.GetAsync(review.Snapshot.OrganizationId, review.Snapshot.GroupTableName, review.Snapshot.GroupId, cancellationToken: cancellationToken).ConfigureAwait(false)).Fingerprint != saved.ServerFingerprint)
                 {
                     throw new InvalidOperationException("The previously saved request returned an unexpected transaction identity. Its local operation remains retained; do not create a replacement request.");
                 }
@@ -369,7 +369,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             try { await ValidateLocalChoiceAsync(db, local, review.Snapshot, conflict, cancellationToken).ConfigureAwait(false); }
             catch (InvalidOperationException exception) { throw new InvalidOperationException("That transaction version was no longer valid. Nothing was changed, and no request was queued. " + exception.Message); }
             var payload = FinancialConflictGroupGateway.BuildReplacement(
-                uta.OrganizationId, conflict.SyncConflictId, "accept-synced-group", review.Snapshot, local.Records, review.LocalFingerprint);
+                conflict.OrganizationId, conflict.SyncConflictId, "accept-synced-group", review.Snapshot, local.Records, review.LocalFingerprint);
             // CreatedUtc stores DateTime ticks. These order the pending commands that recovery
             // reads.
             var command = new FinancialGroupCommandEntity { MemberId = memberId, OrganizationId = review.Snapshot.OrganizationId, Kind = review.Snapshot.Kind, GroupId = review.Snapshot.GroupId, ConflictId = conflict.SyncConflictId, PayloadJson = payload["command"]!.ToJsonString(), CreatedUtc = DateTime.UtcNow.Ticks };
@@ -377,7 +377,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             FinancialConflictGroupSubmissionResult confirmed;
             try
             {
-                confirmed = await usz.ResolveAsync(new[] { send }, cancellationToken).ConfigureAwait(false);
+                confirmed = await gateway.ResolveAsync(new[] { send }, cancellationToken).ConfigureAwait(false);
             }
             catch (InvalidOperationException ex) when (FinancialConflictGroupGateway.IsUnknownCommandOutcome(ex))
             {
@@ -399,7 +399,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             if (responseGroup != review.Snapshot.GroupId
                 || (review.Snapshot.Kind == "Receipt" && confirmed.AllocationIds.Any(id => id != review.Snapshot.GroupId))
                 || (review.Snapshot.Kind == "Payment" && confirmed.AllocationIds.Skip(1).Any(id => id != review.Snapshot.GroupId) && confirmed.AllocationIds.Count != 1)
-                || (await usz.GetAsync(review.Snapshot.OrganizationId, review.Snapshot.GroupTableName, review.Snapshot.GroupId, cancellationToken: cancellationToken)
+                || (await gateway.GetAsync(review.Snapshot.OrganizationId, review.Snapshot.GroupTableName, review.Snapshot.GroupId, cancellationToken: cancellationToken)
                     .ConfigureAwait(false)).Fingerprint != confirmed.ServerFingerprint) {
                 // A mismatched response is treated like an unknown outcome. Evidence is kept, and
                 // nothing is written over the local rows.
@@ -427,7 +427,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 
     string RequireMember()
     {
-        var memberId = uta.MemberId;
+        var memberId = currentMember.MemberId;
         if (string.IsNullOrEmpty(memberId))
         {
             throw new InvalidOperationException("Sign in before resolving a financial conflict.");

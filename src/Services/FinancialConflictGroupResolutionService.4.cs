@@ -118,11 +118,11 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         return string.Join(Environment.NewLine, lines);
     }
     public Task<FinancialHistoricalRecoveryReview> ReviewHistoricalRecoveryAsync(string conflictId, CancellationToken cancellationToken = default) =>
-        utb.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
-            using var db = await usy.CreateDbContextAsync(cancellationToken);
+            using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
             var conflict = await RequireConflictAsync(db, conflictId, cancellationToken);
-            var snapshot = await usz.GetAsync(conflict.OrganizationId, conflict.SeedTable, conflict.SeedRecordId, conflict.RemoteTombstoneFingerprint, cancellationToken);
+            var snapshot = await gateway.GetAsync(conflict.OrganizationId, conflict.SeedTable, conflict.SeedRecordId, conflict.RemoteTombstoneFingerprint, cancellationToken);
             ValidateHistoricalSnapshot(snapshot, conflict);
             var pending = await ReadHistoricalPendingCommandsAsync(db, conflict.OrganizationId, cancellationToken);
             // Review and restore both read only the missing records and tolerate reference and
@@ -133,7 +133,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         }, cancellationToken);
 
     public Task RestoreHistoricalRecordsAsync(FinancialHistoricalRecoveryReview review, string reason, CancellationToken cancellationToken = default) =>
-        utb.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             ArgumentNullException.ThrowIfNull(review);
             if (!review.CanRestore || review.Snapshot is null || string.IsNullOrWhiteSpace(review.ConflictId) || string.IsNullOrWhiteSpace(review.MemberId) || string.IsNullOrWhiteSpace(review.LocalFingerprint))
@@ -149,7 +149,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             // The acting member is checked again before the fetch, after it, and right before
             // saving, because the signed-in identity can change across the awaits.
             EnsureSameMember(review.MemberId);
-            var fresh = await usz.GetAsync(review.OrganizationId, review.SeedTable, review.SeedId, review.Snapshot.Fingerprint, cancellationToken).ConfigureAwait(false);
+            var fresh = await gateway.GetAsync(review.OrganizationId, review.SeedTable, review.SeedId, review.Snapshot.Fingerprint, cancellationToken).ConfigureAwait(false);
             // The snapshot is fetched again and compared in full against the reviewed copy.
             // Matching fingerprints alone are not enough; the serialized content must also be
             // equal before anything is written.
@@ -158,7 +158,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 throw new InvalidOperationException("The Firebase transaction changed after review. Nothing was restored; review the original evidence again.");
             }
             EnsureSameMember(review.MemberId);
-            await using var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
             var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
             ValidateHistoricalSnapshot(fresh, conflict);

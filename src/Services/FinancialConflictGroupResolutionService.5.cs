@@ -156,10 +156,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 
     public Task<FinancialHistoricalReferenceReview> PreviewHistoricalReferenceRestoreAsync(
         string conflictId, string completeReferenceJson, string sourceReferences, string reason, CancellationToken cancellationToken = default)
-        => utb.ExecuteAsync(async () =>
+        => syncCoordinator.ExecuteAsync(async () =>
     {
         var member = RequireMember();
-        await using var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // The first access check uses an empty organization id before the conflict is read, then
         // the check is repeated with the conflict's organization once that is known.
         await RequireEvidenceAccessAsync(db, string.Empty, member, cancellationToken).ConfigureAwait(false);
@@ -176,14 +176,14 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     }, cancellationToken);
 
     public Task SubmitHistoricalReferenceRestoreAsync(FinancialHistoricalReferenceReview review, CancellationToken cancellationToken = default)
-        => utb.ExecuteAsync(async () =>
+        => syncCoordinator.ExecuteAsync(async () =>
     {
         ArgumentNullException.ThrowIfNull(review); EnsureSameMember(review.MemberId);
         // A review already holding a pending command must go through confirm, never submit, so one
         // conflict cannot produce two requests.
         if (!review.CanSubmit || review.HasPendingCommand || review.Snapshot is null || review.ProposedReferences is null || review.LocalFingerprint is null)
             throw new InvalidOperationException("Preview an eligible missing historical-reference restoration before submitting.");
-        var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         try
         {
         await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken).ConfigureAwait(false);
@@ -254,12 +254,12 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 
     /// <summary>Confirms one exact saved historical-reference request.</summary>
     public Task ConfirmHistoricalReferenceRestoreAsync(FinancialHistoricalReferenceReview review, CancellationToken cancellationToken = default)
-        => utb.ExecuteAsync(async () =>
+        => syncCoordinator.ExecuteAsync(async () =>
     {
         ArgumentNullException.ThrowIfNull(review); EnsureSameMember(review.MemberId);
         if (!review.HasPendingCommand || review.CommandId is null || review.ExactSavedPayload is null)
             throw new InvalidOperationException("Load the exact saved historical-reference request first.");
-        var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         try
         {
         await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken).ConfigureAwait(false);

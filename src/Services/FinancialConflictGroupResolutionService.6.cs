@@ -20,7 +20,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         string conflictId,
         CancellationToken cancellationToken)
     {
-        await using CharitySyncDbContext db = await usy.CreateDbContextAsync(cancellationToken)
+        await using CharitySyncDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken)
             .ConfigureAwait(false);
         await RequireEvidenceAccessAsync(db, original.OrganizationId, original.MemberId, cancellationToken)
             .ConfigureAwait(false);
@@ -47,7 +47,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 // Only an unanswered command is sent. Once a response is stored, later
                 // confirmations replay that stored response instead of resubmitting the same
                 // payload.
-                result = await usz.SubmitHistoricalReferencesAsync(command.PayloadJson, cancellationToken)
+                result = await gateway.SubmitHistoricalReferencesAsync(command.PayloadJson, cancellationToken)
                     .ConfigureAwait(false);
             }
             catch (FinancialGroupCommandRejectedException rejected) when (
@@ -93,7 +93,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         }
         // The server is read again after acceptance, and only the proposed reference keys are
         // requested, to check that the restored labels are still what the server holds now.
-        FinancialHistoricalReferenceSnapshot fresh = await usz.GetHistoricalReferencesAsync(
+        FinancialHistoricalReferenceSnapshot fresh = await gateway.GetHistoricalReferencesAsync(
             command.OrganizationId, conflict.TableName, conflict.RecordId, command.Kind, command.GroupId,
             review.ProposedReferences.Select(row => new FinancialHistoricalRepairKey(row.TableName, row.RecordId)).ToArray(),
             cancellationToken).ConfigureAwait(false);
@@ -328,10 +328,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     public Task<FinancialHistoricalRepairReview> PreviewHistoricalRepairAsync(
         string conflictId, string completeProposalJson, string? sourceReferences, string reason,
         CancellationToken cancellationToken = default) =>
-        utb.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             string member = RequireMember();
-            await using CharitySyncDbContext db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using CharitySyncDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             // An empty organization id does a member-level access check first. The check is
             // repeated with the conflict's organization once that is known.
             await RequireEvidenceAccessAsync(db, string.Empty, member, cancellationToken).ConfigureAwait(false);
@@ -354,7 +354,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 
     public Task SubmitHistoricalRepairAsync(
         FinancialHistoricalRepairReview review, CancellationToken cancellationToken = default) =>
-        utb.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             ArgumentNullException.ThrowIfNull(review);
             if (!review.CanSubmit || review.HasPendingCommand || review.RawSnapshot is null ||
@@ -364,7 +364,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                     "Preview an eligible complete source-backed repair before submitting. No request was sent.");
             }
             EnsureSameMember(review.MemberId);
-            await using CharitySyncDbContext db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using CharitySyncDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken).ConfigureAwait(false);
             await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
             SyncConflictEntity conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken)
@@ -489,7 +489,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 
     public Task ConfirmHistoricalRepairAsync(
         FinancialHistoricalRepairReview review, CancellationToken cancellationToken = default) =>
-        utb.ExecuteAsync(async () =>
+        syncCoordinator.ExecuteAsync(async () =>
         {
             ArgumentNullException.ThrowIfNull(review);
             EnsureSameMember(review.MemberId);
@@ -498,7 +498,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 throw new InvalidOperationException(
                     "Load the saved historical repair before confirming its exact original request.");
             }
-            await using CharitySyncDbContext db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using CharitySyncDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken).ConfigureAwait(false);
             SyncConflictEntity conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken)
                 .ConfigureAwait(false);

@@ -26,7 +26,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         // Checked before the server fetch and again after local validation, because a command may
         // have been started between the two reads.
         await RequireNoHistoricalRepairPendingAsync(db, proposal.OrganizationId, ct).ConfigureAwait(false);
-        FinancialHistoricalRawSnapshot raw = await usz.GetHistoricalRepairAsync(proposal.OrganizationId,
+        FinancialHistoricalRawSnapshot raw = await gateway.GetHistoricalRepairAsync(proposal.OrganizationId,
             conflict.TableName, conflict.RecordId, proposal.Kind, proposal.GroupId,
             proposal.Records.Select(row => new FinancialHistoricalRepairKey(row.TableName, row.RecordId)).ToArray(), ct).ConfigureAwait(false);
         await RequireEvidenceAccessAsync(db, proposal.OrganizationId, member, ct).ConfigureAwait(false);

@@ -99,7 +99,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         FinancialGroupCommandEntity command, string conflictId, CancellationToken ct)
     {
         EnsureSameMember(command.MemberId);
-        await using var db = await usy.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // The saved row must still be open (CompletedUtc null) and owned by the same member and
         // organization; SingleAsync throws if it was completed or reassigned meanwhile.
         var saved = await db.FinancialGroupCommands.SingleAsync(row => row.CommandId == command.CommandId
@@ -121,7 +121,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             {
                 try
                 {
-                    result = await usz.SubmitAsync(saved.PayloadJson, ct).ConfigureAwait(false);
+                    result = await gateway.SubmitAsync(saved.PayloadJson, ct).ConfigureAwait(false);
                 }
                 catch (FinancialGroupCommandRejectedException rejection) when (IsConfirmedRejection(saved, rejection.ServerResponseJson))
                 {
@@ -163,7 +163,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             using var request = JsonDocument.Parse(saved.PayloadJson);
             // The current group is fetched by the request's original anchor record, not the
             // conflict passed in, so the audit reflects the server state after this exact command.
-            var fresh = await usz.GetAsync(saved.OrganizationId, Text(request.RootElement, "tableName"),
+            var fresh = await gateway.GetAsync(saved.OrganizationId, Text(request.RootElement, "tableName"),
                 Text(request.RootElement, "recordId"), null, ct).ConfigureAwait(false);
             var conflict = new SyncConflictEntity
             {
@@ -298,10 +298,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     private Task<FinancialProtectedHistoricalRepairReview> PreviewProtectedRepairAsync(
         string conflictId, string sourceCommandId, string sourceReferences, string reason, string? recoveryScope,
         IReadOnlyList<string>? additionalSourceCommandIds, CancellationToken cancellationToken)
-        => utb.ExecuteAsync(async () =>
+        => syncCoordinator.ExecuteAsync(async () =>
         {
             var member = RequireMember();
-            await using var db = await usy.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             // Local evidence is sensitive even if it belongs to another
             // organization.
             await RequireEvidenceAccessAsync(db, string.Empty, member, cancellationToken).ConfigureAwait(false);

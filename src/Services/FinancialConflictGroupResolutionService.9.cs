@@ -9,13 +9,13 @@ namespace CharitySync.Services;
 public sealed partial class FinancialConflictGroupResolutionService : IFinancialConflictGroupResolutionService
 {
     public Task SubmitProtectedHistoricalRepairAsync(FinancialProtectedHistoricalRepairReview review, CancellationToken cancellationToken = default)
-        => _coordinator.ExecuteAsync(async () =>
+        => syncCoordinator.ExecuteAsync(async () =>
         {
             ArgumentNullException.ThrowIfNull(review);
             EnsureSameMember(review.MemberId);
             if (!review.CanSubmit || review.HasPendingCommand || review.Snapshot is null || review.LocalFingerprint is null)
                 throw new InvalidOperationException("Preview eligible protected-history source proof before submitting. No financial JSON can be supplied.");
-            await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
             // The first access check runs before the conflict, and therefore its organization, is
             // known. The organization-specific check follows once the conflict is loaded.
             await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken);
@@ -125,13 +125,13 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         }, cancellationToken);
 
     public Task ConfirmProtectedHistoricalRepairAsync(FinancialProtectedHistoricalRepairReview review, CancellationToken cancellationToken = default)
-        => _coordinator.ExecuteAsync(async () =>
+        => syncCoordinator.ExecuteAsync(async () =>
         {
             ArgumentNullException.ThrowIfNull(review);
             EnsureSameMember(review.MemberId);
             if (!review.HasPendingCommand || review.CommandId is null || review.ExactSavedPayload is null)
                 throw new InvalidOperationException("Load the exact saved protected-history request before confirming it; newer source selections are not submitted.");
-            await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
             await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken);
             await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken);
             var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken);
@@ -207,10 +207,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         // When no group identity is found, the conflicting record's own ID serves as the group.
         group = string.IsNullOrEmpty(group) ? conflict.RecordId : group;
         var snapshot = recoveryScope == "MultiStatementBatch"
-            ? await _gateway.GetProtectedHistoricalMultiStatementRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, additionalIds, ct)
+            ? await gateway.GetProtectedHistoricalMultiStatementRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, additionalIds, ct)
             : recoveryScope == "StatementBatch"
-            ? await _gateway.GetProtectedHistoricalStatementRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, ct)
-            : await _gateway.GetProtectedHistoricalRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, ct);
+            ? await gateway.GetProtectedHistoricalStatementRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, ct)
+            : await gateway.GetProtectedHistoricalRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, ct);
         await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, ct);
         // The gateway call above may take time, so tracked state is cleared and the conflict
         // reloaded before it is compared with the snapshot.

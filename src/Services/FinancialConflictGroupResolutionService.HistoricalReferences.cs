@@ -13,7 +13,7 @@ public sealed partial class FinancialConflictGroupResolutionService
             throw new InvalidOperationException("Enter source references up to 2,000 characters and an audit reason up to 1,000 characters.");
         var proposal = ParseReferenceProposal(conflict, json);
         await RequireNoHistoricalRepairPendingAsync(db, conflict.OrganizationId, ct).ConfigureAwait(false);
-        var snapshot = await usz.GetHistoricalReferencesAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, proposal.Kind, proposal.GroupId, proposal.References.Select(row => new FinancialHistoricalRepairKey(row.TableName, row.RecordId)).ToArray(), ct).ConfigureAwait(false);
+        var snapshot = await gateway.GetHistoricalReferencesAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, proposal.Kind, proposal.GroupId, proposal.References.Select(row => new FinancialHistoricalRepairKey(row.TableName, row.RecordId)).ToArray(), ct).ConfigureAwait(false);
         await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, ct).ConfigureAwait(false);
         // The server call and access check may have run while tracked entities went stale;
         // clearing the tracker and reloading the conflict makes every later check read current
