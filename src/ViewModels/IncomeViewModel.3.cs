@@ -324,10 +324,9 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
             if (preserveSort || prevCol != null)
             {
                 // The previous selection is matched again by IncomeId because the reload creates
-                // new row objects.
-                SelectedIncome = previousSelection is null
-                    ? null
-                    : Incomes.FirstOrDefault(row => string.Equals(row.IncomeId, previousSelection.IncomeId, StringComparison.Ordinal));
+                // new row objects; an unsaved one leaves the fresh entry the reload started.
+                SelectedIncome = Incomes.FirstOrDefault(row => string.Equals(row.IncomeId, previousSelection?.IncomeId, StringComparison.Ordinal))
+                    ?? SelectedIncome;
                 RefreshDonorPolicy();
                 _restoringIncomeSelection = false;
 

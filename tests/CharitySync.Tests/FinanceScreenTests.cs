@@ -139,4 +139,95 @@ public class FinanceScreenTests
         await using var db = await factory.CreateDbContextAsync();
         Assert.Empty(db.BudgetExpenses);
     }
+
+    private static async Task<(IDbContextFactory<CharitySyncDbContext> Factory, IncomeViewModel Income)> OpenIncomeAsync()
+    {
+        var (factory, organization) = await CreateAsync();
+        var id = organization.OrganizationId;
+        var donor = new MemberEntity { FirstName = "Ada", LastName = "Lovelace" };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(
+                donor,
+                new OrganizationMembershipEntity { OrganizationId = id, MemberId = donor.MemberId, Status = OrganizationMembershipStatus.Approved },
+                new DonorTypeEntity { Name = "Individual", OrganizationId = id },
+                new PaymentMethodEntity { Name = "Cash", OrganizationId = id },
+                new IncomeTypeEntity { Name = "Donation", OrganizationId = id },
+                new FundEntity { Name = "General", OrganizationId = id },
+                new FundEntity { Name = "Building", OrganizationId = id },
+                new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = id, IsPrimary = true });
+            await db.SaveChangesAsync();
+        }
+        var income = new IncomeViewModel(new DatabaseContext(factory), new ApplicationDataSessionFactory(factory), new OrganizationReferenceDataService(factory));
+        income.Receive(new Messages.SelectedOrganizationChangedMessage(id));
+        for (var wait = 0; income.PaymentMethods.Count == 0 || income.IsBusy; wait++)
+        {
+            Assert.True(wait < 200, "Income did not load.");
+            await Task.Delay(50);
+        }
+        income.SelectedDonorTypeChoice = income.DonorTypes.Single(type => type.Name == "Individual");
+        income.SelectedDonor = income.Donors.Single();
+        income.SelectedIncomeType = income.IncomeTypes.Single(type => type.Name == "Donation");
+        income.SelectedPaymentMethod = income.PaymentMethods.Single();
+        return (factory, income);
+    }
+
+    private static async Task<decimal[]> SavedIncomeAsync(IDbContextFactory<CharitySyncDbContext> factory)
+    {
+        await using var db = await factory.CreateDbContextAsync();
+        return await db.Incomes.OrderBy(row => row.Amount).Select(row => row.Amount).ToArrayAsync();
+    }
+
+    [Fact]
+    public async Task DonationIsRecordedEditedAndDeleted()
+    {
+        var (factory, income) = await OpenIncomeAsync();
+        income.SelectedFund = income.Funds.Single(fund => fund.Name == "General");
+        income.SelectedIncome.Amount = 50m;
+        await income.SaveIncomeCommand.ExecuteAsync(null);
+        Assert.Equal([50m], await SavedIncomeAsync(factory));
+        Assert.Contains(income.FilteredIncomes, row => row.Amount == 50m && row.FundName == "General" && row.DonorFullName == "Ada Lovelace");
+
+        income.SelectedIncomeRow = income.FilteredIncomes.Single(row => row.Amount == 50m);
+        income.SelectedIncome.Amount = 60m;
+        income.FundEntries.Single().Amount = 60m;
+        await income.SaveIncomeCommand.ExecuteAsync(null);
+        Assert.Equal([60m], await SavedIncomeAsync(factory));
+
+        income.SelectedIncomeRow = income.FilteredIncomes.Single(row => row.Amount == 60m);
+        await income.DeleteIncomeCommand.ExecuteAsync(null);
+        Assert.Empty(await SavedIncomeAsync(factory));
+        Assert.Empty(income.Incomes);
+    }
+
+    [Fact]
+    public async Task DonationIsSplitAcrossFunds()
+    {
+        var (factory, income) = await OpenIncomeAsync();
+        income.IsMultiFundMode = true;
+        income.SelectedIncome.Amount = 100m;
+        foreach (var choice in income.MultiFundChoices)
+            choice.IsSelected = true;
+        income.FundEntries.Single(entry => entry.Fund.Name == "General").Amount = 70m;
+        income.FundEntries.Single(entry => entry.Fund.Name == "Building").Amount = 30m;
+        foreach (var entry in income.FundEntries)
+            entry.IncomeType = income.IncomeTypes.Single();
+        await income.SaveIncomeCommand.ExecuteAsync(null);
+
+        Assert.Equal([30m, 70m], await SavedIncomeAsync(factory));
+        await using var db = await factory.CreateDbContextAsync();
+        Assert.Single(db.Incomes.Select(row => row.IncomeGroupId).Distinct());
+    }
+
+    [Fact]
+    public async Task DonationWithoutFundShowsTheAppsMessage()
+    {
+        var (factory, income) = await OpenIncomeAsync();
+        income.SelectedIncome.Amount = 50m;
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => income.SaveIncomeCommand.ExecuteAsync(null));
+
+        Assert.Equal(("Select a fund.", "Select a fund."), (refused.Message, income.FundError));
+        Assert.Empty(await SavedIncomeAsync(factory));
+    }
 }
