@@ -24,6 +24,16 @@ public class FinanceScreenTests
         return (factory, organization);
     }
 
+    /// <summary>The pages load on an organization change message without a task to await.</summary>
+    private static async Task LoadedAsync(Func<bool> loaded)
+    {
+        for (var wait = 0; !loaded(); wait++)
+        {
+            Assert.True(wait < 200, "The page did not load.");
+            await Task.Delay(50);
+        }
+    }
+
     [Fact]
     public async Task BudgetLineIsSavedWithMonthOverridesCarriedForwardAndDeleted()
     {
@@ -89,11 +99,7 @@ public class FinanceScreenTests
         }
         var expenses = new ExpensesViewModel(new ExpenseApplicationService(factory));
         expenses.Receive(new Messages.SelectedOrganizationChangedMessage(id));
-        for (var wait = 0; expenses.BankAccounts.Count == 0 || expenses.IsBusy; wait++)
-        {
-            Assert.True(wait < 200, "Expenses did not load.");
-            await Task.Delay(50);
-        }
+        await LoadedAsync(() => expenses.BankAccounts.Count > 0 && !expenses.IsBusy);
         return (factory, expenses);
     }
 
@@ -160,11 +166,7 @@ public class FinanceScreenTests
         }
         var income = new IncomeViewModel(new DatabaseContext(factory), new ApplicationDataSessionFactory(factory), new OrganizationReferenceDataService(factory));
         income.Receive(new Messages.SelectedOrganizationChangedMessage(id));
-        for (var wait = 0; income.PaymentMethods.Count == 0 || income.IsBusy; wait++)
-        {
-            Assert.True(wait < 200, "Income did not load.");
-            await Task.Delay(50);
-        }
+        await LoadedAsync(() => income.PaymentMethods.Count > 0 && !income.IsBusy);
         income.SelectedDonorTypeChoice = income.DonorTypes.Single(type => type.Name == "Individual");
         income.SelectedDonor = income.Donors.Single();
         income.SelectedIncomeType = income.IncomeTypes.Single(type => type.Name == "Donation");
