@@ -97,7 +97,7 @@ public class FinanceScreenTests
                 new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = id, IsPrimary = true });
             await db.SaveChangesAsync();
         }
-        var expenses = new ExpensesViewModel(new ExpenseApplicationService(factory));
+        var expenses = new ExpensesViewModel(new ExpenseApplicationService(factory), accountingControls: new FinancialAccountingControlService(factory));
         expenses.Receive(new Messages.SelectedOrganizationChangedMessage(id));
         await LoadedAsync(() => expenses.BankAccounts.Count > 0 && !expenses.IsBusy);
         return (factory, expenses);
@@ -131,6 +131,18 @@ public class FinanceScreenTests
         expenses.SelectedExpense = expenses.Expenses.First();
         await expenses.DeleteExpenseCommand.ExecuteAsync(null);
         Assert.Empty(expenses.Expenses);
+    }
+
+    [Fact]
+    public async Task VendorIsKept()
+    {
+        var (factory, expenses) = await OpenExpensesAsync();
+        expenses.SelectedExpense.Vendor = "Power Co";
+        await expenses.SaveVendorCommand.ExecuteAsync(null);
+
+        Assert.Equal("Power Co", expenses.SelectedVendor?.Name);
+        await using var db = await factory.CreateDbContextAsync();
+        Assert.Equal("Power Co", (await db.ExpenseVendors.SingleAsync()).Name);
     }
 
     [Fact]
