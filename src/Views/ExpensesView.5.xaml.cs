@@ -18,6 +18,16 @@ public partial class ExpensesView : ContentPage
     }
 
     /// <summary>
+    /// The page loads its lists each time it is shown; organisation changes reload it through the
+    /// view model's message.
+    /// </summary>
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await ((ExpensesViewModel)BindingContext).LoadCommand.ExecuteAsync(null);
+    }
+
+    /// <summary>
     /// Each row is built in code; the commands live on the page's ExpensesViewModel, not on the row
     /// item.
     /// </summary>

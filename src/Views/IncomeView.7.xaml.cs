@@ -17,4 +17,14 @@ public partial class IncomeView : ContentPage
         IncomeList.ItemTemplate = IncomeRowTemplate.Create();
         BindingContext = vm;
     }
+
+    /// <summary>
+    /// The page loads its lists each time it is shown, keeping the current sort and selection;
+    /// organisation changes reload it through the view model's message.
+    /// </summary>
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await ((IncomeViewModel)BindingContext).LoadPageCommand.ExecuteAsync(true);
+    }
 }
