@@ -18,8 +18,13 @@ public class FinanceScreenTests
         HostPlatform.Install(Path.Combine(Path.GetTempPath(), "charitysync-tests", Guid.NewGuid().ToString("N")));
         var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
         var organization = new OrganizationEntity { Name = "Test charity" };
+        var id = organization.OrganizationId;
         await using var db = await factory.CreateDbContextAsync();
-        db.Organizations.Add(organization);
+        db.AddRange(
+            organization,
+            new FundEntity { Name = "General", OrganizationId = id },
+            new FundEntity { Name = "Building", OrganizationId = id },
+            new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = id, IsPrimary = true });
         await db.SaveChangesAsync();
         return (factory, organization);
     }
@@ -91,10 +96,7 @@ public class FinanceScreenTests
         {
             db.AddRange(
                 new BudgetCategoryEntity { Name = "Utilities", OrganizationId = id },
-                new BudgetCategoryEntity { Name = "Rent", OrganizationId = id },
-                new FundEntity { Name = "General", OrganizationId = id },
-                new FundEntity { Name = "Building", OrganizationId = id },
-                new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = id, IsPrimary = true });
+                new BudgetCategoryEntity { Name = "Rent", OrganizationId = id });
             await db.SaveChangesAsync();
         }
         var expenses = new ExpensesViewModel(new ExpenseApplicationService(factory), accountingControls: new FinancialAccountingControlService(factory));
@@ -170,10 +172,7 @@ public class FinanceScreenTests
                 new OrganizationMembershipEntity { OrganizationId = id, MemberId = donor.MemberId, Status = OrganizationMembershipStatus.Approved },
                 new DonorTypeEntity { Name = "Individual", OrganizationId = id },
                 new PaymentMethodEntity { Name = "Cash", OrganizationId = id },
-                new IncomeTypeEntity { Name = "Donation", OrganizationId = id },
-                new FundEntity { Name = "General", OrganizationId = id },
-                new FundEntity { Name = "Building", OrganizationId = id },
-                new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = id, IsPrimary = true });
+                new IncomeTypeEntity { Name = "Donation", OrganizationId = id });
             await db.SaveChangesAsync();
         }
         var income = new IncomeViewModel(new DatabaseContext(factory), new ApplicationDataSessionFactory(factory), new OrganizationReferenceDataService(factory));
