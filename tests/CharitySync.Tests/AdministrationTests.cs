@@ -78,6 +78,8 @@ public class AdministrationTests
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT Name FROM Organizations";
         Assert.Equal("Portable charity", command.ExecuteScalar());
+        var catalog = new AdminBackupCatalogService(sessions, keys, new VerifiedDatabaseBackupService(sessions, keys));
+        Assert.Contains((await catalog.LoadAsync()).Backups, backup => backup.FullPath == imported && backup.CanPrepareRestore);
     }
 
     [Fact]
@@ -118,6 +120,51 @@ public class AdministrationTests
 
         Assert.Contains("Colour", error.Message);
         Assert.Empty(await OrganizationNamesAsync(factory));
+    }
+
+    [Fact]
+    public void TablePermissionCatalogGrantsEachTableThroughItsPages()
+    {
+        var views = new Dictionary<string, ViewAccessLevel> { ["IncomeView"] = ViewAccessLevel.Edit, ["MemberView"] = ViewAccessLevel.Edit };
+
+        Assert.Equal(ViewAccessLevel.Edit, OrganizationTableAccessPolicy.LocalAccess("Income", views));
+        Assert.Equal(ViewAccessLevel.Read, OrganizationTableAccessPolicy.LocalAccess("PhoneCarriers", views));
+        Assert.Equal(ViewAccessLevel.None, OrganizationTableAccessPolicy.LocalAccess("ExpenseTransactions", views));
+        Assert.Contains("MaintenanceTasks", OrganizationTableAccessPolicy.KnownTableNames);
+    }
+
+    [Fact]
+    public async Task HealthMarksRepeatedlyFailedChangesAndOpenConflicts()
+    {
+        var (factory, _, _) = await CreateAsync();
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.SyncOutboxMessages.AddRange(
+                new SyncOutboxMessageEntity { TableName = "Members", AttemptCount = 5 },
+                new SyncOutboxMessageEntity { TableName = "Members" });
+            db.SyncConflicts.Add(new SyncConflictEntity { TableName = "Members", RecordId = "m1", CommandId = "c1" });
+            await db.SaveChangesAsync();
+        }
+        var health = new AdminHealthService(factory, Options.Create(new FirebaseSyncOptions()), new IdleMonitor(),
+            new FirebaseSyncMetricsService(), new FirebaseDailyUsageGuard(), new UnavailableFirebaseAppCheckTokenProvider());
+
+        var snapshot = await health.CaptureAsync();
+
+        var queue = snapshot.Checks.Single(check => check.Key == "queue");
+        Assert.Equal((AdminHealthState.Critical, "1 change failed repeatedly.", "2 total local changes remain queued."), (queue.State, queue.Summary, queue.Detail));
+        Assert.NotEqual(AdminHealthState.Healthy, snapshot.Checks.Single(check => check.Key == "conflicts").State);
+        Assert.Equal(AdminHealthState.Healthy, snapshot.Checks.Single(check => check.Key == "database").State);
+    }
+
+    private sealed class IdleMonitor : IRemoteSyncMonitorService
+    {
+        public void Start() { }
+        public Task StopAsync() => Task.CompletedTask;
+        public void SetAppActive(bool isActive) { }
+        public void SetSessionReady(bool isReady) { }
+        public void UpdateOrganizationPollInterval(string? organizationId, int intervalSeconds) { }
+        public Task<RemoteSyncManualResult> SynchronizeNowAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public RemoteSyncMonitorSnapshot GetDiagnosticsSnapshot() => new(true, true, "", false, false, "none", null, null, null, null, 0);
     }
 
     [Fact]
@@ -223,24 +270,30 @@ public class AdministrationTests
     }
 
     [Fact]
-    public async Task AccountDataExportsWithTheSignInTokenAndDeletionNamesTheHandOverNeeded()
+    public async Task AccountDataExportsTheSignedInAccountAndRefusesToDeleteTheLastAdministrator()
     {
-        var handler = new JsonHandler(request => request.Headers.Authorization?.Parameter != "token-1"
-            ? (HttpStatusCode.Unauthorized, "{}")
-            : request.RequestUri!.AbsolutePath == "/export"
-                ? (HttpStatusCode.OK, """{ "profile": { "firstName": "Ada" } }""")
-                : (HttpStatusCode.Conflict, """{ "error": "final_application_administrator_transfer_required" }"""));
-        var options = Options.Create(new FirebaseSyncOptions { PersonalDataExportEndpoint = "http://127.0.0.1:1/export", AccountDeletionRequestEndpoint = "http://127.0.0.1:1/delete" });
-        var accountData = new AccountDataService(new HttpClient(handler), new FixedToken(), options);
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var accountData = ActivatorUtilities.CreateInstance<AccountDataService>(app);
 
-        Assert.Contains("Ada", await accountData.ExportAsync());
+        Assert.Contains(StandInApp.AdminEmail, await accountData.ExportAsync());
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => accountData.RequestDeletionAsync());
         Assert.Equal("Assign another application administrator before deleting this account.", refused.Message);
     }
 
-    private sealed class FixedToken : IFirebaseIdTokenProvider
+    [Fact]
+    public async Task SyncUsageLimitIsSavedCentrallyAndAnOutOfRangeOneIsRefused()
     {
-        public Task<string> GetIdTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult("token-1");
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var usage = ActivatorUtilities.CreateInstance<FirebaseSyncUsageAdministrationService>(app);
+        var admin = (await usage.LoadAsync()).Users.Single(user => user.Email == StandInApp.AdminEmail);
+
+        await usage.SetLimitAsync(admin.Uid, 500, 1024 * 1024, useDefault: false);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => usage.SetLimitAsync(admin.Uid, 0, 0, useDefault: false));
+
+        Assert.Equal(500, (await usage.LoadAsync()).Users.Single(user => user.Uid == admin.Uid).DailyRequestLimit);
+        Assert.Equal("The selected limit is outside the supported administrator range.", refused.Message);
     }
 
     private sealed class JsonHandler(Func<HttpRequestMessage, (HttpStatusCode Status, string Json)> answer) : HttpMessageHandler
@@ -254,24 +307,13 @@ public class AdministrationTests
 }
 
 /// <summary>
-/// Preferences in memory and fixed app details, through the internal hooks a platform uses.
+/// Fixed app details, through the internal hook a platform uses.
 /// </summary>
 internal static class AdminPlatform
 {
     public static void Use()
     {
-        typeof(Preferences).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new MemoryPreferences()]);
         typeof(AppInfo).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new TestAppInfo()]);
-    }
-
-    private sealed class MemoryPreferences : IPreferences
-    {
-        private readonly Dictionary<string, object?> _values = new();
-        public bool ContainsKey(string key, string? sharedName = null) => _values.ContainsKey(key);
-        public void Remove(string key, string? sharedName = null) => _values.Remove(key);
-        public void Clear(string? sharedName = null) => _values.Clear();
-        public void Set<T>(string key, T value, string? sharedName = null) => _values[key] = value;
-        public T Get<T>(string key, T defaultValue, string? sharedName = null) => _values.TryGetValue(key, out var value) && value is T typed ? typed : defaultValue;
     }
 
     private sealed class TestAppInfo : IAppInfo
