@@ -1,5 +1,6 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using System.Net.Http.Json;
 using CharitySync.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -31,5 +32,37 @@ public sealed class SyncTests : IDisposable
         Assert.True(pulled.Succeeded, pulled.Message);
         await using var db = await second.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
         Assert.Contains(await db.Members.ToListAsync(), member => member.FirstName == "Ada" && member.LastName == "Lovelace");
+    }
+
+    [Fact]
+    public async Task AutomaticSyncPullsAChangeMadeElsewhere()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var monitor = app.GetRequiredService<IRemoteSyncMonitorService>();
+        monitor.SetAppActive(true);
+        monitor.SetSessionReady(true);
+        monitor.UpdateOrganizationPollInterval(StandInApp.FirstCharity, 30);
+        var token = await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync();
+
+        // Another client's upload, sent straight to the backend.
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
+        {
+            CommandId = "elsewhere-1", OrganizationId = StandInApp.FirstCharity, Table = "Members", SourceView = "MemberView",
+            RecordId = "01J9ZQ3T5C8M0R6G2V4XK7E000", Operation = "UpsertTable", ExpectedVersion = 0,
+            Record = new { MemberId = "01J9ZQ3T5C8M0R6G2V4XK7E000", FirstName = "Grace", LastName = "Hopper", DateCreated = "2026-12-13T00:00:00" }
+        })).EnsureSuccessStatusCode();
+
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        for (var waited = 0; waited < 60 && !await HasGraceAsync(); waited++)
+            await Task.Delay(1000);
+        Assert.True(await HasGraceAsync(), monitor.GetDiagnosticsSnapshot().ToString());
+
+        async Task<bool> HasGraceAsync()
+        {
+            await using var db = await factory.CreateDbContextAsync();
+            return await db.Members.AnyAsync(member => member.FirstName == "Grace");
+        }
     }
 }
