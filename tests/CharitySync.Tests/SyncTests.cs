@@ -65,4 +65,39 @@ public sealed class SyncTests : IDisposable
             return await db.Members.AnyAsync(member => member.FirstName == "Grace");
         }
     }
+
+    [Fact]
+    public async Task ConflictKeptForReviewIsSettledByTheServerCopyOrRequeuedAgainstIt()
+    {
+        TestPlatform.NewDataFolder();
+        await using var app = await StandInApp.StartAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var conflicts = app.GetRequiredService<ISyncConflictResolutionService>();
+        var people = app.GetRequiredService<DatabaseContext>();
+        var ada = await people.AddMemberAsync(new MemberEntity { FirstName = "Ada", LastName = "Local" }, null, null, null);
+        var bob = await people.AddMemberAsync(new MemberEntity { FirstName = "Bob", LastName = "Local" }, null, null, null);
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            // As the push keeps a rejected command: the local payload and the server's current copy.
+            foreach (var message in await db.SyncOutboxMessages.ToListAsync())
+                db.SyncConflicts.Add(new SyncConflictEntity
+                {
+                    CommandId = message.SyncOutboxMessageId, TableName = "Members", RecordId = message.RecordId!, LocalRecordJson = message.PayloadJson!,
+                    ServerRecordJson = $$$"""{"error":"version_conflict","current":{"MemberId":"{{{message.RecordId}}}","FirstName":"Server","LastName":"Server","Version":3}}"""
+                });
+            await db.SaveChangesAsync();
+        }
+
+        var review = await conflicts.GetUnresolvedAsync();
+        Assert.True(await conflicts.AcceptServerAsync(review.Single(item => item.RecordId == ada.MemberId).ConflictId));
+        Assert.True(await conflicts.RetryLocalAsync(review.Single(item => item.RecordId == bob.MemberId).ConflictId));
+
+        await using var check = await factory.CreateDbContextAsync();
+        Assert.Equal("Server", (await check.Members.SingleAsync(member => member.MemberId == ada.MemberId)).LastName);
+        Assert.Equal("Local", (await check.Members.SingleAsync(member => member.MemberId == bob.MemberId)).LastName);
+        Assert.Empty(await conflicts.GetUnresolvedAsync());
+        var pending = await check.SyncOutboxMessages.Where(message => message.ProcessedUtc == null).ToListAsync();
+        Assert.Equal(bob.MemberId, Assert.Single(pending).RecordId);
+        Assert.Equal(3, pending[0].ExpectedVersion);
+    }
 }
