@@ -374,7 +374,7 @@ public partial class AppShell : Shell
                         await budget.LoadAsync();
                         break;
                     case IncomeViewModel income when !income.IsBusy:
-                        await income.LoadPageAsync(forceReloadLookups: true);
+                        await income.LoadPageAsync(preserveSort: true);
                         break;
                     case ExpensesViewModel expenses when !expenses.IsBusy:
                         await expenses.LoadAsync();
