@@ -14,9 +14,6 @@ public static class HostConsole
     /// <summary>Questions asked and not yet answered.</summary>
     public static int OpenQuestions => Questions.Count;
 
-    /// <summary>Answers given ahead of the question, for tests and piped input that runs ahead.</summary>
-    public static ConcurrentQueue<string> PresetAnswers { get; } = new();
-
     public static void Report(string what, string text)
     {
         lock (Out)
@@ -27,12 +24,6 @@ public static class HostConsole
     public static Task<string?> AskAsync(string question)
     {
         Report("?", question);
-        if (PresetAnswers.TryDequeue(out var preset))
-        {
-            Report(">", preset);
-            return Task.FromResult<string?>(preset);
-        }
-
         var answer = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         Questions.Enqueue(answer);
         return answer.Task;
