@@ -148,13 +148,13 @@ public partial class EventsCalendarView
 
     private View CreateEditorPanel()
     {
-        CollectionView definitionsView = new() { SelectionMode = SelectionMode.Single };
+        CollectionView definitionsView = new() { SelectionMode = SelectionMode.Single, ItemTemplate = CreateEventDefinitionTemplate() };
         definitionsView.SetBinding(ItemsView.ItemsSourceProperty, nameof(EventsCalendarViewModel.EventDefinitions));
         // SelectedDefinition is bound two-way, so picking an item writes it back to the view
         // model, and setting it from code moves the highlight in the list.
         definitionsView.SetBinding(SelectableItemsView.SelectedItemProperty, nameof(EventsCalendarViewModel.SelectedDefinition), BindingMode.TwoWay);
 
-        Entry nameEntry = new() { Placeholder = "Event name" };
+        Entry nameEntry = new() { Placeholder = "Event name", AutomationId = "EventNameEntry" };
         nameEntry.SetBinding(VisualElement.IsEnabledProperty, "Access.CanEdit");
         nameEntry.SetBinding(Entry.TextProperty, nameof(EventsCalendarViewModel.EditingName), BindingMode.TwoWay);
 
