@@ -142,3 +142,169 @@ public class FinanceTests
         Assert.Equal((40m, 1160m, 1200m), (line.ExpenseYTD, line.UnderOver, line.Jan));
     }
 }
+
+public class FinancialPostingTests
+{
+    private const string OrganizationId = "01J9ZQ3T5C8M0R6G2V4XK7D1A0", MemberId = "01J9ZQ3T5C8M0R6G2V4XK7D1B1";
+
+    private sealed class SignedInMember : ICurrentMemberContext
+    {
+        public string? MemberId => FinancialPostingTests.MemberId;
+    }
+
+    private sealed record Books(IDbContextFactory<CharitySyncDbContext> Factory, FinancialPostingService Posting, string AccountId, string CategoryId, string FundId);
+
+    /// <summary>The stand-in's first organisation, signed in as its administrator, with one account.</summary>
+    private static async Task<Books> OpenBooksAsync()
+    {
+        var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
+        var standIn = await StandIn.GetAsync();
+        var session = await standIn.SignInAsync();
+        await new FirebaseIdentityLinkService(StandIn.Http, session, standIn.Options()).LinkCurrentUserAsync();
+        var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = OrganizationId };
+        var category = new BudgetCategoryEntity { Name = "Supplies", OrganizationId = OrganizationId };
+        var fund = new FundEntity { Name = "General", OrganizationId = OrganizationId };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(new OrganizationEntity { OrganizationId = OrganizationId, Name = "First Charity" }, account, category, fund);
+            await db.SaveChangesAsync();
+        }
+        var posting = new FinancialPostingService(factory, new FinancialConflictGroupGateway(StandIn.Http, session, standIn.Options()),
+            new SignedInMember(), new FirebaseSyncCoordinator(), null);
+        return new(factory, posting, account.BankAccountId, category.BudgetCategoryId, fund.FundId);
+    }
+
+    /// <summary>
+    /// Local records not yet on the server and with no queued change: a posting's command creates
+    /// them there at their first version.
+    /// </summary>
+    private static async Task AsUnsentAsync(Books books)
+    {
+        await using var db = await books.Factory.CreateDbContextAsync();
+        await db.SyncOutboxMessages.ExecuteUpdateAsync(row => row.SetProperty(item => item.ProcessedUtc, 1L));
+        await db.Incomes.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
+        await db.ExpenseTransactions.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
+        await db.BudgetExpenses.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
+    }
+
+    private static async Task<IncomeEntity> AddIncomeAsync(Books books, decimal amount, DateTime date)
+    {
+        await using var db = await books.Factory.CreateDbContextAsync();
+        var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = OrganizationId };
+        var method = new PaymentMethodEntity { Name = "Cash", OrganizationId = OrganizationId };
+        var income = new IncomeEntity { OrganizationId = OrganizationId, DonorTypeId = donorType.DonorTypeId, PaymentMethodId = method.PaymentMethodId, BankAccountId = books.AccountId, FundId = books.FundId, Amount = amount, DonationDate = date };
+        db.AddRange(donorType, method, income);
+        await db.SaveChangesAsync();
+        return income;
+    }
+
+    [Fact]
+    public async Task DepositIsPostedThroughTheServerAndReversed()
+    {
+        var books = await OpenBooksAsync();
+        var income = await AddIncomeAsync(books, 120m, new DateTime(2026, 3, 1));
+        await AsUnsentAsync(books);
+
+        var deposit = await books.Posting.CreateDepositAsync(OrganizationId, books.AccountId, new DateTime(2026, 3, 2), "Slip 1", [income.IncomeId], MemberId);
+
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            Assert.Equal(120m, (await db.DepositBatches.SingleAsync(row => row.DepositBatchId == deposit.GroupId)).TotalAmount);
+            Assert.Equal(deposit.GroupId, (await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).DepositBatchId);
+        }
+        await books.Posting.ReverseDepositAsync(OrganizationId, deposit.GroupId, "Wrong slip", MemberId);
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            Assert.True((await db.DepositBatches.SingleAsync(row => row.DepositBatchId == deposit.GroupId)).IsReversed);
+            Assert.Null((await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).DepositBatchId);
+        }
+    }
+
+    [Fact]
+    public async Task SubmittedExpenseIsPendingAndItsSubmitterCannotDecideIt()
+    {
+        var books = await OpenBooksAsync();
+        var paymentId = await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
+            null!, OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
+        await AsUnsentAsync(books);
+
+        await books.Posting.SubmitExpenseAsync(OrganizationId, paymentId, MemberId);
+
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            var header = await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId);
+            Assert.Equal(("Pending", MemberId), (header.ApprovalStatus, header.SubmittedByMemberId));
+        }
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => books.Posting.DecideExpenseAsync(OrganizationId, paymentId, true, null, MemberId));
+        Assert.Contains("submitted this payment cannot approve", refused.Message);
+    }
+
+    [Fact]
+    public async Task StatementMonthIsImportedMatchedFinalisedAndReopened()
+    {
+        var books = await OpenBooksAsync();
+        await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 3));
+        await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
+            null!, OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
+        await AsUnsentAsync(books);
+        var cycle = new BankStatementCycleEntity { OrganizationId = OrganizationId, BankAccountId = books.AccountId, StatementStartDate = new DateTime(2026, 3, 1), CycleDate = new DateTime(2026, 3, 31), StatementTotal = 60m };
+        await books.Posting.SaveStatementAsync(OrganizationId, cycle);
+        var reconciliation = new FinancialReconciliationService(books.Factory, books.Posting);
+        var document = new BankStatementImportService().Analyze("Date,Description,Amount\n2026-03-03,Deposit,100.00\n2026-03-05,Hardware store,-40.00\n", "march.csv");
+
+        var applied = await reconciliation.ApplyStatementImportAsync(OrganizationId, books.AccountId, document, "march.csv",
+            await reconciliation.SuggestStatementMatchesAsync(OrganizationId, books.AccountId, document.Rows), MemberId, default, cycle.BankStatementCycleId);
+
+        Assert.Equal(2, applied);
+        Assert.True(await reconciliation.HasImportedStatementAsync(OrganizationId, books.AccountId, document.FileFingerprint));
+        Assert.Equal(0m, (await reconciliation.PreviewAsync(OrganizationId, cycle.BankStatementCycleId)).Difference);
+        await books.Posting.FinalizeStatementAsync(OrganizationId, cycle.BankStatementCycleId);
+        Assert.True((await reconciliation.LoadStatementReviewAsync(OrganizationId, cycle.BankStatementCycleId)).IsReconciled);
+        await books.Posting.ReopenStatementAsync(OrganizationId, cycle.BankStatementCycleId, "Bank corrected a fee");
+        var reopened = await reconciliation.LoadStatementReviewAsync(OrganizationId, cycle.BankStatementCycleId);
+        Assert.Equal((false, "Bank corrected a fee"), (reopened.IsReconciled, reopened.ReopenReason));
+    }
+
+    [Fact]
+    public async Task BankTransferAdjustmentIsRecordedThroughTheServer()
+    {
+        var books = await OpenBooksAsync();
+        var savings = new BankAccountEntity { AccountName = "Savings", AccountType = "Savings", BankName = "First Bank", OrganizationId = OrganizationId };
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BankAccounts.Add(savings);
+            await db.SaveChangesAsync();
+        }
+        await AsUnsentAsync(books);
+
+        var adjustment = await new FinancialAdjustmentService(books.Factory, books.Posting).PostAsync(new FinancialAdjustmentDraft(
+            FinancialAdjustmentType.Transfer, OrganizationId, new DateTime(2026, 3, 10), 50m, books.AccountId, savings.BankAccountId,
+            null!, "Move to savings", "Funding the savings account", MemberId));
+
+        Assert.Equal([(books.AccountId, -50m), (savings.BankAccountId, 50m)],
+            FinancialAdjustmentService.GetBankLegs(adjustment).Select(leg => (leg.BankAccountId, leg.Amount)));
+        Assert.Single(await new FinancialAdjustmentService(books.Factory, books.Posting).LoadAsync(OrganizationId, savings.BankAccountId));
+    }
+
+    [Fact]
+    public async Task PeriodIsClosedOnlyWhenReadyAndCanBeReopened()
+    {
+        var books = await OpenBooksAsync();
+        var controls = new FinancialAccountingControlService(books.Factory, books.Posting, books.Posting);
+        var (start, end) = (new DateTime(2026, 2, 1), new DateTime(2026, 2, 28));
+        await AsUnsentAsync(books);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => controls.ClosePeriodAsync(OrganizationId, start, end, "February books", MemberId));
+        Assert.Contains("statement", refused.Message, StringComparison.OrdinalIgnoreCase);
+        var cycle = new BankStatementCycleEntity { OrganizationId = OrganizationId, BankAccountId = books.AccountId, StatementStartDate = start, CycleDate = end };
+        await books.Posting.SaveStatementAsync(OrganizationId, cycle);
+        await books.Posting.FinalizeStatementAsync(OrganizationId, cycle.BankStatementCycleId);
+
+        var close = await controls.ClosePeriodAsync(OrganizationId, start, end, "February books", MemberId);
+        Assert.False(close.IsReopened);
+        await controls.ReopenPeriodAsync(OrganizationId, close.FinancialPeriodCloseId, "Late invoice", MemberId);
+        Assert.True((await controls.LoadPeriodClosesAsync(OrganizationId)).Single().IsReopened);
+    }
+}
