@@ -1,5 +1,6 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using System.Net.Http.Json;
 using CharitySync.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -31,5 +32,72 @@ public sealed class SyncTests : IDisposable
         Assert.True(pulled.Succeeded, pulled.Message);
         await using var db = await second.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
         Assert.Contains(await db.Members.ToListAsync(), member => member.FirstName == "Ada" && member.LastName == "Lovelace");
+    }
+
+    [Fact]
+    public async Task AutomaticSyncPullsAChangeMadeElsewhere()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var monitor = app.GetRequiredService<IRemoteSyncMonitorService>();
+        monitor.SetAppActive(true);
+        monitor.SetSessionReady(true);
+        monitor.UpdateOrganizationPollInterval(StandInApp.FirstCharity, 30);
+        var token = await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync();
+
+        // Another client's upload, sent straight to the backend.
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
+        {
+            CommandId = "elsewhere-1", OrganizationId = StandInApp.FirstCharity, Table = "Members", SourceView = "MemberView",
+            RecordId = "01J9ZQ3T5C8M0R6G2V4XK7E000", Operation = "UpsertTable", ExpectedVersion = 0,
+            Record = new { MemberId = "01J9ZQ3T5C8M0R6G2V4XK7E000", FirstName = "Grace", LastName = "Hopper", DateCreated = "2026-12-13T00:00:00" }
+        })).EnsureSuccessStatusCode();
+
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        for (var waited = 0; waited < 60 && !await HasGraceAsync(); waited++)
+            await Task.Delay(1000);
+        Assert.True(await HasGraceAsync(), monitor.GetDiagnosticsSnapshot().ToString());
+
+        async Task<bool> HasGraceAsync()
+        {
+            await using var db = await factory.CreateDbContextAsync();
+            return await db.Members.AnyAsync(member => member.FirstName == "Grace");
+        }
+    }
+
+    [Fact]
+    public async Task ConflictKeptForReviewIsSettledByTheServerCopyOrRequeuedAgainstIt()
+    {
+        TestPlatform.NewDataFolder();
+        await using var app = await StandInApp.StartAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var conflicts = app.GetRequiredService<ISyncConflictResolutionService>();
+        var people = app.GetRequiredService<DatabaseContext>();
+        var ada = await people.AddMemberAsync(new MemberEntity { FirstName = "Ada", LastName = "Local" }, null, null, null);
+        var bob = await people.AddMemberAsync(new MemberEntity { FirstName = "Bob", LastName = "Local" }, null, null, null);
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            // As the push keeps a rejected command: the local payload and the server's current copy.
+            foreach (var message in await db.SyncOutboxMessages.ToListAsync())
+                db.SyncConflicts.Add(new SyncConflictEntity
+                {
+                    CommandId = message.SyncOutboxMessageId, TableName = "Members", RecordId = message.RecordId!, LocalRecordJson = message.PayloadJson!,
+                    ServerRecordJson = $$$"""{"error":"version_conflict","current":{"MemberId":"{{{message.RecordId}}}","FirstName":"Server","LastName":"Server","Version":3}}"""
+                });
+            await db.SaveChangesAsync();
+        }
+
+        var review = await conflicts.GetUnresolvedAsync();
+        Assert.True(await conflicts.AcceptServerAsync(review.Single(item => item.RecordId == ada.MemberId).ConflictId));
+        Assert.True(await conflicts.RetryLocalAsync(review.Single(item => item.RecordId == bob.MemberId).ConflictId));
+
+        await using var check = await factory.CreateDbContextAsync();
+        Assert.Equal("Server", (await check.Members.SingleAsync(member => member.MemberId == ada.MemberId)).LastName);
+        Assert.Equal("Local", (await check.Members.SingleAsync(member => member.MemberId == bob.MemberId)).LastName);
+        Assert.Empty(await conflicts.GetUnresolvedAsync());
+        var pending = await check.SyncOutboxMessages.Where(message => message.ProcessedUtc == null).ToListAsync();
+        Assert.Equal(bob.MemberId, Assert.Single(pending).RecordId);
+        Assert.Equal(3, pending[0].ExpectedVersion);
     }
 }
