@@ -132,9 +132,7 @@ public static class BudgetComparisonReportService
             $"Budget year {year} | Enter the reference schedule's amounts. " +
             "Keep Category as the app category and use Reference category for the source label. " +
             "Enter 0 for a confirmed zero. Save this worksheet as CSV before importing it.",
-            [new FinancialReportExportSection("Reference figures", columns, rows)],
-            showBasis: false,
-            useTableStyle: false);
+            [new FinancialReportExportSection("Reference figures", columns, rows)]);
     }
 
     public static IReadOnlyList<BudgetComparisonRow> Compare(
@@ -164,7 +162,7 @@ public static class BudgetComparisonReportService
                 // For an app-only category, the whole app amount counts as the difference. If any
                 // reference month in the period is blank, the difference is null rather than a
                 // partial figure.
-                var difference = source is null ? appActual : sourceActual is null ? null : appActual - sourceActual.Value;
+                var difference = source is null ? appActual : sourceActual is null ? (decimal?)null : appActual - sourceActual.Value;
                 // The status order matters: a missing side is checked before missing amounts, and
                 // "Matches" requires both the period total and the annual budget to agree.
                 var status = source is null
@@ -239,9 +237,7 @@ public static class BudgetComparisonReportService
         return new FinancialReportExportDocument(
             title,
             filter,
-            [new FinancialReportExportSection("Budget expenses", columns, rows, Highlights: highlights)],
-            showBasis: false,
-            useTableStyle: false);
+            [new FinancialReportExportSection("Budget expenses", columns, rows, Highlights: highlights)]);
     }
 
     public static FinancialReportExportDocument BuildComparisonDocument(
@@ -373,9 +369,7 @@ public static class BudgetComparisonReportService
             "Budget Expense Comparison",
             $"{start:MMM d, yyyy} – {end:MMM d, yyyy} | Reference: {reference.Name} | App minus reference. " +
             $"App totals include all recorded funds and accounts. Blank reference amounts require review. {HighlightLegend}",
-            [overall, monthly, paired.App, paired.Reference, categories, monthlyCategories],
-            showBasis: true,
-            useTableStyle: false);
+            [overall, monthly, paired.App, paired.Reference, categories, monthlyCategories]);
     }
 
     public static FinancialReportExportDocument BuildReferenceDocument(
@@ -390,9 +384,7 @@ public static class BudgetComparisonReportService
             "Reference Budget Expenses",
             $"{start:MMM d, yyyy} – {end:MMM d, yyyy} | Source: {reference.Name}. " +
             $"Original source category labels and amounts are retained. {HighlightLegend}",
-            [paired.Reference],
-            showBasis: false,
-            useTableStyle: false);
+            [paired.Reference]);
     }
 
     /// <summary>

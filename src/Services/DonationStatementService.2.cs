@@ -100,7 +100,7 @@ public sealed class DonationStatementService : IDonationStatementService
             .ConfigureAwait(false);
         var memberships = await context.OrganizationMemberships.AsNoTracking()
             .Where(row => row.OrganizationId == organizationId && !row.IsDeleted &&
-                          row.Status == MemberStatuses.Active)
+                          row.Status == OrganizationMembershipStatus.Approved)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
         var memberIds = memberships.Select(row => row.MemberId)
             .Concat(allIncomes.Select(row => row.DonorId).Where(id => id != null).Select(id => id!)).Distinct().ToList();

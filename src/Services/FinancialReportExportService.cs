@@ -9,9 +9,11 @@ public sealed class FinancialReportExportService : IFinancialReportExportService
 {
     static FinancialReportExportService()
     {
-        // On Windows, PDFsharp uses installed system fonts such as Arial.
+        // On Windows, PDFsharp uses installed system fonts such as Arial; elsewhere a system font file.
         if (OperatingSystem.IsWindows())
             PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        else
+            PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new SystemFontResolver();
     }
 
 

@@ -40,7 +40,7 @@ public sealed class HouseholdDonationReportService(
         var endExclusive = to.Date.AddDays(1);
 
         var contributors = new Dictionary<string, ContributorKey>(StringComparer.Ordinal);
-        var donations = await db.Donations.AsNoTracking()
+        var donations = await db.Incomes.AsNoTracking()
             .Where(item => item.OrganizationId == organizationId
                 && item.DonationDate >= rangeStart
                 && item.DonationDate < endExclusive)
@@ -51,7 +51,7 @@ public sealed class HouseholdDonationReportService(
                 item.Amount,
                 item.IncomeTypeId,
                 item.FundId,
-                item.PaymentMethod,
+                PaymentMethod = item.PaymentMethodId,
                 item.TransactionId,
                 item.Notes
             })
@@ -269,8 +269,8 @@ public sealed class HouseholdDonationReportService(
         var isAdult = membership.DateOfBirth is { } dob
             && dob.Date <= DateTime.Today.AddYears(-18);
         var isFamily = membership.HouseholdRelationship is
-            HouseholdRelationshipType.Spouse
-            or HouseholdRelationshipType.Pal
+            HouseholdRelationshipType.SpouseOrPartner
+            or HouseholdRelationshipType.HeadOfHousehold
             or HouseholdRelationshipType.Child;
 
         // Every level at or above the requested access is a strict

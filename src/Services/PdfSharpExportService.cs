@@ -10,10 +10,12 @@ public class PdfSharpExportService : IPdfExportService
 {
     static PdfSharpExportService()
     {
-        // This runs once, before the first export, and sets the font flag only on Windows so that
-        // "Arial" resolves from the system fonts.
+        // This runs once, before the first export: on Windows "Arial" resolves from the system fonts,
+        // elsewhere from a system font file (SystemFontResolver).
         if (OperatingSystem.IsWindows())
             PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        else
+            PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new SystemFontResolver();
     }
 
     public byte[] ExportTraining(TrainingViewModel vm)

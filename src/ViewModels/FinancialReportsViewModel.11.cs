@@ -16,7 +16,7 @@ namespace CharitySync.ViewModels;
 
 public partial class FinancialReportsViewModel : ObservableObject, IRecipient<SelectedOrganizationChangedMessage>
 {
-    private async Task LoadAsync(CancellationToken cancellationToken)
+    private async Task LoadTreasurerReportAsync(CancellationToken cancellationToken)
     {
         // Every section is cleared before the organisation check, so an empty organisation leaves
         // an empty report rather than stale rows.

@@ -732,6 +732,3 @@ ORDER BY b.name, ba.name";
     private static bool FilterMatches(string field, string search) => field.Contains(search, StringComparison.OrdinalIgnoreCase);
 }
 
-public sealed record DonationStatementMemberOption(string MemberId, string Name);
-
-public sealed record DonationStatementPreviewRow(string Name, string Members, string Total, string Entries, string Notice);

@@ -52,9 +52,7 @@ public sealed partial class FinancialReportsViewModel : ObservableObject, IRecip
         return new FinancialReportExportDocument(
             "Member Donations Report",
             subtitle,
-            sections,
-            showGrandTotal: false,
-            includeDufflePhoto: false);
+            sections);
     }
 
     private string BuildExportBaseFileName()

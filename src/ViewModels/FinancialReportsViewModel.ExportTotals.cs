@@ -9,18 +9,6 @@ namespace CharitySync.ViewModels;
 
 public partial class FinancialReportsViewModel
 {
-    [ObservableProperty]
-    public partial decimal CheckRegisterStartingBalance { get; set; }
-
-    [ObservableProperty]
-    public partial decimal CheckRegisterPeriodDeposits { get; set; }
-
-    [ObservableProperty]
-    public partial decimal CheckRegisterPeriodWithdrawals { get; set; }
-
-    [ObservableProperty]
-    public partial decimal CheckRegisterEndingBalance { get; set; }
-
     [RelayCommand]
     private async Task ExportExcelAsync()
     {

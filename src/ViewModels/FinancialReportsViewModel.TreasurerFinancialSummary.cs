@@ -17,32 +17,16 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
     private const string OtherIncomeCategory = "Other income";
 
     private BudgetReportReference? _budgetReference;
-    private IDonationStatementService _donationStatements;
-    private IDonationStatementExportService _donationStatementExports;
     private DonationStatementReport? _donationStatementReport;
     private string? _statementOptionsOrganizationId;
     private int _statementOptionsYear;
-    private bool _exportingDonationStatements;
 
-    private readonly CharitySync.Data.DatabaseContext _context;
-    private readonly IApplicationDataSessionFactory _sessions;
-    private readonly IHouseholdDonationReportService _householdDonationReports;
-    private readonly IOperationErrorReporter _errorReporter;
-    private readonly IFinancialReportExportService _financialReportExports;
     private System.Threading.CancellationTokenSource? _loadCancellation;
     private System.Threading.CancellationTokenSource? _debounceCancellation;
     private long _loadGeneration;
     private bool _suppressAutomaticReload;
-    private volatile bool _isPageActive;
     private volatile bool _organizationChangePending;
-    private string _currentOrgId = string.Empty;
     private IncomeReportSource _incomeReportSource;
-    private readonly ObservableCollection<BankInterestRow> _bankInterestRows;
-    private BudgetReportRow? _summaryRow;
-    private decimal _totalPeriodInterest;
-    private decimal _totalYtdInterest;
-    private DateTime _startDate;
-    private DateTime _endDate;
     private decimal _weeklyCurrentTotal;
     private decimal _weeklyBenevolentTotal;
     private decimal _weeklyDesignatedTotal;

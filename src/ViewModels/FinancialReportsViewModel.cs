@@ -351,3 +351,7 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
     internal static (DateTime Start, DateTime End) GetDefaultBudgetPeriod(DateTime today)
         => (new DateTime(today.Year, 1, 1), new DateTime(today.Year, 12, 31));
 }
+
+public sealed record DonationStatementMemberOption(string MemberId, string Name);
+
+public sealed record DonationStatementPreviewRow(string Name, string Members, string Total, string Entries, string Notice);
