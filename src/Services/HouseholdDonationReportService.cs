@@ -51,7 +51,7 @@ public sealed class HouseholdDonationReportService(
                 item.Amount,
                 item.IncomeTypeId,
                 item.FundId,
-                PaymentMethod = item.PaymentMethodId,
+                PaymentMethod = db.PaymentMethods.Where(method => method.PaymentMethodId == item.PaymentMethodId).Select(method => method.Name).FirstOrDefault() ?? string.Empty,
                 item.TransactionId,
                 item.Notes
             })
