@@ -180,4 +180,94 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
         public string Confidence => Suggestion.Confidence;
         public bool HasMatch => Suggestion.HasMatch;
     }
+
+    public class BankReconAdjustment
+        : ObservableObject
+    {
+        public string Description { get; set; } = string.Empty;
+        public decimal Amount { get; set; }
+        public bool IsIncrease { get; set; }
+    }
+
+    public sealed partial class CorrectionFundAllocationRow : ObservableObject
+    {
+        public string FundId { get; init; } = string.Empty;
+
+        [ObservableProperty]
+        public partial string Name { get; set; } = string.Empty;
+
+        public decimal OriginalAmount { get; init; }
+
+        [ObservableProperty]
+        public partial decimal Amount { get; set; }
+
+        public bool IsReadOnly { get; init; }
+    }
+
+
+    public sealed class ReconciliationExceptionRow
+    {
+        public string RecordId { get; init; } = string.Empty;
+        public string Category { get; init; } = string.Empty;
+        public DateTime TransactionDate { get; init; }
+        public string Description { get; init; } = string.Empty;
+        public decimal Amount { get; init; }
+        public int AgeDays { get; init; }
+        /// <summary>
+        /// One day is singular. Every other count, including 0, takes "days".
+        /// </summary>
+        public string AgeText => $"{AgeDays} day{(AgeDays == 1 ? string.Empty : "s")}";
+    }
+
+    public sealed class UndepositedAgingRow
+    {
+        public string Label { get; init; } = string.Empty;
+        public int TransactionCount { get; init; }
+        public decimal TotalAmount { get; init; }
+    }
+
+    public sealed class MonthEndChecklistItem
+    {
+        public string Title { get; init; } = string.Empty;
+        public string Detail { get; init; } = string.Empty;
+        public bool IsComplete { get; init; }
+        public bool IsAdvisory { get; init; }
+        /// <summary>
+        /// A complete item is Ready. An incomplete advisory item only asks for review instead of
+        /// demanding attention.
+        /// </summary>
+        public string Status => IsComplete ? "Ready" : IsAdvisory ? "Review step" : "Needs attention";
+    }
+
+    public sealed class FinancialSourceRecordRow
+    {
+        public string RecordId { get; init; } = string.Empty;
+        public string RecordType { get; init; } = string.Empty;
+        public DateTime Date { get; init; }
+        public string Description { get; init; } = string.Empty;
+        public decimal Amount { get; init; }
+        public int AllocationCount { get; init; } = 1;
+        /// <summary>
+        /// The allocation count appears only when there is more than one allocation.
+        /// </summary>
+        public string Display => $"{Date:d} | {Description} | {Amount:C}{(AllocationCount > 1 ? $" | {AllocationCount} allocations" : string.Empty)}";
+    }
+
+    public sealed class FinancialAdjustmentRow
+    {
+        public string FinancialAdjustmentId { get; init; } = string.Empty;
+        public string AdjustmentType { get; init; } = string.Empty;
+        public DateTime EffectiveDate { get; init; }
+        public string Description { get; init; } = string.Empty;
+        public string Reason { get; init; } = string.Empty;
+        public decimal Amount { get; init; }
+        public bool IsReversal { get; init; }
+        public bool CanReverse { get; init; }
+        public string Accounts { get; init; } = string.Empty;
+        /// <summary>
+        /// A reversal row is always labelled Reversal. Otherwise, a row that can still be reversed
+        /// is Posted and any other row is Reversed.
+        /// </summary>
+        public string Status => IsReversal ? "Reversal" : CanReverse ? "Posted" : "Reversed";
+    }
 }
