@@ -168,14 +168,11 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
         var incomeActivities = incomes
             .Where(item => !IsInterestIncome(typeNames, item))
             .Select(item => new TreasurerIncomeActivity(
-                item.IncomeId,
                 item.DonationDate,
-                item.FundId,
-                fundNames.GetValueOrDefault(item.FundId, "Unassigned"),
-                typeNames.GetValueOrDefault(item.IncomeTypeId, "Income") ?? "Income",
                 item.Amount,
-                GetMonthlyAllocationDate(periodStart, item.AuditUpdatedAtUtc),
-                GetYearlyAllocationDate(yearStart, item.AuditUpdatedAtUtc)))
+                fundNames.GetValueOrDefault(item.FundId ?? string.Empty, "Unassigned"),
+                methodNames.GetValueOrDefault(item.PaymentMethodId, string.Empty),
+                typeNames.GetValueOrDefault(item.IncomeTypeId ?? string.Empty, "Income") ?? "Income"))
             .ToList();
         foreach (var row in BuildTreasurerReceiptRows(incomeActivities, periodStart))
             TreasurerReceiptRows.Add(row);
@@ -225,7 +222,7 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
             adjustments,
             incomePredicate: item => currentFundIds.Contains(item.FundId),
             expensePredicate: item => currentFundIds.Contains(item.FundId),
-            adjustmentPredicate: fundId => currentFundIds.Contains(fundId));
+            adjustmentFundPredicate: fundId => currentFundIds.Contains(fundId));
         var benevolent = BuildTreasurerFundRow(
             "TOTAL BENEVOLENT",
             null,
@@ -236,7 +233,7 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
             adjustments,
             incomePredicate: item => benevolentFundIds.Contains(item.FundId),
             expensePredicate: item => benevolentFundIds.Contains(item.FundId),
-            adjustmentPredicate: fundId => benevolentFundIds.Contains(fundId));
+            adjustmentFundPredicate: fundId => benevolentFundIds.Contains(fundId));
         // The special total sums only the rows shown, and those exclude funds without activity. A
         // fund with a balance but no activity therefore adds nothing to the beginning balance.
         var special = new TreasurerSpecialFundRow

@@ -380,23 +380,26 @@ public sealed partial class FinancialReportsViewModel : ObservableObject, IRecip
             .ThenBy(group => group.Key.Fund, StringComparer.OrdinalIgnoreCase)
             .Select(group =>
             {
-                var isRestricted = group.Any(IsRestrictedIncomeReportRow);
                 // Attendance is keyed by the month of the group's first donation, not by the
                 // weekly period start; a week spanning two months takes whichever month that row
                 // falls in.
                 var periodMonth = group.First().DonationDate;
-                var attendance = LabelPresentationService.AttendanceRelevant(group.Key.IncomeType, group.Key.Fund)
+                var attendance = !IsNonDonationReceipt(group.Key.IncomeType)
                     && attendanceByPeriod is not null
                     && attendanceByPeriod.TryGetValue(new DateTime(periodMonth.Year, periodMonth.Month, 1), out var monthlyAttendance)
                         ? monthlyAttendance
                         : 0;
-                return new IncomeReportSummaryRow(
-                    IncomeReportSummaryRow.FormatPeriodLabel(group.Key.PeriodStart, weekly),
-                    group.Key.IncomeType,
-                    group.Key.Fund,
-                    group.Sum(row => row.Amount),
-                    attendance,
-                    isRestricted);
+                return new IncomeReportSummaryRow
+                {
+                    PeriodStart = group.Key.PeriodStart,
+                    PeriodEnd = GetIncomeReportPeriodEnd(group.Key.PeriodStart, weekly),
+                    IsWeekly = weekly,
+                    IncomeType = group.Key.IncomeType,
+                    Fund = group.Key.Fund,
+                    Total = group.Sum(row => row.Amount),
+                    Attendance = attendance,
+                    EntryCount = group.Count()
+                };
             })
             .ToList();
     }
@@ -464,9 +467,7 @@ public sealed partial class FinancialReportsViewModel : ObservableObject, IRecip
                 // in the same month shows the same monthly figure, and the first row's income type
                 // and fund decide whether attendance applies at all.
                 var attendance = !isDigital
-                    && LabelPresentationService.AttendanceRelevant(
-                        group.Select(r => r.IncomeType).FirstOrDefault() ?? string.Empty,
-                        group.Select(r => r.Fund).FirstOrDefault() ?? string.Empty)
+                    && !IsNonDonationReceipt(group.Select(r => r.IncomeType).FirstOrDefault() ?? string.Empty)
                     && attendanceByPeriod is not null
                     && attendanceByPeriod.TryGetValue(new DateTime(group.Key.PeriodStart.Year, group.Key.PeriodStart.Month, 1), out var attendanceTotal)
                     ? attendanceTotal
@@ -477,9 +478,7 @@ public sealed partial class FinancialReportsViewModel : ObservableObject, IRecip
                     IsDigital = isDigital,
                     PeriodStart = group.Key.PeriodStart,
                     PeriodEnd = isDigital ? group.Key.PeriodStart : GetIncomeReportPeriodEnd(group.Key.PeriodStart, weekly),
-                    PeriodLabel = isDigital
-                        ? IncomeReportRotatedRow.FormatDigitalLabel(group.Key.PeriodStart)
-                        : IncomeReportRotatedRow.FormatPeriodLabel(group.Key.PeriodStart, weekly),
+                    IsWeekly = weekly,
                     Attendance = attendance,
                     Cells = BuildRotatedCells(
                         group,
