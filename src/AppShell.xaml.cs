@@ -108,7 +108,9 @@ public partial class AppShell : Shell
         if (Interlocked.Exchange(ref _detailRoutesRegistered, 1) == 0)
         {
             Routing.RegisterRoute(nameof(CreateLoginView), typeof(CreateLoginView));
+#if NOT_YET_COMPILING
             Routing.RegisterRoute(nameof(AccountOnboardingView), typeof(AccountOnboardingView));
+#endif
             Routing.RegisterRoute(nameof(ResetPasswordView), typeof(ResetPasswordView));
             Routing.RegisterRoute(nameof(PrivacyView), typeof(PrivacyView));
         }
@@ -394,9 +396,11 @@ public partial class AppShell : Shell
                     case TrainingViewModel training:
                         await training.LoadAsync();
                         break;
+#if NOT_YET_COMPILING
                     case BankAccountViewModel bankAccount when !bankAccount.IsBusy:
                         await bankAccount.LoadAsync();
                         break;
+#endif
                     case FinancialReportsViewModel financialReports:
                         await financialReports.LoadAsync();
                         break;
@@ -407,10 +411,12 @@ public partial class AppShell : Shell
 
                 // OrganizationAccessView refreshes through the page itself rather than its binding
                 // context, so it is checked after the switch.
+#if NOT_YET_COMPILING
                 if (CurrentPage is OrganizationAccessView access)
                 {
                     await access.RefreshFromRemoteAsync();
                 }
+#endif
             });
         }
         catch (Exception)

@@ -293,8 +293,10 @@ public static class MauiProgram
 		builder.Services.AddSingleton<ISyncConflictPolicy, LatestUpdateWinsConflictPolicy>();
 		builder.Services.AddSingleton<ISyncConflictResolutionService, SyncConflictResolutionService>();
 		builder.Services.AddSingleton<IFinancialConflictGroupGateway, FinancialConflictGroupGateway>();
+#if NOT_YET_COMPILING
 		builder.Services.AddSingleton<IFinancialConflictGroupResolutionService, FinancialConflictGroupResolutionService>();
 		builder.Services.AddSingleton<IFinancialGroupOutboxProcessor, FinancialGroupOutboxProcessor>();
+#endif
 		// The posting service reports changes through the app-wide messenger the pages listen on.
 		builder.Services.AddSingleton<IMessenger>(WeakReferenceMessenger.Default);
 		builder.Services.AddSingleton<FinancialPostingService>();
@@ -357,7 +359,9 @@ public static class MauiProgram
 		builder.Services.AddTransient<SelfCheckInViewModel>();
 		builder.Services.AddTransient<ChangeHistoryViewModel>();
 		builder.Services.AddTransient<FinancialReportsView>();
+#if NOT_YET_COMPILING
 		builder.Services.AddTransient<BankAccountViewModel>();
+#endif
 		builder.Services.AddTransient<BankAccountView>();
 		builder.Services.AddTransient<TrainingViewModel>();
 		builder.Services.AddTransient<TrainingView>();
@@ -374,7 +378,9 @@ public static class MauiProgram
 
 		builder.Services.AddTransient<LoginView>();
 			builder.Services.AddTransient<CreateLoginView>();
+#if NOT_YET_COMPILING
 			builder.Services.AddTransient<AccountOnboardingView>();
+#endif
 			builder.Services.AddTransient<MessagingView>();
 
 		builder.Services.AddTransient<IncomeView>();
