@@ -3,11 +3,6 @@ using CharitySync.ViewModels;
 
 public partial class FinancialReportsView : ContentPage
 {
-    public FinancialReportsView(FinancialReportsViewModel viewModel)
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Every binding below is a string path resolved against the page's BindingContext when it is
     /// applied. A misspelled name shows nothing and raises no error, so names must match the view

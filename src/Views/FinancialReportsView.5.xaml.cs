@@ -30,5 +30,4 @@ public partial class FinancialReportsView : ContentPage
 		await this.ShowPopupAsync(dialog);
 	}
 
-	private sealed record ReportOption(string Name, FinancialReportTab Tab);
 }

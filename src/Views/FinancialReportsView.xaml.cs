@@ -27,6 +27,7 @@ public partial class FinancialReportsView : ContentPage
         ReportPicker.ItemsSource = ReportOptions.ToList();
         ReportPicker.ItemDisplayBinding = new Binding(nameof(ReportOption.Name));
         ReportPicker.SelectedIndex = 0;
+        ReportSectionsHost.Content = CreateReportSections();
     }
 
     /// <summary>
@@ -107,4 +108,6 @@ public partial class FinancialReportsView : ContentPage
             await vm.SelectTabAsync(tab);
         }
     }
+
+    private sealed record ReportOption(string Name, FinancialReportTab Tab);
 }

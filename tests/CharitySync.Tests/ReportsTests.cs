@@ -15,7 +15,7 @@ namespace CharitySync.Tests;
 /// </summary>
 public class ReportsTests
 {
-    private static async Task<(IDbContextFactory<CharitySyncDbContext> Factory, string OrganizationId)> SeedGiftsAsync()
+    internal static async Task<(IDbContextFactory<CharitySyncDbContext> Factory, string OrganizationId)> SeedGiftsAsync()
     {
         HostPlatform.Install(Path.Combine(Path.GetTempPath(), "charitysync-tests", Guid.NewGuid().ToString("N")));
         var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
