@@ -24,8 +24,9 @@ public class ReportsTests
         var ada = new MemberEntity { FirstName = "Ada", LastName = "Lovelace" };
         var byron = new MemberEntity { FirstName = "Byron", LastName = "Lovelace" };
         var fund = new FundEntity { Name = "General", OrganizationId = organization.OrganizationId };
+        var donation = new IncomeTypeEntity { Name = "Donation", OrganizationId = organization.OrganizationId };
         await using var db = await factory.CreateDbContextAsync();
-        db.AddRange(organization, household, ada, byron, fund);
+        db.AddRange(organization, household, ada, byron, fund, donation);
         foreach (var (member, role) in new[] { (ada, HouseholdRelationshipType.HeadOfHousehold), (byron, HouseholdRelationshipType.SpouseOrPartner) })
             db.OrganizationMemberships.Add(new OrganizationMembershipEntity
             {
@@ -33,9 +34,9 @@ public class ReportsTests
                 HouseholdId = household.HouseholdId, HouseholdRelationship = role
             });
         db.Incomes.AddRange(
-            new IncomeEntity { OrganizationId = organization.OrganizationId, DonorId = ada.MemberId, Amount = 120m, FundId = fund.FundId, DonationDate = new DateTime(2025, 3, 2) },
-            new IncomeEntity { OrganizationId = organization.OrganizationId, DonorId = byron.MemberId, Amount = 30m, FundId = fund.FundId, DonationDate = new DateTime(2025, 12, 31, 18, 0, 0) },
-            new IncomeEntity { OrganizationId = organization.OrganizationId, DonorId = ada.MemberId, Amount = 999m, FundId = fund.FundId, DonationDate = new DateTime(2026, 1, 1) });
+            new IncomeEntity { OrganizationId = organization.OrganizationId, DonorId = ada.MemberId, Amount = 120m, FundId = fund.FundId, IncomeTypeId = donation.IncomeTypeId, DonationDate = new DateTime(2025, 3, 2) },
+            new IncomeEntity { OrganizationId = organization.OrganizationId, DonorId = byron.MemberId, Amount = 30m, FundId = fund.FundId, IncomeTypeId = donation.IncomeTypeId, DonationDate = new DateTime(2025, 12, 31, 18, 0, 0) },
+            new IncomeEntity { OrganizationId = organization.OrganizationId, DonorId = ada.MemberId, Amount = 999m, FundId = fund.FundId, IncomeTypeId = donation.IncomeTypeId, DonationDate = new DateTime(2026, 1, 1) });
         await db.SaveChangesAsync();
         return (factory, organization.OrganizationId);
     }
