@@ -204,25 +204,25 @@ namespace CharitySync.ViewModels
         /// <summary>
         /// Changes run OnIsPostingFinancialChanged only when the value actually changes.
         /// </summary>
-        public bool IsPostingFinancial { get => jfr; set { if (SetProperty(ref jfr, value)) { OnIsPostingFinancialChanged(value); } } }
+        public bool IsPostingFinancial { get => field; set { if (SetProperty(ref field, value)) { OnIsPostingFinancialChanged(value); } } }
         public ObservableCollection<FinancialPostingPendingItem> PendingFinancialPostings
         {
-            get => jdi;
-            set => SetProperty(ref jdi, value);
+            get => field;
+            set => SetProperty(ref field, value);
         }
         public FinancialPostingRecoveryReview? AcceptedPostingRecoveryReview
         {
-            get => jfs;
+            get => field;
             set
             {
-                if (SetProperty(ref jfs, value))
+                if (SetProperty(ref field, value))
                     OnPropertyChanged(nameof(HasAcceptedPostingRecoveryReview));
             }
         }
         public string AcceptedPostingRecoveryReason
         {
-            get => jdj;
-            set => SetProperty(ref jdj, value);
+            get => field;
+            set => SetProperty(ref field, value);
         }
         public bool HasAcceptedPostingRecoveryReview => AcceptedPostingRecoveryReview != null;
         public bool HasPendingFinancialPostings => PendingFinancialPostings.Count > 0;

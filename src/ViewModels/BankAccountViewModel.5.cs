@@ -14,11 +14,6 @@ namespace CharitySync.ViewModels;
 public partial class BankAccountViewModel : ObservableObject, IRecipient<SelectedOrganizationChangedMessage>
 {
     /// <summary>
-    /// This is a plain settable property, not an observable one, so replacing the whole collection
-    /// does not notify bindings.
-    /// </summary>
-    public ObservableCollection<StatementMatchRow> StatementMatches { get; set; } = new();
-    /// <summary>
     /// These hold the names of the imported statement columns. An empty string means no column has
     /// been chosen yet.
     /// </summary>
