@@ -111,4 +111,20 @@ public sealed class OrganizationAccessStandInTests : IDisposable
         Assert.Equal(PeopleIntakeFailure.Unavailable, refused.Failure);
         await Assert.ThrowsAsync<PeopleIntakeException>(() => intake.ResumeAsync(StandInApp.FirstCharity));
     }
+    [Fact]
+    public async Task SavedRecordsAndSyncReviewStayBehindTheLicenceGate()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var auth = app.GetRequiredService<AuthService>();
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var records = new ViewModels.OrganizationRecordsViewModel(new OrganizationRecordsService(factory, auth), auth);
+        var review = new ViewModels.OrganizationSyncReviewViewModel(new OrganizationSyncReviewService(factory, auth), auth);
+
+        await records.LoadAsync(StandInApp.FirstCharity, "First charity");
+        await review.LoadAsync(StandInApp.FirstCharity, "First charity");
+
+        Assert.Empty(records.Tables);
+        Assert.Empty(review.Tables);
+        Assert.StartsWith("Sync review could not be opened.", review.Status);
+    }
 }
