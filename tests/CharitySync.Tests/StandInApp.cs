@@ -148,6 +148,12 @@ internal static class StandInApp
         services.AddSingleton<IAppInitializationService, AppInitializationService>();
         services.AddSingleton<IAccountOnboardingGateway, AccountOnboardingGateway>();
         services.AddSingleton<IAccountOnboardingService, AccountOnboardingService>();
+        services.AddSingleton<IOrganizationLicensingGateway, OrganizationLicensingGateway>();
+        services.AddSingleton<IOrganizationLicensingSession, OrganizationLicensingSession>();
+        services.AddSingleton<IOrganizationLicenseCommandStore, SqliteOrganizationLicenseCommandStore>();
+        services.AddSingleton<IPaidOrganizationSetupGateway, PaidOrganizationSetupGateway>();
+        services.AddSingleton<ICommerceSetupCommandStore, SqliteCommerceSetupCommandStore>();
+        services.AddSingleton<IPaidCheckoutLauncher, ExternalPaidCheckoutLauncher>();
         services.AddSingleton<IOrganizationInvitationService, OrganizationInvitationService>();
         var provider = services.BuildServiceProvider();
         await provider.GetRequiredService<IAppInitializationService>().EnsureDatabaseReadyAsync();
