@@ -287,11 +287,11 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
                     new FinancialReportExportSection("General ledger", new[]
                     {
                         new FinancialReportExportColumn("Date", FinancialReportCellFormat.Date),
-                        new FinancialReportExportColumn("Source", weight: 1),
-                        new FinancialReportExportColumn("Source ID", weight: 1),
-                        new FinancialReportExportColumn("Description", weight: 2),
-                        new FinancialReportExportColumn("Account", weight: 1.5),
-                        new FinancialReportExportColumn("Fund", weight: 1),
+                        new FinancialReportExportColumn("Source", WidthWeight: 1),
+                        new FinancialReportExportColumn("Source ID", WidthWeight: 1),
+                        new FinancialReportExportColumn("Description", WidthWeight: 2),
+                        new FinancialReportExportColumn("Account", WidthWeight: 1.5),
+                        new FinancialReportExportColumn("Fund", WidthWeight: 1),
                         new FinancialReportExportColumn("Debit", FinancialReportCellFormat.Currency, 1),
                         new FinancialReportExportColumn("Credit", FinancialReportCellFormat.Currency, 1)
                     }, rows)

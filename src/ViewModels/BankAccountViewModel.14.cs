@@ -15,6 +15,36 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
 {
     public partial class BankAccount : ObservableObject
     {
+        private bool _isPrimary;
+        internal BankAccountViewModel? Owner { get; set; }
+        public string BankAccountId
+        {
+            get => _bankAccountId;
+            set => SetProperty(ref
+                _bankAccountId, value);
+        }
+
+        public string BankName
+        {
+            get => _bankName;
+            set => SetProperty(ref
+                _bankName, value);
+        }
+
+        public string AccountType
+        {
+            get => _accountType;
+            set => SetProperty(ref
+                _accountType, value);
+        }
+
+        public string AccountName
+        {
+            get => _accountName;
+            set => SetProperty(ref
+                _accountName, value);
+        }
+
         public string DisplayName =>
             !string.IsNullOrWhiteSpace(AccountName) ? AccountName : BankName;
 

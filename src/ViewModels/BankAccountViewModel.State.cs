@@ -46,5 +46,14 @@ public partial class BankAccountViewModel
     [ObservableProperty]
     public partial bool IsUnresolvedReviewExpanded { get; set; }
 
+    [ObservableProperty]
+    public partial string OlderAccountItemsSummary { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string StatementAttentionSummary { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial PeriodStatementReadiness? PeriodStatementReadiness { get; set; }
+
     partial void OnIsPostingFinancialChanged(bool value);
 }
