@@ -108,9 +108,7 @@ public partial class AppShell : Shell
         if (Interlocked.Exchange(ref _detailRoutesRegistered, 1) == 0)
         {
             Routing.RegisterRoute(nameof(CreateLoginView), typeof(CreateLoginView));
-#if NOT_YET_COMPILING
             Routing.RegisterRoute(nameof(AccountOnboardingView), typeof(AccountOnboardingView));
-#endif
             Routing.RegisterRoute(nameof(ResetPasswordView), typeof(ResetPasswordView));
             Routing.RegisterRoute(nameof(PrivacyView), typeof(PrivacyView));
         }

@@ -378,9 +378,7 @@ public static class MauiProgram
 
 		builder.Services.AddTransient<LoginView>();
 			builder.Services.AddTransient<CreateLoginView>();
-#if NOT_YET_COMPILING
 			builder.Services.AddTransient<AccountOnboardingView>();
-#endif
 			builder.Services.AddTransient<MessagingView>();
 
 		builder.Services.AddTransient<IncomeView>();
