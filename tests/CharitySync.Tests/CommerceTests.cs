@@ -6,6 +6,7 @@ using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using System.Net.Http.Json;
 
 namespace CharitySync.Tests;
 
@@ -138,5 +139,26 @@ public sealed class CommerceTests : IDisposable
         Assert.True(entitlements.RequiresRefresh);
         Assert.Equal(ViewAccessLevel.None, entitlements.RestrictCached("01J9ZQ3T5C8M0R6G2V4XK7D1B1", StandInApp.FirstCharity, "MemberView", ViewAccessLevel.Edit));
         Assert.Equal(ViewAccessLevel.None, auth.LimitCachedViewAccess("MemberView", StandInApp.FirstCharity, ViewAccessLevel.Edit));
+    }
+
+    [Fact]
+    public async Task WithEntitlementsTurnedOnASyncPullIsRefusedBeforeAnythingIsWritten()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
+        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
+        {
+            CommandId = "elsewhere-1", OrganizationId = StandInApp.FirstCharity, Table = "Members", SourceView = "MemberView",
+            RecordId = "01J9ZQ3T5C8M0R6G2V4XK7E000", Operation = "UpsertTable", ExpectedVersion = 0,
+            Record = new { MemberId = "01J9ZQ3T5C8M0R6G2V4XK7E000", FirstName = "Grace", LastName = "Hopper", DateCreated = "2026-12-13T00:00:00" }
+        })).EnsureSuccessStatusCode();
+        app.GetRequiredService<IOptions<OrganizationEntitlementOptions>>().Value.Enabled = true;
+
+        var sync = await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync();
+        Assert.False(sync.Succeeded);
+        Assert.True(app.GetRequiredService<IOrganizationEntitlementService>().RequiresRefresh);
+        await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
+        Assert.DoesNotContain(await db.Members.ToListAsync(), member => member.FirstName == "Grace");
     }
 }
