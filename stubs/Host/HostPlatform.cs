@@ -17,6 +17,7 @@ public static class HostPlatform
 {
     private static readonly object Gate = new();
     private static Page? _shownPage;
+    private static IMauiContext? _context;
 
     public static UiDispatcher Dispatcher { get; private set; } = null!;
 
@@ -66,6 +67,7 @@ public static class HostPlatform
         var context = new MauiContext(new HostServices(app.Services));
         var application = (Application)app.Services.GetRequiredService<IApplication>();
         var window = (Window)((IApplication)application).CreateWindow(new ActivationState(context));
+        _context = context;
         var handler = new HostWindowHandler();
         handler.SetMauiContext(context);
         window.Handler = handler;
@@ -120,9 +122,20 @@ public static class HostPlatform
         Call(page, "SendAppearing");
     }
 
-    /// <summary>Marks the page as shown on the platform, which lets its alerts through.</summary>
-    private static void Enable(Page page) =>
+    /// <summary>
+    /// Marks the page as shown on the platform, which lets its alerts through, and gives it a handler
+    /// carrying the window's context, as the platform does for a page it shows.
+    /// </summary>
+    private static void Enable(Page page)
+    {
         typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.SetValue(page, true);
+        if (page.Handler is null && _context is not null && page is not Shell)
+        {
+            var handler = new HostPageHandler();
+            handler.SetMauiContext(_context);
+            page.Handler = handler;
+        }
+    }
 
     /// <summary>Quits as a platform does: the window is deactivated, stopped and destroyed.</summary>
     public static void Close(Window window) => Dispatcher.Invoke(() =>
@@ -145,6 +158,12 @@ public static class HostPlatform
     private sealed class HostWindowHandler : WindowHandler
     {
         protected override object CreatePlatformElement() => new object();
+    }
+
+    /// <summary>A shown page's handler: the platform view is this process's terminal.</summary>
+    private sealed class HostPageHandler() : ViewHandler<IView, object>(ViewMapper)
+    {
+        protected override object CreatePlatformView() => new object();
     }
 
     /// <summary>The app's services plus the platform's alert, action sheet and prompt presenters.</summary>
