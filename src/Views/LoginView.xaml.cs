@@ -206,6 +206,7 @@ public partial class LoginView : ContentPage
             if (mustChangePassword)
             {
                 await DisplayAlertAsync("Password Reset", "You must set a new password before continuing.", "OK");
+                LoginStatus.Clear();
                 await Shell.Current.GoToAsync("ResetPasswordView");
                 return;
             }
@@ -237,11 +238,12 @@ public partial class LoginView : ContentPage
             if (string.Equals(repairChoice, "Retry", StringComparison.Ordinal))
                 continue;
 
-            // Every choice other than Retry clears the session and the password before returning,
-            // so no half-finished sign-in is left behind.
+            // Every choice other than Retry clears the session, the password and the status before
+            // returning, so no half-finished sign-in is left behind.
             _authService.Logout();
             appShell.ResetLoggedOutState();
             PasswordEntry.Text = string.Empty;
+            LoginStatus.Clear();
             if (string.Equals(repairChoice, "Close Application", StringComparison.Ordinal))
             {
                 var repairWindow = Application.Current?.Windows.FirstOrDefault();

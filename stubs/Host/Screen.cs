@@ -221,6 +221,8 @@ public sealed partial class Screen(Window window)
                     case Switch toggle: toggle.IsToggled = !toggle.IsToggled; return null;
                     case CheckBox check: check.IsChecked = !check.IsChecked; return null;
                     case RadioButton radio: radio.IsChecked = true; return null;
+                    // A list row's check box is named by the label beside it.
+                    case Label { Parent: Layout row } when row.Children.OfType<CheckBox>().FirstOrDefault() is { } check: check.IsChecked = !check.IsChecked; return null;
                     default: return $"no switch '{rest}'";
                 }
             case "go":
