@@ -213,6 +213,18 @@ static class Sync
         if (string.IsNullOrWhiteSpace(commandId)) return Functions.Err(400, "invalid_financial_group_command");
         if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "table_not_authorized");
         var done = Obj(store.Org(organizationId), "groupCommands");
+        // A read-only check of a saved request: accepted when this exact request was committed,
+        // otherwise unproven; it never commits anything.
+        if (Str(body, "action") == "inspect")
+        {
+            var kept = done[commandId] as JsonObject;
+            var accepted = kept is not null && Str(kept, "requestHash") == Str(body, "requestHash");
+            return Results.Json(new JsonObject
+            {
+                ["commandId"] = commandId, ["organizationId"] = organizationId, ["outcome"] = accepted ? "Accepted" : "Unproven",
+                ["requestHash"] = Str(body, "requestHash"), ["committedAtUtc"] = accepted ? Num(kept, "committedAtUtc") : null,
+            });
+        }
         if (done[commandId] is JsonObject earlier) return Results.Json(earlier);
         static (string? Table, string? Id) Target(JsonNode? item) =>
             (Str(item, "table") ?? Str(item, "tableName"), Str(item, "id") ?? Str(item, "recordId"));

@@ -221,6 +221,25 @@ public class FinancialPostingTests
     }
 
     [Fact]
+    public async Task SavedDepositRequestIsCheckedAsAcceptedWithoutBeingSentAgain()
+    {
+        var books = await OpenBooksAsync();
+        var income = await AddIncomeAsync(books, 80m, new DateTime(2026, 3, 1));
+        await AsUnsentAsync(books);
+        var deposit = await books.Posting.CreateDepositAsync(OrganizationId, books.AccountId, new DateTime(2026, 3, 2), "Slip 2", [income.IncomeId], MemberId);
+        string commandId;
+        await using (var db = await books.Factory.CreateDbContextAsync())
+            commandId = (await db.FinancialGroupCommands.SingleAsync(row => row.GroupId == deposit.GroupId)).CommandId;
+
+        var review = await books.Posting.ReviewSavedOperationOutcomeAsync(OrganizationId, MemberId, commandId);
+
+        Assert.Equal(("Accepted", commandId), (review.Outcome, review.CommandId));
+        Assert.NotNull(review.CommittedAtUtc);
+        var unknown = await books.Posting.ReviewSavedOperationOutcomeAsync(OrganizationId, MemberId, "no-such-command");
+        Assert.Equal("Unproven", unknown.Outcome);
+    }
+
+    [Fact]
     public async Task SubmittedExpenseIsPendingAndItsSubmitterCannotDecideIt()
     {
         var books = await OpenBooksAsync();
