@@ -2,6 +2,8 @@ using CharitySync.Data;
 using CharitySync.Data.Entities;
 using CharitySync.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace CharitySync.Tests;
 
@@ -325,5 +327,63 @@ public class FinancialPostingTests
         Assert.False(close.IsReopened);
         await controls.ReopenPeriodAsync(OrganizationId, close.FinancialPeriodCloseId, "Late invoice", MemberId);
         Assert.True((await controls.LoadPeriodClosesAsync(OrganizationId)).Single().IsReopened);
+    }
+}
+
+/// <summary>
+/// Payment approval between two members of the stand-in's first organisation on one install: a
+/// listed person submits, the administrator decides.
+/// </summary>
+public sealed class ExpenseApprovalTests : IDisposable
+{
+    private readonly StandInBackend _backend = new();
+
+    public void Dispose() => _backend.Dispose();
+
+    private static FinancialPostingService Posting(ServiceProvider app) => new(
+        app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>(),
+        new FinancialConflictGroupGateway(app.GetRequiredService<HttpClient>(), app.GetRequiredService<IFirebaseIdTokenProvider>(), app.GetRequiredService<IOptions<FirebaseSyncOptions>>()),
+        app.GetRequiredService<ICurrentMemberContext>(), app.GetRequiredService<IFirebaseSyncCoordinator>(), null);
+
+    [Fact]
+    public async Task PaymentSubmittedByOneMemberIsApprovedOrRejectedByAnother()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var auth = app.GetRequiredService<AuthService>();
+        var adminId = auth.GetCurrentMemberId()!;
+        string accountId, categoryId, fundId;
+        await using (var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync())
+        {
+            var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = StandInApp.FirstCharity };
+            var category = new BudgetCategoryEntity { Name = "Supplies", OrganizationId = StandInApp.FirstCharity };
+            var fund = new FundEntity { Name = "General", OrganizationId = StandInApp.FirstCharity };
+            db.AddRange(account, category, fund);
+            await db.SaveChangesAsync();
+            (accountId, categoryId, fundId) = (account.BankAccountId, category.BudgetCategoryId, fund.FundId);
+        }
+        await StandInApp.ListedPersonCreatesSignInAsync(_backend, app, "treasurer@charitysync.test");
+        Assert.True((await auth.AuthenticateUser("treasurer@charitysync.test", "New-Person-7a", false)).IsSuccess);
+        var treasurerId = auth.GetCurrentMemberId()!;
+        var payments = new List<string>();
+        foreach (var amount in new[] { 40m, 25m })
+        {
+            var paymentId = await new ExpenseApplicationService(app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>()).SaveTransactionAsync(new ExpenseTransactionDraft(
+                null!, StandInApp.FirstCharity, accountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+                [new ExpenseAllocationDraft(null!, categoryId, fundId, amount, false)]));
+            Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+            await Posting(app).SubmitExpenseAsync(StandInApp.FirstCharity, paymentId, treasurerId);
+            payments.Add(paymentId);
+        }
+        auth.Logout();
+        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
+
+        await Posting(app).DecideExpenseAsync(StandInApp.FirstCharity, payments[0], true, null, adminId);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Posting(app).DecideExpenseAsync(StandInApp.FirstCharity, payments[1], false, " ", adminId));
+        await Posting(app).DecideExpenseAsync(StandInApp.FirstCharity, payments[1], false, "No receipt", adminId);
+
+        await using var check = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
+        var headers = await check.ExpenseTransactions.Where(row => payments.Contains(row.ExpenseTransactionId)).ToDictionaryAsync(row => row.ExpenseTransactionId);
+        Assert.Equal(("Approved", adminId, treasurerId), (headers[payments[0]].ApprovalStatus, headers[payments[0]].ApprovedByMemberId, headers[payments[0]].SubmittedByMemberId));
+        Assert.Equal(("Rejected", "No receipt"), (headers[payments[1]].ApprovalStatus, headers[payments[1]].ApprovalNote));
     }
 }

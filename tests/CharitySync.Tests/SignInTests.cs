@@ -39,29 +39,11 @@ public sealed class SignInTests : IDisposable
         Assert.True(string.IsNullOrWhiteSpace(auth.FirebaseIdentityNotice));
     }
 
-    /// <summary>
-    /// The administrator lists a person with this e-mail and synchronizes, signs out, and the
-    /// person creates a sign-in and confirms the verification mail.
-    /// </summary>
-    private async Task<AuthService> ListedPersonCreatesSignInAsync(ServiceProvider app, string email)
-    {
-        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
-            await app.GetRequiredService<DatabaseContext>().AddMemberAsync(new MemberEntity { FirstName = "New", LastName = "Person" }, null,
-                new EmailAddressEntity { Email = email, IsPrimary = true }, StandInApp.FirstCharity);
-        Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
-        var auth = app.GetRequiredService<AuthService>();
-        auth.Logout();
-        var created = await app.GetRequiredService<IAccountOnboardingService>().RegisterAsync(email, "New-Person-7a");
-        Assert.True(created.Success, created.Message);
-        await _backend.FollowMailAsync(email, "VERIFY_EMAIL");
-        return auth;
-    }
-
     [Fact]
     public async Task NewSignInOfAListedPersonIsCreatedAndSignsIn()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
-        var auth = await ListedPersonCreatesSignInAsync(app, "new.person@charitysync.test");
+        var auth = await StandInApp.ListedPersonCreatesSignInAsync(_backend, app, "new.person@charitysync.test");
 
         var (signedIn, _, _) = await auth.AuthenticateUser("new.person@charitysync.test", "New-Person-7a", false);
 
@@ -75,7 +57,7 @@ public sealed class SignInTests : IDisposable
         var invitations = app.GetRequiredService<IOrganizationInvitationService>();
         await invitations.RequestAsync("invited@charitysync.test", StandInApp.FirstCharity);
         await invitations.RequestAsync("invited@charitysync.test", StandInApp.FirstCharity);
-        var auth = await ListedPersonCreatesSignInAsync(app, "invited@charitysync.test");
+        var auth = await StandInApp.ListedPersonCreatesSignInAsync(_backend, app, "invited@charitysync.test");
         Assert.True((await auth.AuthenticateUser("invited@charitysync.test", "New-Person-7a", false)).IsSuccess);
 
         var pending = await invitations.GetPendingAsync();

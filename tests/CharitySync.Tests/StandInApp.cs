@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using CharitySync.Data;
+using CharitySync.Data.Entities;
 using CharitySync.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 using CharitySync.Services;
@@ -87,6 +88,24 @@ internal static class StandInApp
         await app.GetRequiredService<IAppInitializationService>().RunPostLoginTasksAsync(auth.GetCurrentMemberId()!, FirstCharity);
         WeakReferenceMessenger.Default.Send(new SelectedOrganizationChangedMessage(FirstCharity));
         return app;
+    }
+
+    /// <summary>
+    /// The administrator lists a person with this e-mail and synchronizes, signs out, and the
+    /// person creates a sign-in and confirms the verification mail.
+    /// </summary>
+    public static async Task<AuthService> ListedPersonCreatesSignInAsync(StandInBackend backend, ServiceProvider app, string email)
+    {
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+            await app.GetRequiredService<DatabaseContext>().AddMemberAsync(new MemberEntity { FirstName = "New", LastName = "Person" }, null,
+                new EmailAddressEntity { Email = email, IsPrimary = true }, StandInApp.FirstCharity);
+        Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+        var auth = app.GetRequiredService<AuthService>();
+        auth.Logout();
+        var created = await app.GetRequiredService<IAccountOnboardingService>().RegisterAsync(email, "New-Person-7a");
+        Assert.True(created.Success, created.Message);
+        await backend.FollowMailAsync(email, "VERIFY_EMAIL");
+        return auth;
     }
 
     /// <summary>
