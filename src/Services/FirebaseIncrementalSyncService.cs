@@ -182,6 +182,12 @@ public sealed partial class FirebaseIncrementalSyncService(
         }
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var scope = await scopeProvider.BuildCurrentAsync(db, cancellationToken).ConfigureAwait(false);
+        // Saved whole-transaction postings left pending ("use Sync now to recover") are sent again
+        // with their exact request, a few per cycle, before the row queue.
+        var appliedFinancialTables = new HashSet<string>(StringComparer.Ordinal);
+        if (includeOrganization && financialPosting is not null && currentMember?.MemberId is { } memberId)
+            foreach (var handled in await financialPosting.ProcessPendingAsync(organizationId, memberId, MaximumFinancialGroupsPerSynchronization, cancellationToken).ConfigureAwait(false))
+                appliedFinancialTables.UnionWith(handled.AppliedTables ?? new HashSet<string>());
         var pushResult = await PushOutboxAsync(
                 db,
                 includeOrganization ? scope : scope with { OrganizationIds = Array.Empty<string>() },
@@ -207,12 +213,12 @@ public sealed partial class FirebaseIncrementalSyncService(
             .ConfigureAwait(false);
         // A notification is sent only when something was uploaded or pulled, so an idle cycle does
         // not make listeners reload.
-        if ((pushResult.Count > 0 || pulled.ChangedTables.Count > 0 || pulled.ContainsExternalChanges)
+        if ((pushResult.Count > 0 || pulled.ChangedTables.Count > 0 || pulled.ContainsExternalChanges || appliedFinancialTables.Count > 0)
             && CreateRemoteChangeNotification(
                 organizationId,
                 pulled.ChangedTables,
                 pulled.ContainsExternalChanges,
-                null) is { } notification)
+                appliedFinancialTables) is { } notification)
         {
             WeakReferenceMessenger.Default.Send(notification);
         }

@@ -346,21 +346,48 @@ public sealed class ExpenseApprovalTests : IDisposable
         app.GetRequiredService<ICurrentMemberContext>(), app.GetRequiredService<IFirebaseSyncCoordinator>(), null);
 
     [Fact]
+    public async Task PostingLeftPendingWhileTheServerWasUnreachableIsSentByTheNextSync()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var (accountId, categoryId, fundId) = await AddBooksAsync(factory);
+        var paymentId = await new ExpenseApplicationService(factory).SaveTransactionAsync(new ExpenseTransactionDraft(
+            null!, StandInApp.FirstCharity, accountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+            [new ExpenseAllocationDraft(null!, categoryId, fundId, 40m, false)]));
+        var sync = app.GetRequiredService<IRemoteSyncMonitorService>();
+        Assert.True((await sync.SynchronizeNowAsync()).Succeeded);
+        var unreachable = Options.Create(new FirebaseSyncOptions { FinancialGroupCommandEndpoint = $"http://127.0.0.1:{StandIn.FreePort()}/functions/financialGroupCommand" });
+        var offline = new FinancialPostingService(factory, new FinancialConflictGroupGateway(app.GetRequiredService<HttpClient>(), app.GetRequiredService<IFirebaseIdTokenProvider>(), unreachable),
+            app.GetRequiredService<ICurrentMemberContext>(), app.GetRequiredService<IFirebaseSyncCoordinator>(), null);
+        var memberId = app.GetRequiredService<AuthService>().GetCurrentMemberId()!;
+        await Assert.ThrowsAsync<FinancialPostingPendingException>(() => offline.SubmitExpenseAsync(StandInApp.FirstCharity, paymentId, memberId));
+
+        Assert.True((await sync.SynchronizeNowAsync()).Succeeded);
+
+        await using var db = await factory.CreateDbContextAsync();
+        Assert.Equal(("Pending", memberId), await db.ExpenseTransactions.Where(row => row.ExpenseTransactionId == paymentId)
+            .Select(row => ValueTuple.Create(row.ApprovalStatus, row.SubmittedByMemberId)).SingleAsync());
+        Assert.NotNull((await db.FinancialGroupCommands.SingleAsync()).CompletedUtc);
+    }
+
+    private static async Task<(string AccountId, string CategoryId, string FundId)> AddBooksAsync(IDbContextFactory<CharitySyncDbContext> factory)
+    {
+        await using var db = await factory.CreateDbContextAsync();
+        var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = StandInApp.FirstCharity };
+        var category = new BudgetCategoryEntity { Name = "Supplies", OrganizationId = StandInApp.FirstCharity };
+        var fund = new FundEntity { Name = "General", OrganizationId = StandInApp.FirstCharity };
+        db.AddRange(account, category, fund);
+        await db.SaveChangesAsync();
+        return (account.BankAccountId, category.BudgetCategoryId, fund.FundId);
+    }
+
+    [Fact]
     public async Task PaymentSubmittedByOneMemberIsApprovedOrRejectedByAnother()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var auth = app.GetRequiredService<AuthService>();
         var adminId = auth.GetCurrentMemberId()!;
-        string accountId, categoryId, fundId;
-        await using (var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync())
-        {
-            var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = StandInApp.FirstCharity };
-            var category = new BudgetCategoryEntity { Name = "Supplies", OrganizationId = StandInApp.FirstCharity };
-            var fund = new FundEntity { Name = "General", OrganizationId = StandInApp.FirstCharity };
-            db.AddRange(account, category, fund);
-            await db.SaveChangesAsync();
-            (accountId, categoryId, fundId) = (account.BankAccountId, category.BudgetCategoryId, fund.FundId);
-        }
+        var (accountId, categoryId, fundId) = await AddBooksAsync(app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>());
         await StandInApp.ListedPersonCreatesSignInAsync(_backend, app, "treasurer@charitysync.test");
         Assert.True((await auth.AuthenticateUser("treasurer@charitysync.test", "New-Person-7a", false)).IsSuccess);
         var treasurerId = auth.GetCurrentMemberId()!;

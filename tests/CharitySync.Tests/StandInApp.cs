@@ -161,6 +161,9 @@ internal static class StandInApp
         services.AddSingleton<IFirebaseSyncMetricsService, FirebaseSyncMetricsService>();
         services.AddSingleton<IFirebaseDailyUsageGuard>(_ => new FirebaseDailyUsageGuard());
         services.AddSingleton<IGlobalSyncStatusService, GlobalSyncStatusService>();
+        services.AddSingleton<IFinancialConflictGroupGateway, FinancialConflictGroupGateway>();
+        services.AddSingleton<IMessenger>(WeakReferenceMessenger.Default);
+        services.AddSingleton<IFinancialPostingService, FinancialPostingService>();
         services.AddSingleton<IFirebaseIncrementalSyncService, FirebaseIncrementalSyncService>();
         services.AddSingleton<IRemoteSyncMonitorService, RemoteSyncMonitorService>();
         services.AddSingleton<ILocalDataCleanupService, LocalDataCleanupService>();
