@@ -394,11 +394,9 @@ public partial class AppShell : Shell
                     case TrainingViewModel training:
                         await training.LoadAsync();
                         break;
-#if NOT_YET_COMPILING
                     case BankAccountViewModel bankAccount when !bankAccount.IsBusy:
                         await bankAccount.LoadAsync();
                         break;
-#endif
                     case FinancialReportsViewModel financialReports:
                         await financialReports.LoadAsync();
                         break;

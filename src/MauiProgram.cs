@@ -359,9 +359,7 @@ public static class MauiProgram
 		builder.Services.AddTransient<SelfCheckInViewModel>();
 		builder.Services.AddTransient<ChangeHistoryViewModel>();
 		builder.Services.AddTransient<FinancialReportsView>();
-#if NOT_YET_COMPILING
 		builder.Services.AddTransient<BankAccountViewModel>();
-#endif
 		builder.Services.AddTransient<BankAccountView>();
 		builder.Services.AddTransient<TrainingViewModel>();
 		builder.Services.AddTransient<TrainingView>();

@@ -225,7 +225,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
         // When no auth service is present, the administrator check is skipped.
         var authorized = _authService is null ||
             await _authService.GetViewAccessLevelForCurrentUserAsync("OrganizationAccessView", organizationId)
-                >= AccessLevels.Edit;
+                >= ViewAccessLevel.Edit;
         if (!authorized)
         {
             OperationStatus.ShowWarning("An organization administrator must reopen accounting periods with an audit reason.");

@@ -137,7 +137,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
         // organization access view to reopen a reconciled statement.
         if (_authService is not null &&
             await _authService.GetViewAccessLevelForCurrentUserAsync(
-                nameof(WebNavBar.OrganizationAccessView), organizationId) < ViewAccessLevel.Edit)
+                nameof(Views.OrganizationAccessView), organizationId) < ViewAccessLevel.Edit)
         {
             OperationStatus.ShowWarning(
                 "Only an organization administrator or application administrator can reopen a reconciled statement.");

@@ -48,7 +48,7 @@ namespace CharitySync.ViewModels
             var account = SelectedAccount?.BankAccountId;
             if (string.IsNullOrWhiteSpace(org) || source == null
                 || type is not (FinancialAdjustmentType.DonorRefund
-                    or FinancialAdjustmentType.IncomeCorrection
+                    or FinancialAdjustmentType.VendorCredit
                     or FinancialAdjustmentType.ExpenseVoid))
                 return;
             if (_financialPosting is not IFinancialAdjustmentPostingService adjustmentPosting)
@@ -118,6 +118,17 @@ namespace CharitySync.ViewModels
             }
         }
 
+        /// <summary>
+        /// A fund load stays current until the editor is reset or the organization, member,
+        /// account, source record or correction type it was started for changes.
+        /// </summary>
+        private bool IsCurrentCorrectionFundPreview(int version, string? org, string? member,
+            string? account, FinancialSourceRecordRow source, FinancialAdjustmentType type) =>
+            version == Volatile.Read(ref _correctionFundLoadVersion) && org == _currentOrgId
+            && member == _authService?.GetCurrentMemberId() && account == SelectedAccount?.BankAccountId
+            && ReferenceEquals(source, SelectedFinancialSourceRecord)
+            && type == ParseAdjustmentType(SelectedFinancialAdjustmentType);
+
         private void CorrectionFundChanged(object? sender, PropertyChangedEventArgs args)
         {
             if (args.PropertyName == nameof(CorrectionFundAllocationRow.Amount))
@@ -154,7 +165,7 @@ namespace CharitySync.ViewModels
             var type = ParseAdjustmentType(SelectedFinancialAdjustmentType);
             // Types without a fund editor need no loaded source, so they are always ready.
             if (type is not (FinancialAdjustmentType.DonorRefund
-                or FinancialAdjustmentType.IncomeCorrection
+                or FinancialAdjustmentType.VendorCredit
                 or FinancialAdjustmentType.ExpenseVoid))
                 return true;
             return !IsLoadingCorrectionFunds
@@ -173,7 +184,7 @@ namespace CharitySync.ViewModels
             IReadOnlyList<FinancialAdjustmentFundLeg> funds)
         {
             if (type is not (FinancialAdjustmentType.DonorRefund
-                or FinancialAdjustmentType.IncomeCorrection
+                or FinancialAdjustmentType.VendorCredit
                 or FinancialAdjustmentType.ExpenseVoid))
                 return false;
             // A donor refund must come from an Income record; income corrections and expense voids
@@ -355,9 +366,7 @@ namespace CharitySync.ViewModels
                     return false;
                 var refreshed = await RefreshConfirmedPostingSafelyAsync(
                     reloadAllowed,
-                    guard => LoadAccountInformationAsync(
-                        guard,
-                        preserveAcceptedRecoveryReview: true),
+                    guard => RefreshAsync(true, guard),
                     RefreshPendingFinancialPostingsAsync);
                 if (organizationId != _currentOrgId || memberId != _authService?.GetCurrentMemberId())
                     return false;

@@ -36,6 +36,9 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
     /// Both period bounds start on the normalized form of today, so the opening period is a single
     /// day.
     /// </summary>
+    /// <summary>The date part only, with no time zone kind, as period bounds are stored.</summary>
+    private static DateTime NormalizeDate(DateTime value) => DateTime.SpecifyKind(value.Date, DateTimeKind.Unspecified);
+
     [ObservableProperty]
     private DateTime accountingPeriodStart = NormalizeDate(DateTime.Today);
 

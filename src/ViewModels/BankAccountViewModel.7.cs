@@ -369,7 +369,7 @@ public partial class BankAccountViewModel : ObservableObject
     }
 
     [RelayCommand]
-    public Task LoadAsync() => LoadAccountInformationAsync();
+    public Task LoadAsync() => RefreshAsync();
 
     private async Task<bool> ConfirmDiscardUnsavedChangesAsync(string action)
     {
@@ -464,7 +464,7 @@ public partial class BankAccountViewModel : ObservableObject
             return;
 
         if (HasPersistedSelectedStatement)
-            await ReadSelectedStatementAsync(loadReconciliationData: true, clearWhenMissing: true);
+            await ReadSelectedStatementAsync(showRecords: false, duringWorkspaceLoad: true);
         RefreshStatementAttention();
         RefreshMonthEndChecklist();
     }

@@ -108,9 +108,29 @@ public partial class BankAccountViewModel
         if (organizationId != _currentOrgId || bankAccountId != SelectedAccount?.BankAccountId)
             return;
         ReconciliationExceptions = new ObservableCollection<ReconciliationExceptionRow>(
-            review.Exceptions.Select(item => new ReconciliationExceptionRow(item)));
+            review.Exceptions.Select(item => new ReconciliationExceptionRow
+            {
+                RecordId = item.RecordId,
+                Category = item.Kind switch
+                {
+                    ReconciliationExceptionKind.UndepositedIncome or ReconciliationExceptionKind.StaleUndepositedIncome => "Undeposited",
+                    ReconciliationExceptionKind.UnreconciledDeposit or ReconciliationExceptionKind.StaleDepositBatch => "Deposit",
+                    ReconciliationExceptionKind.ClearedUnreconciledExpense => "Payment",
+                    ReconciliationExceptionKind.ClearedUnreconciledIncome => "Receipt",
+                    _ => "Adjustment"
+                },
+                TransactionDate = item.TransactionDate,
+                Description = item.Description,
+                Amount = item.Amount,
+                AgeDays = item.AgeDays
+            }));
         UndepositedAging = new ObservableCollection<UndepositedAgingRow>(
-            review.UndepositedAging.Select(item => new UndepositedAgingRow(item)));
+            review.UndepositedAging.Select(item => new UndepositedAgingRow
+            {
+                Label = item.Label,
+                TransactionCount = item.TransactionCount,
+                TotalAmount = item.TotalAmount
+            }));
         UndepositedTransactionCount = review.UndepositedTransactionCount;
         UndepositedTotal = review.UndepositedTotal;
         OldestUndepositedDate = review.OldestUndepositedDate;
@@ -299,14 +319,24 @@ public partial class BankAccountViewModel
         // must match, no drafts may be pending, and the cleared deposit draft must equal
         // confirmedClearedDraft, which stays null here.
         await RunFinancialPostingAsync(organizationId,
-            async () => await _financialAdjustments.AddAuthorizedAsync(organizationId, draft, _authService!),
-            () => $"{draft.AdjustmentType} correction posted.",
+            async () => await _financialAdjustments.PostAsync(draft),
+            () => $"{draft.Type} correction posted.",
             () => organizationId == _currentOrgId && memberId == _authService?.GetCurrentMemberId() &&
-                (workspace != FinanceClosingWorkspace.Correct ||
+                (workspace != "History" ||
                 (accountId == SelectedAccount?.BankAccountId && !HasUnsavedAccountChanges &&
                  !HasUnsavedStatementChanges && !HasUnsavedDepositChanges &&
                  confirmedClearedDraft == BuildClearedDepositDraft())));
     }
+
+    /// <summary>
+    /// The deposit being drafted (its reference and selected receipts) as one key; null when no
+    /// deposit is drafted.
+    /// </summary>
+    string? BuildClearedDepositDraft() =>
+        SelectedDepositCount == 0 && string.IsNullOrWhiteSpace(DepositBatchReference)
+            ? null
+            : DepositBatchReference.Trim() + "|" + string.Join(",",
+                DepositCandidates.Where(candidate => candidate.IsSelected).Select(candidate => candidate.IncomeId));
 
     /// <summary>
     /// Any single condition blocks posting. A whitespace-only deposit reference does not count.

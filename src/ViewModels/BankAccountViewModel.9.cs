@@ -334,6 +334,15 @@ public partial class BankAccountViewModel : IRecipient<SelectedOrganizationChang
         finally { IsReadingStatement = false; }
     }
 
+    /// <summary>
+    /// True while the organization, account, statement and statement review captured when an
+    /// import began are still the ones shown.
+    /// </summary>
+    private bool SameReview(string organizationId, BankAccount account, BankStatementCycle statement,
+        StatementReview review) =>
+        organizationId == _currentOrgId && ReferenceEquals(account, SelectedAccount)
+        && ReferenceEquals(statement, SelectedStatement) && ReferenceEquals(review, CurrentStatementReview);
+
     private void ResetStatementImport()
     {
         // Clearing the document, scope and file name together keeps apply disabled until a new
