@@ -4,15 +4,6 @@ using CharitySync.ViewModels;
 
 public partial class BankAccountView : ContentPage
 {
-    public BankAccountView(int bankAccountId)
-    {
-        InitializeComponent();
-        // Added before the view model is assigned, so the resource is in place before any bindings
-        // that look it up by this key resolve.
-        Resources.Add("StatementRowTemplate", CreateStatementRowTemplate());
-        BindingContext = new BankAccountViewModel(bankAccountId);
-    }
-
     /// <summary>
     /// Builds the row template for a bank statement line and its suggested local match.
     /// </summary>

@@ -4,12 +4,6 @@ namespace CharitySync.Views;
 
 public partial class BankAccountView : ContentPage
 {
-    public BankAccountView(BankAccountViewModel vm)
-    {
-        InitializeComponent();
-        BindingContext = vm;
-    }
-
     /// <summary>
     /// The lambda runs once per displayed item, so each row gets its own controls.
     /// </summary>

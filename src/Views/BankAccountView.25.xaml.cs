@@ -5,11 +5,6 @@ namespace CharitySync.Views;
 
 public partial class BankAccountView : ContentPage
 {
-    public BankAccountView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Resolves against the nearest ancestor whose BindingContext is a BankAccountViewModel,
     /// because a row's own BindingContext is a DepositBatchRow. Each call returns a new Binding so
@@ -19,7 +14,7 @@ public partial class BankAccountView : ContentPage
     {
         return new Binding(
             "Access.CanEdit",
-            source: new RelativeSource(RelativeSourceMode.FindAncestorBindingContext, typeof(BankAccountViewModel)));
+            source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(BankAccountViewModel)));
     }
 
     /// <summary>

@@ -8,11 +8,6 @@ namespace CharitySync.Views
 {
 	public partial class BankAccountView : ContentPage
 	{
-		public BankAccountView()
-		{
-			InitializeComponent();
-		}
-
 		// Item layout for one statement cycle; selecting it runs the page view model's command.
 		private static DataTemplate CreateStatementCycleTemplate()
 		{

@@ -1,4 +1,5 @@
 using CharitySync.Services;
+using System.Windows.Input;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Controls;
 
@@ -6,12 +7,6 @@ namespace CharitySync.Views;
 
 public partial class BankAccountView : ContentPage
 {
-    public BankAccountView(BankAccountViewModel viewModel)
-    {
-        InitializeComponent();
-        BindingContext = viewModel;
-    }
-
     private static View CreateHistoryWorkspaceRangeBar()
     {
         var rangeBar = CreateHistoryRangeBar();
@@ -36,7 +31,7 @@ public partial class BankAccountView : ContentPage
         // Hidden when no further history remains, so the command is offered only while there is
         // more to load.
         showMoreButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.HasMoreHistory);
-        showMoreButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ShowMoreHistoryCommand);
+        showMoreButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ShowMoreHistoryCommand);
 
         return new HorizontalStackLayout
         {
@@ -58,12 +53,12 @@ public partial class BankAccountView : ContentPage
         // Export is shown only when the filtered list has results, so an empty list cannot be
         // exported from here.
         exportButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.HasHistoryResults);
-        exportButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ExportFilteredHistoryCommand);
+        exportButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ExportFilteredHistoryCommand);
 
         var resetButton = new Button { Text = "Reset filters" };
         // Reset appears only while a filter is active.
         resetButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.HasActiveHistoryFilter);
-        resetButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ResetHistoryFiltersCommand);
+        resetButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ResetHistoryFiltersCommand);
 
         return new HorizontalStackLayout
         {
@@ -92,23 +87,23 @@ public partial class BankAccountView : ContentPage
         // kind, while enablement follows Access.CanEdit, so a user without edit rights still sees
         // the pending change but cannot save it.
         saveAccountsButton.SetBinding(VisualElement.IsEnabledProperty, static (BankAccountViewModel vm) => vm.Access.CanEdit);
-        saveAccountsButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.SaveAccountsCommand);
+        saveAccountsButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.SaveAccountsCommand);
 
         var saveStatementsButton = new Button { Text = "Save statements" };
         saveStatementsButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.HasUnsavedStatementChanges);
         saveStatementsButton.SetBinding(VisualElement.IsEnabledProperty, static (BankAccountViewModel vm) => vm.Access.CanEdit);
-        saveStatementsButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.SaveStatementsCommand);
+        saveStatementsButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.SaveStatementsCommand);
 
         var updateDepositButton = new Button { Text = "Update deposit" };
         updateDepositButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.HasUnsavedDepositChanges);
         updateDepositButton.SetBinding(VisualElement.IsEnabledProperty, static (BankAccountViewModel vm) => vm.Access.CanEdit);
-        updateDepositButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.UpdateDepositBatchCommand);
+        updateDepositButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.UpdateDepositBatchCommand);
 
         var clearDraftsButton = new Button { Text = "Clear drafts" };
         clearDraftsButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.HasUnsavedDraftChanges);
         // Clearing drafts has no CanEdit binding, so discarding drafts stays available without
         // edit rights.
-        clearDraftsButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ClearFinancialDraftsCommand);
+        clearDraftsButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ClearFinancialDraftsCommand);
 
         var unsavedBar = new HorizontalStackLayout
         {

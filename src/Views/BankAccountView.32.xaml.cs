@@ -1,17 +1,13 @@
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Views;
 using CharitySync.Services;
+using System.Windows.Input;
 using CharitySync.ViewModels;
 
 namespace CharitySync.Views;
 
 public partial class BankAccountView : ContentPage
 {
-    public BankAccountView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row per unmatched transaction; each cell is bound to a
     /// ReconciliationExceptionRow, so the item's BindingContext must be that row type.
@@ -60,7 +56,7 @@ public partial class BankAccountView : ContentPage
             // The command lives on the page's BankAccountViewModel, not on the row, so the binding
             // walks up to the nearest ancestor whose BindingContext is that type.
             reviewButton.SetBinding(Button.CommandProperty,
-                static (BankAccountViewModel viewModel) => viewModel.ReviewExceptionCommand,
+                static (BankAccountViewModel viewModel) => (ICommand)viewModel.ReviewExceptionCommand,
                 source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(BankAccountViewModel)));
             // With no source given, this binds to the row itself, so the command receives the
             // whole ReconciliationExceptionRow to review.

@@ -7,27 +7,6 @@ namespace CharitySync.Views;
 
 public partial class BankAccountView : ContentPage
 {
-    public BankAccountView()
-    {
-        InitializeComponent();
-        // Resolved from the app's service container rather than injected, so the page can be built
-        // with a parameterless constructor; a missing registration fails here instead of leaving
-        // every binding below silently empty.
-        BindingContext = IPlatformApplication.Current?.Services.GetService<BankAccountViewModel>()
-            ?? throw new InvalidOperationException("BankAccountViewModel is not registered.");
-    }
-
-    /// <inheritdoc />
-    protected override async void OnAppearing()
-    {
-        base.OnAppearing();
-
-        if (BindingContext is BankAccountViewModel viewModel)
-        {
-            await viewModel.InitializeAsync();
-        }
-    }
-
     /// <summary>
     /// Event handler, so async void; an exception thrown by RefreshAsync is not caught here.
     /// </summary>

@@ -6,12 +6,6 @@ namespace CharitySync.Views;
 
 public partial class BankAccountView : ContentPage
 {
-    public BankAccountView()
-    {
-        InitializeComponent();
-        BindingContext = new BankAccountViewModel();
-    }
-
     /// <summary>
     /// Builds one row of six columns; the fixed-width columns (Auto) hold the date, amount and
     /// status, and the three Star columns share the remaining width equally.

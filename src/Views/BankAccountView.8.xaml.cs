@@ -7,15 +7,6 @@ namespace CharitySync.Views;
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class BankAccountView : ContentPage
 {
-    protected override void OnAppearing()
-    {
-        base.OnAppearing();
-        
-        // Runs after the base call so the page's own appearing work is done before the view model
-        // is resolved.
-        ViewModelResolver.OnPageAppearing<BankAccountViewModel>(this, ViewModel);
-    }
-
     /// <summary>
     /// Builds the adjustment form in code. Each control binds by name to the page's BindingContext,
     /// so the view model's property names must match these nameof and string paths.

@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using CharitySync.ViewModels;
 using Microsoft.Maui.Controls;
 
@@ -21,21 +22,21 @@ public partial class BankAccountView : ContentPage
         // Visibility follows Access.CanEdit only. The command stays bound while the button is
         // hidden, so any permission check inside the command is separate from this.
         reverseAdjustmentButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.Access.CanEdit);
-        reverseAdjustmentButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ReverseFinancialAdjustmentCommand);
+        reverseAdjustmentButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ReverseFinancialAdjustmentCommand);
 
         var toggleLockButton = new Button();
         // The label comes from AccountEditorAction, so the button's wording can change with lock
         // state without rebuilding the view.
         toggleLockButton.SetBinding(Button.TextProperty, static (BankAccountViewModel vm) => vm.AccountEditorAction);
-        toggleLockButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ToggleLockCommand);
+        toggleLockButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ToggleLockCommand);
 
         var addAccountButton = new Button { Text = "Add account" };
         addAccountButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.Access.CanEdit);
-        addAccountButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.AddAccountCommand);
+        addAccountButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.AddAccountCommand);
 
         var saveAccountsButton = new Button { Text = "Save accounts" };
         saveAccountsButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.Access.CanEdit);
-        saveAccountsButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.SaveAccountsCommand);
+        saveAccountsButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.SaveAccountsCommand);
 
         var accountsLockedSwitch = new Switch();
         // Enabled state and toggled state come from different properties. CanEditAccounts can
@@ -81,14 +82,14 @@ public partial class BankAccountView : ContentPage
             periodEndPicker.SetBinding(DatePicker.DateProperty, static (BankAccountViewModel vm) => vm.AccountingPeriodEnd, BindingMode.TwoWay);
 
             var exportPdfButton = new Button { Text = "Export ledger (PDF)" };
-            exportPdfButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ExportGeneralLedgerPdfCommand);
+            exportPdfButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ExportGeneralLedgerPdfCommand);
 
             var exportExcelButton = new Button { Text = "Export ledger (Excel)" };
-            exportExcelButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ExportGeneralLedgerExcelCommand);
+            exportExcelButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ExportGeneralLedgerExcelCommand);
 
             var closePeriodButton = new Button { Text = "Close period" };
             closePeriodButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.Access.CanEdit);
-            closePeriodButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.CloseAccountingPeriodCommand);
+            closePeriodButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.CloseAccountingPeriodCommand);
 
             return new HorizontalStackLayout
             {
@@ -101,7 +102,7 @@ public partial class BankAccountView : ContentPage
         ledgerExportStatusLabel.SetBinding(Label.TextProperty, static (BankAccountViewModel vm) => vm.LedgerExportStatus);
 
         var refreshReadinessButton = new Button { Text = "Refresh readiness" };
-        refreshReadinessButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.RefreshPeriodReadinessCommand);
+        refreshReadinessButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.RefreshPeriodReadinessCommand);
 
         var readinessList = new CollectionView();
         // This binds through PeriodStatementReadiness, so the list refreshes only if that object
@@ -112,7 +113,7 @@ public partial class BankAccountView : ContentPage
         // Only shown while HasMoreHistory is true, and VisiblePeriodCloses is expected to grow
         // when ShowMoreHistoryCommand runs.
         showMoreHistoryButton.SetBinding(VisualElement.IsVisibleProperty, static (BankAccountViewModel vm) => vm.HasMoreHistory);
-        showMoreHistoryButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => vm.ShowMoreHistoryCommand);
+        showMoreHistoryButton.SetBinding(Button.CommandProperty, static (BankAccountViewModel vm) => (ICommand)vm.ShowMoreHistoryCommand);
 
         var periodClosesList = new CollectionView { SelectionMode = SelectionMode.Single };
         periodClosesList.SetBinding(ItemsView.ItemsSourceProperty, static (BankAccountViewModel vm) => vm.VisiblePeriodCloses);

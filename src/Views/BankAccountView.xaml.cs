@@ -20,6 +20,24 @@ public partial class BankAccountView : ContentPage
     {
         InitializeComponent();
         BindingContext = vm;
+        // The sections and row templates the builder pieces make, placed in the page's hosts.
+        OperationStatusHost.Content = CreateOperationStatusHost();
+        FinancialPostingHost.Content = CreateFinancialPostingLayout(vm.WorkspaceOptions);
+        UnsavedChangesHost.Content = CreateUnsavedChangesBar();
+        AccountsAndPeriodsHost.Content = BuildAccountsAndPeriodsSection();
+        HistoryRangeHost.Content = CreateHistoryWorkspaceRangeBar();
+        HistoryFilterHost.Content = CreateHistoryFilterBar();
+        StatementReviewHost.Content = CreateStatementReviewSection();
+        StatementImportHost.Content = BuildStatementImportSection();
+        DepositAndAdjustmentHost.Content = BuildDepositAndAdjustmentSection();
+        FinancialAdjustmentHost.Content = BuildFinancialAdjustmentSection();
+        StatementCyclesList.ItemTemplate = CreateStatementCycleTemplate();
+        StatementMatchesList.ItemTemplate = CreateStatementRowTemplate();
+        ExceptionsList.ItemTemplate = CreateReconciliationExceptionTemplate();
+        DepositBatchesList.ItemTemplate = CreateDepositBatchRowTemplate();
+        AdjustmentHistoryList.ItemTemplate = CreateAdjustmentRowTemplate();
+        ReadinessList.ItemTemplate = CreatePeriodAccountReadinessTemplate();
+        PeriodClosesList.ItemTemplate = FinancialPeriodCloseItemTemplate;
     }
 
     private IEnumerable<CollapsibleSectionView> VisibleSectionExpanders =>
