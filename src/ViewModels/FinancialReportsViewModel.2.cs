@@ -194,10 +194,10 @@ public partial class FinancialReportsViewModel : ObservableObject,
     public partial bool GroupDonationsByHousehold { get; set; }
 
     [ObservableProperty]
-    public partial ObservableCollection<ContributorDonationSummary> MemberDonationSummaries { get; set; }
+    public partial ObservableCollection<ContributorDonationSummary> MemberDonationSummaries { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<ContributorDonationBreakdown> MemberDonationBreakdowns { get; set; }
+    public partial ObservableCollection<ContributorDonationBreakdown> MemberDonationBreakdowns { get; set; } = [];
 
     [ObservableProperty]
     public partial decimal MemberDonationGrandTotal { get; set; }
@@ -212,22 +212,22 @@ public partial class FinancialReportsViewModel : ObservableObject,
     public partial TreasurerMonthOption SelectedTreasurerMonth { get; set; }
 
     [ObservableProperty]
-    public partial ObservableCollection<TreasurerReceiptRow> TreasurerReceiptRows { get; set; }
+    public partial ObservableCollection<TreasurerReceiptRow> TreasurerReceiptRows { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<BankInterestRow> TreasurerInterestRows { get; set; }
+    public partial ObservableCollection<BankInterestRow> TreasurerInterestRows { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<TreasurerSpecialFundRow> TreasurerSpecialFundRows { get; set; }
+    public partial ObservableCollection<TreasurerSpecialFundRow> TreasurerSpecialFundRows { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<TreasurerBudgetComparisonRow> TreasurerBudgetComparisonRows { get; set; }
+    public partial ObservableCollection<TreasurerBudgetComparisonRow> TreasurerBudgetComparisonRows { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<TreasurerBalanceSummaryRow> TreasurerBalanceSummaryRows { get; set; }
+    public partial ObservableCollection<TreasurerBalanceSummaryRow> TreasurerBalanceSummaryRows { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<TreasurerBankBalanceRow> TreasurerBankBalanceRows { get; set; }
+    public partial ObservableCollection<TreasurerBankBalanceRow> TreasurerBankBalanceRows { get; set; } = [];
 
     [ObservableProperty]
     public partial decimal TreasurerCurrentExpenses { get; set; }

@@ -114,6 +114,10 @@ public partial class FinancialReportsViewModel
                 BenevolentAmount = group.Where(item => !item.Restriction && IsBenevolentFund(FundName(names, item))).Sum(item => item.Amount),
                 DesignatedAmount = group.Where(item => item.Restriction).Sum(item => item.Amount)
             }));
+        WeeklyCurrentTotal = WeeklyDonations.Sum(row => row.CurrentAmount);
+        WeeklyBenevolentTotal = WeeklyDonations.Sum(row => row.BenevolentAmount);
+        WeeklyDesignatedTotal = WeeklyDonations.Sum(row => row.DesignatedAmount);
+        WeeklyGrandTotal = WeeklyDonations.Sum(row => row.TotalAmount);
     }
 
     private async Task BuildRevenueSummaryAsync(CharitySyncDbContext db, CancellationToken cancellationToken)

@@ -288,9 +288,9 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
         WeakReferenceMessenger.Default.Register<SelectedOrganizationChangedMessage>(this);
         TryDetectInitialOrg();
         ReportMonthOptions = new ObservableCollection<int>(Enumerable.Range(1, 12));
-        SelectedReportMonth = _startDate.Month;
         TreasurerMonthOptions = new ObservableCollection<TreasurerMonthOption>(Enumerable.Range(1, 12)
             .Select(month => new TreasurerMonthOption(month, CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(month))));
+        SelectedReportMonth = _startDate.Month;
         // First succeeds because the options cover months 1 to 12 and the selected month always
         // falls in that range.
         SelectedTreasurerMonth = TreasurerMonthOptions.First(option => option.Month == SelectedReportMonth);

@@ -4,11 +4,6 @@ namespace CharitySync.Views;
 
 public partial class FinancialReportsView : ContentPage
 {
-    public FinancialReportsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the row template in code so each new row gets its own label set; the factory runs
     /// once per displayed row, never sharing labels between rows.

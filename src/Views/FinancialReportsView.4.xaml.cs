@@ -16,7 +16,7 @@ public partial class FinancialReportsView : ContentPage
         var uncodedAmountLabel = new Label();
         uncodedAmountLabel.SetBinding(Label.TextProperty, "UncodedExpenseYtdAmount");
 
-        var expenseSummaryList = new CollectionView();
+        var expenseSummaryList = new CollectionView { ItemTemplate = CreateExpenseSummaryRowTemplate() };
         expenseSummaryList.SetBinding(ItemsView.ItemsSourceProperty, "ExpenseSummary");
 
         var totalRevenueLabel = new Label();

@@ -28,6 +28,10 @@ public partial class FinancialReportsView : ContentPage
         ReportPicker.ItemDisplayBinding = new Binding(nameof(ReportOption.Name));
         ReportPicker.SelectedIndex = 0;
         ReportSectionsHost.Content = CreateReportSections();
+        BudgetComparisonList.ItemTemplate = CreateBudgetComparisonRowTemplate();
+        WeeklyDonationsList.ItemTemplate = CreateWeeklyDonationRowTemplate();
+        BankInterestList.ItemTemplate = CreateBankInterestRowTemplate();
+        MemberBreakdownList.ItemTemplate = CreateContributorBreakdownTemplate();
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ public class FinancialReportsTests
             new HouseholdDonationReportService(factory))
         {
             IncomeReportStartDate = new DateTime(2025, 1, 1), IncomeReportEndDate = new DateTime(2025, 12, 31),
-            StartDate = new DateTime(2025, 1, 1), EndDate = new DateTime(2025, 12, 31)
+            StartDate = new DateTime(2025, 1, 1), EndDate = new DateTime(2025, 12, 31), SelectedIncomeCategory = "Donations only"
         };
         vm.Receive(new SelectedOrganizationChangedMessage(organizationId));
         await vm.ActivateAsync();
