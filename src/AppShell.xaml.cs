@@ -409,12 +409,10 @@ public partial class AppShell : Shell
 
                 // OrganizationAccessView refreshes through the page itself rather than its binding
                 // context, so it is checked after the switch.
-#if NOT_YET_COMPILING
                 if (CurrentPage is OrganizationAccessView access)
                 {
                     await access.RefreshFromRemoteAsync();
                 }
-#endif
             });
         }
         catch (Exception)
