@@ -148,6 +148,7 @@ namespace CharitySync.Views
             };
             _clearToolbarItem.Command = new Command(ClearGroupEntry);
 
+            FirebaseIdentityAuditList.ItemTemplate = CreateIdentityAuditItemTemplate();
             WireEvents();
             ShowTab(_activeTabName);
             WeakReferenceMessenger.Default.Register<SelectedOrganizationChangedMessage>(

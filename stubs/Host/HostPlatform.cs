@@ -76,8 +76,13 @@ public static class HostPlatform
         alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
+        // The platform's shell renderer makes the page of the shown shell content as navigation
+        // ends, so code after GoToAsync finds it as Shell.CurrentPage; it appears afterwards.
         if (window.Page is Shell shell)
+        {
+            shell.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Shell.CurrentState)) VisiblePage(window); };
             shell.Navigated += (_, _) => Dispatcher.Dispatch(() => ShowCurrentPage(window));
+        }
         Enable(window.Page!);
         Call(window.Page!, "SendLoaded");
         ShowCurrentPage(window);
