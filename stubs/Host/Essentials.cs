@@ -136,7 +136,11 @@ internal sealed class HostConnectivity : IConnectivity
     public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
 }
 
-internal sealed class HostLauncher : ILauncher, IBrowser, IShare, IEmail
+/// <summary>
+/// Prints what it is asked; a shared file is kept as a copy in the data folder's Shared folder,
+/// as the place a person saves it to.
+/// </summary>
+internal sealed class HostLauncher(string dataFolder) : ILauncher, IBrowser, IShare, IEmail
 {
     public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
     public Task<bool> OpenAsync(Uri uri) => Report("Launcher", uri.ToString());
@@ -144,13 +148,21 @@ internal sealed class HostLauncher : ILauncher, IBrowser, IShare, IEmail
     public Task<bool> TryOpenAsync(Uri uri) => Report("Launcher", uri.ToString());
     public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) => Report("Browser", uri.ToString());
     public Task RequestAsync(ShareTextRequest request) => Report("Share", $"{request.Title}: {request.Text} {request.Uri}");
-    public Task RequestAsync(ShareFileRequest request) => Report("Share", $"{request.Title}: {request.File?.FullPath}");
+    public Task RequestAsync(ShareFileRequest request) => Report("Share", $"{request.Title}: {request.File?.FullPath}{Keep(request.File?.FullPath)}");
     public Task RequestAsync(ShareMultipleFilesRequest request) =>
         Report("Share", $"{request.Title}: {string.Join(", ", request.Files?.Select(file => file.FullPath) ?? [])}");
     public bool IsComposeSupported => true;
     public Task ComposeAsync(EmailMessage? message) =>
         Report("Email", $"to {string.Join(", ", message?.To ?? [])}: {message?.Subject}\n{message?.Body}"
             + string.Concat((message?.Attachments ?? []).Select(file => "\n  attachment " + file.FullPath)));
+
+    private string Keep(string? path)
+    {
+        if (path is null || !File.Exists(path)) return string.Empty;
+        var copy = Path.Combine(Directory.CreateDirectory(Path.Combine(dataFolder, "Shared")).FullName, Path.GetFileName(path));
+        File.Copy(path, copy, overwrite: true);
+        return " (kept as " + copy + ")";
+    }
 
     private static Task<bool> Report(string what, string text)
     {

@@ -43,7 +43,7 @@ public static class HostPlatform
             }
         }
 
-        var launcher = new HostLauncher();
+        var launcher = new HostLauncher(dataFolder);
         Hook(typeof(Microsoft.Maui.Storage.Preferences), "SetDefault", new FilePreferences(dataFolder));
         Hook(typeof(Microsoft.Maui.Storage.SecureStorage), "SetDefault", new FileSecureStorage(dataFolder));
         Hook(typeof(Microsoft.Maui.Storage.FileSystem), "SetCurrent", new HostFileSystem(dataFolder, packageFolder));

@@ -75,6 +75,7 @@ public sealed partial class Screen(Window window)
         DatePicker date => $"date{Tag(date)}: {date.Date:yyyy-MM-dd}",
         TimePicker time => $"time{Tag(time)}: {time.Time}",
         Switch toggle => $"switch{Tag(toggle)}: {(toggle.IsToggled ? "on" : "off")}",
+        Slider slider => $"slider{Tag(slider)}: {slider.Value:0.##} ({slider.Minimum:0.##}-{slider.Maximum:0.##}){Disabled(slider)}",
         CheckBox check => $"checkbox{Tag(check)}: {(check.IsChecked ? "[x]" : "[ ]")}",
         RadioButton radio => $"radio{Tag(radio)}: {(radio.IsChecked ? "(o)" : "( )")} {radio.Content}",
         Button button => $"button{Tag(button)}: \"{button.Text}\"{Disabled(button)}",
@@ -238,7 +239,7 @@ public sealed partial class Screen(Window window)
                 });
                 return null;
             default:
-                return "commands: show, type NAME TEXT, enter NAME, click NAME|TEXT, pick NAME ITEM, select LIST ROW, toggle NAME, go ROUTE, back, quit";
+                return "commands: show, type NAME TEXT, enter NAME, click NAME|TEXT, pick NAME ITEM|NUMBER, select LIST ROW, toggle NAME, go ROUTE, back, quit";
         }
     }
 
@@ -324,6 +325,9 @@ public sealed partial class Screen(Window window)
                 return null;
             case TimePicker time when TimeSpan.TryParse(choice, out var clock):
                 time.Time = clock;
+                return null;
+            case Slider slider when double.TryParse(choice, System.Globalization.CultureInfo.InvariantCulture, out var value):
+                slider.Value = value;
                 return null;
             default:
                 return $"no picker '{name}' for '{choice}'";
