@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
+using CharitySync.Views;
 
 namespace CharitySync.Tests;
 
@@ -263,10 +264,37 @@ public class AdministrationTests
         Assert.Equal((AppUpdateState.UpdateAvailable, "2.1.0", "http://127.0.0.1:1/store"), (result.State, result.LatestVersion, result.UpdateUrl));
     }
 
-    private sealed class FixedRuntime : IApplicationRuntimeInfo
+    [Fact]
+    public async Task AboutPageOpensTheStoreForAnUpdateAndKeepsTheWindowsPromptChoice()
+    {
+        TestPlatform.NewDataFolder();
+        var shown = new StringWriter();
+        CharitySync.Host.HostConsole.Out = shown;
+        var feed = new HttpClient(new JsonHandler(_ => (HttpStatusCode.OK, """{ "version": "2.1.0", "build": "7" }""")));
+        var options = Options.Create(new AppUpdateOptions { ManifestUrl = "http://127.0.0.1:1/manifest.json", AndroidStoreUrl = "http://127.0.0.1:1/store" });
+        var ui = CharitySync.Host.HostPlatform.Dispatcher;
+        ui.Invoke(() => MauiProgram.CreateMauiApp().Services.GetRequiredService<Microsoft.Maui.IApplication>());
+        var (android, windows) = ui.Invoke(() => (
+            new AboutUpdatesView(new AppUpdateService(options, new FixedRuntime(), feed), new AppUpdatePreferences(Preferences.Default)),
+            new AboutUpdatesView(new AppUpdateService(options, new FixedRuntime("windows"), feed), new AppUpdatePreferences(Preferences.Default))));
+        var install = ui.Invoke(() => android.FindByName<Button>("InstallUpdateButton"));
+
+        ui.Invoke(() => ((IButton)android.FindByName<Button>("CheckUpdateButton")).Clicked());
+        for (var wait = 0; wait < 100 && !ui.Invoke(() => install.IsVisible); wait++)
+            await Task.Delay(50);
+        ui.Invoke(() => ((IButton)install).Clicked());
+        ui.WaitForIdle(TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(10));
+        ui.Invoke(() => windows.FindByName<Switch>("AutomaticUpdatePromptSwitch").IsToggled = false);
+        CharitySync.Host.HostConsole.Out = Console.Out;
+
+        Assert.Contains("[Launcher] http://127.0.0.1:1/store", shown.ToString());
+        Assert.False(new AppUpdatePreferences(Preferences.Default).PromptOnLogin);
+    }
+
+    private sealed class FixedRuntime(string platformKey = "android") : IApplicationRuntimeInfo
     {
         public AppRuntimeDetails Current { get; } = new("CharitySync", "org.charitysync", "2.0.0", "5", "Android", "14", "");
-        public string PlatformKey => "android";
+        public string PlatformKey => platformKey;
     }
 
     [Fact]
