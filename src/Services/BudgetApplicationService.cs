@@ -22,8 +22,8 @@ public sealed class BudgetApplicationService : IBudgetApplicationService
     {
         await using CharitySyncDbContext db = await factory.CreateDbContextAsync(cancellationToken);
 
-        // Items are untracked, so the month values set below stay in memory and are never saved by
-        // this context.
+        // Items are untracked; the spending set below stays in memory and is never saved by this
+        // context.
         List<BudgetItemEntity> items = await db.BudgetItems.AsNoTracking()
             .Where(item => item.Year == year
                 && (string.IsNullOrWhiteSpace(organizationId) || item.OrganizationId == organizationId))
@@ -51,10 +51,6 @@ public sealed class BudgetApplicationService : IBudgetApplicationService
         var expenses =
             await expenseQuery.ToListAsync(cancellationToken);
 
-        // Number of 365-day spans the range covers, rounded up and never below one. For example, a
-        // 400-day range gives 2 and a same-day range gives 1.
-        int yearsCount = Math.Max((int)Math.Ceiling((end - start).TotalDays / 365d), 1);
-
         foreach (BudgetItemEntity item in items)
         {
             decimal expenseTotal = expenses
@@ -71,26 +67,7 @@ public sealed class BudgetApplicationService : IBudgetApplicationService
                     .Sum(expense => expense.Amount);
             }
 
-            // An "Annual" amount is split across the spans counted above, so each month gets that
-            // share. Any other frequency puts the full annual amount into every month.
-            decimal budget = item.FrequencyPaid.Equals("Annual", StringComparison.OrdinalIgnoreCase)
-                ? item.BudgetAnnualAmount / Math.Max(yearsCount, 1)
-                : item.BudgetAnnualAmount;
-
-            // All twelve months get the same rounded value, so StartMonth has no effect here.
-            item.Jan = Math.Round(budget, 2);
-            item.Feb = Math.Round(budget, 2);
-            item.Mar = Math.Round(budget, 2);
-            item.Apr = Math.Round(budget, 2);
-            item.May = Math.Round(budget, 2);
-            item.Jun = Math.Round(budget, 2);
-            item.Jul = Math.Round(budget, 2);
-            item.Aug = Math.Round(budget, 2);
-            item.Sep = Math.Round(budget, 2);
-            item.Oct = Math.Round(budget, 2);
-            item.Nov = Math.Round(budget, 2);
-            item.Dec = Math.Round(budget, 2);
-            // Runs after the months are set, against the expense total for the whole date range.
+            // The stored month schedule is kept; spending is the expense total for the whole date range.
             item.ExpenseYTD = expenseTotal;
         }
 

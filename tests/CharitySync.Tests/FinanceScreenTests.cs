@@ -54,6 +54,11 @@ public class FinanceScreenTests
         budget.SelectedItem!.Jan = 200m;
         budget.SelectedItem.Feb = 0m;
         await budget.SaveCommand.ExecuteAsync(null);
+        // Opened again and saved, the line keeps its month schedule.
+        budget.UseOverrides = false;
+        await budget.LoadCommand.ExecuteAsync(null);
+        budget.SelectedItem = Assert.Single(budget.FilteredItems);
+        await budget.SaveCommand.ExecuteAsync(null);
 
         Assert.Equal("Utilities", Assert.Single(budget.FilteredItems).Category);
         await using (var db = await factory.CreateDbContextAsync())
