@@ -1035,7 +1035,7 @@ public partial class ExpensesViewModel : ObservableObject, IRecipient<SelectedOr
 
     public sealed partial class ExpenseAllocationRow : ObservableObject
     {
-        internal ExpensesViewModel? Owner { get; init; }
+        public ExpensesViewModel? Owner { get; init; }
         public string? BudgetExpenseId { get; init; }
         [ObservableProperty] private BudgetCategoryEntity? selectedCategory;
         [ObservableProperty] private FundEntity? selectedFund;
@@ -1226,6 +1226,7 @@ public partial class ExpensesViewModel : ObservableObject, IRecipient<SelectedOr
             SelectedBudgetCategory = match;
         }
         SyncSelectedCategoryOption();
+        SyncSelectedFund();
         SelectedVendor = string.IsNullOrWhiteSpace(value.ExpenseVendorId)
             ? Vendors.FirstOrDefault(item => string.Equals(item.Name, value.Vendor, StringComparison.OrdinalIgnoreCase))
             : Vendors.FirstOrDefault(item => item.ExpenseVendorId == value.ExpenseVendorId);

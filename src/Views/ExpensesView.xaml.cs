@@ -130,6 +130,7 @@ public partial class ExpensesView : ContentPage
         // updates the view model and setting SelectedExpense in code highlights the row.
         var expensesList = new CollectionView
         {
+            AutomationId = "ExpensesList",
             SelectionMode = SelectionMode.Single,
             Header = sortHeader,
             ItemTemplate = new DataTemplate(new ExpenseItemTemplate().LoadDataTemplate)
