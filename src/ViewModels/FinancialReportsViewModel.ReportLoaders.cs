@@ -20,16 +20,17 @@ public partial class FinancialReportsViewModel
             .OrderBy(item => item.DonationDate)
             .ToListAsync(cancellationToken);
         var names = await LoadNamesAsync(db, organizationId, cancellationToken);
-        var rows = incomes.Select(item =>
+        var rows = OrderIncomeReportDonationRows(incomes.Select(item =>
         {
             var member = item.DonorId is null ? null : names.Members.GetValueOrDefault(item.DonorId);
             var incomeType = names.Types.GetValueOrDefault(item.IncomeTypeId ?? string.Empty, string.Empty);
+            var donorType = names.DonorTypes.GetValueOrDefault(item.DonorTypeId, string.Empty);
             return new IncomeReportDonationRow
             {
                 IncomeId = item.IncomeId,
                 SplitGroupId = item.IncomeGroupId,
-                Donor = ResolveIncomeReportDonor(member?.FirstName ?? string.Empty, member?.LastName ?? string.Empty, item.DonorTypeId),
-                DonorType = item.DonorTypeId,
+                Donor = ResolveIncomeReportDonor(member?.FirstName ?? string.Empty, member?.LastName ?? string.Empty, donorType),
+                DonorType = donorType,
                 IncomeType = DisplayOrUnspecified(incomeType),
                 Fund = DisplayOrUnspecified(names.Funds.GetValueOrDefault(item.FundId ?? string.Empty, string.Empty)),
                 DonationDate = item.DonationDate,
@@ -40,7 +41,7 @@ public partial class FinancialReportsViewModel
                 Amount = item.Amount,
                 Notes = item.Notes ?? string.Empty
             };
-        }).ToList();
+        }));
         cancellationToken.ThrowIfCancellationRequested();
         _incomeReportSource = new IncomeReportSource(organizationId, start, end, SelectedIncomeBreakdown, rows, null,
             new Dictionary<DateTime, int>());
@@ -60,10 +61,11 @@ public partial class FinancialReportsViewModel
             .Where(item => item.OrganizationId == organizationId && !item.IsDeleted
                 && item.DateOccurred >= start && item.DateOccurred < end.AddDays(1))
             .ToListAsync(cancellationToken);
+        var names = await LoadNamesAsync(db, organizationId, cancellationToken);
         var monthsElapsed = end.Year > start.Year ? 12 : end.Month;
         var rows = items.GroupBy(item => item.Category, StringComparer.OrdinalIgnoreCase)
             .Select(group => group.Key)
-            .Union(expenses.Select(item => item.CategoryName ?? "Uncategorized"), StringComparer.OrdinalIgnoreCase)
+            .Union(expenses.Select(item => CategoryName(names, item) ?? "Uncategorized"), StringComparer.OrdinalIgnoreCase)
             .OrderBy(category => category, StringComparer.OrdinalIgnoreCase)
             .Select(category =>
             {
@@ -74,7 +76,7 @@ public partial class FinancialReportsViewModel
                     for (var month = 0; month < 12; month++)
                         row.PlannedMonths[month] += planned[month];
                 }
-                foreach (var expense in expenses.Where(item => string.Equals(item.CategoryName ?? "Uncategorized", category, StringComparison.OrdinalIgnoreCase)))
+                foreach (var expense in expenses.Where(item => string.Equals(CategoryName(names, item) ?? "Uncategorized", category, StringComparison.OrdinalIgnoreCase)))
                     row.Months[expense.DateOccurred.Month - 1] += expense.Amount;
                 row.AnnualBudget = row.PlannedMonths.Sum();
                 row.Monthly = Math.Round(row.AnnualBudget / 12m, 2);
@@ -103,16 +105,18 @@ public partial class FinancialReportsViewModel
     private async Task BuildWeeklyDonationsAsync(CharitySyncDbContext db, CancellationToken cancellationToken)
     {
         var names = await LoadNamesAsync(db, _currentOrgId, cancellationToken);
-        var incomes = await PeriodIncomesAsync(db, StartDate, EndDate, cancellationToken);
+        var incomes = (await PeriodIncomesAsync(db, StartDate, EndDate, cancellationToken))
+            .Where(item => !IsNonDonationReceipt(names.Types.GetValueOrDefault(item.IncomeTypeId ?? string.Empty, string.Empty)));
         WeeklyDonations = new ObservableCollection<WeeklyDonationRow>(incomes
             .GroupBy(item => GetIncomeReportPeriodStart(item.DonationDate, weekly: true))
             .OrderBy(group => group.Key)
             .Select(group => new WeeklyDonationRow
             {
                 WeekStart = group.Key,
-                CurrentAmount = group.Where(item => !item.Restriction && !IsBenevolentFund(FundName(names, item))).Sum(item => item.Amount),
+                CurrentAmount = group.Where(item => !item.Restriction && IsCurrentFund(FundName(names, item))).Sum(item => item.Amount),
                 BenevolentAmount = group.Where(item => !item.Restriction && IsBenevolentFund(FundName(names, item))).Sum(item => item.Amount),
-                DesignatedAmount = group.Where(item => item.Restriction).Sum(item => item.Amount)
+                DesignatedAmount = group.Where(item => item.Restriction
+                    || !IsCurrentFund(FundName(names, item)) && !IsBenevolentFund(FundName(names, item))).Sum(item => item.Amount)
             }));
         WeeklyCurrentTotal = WeeklyDonations.Sum(row => row.CurrentAmount);
         WeeklyBenevolentTotal = WeeklyDonations.Sum(row => row.BenevolentAmount);
@@ -140,12 +144,13 @@ public partial class FinancialReportsViewModel
     private async Task BuildExpenseSummaryAsync(CharitySyncDbContext db, CancellationToken cancellationToken)
     {
         var yearStart = new DateTime(EndDate.Year, 1, 1);
+        var names = await LoadNamesAsync(db, _currentOrgId, cancellationToken);
         var ytd = await db.BudgetExpenses.AsNoTracking()
             .Where(item => item.OrganizationId == _currentOrgId && !item.IsDeleted
                 && item.DateOccurred >= yearStart && item.DateOccurred < EndDate.Date.AddDays(1))
             .ToListAsync(cancellationToken);
         ExpenseSummary = new ObservableCollection<ExpenseSummaryRow2>(ytd
-            .GroupBy(item => DisplayOrUnspecified(item.CategoryName ?? string.Empty))
+            .GroupBy(item => DisplayOrUnspecified(CategoryName(names, item) ?? string.Empty))
             .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase)
             .Select(group => new ExpenseSummaryRow2
             {
@@ -155,7 +160,7 @@ public partial class FinancialReportsViewModel
             }));
         TotalExpensesPeriod = ExpenseSummary.Sum(row => row.Period);
         TotalExpensesYtd = ExpenseSummary.Sum(row => row.Ytd);
-        var uncoded = ytd.Where(item => string.IsNullOrWhiteSpace(item.CategoryName)).ToList();
+        var uncoded = ytd.Where(item => string.IsNullOrWhiteSpace(CategoryName(names, item))).ToList();
         UncodedExpenseYtdCount = uncoded.Count;
         UncodedExpenseYtdAmount = uncoded.Sum(item => item.Amount);
         UncodedExpenseCount = uncoded.Count(item => item.DateOccurred >= StartDate.Date);
@@ -216,13 +221,21 @@ public partial class FinancialReportsViewModel
         IReadOnlyDictionary<string, MemberEntity> Members,
         IReadOnlyDictionary<string, string> Types,
         IReadOnlyDictionary<string, string> Funds,
-        IReadOnlyDictionary<string, string> Methods);
+        IReadOnlyDictionary<string, string> Methods,
+        IReadOnlyDictionary<string, string> DonorTypes,
+        IReadOnlyDictionary<string, string> Categories);
 
     private static async Task<ReportNames> LoadNamesAsync(CharitySyncDbContext db, string organizationId, CancellationToken cancellationToken) => new(
         await db.Members.AsNoTracking().ToDictionaryAsync(item => item.MemberId, cancellationToken),
         await LoadIncomeTypeNamesAsync(db, organizationId, cancellationToken),
         await db.Funds.AsNoTracking().Where(item => item.OrganizationId == organizationId).ToDictionaryAsync(item => item.FundId, item => item.Name, cancellationToken),
-        await db.PaymentMethods.AsNoTracking().ToDictionaryAsync(item => item.PaymentMethodId, item => item.Name, cancellationToken));
+        await db.PaymentMethods.AsNoTracking().ToDictionaryAsync(item => item.PaymentMethodId, item => item.Name, cancellationToken),
+        await db.DonorTypes.AsNoTracking().ToDictionaryAsync(item => item.DonorTypeId, item => item.Name, cancellationToken),
+        await db.BudgetCategories.AsNoTracking().Where(item => item.OrganizationId == organizationId).ToDictionaryAsync(item => item.BudgetCategoryId, item => item.Name, cancellationToken));
+
+    /// <summary>The expense's budget category name; null when it has no category (uncoded).</summary>
+    private static string? CategoryName(ReportNames names, BudgetExpenseEntity expense) =>
+        names.Categories.GetValueOrDefault(expense.BudgetCategoryId ?? string.Empty);
 
     private static string FundName(ReportNames names, IncomeEntity income) =>
         names.Funds.GetValueOrDefault(income.FundId ?? string.Empty, "Unassigned");

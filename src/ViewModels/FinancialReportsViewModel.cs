@@ -171,6 +171,7 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
         // Seeds the year list with the current calendar year so a year is selectable before any
         // data is loaded.
         DonationStatementYears.Add(DateTime.Today.Year);
+        DonationStatementYear = DateTime.Today.Year;
     }
 
     private void ResetDonationStatements()
@@ -203,6 +204,7 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
     /// </summary>
     private async Task LoadDonationStatementsAsync(CancellationToken cancellationToken)
     {
+        await LoadDonationStatementMembersAsync(cancellationToken);
         var report = await _donationStatements.BuildAsync(
             OrganizationId,
             DonationStatementYear,
@@ -212,6 +214,82 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
             cancellationToken);
 
         PublishDonationStatements(report);
+    }
+
+    private async Task LoadDonationStatementMembersAsync(CancellationToken cancellationToken)
+    {
+        var organizationId = OrganizationId;
+        var year = DonationStatementYear;
+        if (year is < 1900 or > 9998)
+        {
+            throw new InvalidOperationException("Choose a year between 1900 and 9998.");
+        }
+
+        if (_statementOptionsOrganizationId == organizationId && _statementOptionsYear == year)
+        {
+            return;
+        }
+
+        await using var dbContext = await _sessions.OpenAsync(cancellationToken);
+        var yearStart = new DateTime(year, 1, 1);
+        var yearEnd = yearStart.AddYears(1);
+        var eligibleMemberIds = dbContext.OrganizationMemberships
+            .AsNoTracking()
+            .Where(row => row.OrganizationId == organizationId
+                && !row.IsDeleted
+                && row.Status == OrganizationMembershipStatus.Approved)
+            .Select(row => row.MemberId)
+            .Union(dbContext.Incomes
+                .AsNoTracking()
+                .Where(row => row.OrganizationId == organizationId
+                    && !row.IsDeleted
+                    && row.DonorId != null
+                    && row.DonationDate >= yearStart
+                    && row.DonationDate < yearEnd)
+                .Select(row => row.DonorId!));
+        var members = await dbContext.Members
+            .IgnoreQueryFilters()
+            .AsNoTracking()
+            .Where(row => eligibleMemberIds.Contains(row.MemberId))
+            .Select(row => new
+            {
+                row.MemberId,
+                row.FirstName,
+                row.LastName
+            })
+            .ToListAsync(cancellationToken);
+        var donationYears = await dbContext.Incomes
+            .AsNoTracking()
+            .Where(row => row.OrganizationId == organizationId && !row.IsDeleted)
+            .Select(row => row.DonationDate.Year)
+            .Distinct()
+            .ToListAsync(cancellationToken);
+        cancellationToken.ThrowIfCancellationRequested();
+        var selectedId = SelectedStatementMember?.MemberId;
+        _suppressAutomaticReload = true;
+        try
+        {
+            var options = members
+                .Select(row => new DonationStatementMemberOption(row.MemberId, $"{row.FirstName} {row.LastName}".Trim()))
+                .OrderBy(row => row.Name, StringComparer.CurrentCultureIgnoreCase)
+                .ToList();
+            options.Insert(0, new DonationStatementMemberOption(null, "All donors with recorded giving"));
+            DonationStatementMembers = new(options);
+            SelectedStatementMember = options.FirstOrDefault(row => row.MemberId == selectedId) ?? options[0];
+            DonationStatementYears = new(donationYears
+                .Append(DateTime.Today.Year)
+                .Append(year)
+                .Where(value => value is >= 1900 and <= 9998)
+                .Distinct()
+                .OrderDescending());
+        }
+        finally
+        {
+            _suppressAutomaticReload = false;
+        }
+
+        _statementOptionsOrganizationId = organizationId;
+        _statementOptionsYear = year;
     }
 
     private void PublishDonationStatements(DonationStatementReport report)
