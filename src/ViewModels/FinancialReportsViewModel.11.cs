@@ -166,7 +166,7 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
         // Interest income is kept out of receipts because it has its own section. A missing fund
         // shows as "Unassigned" and a missing or null type as "Income".
         var incomeActivities = incomes
-            .Where(item => !IsInterestIncome(typeNames, item))
+            .Where(item => item.DonationDate >= periodStart && !IsInterestIncome(typeNames, item))
             .Select(item => new TreasurerIncomeActivity(
                 item.DonationDate,
                 item.Amount,
