@@ -211,7 +211,7 @@ public partial class OrganizationAccessView : ContentPage
             foreach (var view in _views.OrderBy(v => v.ViewName))
             {
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                var map = _roleViewMaps.FirstOrDefault(m => m.ViewNameId == view.ViewNameId);
+                var map = _roleViewMaps.FirstOrDefault(m => m.RoleId == role.RoleId && m.ViewNameId == view.ViewNameId);
                 // A view counts as granted only at Read or above; None shows the switch off and
                 // hides the level picker.
                 var mapped = map != null && map.AccessLevel >= ViewAccessLevel.Read;
@@ -391,6 +391,7 @@ public partial class OrganizationAccessView : ContentPage
                 Grid.SetColumn(label, 0);
 
                 var sw = new Switch { IsToggled = isOn, IsEnabled = _canEditOrganizationAccess };
+                SemanticProperties.SetDescription(sw, $"{role.RoleName} role for {m.FirstName} {m.LastName}");
                 Grid.SetRow(sw, row);
                 Grid.SetColumn(sw, 1);
 

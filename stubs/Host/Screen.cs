@@ -177,6 +177,7 @@ public sealed partial class Screen(Window window)
         SearchBar search => search.Placeholder,
         Picker picker => picker.Title,
         RadioButton radio => radio.Content?.ToString(),
+        BindableObject described => SemanticProperties.GetDescription(described),
         _ => null,
     };
 
