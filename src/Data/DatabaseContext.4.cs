@@ -33,11 +33,9 @@ namespace CharitySync.Data
         public async Task<List<DistinctPhoneNumbersEntity>> SelectDistinctPhoneNumbersForOrganizationAsync(string organizationId)
         {
             using var context = await _factory.CreateDbContextAsync();
-            var rows = await context.PhoneNumbers.AsNoTracking()
+            return await PhoneRecipientsAsync(context, context.PhoneNumbers.AsNoTracking()
                 .Where(x => !x.IsDeleted
-                    && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted)
-                .Select(x => x.Number).Distinct().OrderBy(x => x).ToListAsync();
-            return rows.Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x }).ToList();
+                    && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted));
         }
 
         /// <summary>
@@ -50,12 +48,23 @@ namespace CharitySync.Data
             // inside the same SQL statement.
             var memberIds = context.GroupToMemberXrefs.AsNoTracking()
                 .Where(x => x.GroupId == groupId).Select(x => x.MemberId);
-            var rows = await context.PhoneNumbers.AsNoTracking()
+            return await PhoneRecipientsAsync(context, context.PhoneNumbers.AsNoTracking()
                 .Where(x => !x.IsDeleted
                     && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted
-                    && memberIds.Contains(x.MemberId))
-                .Select(x => x.Number).Distinct().OrderBy(x => x).ToListAsync();
-            return rows.Select(x => new DistinctPhoneNumbersEntity { PhoneNumber = x }).ToList();
+                    && memberIds.Contains(x.MemberId)));
+        }
+
+        /// <summary>
+        /// One recipient row per member and number: the member's name, the phone type (which
+        /// decides text or call) and whether the number takes notifications.
+        /// </summary>
+        private static async Task<List<DistinctPhoneNumbersEntity>> PhoneRecipientsAsync(CharitySyncDbContext context, IQueryable<PhoneNumberEntity> numbers)
+        {
+            var rows = await numbers
+                .Select(x => new { x.MemberId, x.Member.FirstName, x.Member.LastName, x.Number, x.SendNotification,
+                    TypeOfPhone = context.TypesOfPhoneLines.Where(t => t.TypeOfPhoneLineId == x.TypeOfPhoneLineId).Select(t => t.TypeOfPhone).FirstOrDefault() })
+                .Distinct().OrderBy(x => x.Number).ToListAsync();
+            return rows.Select(x => new DistinctPhoneNumbersEntity { MemberId = x.MemberId, FirstName = x.FirstName, LastName = x.LastName, PhoneNumber = x.Number, TypeOfPhone = x.TypeOfPhone, SendNotification = x.SendNotification }).ToList();
         }
 
         /// <summary>
@@ -79,11 +88,9 @@ namespace CharitySync.Data
         public async Task<List<DistinctEmailAddressesEntity>> SelectDistinctEmailAddressesForOrganizationAsync(string organizationId)
         {
             using var context = await _factory.CreateDbContextAsync();
-            var rows = await context.EmailAddresses.AsNoTracking()
+            return await EmailRecipientsAsync(context.EmailAddresses.AsNoTracking()
                 .Where(x => !x.IsDeleted
-                    && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted)
-                .Select(x => x.Email).Distinct().OrderBy(x => x).ToListAsync();
-            return rows.Select(x => new DistinctEmailAddressesEntity { EmailAddress = x }).ToList();
+                    && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted));
         }
 
         /// <summary>
@@ -96,12 +103,22 @@ namespace CharitySync.Data
             // inside the same SQL statement.
             var memberIds = context.GroupToMemberXrefs.AsNoTracking()
                 .Where(x => x.GroupId == groupId).Select(x => x.MemberId);
-            var rows = await context.EmailAddresses.AsNoTracking()
+            return await EmailRecipientsAsync(context.EmailAddresses.AsNoTracking()
                 .Where(x => !x.IsDeleted
                     && context.OrganizationMemberships.Any(m => m.MemberId == x.MemberId && m.OrganizationId == organizationId && !m.IsDeleted) && !x.Member.IsDeleted
-                    && memberIds.Contains(x.MemberId))
-                .Select(x => x.Email).Distinct().OrderBy(x => x).ToListAsync();
-            return rows.Select(x => new DistinctEmailAddressesEntity { EmailAddress = x }).ToList();
+                    && memberIds.Contains(x.MemberId)));
+        }
+
+        /// <summary>
+        /// One recipient row per member and address, with the member's name and whether the
+        /// address takes notifications.
+        /// </summary>
+        private static async Task<List<DistinctEmailAddressesEntity>> EmailRecipientsAsync(IQueryable<EmailAddressEntity> addresses)
+        {
+            var rows = await addresses
+                .Select(x => new { x.MemberId, x.Member!.FirstName, x.Member.LastName, x.Email, x.SendNotification })
+                .Distinct().OrderBy(x => x.Email).ToListAsync();
+            return rows.Select(x => new DistinctEmailAddressesEntity { MemberId = x.MemberId, FirstName = x.FirstName, LastName = x.LastName, EmailAddress = x.Email, SendNotification = x.SendNotification }).ToList();
         }
 
         /// <summary>

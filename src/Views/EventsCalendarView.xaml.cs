@@ -11,10 +11,8 @@ public partial class EventsCalendarView
         clearButton.SetBinding(Button.CommandProperty, nameof(EventsCalendarViewModel.ClearEntryCommand));
 
         Button saveButton = new();
-        // The button shows only when CanAddEvent is true, and its caption comes from
-        // SaveActionText, so a single button covers the save action in whatever wording the view
-        // model supplies.
-        saveButton.SetBinding(VisualElement.IsVisibleProperty, nameof(EventsCalendarViewModel.CanAddEvent));
+        // The caption comes from SaveActionText ("Save" for a new event, "Update" for the selected
+        // one), so a single button covers the save action in whatever wording the view model supplies.
         saveButton.SetBinding(Button.TextProperty, nameof(EventsCalendarViewModel.SaveActionText));
         saveButton.SetBinding(Button.CommandProperty, nameof(EventsCalendarViewModel.SaveDefinitionCommand));
         // "Access.CanEdit" is a plain path string, not a nameof, so renaming Access or CanEdit
@@ -53,7 +51,7 @@ public partial class EventsCalendarView
         Button splitButton = new() { Text = "Split" };
         splitButton.SetBinding(Button.CommandProperty, nameof(EventsCalendarViewModel.ShowSplitCommand));
 
-        Picker viewModePicker = new();
+        Picker viewModePicker = new() { ItemsSource = Enum.GetValues<CalendarViewMode>() };
         viewModePicker.SetBinding(Picker.SelectedItemProperty, nameof(EventsCalendarViewModel.ViewMode), BindingMode.TwoWay);
 
         Button prevButton = new() { Text = "<" };
@@ -148,7 +146,7 @@ public partial class EventsCalendarView
 
     private View CreateEditorPanel()
     {
-        CollectionView definitionsView = new() { SelectionMode = SelectionMode.Single, ItemTemplate = CreateEventDefinitionTemplate() };
+        CollectionView definitionsView = new() { AutomationId = "EventDefinitionsList", SelectionMode = SelectionMode.Single, ItemTemplate = CreateEventDefinitionTemplate() };
         definitionsView.SetBinding(ItemsView.ItemsSourceProperty, nameof(EventsCalendarViewModel.EventDefinitions));
         // SelectedDefinition is bound two-way, so picking an item writes it back to the view
         // model, and setting it from code moves the highlight in the list.
@@ -180,6 +178,7 @@ public partial class EventsCalendarView
 
         Picker durationPicker = new() { Title = "Duration (minutes)" };
         durationPicker.SetBinding(Picker.ItemsSourceProperty, nameof(EventsCalendarViewModel.DurationOptions));
+        durationPicker.SetBinding(Picker.SelectedItemProperty, nameof(EventsCalendarViewModel.EditorDurationMinutes), BindingMode.TwoWay);
 
         VerticalStackLayout leftPane = new()
         {

@@ -205,6 +205,7 @@ public partial class MessagingView : ContentPage
 
         var phoneRecipients = new CollectionView
         {
+            AutomationId = "Messaging.PhoneRecipients",
             MaximumHeightRequest = 300,
             SelectionMode = SelectionMode.None
         };
@@ -218,6 +219,7 @@ public partial class MessagingView : ContentPage
 
         var emailRecipients = new CollectionView
         {
+            AutomationId = "Messaging.EmailRecipients",
             MaximumHeightRequest = 300,
             SelectionMode = SelectionMode.None
         };

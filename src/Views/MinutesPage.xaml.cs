@@ -162,14 +162,15 @@ public partial class MinutesPage : ContentPage
         }
         try
         {
-            // The script result arrives JSON-encoded, so it is decoded back to a plain string; a
-            // null or empty result, an unloaded page or any failure all return an empty string.
+            // The script result arrives as a JSON string whose outer quotes the WebView has already
+            // removed, so they are put back before it is decoded to a plain string; a null or empty
+            // result, an unloaded page or any failure all return an empty string.
             var result = await _editorWebView.EvaluateJavaScriptAsync("getContent()");
             if (string.IsNullOrEmpty(result))
             {
                 return string.Empty;
             }
-            var content = JsonSerializer.Deserialize<string>(result);
+            var content = JsonSerializer.Deserialize<string>('"' + result + '"');
             return content ?? string.Empty;
         }
         catch

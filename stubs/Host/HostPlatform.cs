@@ -124,7 +124,7 @@ public static class HostPlatform
 
     /// <summary>
     /// Marks the page as shown on the platform, which lets its alerts through, and gives it a handler
-    /// carrying the window's context, as the platform does for a page it shows.
+    /// carrying the window's context, as the platform does for a page it shows; its web views get the host's.
     /// </summary>
     private static void Enable(Page page)
     {
@@ -134,6 +134,13 @@ public static class HostPlatform
             var handler = new HostPageHandler();
             handler.SetMauiContext(_context);
             page.Handler = handler;
+        }
+
+        foreach (var web in page.GetVisualTreeDescendants().OfType<WebView>().Where(web => web.Handler is null))
+        {
+            var handler = new HostWebViewHandler();
+            handler.SetMauiContext(_context!);
+            web.Handler = handler;
         }
     }
 

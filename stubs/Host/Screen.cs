@@ -2,7 +2,9 @@
 // prints what the visible page holds; the other commands act on its controls as a user would.
 using System.Collections;
 using System.Reflection;
+using System.Globalization;
 using System.Text;
+using CommunityToolkit.Maui.Views;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 
@@ -80,6 +82,8 @@ public sealed partial class Screen(Window window)
         Button button => $"button{Tag(button)}: \"{button.Text}\"{Disabled(button)}",
         ImageButton image => $"button{Tag(image)}: <{SemanticProperties.GetDescription(image) ?? image.Source?.ToString()}>{Disabled(image)}",
         ItemsView => $"list{Tag(element)}: {Items(element).Count} rows",
+        WebView web => $"webview{Tag(web)}: {(web.Handler as HostWebViewHandler)?.Text}",
+        DrawingView pad => $"drawing{Tag(pad)}: {pad.Lines.Count} lines{Disabled(pad)}",
         _ => null,
     };
 
@@ -195,6 +199,11 @@ public sealed partial class Screen(Window window)
             {
                 var (name, text) = Split(rest);
                 var input = Find<InputView>(name) ?? (InputView?)Find<SearchBar>(name);
+                if (input is null && Find<WebView>(name)?.Handler is HostWebViewHandler web)
+                {
+                    web.Type(text);
+                    return null;
+                }
                 if (input is null) return $"no text field '{name}'";
                 input.Text = text;
                 return null;
@@ -216,13 +225,31 @@ public sealed partial class Screen(Window window)
                 return Select(name, row);
             }
             case "toggle":
-                switch (Find<VisualElement>(rest))
+                switch (Find<VisualElement>(rest) ?? RowControls(rest, out _)?.FirstOrDefault(element => element is Switch or CheckBox))
                 {
                     case Switch toggle: toggle.IsToggled = !toggle.IsToggled; return null;
                     case CheckBox check: check.IsChecked = !check.IsChecked; return null;
                     case RadioButton radio: radio.IsChecked = true; return null;
                     default: return $"no switch '{rest}'";
                 }
+            case "draw":
+            {
+                // A stroke through the given points (x,y x,y ...), as a finger or pen draws it.
+                var (name, points) = Split(rest);
+                if (Find<DrawingView>(name) is not DrawingView pad) return $"no drawing pad '{name}'";
+                var line = new DrawingLine();
+                foreach (var point in points.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(point => point.Split(',')))
+                    line.Points.Add(new Microsoft.Maui.Graphics.PointF(float.Parse(point[0], CultureInfo.InvariantCulture), float.Parse(point[1], CultureInfo.InvariantCulture)));
+                if (line.Points.Count == 0) return "draw NAME X,Y X,Y...";
+                // The platform has laid the pad out on screen; here it covers at least the strokes drawn on it.
+                ((IView)pad).Arrange(new Microsoft.Maui.Graphics.Rect(0, 0, Math.Max(pad.Width, line.Points.Max(p => p.X) + pad.LineWidth), Math.Max(pad.Height, line.Points.Max(p => p.Y) + pad.LineWidth)));
+                pad.OnDrawingLineCompleted(line);
+                return null;
+            }
+            case "link":
+                // The operating system hands the app a link of its URI scheme (a scanned QR code, an NFC tag).
+                Application.Current!.SendOnAppLinkRequestReceived(new Uri(rest));
+                return null;
             case "go":
                 _ = Navigate(() => Shell!.GoToAsync(rest));
                 return null;
@@ -238,7 +265,7 @@ public sealed partial class Screen(Window window)
                 });
                 return null;
             default:
-                return "commands: show, type NAME TEXT, enter NAME, click NAME|TEXT, pick NAME ITEM, select LIST ROW, toggle NAME, go ROUTE, back, quit";
+                return "commands: show, type NAME TEXT, enter NAME, click NAME|TEXT|LIST ROW TEXT, pick NAME ITEM, select LIST ROW, toggle NAME|LIST ROW, draw NAME X,Y X,Y..., link URI, go ROUTE, back, quit";
         }
     }
 
@@ -274,7 +301,10 @@ public sealed partial class Screen(Window window)
                         return null;
                     }
 
-        switch (Tappable(Find<VisualElement>(key, element => Tappable(element) is not null)))
+        var row = RowControls(key, out var text);
+        var target = row is null ? Find<VisualElement>(key, element => Tappable(element) is not null)
+            : row.FirstOrDefault(element => Tappable(element) is not null && string.Equals(Text(element) ?? Name(element), text, StringComparison.OrdinalIgnoreCase));
+        switch (Tappable(target))
         {
             case null:
                 return $"nothing to click named '{key}'";
@@ -295,6 +325,15 @@ public sealed partial class Screen(Window window)
             default:
                 return $"'{key}' cannot be clicked";
         }
+    }
+
+    /// <summary>"LIST ROW [TEXT]": the controls in that row of the list (else null), and the TEXT.</summary>
+    private IEnumerable<VisualElement>? RowControls(string key, out string text)
+    {
+        var parts = key.Split(' ', 3);
+        text = parts.Length == 3 ? parts[2] : string.Empty;
+        return parts.Length >= 2 && int.TryParse(parts[1], out var number) && Find<ItemsView>(parts[0]) is { } list && number >= 1 && number <= Items(list).Count
+            ? Walk(Row(list, Items(list)[number - 1])!).OfType<VisualElement>() : null;
     }
 
     /// <summary>The control a click on this element reaches: itself, or the tappable card or button around it.</summary>
