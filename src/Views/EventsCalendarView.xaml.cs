@@ -51,7 +51,7 @@ public partial class EventsCalendarView
         Button splitButton = new() { Text = "Split" };
         splitButton.SetBinding(Button.CommandProperty, nameof(EventsCalendarViewModel.ShowSplitCommand));
 
-        Picker viewModePicker = new() { ItemsSource = Enum.GetValues<CalendarViewMode>() };
+        Picker viewModePicker = new() { AutomationId = "CalendarViewModePicker", ItemsSource = Enum.GetValues<CalendarViewMode>() };
         viewModePicker.SetBinding(Picker.SelectedItemProperty, nameof(EventsCalendarViewModel.ViewMode), BindingMode.TwoWay);
 
         Button prevButton = new() { Text = "<" };

@@ -188,7 +188,7 @@ public partial class MessagingView : ContentPage
         contentStack.Children.Add(recipientsLabel);
 
         var overrideStack = new HorizontalStackLayout { Spacing = 8 };
-        var organizationOverrideSwitch = new Switch();
+        var organizationOverrideSwitch = new Switch { AutomationId = "Messaging.OrganizationOverride" };
         organizationOverrideSwitch.SetBinding(Switch.IsToggledProperty, "UseOrganizationOverride", BindingMode.TwoWay);
         organizationOverrideSwitch.SetBinding(VisualElement.IsEnabledProperty, "Access.CanEdit");
         organizationOverrideSwitch.Toggled += OrganizationOverride_Toggled;

@@ -8,8 +8,10 @@ using CharitySync.Messages;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
 using PdfSharp.Fonts;
 
@@ -24,9 +26,7 @@ public class ScreensTests
     private static async Task<(IDbContextFactory<CharitySyncDbContext> Factory, DatabaseContext Db, string OrgId, string GroupId, string[] MemberIds)> SeedAsync()
     {
         var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
-        // View models post their updates through MainThread; here the test thread is the UI thread.
-        typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
-            .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
+        TestThreadIsUiThread();
         lock (typeof(MachineFonts)) GlobalFontSettings.FontResolver ??= new MachineFonts();
         typeof(DeviceInfo).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new DesktopDevice()]);
         var organization = new OrganizationEntity { Name = "Test charity" };
@@ -45,6 +45,11 @@ public class ScreensTests
         }
         return (factory, new DatabaseContext(factory), organization.OrganizationId, group.GroupId, members.Select(m => m.MemberId).ToArray());
     }
+
+    // View models post their updates through MainThread; here the test thread is the UI thread.
+    private static void TestThreadIsUiThread() =>
+        typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
 
     private static async Task Eventually(Func<bool> condition)
     {
@@ -76,6 +81,35 @@ public class ScreensTests
         Assert.Equal([memberIds[0]], rows.Where(r => r.Present).Select(r => r.MemberId));
         Assert.Equal(2, rows.Count);
         Assert.Equal(groupId, (await check.Meetings.SingleAsync()).GroupId);
+    }
+
+    [Fact]
+    public async Task ALeaderStartsCheckInAndAMemberChecksInWithItsLinkAtTheBackend()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        TestThreadIsUiThread();
+        var checkIn = new AttendanceCheckInService(app.GetRequiredService<HttpClient>(), app.GetRequiredService<IFirebaseIdTokenProvider>(), app.GetRequiredService<IOptions<FirebaseSyncOptions>>());
+        var db = app.GetRequiredService<DatabaseContext>();
+        await db.AddGroupAsync(new GroupEntity { GroupName = "Choir", GroupDescription = "", GroupAddress1 = "", GroupCity = "", GroupState = "", GroupZip = "", OrganizationId = StandInApp.FirstCharity });
+        var vm = new AttendanceViewModel(db, checkInService: checkIn);
+        vm.Receive(new SelectedOrganizationChangedMessage(StandInApp.FirstCharity));
+        await Eventually(() => vm.Groups.Count == 1);
+        vm.SelectedGroup = vm.Groups[0];
+        vm.MeetingName = "Rehearsal";
+        vm.MeetingDateTime = DateTime.Now;
+        await vm.CreateOrLoadMeetingAsync();
+
+        await vm.CreateMemberCheckInCommand.ExecuteAsync(null);
+        Assert.Equal($"charitysync://check-in?organizationId={StandInApp.FirstCharity}&code={vm.CheckInCode}", vm.NfcCheckInLink);
+        await vm.CopyNfcCheckInLinkCommand.ExecuteAsync(null);
+        Assert.Equal(vm.NfcCheckInLink, await Clipboard.Default.GetTextAsync());
+
+        var member = new SelfCheckInViewModel(checkIn);
+        member.ApplyCheckInLink(StandInApp.FirstCharity, vm.CheckInCode);
+        await member.CheckInCommand.ExecuteAsync(null);
+        Assert.True(member.IsComplete);
+        Assert.StartsWith("1 household member(s) checked in for ", member.StatusMessage);
     }
 
     [Fact]
@@ -173,9 +207,19 @@ public class ScreensTests
     }
 
     [Fact]
-    public async Task AMessageNeedsARecipientAndAnEmailGoesThroughTheGateway()
+    public async Task AMessageNeedsARecipientAndGoesThroughTheGatewayAsTextCallOrEmail()
     {
-        var (factory, db, orgId, _, memberIds) = await SeedAsync();
+        var (factory, db, orgId, groupId, memberIds) = await SeedAsync();
+        await using (var edit = await factory.CreateDbContextAsync())
+        {
+            var cell = new TypeOfPhoneLineEntity { TypeOfPhone = "Cell" };
+            var landline = new TypeOfPhoneLineEntity { TypeOfPhone = "Landline", IsLandLine = true };
+            edit.AddRange(cell, landline, new GroupPhoneNumberEntity { GroupId = groupId, OrganizationId = orgId, GroupPhoneNumber = "5550199" },
+                new PhoneNumberEntity { MemberId = memberIds[0], Number = "5550101", TypeOfPhoneLineId = cell.TypeOfPhoneLineId, SendNotification = true },
+                new PhoneNumberEntity { MemberId = memberIds[1], Number = "5550102", TypeOfPhoneLineId = landline.TypeOfPhoneLineId, SendNotification = true });
+            (await edit.EmailAddresses.SingleAsync(e => e.MemberId == memberIds[0])).SendNotification = true;
+            await edit.SaveChangesAsync();
+        }
         var backend = new RecordingBackend(_ => """{"accepted":true}""");
         var gateway = new FirebaseNotificationGateway(new HttpClient(backend), new FixedToken(),
             Options.Create(new NotificationGatewayOptions { Enabled = true, Endpoint = "http://127.0.0.1:1/functions/notifications" }));
@@ -184,17 +228,23 @@ public class ScreensTests
         await Eventually(() => vm.Groups.Count == 1);
         vm.UseOrganizationOverride = true;
         await vm.RefreshRecipientsAsync();
-        Assert.Equal(2, vm.ToEmailAddresses.Count);
-        vm.ShowEmailChannelCommand.Execute(null);
-        vm.EmailSubject = "Rehearsal moved";
         vm.MessageText = "Rehearsal is at 7pm.";
 
         await vm.SendMessageCommand.ExecuteAsync(null);
         Assert.Equal("Select at least one eligible recipient.", vm.RecipientsError);
 
-        await gateway.SendEmailAsync(orgId, memberIds[0], "ada@example.org", "Rehearsal moved", "Rehearsal is at 7pm.");
-        var sent = Assert.Single(backend.Bodies);
-        Assert.Equal(("email", "ada@example.org", orgId), ((string?)sent["kind"], (string?)sent["to"], (string?)sent["organizationId"]));
+        vm.ToPhoneNumbers.ForEach(number => number.IsSelected = true);
+        await vm.SendMessageCommand.ExecuteAsync(null);
+        vm.ShowEmailChannelCommand.Execute(null);
+        vm.EmailSubject = "Rehearsal moved";
+        Assert.Equal("Ada Lovelace", Assert.Single(vm.ToEmailAddresses, e => e.IsNotificationEligible).DisplayName);
+        vm.ToEmailAddresses.ForEach(address => address.IsSelected = true);
+        await vm.SendMessageCommand.ExecuteAsync(null);
+
+        Assert.Equal([("sms", "5550101", memberIds[0]), ("call", "5550102", memberIds[1]), ("email", "ada@example.org", memberIds[0])],
+            backend.Bodies.Select(sent => ((string?)sent["kind"], (string?)sent["to"], (string?)sent["recipientMemberId"])));
+        await using var check = await factory.CreateDbContextAsync();
+        Assert.Equal(3, await check.MessageLogs.CountAsync(log => log.IsSuccess && log.GroupId == groupId));
     }
 
     [Fact]
@@ -215,6 +265,30 @@ public class ScreensTests
         Assert.Equal("First aid", session.Course);
         Assert.Equal(memberIds[0], (await check.TrainingAttendances.SingleAsync(a => a.TrainingSessionId == session.TrainingSessionId)).MemberId);
         Assert.True(PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(new PdfSharpExportService().ExportTraining(vm))).PageCount > 0);
+    }
+
+    [Fact]
+    public async Task TrainingDocumentsAreOpenedAndRemovedThroughTheDocumentFunction()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        TestThreadIsUiThread();
+        var options = app.GetRequiredService<IOptions<FirebaseSyncOptions>>();
+        options.Value.TrainingDocumentEndpoint = backend.BaseUrl + "/functions/trainingDocuments";
+        var documents = new FirebaseTrainingDocumentService(app.GetRequiredService<HttpClient>(), app.GetRequiredService<IFirebaseIdTokenProvider>(), options);
+        var vm = new TrainingViewModel(new TrainingApplicationService(app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>()), new PdfSharpExportService(), documents);
+        vm.Receive(new SelectedOrganizationChangedMessage(StandInApp.FirstCharity));
+        vm.Session.Course = "First aid";
+        await vm.SaveAsync();
+        // A file picked on the device is read by the platform; here it is handed to the same function.
+        await documents.UploadAsync(StandInApp.FirstCharity, vm.Session.TrainingSessionId!, Guid.NewGuid().ToString("N"), "handout.txt", "text/plain", new MemoryStream("Bring a pen"u8.ToArray()));
+        await vm.SaveAsync();
+
+        await vm.OpenDocumentAsync(vm.Documents[0]);
+        Assert.False(vm.OperationStatus.IsError, vm.OperationStatus.Message);
+        await vm.RemoveDocumentAsync(vm.Documents[0]);
+        Assert.Empty(vm.Documents);
+        Assert.Empty(await documents.ListAsync(StandInApp.FirstCharity, vm.Session.TrainingSessionId!));
     }
 
     [Fact]
