@@ -1,6 +1,8 @@
 // Stand-ins for the MAUI Essentials platform parts on this machine (part of stubs/Host, not
 // CharitySync code): preferences and secure storage in files of the data folder, the file system,
 // app and device information, and launchers that print what they were asked.
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.Communication;
@@ -192,8 +194,36 @@ internal sealed class HostFilePicker : IFilePicker
     public async Task<FileResult?> PickAsync(PickOptions? options = null)
     {
         var path = await HostConsole.AskAsync($"File picker{(options?.PickerTitle is { } title ? " (" + title + ")" : string.Empty)}: type a file path, or nothing to cancel");
-        return string.IsNullOrWhiteSpace(path) ? null : new FileResult(Path.GetFullPath(path.Trim()));
+        return string.IsNullOrWhiteSpace(path) ? null : (FileResult)Activator.CreateInstance(ReadableFile.Value, Path.GetFullPath(path.Trim()))!;
     }
+
+    /// <summary>
+    /// A FileResult whose read opens the file on this machine: Essentials reads a picked file
+    /// through an internal virtual method that each platform supplies, so the type is made at run
+    /// time in an assembly the runtime lets reach Essentials' internals.
+    /// </summary>
+    private static readonly Lazy<Type> ReadableFile = new(() =>
+    {
+        var assembly = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("CharitySync.Host.Files"), AssemblyBuilderAccess.Run);
+        assembly.SetCustomAttribute(new CustomAttributeBuilder(
+            typeof(System.Runtime.CompilerServices.IgnoresAccessChecksToAttribute).GetConstructor([typeof(string)])!, [typeof(FileResult).Assembly.GetName().Name!]));
+        var type = assembly.DefineDynamicModule("Files").DefineType("HostFileResult", TypeAttributes.Public | TypeAttributes.Sealed, typeof(FileResult));
+        var constructor = type.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, [typeof(string)]).GetILGenerator();
+        constructor.Emit(OpCodes.Ldarg_0);
+        constructor.Emit(OpCodes.Ldarg_1);
+        constructor.Emit(OpCodes.Call, typeof(FileResult).GetConstructor([typeof(string)])!);
+        constructor.Emit(OpCodes.Ret);
+        var platformRead = typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var read = type.DefineMethod(platformRead.Name, MethodAttributes.Assembly | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(Task<Stream>), Type.EmptyTypes);
+        var body = read.GetILGenerator();
+        body.Emit(OpCodes.Ldarg_0);
+        body.Emit(OpCodes.Call, typeof(FileBase).GetProperty(nameof(FileBase.FullPath))!.GetMethod!);
+        body.Emit(OpCodes.Call, typeof(File).GetMethod(nameof(File.OpenRead))!);
+        body.Emit(OpCodes.Call, typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(typeof(Stream)));
+        body.Emit(OpCodes.Ret);
+        type.DefineMethodOverride(read, platformRead);
+        return type.CreateType();
+    });
 
     public async Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null)
     {
