@@ -33,7 +33,7 @@ public sealed class SeedPackValidator : ISeedPackValidator
                 continue;
 
             var entityType = model.GetEntityTypes()
-                .FirstOrDefault(type => string.Equals(type.GetTableName(), table, StringComparison.OrdinalIgnoreCase))
+                .FirstOrDefault(type => !type.IsOwned() && string.Equals(type.GetTableName(), table, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidDataException($"Seed pack '{pack.Id}' names table '{table}', which this version does not have.");
 
             var tableId = StoreObjectIdentifier.Table(entityType.GetTableName()!, entityType.GetSchema());

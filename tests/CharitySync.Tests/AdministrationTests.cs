@@ -93,6 +93,7 @@ public class AdministrationTests
               "schemaVersion": 1, "id": "starter",
               "tables": {
                 "Organizations": [ { "OrganizationId": "{{organizationId}}", "Name": "Seeded charity", "LifecycleStatus": "Active", "SyncPollIntervalSeconds": 3600, "IsDeleted": false } ],
+                "Members": [ { "MemberId": "{{organizationId}}", "FirstName": "Seeded", "LastName": "Person", "DateCreated": "2026-01-01T00:00:00", "IsDeleted": false } ],
                 "UserKeys": [ { "Key": "old" } ]
               },
               "groups": [ { "organization": "Seeded charity", "name": "Choir", "phoneNumbers": ["555-0100"] } ],
@@ -104,10 +105,11 @@ public class AdministrationTests
         var first = await seeds.ImportAsync(new MemoryStream(Encoding.UTF8.GetBytes(json)));
         var again = await seeds.ImportAsync(new MemoryStream(Encoding.UTF8.GetBytes(json)));
 
-        Assert.Equal((1, 1, 1, 3), (first.RowsAdded, first.RowsSkipped, first.GroupsAdded, first.EventsAdded));
-        Assert.Equal((0, 2, 0, 0), (again.RowsAdded, again.RowsSkipped, again.GroupsAdded, again.EventsAdded));
+        Assert.Equal((2, 1, 1, 3), (first.RowsAdded, first.RowsSkipped, first.GroupsAdded, first.EventsAdded));
+        Assert.Equal((0, 3, 0, 0), (again.RowsAdded, again.RowsSkipped, again.GroupsAdded, again.EventsAdded));
         await using var db = await factory.CreateDbContextAsync();
         Assert.Equal("Choir", (await db.Groups.SingleAsync(g => g.OrganizationId == organizationId)).GroupName);
+        Assert.Equal("Seeded", (await db.Members.SingleAsync(m => m.MemberId == organizationId)).FirstName);
         Assert.Equal(2, await db.SeedPackImportHistory.CountAsync());
     }
 
