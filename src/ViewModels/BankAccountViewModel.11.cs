@@ -22,7 +22,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
         ["All records", "Matched", "Needs DM", "Warnings only", "Ignored", "Debits only", "Credits only"];
     public IReadOnlyList<string> StatementRecordSorts { get; } =
         ["Date, oldest first", "Date, newest first", "Largest amount", "Smallest amount", "Description A to Z"];
-    public IReadOnlyList<string> ExceptionScopes { get; }
+    public IReadOnlyList<string> ExceptionScopes { get; } = ["Selected statement", "Before selected statement", "All account history"];
 
     /// <summary>
     /// These flags compare against the exact strings in WorkspaceOptions; renaming an option

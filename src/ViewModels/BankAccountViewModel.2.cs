@@ -220,7 +220,7 @@ namespace CharitySync.ViewModels
         {
             get => field;
             set => SetProperty(ref field, value);
-        }
+        } = [];
         public FinancialPostingRecoveryReview? AcceptedPostingRecoveryReview
         {
             get => field;
@@ -234,7 +234,7 @@ namespace CharitySync.ViewModels
         {
             get => field;
             set => SetProperty(ref field, value);
-        }
+        } = string.Empty;
         public bool HasAcceptedPostingRecoveryReview => AcceptedPostingRecoveryReview != null;
         public bool HasPendingFinancialPostings => PendingFinancialPostings.Count > 0;
         /// <summary>

@@ -11,13 +11,13 @@ public partial class BankAccountViewModel : ObservableObject,
     IRecipient<SelectedOrganizationChangedMessage>
 {
     [ObservableProperty]
-    public partial string FinancialAdjustmentReason { get; set; }
+    public partial string FinancialAdjustmentReason { get; set; } = string.Empty;
 
     [ObservableProperty]
-    public partial ObservableCollection<FinancialAdjustmentRow> FinancialAdjustmentHistory { get; set; }
+    public partial ObservableCollection<FinancialAdjustmentRow> FinancialAdjustmentHistory { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<FinancialAdjustmentRow> VisibleFinancialAdjustmentHistory { get; set; }
+    public partial ObservableCollection<FinancialAdjustmentRow> VisibleFinancialAdjustmentHistory { get; set; } = [];
 
     [ObservableProperty]
     public partial FinancialAdjustmentRow SelectedFinancialAdjustment { get; set; }
@@ -26,38 +26,38 @@ public partial class BankAccountViewModel : ObservableObject,
     public partial bool IsBusy { get; set; }
 
     [ObservableProperty]
-    public partial string BusyText { get; set; }
+    public partial string BusyText { get; set; } = "Ready";
 
     [ObservableProperty]
-    public partial ObservableCollection<BankAccount> Accounts { get; set; }
+    public partial ObservableCollection<BankAccount> Accounts { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<BankStatementCycle> Statements { get; set; }
+    public partial ObservableCollection<BankStatementCycle> Statements { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<BankStatementCycle> VisibleStatements { get; set; }
+    public partial ObservableCollection<BankStatementCycle> VisibleStatements { get; set; } = [];
 
     [ObservableProperty]
-    public partial ObservableCollection<string> StatementYearFilters { get; set; }
+    public partial ObservableCollection<string> StatementYearFilters { get; set; } = [];
 
     [ObservableProperty]
-    public partial string SelectedStatementYear { get; set; }
+    public partial string SelectedStatementYear { get; set; } = "All years";
 
-    public IReadOnlyList<string> HistoryRangeOptions { get; }
+    public IReadOnlyList<string> HistoryRangeOptions { get; } = ["All history", "Last 12 months", "Last 24 months", "Last 5 years"];
 
-    public IReadOnlyList<string> HistoryExportFormats { get; }
-
-    [ObservableProperty]
-    public partial string SelectedHistoryRange { get; set; }
+    public IReadOnlyList<string> HistoryExportFormats { get; } = ["Excel", "PDF"];
 
     [ObservableProperty]
-    public partial string HistorySearchText { get; set; }
+    public partial string SelectedHistoryRange { get; set; } = "All history";
 
     [ObservableProperty]
-    public partial string SelectedHistoryExportFormat { get; set; }
+    public partial string HistorySearchText { get; set; } = string.Empty;
 
     [ObservableProperty]
-    public partial int HistoryDisplayLimit { get; set; }
+    public partial string SelectedHistoryExportFormat { get; set; } = "Excel";
+
+    [ObservableProperty]
+    public partial int HistoryDisplayLimit { get; set; } = 50;
 
     [ObservableProperty]
     public partial bool HasMoreHistory { get; set; }
@@ -69,13 +69,13 @@ public partial class BankAccountViewModel : ObservableObject,
     public partial bool HasHistoryResults { get; set; }
 
     [ObservableProperty]
-    public partial string HistoryDisplaySummary { get; set; }
+    public partial string HistoryDisplaySummary { get; set; } = string.Empty;
 
     [ObservableProperty]
     public partial BankAccount SelectedAccount { get; set; }
 
     [ObservableProperty]
-    public partial bool AccountsLocked { get; set; }
+    public partial bool AccountsLocked { get; set; } = true;
 
     [ObservableProperty]
     public partial bool HasSelectedStatement { get; set; }
@@ -96,9 +96,9 @@ public partial class BankAccountViewModel : ObservableObject,
     public partial bool HasUnsavedDraftChanges { get; set; }
 
     [ObservableProperty]
-    public partial string StatusMessage { get; set; }
+    public partial string StatusMessage { get; set; } = string.Empty;
 
-    public OperationStatus OperationStatus { get; }
+    public OperationStatus OperationStatus { get; } = new();
 
     /// <summary>
     /// True when any one of the four per-area flags is set.

@@ -73,7 +73,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
     /// <summary>
     /// Unfiltered source records; the visible list is derived from this set.
     /// </summary>
-    private readonly List<FinancialSourceRecordRow> _allFinancialSourceRecords;
+    private readonly List<FinancialSourceRecordRow> _allFinancialSourceRecords = [];
     /// <summary>
     /// Set while the deposit selection is changed in code, so selection handlers ignore those
     /// changes.
@@ -83,7 +83,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
     /// <summary>
     /// Serializes workspace refreshes so that two refreshes cannot overlap.
     /// </summary>
-    private readonly SemaphoreSlim _workspaceRefreshLock;
+    private readonly SemaphoreSlim _workspaceRefreshLock = new(1, 1);
     /// <summary>
     /// Version counters let an older refresh or inspection detect that a newer one started and drop
     /// its results.

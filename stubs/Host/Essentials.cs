@@ -189,3 +189,27 @@ internal sealed class HostFilePicker : IFilePicker
         return file is null ? [] : [file];
     }
 }
+
+/// <summary>
+/// A picked file's contents: plain net10.0 MAUI has no platform part behind
+/// FileBase.OpenReadAsync (it throws), so the host reads the file at its full path, as a desktop
+/// platform does.
+/// </summary>
+internal static class HostFileResult
+{
+    private static int _installed;
+
+    public static void Install()
+    {
+        if (Interlocked.Exchange(ref _installed, 1) == 1)
+            return;
+        var open = typeof(FileBase).GetMethod("PlatformOpenReadAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        new HarmonyLib.Harmony("CharitySync.Host").Patch(open, prefix: new HarmonyLib.HarmonyMethod(typeof(HostFileResult), nameof(OpenRead)));
+    }
+
+    private static bool OpenRead(FileBase __instance, ref Task<Stream> __result)
+    {
+        __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
+        return false;
+    }
+}

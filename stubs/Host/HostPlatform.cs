@@ -56,6 +56,7 @@ public static class HostPlatform
         Hook(typeof(Microsoft.Maui.ApplicationModel.Communication.Email), "SetDefault", launcher);
         Hook(typeof(Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard), "SetDefault", new HostClipboard());
         Hook(typeof(Microsoft.Maui.Storage.FilePicker), "SetDefault", new HostFilePicker());
+        HostFileResult.Install();
     }
 
     /// <summary>
