@@ -7,7 +7,7 @@ namespace CharitySync.Tests;
 
 public class FinanceTests
 {
-    private sealed record Books(IDbContextFactory<CharitySyncDbContext> Factory, string OrganizationId, string AccountId, string CategoryId, string FundId);
+    internal sealed record Books(IDbContextFactory<CharitySyncDbContext> Factory, string OrganizationId, string AccountId, string CategoryId, string FundId);
 
     private static async Task<Books> CreateBooksAsync()
     {
@@ -26,7 +26,7 @@ public class FinanceTests
         null!, books.OrganizationId, books.AccountId, date, "Hardware store", "Repairs", "", false,
         amounts.Select(amount => new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, amount, false)).ToList());
 
-    private static async Task<IncomeEntity> AddIncomeAsync(Books books, decimal amount, DateTime date)
+    internal static async Task<IncomeEntity> AddIncomeAsync(Books books, decimal amount, DateTime date)
     {
         await using var db = await books.Factory.CreateDbContextAsync();
         var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = books.OrganizationId };
@@ -145,17 +145,17 @@ public class FinanceTests
 
 public class FinancialPostingTests
 {
-    private const string OrganizationId = "01J9ZQ3T5C8M0R6G2V4XK7D1A0", MemberId = "01J9ZQ3T5C8M0R6G2V4XK7D1B1";
+    internal const string OrganizationId = "01J9ZQ3T5C8M0R6G2V4XK7D1A0", MemberId = "01J9ZQ3T5C8M0R6G2V4XK7D1B1";
 
-    private sealed class SignedInMember : ICurrentMemberContext
+    internal sealed class SignedInMember : ICurrentMemberContext
     {
         public string? MemberId => FinancialPostingTests.MemberId;
     }
 
-    private sealed record Books(IDbContextFactory<CharitySyncDbContext> Factory, FinancialPostingService Posting, string AccountId, string CategoryId, string FundId);
+    internal sealed record Books(IDbContextFactory<CharitySyncDbContext> Factory, FinancialPostingService Posting, string AccountId, string CategoryId, string FundId);
 
     /// <summary>The stand-in's first organisation, signed in as its administrator, with one account.</summary>
-    private static async Task<Books> OpenBooksAsync()
+    internal static async Task<Books> OpenBooksAsync()
     {
         var (factory, _) = await DatabaseTests.CreateDatabaseAsync();
         var standIn = await StandIn.GetAsync();
@@ -178,7 +178,7 @@ public class FinancialPostingTests
     /// Local records not yet on the server and with no queued change: a posting's command creates
     /// them there at their first version.
     /// </summary>
-    private static async Task AsUnsentAsync(Books books)
+    internal static async Task AsUnsentAsync(Books books)
     {
         await using var db = await books.Factory.CreateDbContextAsync();
         await db.SyncOutboxMessages.ExecuteUpdateAsync(row => row.SetProperty(item => item.ProcessedUtc, 1L));
@@ -187,7 +187,7 @@ public class FinancialPostingTests
         await db.BudgetExpenses.ExecuteUpdateAsync(row => row.SetProperty(item => item.Version, (int?)null));
     }
 
-    private static async Task<IncomeEntity> AddIncomeAsync(Books books, decimal amount, DateTime date)
+    internal static async Task<IncomeEntity> AddIncomeAsync(Books books, decimal amount, DateTime date)
     {
         await using var db = await books.Factory.CreateDbContextAsync();
         var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = OrganizationId };

@@ -1,0 +1,363 @@
+using System.Diagnostics;
+using ClosedXML.Excel;
+using CharitySync.Data.Entities;
+using CharitySync.Host;
+using CharitySync.Messages;
+using CharitySync.Services;
+using CharitySync.ViewModels;
+using CharitySync.Views;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Storage;
+using static CharitySync.Tests.FinancialPostingTests;
+
+namespace CharitySync.Tests;
+
+/// <summary>
+/// The Bank account jobs through the view model as its page binds it: the page is shown in a host
+/// window (its dialogs answered at the host's prompt) over the stand-in's first organisation.
+/// </summary>
+public class BankAccountScreenTests
+{
+    /// <summary>An application holding the app's colours and styles and showing one page.</summary>
+    private sealed class PageApp : Application
+    {
+        private readonly Func<Page> _page;
+
+        public PageApp(Func<Page> page)
+        {
+            _page = page;
+            foreach (var path in new[] { "Resources/Styles/Colors.xaml", "Resources/Styles/Styles.xaml" })
+                Resources.MergedDictionaries.Add((ResourceDictionary)Activator.CreateInstance(typeof(App).Assembly
+                    .GetCustomAttributes(typeof(Microsoft.Maui.Controls.Xaml.XamlResourceIdAttribute), false)
+                    .Cast<Microsoft.Maui.Controls.Xaml.XamlResourceIdAttribute>().Single(resource => resource.Path == path).Type)!);
+        }
+
+        protected override Window CreateWindow(IActivationState? activationState) => new(_page());
+    }
+
+    private sealed record Opened(BankAccountViewModel Vm, Window Window, Books Books);
+
+    private static BankAccountViewModel CreateViewModel(Books books, IFinancialPostingService posting) =>
+        new(new Data.DatabaseContext(books.Factory), new ApplicationDataSessionFactory(books.Factory),
+            new FinancialReconciliationService(books.Factory, posting as FinancialPostingService ?? books.Posting),
+            new BankStatementImportService(), new FinancialReportExportService(),
+            new FinancialAdjustmentService(books.Factory, posting), null, null,
+            new FinancialAccountingControlService(books.Factory, books.Posting, books.Posting), posting);
+
+    /// <summary>The page in a window over the books, loaded for the organisation.</summary>
+    private static async Task<Opened> OpenAsync(Books books, IFinancialPostingService? posting = null)
+    {
+        var vm = CreateViewModel(books, posting ?? books.Posting);
+        var builder = MauiApp.CreateBuilder();
+        builder.UseMauiApp(_ => new PageApp(() => new BankAccountView(vm)));
+        var window = HostPlatform.Open(builder.Build());
+        await RunAsync(() => { vm.Receive(new SelectedOrganizationChangedMessage(OrganizationId)); return Task.CompletedTask; });
+        await UntilAsync(() => vm.SelectedAccount is not null && !vm.IsBusy);
+        return new(vm, window, books);
+    }
+
+    private static async Task UntilAsync(Func<bool> done)
+    {
+        for (var wait = 0; !HostPlatform.Dispatcher.Invoke(done); wait++)
+        {
+            Assert.True(wait < 400, "The page did not get there.");
+            await Task.Delay(25);
+        }
+    }
+
+    /// <summary>Runs a page action on the UI thread, giving each dialog it opens the next answer.</summary>
+    private static async Task RunAsync(Func<Task> action, params string[] answers)
+    {
+        var task = HostPlatform.Dispatcher.Invoke(action);
+        foreach (var answer in answers)
+        {
+            for (var wait = 0; HostConsole.OpenQuestions == 0; wait++)
+            {
+                Assert.True(wait < 400 && !task.IsCompleted, $"No dialog asked for '{answer}'.");
+                await Task.Delay(25);
+            }
+            HostConsole.Answer(answer);
+        }
+        await task;
+        HostPlatform.Dispatcher.WaitForIdle(TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(10));
+    }
+
+    private static T On<T>(Func<T> read) => HostPlatform.Dispatcher.Invoke(read);
+
+    /// <summary>The one export whose file name matches the pattern.</summary>
+    private static string Exported(string pattern) =>
+        Assert.Single(Directory.GetFiles(Path.Combine(FileSystem.CacheDirectory, "SensitiveExports"), pattern));
+
+    private static void AssertPdfRenders(string path)
+    {
+        var output = Path.Combine(Path.GetTempPath(), "charitysync-tests", Guid.NewGuid().ToString("N"));
+        using var render = Process.Start("pdftoppm", ["-png", "-r", "30", path, output])!;
+        render.WaitForExit();
+        Assert.Equal(0, render.ExitCode);
+        Assert.True(File.Exists(output + "-1.png"));
+    }
+
+    private static async Task<Opened> OpenMonthAsync()
+    {
+        var books = await OpenBooksAsync();
+        await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 3));
+        await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
+            null!, OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
+        await AsUnsentAsync(books);
+        return await OpenAsync(books);
+    }
+
+    [Fact]
+    public async Task AccountsAreAddedAndStatementsEnteredOnThePage()
+    {
+        var screen = await OpenAsync(await OpenBooksAsync());
+        var vm = screen.Vm;
+
+        await RunAsync(() =>
+        {
+            vm.AddAccountCommand.Execute(null);
+            var added = vm.Accounts.Last();
+            (added.BankName, added.AccountName) = ("First Bank", "Savings");
+            return vm.SaveAccountsCommand.ExecuteAsync(null);
+        });
+        await using (var db = await screen.Books.Factory.CreateDbContextAsync())
+            Assert.Equal(["Operating", "Savings"], await db.BankAccounts.OrderBy(row => row.AccountName).Select(row => row.AccountName).ToListAsync());
+        await RunAsync(() =>
+        {
+            vm.AddAccountCommand.Execute(null);
+            (vm.Accounts.Last().BankName, vm.Accounts.Last().AccountName) = ("Other Bank", "savings");
+            return vm.SaveAccountsCommand.ExecuteAsync(null);
+        });
+        Assert.Equal("Duplicate account name detected: 'savings'. Each account name must be unique per organization.", On(() => vm.StatusMessage));
+
+        await RunAsync(() => vm.LoadAsync());
+        await RunAsync(() =>
+        {
+            vm.SelectedAccount = vm.Accounts.First(account => account.AccountName == "Operating");
+            vm.AddStatementCommand.Execute(null);
+            vm.SelectedStatement!.StatementStartDate = new DateTime(2026, 3, 1);
+            vm.SelectedStatement.CycleDate = new DateTime(2026, 3, 31);
+            vm.SelectedStatement.StatementTotalText = "60.00";
+            return vm.SaveStatementsCommand.ExecuteAsync(null);
+        });
+        await using (var db = await screen.Books.Factory.CreateDbContextAsync())
+            Assert.Equal((new DateTime(2026, 3, 31), 60m), await db.BankStatementCycles.Select(row => new ValueTuple<DateTime, decimal>(row.CycleDate, row.StatementTotal)).SingleAsync());
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task MonthIsImportedMatchedClearedFinalisedReopenedAndExported()
+    {
+        var screen = await OpenMonthAsync();
+        var vm = screen.Vm;
+        var csv = Path.Combine(FileSystem.AppDataDirectory, "march.csv");
+        await File.WriteAllTextAsync(csv, "Date,Description,Amount\n2026-03-03,Deposit,100.00\n2026-03-05,Hardware store,-40.00\n");
+        await File.WriteAllTextAsync(csv + ".blank.csv", "Date,Description,Amount\n2026-03-04,Service charge,\n");
+        await RunAsync(() =>
+        {
+            vm.AddStatementCommand.Execute(null);
+            (vm.SelectedStatement!.StatementStartDate, vm.SelectedStatement.CycleDate, vm.SelectedStatement.StatementTotal) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 60m);
+            return vm.SaveStatementsCommand.ExecuteAsync(null);
+        });
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+
+        await RunAsync(() => vm.ImportStatementCsvCommand.ExecuteAsync(null), csv + ".blank.csv");
+        Assert.StartsWith("The statement file could not be imported.", On(() => vm.OperationStatus.Message));
+        await RunAsync(() => vm.ImportStatementCsvCommand.ExecuteAsync(null), csv);
+        Assert.Equal(2, On(() => vm.SuggestedStatementMatchCount));
+        await RunAsync(() => vm.ApplyStatementMatchesCommand.ExecuteAsync(null));
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+
+        await RunAsync(() =>
+        {
+            vm.SelectedStatementRecord = vm.VisibleStatementRecords.Single(record => record.Amount == 100m);
+            return vm.UnmatchSelectedStatementRecordCommand.ExecuteAsync(null);
+        });
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(100m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+        await RunAsync(() =>
+        {
+            vm.SelectedStatementRecord = vm.VisibleStatementRecords.Single(record => record.Amount == 100m);
+            return vm.SetSelectedRecordClearedCommand.ExecuteAsync("true");
+        });
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+
+        await RunAsync(() => vm.ExportStatementReviewExcelCommand.ExecuteAsync(null));
+        using (var review = new XLWorkbook(Exported("statement-review-*.xlsx")))
+            Assert.Contains(review.Worksheets.SelectMany(sheet => sheet.CellsUsed()), cell => cell.GetString().Contains("Hardware store"));
+        await RunAsync(() => vm.FinalizeReconciliationCommand.ExecuteAsync(null), "1");
+        Assert.True(On(() => vm.CurrentStatementReview!.IsReconciled));
+        await RunAsync(() => vm.ReopenReconciliationCommand.ExecuteAsync(null), "Bank corrected a fee", "1");
+        Assert.Equal((false, "Bank corrected a fee"), On(() => (vm.CurrentStatementReview!.IsReconciled, vm.CurrentStatementReview.ReopenReason)));
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task UndepositedReceiptIsAnExceptionThenDepositedWithItsSlipAndReversed()
+    {
+        var screen = await OpenMonthAsync();
+        var vm = screen.Vm;
+        await RunAsync(() => vm.RefreshReconciliationHealthCommand.ExecuteAsync(null));
+        await RunAsync(() => { vm.ExceptionScope = "All account history"; return Task.CompletedTask; });
+        var undeposited = On(() => vm.VisibleReconciliationExceptions.Single(row => row.Category == "Undeposited"));
+        await RunAsync(() => vm.ReviewExceptionCommand.ExecuteAsync(undeposited));
+        Assert.True(On(() => vm.IsDepositsWorkspace));
+
+        await RunAsync(() =>
+        {
+            vm.DepositCandidates.Single().IsSelected = true;
+            vm.DepositBatchDate = new DateTime(2026, 3, 4);
+            vm.DepositBatchReference = "Slip 7";
+            return vm.CreateDepositBatchCommand.ExecuteAsync(null);
+        });
+        Assert.Equal(("Slip 7", 100m), On(() => (vm.SelectedDepositBatch!.Reference, vm.SelectedDepositBatch.TotalAmount)));
+        await RunAsync(() => vm.ExportDepositSlipCommand.ExecuteAsync(null));
+        AssertPdfRenders(Exported("deposit-20260304-*.pdf"));
+
+        await RunAsync(() => vm.ReverseDepositBatchCommand.ExecuteAsync(null), "Wrong slip", "1");
+        await using var db = await screen.Books.Factory.CreateDbContextAsync();
+        Assert.True((await db.DepositBatches.SingleAsync()).IsReversed);
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task TransferIsPostedReversedAndTheHistoryExported()
+    {
+        var books = await OpenBooksAsync();
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BankAccounts.Add(new BankAccountEntity { AccountName = "Savings", AccountType = "Savings", BankName = "First Bank", OrganizationId = OrganizationId });
+            await db.SaveChangesAsync();
+        }
+        await AsUnsentAsync(books);
+        var screen = await OpenAsync(books);
+        var vm = screen.Vm;
+        await RunAsync(async () =>
+        {
+            vm.SelectedAccount = vm.Accounts.Single(account => account.AccountName == "Operating");
+            await vm.ShowWorkspaceCommand.ExecuteAsync("History");
+            await vm.ShowAdvancedToolsCommand.ExecuteAsync(null);
+            vm.SelectedFinancialAdjustmentType = "Move to another bank";
+            (vm.FinancialAdjustmentDate, vm.FinancialAdjustmentAmount) = (new DateTime(2026, 3, 10), 50m);
+            vm.FinancialAdjustmentDestinationAccount = vm.Accounts.Single(account => account.AccountName == "Savings");
+            (vm.FinancialAdjustmentDescription, vm.FinancialAdjustmentReason) = ("Move to savings", "Funding the savings account");
+            await vm.PostFinancialAdjustmentCommand.ExecuteAsync(null);
+        });
+        Assert.Equal("Operating → Savings", On(() => vm.VisibleFinancialAdjustmentHistory.Single().Accounts));
+
+        await RunAsync(() =>
+        {
+            vm.SelectedFinancialAdjustment = vm.VisibleFinancialAdjustmentHistory.Single();
+            return vm.ReverseFinancialAdjustmentCommand.ExecuteAsync(null);
+        }, "Entered twice");
+        Assert.Equal(["Reversal", "Reversed"], On(() => vm.VisibleFinancialAdjustmentHistory.Select(row => row.Status).Order().ToList()));
+
+        await RunAsync(() => vm.ExportFilteredHistoryCommand.ExecuteAsync(null));
+        using var history = new XLWorkbook(Exported("account-history-*.xlsx"));
+        Assert.Contains(history.Worksheets.SelectMany(sheet => sheet.CellsUsed()), cell => cell.GetString().Contains("Move to savings"));
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task PeriodIsClosedWhenReadyWithItsLedgerExportedAndReopened()
+    {
+        var screen = await OpenMonthAsync();
+        var vm = screen.Vm;
+        await RunAsync(async () =>
+        {
+            vm.AddStatementCommand.Execute(null);
+            (vm.SelectedStatement!.StatementStartDate, vm.SelectedStatement.CycleDate, vm.SelectedStatement.StatementTotal) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 60m);
+            await vm.SaveStatementsCommand.ExecuteAsync(null);
+            await vm.ShowWorkspaceCommand.ExecuteAsync("Close books (all accounts)");
+            (vm.AccountingPeriodStart, vm.AccountingPeriodEnd) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
+            await vm.RefreshPeriodReadinessCommand.ExecuteAsync(null);
+        });
+        Assert.Equal(1, On(() => vm.PeriodStatementReadiness!.Accounts.Single().OpenStatementCount));
+
+        await RunAsync(async () =>
+        {
+            await vm.ShowWorkspaceCommand.ExecuteAsync("Reconcile a month");
+            await vm.ReviewStatementRecordsCommand.ExecuteAsync(null);
+            foreach (var record in vm.VisibleStatementRecords.ToList())
+            {
+                vm.SelectedStatementRecord = record;
+                await vm.SetSelectedRecordClearedCommand.ExecuteAsync("true");
+            }
+        });
+        await RunAsync(() => vm.FinalizeReconciliationCommand.ExecuteAsync(null), "1");
+        await RunAsync(async () =>
+        {
+            await vm.ShowWorkspaceCommand.ExecuteAsync("Close books (all accounts)");
+            await vm.RefreshPeriodReadinessCommand.ExecuteAsync(null);
+            await vm.ExportGeneralLedgerPdfCommand.ExecuteAsync(null);
+            await vm.ExportGeneralLedgerExcelCommand.ExecuteAsync(null);
+        });
+        AssertPdfRenders(Exported("general-ledger-20260301-20260331*.pdf"));
+        using (var workbook = new XLWorkbook(Exported("general-ledger-20260301-20260331*.xlsx")))
+            Assert.Contains(workbook.Worksheets.SelectMany(sheet => sheet.CellsUsed()), cell => cell.GetString().Contains("Hardware store"));
+
+        await RunAsync(() => vm.CloseAccountingPeriodCommand.ExecuteAsync(null), "March books", "1");
+        var closed = On(() => vm.VisiblePeriodCloses.Single());
+        Assert.Equal((new DateTime(2026, 3, 31), false), (closed.PeriodEnd, closed.IsReopened));
+        await RunAsync(() =>
+        {
+            vm.SelectedPeriodClose = closed;
+            return vm.ReopenAccountingPeriodCommand.ExecuteAsync(null);
+        }, "Late bank fee");
+        Assert.True(On(() => vm.VisiblePeriodCloses.Single().IsReopened));
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task PostingSavedWhileTheServerWasUnreachableIsRetried()
+    {
+        var books = await OpenBooksAsync();
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BankAccounts.Add(new BankAccountEntity { AccountName = "Savings", AccountType = "Savings", BankName = "First Bank", OrganizationId = OrganizationId });
+            await db.SaveChangesAsync();
+        }
+        await AsUnsentAsync(books);
+        var standIn = await StandIn.GetAsync();
+        var unreachable = new FinancialPostingService(books.Factory, new FinancialConflictGroupGateway(StandIn.Http, await standIn.SignInAsync(), standIn.Options("http://127.0.0.1:9")),
+            new SignedInMember(), new FirebaseSyncCoordinator(), null);
+        var offline = await OpenAsync(books, unreachable);
+        await RunAsync(async () =>
+        {
+            var vm = offline.Vm;
+            vm.SelectedAccount = vm.Accounts.Single(account => account.AccountName == "Operating");
+            await vm.ShowWorkspaceCommand.ExecuteAsync("History");
+            await vm.ShowAdvancedToolsCommand.ExecuteAsync(null);
+            vm.SelectedFinancialAdjustmentType = "Move to another bank";
+            (vm.FinancialAdjustmentDate, vm.FinancialAdjustmentAmount) = (new DateTime(2026, 3, 10), 50m);
+            vm.FinancialAdjustmentDestinationAccount = vm.Accounts.Single(account => account.AccountName == "Savings");
+            (vm.FinancialAdjustmentDescription, vm.FinancialAdjustmentReason) = ("Move to savings", "Funding the savings account");
+            await vm.PostFinancialAdjustmentCommand.ExecuteAsync(null);
+        });
+        Assert.Equal("PostAdjustment", On(() => offline.Vm.PendingFinancialPostings.Single().Operation));
+        HostPlatform.Close(offline.Window);
+
+        var screen = await OpenAsync(books);
+        await RunAsync(() => screen.Vm.RefreshPendingFinancialPostingsCommand.ExecuteAsync(null));
+        await RunAsync(() => screen.Vm.RetryFinancialPostingCommand.ExecuteAsync(screen.Vm.PendingFinancialPostings.Single()));
+        Assert.Empty(On(() => screen.Vm.PendingFinancialPostings));
+        await using var saved = await books.Factory.CreateDbContextAsync();
+        Assert.Equal(50m, (await saved.FinancialAdjustments.SingleAsync()).Amount);
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task HelpOpensFromThePage()
+    {
+        var screen = await OpenAsync(await OpenBooksAsync());
+        var host = new Screen(screen.Window);
+        HostPlatform.Dispatcher.Invoke(() => host.Run("click Help"));
+        await UntilAsync(() => host.Page?.Title == "Account Information Help");
+        Assert.Contains("Recommended monthly workflow", On(host.Show));
+        HostPlatform.Close(screen.Window);
+    }
+}
