@@ -293,8 +293,8 @@ public static class MauiProgram
 		builder.Services.AddSingleton<ISyncConflictPolicy, LatestUpdateWinsConflictPolicy>();
 		builder.Services.AddSingleton<ISyncConflictResolutionService, SyncConflictResolutionService>();
 		builder.Services.AddSingleton<IFinancialConflictGroupGateway, FinancialConflictGroupGateway>();
-#if NOT_YET_COMPILING
 		builder.Services.AddSingleton<IFinancialConflictGroupResolutionService, FinancialConflictGroupResolutionService>();
+#if NOT_YET_COMPILING
 		builder.Services.AddSingleton<IFinancialGroupOutboxProcessor, FinancialGroupOutboxProcessor>();
 #endif
 		// The posting service reports changes through the app-wide messenger the pages listen on.

@@ -124,6 +124,16 @@ public interface IFinancialConflictGroupGateway
             cancellationToken);
 
     /// <summary>
+    /// Sends whole-group resolution commands in order, each as its exact saved text; the default
+    /// throws before anything is sent.
+    /// </summary>
+    Task<FinancialConflictGroupSubmissionResult> ResolveAsync(
+        IReadOnlyList<JsonDocument> commands,
+        CancellationToken cancellationToken = default) =>
+        throw new InvalidOperationException(
+            "Whole-transaction resolution is not available in this installation. Nothing was sent.");
+
+    /// <summary>
     /// Default implementation throws instead of submitting, so a gateway that does not override it
     /// never sends a whole-group command and the caller keeps the saved payload.
     /// </summary>

@@ -3,6 +3,8 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using CharitySync.Helpers;
 using Microsoft.Extensions.Options;
 
 namespace CharitySync.Services;
@@ -59,6 +61,79 @@ public sealed class FinancialConflictGroupGateway(
         if (!result.Accepted || result.RequestHash != RequestHash(exactPayloadJson))
             throw new InvalidOperationException("The server's answer does not belong to this exact saved request. Keep the saved request for review.");
         return result;
+    }
+
+    private const string UnknownCommandOutcome = "The server did not answer the whole-transaction request; whether it was applied is unknown. Keep the saved request and retry it unchanged.";
+
+    /// <summary>
+    /// Sends each command's exact text to the group-command function and returns the answer to the
+    /// last. A refusal the server states is a rejection; a transport failure, timeout or server
+    /// error leaves the outcome unknown; an answer that cannot be read or belongs to another
+    /// request is an unreadable result.
+    /// </summary>
+    public async Task<FinancialConflictGroupSubmissionResult> ResolveAsync(IReadOnlyList<JsonDocument> commands, CancellationToken cancellationToken = default)
+    {
+        FinancialConflictGroupSubmissionResult? last = null;
+        foreach (var command in commands)
+        {
+            var text = command.RootElement.GetRawText();
+            HttpStatusCode status;
+            string reply;
+            try
+            {
+                (status, reply) = await PostAsync(_options.FinancialGroupCommandEndpoint, nameof(FirebaseSyncOptions.FinancialGroupCommandEndpoint), text, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception error) when (error is HttpRequestException || (error is TaskCanceledException && !cancellationToken.IsCancellationRequested))
+            {
+                throw new InvalidOperationException(UnknownCommandOutcome, error);
+            }
+            if (status is HttpStatusCode.Conflict or HttpStatusCode.UnprocessableEntity)
+                throw new FinancialGroupCommandRejectedException(ServerMessage(reply) ?? "The server rejected the whole-transaction request.", reply);
+            if (status != HttpStatusCode.OK) throw new InvalidOperationException(UnknownCommandOutcome);
+            var result = JsonSerializer.Deserialize<FinancialGroupCommandResult>(reply, JsonOptions);
+            if (result?.Snapshot?.Records is null || !result.Accepted || result.RequestHash != RequestHash(text)
+                || result.CommandId != command.RootElement.GetProperty("commandId").GetString())
+                throw new JsonException("The server's answer does not belong to this exact whole-transaction request.");
+            var groups = result.Snapshot.Records.Where(row => row.TableName is "Income" or "BudgetExpenses"
+                    && !(row.Record.TryGetProperty("IsDeleted", out var deleted) && deleted.ValueKind == JsonValueKind.True))
+                .Select(row => GroupOf(row) ?? row.RecordId);
+            last = new FinancialConflictGroupSubmissionResult([result.Snapshot.GroupId, .. groups], result.Snapshot.Fingerprint, reply);
+        }
+        return last ?? throw new InvalidOperationException("No whole-transaction request was given. Nothing was sent.");
+
+        static string? GroupOf(FinancialConflictGroupRecord row) =>
+            row.Record.TryGetProperty(row.TableName == "Income" ? "IncomeGroupId" : "ExpenseTransactionId", out var group) && group.ValueKind == JsonValueKind.String
+                ? group.GetString() : null;
+    }
+
+    /// <summary>Whether a request failed without any answer, so it may or may not have been applied.</summary>
+    internal static bool IsUnknownCommandOutcome(InvalidOperationException error) => error.Message == UnknownCommandOutcome;
+
+    /// <summary>Whether the server answered but its answer could not be read as this request's result.</summary>
+    internal static bool IsUnknownSubmissionOutcome(Exception error) => error is JsonException or NotSupportedException;
+
+    /// <summary>
+    /// The whole-group command that records a decision on a reviewed conflict: the reviewed
+    /// Firebase fingerprint the server must still hold, and this device's records as evidence.
+    /// </summary>
+    internal static JsonObject BuildReplacement(string organizationId, string conflictId, string operation,
+        FinancialConflictGroupSnapshot snapshot, IReadOnlyList<FinancialConflictGroupRecord> localRecords, string localFingerprint)
+    {
+        var anchor = localRecords.FirstOrDefault(row => row.RecordId == snapshot.GroupId) ?? localRecords[0];
+        return new JsonObject
+        {
+            ["command"] = new JsonObject
+            {
+                ["schemaVersion"] = 3, ["commandId"] = UlidGenerator.NewUlid(), ["organizationId"] = organizationId,
+                ["conflictId"] = conflictId, ["operation"] = operation, ["groupKind"] = snapshot.Kind, ["groupId"] = snapshot.GroupId,
+                ["tableName"] = anchor.TableName, ["recordId"] = anchor.RecordId, ["expectedFingerprint"] = snapshot.Fingerprint,
+                ["localFingerprint"] = localFingerprint,
+                ["records"] = new JsonArray(localRecords.Select(row => (JsonNode)new JsonObject
+                {
+                    ["tableName"] = row.TableName, ["recordId"] = row.RecordId, ["record"] = JsonNode.Parse(row.Record.GetRawText())
+                }).ToArray())
+            }
+        };
     }
 
     public async Task<FinancialSavedCommandStatus> InspectSavedCommandAsync(string exactPayloadJson, CancellationToken cancellationToken = default)

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace CharitySync.Services;
 
@@ -18,7 +19,33 @@ public sealed record FinancialConflictGroupSnapshot(
     string GroupId,
     string Fingerprint,
     bool Complete,
-    IReadOnlyList<FinancialConflictGroupRecord> Records);
+    IReadOnlyList<FinancialConflictGroupRecord> Records)
+{
+    /// <summary>
+    /// The table of the row that names the group: a payment's header (or its single headerless
+    /// line), a receipt's income.
+    /// </summary>
+    [JsonIgnore]
+    public string GroupTableName => Kind != "Payment" ? "Income"
+        : Records.Any(row => row.TableName == "ExpenseTransactions") ? "ExpenseTransactions" : "BudgetExpenses";
+}
+
+/// <summary>
+/// The server's answer to a whole-group resolution: the group id first, then the group each
+/// committed allocation belongs to, the group's fingerprint after the commit and the exact reply.
+/// </summary>
+public sealed record FinancialConflictGroupSubmissionResult(
+    IReadOnlyList<string> AllocationIds,
+    string ServerFingerprint,
+    string ResponseJson)
+{
+    public void AssertExactReplayResponse()
+    {
+        if (AllocationIds.Count == 0 || AllocationIds.Any(string.IsNullOrWhiteSpace)
+            || ServerFingerprint is not { Length: 64 } || !ServerFingerprint.All(Uri.IsHexDigit))
+            throw new InvalidOperationException("Firebase's answer does not identify the committed transaction. The request and local changes remain saved.");
+    }
+}
 
 public sealed record FinancialGroupCommandResult(
     bool Accepted,

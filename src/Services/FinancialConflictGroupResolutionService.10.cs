@@ -12,22 +12,6 @@ namespace CharitySync.Services;
 
 public sealed partial class FinancialConflictGroupResolutionService : IFinancialConflictGroupResolutionService
 {
-    /// <summary>
-    /// Case-insensitive property names let server and retained JSON bind regardless of casing.
-    /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
-
-    private static readonly HashSet<string> SupportedTables = new()
-    {
-        "Income", "IncomeSplitFundAllocation", "ExpenseTransactions", "BudgetExpenses"
-    };
-
-    private static readonly HashSet<string> Metadata = new()
-    {
-        "CreatedAtUtc", "UpdatedAtUtc", "ServerUpdatedAtUtc", "Version", "Lamport", "LastCommandId",
-        "FinancialGroupCommandId", "LastModifiedByDeviceId", "LastModifiedByUserId", "DeletedAtUtc"
-    };
-
     private static readonly Dictionary<string, string[]> ReferenceLabelFields = new(StringComparer.Ordinal)
     {
         ["Funds"] = ["FundId", "OrganizationId", "Name", "Description"],
@@ -357,35 +341,4 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         }
     }
 
-    internal static bool IsAcceptedFixListReviewState(string? json)
-    {
-        // This returns false only for blank input, or for a review-required error whose "current"
-        // value is null or absent. Every other object, non-object or unparsable text returns true.
-        if (string.IsNullOrWhiteSpace(json)) return false;
-        try
-        {
-            using var document = JsonDocument.Parse(json);
-            if (document.RootElement.ValueKind != JsonValueKind.Object ||
-                HasDuplicatePropertyNames(document.RootElement) ||
-                Text(document.RootElement, "error") != "financial_group_review_required")
-            {
-                return true;
-            }
-            return Property(document.RootElement, "current") is { ValueKind: not JsonValueKind.Null and not JsonValueKind.Undefined };
-        }
-        catch (JsonException)
-        {
-            return true;
-        }
-    }
-
-    private sealed record ReviewSeed(string TableName, string RecordId, bool LocalOnly = false);
-
-    private sealed partial record LocalState(
-        IReadOnlyList<FinancialConflictGroupRecord> Records,
-        IReadOnlyList<CharitySync.Data.Entities.SyncOutboxMessageEntity> Messages,
-        IReadOnlyList<CharitySync.Data.Entities.SyncConflictEntity> Conflicts,
-        IReadOnlyList<CharitySync.Data.Entities.SyncServerBaselineEntity> Baselines,
-        bool HasExternalPending = false,
-        IReadOnlyList<CharitySync.Data.Entities.ChangeHistoryEntity>? QueueProvenance = null);
 }

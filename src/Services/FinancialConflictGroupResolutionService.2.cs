@@ -261,7 +261,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         {
             var memberId = RequireMember();
             await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            var conflict = await RequireConflictAsync(db, review.SyncConflictId, cancellationToken).ConfigureAwait(false);
+            var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
             // The review object comes from the caller. The conflict row must still identify the
             // same group as the reviewed snapshot before anything is replayed or replaced.
             if (conflict.TableName != review.Snapshot.GroupTableName
@@ -349,7 +349,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 }
                 // The command is marked complete before the local snapshot is applied. If the
                 // local save then fails, the message states that the request will not be replayed.
-                var completedCommand = await FinancialGroupCommandStore.CompleteAsync(db, pending.CommandId, cancellationToken).ConfigureAwait(false);
+                var completedCommand = await FinancialGroupCommandStore.CompleteAsync(db, pending, saved.ResponseJson, cancellationToken).ConfigureAwait(false);
                 try
                 {
                     ApplyCurrentServerSnapshot(db, review.Snapshot, conflict, memberId);
@@ -370,9 +370,8 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             catch (InvalidOperationException exception) { throw new InvalidOperationException("That transaction version was no longer valid. Nothing was changed, and no request was queued. " + exception.Message); }
             var payload = FinancialConflictGroupGateway.BuildReplacement(
                 conflict.OrganizationId, conflict.SyncConflictId, "accept-synced-group", review.Snapshot, local.Records, review.LocalFingerprint);
-            // CreatedUtc stores DateTime ticks. These order the pending commands that recovery
-            // reads.
-            var command = new FinancialGroupCommandEntity { MemberId = memberId, OrganizationId = review.Snapshot.OrganizationId, Kind = review.Snapshot.Kind, GroupId = review.Snapshot.GroupId, ConflictId = conflict.SyncConflictId, PayloadJson = payload["command"]!.ToJsonString(), CreatedUtc = DateTime.UtcNow.Ticks };
+            // The command keeps the reviewed local fingerprint, which recovery and replay compare.
+            var command = new FinancialGroupCommandEntity { MemberId = memberId, OrganizationId = review.Snapshot.OrganizationId, Kind = review.Snapshot.Kind, GroupId = review.Snapshot.GroupId, ConflictId = conflict.SyncConflictId, PayloadJson = payload["command"]!.ToJsonString(), LocalFingerprint = review.LocalFingerprint };
             using var send = JsonDocument.Parse(command.PayloadJson);
             FinancialConflictGroupSubmissionResult confirmed;
             try
@@ -409,7 +408,8 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             }
             var confirmedCommand = await FinancialGroupCommandStore.CompleteAsync(
                 db,
-                command.CommandId,
+                command,
+                confirmed.ResponseJson,
                 cancellationToken).ConfigureAwait(false);
             try
             {
@@ -452,63 +452,41 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         return conflict;
     }
 
-    static async Task<(string TableName, string RecordId, bool LocalOnly)> ReadReviewSeedAsync(CharitySyncDbContext db, SyncConflictEntity conflict, CancellationToken ct)
+    /// <summary>
+    /// The record a review is seeded from: the conflict's own table and row. The current sync model
+    /// keeps no local identity reservations, so no conflict is redirected to a materialized row.
+    /// </summary>
+    static Task<(string TableName, string RecordId, bool LocalOnly)> ReadReviewSeedAsync(CharitySyncDbContext db, SyncConflictEntity conflict, CancellationToken ct) =>
+        Task.FromResult((conflict.TableName, conflict.RecordId, false));
+
+    /// <summary>
+    /// Makes the reviewed Firebase group this device's copy: every server record replaces (or adds)
+    /// its local row and becomes the new server baseline, the group's unsent local changes are
+    /// retired, its open conflicts are resolved, and one audit entry records the choice. The caller
+    /// saves.
+    /// </summary>
+    void ApplyCurrentServerSnapshot(CharitySyncDbContext db, FinancialConflictGroupSnapshot snapshot, SyncConflictEntity conflict, string memberId)
     {
-        // Most conflicts seed the review from their own table and row. Only payloads carrying the
-        // local-only attachment marker are redirected to a materialized row.
-        if (!conflict.LocalPayloadJson.Contains(FirebaseSyncEngine.LocalOnlyConsumedAttachmentMappingPreservation, StringComparison.Ordinal))
+        EnsureSameMember(memberId);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var keys = snapshot.Records.Select(Key).Append(conflict.TableName + "/" + conflict.RecordId).ToHashSet(StringComparer.Ordinal);
+        // The applied rows keep the server's versions and stamps; the audit entry below records the choice.
+        db.SuppressAuditInfo = true;
+        foreach (var row in snapshot.Records.OrderBy(row => row.TableName == "ExpenseTransactions" ? 0 : row.TableName == "IncomeSplitFundAllocation" ? 2 : 1))
         {
-            return (conflict.TableName, conflict.RecordId, false);
+            var type = db.Model.GetEntityTypes().Single(type => type.GetTableName() == row.TableName);
+            var remote = JsonSerializer.Deserialize(row.Record.GetRawText(), type.ClrType, JsonOptions)!;
+            if (db.Find(type.ClrType, row.RecordId) is { } existing) db.Entry(existing).CurrentValues.SetValues(remote);
+            else db.Add(remote);
+            var baseline = db.SyncServerBaselines.Local.SingleOrDefault(item => item.OrganizationId == snapshot.OrganizationId && item.TableName == row.TableName && item.RecordId == row.RecordId);
+            if (baseline is null) db.SyncServerBaselines.Add(baseline = new SyncServerBaselineEntity { OrganizationId = snapshot.OrganizationId, TableName = row.TableName, RecordId = row.RecordId });
+            (baseline.ServerRecordJson, baseline.Version, baseline.CapturedUtc) = (row.Record.GetRawText(), Property(row.Record, "Version").GetInt32(), now);
         }
-        using var document = JsonDocument.Parse(conflict.LocalPayloadJson);
-        var root = document.RootElement;
-        var requestIdentity = Property(
-            root,
-            FirebaseSyncEngine.IdentityReservationRequestIdProperty);
-        // The reservation request ID must be a JSON string, and the proposal metadata must agree
-        // with the conflict's table, organization and row. Only then are the fields below read
-        // with the null-forgiving operator.
-        if (requestIdentity is not
-            {
-                ValueKind: JsonValueKind.String
-            }
-            || !FinancialAllocationRepresentation.RequiredProposalMetadataIsCoherent(
-                root,
-                conflict.TableName,
-                conflict.OrganizationId,
-                conflict.RecordId))
-        {
-            throw new InvalidOperationException("This local identity reservation is incomplete. Keep the record and resolve by table, organization, row ID and claimed replication key.");
-        }
-        var organizationId = Text(root, "OrganizationId")!;
-        var operationId = Text(root, "SourceOperationId")!;
-        var tableName = Text(root, "MaterializedTableName")!;
-        var rowId = Text(root, "MaterializedRowId")!;
-        // The history entry is matched on its operation prefix and on a length-prefixed table and
-        // row suffix, so that IDs containing ":" cannot match another reservation. For example,
-        // table "Income" encodes as 6:Income.
-        var reservations = await db.DeletedRecordHistory
-            .AsNoTracking()
-            .Where(row => row.OrganizationId == organizationId
-                && row.ReplicaHistory.StartsWith(FirebaseSyncEngine.IdentityReservationHistoryPrefix + operationId + ":", StringComparison.Ordinal)
-                && row.ReplicaHistory.EndsWith(
-                    ":file-lineage:" + FirebaseSyncEngine.MaterializedTableIdentityMarker + tableName.Length + ":" + tableName +
-                    ":" + FirebaseSyncEngine.MaterializedRowIdentityMarker + rowId.Length + ":" + rowId,
-                    StringComparison.Ordinal)
-                && string.Equals(
-                    EF.Property<string?>(row, FirebaseSyncEngine.DeletionRequestIdColumnName),
-                    (string?)requestIdentity.GetString(),
-                    StringComparison.Ordinal))
-            .Take(2)
-            .ToListAsync(ct)
-            .ConfigureAwait(false);
-        // Two rows are fetched so that ambiguity is detected. Exactly one reservation proof must
-        // exist; none or several stop the review.
-        if (reservations.Count != 1)
-        {
-            throw new InvalidOperationException("The retained local identity reservation proof is unavailable or ambiguous. Keep the record and resolve by table, organization, row ID and claimed replication key.");
-        }
-        return (tableName, rowId, true);
+        foreach (var message in db.SyncOutboxMessages.Local.Where(message => message.ProcessedUtc == null && keys.Contains(message.TableName + "/" + message.RecordId)))
+            (message.ProcessedUtc, message.LastError) = (now, null);
+        foreach (var open in db.SyncConflicts.Local.Where(row => row.ResolvedUtc == null && keys.Contains(row.TableName + "/" + row.RecordId)))
+            open.ResolvedUtc = now;
+        db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = snapshot.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = snapshot.GroupId, Action = "SyncConflictGroupAcceptedServer", Summary = "The complete Firebase transaction was accepted; its current allocations replaced this device's copy together.", BeforeJson = conflict.LocalRecordJson, AfterJson = JsonSerializer.Serialize(snapshot), ChangedAtUtc = now, ChangedByMemberId = memberId, IsRestorable = false });
     }
 
     static void ValidateSnapshot(

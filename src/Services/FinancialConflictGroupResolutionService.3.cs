@@ -11,70 +11,6 @@ namespace CharitySync.Services;
 
 public sealed partial class FinancialConflictGroupResolutionService : IFinancialConflictGroupResolutionService
 {
-    private static void ValidateLocalOnlyRetirement(CharitySyncDbContext db, LocalState state, IReadOnlyList<FinancialConflictGroupRecord> localOnly)
-    {
-        foreach (var row in localOnly)
-        {
-            var key = Key(row);
-            // A tombstone with no outbox message and no conflict for the same key is already
-            // retired, so it needs no further checks. Keys compare as "TableName/RecordId" with
-            // ordinal string equality.
-            if (Deleted(row) &&
-                !state.Messages.Any(message => $"{message.TableName}/{message.RecordId}" == key) &&
-                !state.Conflicts.Any(conflict => $"{conflict.TableName}/{conflict.RecordId}" == key))
-                continue;
-
-            // Any baseline, any message carrying a server version or original server JSON, or any
-            // conflict holding server JSON proves the record once existed on the server. Its
-            // absence from the complete group is then not a deletion, so the check stops rather
-            // than retiring it.
-            if (state.Baselines.Any(baseline => $"{baseline.TableName}/{baseline.RecordId}" == key) ||
-                state.Messages.Any(message => $"{message.TableName}/{message.RecordId}" == key &&
-                    ((message.ExpectedVersion ?? 0) > 0 || (message.OriginalServerVersion ?? 0) > 0 ||
-                     !string.IsNullOrWhiteSpace(message.OriginalServerRecordJson))) ||
-                state.Conflicts.Any(conflict => $"{conflict.TableName}/{conflict.RecordId}" == key &&
-                    ((conflict.OriginalServerVersion ?? 0) > 0 ||
-                     !string.IsNullOrWhiteSpace(conflict.OriginalServerRecordJson) ||
-                     !string.IsNullOrWhiteSpace(conflict.ServerRecordJson))))
-            {
-                throw new InvalidOperationException(
-                    $"{key} has prior server evidence but is absent from the current complete group. Its absence cannot be treated as deletion. Refresh synchronization and investigate its original group or missing canonical record; all originals remain saved.");
-            }
-
-            var messages = state.Messages
-                .Where(message => $"{message.TableName}/{message.RecordId}" == key)
-                .ToArray();
-            // Only version 0 or 1 counts as an unsent creation. It also needs at least one
-            // message, and every message must have status 0, operation 1, no expected version and
-            // no original server record. A missing or non-integer Version fails this check.
-            var version = Property(row.Record, "Version");
-            if (version.ValueKind != JsonValueKind.Number || !version.TryGetInt32(out var localVersion) ||
-                (localVersion != 0 && localVersion != 1) || messages.Length == 0 ||
-                messages.Any(message => message.Status != 0 || message.Operation != 1 ||
-                    message.ExpectedVersion is not null ||
-                    !string.IsNullOrWhiteSpace(message.OriginalServerRecordJson)))
-            {
-                throw new InvalidOperationException(
-                    $"{key} has no saved unsent-creation evidence. It cannot safely be retired as a new local allocation. Restore its original source or review the incomplete historical group; no data was discarded.");
-            }
-
-            // The row may be retired only if nothing ties it to accounting. It must not be
-            // cleared, and it must have no deposit date, deposit batch, reconciled statement cycle
-            // or numeric reconciliation time. ExpenseTransactions must also have an empty, missing
-            // or "Draft" approval status. Any one of these links falls through to the throw.
-            if (Property(row.Record, "Cleared").ValueKind != JsonValueKind.True &&
-                string.IsNullOrEmpty(Text(row.Record, "DepositDate")) &&
-                string.IsNullOrEmpty(Text(row.Record, "DepositBatchId")) &&
-                string.IsNullOrEmpty(Text(row.Record, "ReconciledBankStatementCycleId")) &&
-                Property(row.Record, "ReconciledAtUtc").ValueKind != JsonValueKind.Number &&
-                (row.TableName != "ExpenseTransactions" ||
-                 Text(row.Record, "ApprovalStatus") is null or "" or "Draft"))
-                continue;
-            throw new InvalidOperationException(
-                $"{key} is posted or linked to an accounting operation. Use its correction workflow before replacing the complete group; its original values remain saved.");
-        }
-    }
-
     /// <summary>
     /// A local row is treated as archived only when it is a tombstone, the server group lacks its
     /// key, and no message or conflict references it. Such rows are left out of the local proposal.
@@ -105,158 +41,99 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                "Use local includes additions and explicit tombstones only. A missing Firebase sibling is not a deletion instruction; download or restore it before choosing local. No fields or amounts are inferred.";
     }
 
+    /// <summary>
+    /// Reads this device's side of a complete group: the local copy of every server record, the
+    /// local rows of the same receipt or payment the server does not hold yet, and the unsent
+    /// messages, open conflicts and server baselines of those rows, in a stable order so that a
+    /// review and its later acceptance fingerprint the same state.
+    /// </summary>
     private static async Task<LocalState> ReadLocalAsync(CharitySyncDbContext db, FinancialConflictGroupSnapshot snapshot,
         SyncConflictEntity conflict, CancellationToken ct,
-        bool allowChangedState = false, bool boundedEvidence = false,
-        bool requireSelectedConflict = true)
+        bool allowLinks = false, bool allowReplacementLink = false, bool requireAllAllocations = true)
     {
-        // A draft unlink bypasses the global gate. Every other case refuses while any outbox
-        // message has status 1 or any active conflict is a stale loser or possible merge.
-        var (isDraft, unlink) = EvidenceUnlink(conflict);
-        if ((!isDraft || !unlink) &&
-            (await db.SyncOutbox.AnyAsync(message => message.Status == 1, ct).ConfigureAwait(false) ||
-             await db.SyncConflicts.AnyAsync(row => row.IsActive &&
-                (row.Category == (int)SyncConflictCategory.StaleLoser || row.Category == (int)SyncConflictCategory.PossibleMerge), ct).ConfigureAwait(false)))
-            throw new InvalidOperationException("Finish, retry, discard or otherwise classify all committed, retryable, ambiguous and unclassified synchronization states before completing a conflict. Pending sends and active unresolved conflicts are evidence; accounting rows are unchanged.");
-        // The group row is seeded as an Income placeholder with an empty JSON body. Later steps
-        // skip or tolerate it because its record is "{}".
-        var rows = new List<FinancialConflictGroupRecord>
-        {
-            new("Income", snapshot.GroupId, null, null, false, null, "{}")
-        };
+        var rows = new List<FinancialConflictGroupRecord>();
         foreach (var record in snapshot.Records)
         {
             var row = await FindGroupRowAsync(db, record.TableName, record.RecordId, ct).ConfigureAwait(false);
-            // A snapshot record missing locally is tolerated only when it is an archived
-            // local-only tombstone. Any other missing row aborts the read.
-            if (row is null && Deleted(record) && IsArchivedLocalOnly(new LocalState(
-                rows, [], [], [], false), snapshot, record)) continue;
-            if (row is null) throw new InvalidOperationException($"{record.TableName}/{record.RecordId} is no longer available locally. Synchronize again before completing the conflict.");
-            rows.Add(new(record.TableName, record.RecordId, ReadOptionalInt(Prop(row, "OrganizationId")), Text(Prop(row, "Rowversion")), (bool?)Prop(row, "IsDeleted") == true, (DateTimeOffset?)Prop(row, "LastModifiedUtc"), Serialize(row)));
+            if (row is null && requireAllAllocations && !Deleted(record))
+                throw new InvalidOperationException($"{record.TableName}/{record.RecordId} is no longer available locally. Synchronize again before completing the conflict.");
+            if (row is null) continue;
+            var local = new FinancialConflictGroupRecord(record.TableName, record.RecordId, LocalJson(db, row));
+            // A row the server holds in this group but that this device has moved to another
+            // receipt or payment is a replacement link; only the acceptance read may carry it.
+            if (!allowReplacementLink && GroupLink(local) is { } link && GroupLink(record) is { } serverLink && link != serverLink)
+                throw new InvalidOperationException($"{Key(local)} belongs to another transaction on this device. Review that transaction first; both versions remain saved.");
+            rows.Add(local);
         }
-        // For fund conflicts, the selected allocation is added even when the snapshot omits it, so
-        // its current values take part in the fingerprint.
-        if (conflict.AccountIdFieldName == "FundId" && conflict.RecordId is { } allocationId &&
-            !rows.Any(row => row.TableName == "IncomeSplitFundAllocation" && row.RecordId == allocationId)) {
-            var allocation = await FindGroupRowAsync(db, "IncomeSplitFundAllocation", allocationId, ct).ConfigureAwait(false);
-            if (allocation is not null) rows.Add(new("IncomeSplitFundAllocation", allocationId,
-                ReadOptionalInt(Prop(allocation, "OrganizationId")), Text(Prop(allocation, "Rowversion")),
-                (bool?)Prop(allocation, "IsDeleted") == true,
-                (DateTimeOffset?)Prop(allocation, "LastModifiedUtc"), Serialize(allocation)));
-        }
-        if (conflict.AccountIdFieldName == "BankAccountId") {
-            // Each distinct non-blank BankAccountId found across the rows must resolve locally.
-            // Account rows are appended so account changes also alter the fingerprint.
-            foreach (var reference in rows.Select(row => Text(row.Record, "BankAccountId"))
-                .Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.Ordinal)) {
-                var account = await FindReferenceAsync(db, "BankAccounts", reference!, ct).ConfigureAwait(false);
-                if (account is null)
-                    throw new InvalidOperationException($"{reference} is selected by the proposed group but its account is not available locally. Refresh or restore the account before completing the group.");
-                rows.Add(new("BankAccounts", reference!, ReadOptionalInt(Prop(account, "OrganizationId")), Text(Prop(account, "Rowversion")), (bool?)Prop(account, "IsDeleted") == true, (DateTimeOffset?)Prop(account, "LastModifiedUtc"), Serialize(account)));
-            }
-        }
-        var messages = await db.SyncOutbox.Where(row => row.TableName == "IncomeGroups")
-            .OrderBy(row => row.SyncOutboxMessageEntityId).Break(boundedEvidence,
-                FinancialConflictGroupResolutionService.MaxEvidenceRows).ToListAsync(ct).ConfigureAwait(false);
-        var conflicts = await db.SyncConflicts.Where(row => row.TableName == "IncomeGroups")
-            .OrderBy(row => row.SyncConflictEntityId).Break(boundedEvidence,
-                FinancialConflictGroupResolutionService.MaxEvidenceRows).ToListAsync(ct).ConfigureAwait(false);
-        // Reaching exactly MaxEvidenceRows means the bounded read may have truncated results.
-        // Treating that count as too many avoids working from partial evidence.
-        if (boundedEvidence && (messages.Count == FinancialConflictGroupResolutionService.MaxEvidenceRows ||
-                conflicts.Count == FinancialConflictGroupResolutionService.MaxEvidenceRows))
-            throw new InvalidOperationException("Too much cached or unresolved evidence exists for one financial group. Review unfinished conflicts, discard queued changes, or contact an administrator before completing cleanup.");
-        // The selected conflict is always part of the evidence even when the table filter excludes
-        // it. This keeps it in both the fingerprint and the retirement checks.
-        if (requireSelectedConflict && conflicts.All(row => row.SyncConflictEntityId != conflict.SyncConflictEntityId))
-            conflicts.Add(conflict);
-        var baselines = await db.SyncServerBaselines.Where(row => row.TableName == "IncomeGroups")
-            .OrderBy(row => row.RecordId ?? "").ThenBy(row => row.Field)
-            .OrderBy(row => row.SyncServerBaselineEntityId).Break(boundedEvidence,
-                FinancialConflictGroupResolutionService.MaxEvidenceRows).ToListAsync(ct).ConfigureAwait(false);
-        if (boundedEvidence && (baselines.Count == FinancialConflictGroupResolutionService.MaxEvidenceRows))
-            throw new InvalidOperationException("Too much cached server evidence exists for one financial group. Complete or clean unfinished work before trying again.");
-        var state = new LocalState(rows, messages, conflicts, baselines, false);
-        // The bounded path gathers related financial rows from the current records and from the
-        // group's messages. The unbounded path uses every status-0 outbox message and every
-        // active-category conflict. The snapshot's own group id and rows already present are
-        // skipped.
-        foreach (var candidate in boundedEvidence
-            ? state.Records.Where(row => relatedFinancialTables.Contains(row.TableName))
-                .Select(row => (row.TableName, row.RecordId))
-                .Concat(messages.Where(row => relatedFinancialTables.Contains(row.TableName))
-                    .Select(row => (row.TableName, row.RecordId!)))
-                .DistinctBy(row => $"{row.TableName}/{row.RecordId}").ToArray()
-            : (await db.SyncOutbox.Where(row => row.Status == 0).ToListAsync(ct).ConfigureAwait(false))
-            .Select(row => (row.TableName, row.RecordId!)).Concat(
-            conflicts.Where(row => IsActiveConflictCategory((SyncConflictCategory)row.Category))
-            .Select(row => (row.TableName, row.RecordId!))))
-            if (relatedFinancialTables.Contains(candidate.TableName) &&
-                (candidate.TableName != "IncomeGroups" || candidate.RecordId != snapshot.GroupId) &&
-                !rows.Any(row => row.TableName == candidate.TableName && row.RecordId == candidate.RecordId)) {
-                // Lookups ignore query filters so soft-deleted rows are still found and recorded
-                // with their IsDeleted flag. Any table other than the three named ones is read as
-                // BudgetExpenses.
-                object? row = await (candidate.TableName switch {
-                    "Income" => db.Incomes.IgnoreQueryFilters().SingleOrDefaultAsync(row => row.IncomeId == candidate.RecordId, ct).ContinueWith(task => (object?)task.Result),
-                    "IncomeSplitFundAllocation" => db.IncomeSplitFundAllocations.IgnoreQueryFilters().SingleOrDefaultAsync(row => row.IncomeSplitFundAllocationEntityId == candidate.RecordId, ct).ContinueWith(task => (object?)task.Result),
-                    "ExpenseTransactions" => db.ExpenseTransactions.IgnoreQueryFilters().SingleOrDefaultAsync(row => row.ExpenseTransactionId == candidate.RecordId, ct).ContinueWith(task => (object?)task.Result),
-                    _ => db.BudgetExpenses.IgnoreQueryFilters().SingleOrDefaultAsync(row => row.BudgetExpenseId == candidate.RecordId, ct).ContinueWith(task => (object?)task.Result)
-                }).ConfigureAwait(false);
-                if (row is not null) rows.Add(new(candidate.TableName, candidate.RecordId!, ReadOptionalInt(Prop(row, "OrganizationId")), Text(Prop(row, "Rowversion")), (bool?)Prop(row, "IsDeleted") == true, (DateTimeOffset?)Prop(row, "LastModifiedUtc"), Serialize(row)));
-            }
-        var referenceTables = new[]{"Funds","BankAccounts","IncomeTypes","DonorTypes","PaymentMethods","ExpenseVendors","BudgetCategories","BudgetItems"};
-        // The loop indexes by count because rows found here are appended and scanned in turn.
-        // References of newly added owners are therefore also followed.
-        for (var index = 0; index < rows.Count; ++index) {
-            var row = rows[index];
-            if (string.IsNullOrWhiteSpace(row.Record)) continue;
-            using var doc = JsonDocument.Parse(row.Record);
-            foreach (var field in doc.RootElement.EnumerateObject()) {
-                // Only string-valued fields ending in "Id" are treated as references. Each
-                // reference is assigned to the first reference table that contains it, and tables
-                // already holding that id are skipped.
-                if (!field.Name.EndsWith("Id", StringComparison.Ordinal) ||
-                    field.Value.ValueKind != JsonValueKind.String) continue;
-                var reference = field.Value.GetString();
-                if (string.IsNullOrWhiteSpace(reference)) continue;
-                object? owner = null;
-                foreach (var table in referenceTables) {
-                    if (rows.Any(existing => existing.TableName == table && existing.RecordId == reference)) continue;
-                    owner = await FindReferenceAsync(db, table, reference, ct).ConfigureAwait(false);
-                    if (owner is not null) { rows.Add(new(table, reference, ReadOptionalInt(Prop(owner, "OrganizationId")), Text(Prop(owner, "Rowversion")),
-                        (bool?)Prop(owner, "IsDeleted") == true, (DateTimeOffset?)Prop(owner, "LastModifiedUtc"), Serialize(owner))); break; }
+        // Local allocations of the same group that Firebase does not hold yet.
+        var groupIncomeIds = rows.Where(row => row.TableName == "Income").Select(row => row.RecordId).ToList();
+        if (snapshot.Kind == "Receipt")
+        {
+            foreach (var income in await db.Incomes.IgnoreQueryFilters().Where(row => row.OrganizationId == snapshot.OrganizationId && row.IncomeGroupId == snapshot.GroupId).OrderBy(row => row.IncomeId).ToListAsync(ct).ConfigureAwait(false))
+                if (!rows.Any(row => row.TableName == "Income" && row.RecordId == income.IncomeId))
+                {
+                    rows.Add(new("Income", income.IncomeId, LocalJson(db, income)));
+                    groupIncomeIds.Add(income.IncomeId);
                 }
+            // Legacy split rows link the receipt's incomes; the review refuses them unless they are
+            // part of the server group, the acceptance read carries them as they are.
+            foreach (var split in await db.IncomeSplitFundAllocations.IgnoreQueryFilters().Where(row => row.OrganizationId == snapshot.OrganizationId && (groupIncomeIds.Contains(row.IncomeId1) || (row.IncomeId2 != null && groupIncomeIds.Contains(row.IncomeId2)))).OrderBy(row => row.IncomeSplitFundAllocationEntityId).ToListAsync(ct).ConfigureAwait(false))
+            {
+                if (rows.Any(row => row.TableName == "IncomeSplitFundAllocation" && row.RecordId == split.IncomeSplitFundAllocationEntityId)) continue;
+                if (!allowLinks) throw new InvalidOperationException("A local split links this receipt to records outside the complete Firebase transaction. Synchronize or review the split first; both versions remain saved.");
+                rows.Add(new("IncomeSplitFundAllocation", split.IncomeSplitFundAllocationEntityId, LocalJson(db, split)));
             }
         }
-        (isDraft, unlink) = EvidenceUnlink(conflict);
-        // The evidence flags are read again after the rows are loaded. Dependency checks are
-        // skipped only for a draft unlink.
-        if (!isDraft || !unlink) await ValidateDependenciesAsync(db, state, snapshot, ct).ConfigureAwait(false);
-        // The fingerprint is computed from the freshly read rows, messages, conflicts and
-        // baselines and compared with the one stored on the conflict when the group was shown. Any
-        // difference in local values, queued changes, evidence or added reference rows rejects
-        // completion. allowChangedState skips this comparison only.
-        if (allowChangedState || Fingerprint(new(rows, messages, conflicts, baselines, false)) == conflict.DataFingerprint) return state;
-        throw new InvalidOperationException("Local values, queued changes, unresolved evidence, accounts or related records changed after this group was shown. Restart the review; no values, versions, queued changes or accounting facts were discarded.");
+        else
+        {
+            foreach (var line in await db.BudgetExpenses.IgnoreQueryFilters().Where(row => row.OrganizationId == snapshot.OrganizationId && row.ExpenseTransactionId == snapshot.GroupId).OrderBy(row => row.BudgetExpenseId).ToListAsync(ct).ConfigureAwait(false))
+                if (!rows.Any(row => row.TableName == "BudgetExpenses" && row.RecordId == line.BudgetExpenseId))
+                    rows.Add(new("BudgetExpenses", line.BudgetExpenseId, LocalJson(db, line)));
+        }
+        var keys = rows.Select(Key).Append(conflict.TableName + "/" + conflict.RecordId).ToHashSet(StringComparer.Ordinal);
+        var tables = keys.Select(key => key[..key.IndexOf('/')]).Distinct().ToArray();
+        var messages = (await db.SyncOutboxMessages.Where(row => row.OrganizationId == snapshot.OrganizationId && row.ProcessedUtc == null && tables.Contains(row.TableName))
+                .OrderBy(row => row.OccurredUtc).ThenBy(row => row.SyncOutboxMessageId).ToListAsync(ct).ConfigureAwait(false))
+            .Where(row => keys.Contains(row.TableName + "/" + row.RecordId)).ToList();
+        var conflicts = (await db.SyncConflicts.Where(row => row.OrganizationId == snapshot.OrganizationId && row.ResolvedUtc == null && tables.Contains(row.TableName))
+                .OrderBy(row => row.DetectedUtc).ThenBy(row => row.SyncConflictId).ToListAsync(ct).ConfigureAwait(false))
+            .Where(row => keys.Contains(row.TableName + "/" + row.RecordId)).ToList();
+        var baselines = (await db.SyncServerBaselines.Where(row => row.OrganizationId == snapshot.OrganizationId && tables.Contains(row.TableName))
+                .OrderBy(row => row.TableName).ThenBy(row => row.RecordId).ToListAsync(ct).ConfigureAwait(false))
+            .Where(row => keys.Contains(row.TableName + "/" + row.RecordId)).ToList();
+        var state = new LocalState(rows, messages, conflicts, baselines);
+        await ValidateDependenciesAsync(db, state, snapshot, ct).ConfigureAwait(false);
+        return state;
+
+        static string? GroupLink(FinancialConflictGroupRecord row) => row.TableName switch
+        {
+            "Income" => Text(row.Record, "IncomeGroupId"),
+            "BudgetExpenses" => Text(row.Record, "ExpenseTransactionId"),
+            _ => null
+        };
     }
 
+    /// <summary>The mapped values of a local row, under the names its server record uses.</summary>
+    private static JsonElement LocalJson(CharitySyncDbContext db, object row) =>
+        JsonSerializer.SerializeToElement(db.Entry(row).Properties.Where(property => !property.Metadata.IsShadowProperty())
+            .ToDictionary(property => property.Metadata.Name, property => property.CurrentValue));
+
+    /// <summary>
+    /// One three-way comparison per server record: the retained original (the server baseline,
+    /// else the conflict's original evidence), this device's copy and Firebase's current copy.
+    /// </summary>
     private static IReadOnlyList<FinancialConflictGroupComparison> CompareGroup(LocalState state,
         FinancialConflictGroupSnapshot snapshot) =>
         snapshot.Records.Select(remote =>
         {
-            // Single requires exactly one local row per snapshot record. A duplicate or missing
-            // row throws here.
-            var local = state.Records.Single(row => row.TableName == remote.TableName &&
-                row.RecordId == remote.RecordId);
-            var localContent = CanonicalComparable(remote.TableName, Content(local.Record));
-            var remoteContent = CanonicalComparable(remote.TableName, Content(remote.Record));
-            return new FinancialConflictGroupComparison(remote.TableName, remote.RecordId,
-                !local.Deleted, !remote.Deleted, localContent, remoteContent, [],
-                local.Record, remote.Record, [
-                    new(remote.TableName, remote.TableName, remote.RecordId,
-                        ReadOptionalInt(Prop(local.Record, "Version")) ?? 0, remote.Version,
-                        localContent, remoteContent, cacheable:false)]);
+            var local = state.Records.SingleOrDefault(row => Key(row) == Key(remote));
+            var baseline = state.Baselines.FirstOrDefault(row => row.TableName == remote.TableName && row.RecordId == remote.RecordId);
+            var conflict = state.Conflicts.FirstOrDefault(row => row.TableName == remote.TableName && row.RecordId == remote.RecordId);
+            return new FinancialConflictGroupComparison(remote.TableName, remote.RecordId, SyncThreeWayComparison.Compare(
+                remote.TableName, remote.RecordId, snapshot.OrganizationId,
+                baseline?.ServerRecordJson ?? conflict?.OriginalServerRecordJson ?? string.Empty,
+                baseline?.Version ?? conflict?.OriginalServerVersion,
+                local?.Record.GetRawText() ?? string.Empty, remote.Record.GetRawText()));
         }).ToArray();
 
     private static void ValidateRetiredSnapshotScope(string table, string id, string json,
@@ -290,26 +167,35 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         }
     }
 
+    /// <summary>The reference fields a financial record carries and the tables that hold them.</summary>
+    private static readonly Dictionary<string, string> ReferenceTables = new(StringComparer.Ordinal)
+    {
+        ["FundId"] = "Funds", ["EnteredFundId"] = "Funds", ["SelectedFundId"] = "Funds", ["BankAccountId"] = "BankAccounts",
+        ["IncomeTypeId"] = "IncomeTypes", ["DonorTypeId"] = "DonorTypes", ["PaymentMethodId"] = "PaymentMethods",
+        ["ExpenseVendorId"] = "ExpenseVendors", ["BudgetCategoryId"] = "BudgetCategories", ["BudgetItemId"] = "BudgetItems",
+        ["DepositBatchId"] = "DepositBatches", ["ReconciledBankStatementCycleId"] = "BankStatementCycles"
+    };
+
     private static async Task ValidateDependenciesAsync(CharitySyncDbContext db, LocalState state,
         FinancialConflictGroupSnapshot snapshot, CancellationToken ct, bool alwaysCheck = false)
     {
-        foreach (var payload in state.Messages.Select(message => message.Payload)
+        foreach (var payload in state.Messages.Select(message => message.PayloadJson)
             .Concat(state.Messages.Select(message => message.OriginalServerRecordJson))
             .Concat(state.Conflicts.Select(conflict => conflict.ServerRecordJson))
             .Concat(state.Conflicts.Select(conflict => conflict.OriginalServerRecordJson)))
         {
-            // Only payloads tied to this group are checked. An unreadable payload counts as tied,
-            // so its parse below may throw.
-            if (!ReferencesGroup(payload, snapshot)) continue;
+            // Only payloads tied to this group are checked, or every saved payload when asked to
+            // always check. An unreadable payload counts as tied, so its parse below may throw.
+            if (string.IsNullOrWhiteSpace(payload) || (!alwaysCheck && !ReferencesGroup(payload, snapshot))) continue;
             using var doc = JsonDocument.Parse(payload!);
             foreach (var field in doc.RootElement.EnumerateObject())
-                if (field.Name.EndsWith("Id", StringComparison.Ordinal) && field.Value.ValueKind == JsonValueKind.String)
+                if (ReferenceTables.TryGetValue(field.Name, out var table) && field.Value.ValueKind == JsonValueKind.String)
                 {
                     var id = field.Value.GetString();
                     // Ids that belong to the snapshot records are accepted without a lookup. Any
                     // other id must exist locally.
                     if (!string.IsNullOrWhiteSpace(id) && !snapshot.Records.Any(row => row.RecordId == id) &&
-                        await FindReferenceAsync(db, id, ct).ConfigureAwait(false) is null)
+                        await FindReferenceAsync(db, table, id, ct).ConfigureAwait(false) is null)
                         throw new InvalidOperationException($"The pending changes reference {id}, which is not present locally. Refresh synchronization before completing the group.");
                 }
         }

@@ -35,48 +35,6 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 	public FinancialConflictGroupResolutionService(IDbContextFactory<CharitySyncDbContext> factory, IFinancialConflictGroupGateway gateway, ICurrentMemberContext currentMember, IFirebaseSyncCoordinator coordinator, AuthService? evidenceAuthService = null)
 	{ dbFactory = factory; this.gateway = gateway; this.currentMember = currentMember; syncCoordinator = coordinator; this.evidenceAuthService = evidenceAuthService; }
 
-	public Task AcceptLocalAsync(FinancialConflictGroupReview review, CancellationToken cancellationToken = default) => syncCoordinator.ExecuteAsync(async () =>
-	{
-		var ct = cancellationToken; var conflict = review.Conflict; var organizationId = conflict.OrganizationId; var memberId = currentMember.MemberId; if (organizationId is null || memberId is null || Kind(conflict) is null) throw new InvalidOperationException("Sign in and refresh access before choosing the local transaction.");
-		var snapshot = review.ServerSnapshot; await using var writeDb = await dbFactory.CreateDbContextAsync(ct);
-		var (_, localRecords, _) = await ReadLocalAsync(writeDb, snapshot, conflict, ct, includeRelated: true, includeEvents: false);
-		var command = NewHistoricalCommand(organizationId, memberId, Kind(conflict)!, snapshot.GroupId, snapshot.Records, $"Atomically propose {localRecords.Count} local {Kind(conflict)!.Replace("FinancialTransaction", "transaction").ToLowerInvariant()} allocation(s) notwithstanding an existing Firebase authorization");
-		string expectedMemberId = memberId;
-		// The command is staged and saved before it is sent. If the app stops mid-request, the
-		// exact payload is still available for an outcome check.
-		StageReviewRequested(writeDb, organizationId, expectedMemberId, conflict, command, review.BaselineSummary, review.Comparisons);
-		// EnsureSameMember runs after each save, so work staged for one member is not continued
-		// once a different member is signed in.
-		await writeDb.SaveChangesAsync(ct); EnsureSameMember(expectedMemberId);
-		FinancialGroupCommandResult result;
-		try
-		{
-			result = await gateway.SubmitCommandAsync(command, ct);
-			var staged = await writeDb.FinancialGroupCommands.SingleAsync(item => item.CommandId == command.CommandId, ct);
-			// Validation re-reads the staged command from the database and checks the reply
-			// against it, rather than against the in-memory command object.
-			ValidateCommandResult(writeDb, staged, result);
-			FinancialGroupCommandStore.MarkAccepted(staged, result);
-			await writeDb.SaveChangesAsync(ct); EnsureSameMember(expectedMemberId);
-		}
-		catch (Exception error)
-		{
-			var staged = await writeDb.FinancialGroupCommands.SingleAsync(item => item.CommandId == command.CommandId, ct);
-			// A failure counts as a clean rejection only when its message parses as the server's
-			// not-committed JSON for this command. Timeouts, transport errors and unparseable
-			// replies are marked uncertain instead, because the server may still have committed
-			// the request.
-			if (IsConfirmedRejection(staged, error.Message)) await CompleteRejectedAsync(writeDb, staged, "Firebase did not commit the reviewed whole transaction. No local allocations or queued messages were changed.", ct);
-			else FinancialGroupCommandStore.MarkUncertain(staged, error.Message);
-			// The staged command's rejected or uncertain state is saved before the original error
-			// is rethrown.
-			await writeDb.SaveChangesAsync(ct); throw;
-		}
-		// The group is fetched again after commit, so the device applies the server's current
-		// canonical rows and not the echoed reply.
-		var fresh = await gateway.GetGroupAsync(organizationId, snapshot.Kind, snapshot.GroupId, ct);
-		await ApplyConfirmedLocalAsync(command, result, fresh, review, ct);
-	}, cancellationToken);
 	private static async Task ValidateLocalChoiceAsync(CharitySyncDbContext db, LocalState state, FinancialConflictGroupSnapshot server, SyncConflictEntity conflict, CancellationToken ct)
 	{
 		// Every server allocation must also exist on the device. A row that is missing locally is
@@ -121,83 +79,8 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 			// Upsert/UpsertTable with no original server version or JSON, and no conflict on it
 			// holds prior server evidence. Any other added row throws, so a historical record
 			// cannot come back as a fresh one.
-			if (retryCreate && !state.Baselines.Any(baseline => baseline.TableName + "/" + baseline.RecordId == Key(row)) && messages.Length > 0 && messages.All(message => message.ExpectedVersion == 0 && message.Operation is "Upsert" or "UpsertTable" && !(message.OriginalServerVersion is > 0) && string.IsNullOrWhiteSpace(message.OriginalServerRecordJson)) && !conflicts.Any(conflict => conflict.OriginalServerVersion is > 0 || !string.IsNullOrWhiteSpace(conflict.OriginalServerRecordJson) || HasConflictEvidence(conflict.ServerRecordJson))) continue;
+			if (retryCreate && !state.Baselines.Any(baseline => baseline.TableName + "/" + baseline.RecordId == Key(row)) && messages.Length > 0 && messages.All(message => message.ExpectedVersion == 0 && message.Operation is "Upsert" or "UpsertTable" && !(message.OriginalServerVersion is > 0) && string.IsNullOrWhiteSpace(message.OriginalServerRecordJson)) && !conflicts.Any(conflict => conflict.OriginalServerVersion is > 0 || !string.IsNullOrWhiteSpace(conflict.OriginalServerRecordJson) || IsAcceptedFixListReviewState(conflict.ServerRecordJson))) continue;
 			throw new InvalidOperationException(Key(row) + " has no safe new-allocation identity or contains prior server evidence. Restore the complete original group before choosing local; historical missing records are not recreated as new allocations.");
 		}
 	}
-	private static void ValidateCommandResult(CharitySyncDbContext db, FinancialGroupCommandEntity command, FinancialGroupCommandResult result)
-	{
-		// Confirmation needs the exact command ID, a positive commit time, a 64-character hex
-		// request hash, and a snapshot whose kind and group match the command. If any of these
-		// fails, the staged command stays saved for recovery.
-		if (!result.Accepted || result.CommandId != command.CommandId || result.CommittedAtUtc <= 0 || result.RequestHash is not { Length: 64 } || !result.RequestHash.All(Uri.IsHexDigit) || result.Snapshot is null || result.Snapshot.Kind != command.Kind || result.Snapshot.GroupId != command.GroupId) throw new InvalidOperationException("Firebase did not confirm this exact whole-transaction request. Its recovery evidence remains saved.");
-		using var document = JsonDocument.Parse(command.PayloadJson); string table = Text(document.RootElement, "tableName"), id = Text(document.RootElement, "recordId");
-		ValidateSnapshot(result.Snapshot, new SyncConflictEntity { OrganizationId = command.OrganizationId, TableName = table, RecordId = id }, false);
-		var submitted = Property(document.RootElement, "records").EnumerateArray().Select(item => new FinancialConflictGroupRecord(Text(item, "tableName"), Text(item, "recordId"), Property(item, "record"))).ToArray();
-		// Both the key sets and each record's business JSON must match what was submitted. A
-		// server that echoes a different or partial allocation set is rejected before any local
-		// row is replaced.
-		if (!submitted.Select(Key).Order().SequenceEqual(result.Snapshot.Records.Select(Key).Order()) || submitted.Any(row => BusinessJson(db, row) != BusinessJson(db, result.Snapshot.Records.Single(remote => Key(remote) == Key(row))))) throw new InvalidOperationException("Firebase's confirmation does not match the complete submitted allocation set. No local records were replaced; recover the saved request.");
-	}
-	private static bool IsConfirmedRejection(FinancialGroupCommandEntity command, string json)
-	{ try { using var document = JsonDocument.Parse(json); var root = document.RootElement; return Property(root, "notCommitted").ValueKind == JsonValueKind.True && Text(root, "commandId") == command.CommandId && Text(root, "requestHash") is { Length: 64 } hash && hash.All(Uri.IsHexDigit) && Text(root, "error") is { Length: > 0 } error && error != "command_id_reused"; } catch (JsonException) { return false; } }
-	private async Task ApplyConfirmedLocalAsync(FinancialGroupCommandEntity command, FinancialGroupCommandResult result, FinancialConflictGroupSnapshot fresh, FinancialConflictGroupReview review, CancellationToken ct)
-	{
-	// Applying the rows, retiring the messages, writing the audit entry and completing the command
-	// all share one transaction, so they commit together or not at all.
-	await using var db = await dbFactory.CreateDbContextAsync(ct); await using var tx = await db.Database.BeginTransactionAsync(ct);
-		// The command must still be pending for the same organization, member, kind and group.
-		// Otherwise nothing is applied.
-		var pending = await FinancialGroupCommandStore.GetPendingAsync(db, command.OrganizationId, command.MemberId, command.Kind, command.GroupId, ct) ?? throw new InvalidOperationException("The saved request's access or recovery state changed. Sign in and refresh access before continuing.");
-		var conflict = await RequireConflictAsync(db, command.ConflictId, ct); ValidateSnapshot(fresh, conflict, false);
-		if (fresh.Kind != command.Kind || fresh.GroupId != command.GroupId) throw new InvalidOperationException("The current Firebase group identity changed. The committed request remains saved for review.");
-		var state = await ReadLocalAsync(db, fresh, conflict, ct, true, false, true);
-		// A durable fingerprint of the complete reviewed/command-local group proves that the user has been
-		// editing this same unsent proposal. Do not cancel those edits and overwrite their queued messages
-		// with the old lineage; leave the already committed Firebase evidence in local history and require a
-		// fresh review.
-		var localChanged = Fingerprint(state) != command.LocalFingerprint;
-		// The local state is serialized before any change so the audit entry can record what the
-		// device held beforehand.
-		var original = JsonSerializer.Serialize(state);
-		if (!localChanged)
-		{
-		var localState = state with { Records = fresh.Records };
-		await ValidateDependenciesAsync(db, localState, fresh, ct, repairRelationshipsOnly: false);
-		// Rows are applied in a fixed order: ExpenseTransactions first (0),
-		// IncomeSplitFundAllocation last (2), all other tables between (1), so that parent headers
-		// are tracked before the allocations that belong to them.
-		foreach (var row in fresh.Records.OrderBy(row => row.TableName == "ExpenseTransactions" ? 0 : row.TableName == "IncomeSplitFundAllocation" ? 2 : 1))
-		{
-				var type = db.Model.GetEntityTypes().Single(type => type.GetTableName() == row.TableName);
-					var remote = JsonSerializer.Deserialize(row.Record.GetRawText(), type.ClrType, JsonOptions)!;
-					var existing = await FindGroupRowAsync(db, row.TableName, row.RecordId, ct);
-				if (existing is null)
-				{
-					db.Add(remote);
-				}
-					else
-				{
-					db.Entry(existing).CurrentValues.SetValues(remote);
-				}
-
-				// Each applied row also becomes the new server baseline, so later edits are
-				// compared against the committed version.
-				await SyncServerBaselineStore.RecordAsync(db, row.TableName, row.RecordId, row.Record, ct);
-			}
-			// No confirmed local edit remains to overwrite; retiring the old queued intent prevents the
-			// generic saver from racing this command.
-			long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(); foreach (var message in state.Messages) { message.ProcessedUtc = now; message.LastError = null; }
-			foreach (var resolved in state.Conflicts) resolved.ResolvedUtc = now;
-		}
-		db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = command.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = command.GroupId, Action = localChanged ? "SyncConflictGroupLocalAcceptedNewerEditsPreserved" : "SyncConflictGroupAcceptedLocal", Summary = localChanged ? "Firebase accepted the confirmed whole transaction; newer device edits and their pending commands were preserved for a fresh review." : "Firebase atomically accepted the reviewed local transaction; current canonical allocations were applied together.", BeforeJson = original, AfterJson = JsonSerializer.Serialize(new { command.CommandId, command.PayloadJson, result, fresh, review.BaselineSummary, review.Comparisons }), ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = command.MemberId, IsRestorable = false });
-		FinancialGroupCommandStore.Complete(pending);
-		// SuppressAuditInfo is set because this method writes its own ChangeHistory entry.
-		EnsureSameMember(command.MemberId); db.SuppressAuditInfo = true; await db.SaveChangesAsync(ct); await tx.CommitAsync(ct);
-		// This throw happens only after the commit, so the accepted command and its audit entry
-		// are kept while the caller is told to review again.
-		if (localChanged) throw new FinancialGroupLocalChangesPreservedException("Firebase accepted the previously confirmed transaction. Newer local edits were not overwritten or sent; refresh the whole-transaction review to decide what to keep next.");
-	}
-	private async Task CompleteRejectedAsync(CharitySyncDbContext db, FinancialGroupCommandEntity command, string explanation, CancellationToken ct)
-	{ await using var tx = await db.Database.BeginTransactionAsync(ct); EnsureSameMember(command.MemberId); FinancialGroupCommandStore.Complete(command); db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = command.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = command.GroupId, Action = "SyncConflictGroupLocalRejected", Summary = explanation, BeforeJson = command.PayloadJson, AfterJson = command.ServerResponseJson, ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = command.MemberId, IsRestorable = false }); db.SuppressAuditInfo = true; await db.SaveChangesAsync(ct); await tx.CommitAsync(ct); }
 }

@@ -101,6 +101,37 @@ internal static class FinancialGroupCommandStore
         command.LastError = null;
     }
 
+    /// <summary>
+    /// Keeps a request whose outcome is not known as recovery evidence: the command is staged if it
+    /// is not saved yet, its last error names the outcome, and an audit entry records it. The
+    /// caller saves.
+    /// </summary>
+    internal static async Task WriteAuditAsync(CharitySyncDbContext db, FinancialGroupCommandEntity command, string outcome, CancellationToken cancellationToken = default)
+    {
+        if (db.Entry(command).State == EntityState.Detached)
+        {
+            command = await CreateAsync(db, command, cancellationToken).ConfigureAwait(false);
+        }
+        command.LastError = outcome;
+        db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = command.OrganizationId, EntityType = "FinancialGroupCommand", EntityId = command.CommandId, Action = "FinancialGroupCommand:" + outcome, Summary = "The whole-transaction request's outcome is " + outcome + "; its exact request is kept for recovery.", BeforeJson = command.PayloadJson, ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = command.MemberId, IsRestorable = false });
+    }
+
+    /// <summary>
+    /// Records the committed server response of a command and completes it, staging a command that
+    /// was never saved so the completed decision stays on record. The caller saves.
+    /// </summary>
+    internal static Task<FinancialGroupCommandEntity> CompleteAsync(CharitySyncDbContext db, FinancialGroupCommandEntity command, string serverResponseJson, CancellationToken cancellationToken = default)
+    {
+        ValidateJson(serverResponseJson, "server response", JsonLimit(command.Kind));
+        if (db.Entry(command).State == EntityState.Detached)
+        {
+            db.FinancialGroupCommands.Add(command);
+        }
+        command.ServerResponseJson = serverResponseJson;
+        Complete(command);
+        return Task.FromResult(command);
+    }
+
     internal static async Task RemoveOrganizationAsync(CharitySyncDbContext db, string organizationId, CancellationToken cancellationToken = default)
     {
         var stored = await db.FinancialGroupCommands.Where(command => command.OrganizationId == organizationId).ToListAsync(cancellationToken).ConfigureAwait(false);

@@ -174,8 +174,16 @@ static class Sync
         if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "organization_not_authorized");
         var (table, id) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
         if (store.Row(organizationId, table, id) is null) return Functions.Err(404, "financial_group_not_found");
-        return Results.Json(GroupSnapshot(store, organizationId, Str(body, "kind") ?? table, Str(body, "groupId") ?? id, table, id));
+        return Results.Json(GroupSnapshot(store, organizationId, Str(body, "kind") ?? GroupKind(table), Str(body, "groupId") ?? id, table, id));
     }
+
+    /// <summary>Receipts and payments are the financial groups; any other table names its own kind.</summary>
+    static string GroupKind(string table) => table switch
+    {
+        "Income" or "IncomeSplitFundAllocation" => "Receipt",
+        "ExpenseTransactions" or "BudgetExpenses" => "Payment",
+        _ => table,
+    };
 
     static JsonObject GroupSnapshot(Store store, string organizationId, string kind, string groupId, string table, string id)
     {
@@ -226,6 +234,23 @@ static class Sync
             });
         }
         if (done[commandId] is JsonObject earlier) return Results.Json(earlier);
+        // A decision to keep the server's group as it is: accepted only while the group is still
+        // the reviewed version; nothing is written.
+        if (Str(body, "operation") == "accept-synced-group")
+        {
+            var (anchorTable, anchorId) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
+            var current = store.Row(organizationId, anchorTable, anchorId) is null ? null
+                : GroupSnapshot(store, organizationId, Str(body, "groupKind") ?? GroupKind(anchorTable), Str(body, "groupId") ?? anchorId, anchorTable, anchorId);
+            if (current is null || Str(current, "fingerprint") != Str(body, "expectedFingerprint"))
+                return Results.Json(new JsonObject
+                {
+                    ["accepted"] = false, ["notCommitted"] = true, ["error"] = "financial_group_changed", ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText),
+                }, statusCode: 409);
+            return Results.Json(done[commandId] = new JsonObject
+            {
+                ["accepted"] = true, ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText), ["committedAtUtc"] = Now(), ["snapshot"] = current,
+            });
+        }
         static (string? Table, string? Id) Target(JsonNode? item) =>
             (Str(item, "table") ?? Str(item, "tableName"), Str(item, "id") ?? Str(item, "recordId"));
         var expected = (body["expectedVersions"] ?? body["clientVersions"])?.AsArray() ?? [];

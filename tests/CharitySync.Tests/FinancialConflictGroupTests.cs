@@ -1,0 +1,72 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using CharitySync.Data;
+using CharitySync.Data.Entities;
+using CharitySync.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CharitySync.Tests;
+
+public sealed class FinancialConflictGroupTests : IDisposable
+{
+    private readonly StandInBackend _backend = new();
+
+    public void Dispose() => _backend.Dispose();
+
+    [Fact]
+    public async Task ReceiptChangedOnTheServerAndOnThisDeviceIsResolvedToTheServerVersion()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var sync = app.GetRequiredService<IRemoteSyncMonitorService>();
+        var income = new IncomeEntity { OrganizationId = StandInApp.FirstCharity, Amount = 120m, DonationDate = new DateTime(2026, 3, 1) };
+        await using (var db = await factory.CreateDbContextAsync())
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+        {
+            var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = StandInApp.FirstCharity };
+            var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = StandInApp.FirstCharity };
+            var method = new PaymentMethodEntity { Name = "Cash", OrganizationId = StandInApp.FirstCharity };
+            (income.BankAccountId, income.DonorTypeId, income.PaymentMethodId) = (account.BankAccountId, donorType.DonorTypeId, method.PaymentMethodId);
+            db.AddRange(account, donorType, method, income);
+            await db.SaveChangesAsync();
+        }
+        Assert.True((await sync.SynchronizeNowAsync()).Succeeded);
+
+        // Another install corrects the receipt to 150 on the server.
+        var server = await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, "Income", income.IncomeId);
+        var record = JsonNode.Parse(server.Records.Single(row => row.RecordId == income.IncomeId).Record.GetRawText())!.AsObject();
+        record["Amount"] = 150m;
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
+        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
+        {
+            CommandId = "elsewhere-1", OrganizationId = StandInApp.FirstCharity, Table = "Income", SourceView = "MemberView",
+            RecordId = income.IncomeId, Operation = "UpsertTable", ExpectedVersion = (int)record["Version"]!, Record = record
+        })).EnsureSuccessStatusCode();
+        // This device changes it to 130 meanwhile; its upload meets the server's change.
+        await using (var db = await factory.CreateDbContextAsync())
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+        {
+            (await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).Amount = 130m;
+            await db.SaveChangesAsync();
+        }
+        await sync.SynchronizeNowAsync();
+        string conflictId;
+        await using (var db = await factory.CreateDbContextAsync())
+            conflictId = (await db.SyncConflicts.SingleAsync(row => row.TableName == "Income" && row.RecordId == income.IncomeId && row.ResolvedUtc == null)).SyncConflictId;
+
+        var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
+        var review = await resolution.ReviewAsync(conflictId);
+        Assert.Equal((130m, 150m), (review.LocalTotal, review.ServerTotal));
+        await resolution.AcceptServerAsync(review);
+
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            Assert.Equal(150m, (await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).Amount);
+            Assert.NotNull((await db.SyncConflicts.SingleAsync(row => row.SyncConflictId == conflictId)).ResolvedUtc);
+            Assert.False(await db.SyncOutboxMessages.AnyAsync(row => row.RecordId == income.IncomeId && row.ProcessedUtc == null));
+        }
+        await Assert.ThrowsAsync<InvalidOperationException>(() => resolution.ReviewAsync(conflictId));
+    }
+}
