@@ -12,7 +12,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     /// BudgetExpenses row with financial_group_review_required and sent no current record, the seed
     /// returned points at the conflicting record itself with the flag false.
     /// </summary>
-    public async Task<ReviewSeed> PrepareAsync(
+    private async Task<ReviewSeed> PrepareAsync(
         SyncConflictEntity conflict,
         CharitySyncDbContext db,
         CancellationToken ct)
@@ -174,4 +174,14 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 
         return seed;
     }
+
+    /// <summary>
+    /// The first of these rows (in ordinal id order) that the server has accepted, known by the
+    /// server baseline this device keeps for it; null when none has been synchronized.
+    /// </summary>
+    private static async Task<string?> FindAcceptedFinancialTransactionAsync(CharitySyncDbContext db, string organizationId, string tableName, IReadOnlyCollection<string> recordIds, CancellationToken ct) =>
+        (await db.SyncServerBaselines.AsNoTracking()
+            .Where(row => row.OrganizationId == organizationId && row.TableName == tableName && recordIds.Contains(row.RecordId))
+            .Select(row => row.RecordId).ToListAsync(ct).ConfigureAwait(false))
+        .Order(StringComparer.Ordinal).FirstOrDefault();
 }

@@ -30,7 +30,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 EnsureSameMember(memberId);
                 return recovery;
             }
-            var seed = await ReadReviewSeedAsync(db, conflict, cancellationToken).ConfigureAwait(false);
+            var seed = await PrepareAsync(conflict, db, cancellationToken).ConfigureAwait(false);
             var snapshot = await gateway.GetAsync(
                 conflict.OrganizationId,
                 seed.TableName,
@@ -451,13 +451,6 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         if (!SupportedTables.Contains(conflict.TableName) || string.IsNullOrWhiteSpace(conflict.OrganizationId)) throw new InvalidOperationException("Whole-transaction review supports receipts and payments. Deposits, statements and period closes need their own accounting workflow; both versions remain saved.");
         return conflict;
     }
-
-    /// <summary>
-    /// The record a review is seeded from: the conflict's own table and row. The current sync model
-    /// keeps no local identity reservations, so no conflict is redirected to a materialized row.
-    /// </summary>
-    static Task<(string TableName, string RecordId, bool LocalOnly)> ReadReviewSeedAsync(CharitySyncDbContext db, SyncConflictEntity conflict, CancellationToken ct) =>
-        Task.FromResult((conflict.TableName, conflict.RecordId, false));
 
     /// <summary>
     /// Makes the reviewed Firebase group this device's copy: every server record replaces (or adds)
