@@ -27,14 +27,14 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         {
             var member = RequireMember();
             await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            await RequireEvidenceAccessAsync(db, string.Empty, member, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, member, string.Empty, cancellationToken).ConfigureAwait(false);
             await RequireEvidenceSizeAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
             var safeConflict = await RequireConflictAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
             // Access is checked again once the conflict's organization is known, and once more
             // against the organization the built review reports.
-            await RequireEvidenceAccessAsync(db, safeConflict.OrganizationId, member, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, member, safeConflict.OrganizationId, cancellationToken).ConfigureAwait(false);
             var review = await BuildEvidenceReviewAsync(db, safeConflict, member, cancellationToken, new EvidenceObservation(), true).ConfigureAwait(false);
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, member, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, member, review.OrganizationId, cancellationToken).ConfigureAwait(false);
             return review;
         }, cancellationToken);
 
@@ -55,7 +55,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 
             EnsureSameMember(review.MemberId);
             await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken).ConfigureAwait(false);
             await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
             var safeConflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
             // The organization is compared again after reloading the conflict, so a review taken
@@ -65,7 +65,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 throw new InvalidOperationException("The selected organization changed. Review the original evidence again.");
             }
 
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken).ConfigureAwait(false);
             var observation = new EvidenceObservation();
             var freshReview = await BuildEvidenceReviewAsync(db, safeConflict, review.MemberId, cancellationToken, observation, true).ConfigureAwait(false);
             // The fingerprint ties this record to the exact evidence the administrator reviewed.
@@ -93,7 +93,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 throw new InvalidOperationException("The local or server evidence changed after review. Nothing was recorded or resolved; review again.");
             }
 
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken).ConfigureAwait(false);
             var afterJson = JsonSerializer.Serialize(new
             {
                 Version = 1, Review = lockedReview,
@@ -131,120 +131,85 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         }, cancellationToken);
 
-    private static void ValidateProtectedAccepted(
-        FinancialProtectedHistoricalRepairResult result,
-        FinancialGroupCommandEntity command,
-        FinancialProtectedHistoricalSnapshot proof,
-        SyncConflictEntity conflict)
+    /// <summary>
+    /// Gathers the retained evidence of one conflict without changing anything: this device's rows
+    /// of the transaction, their unsent changes, open conflicts and server baselines, Firebase's
+    /// complete group and the outcome of this member's saved whole-operation requests for it. The
+    /// server is read only on the first pass; a later (locked) pass reuses what that pass observed,
+    /// so its fingerprint differs only when the device's evidence changed.
+    /// </summary>
+    private async Task<FinancialRecoveryEvidenceReview> BuildEvidenceReviewAsync(
+        CharitySyncDbContext db,
+        SyncConflictEntity conflict,
+        string member,
+        CancellationToken ct,
+        EvidenceObservation observation,
+        bool readServer)
     {
-        // Acceptance must echo this command and this exact source proof. It needs a positive
-        // commit time and a 64-character hex request hash. Its restored keys, sorted ordinally,
-        // must equal the proof's missing records one for one.
-        if (!result.Accepted || !result.ProtectedRestoration || result.CommandId != command.CommandId ||
-            result.CommittedAtUtc <= 0 ||
-            result.RequestHash is not { Length: 64 } requestHash || !requestHash.All(Uri.IsHexDigit) ||
-            result.SourceCommandId != proof.SourceCommandId ||
-            result.SourceProofHash != proof.SourceProofHash ||
-            result.RecoveryScope != proof.RecoveryScope ||
-            result.RestoredRecordKeys is null ||
-            result.RestoredRecordKeys.Any(row => row is null) ||
-            !result.RestoredRecordKeys.Select(row => $"{row.TableName}/{row.RecordId}").Order(StringComparer.Ordinal).SequenceEqual(
-                ProtectedGroups(proof).SelectMany(group => group.MissingRecords)
-                    .Select(row => $"{row.TableName}/{row.RecordId}").Order(StringComparer.Ordinal)))
+        var organizationId = conflict.OrganizationId!;
+        if (readServer) observation.Snapshot = await ReadEvidenceServerAsync(conflict, ct).ConfigureAwait(false);
+        var server = observation.Snapshot;
+        var keys = (server?.Records.Select(Key) ?? []).Append(conflict.TableName + "/" + conflict.RecordId).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();
+        var entries = new List<FinancialRecoveryEvidenceEntry>();
+        void Add(string source, string table, string id, JsonElement json) => entries.Add(new(source, table, id, CanonicalJson(json)));
+        foreach (var key in keys)
         {
-            throw new InvalidOperationException("The server did not confirm this exact missing-original protected-history request.");
-        }
-
-        ValidateSnapshot(result.Snapshot, conflict, false);
-        if (result.Snapshot.Kind != proof.Kind || result.Snapshot.GroupId != proof.GroupId)
-        {
-            throw new InvalidOperationException("The accepted protected group identity changed.");
-        }
-
-        void RequireExactOriginals(FinancialConflictGroupSnapshot accepted, FinancialConflictGroupSnapshot originals)
-        {
-            // The accepted and original record key sets must match exactly. Each original's
-            // canonical JSON must equal its accepted counterpart. Single() throws if a key appears
-            // more than once in the accepted records.
-            if (!accepted.Records.Select(Key).Order(StringComparer.Ordinal)
-                .SequenceEqual(originals.Records.Select(Key).Order(StringComparer.Ordinal)) ||
-                originals.Records.Any(row => FinancialConflictGroupGateway.ProtectedCanonicalJson(row.Record) !=
-                    FinancialConflictGroupGateway.ProtectedCanonicalJson(
-                        accepted.Records.Single(item => Key(item) == Key(row)).Record)))
+            var (table, id) = (key[..key.IndexOf('/')], key[(key.IndexOf('/') + 1)..]);
+            if (await FindGroupRowAsync(db, table, id, ct).ConfigureAwait(false) is { } row)
             {
-                throw new InvalidOperationException("Protected restoration changed an original record's business values, native version or immutable accounting stamps. Keep the exact source proof; no local records were replaced.");
+                var json = EvidenceJson(LocalJson(db, row).GetRawText(), organizationId);
+                RequireEvidenceRow(table, id, json, organizationId);
+                Add("This device", table, id, json);
             }
+            if (server?.Records.SingleOrDefault(item => Key(item) == key) is { } remote) Add("Firebase", table, id, remote.Record);
         }
-
-        RequireExactOriginals(result.Snapshot, ProtectedOverlay(proof));
-        // Only multi-statement batches may carry additional source commands and statements. Both
-        // must match the proof exactly, with the additional command ids in the same order.
-        if (proof.RecoveryScope == "MultiStatementBatch")
+        var tables = keys.Select(key => key[..key.IndexOf('/')]).Distinct().ToArray();
+        var messages = (await db.SyncOutboxMessages.AsNoTracking().Where(row => row.OrganizationId == organizationId && row.ProcessedUtc == null && tables.Contains(row.TableName))
+            .OrderBy(row => row.OccurredUtc).ThenBy(row => row.SyncOutboxMessageId).ToListAsync(ct).ConfigureAwait(false))
+            .Where(row => keys.Contains(row.TableName + "/" + row.RecordId)).ToList();
+        foreach (var message in messages)
+            Add("Unsent change " + message.SyncOutboxMessageId, message.TableName, message.RecordId!, EvidenceJson(message.PayloadJson ?? string.Empty, organizationId));
+        var conflicts = (await db.SyncConflicts.AsNoTracking().Where(row => row.OrganizationId == organizationId && row.ResolvedUtc == null && tables.Contains(row.TableName))
+            .OrderBy(row => row.DetectedUtc).ThenBy(row => row.SyncConflictId).ToListAsync(ct).ConfigureAwait(false))
+            .Where(row => keys.Contains(row.TableName + "/" + row.RecordId)).ToList();
+        foreach (var open in conflicts)
         {
-            FinancialConflictGroupGateway.ValidateProtectedSourceStatements(
-                proof.SourceCommandId,
-                result.AdditionalSourceCommandIds,
-                result.SourceStatements,
-                proof.SourceRequestHash,
-                proof.SourceStatementId,
-                proof.SourceFingerprint);
-            if (!proof.AdditionalSourceCommandIds.SequenceEqual(result.AdditionalSourceCommandIds, StringComparer.Ordinal) ||
-                FinancialConflictGroupGateway.ProtectedCanonicalJson(JsonSerializer.SerializeToElement(proof.SourceStatements)) !=
-                    FinancialConflictGroupGateway.ProtectedCanonicalJson(JsonSerializer.SerializeToElement(result.SourceStatements)))
+            Add("Conflict " + open.SyncConflictId + " device", open.TableName, open.RecordId, EvidenceJson(open.LocalRecordJson, organizationId));
+            // A refusal carries the server's record under "current"; its absence is no evidence.
+            using var refusal = JsonDocument.Parse(string.IsNullOrWhiteSpace(open.ServerRecordJson) ? "{}" : open.ServerRecordJson);
+            if (Property(refusal.RootElement, "current") is { ValueKind: JsonValueKind.Object } current)
+                Add("Conflict " + open.SyncConflictId + " Firebase", open.TableName, open.RecordId, EvidenceJson(current.GetRawText(), organizationId));
+            if (!string.IsNullOrWhiteSpace(open.OriginalServerRecordJson))
+                Add("Conflict " + open.SyncConflictId + " original", open.TableName, open.RecordId, EvidenceJson(open.OriginalServerRecordJson, organizationId));
+        }
+        var baselines = (await db.SyncServerBaselines.AsNoTracking().Where(row => row.OrganizationId == organizationId && tables.Contains(row.TableName))
+            .OrderBy(row => row.TableName).ThenBy(row => row.RecordId).ToListAsync(ct).ConfigureAwait(false))
+            .Where(row => keys.Contains(row.TableName + "/" + row.RecordId)).ToList();
+        foreach (var baseline in baselines)
+            Add("Latest observed server baseline", baseline.TableName, baseline.RecordId, EvidenceJson(baseline.ServerRecordJson, organizationId));
+        // Only this member's retained requests that name one of these records are checked, each
+        // once; the locked pass reuses the outcomes the member saw.
+        foreach (var command in (await db.FinancialGroupCommands.AsNoTracking().Where(row => row.OrganizationId == organizationId && row.MemberId == member)
+            .OrderBy(row => row.CreatedUtc).ThenBy(row => row.CommandId).ToListAsync(ct).ConfigureAwait(false))
+            .Where(row => keys.Any(key => row.PayloadJson.Contains(key[(key.IndexOf('/') + 1)..], StringComparison.Ordinal))))
+        {
+            if (readServer && !observation.Outcomes.ContainsKey(command.CommandId))
             {
-                throw new InvalidOperationException("The accepted recovery changed the exact retained statement sources or their account identities. No device records were replaced.");
+                try { observation.Outcomes[command.CommandId] = ((await gateway.InspectSavedCommandAsync(command.PayloadJson, ct).ConfigureAwait(false)).Outcome, null); }
+                catch (InvalidOperationException) { observation.Outcomes[command.CommandId] = ("Unavailable", null); }
             }
+            var outcome = observation.Outcomes.TryGetValue(command.CommandId, out var seen) ? seen.Status : "Not checked";
+            Add("Saved request " + command.CommandId + " (" + (command.CompletedUtc is null ? "pending" : "completed") + ", server outcome " + outcome + ")", command.Kind, command.GroupId, EvidenceJson(command.PayloadJson, organizationId));
         }
-        else if (result.AdditionalSourceCommandIds is not null || result.SourceStatements is not null)
-        {
-            throw new InvalidOperationException("This saved request cannot accept unsolicited additional statement sources.");
-        }
-
-        if (proof.RecoveryScope is "StatementBatch" or "MultiStatementBatch")
-        {
-                var expectedGroups = ProtectedGroups(proof);
-                // Batch scopes must return exactly one distinct Kind/GroupId per expected group,
-                // with no null entries.
-                if (result.RestoredGroups is null || result.RestoredGroups.Count != expectedGroups.Count ||
-                    result.RestoredGroups.Any(group => group is null) ||
-                    result.RestoredGroups.Select(group => $"{group.Kind}/{group.GroupId}")
-                        .Distinct(StringComparer.Ordinal).Count() != expectedGroups.Count)
-                {
-                    throw new InvalidOperationException(
-                        "The server did not confirm every original group in the exact protected statement-batch request.");
-                }
-
-                foreach (var group in expectedGroups)
-                {
-                    var accepted = result.RestoredGroups.SingleOrDefault(row => row.Kind == group.Kind && row.GroupId == group.GroupId)
-                                   ?? throw new InvalidOperationException(
-                                       "A source-derived protected group is missing from the acceptance.");
-                    var groupProof = ProtectedGroupOverlay(proof, group);
-                    // Each group is checked against a conflict built from its first proof record.
-                    // This relies on every group overlay holding at least one record.
-                    var first = groupProof.Records[0];
-                    ValidateSnapshot(accepted, new SyncConflictEntity
-                    {
-                        OrganizationId = proof.OrganizationId,
-                        TableName = first.TableName,
-                        RecordId = first.RecordId
-                    }, false);
-                    RequireExactOriginals(accepted, groupProof);
-                    // The primary group's batch entry must serialize identically to the top-level
-                    // snapshot, so the two results cannot disagree.
-                    if (group.Kind == proof.Kind && group.GroupId == proof.GroupId &&
-                        FinancialConflictGroupGateway.ProtectedCanonicalJson(JsonSerializer.SerializeToElement(accepted)) !=
-                            FinancialConflictGroupGateway.ProtectedCanonicalJson(
-                                JsonSerializer.SerializeToElement(result.Snapshot)))
-                    {
-                        throw new InvalidOperationException("The primary protected acceptance differs from its batch result.");
-                    }
-                }
-        }
-        else if (result.RestoredGroups is not null)
-        {
-            throw new InvalidOperationException("A single-group request cannot accept an unsolicited batch result.");
-        }
+        // A record with neither a server baseline nor a retained original has no known original.
+        var unknownOriginals = keys.Count(key => !baselines.Any(row => row.TableName + "/" + row.RecordId == key)
+            && !conflicts.Any(row => row.TableName + "/" + row.RecordId == key && !string.IsNullOrWhiteSpace(row.OriginalServerRecordJson)));
+        var summary = server is null
+            ? "Firebase's complete transaction could not be read or validated. Its absence proves nothing about the original request."
+            : $"Firebase holds a complete {server.Kind.ToLowerInvariant()} {server.GroupId} of {server.Records.Count} record(s), total {Total(server.Records):C2}, fingerprint {server.Fingerprint}.";
+        var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { organizationId, member, conflict.SyncConflictId, entries, server?.Fingerprint, unknownOriginals })))).ToLowerInvariant();
+        return new FinancialRecoveryEvidenceReview(organizationId, member, conflict.SyncConflictId, $"{conflict.TableName} / {conflict.RecordId}", fingerprint,
+            EvidenceLimitations, summary, server is not null, entries, messages.Count, conflicts.Count, unknownOriginals);
     }
 
     private async Task<FinancialConflictGroupSnapshot?> ReadEvidenceServerAsync(

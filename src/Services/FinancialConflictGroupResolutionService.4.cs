@@ -117,4 +117,14 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         }
         return string.Join(Environment.NewLine, lines);
     }
+
+    private static void ValidateHistoricalSnapshot(FinancialConflictGroupSnapshot snapshot, SyncConflictEntity conflict)
+    {
+        ValidateSnapshot(snapshot, conflict, allowReviewedLocalOnlySeed: true);
+        // The size is measured on the serialized snapshot in UTF-8 bytes, with a cap of 512 KiB.
+        if (Encoding.UTF8.GetByteCount(JsonSerializer.Serialize(snapshot)) > 512 * 1024)
+        {
+            throw new InvalidOperationException("The complete historical transaction exceeds the safe review size limit.");
+        }
+    }
 }

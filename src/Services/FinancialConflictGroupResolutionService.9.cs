@@ -355,4 +355,120 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 ? snapshot.SourceStatements.Any(source => source.SourceStatementId == Text(row.Record, "ReconciledBankStatementCycleId")
                     && source.BankAccountId == Text(row.Record, "BankAccountId"))
                 : Text(row.Record, "ReconciledBankStatementCycleId") == snapshot.SourceStatementId);
+
+    private static void ValidateProtectedAccepted(
+        FinancialProtectedHistoricalRepairResult result,
+        FinancialGroupCommandEntity command,
+        FinancialProtectedHistoricalSnapshot proof,
+        SyncConflictEntity conflict)
+    {
+        // Acceptance must echo this command and this exact source proof. It needs a positive
+        // commit time and a 64-character hex request hash. Its restored keys, sorted ordinally,
+        // must equal the proof's missing records one for one.
+        if (!result.Accepted || !result.ProtectedRestoration || result.CommandId != command.CommandId ||
+            result.CommittedAtUtc <= 0 ||
+            result.RequestHash is not { Length: 64 } requestHash || !requestHash.All(Uri.IsHexDigit) ||
+            result.SourceCommandId != proof.SourceCommandId ||
+            result.SourceProofHash != proof.SourceProofHash ||
+            result.RecoveryScope != proof.RecoveryScope ||
+            result.RestoredRecordKeys is null ||
+            result.RestoredRecordKeys.Any(row => row is null) ||
+            !result.RestoredRecordKeys.Select(row => $"{row.TableName}/{row.RecordId}").Order(StringComparer.Ordinal).SequenceEqual(
+                ProtectedGroups(proof).SelectMany(group => group.MissingRecords)
+                    .Select(row => $"{row.TableName}/{row.RecordId}").Order(StringComparer.Ordinal)))
+        {
+            throw new InvalidOperationException("The server did not confirm this exact missing-original protected-history request.");
+        }
+
+        ValidateSnapshot(result.Snapshot, conflict, false);
+        if (result.Snapshot.Kind != proof.Kind || result.Snapshot.GroupId != proof.GroupId)
+        {
+            throw new InvalidOperationException("The accepted protected group identity changed.");
+        }
+
+        void RequireExactOriginals(FinancialConflictGroupSnapshot accepted, FinancialConflictGroupSnapshot originals)
+        {
+            // The accepted and original record key sets must match exactly. Each original's
+            // canonical JSON must equal its accepted counterpart. Single() throws if a key appears
+            // more than once in the accepted records.
+            if (!accepted.Records.Select(Key).Order(StringComparer.Ordinal)
+                .SequenceEqual(originals.Records.Select(Key).Order(StringComparer.Ordinal)) ||
+                originals.Records.Any(row => FinancialConflictGroupGateway.ProtectedCanonicalJson(row.Record) !=
+                    FinancialConflictGroupGateway.ProtectedCanonicalJson(
+                        accepted.Records.Single(item => Key(item) == Key(row)).Record)))
+            {
+                throw new InvalidOperationException("Protected restoration changed an original record's business values, native version or immutable accounting stamps. Keep the exact source proof; no local records were replaced.");
+            }
+        }
+
+        RequireExactOriginals(result.Snapshot, ProtectedOverlay(proof));
+        // Only multi-statement batches may carry additional source commands and statements. Both
+        // must match the proof exactly, with the additional command ids in the same order.
+        if (proof.RecoveryScope == "MultiStatementBatch")
+        {
+            FinancialConflictGroupGateway.ValidateProtectedSourceStatements(
+                proof.SourceCommandId,
+                result.AdditionalSourceCommandIds,
+                result.SourceStatements,
+                proof.SourceRequestHash,
+                proof.SourceStatementId,
+                proof.SourceFingerprint);
+            if (!proof.AdditionalSourceCommandIds.SequenceEqual(result.AdditionalSourceCommandIds, StringComparer.Ordinal) ||
+                FinancialConflictGroupGateway.ProtectedCanonicalJson(JsonSerializer.SerializeToElement(proof.SourceStatements)) !=
+                    FinancialConflictGroupGateway.ProtectedCanonicalJson(JsonSerializer.SerializeToElement(result.SourceStatements)))
+            {
+                throw new InvalidOperationException("The accepted recovery changed the exact retained statement sources or their account identities. No device records were replaced.");
+            }
+        }
+        else if (result.AdditionalSourceCommandIds is not null || result.SourceStatements is not null)
+        {
+            throw new InvalidOperationException("This saved request cannot accept unsolicited additional statement sources.");
+        }
+
+        if (proof.RecoveryScope is "StatementBatch" or "MultiStatementBatch")
+        {
+                var expectedGroups = ProtectedGroups(proof);
+                // Batch scopes must return exactly one distinct Kind/GroupId per expected group,
+                // with no null entries.
+                if (result.RestoredGroups is null || result.RestoredGroups.Count != expectedGroups.Count ||
+                    result.RestoredGroups.Any(group => group is null) ||
+                    result.RestoredGroups.Select(group => $"{group.Kind}/{group.GroupId}")
+                        .Distinct(StringComparer.Ordinal).Count() != expectedGroups.Count)
+                {
+                    throw new InvalidOperationException(
+                        "The server did not confirm every original group in the exact protected statement-batch request.");
+                }
+
+                foreach (var group in expectedGroups)
+                {
+                    var accepted = result.RestoredGroups.SingleOrDefault(row => row.Kind == group.Kind && row.GroupId == group.GroupId)
+                                   ?? throw new InvalidOperationException(
+                                       "A source-derived protected group is missing from the acceptance.");
+                    var groupProof = ProtectedGroupOverlay(proof, group);
+                    // Each group is checked against a conflict built from its first proof record.
+                    // This relies on every group overlay holding at least one record.
+                    var first = groupProof.Records[0];
+                    ValidateSnapshot(accepted, new SyncConflictEntity
+                    {
+                        OrganizationId = proof.OrganizationId,
+                        TableName = first.TableName,
+                        RecordId = first.RecordId
+                    }, false);
+                    RequireExactOriginals(accepted, groupProof);
+                    // The primary group's batch entry must serialize identically to the top-level
+                    // snapshot, so the two results cannot disagree.
+                    if (group.Kind == proof.Kind && group.GroupId == proof.GroupId &&
+                        FinancialConflictGroupGateway.ProtectedCanonicalJson(JsonSerializer.SerializeToElement(accepted)) !=
+                            FinancialConflictGroupGateway.ProtectedCanonicalJson(
+                                JsonSerializer.SerializeToElement(result.Snapshot)))
+                    {
+                        throw new InvalidOperationException("The primary protected acceptance differs from its batch result.");
+                    }
+                }
+        }
+        else if (result.RestoredGroups is not null)
+        {
+            throw new InvalidOperationException("A single-group request cannot accept an unsolicited batch result.");
+        }
+    }
 }

@@ -376,15 +376,6 @@ public sealed partial class FinancialConflictGroupResolutionService
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         }, cancellationToken);
 
-    private static void ValidateHistoricalSnapshot(FinancialConflictGroupSnapshot snapshot, SyncConflictEntity conflict)
-    {
-        ValidateSnapshot(snapshot, conflict, requireActive: false);
-        // The size is measured on the serialized snapshot in UTF-8 bytes, with a cap of 512 KiB.
-        if (Encoding.UTF8.GetByteCount(JsonSerializer.Serialize(snapshot)) > 512 * 1024)
-        {
-            throw new InvalidOperationException("The complete historical transaction exceeds the safe review size limit.");
-        }
-    }
 
     // From FinancialConflictGroupResolutionService.2.cs
     static async Task<(string TableName, string RecordId, bool LocalOnly)> ReadReviewSeedAsync(CharitySyncDbContext db, SyncConflictEntity conflict, CancellationToken ct)

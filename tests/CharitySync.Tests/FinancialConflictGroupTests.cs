@@ -14,10 +14,13 @@ public sealed class FinancialConflictGroupTests : IDisposable
 
     public void Dispose() => _backend.Dispose();
 
-    [Fact]
-    public async Task ReceiptChangedOnTheServerAndOnThisDeviceIsResolvedToTheServerVersion()
+    /// <summary>
+    /// A receipt of 120 synchronized, corrected to 150 on the server by another install and to 130
+    /// on this device meanwhile: this device's upload meets the server's change and is kept as a
+    /// conflict. Returns the income and the conflict.
+    /// </summary>
+    private async Task<(string IncomeId, string ConflictId)> ReceiptInConflictAsync(ServiceProvider app)
     {
-        await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
         var sync = app.GetRequiredService<IRemoteSyncMonitorService>();
         var income = new IncomeEntity { OrganizationId = StandInApp.FirstCharity, Amount = 120m, DonationDate = new DateTime(2026, 3, 1) };
@@ -33,7 +36,6 @@ public sealed class FinancialConflictGroupTests : IDisposable
         }
         Assert.True((await sync.SynchronizeNowAsync()).Succeeded);
 
-        // Another install corrects the receipt to 150 on the server.
         var server = await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, "Income", income.IncomeId);
         var record = JsonNode.Parse(server.Records.Single(row => row.RecordId == income.IncomeId).Record.GetRawText())!.AsObject();
         record["Amount"] = 150m;
@@ -44,7 +46,6 @@ public sealed class FinancialConflictGroupTests : IDisposable
             CommandId = "elsewhere-1", OrganizationId = StandInApp.FirstCharity, Table = "Income", SourceView = "MemberView",
             RecordId = income.IncomeId, Operation = "UpsertTable", ExpectedVersion = (int)record["Version"]!, Record = record
         })).EnsureSuccessStatusCode();
-        // This device changes it to 130 meanwhile; its upload meets the server's change.
         await using (var db = await factory.CreateDbContextAsync())
         using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
         {
@@ -52,9 +53,16 @@ public sealed class FinancialConflictGroupTests : IDisposable
             await db.SaveChangesAsync();
         }
         await sync.SynchronizeNowAsync();
-        string conflictId;
         await using (var db = await factory.CreateDbContextAsync())
-            conflictId = (await db.SyncConflicts.SingleAsync(row => row.TableName == "Income" && row.RecordId == income.IncomeId && row.ResolvedUtc == null)).SyncConflictId;
+            return (income.IncomeId, (await db.SyncConflicts.SingleAsync(row => row.TableName == "Income" && row.RecordId == income.IncomeId && row.ResolvedUtc == null)).SyncConflictId);
+    }
+
+    [Fact]
+    public async Task ReceiptChangedOnTheServerAndOnThisDeviceIsResolvedToTheServerVersion()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
 
         var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
         var review = await resolution.ReviewAsync(conflictId);
@@ -63,10 +71,29 @@ public sealed class FinancialConflictGroupTests : IDisposable
 
         await using (var db = await factory.CreateDbContextAsync())
         {
-            Assert.Equal(150m, (await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).Amount);
+            Assert.Equal(150m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
             Assert.NotNull((await db.SyncConflicts.SingleAsync(row => row.SyncConflictId == conflictId)).ResolvedUtc);
-            Assert.False(await db.SyncOutboxMessages.AnyAsync(row => row.RecordId == income.IncomeId && row.ProcessedUtc == null));
+            Assert.False(await db.SyncOutboxMessages.AnyAsync(row => row.RecordId == incomeId && row.ProcessedUtc == null));
         }
         await Assert.ThrowsAsync<InvalidOperationException>(() => resolution.ReviewAsync(conflictId));
+    }
+
+    [Fact]
+    public async Task ConflictEvidenceIsReviewedAndRecordedWithoutResolvingIt()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
+
+        var review = await resolution.ReviewEvidenceAsync(conflictId);
+        Assert.True(review.HasCompleteServerGroup);
+        Assert.Equal((1, 1), (review.PendingQueueCount, review.ConflictCount));
+        Assert.Contains(review.Entries, entry => entry.Source == "Firebase" && entry.EvidenceJson.Contains("\"Amount\":150"));
+        await resolution.RecordEvidenceReviewAsync(review, "Deposit slip 14", "Checked against the slip");
+
+        await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
+        Assert.Single(await db.ChangeHistory.Where(row => row.EntityId == conflictId && row.Action == "HistoricalFinancialEvidenceReviewRecorded").ToListAsync());
+        Assert.Null((await db.SyncConflicts.SingleAsync(row => row.SyncConflictId == conflictId)).ResolvedUtc);
+        Assert.Equal(130m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
     }
 }
