@@ -162,16 +162,16 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // The first access check uses an empty organization id before the conflict is read, then
         // the check is repeated with the conflict's organization once that is known.
-        await RequireEvidenceAccessAsync(db, string.Empty, member, cancellationToken).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, member, string.Empty, cancellationToken).ConfigureAwait(false);
         // The size check runs before the conflict is loaded, so oversized evidence is refused
         // without materializing it.
         await RequireEvidenceSizeAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
         var conflict = await RequireConflictAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
-        await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, cancellationToken).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, cancellationToken).ConfigureAwait(false);
         // An existing saved request takes precedence: the review shows that exact request instead
         // of building a new proposal, so a second command is not created for the same conflict.
         if (await ReadReferenceCommandAsync(db, conflict, member, cancellationToken).ConfigureAwait(false) is { } saved)
-        { await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, cancellationToken).ConfigureAwait(false); return PendingReferenceReview(conflict, saved); }
+        { await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, cancellationToken).ConfigureAwait(false); return PendingReferenceReview(conflict, saved); }
         return await BuildReferenceReviewAsync(db, conflict, member, completeReferenceJson, sourceReferences, reason, cancellationToken).ConfigureAwait(false);
     }, cancellationToken);
 
@@ -186,7 +186,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-        await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, review.MemberId, string.Empty, cancellationToken).ConfigureAwait(false);
         await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
         var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
         // The conflict is reread from the database; if it now belongs to another organization the
@@ -206,7 +206,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             // see the state the command will be saved against.
             db.ChangeTracker.Clear();
             conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken).ConfigureAwait(false);
             // Refuses while any historical repair is still pending for the organization, keeping
             // at most one outstanding request per organization.
             await RequireNoHistoricalRepairPendingAsync(db, review.OrganizationId, cancellationToken).ConfigureAwait(false);
@@ -262,10 +262,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-        await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, review.MemberId, string.Empty, cancellationToken).ConfigureAwait(false);
         var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
         if (conflict.OrganizationId != review.OrganizationId) throw new InvalidOperationException("The selected reference organization changed.");
-        await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken).ConfigureAwait(false);
         var saved = await ReadReferenceCommandAsync(db, conflict, review.MemberId, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidOperationException("The saved reference request is no longer pending. Refresh its evidence.");
         // Called for its validation; the returned review is discarded.

@@ -22,7 +22,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     {
         await using CharitySyncDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken)
             .ConfigureAwait(false);
-        await RequireEvidenceAccessAsync(db, original.OrganizationId, original.MemberId, cancellationToken)
+        await EnsureReviewEditorAsync(db, original.MemberId, original.OrganizationId, cancellationToken)
             .ConfigureAwait(false);
         FinancialGroupCommandEntity command = await db.FinancialGroupCommands.SingleAsync(
             row => row.CommandId == original.CommandId &&
@@ -53,7 +53,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             catch (FinancialGroupCommandRejectedException rejected) when (
                 IsConfirmedRejection(command, rejected.ServerResponseJson))
             {
-                await RequireEvidenceAccessAsync(db, command.OrganizationId, command.MemberId, cancellationToken)
+                await EnsureReviewEditorAsync(db, command.MemberId, command.OrganizationId, cancellationToken)
                     .ConfigureAwait(false);
                 await FinancialGroupCommandStore.RecordResponseAsync(
                     db, command, rejected.ServerResponseJson, cancellationToken).ConfigureAwait(false);
@@ -65,7 +65,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 throw;
             }
             ValidateReferenceAcceptance(result, command, review);
-            await RequireEvidenceAccessAsync(db, command.OrganizationId, command.MemberId, cancellationToken)
+            await EnsureReviewEditorAsync(db, command.MemberId, command.OrganizationId, cancellationToken)
                 .ConfigureAwait(false);
             // The accepted result is stored before the fresh server read below, so a failure after
             // this point leaves proof on the command and the next attempt takes the replay branch.
@@ -112,7 +112,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                     "The accepted archived labels are no longer current. Keep the exact accepted evidence for administrator review.");
             }
         }
-        await RequireEvidenceAccessAsync(db, command.OrganizationId, command.MemberId, cancellationToken)
+        await EnsureReviewEditorAsync(db, command.MemberId, command.OrganizationId, cancellationToken)
             .ConfigureAwait(false);
         IDbContextTransaction? transaction = await db.Database.BeginTransactionAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -130,7 +130,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             {
                 throw new InvalidOperationException("The retained reference acceptance proof changed.");
             }
-            await RequireEvidenceAccessAsync(db, command.OrganizationId, command.MemberId, cancellationToken)
+            await EnsureReviewEditorAsync(db, command.MemberId, command.OrganizationId, cancellationToken)
                 .ConfigureAwait(false);
             string auditSummary = JsonSerializer.Serialize(new
             {
@@ -334,17 +334,17 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             await using CharitySyncDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             // An empty organization id does a member-level access check first. The check is
             // repeated with the conflict's organization once that is known.
-            await RequireEvidenceAccessAsync(db, string.Empty, member, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, member, string.Empty, cancellationToken).ConfigureAwait(false);
             await RequireEvidenceSizeAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
             SyncConflictEntity conflict = await RequireConflictAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
-            await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, cancellationToken).ConfigureAwait(false);
             FinancialGroupCommandEntity? pending = await ReadOwnHistoricalRepairAsync(db, conflict, member, cancellationToken)
                 .ConfigureAwait(false);
             // If this member already has a pending historical repair for the conflict, its saved
             // review is returned and the new proposal arguments are ignored.
             if (pending is not null)
             {
-                await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, cancellationToken).ConfigureAwait(false);
+                await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, cancellationToken).ConfigureAwait(false);
                 return PendingHistoricalRepairReview(db, conflict, pending);
             }
             return await BuildHistoricalRepairReviewAsync(
@@ -365,7 +365,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             }
             EnsureSameMember(review.MemberId);
             await using CharitySyncDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, review.MemberId, string.Empty, cancellationToken).ConfigureAwait(false);
             await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
             SyncConflictEntity conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken)
                 .ConfigureAwait(false);
@@ -373,7 +373,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             {
                 throw new InvalidOperationException("The selected repair organization changed. Preview again.");
             }
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken)
+            await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken)
                 .ConfigureAwait(false);
             // The review is rebuilt from current data, and its fingerprint must equal the
             // previewed one. This way the submission reflects what the user saw and not a stale
@@ -398,7 +398,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 // proof was fetched are caught before the command is stored.
                 db.ChangeTracker.Clear();
                 conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
-                await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken)
+                await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken)
                     .ConfigureAwait(false);
                 await RequireNoHistoricalRepairPendingAsync(db, review.OrganizationId, cancellationToken)
                     .ConfigureAwait(false);
@@ -499,14 +499,14 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                     "Load the saved historical repair before confirming its exact original request.");
             }
             await using CharitySyncDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, review.MemberId, string.Empty, cancellationToken).ConfigureAwait(false);
             SyncConflictEntity conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken)
                 .ConfigureAwait(false);
             if (conflict.OrganizationId != review.OrganizationId)
             {
                 throw new InvalidOperationException("The selected repair organization changed.");
             }
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken)
+            await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken)
                 .ConfigureAwait(false);
             FinancialGroupCommandEntity command = await ReadOwnHistoricalRepairAsync(db, conflict, review.MemberId, cancellationToken)
                 .ConfigureAwait(false) ?? throw new InvalidOperationException(

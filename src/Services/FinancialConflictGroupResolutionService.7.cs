@@ -29,7 +29,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         FinancialHistoricalRawSnapshot raw = await gateway.GetHistoricalRepairAsync(proposal.OrganizationId,
             conflict.TableName, conflict.RecordId, proposal.Kind, proposal.GroupId,
             proposal.Records.Select(row => new FinancialHistoricalRepairKey(row.TableName, row.RecordId)).ToArray(), ct).ConfigureAwait(false);
-        await RequireEvidenceAccessAsync(db, proposal.OrganizationId, member, ct).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, member, proposal.OrganizationId, ct).ConfigureAwait(false);
         // Drops entities tracked before the awaited server call so the conflict and local state
         // are re-read fresh.
         db.ChangeTracker.Clear();
@@ -49,7 +49,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             includeCrossOrganization: true, includeQueuedOutcome: true).ConfigureAwait(false);
         await ValidateHistoricalRepairEligibilityAsync(db, state, proposal, raw, ct).ConfigureAwait(false);
         await RequireNoHistoricalRepairPendingAsync(db, proposal.OrganizationId, ct).ConfigureAwait(false);
-        await RequireEvidenceAccessAsync(db, proposal.OrganizationId, member, ct).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, member, proposal.OrganizationId, ct).ConfigureAwait(false);
         // The review fingerprint covers member, conflict, exact proposal text, trimmed references
         // and reason, the raw server snapshot and the local state, so any change there yields a
         // different value.

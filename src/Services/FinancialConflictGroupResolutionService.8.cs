@@ -109,7 +109,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         // can never ride on an older confirmation.
         if (saved.PayloadJson != command.PayloadJson || saved.ConflictId != HistoricalRepairPrefix + conflictId)
             throw new InvalidOperationException("The original repair request changed. Nothing was sent.");
-        await RequireEvidenceAccessAsync(db, command.OrganizationId, command.MemberId, ct).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, command.MemberId, command.OrganizationId, ct).ConfigureAwait(false);
         db.SuppressAuditInfo = true;
         try
         {
@@ -125,7 +125,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 }
                 catch (FinancialGroupCommandRejectedException rejection) when (IsConfirmedRejection(saved, rejection.ServerResponseJson))
                 {
-                    await RequireEvidenceAccessAsync(db, command.OrganizationId, command.MemberId, ct).ConfigureAwait(false);
+                    await EnsureReviewEditorAsync(db, command.MemberId, command.OrganizationId, ct).ConfigureAwait(false);
                     // The rejection is stored before completing so a later confirmation sees the
                     // proven outcome and never retries the payload.
                     await FinancialGroupCommandStore.RecordResponseAsync(db, saved, rejection.ServerResponseJson, ct).ConfigureAwait(false);
@@ -137,7 +137,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 // The result is validated before it is persisted, so an unmatched response is
                 // never recorded as proof.
                 ValidateCommandResult(db, saved, result);
-                await RequireEvidenceAccessAsync(db, command.OrganizationId, command.MemberId, ct).ConfigureAwait(false);
+                await EnsureReviewEditorAsync(db, command.MemberId, command.OrganizationId, ct).ConfigureAwait(false);
                 await FinancialGroupCommandStore.RecordResponseAsync(db, saved,
                     JsonSerializer.Serialize(result), ct).ConfigureAwait(false);
             }
@@ -176,7 +176,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             // completed; it stays pending for review.
             if (fresh.Kind != saved.Kind || fresh.GroupId != saved.GroupId)
                 throw new InvalidOperationException("The accepted repair's current group moved. Its exact result is retained for administrator review.");
-            await RequireEvidenceAccessAsync(db, saved.OrganizationId, saved.MemberId, ct).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, saved.MemberId, saved.OrganizationId, ct).ConfigureAwait(false);
             var transaction = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
             try
             {
@@ -190,7 +190,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 // completing without it would lose the only evidence of acceptance.
                 if (saved.PayloadJson != command.PayloadJson || saved.ServerResponseJson is null)
                     throw new InvalidOperationException("The saved repair proof changed. Keep the immutable original request.");
-                await RequireEvidenceAccessAsync(db, saved.OrganizationId, saved.MemberId, ct).ConfigureAwait(false);
+                await EnsureReviewEditorAsync(db, saved.MemberId, saved.OrganizationId, ct).ConfigureAwait(false);
                 var diagnostic = JsonSerializer.Serialize(new
                 {
                     commandId = saved.CommandId,
@@ -304,11 +304,11 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             // Local evidence is sensitive even if it belongs to another
             // organization.
-            await RequireEvidenceAccessAsync(db, string.Empty, member, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, member, string.Empty, cancellationToken).ConfigureAwait(false);
             await RequireEvidenceSizeAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
             var conflict = await RequireConflictAsync(db, conflictId, cancellationToken).ConfigureAwait(false);
             // Access is checked again against the conflict's own organization once it is known.
-            await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, cancellationToken).ConfigureAwait(false);
+            await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, cancellationToken).ConfigureAwait(false);
             var saved = await ReadProtectedRepairCommandAsync(db, conflict, member, cancellationToken).ConfigureAwait(false);
             // An existing saved protected command wins over the new inputs; the arguments are
             // ignored so only that command can be confirmed.
@@ -316,7 +316,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             {
                 // Recheck after a combined evidence read before returning the
                 // retained command to an authenticated UI caller.
-                await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, cancellationToken).ConfigureAwait(false);
+                await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, cancellationToken).ConfigureAwait(false);
                 return PendingProtectedRepairReview(conflict, saved);
             }
             return await BuildProtectedRepairReviewAsync(db, conflict, member, sourceCommandId, sourceReferences,

@@ -18,7 +18,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
             // The first access check runs before the conflict, and therefore its organization, is
             // known. The organization-specific check follows once the conflict is loaded.
-            await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken);
+            await EnsureReviewEditorAsync(db, review.MemberId, string.Empty, cancellationToken);
             await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken);
             var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken);
             if (conflict.OrganizationId != review.OrganizationId)
@@ -45,7 +45,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             // The conflict is read again inside the transaction, because the instance above was
             // loaded before the transaction began and before the server call.
             conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken);
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken);
+            await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken);
             await RequireNoHistoricalRepairPendingAsync(db, review.OrganizationId, cancellationToken);
             // The device fingerprint is recomputed under the transaction. If any local row changed
             // between the fresh preview and now, the request is refused instead of saving evidence
@@ -132,12 +132,12 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             if (!review.HasPendingCommand || review.CommandId is null || review.ExactSavedPayload is null)
                 throw new InvalidOperationException("Load the exact saved protected-history request before confirming it; newer source selections are not submitted.");
             await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
-            await RequireEvidenceAccessAsync(db, string.Empty, review.MemberId, cancellationToken);
+            await EnsureReviewEditorAsync(db, review.MemberId, string.Empty, cancellationToken);
             await RequireEvidenceSizeAsync(db, review.ConflictId, cancellationToken);
             var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken);
             if (conflict.OrganizationId != review.OrganizationId)
                 throw new InvalidOperationException("The selected protected-history organization changed.");
-            await RequireEvidenceAccessAsync(db, review.OrganizationId, review.MemberId, cancellationToken);
+            await EnsureReviewEditorAsync(db, review.MemberId, review.OrganizationId, cancellationToken);
             var pending = await ReadProtectedRepairCommandAsync(db, conflict, review.MemberId, cancellationToken)
                 ?? throw new InvalidOperationException("The exact protected-history request is no longer pending. Refresh its evidence.");
             _ = PendingProtectedRepairReview(conflict, pending);
@@ -211,7 +211,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             : recoveryScope == "StatementBatch"
             ? await gateway.GetProtectedHistoricalStatementRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, ct)
             : await gateway.GetProtectedHistoricalRepairAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, kind, group, sourceId, ct);
-        await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, ct);
+        await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, ct);
         // The gateway call above may take time, so tracked state is cleared and the conflict
         // reloaded before it is compared with the snapshot.
         db.ChangeTracker.Clear();
@@ -227,7 +227,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         ValidateProtectedSource(snapshot, conflict, sourceId);
         var local = await ProtectedLocalFingerprintAsync(db, conflict, snapshot, ct);
         await RequireNoHistoricalRepairPendingAsync(db, conflict.OrganizationId, ct);
-        await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, ct);
+        await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, ct);
         // Sources and reason are trimmed before hashing, so leading or trailing whitespace alone
         // never changes the review fingerprint.
         return ProtectedReview(conflict, member, snapshot, sources.Trim(), reason.Trim(),

@@ -14,7 +14,7 @@ public sealed partial class FinancialConflictGroupResolutionService
         var proposal = ParseReferenceProposal(conflict, json);
         await RequireNoHistoricalRepairPendingAsync(db, conflict.OrganizationId, ct).ConfigureAwait(false);
         var snapshot = await gateway.GetHistoricalReferencesAsync(conflict.OrganizationId, conflict.TableName, conflict.RecordId, proposal.Kind, proposal.GroupId, proposal.References.Select(row => new FinancialHistoricalRepairKey(row.TableName, row.RecordId)).ToArray(), ct).ConfigureAwait(false);
-        await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, ct).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, ct).ConfigureAwait(false);
         // The server call and access check may have run while tracked entities went stale;
         // clearing the tracker and reloading the conflict makes every later check read current
         // rows rather than cached ones.
@@ -28,7 +28,7 @@ public sealed partial class FinancialConflictGroupResolutionService
         // may have changed while the server snapshot was fetched; the first pass only avoids a
         // wasted server call.
         await RequireNoHistoricalRepairPendingAsync(db, conflict.OrganizationId, ct).ConfigureAwait(false);
-        await RequireEvidenceAccessAsync(db, conflict.OrganizationId, member, ct).ConfigureAwait(false);
+        await EnsureReviewEditorAsync(db, member, conflict.OrganizationId, ct).ConfigureAwait(false);
         // Exact only when the server holds none of the proposed targets and reports every one as
         // missing, e.g. 3 proposed, 0 present and 3 missing; any target already present, active or
         // archived, downgrades the review to guidance only.

@@ -57,22 +57,6 @@ public sealed partial class FinancialConflictGroupResolutionService
 		var fresh = await gateway.GetGroupAsync(organizationId, snapshot.Kind, snapshot.GroupId, ct);
 		await ApplyConfirmedLocalAsync(command, result, fresh, review, ct);
 	}, cancellationToken);
-	private static void ValidateCommandResult(CharitySyncDbContext db, FinancialGroupCommandEntity command, FinancialGroupCommandResult result)
-	{
-		// Confirmation needs the exact command ID, a positive commit time, a 64-character hex
-		// request hash, and a snapshot whose kind and group match the command. If any of these
-		// fails, the staged command stays saved for recovery.
-		if (!result.Accepted || result.CommandId != command.CommandId || result.CommittedAtUtc <= 0 || result.RequestHash is not { Length: 64 } || !result.RequestHash.All(Uri.IsHexDigit) || result.Snapshot is null || result.Snapshot.Kind != command.Kind || result.Snapshot.GroupId != command.GroupId) throw new InvalidOperationException("Firebase did not confirm this exact whole-transaction request. Its recovery evidence remains saved.");
-		using var document = JsonDocument.Parse(command.PayloadJson); string table = Text(document.RootElement, "tableName"), id = Text(document.RootElement, "recordId");
-		ValidateSnapshot(result.Snapshot, new SyncConflictEntity { OrganizationId = command.OrganizationId, TableName = table, RecordId = id }, false);
-		var submitted = Property(document.RootElement, "records").EnumerateArray().Select(item => new FinancialConflictGroupRecord(Text(item, "tableName"), Text(item, "recordId"), Property(item, "record"))).ToArray();
-		// Both the key sets and each record's business JSON must match what was submitted. A
-		// server that echoes a different or partial allocation set is rejected before any local
-		// row is replaced.
-		if (!submitted.Select(Key).Order().SequenceEqual(result.Snapshot.Records.Select(Key).Order()) || submitted.Any(row => BusinessJson(db, row) != BusinessJson(db, result.Snapshot.Records.Single(remote => Key(remote) == Key(row))))) throw new InvalidOperationException("Firebase's confirmation does not match the complete submitted allocation set. No local records were replaced; recover the saved request.");
-	}
-	private static bool IsConfirmedRejection(FinancialGroupCommandEntity command, string json)
-	{ try { using var document = JsonDocument.Parse(json); var root = document.RootElement; return Property(root, "notCommitted").ValueKind == JsonValueKind.True && Text(root, "commandId") == command.CommandId && Text(root, "requestHash") is { Length: 64 } hash && hash.All(Uri.IsHexDigit) && Text(root, "error") is { Length: > 0 } error && error != "command_id_reused"; } catch (JsonException) { return false; } }
 	private async Task ApplyConfirmedLocalAsync(FinancialGroupCommandEntity command, FinancialGroupCommandResult result, FinancialConflictGroupSnapshot fresh, FinancialConflictGroupReview review, CancellationToken ct)
 	{
 	// Applying the rows, retiring the messages, writing the audit entry and completing the command
@@ -130,8 +114,6 @@ public sealed partial class FinancialConflictGroupResolutionService
 		// are kept while the caller is told to review again.
 		if (localChanged) throw new FinancialGroupLocalChangesPreservedException("Firebase accepted the previously confirmed transaction. Newer local edits were not overwritten or sent; refresh the whole-transaction review to decide what to keep next.");
 	}
-	private async Task CompleteRejectedAsync(CharitySyncDbContext db, FinancialGroupCommandEntity command, string explanation, CancellationToken ct)
-	{ await using var tx = await db.Database.BeginTransactionAsync(ct); EnsureSameMember(command.MemberId); FinancialGroupCommandStore.Complete(command); db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = command.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = command.GroupId, Action = "SyncConflictGroupLocalRejected", Summary = explanation, BeforeJson = command.PayloadJson, AfterJson = command.ServerResponseJson, ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = command.MemberId, IsRestorable = false }); db.SuppressAuditInfo = true; await db.SaveChangesAsync(ct); await tx.CommitAsync(ct); }
 
     // From FinancialConflictGroupResolutionService.3.cs
     private static async Task<LocalState> ReadLocalAsync(CharitySyncDbContext db, FinancialConflictGroupSnapshot snapshot,
