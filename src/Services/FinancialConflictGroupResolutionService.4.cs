@@ -117,95 +117,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         }
         return string.Join(Environment.NewLine, lines);
     }
-    public Task<FinancialHistoricalRecoveryReview> ReviewHistoricalRecoveryAsync(string conflictId, CancellationToken cancellationToken = default) =>
-        syncCoordinator.ExecuteAsync(async () =>
-        {
-            using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
-            var conflict = await RequireConflictAsync(db, conflictId, cancellationToken);
-            var snapshot = await gateway.GetAsync(conflict.OrganizationId, conflict.SeedTable, conflict.SeedRecordId, conflict.RemoteTombstoneFingerprint, cancellationToken);
-            ValidateHistoricalSnapshot(snapshot, conflict);
-            var pending = await ReadHistoricalPendingCommandsAsync(db, conflict.OrganizationId, cancellationToken);
-            // Review and restore both read only the missing records and tolerate reference and
-            // pending-command drift. The two calls must keep the same flags, or the restore's
-            // fingerprint check will never match the review.
-            var state = await ReadLocalAsync(db, snapshot, conflict, cancellationToken, missingOnly: true, allowReferenceDrift: true, allowPendingDrift: true);
-            return await BuildHistoricalReviewAsync(db, conflict, CurrentActingMemberId ?? throw new InvalidOperationException(Strings.FinancialGroupLocalIdentityUnavailable), snapshot, state, pending, cancellationToken);
-        }, cancellationToken);
-
-    public Task RestoreHistoricalRecordsAsync(FinancialHistoricalRecoveryReview review, string reason, CancellationToken cancellationToken = default) =>
-        syncCoordinator.ExecuteAsync(async () =>
-        {
-            ArgumentNullException.ThrowIfNull(review);
-            if (!review.CanRestore || review.Snapshot is null || string.IsNullOrWhiteSpace(review.ConflictId) || string.IsNullOrWhiteSpace(review.MemberId) || string.IsNullOrWhiteSpace(review.LocalFingerprint))
-            {
-                throw new InvalidOperationException("A complete eligible historical recovery review is required. No records were changed.");
-            }
-            // The reason is trimmed before the length check, so surrounding whitespace does not
-            // count toward the 1,000-character limit.
-            if (string.IsNullOrWhiteSpace(reason) || reason.Trim().Length > 1000)
-            {
-                throw new InvalidOperationException("Enter a historical recovery audit reason of at most 1,000 characters.");
-            }
-            // The acting member is checked again before the fetch, after it, and right before
-            // saving, because the signed-in identity can change across the awaits.
-            EnsureSameMember(review.MemberId);
-            var fresh = await gateway.GetAsync(review.OrganizationId, review.SeedTable, review.SeedId, review.Snapshot.Fingerprint, cancellationToken).ConfigureAwait(false);
-            // The snapshot is fetched again and compared in full against the reviewed copy.
-            // Matching fingerprints alone are not enough; the serialized content must also be
-            // equal before anything is written.
-            if (fresh.OrganizationId != review.OrganizationId || fresh.Fingerprint != review.Snapshot.Fingerprint || SnapshotJson(fresh) != SnapshotJson(review.Snapshot))
-            {
-                throw new InvalidOperationException("The Firebase transaction changed after review. Nothing was restored; review the original evidence again.");
-            }
-            EnsureSameMember(review.MemberId);
-            await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-            await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-            var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
-            ValidateHistoricalSnapshot(fresh, conflict);
-            var state = await ReadLocalAsync(db, fresh, conflict, cancellationToken, missingOnly: true, allowReferenceDrift: true, allowPendingDrift: true).ConfigureAwait(false);
-            var pending = await ReadHistoricalPendingCommandsAsync(db, review.OrganizationId, cancellationToken).ConfigureAwait(false);
-            var fresh2 = await BuildHistoricalReviewAsync(db, conflict, review.MemberId, fresh, state, pending, cancellationToken).ConfigureAwait(false);
-            // The review is rebuilt inside the transaction from current device state. Any change
-            // to the local fingerprint, group or kind since the user reviewed it aborts the
-            // restore.
-            if (!fresh2.CanRestore || fresh2.LocalFingerprint != review.LocalFingerprint || fresh2.GroupId != review.GroupId || fresh2.Kind != review.Kind)
-            {
-                throw new InvalidOperationException("The device records, references or recovery evidence changed after review. Nothing was restored; review again. " + fresh2.Guidance);
-            }
-            var missingKeys = fresh2.MissingRecords.Select(f => f.TableName + "/" + f.RecordId).ToHashSet(StringComparer.Ordinal);
-            // Only snapshot records whose table/id key appears in the rebuilt missing set are
-            // restored. Rows that already exist on the device are never touched.
-            var rows = fresh.Records.Where(g => missingKeys.Contains(Key(g))).ToArray();
-            var before = JsonSerializer.Serialize(new { State = state, PendingCommands = pending });
-            var after = JsonSerializer.Serialize(new { Snapshot = fresh, Records = rows, Reason = reason.Trim(), UnknownOriginalCount = fresh2.UnknownOriginalCount, OnlyMissingRecords = true, NoExistingRecordModified = true });
-            // The limit applies to the before and after evidence combined, counted in UTF-8 bytes.
-            // Exceeding it throws before any row is added, so the restore never happens in part.
-            if (Encoding.UTF8.GetByteCount(before) + Encoding.UTF8.GetByteCount(after) > EvidenceLimit)
-            {
-                throw new InvalidOperationException("The complete historical recovery evidence exceeds 8 MiB. No partial restoration was applied.");
-            }
-            // Turning audit info off keeps restored rows as they were in the snapshot instead of
-            // stamping them locally; the ChangeHistory entry below records the audit instead.
-            db.SuppressAuditInfo = true;
-            // Restored rows are added in dependency order: ExpenseTransactions first,
-            // IncomeSplitFundAllocation last, and every other table in between.
-            foreach (var row in rows.OrderBy(j => j.TableName == "ExpenseTransactions" ? 0 : j.TableName == "IncomeSplitFundAllocation" ? 2 : 1))
-            {
-                var type = db.Model.GetEntityTypes().Single(t => t.GetTableName() == row.TableName);
-                db.Add(JsonSerializer.Deserialize(row.Record.GetRawText(), type.ClrType, JsonOptions) ?? throw new InvalidOperationException("A canonical historical record is unreadable. No partial restoration was applied."));
-                // The server baseline is recorded in the same context, so it commits or rolls back
-                // together with the restored row.
-                await SyncServerBaselineStore.RecordAsync(db, row.TableName, row.RecordId, row.Record, cancellationToken).ConfigureAwait(false);
-            }
-            db.ChangeHistory.Add(new() { OrganizationId = review.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = review.GroupId, Action = "HistoricalCanonicalRecordsRestored", Summary = "Explicitly restored only missing authenticated canonical cache records. Existing drafts, tombstones, original requests and unresolved sync issues were retained unchanged. " + reason.Trim(), BeforeJson = before, AfterJson = after, ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = review.MemberId, IsRestorable = false });
-            EnsureSameMember(review.MemberId);
-            await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        }, cancellationToken);
 
     private static void ValidateHistoricalSnapshot(FinancialConflictGroupSnapshot snapshot, SyncConflictEntity conflict)
     {
-        ValidateSnapshot(snapshot, conflict, requireActive: false);
+        ValidateSnapshot(snapshot, conflict, allowReviewedLocalOnlySeed: true);
         // The size is measured on the serialized snapshot in UTF-8 bytes, with a cap of 512 KiB.
         if (Encoding.UTF8.GetByteCount(JsonSerializer.Serialize(snapshot)) > 512 * 1024)
         {
