@@ -4,9 +4,11 @@ using System.Text;
 using System.Text.Json.Nodes;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using CharitySync.Host;
 using CharitySync.Messages;
 using CharitySync.Services;
 using CharitySync.ViewModels;
+using CharitySync.Views;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -183,6 +185,37 @@ public class ScreensTests
         Assert.StartsWith(@"{\rtf", await File.ReadAllTextAsync(rtf));
         var html = await new DocumentExportService().ExportHtmlAsync(vm.SelectedRevisionHtml, "minutes");
         Assert.Contains("<b>approved</b>", await File.ReadAllTextAsync(html));
+    }
+
+    [Fact]
+    public async Task MinutesWrittenInThePageEditorAreSavedAsARevision()
+    {
+        var (_, db, orgId, _, _) = await SeedAsync();
+        var app = HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp);
+        var window = HostPlatform.Open(app);
+        var vm = new MinutesViewModel(db, new DocumentExportService(), new PdfSharpExportService());
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        var page = HostPlatform.Dispatcher.Invoke(() => new MinutesPage(vm));
+        await HostPlatform.Dispatcher.Invoke(() => window.Page!.Navigation.PushModalAsync(page));
+        var editor = HostPlatform.Dispatcher.Invoke(() =>
+        {
+            HostPlatform.ShowCurrentPage(window);
+            return (HostWebViewHandler)page.FindByName<WebView>("EditorWebView").Handler!;
+        });
+        await Eventually(() => vm.Groups.Count == 1);
+        vm.SelectedGroup = vm.Groups[0];
+        vm.MeetingName = "December meeting";
+        await vm.CreateOrLoadMeetingAsync();
+        await Eventually(() => HostPlatform.Dispatcher.Invoke(() => editor.Text).Contains("Meeting Minutes"));
+
+        HostPlatform.Dispatcher.Invoke(() =>
+        {
+            editor.Type("<p>Budget <b>approved</b> for \"roof\" repairs.</p>");
+            typeof(MinutesPage).GetMethod("OnSaveClicked", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, [null, EventArgs.Empty]);
+        });
+        await Eventually(() => vm.Revisions.Count == 2);
+        Assert.Equal("<p>Budget <b>approved</b> for \"roof\" repairs.</p>", vm.SelectedRevisionHtml);
+        HostPlatform.Close(window);
     }
 
     [Fact]
