@@ -53,6 +53,16 @@ public class ScreensTests
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
 
+    /// <summary>The page shown in the app's window as the platform shows it: the host's handlers, then Appearing.</summary>
+    private static async Task<(T Page, Window Window)> ShowAsync<T>(Func<T> create) where T : Page
+    {
+        var window = HostPlatform.Open(HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp));
+        var page = HostPlatform.Dispatcher.Invoke(create);
+        await HostPlatform.Dispatcher.Invoke(() => window.Page!.Navigation.PushModalAsync(page));
+        HostPlatform.Dispatcher.Invoke(() => HostPlatform.ShowCurrentPage(window));
+        return (page, window);
+    }
+
     private static async Task Eventually(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
@@ -166,6 +176,27 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task TheSelectedEventIsUpdatedFromThePage()
+    {
+        var (factory, db, orgId, _, _) = await SeedAsync();
+        var vm = new EventsCalendarViewModel(db);
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => !vm.IsBusy && vm.Access.CanEdit);
+        vm.EditingName = "Food drive";
+        await vm.SaveDefinitionAsync();
+        var (page, window) = await ShowAsync(() => new EventsCalendarView(vm));
+
+        vm.EditingName = "Food bank drive";
+        HostPlatform.Dispatcher.Invoke(() => ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(button => button.Text == "Update" && button.IsVisible)).SendClicked());
+        await Eventually(() =>
+        {
+            using var check = factory.CreateDbContext();
+            return check.EventDefinitions.Any(e => e.Name == "Food bank drive");
+        });
+        HostPlatform.Close(window);
+    }
+
+    [Fact]
     public async Task MinutesAreSavedAsRevisionsAndExportToFilesThatOpen()
     {
         var (_, db, orgId, _, _) = await SeedAsync();
@@ -191,17 +222,10 @@ public class ScreensTests
     public async Task MinutesWrittenInThePageEditorAreSavedAsARevision()
     {
         var (_, db, orgId, _, _) = await SeedAsync();
-        var app = HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp);
-        var window = HostPlatform.Open(app);
         var vm = new MinutesViewModel(db, new DocumentExportService(), new PdfSharpExportService());
         vm.Receive(new SelectedOrganizationChangedMessage(orgId));
-        var page = HostPlatform.Dispatcher.Invoke(() => new MinutesPage(vm));
-        await HostPlatform.Dispatcher.Invoke(() => window.Page!.Navigation.PushModalAsync(page));
-        var editor = HostPlatform.Dispatcher.Invoke(() =>
-        {
-            HostPlatform.ShowCurrentPage(window);
-            return (HostWebViewHandler)page.FindByName<WebView>("EditorWebView").Handler!;
-        });
+        var (page, window) = await ShowAsync(() => new MinutesPage(vm));
+        var editor = HostPlatform.Dispatcher.Invoke(() => (HostWebViewHandler)page.FindByName<WebView>("EditorWebView").Handler!);
         await Eventually(() => vm.Groups.Count == 1);
         vm.SelectedGroup = vm.Groups[0];
         vm.MeetingName = "December meeting";
