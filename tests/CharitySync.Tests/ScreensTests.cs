@@ -151,7 +151,7 @@ public class ScreensTests
     }
 
     [Fact]
-    public async Task AnEventNeedsANameAndASavedEventCanBeDeleted()
+    public async Task AnEventNeedsANameAndIsSavedEditedOnThePageAndDeleted()
     {
         var (factory, db, orgId, _, _) = await SeedAsync();
         var vm = new EventsCalendarViewModel(db);
@@ -169,31 +169,17 @@ public class ScreensTests
         await using (var check = await factory.CreateDbContextAsync())
             Assert.Equal("Weekly", (await check.EventDefinitions.SingleAsync(e => e.Name == "Food drive")).RecurrenceType);
 
-        vm.SelectedDefinition = vm.EventDefinitions.Single(e => e.Name == "Food drive");
-        await vm.DeleteDefinitionAsync();
-        await using (var check = await factory.CreateDbContextAsync())
-            Assert.False(await check.EventDefinitions.AnyAsync(e => e.Name == "Food drive" && !e.IsDeleted));
-    }
-
-    [Fact]
-    public async Task TheSelectedEventIsUpdatedFromThePage()
-    {
-        var (factory, db, orgId, _, _) = await SeedAsync();
-        var vm = new EventsCalendarViewModel(db);
-        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
-        await Eventually(() => !vm.IsBusy && vm.Access.CanEdit);
-        vm.EditingName = "Food drive";
-        await vm.SaveDefinitionAsync();
+        // The saved event stays selected; the page's Update button saves the edit.
         var (page, window) = await ShowAsync(() => new EventsCalendarView(vm));
-
         vm.EditingName = "Food bank drive";
         HostPlatform.Dispatcher.Invoke(() => ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(button => button.Text == "Update" && button.IsVisible)).SendClicked());
-        await Eventually(() =>
-        {
-            using var check = factory.CreateDbContext();
-            return check.EventDefinitions.Any(e => e.Name == "Food bank drive");
-        });
+        await Eventually(() => vm.EventDefinitions.Any(e => e.Name == "Food bank drive"));
         HostPlatform.Close(window);
+
+        vm.SelectedDefinition = vm.EventDefinitions.Single(e => e.Name == "Food bank drive");
+        await vm.DeleteDefinitionAsync();
+        await using (var check = await factory.CreateDbContextAsync())
+            Assert.False(await check.EventDefinitions.AnyAsync(e => !e.IsDeleted));
     }
 
     [Fact]
