@@ -229,6 +229,35 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task BylawsWrittenInThePageEditorAreSavedAsRevisionsAndExported()
+    {
+        var (_, db, orgId, _, _) = await SeedAsync();
+        var vm = new BylawsViewModel(db, new DocumentExportService(), null!);
+        var (page, window) = await ShowAsync(() => new BylawsPage(vm, Microsoft.Extensions.Logging.Abstractions.NullLogger<BylawsPage>.Instance));
+        HostPlatform.Dispatcher.Invoke(() => ((AppShell)window.Page!).SelectedOrganization = new OrganizationEntity { OrganizationId = orgId, Name = "Test charity" });
+        await vm.LoadAsync();
+        await Eventually(() => vm.SelectedGroup is not null && !vm.OperationStatus.IsBusy);
+        var editor = HostPlatform.Dispatcher.Invoke(() => (HostWebViewHandler)page.FindByName<WebView>("EditorWebView").Handler!);
+        const string bylaws = "<h1>Bylaws</h1><p>Article 1: the charity is named <i>Test charity</i>.</p>";
+        await Eventually(() => HostPlatform.Dispatcher.Invoke(() => { editor.Type(bylaws); return editor.Text == bylaws; }));
+
+        vm.Reason = "Initial adoption";
+        void Click(string handler) => HostPlatform.Dispatcher.Invoke(() =>
+            typeof(BylawsPage).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, [null, EventArgs.Empty]));
+        Click("OnSaveClicked");
+        await Eventually(() => vm.Revisions.Count == 1);
+        Assert.Equal(bylaws, vm.Revisions[0].HtmlContent);
+        Assert.StartsWith("Initial adoption", vm.Revisions[0].DiffSummary);
+        var exports = SensitiveExportStorage.RootDirectory;
+        Click("OnExportHtmlClicked");
+        Click("OnExportRtfClicked");
+        await Eventually(() => Directory.Exists(exports) && Directory.GetFiles(exports, "Bylaws_*").Length == 2);
+        Assert.Contains("<i>Test charity</i>", File.ReadAllText(Directory.GetFiles(exports, "Bylaws_*.html").Single()));
+        Assert.Contains(@"{\rtf1", File.ReadAllText(Directory.GetFiles(exports, "Bylaws_*.rtf").Single()));
+        HostPlatform.Close(window);
+    }
+
+    [Fact]
     public async Task MaintenanceWorkOrdersAreAddedFilteredAndDeleted()
     {
         var (_, db, orgId, _, _) = await SeedAsync();
