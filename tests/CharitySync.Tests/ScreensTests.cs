@@ -4,9 +4,11 @@ using System.Text;
 using System.Text.Json.Nodes;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using CharitySync.Host;
 using CharitySync.Messages;
 using CharitySync.Services;
 using CharitySync.ViewModels;
+using CharitySync.Views;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -50,6 +52,16 @@ public class ScreensTests
     private static void TestThreadIsUiThread() =>
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
+
+    /// <summary>The page shown in the app's window as the platform shows it: the host's handlers, then Appearing.</summary>
+    private static async Task<(T Page, Window Window)> ShowAsync<T>(Func<T> create) where T : Page
+    {
+        var window = HostPlatform.Open(HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp));
+        var page = HostPlatform.Dispatcher.Invoke(create);
+        await HostPlatform.Dispatcher.Invoke(() => window.Page!.Navigation.PushModalAsync(page));
+        HostPlatform.Dispatcher.Invoke(() => HostPlatform.ShowCurrentPage(window));
+        return (page, window);
+    }
 
     private static async Task Eventually(Func<bool> condition)
     {
@@ -139,7 +151,7 @@ public class ScreensTests
     }
 
     [Fact]
-    public async Task AnEventNeedsANameAndASavedEventCanBeDeleted()
+    public async Task AnEventNeedsANameAndIsSavedEditedOnThePageAndDeleted()
     {
         var (factory, db, orgId, _, _) = await SeedAsync();
         var vm = new EventsCalendarViewModel(db);
@@ -157,10 +169,17 @@ public class ScreensTests
         await using (var check = await factory.CreateDbContextAsync())
             Assert.Equal("Weekly", (await check.EventDefinitions.SingleAsync(e => e.Name == "Food drive")).RecurrenceType);
 
-        vm.SelectedDefinition = vm.EventDefinitions.Single(e => e.Name == "Food drive");
+        // The saved event stays selected; the page's Update button saves the edit.
+        var (page, window) = await ShowAsync(() => new EventsCalendarView(vm));
+        vm.EditingName = "Food bank drive";
+        HostPlatform.Dispatcher.Invoke(() => ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(button => button.Text == "Update" && button.IsVisible)).SendClicked());
+        await Eventually(() => vm.EventDefinitions.Any(e => e.Name == "Food bank drive"));
+        HostPlatform.Close(window);
+
+        vm.SelectedDefinition = vm.EventDefinitions.Single(e => e.Name == "Food bank drive");
         await vm.DeleteDefinitionAsync();
         await using (var check = await factory.CreateDbContextAsync())
-            Assert.False(await check.EventDefinitions.AnyAsync(e => e.Name == "Food drive" && !e.IsDeleted));
+            Assert.False(await check.EventDefinitions.AnyAsync(e => !e.IsDeleted));
     }
 
     [Fact]
@@ -183,6 +202,59 @@ public class ScreensTests
         Assert.StartsWith(@"{\rtf", await File.ReadAllTextAsync(rtf));
         var html = await new DocumentExportService().ExportHtmlAsync(vm.SelectedRevisionHtml, "minutes");
         Assert.Contains("<b>approved</b>", await File.ReadAllTextAsync(html));
+    }
+
+    [Fact]
+    public async Task MinutesWrittenInThePageEditorAreSavedAsARevision()
+    {
+        var (_, db, orgId, _, _) = await SeedAsync();
+        var vm = new MinutesViewModel(db, new DocumentExportService(), new PdfSharpExportService());
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        var (page, window) = await ShowAsync(() => new MinutesPage(vm));
+        var editor = HostPlatform.Dispatcher.Invoke(() => (HostWebViewHandler)page.FindByName<WebView>("EditorWebView").Handler!);
+        await Eventually(() => vm.Groups.Count == 1);
+        vm.SelectedGroup = vm.Groups[0];
+        vm.MeetingName = "December meeting";
+        await vm.CreateOrLoadMeetingAsync();
+        await Eventually(() => HostPlatform.Dispatcher.Invoke(() => editor.Text).Contains("Meeting Minutes"));
+
+        HostPlatform.Dispatcher.Invoke(() =>
+        {
+            editor.Type("<p>Budget <b>approved</b> for \"roof\" repairs.</p>");
+            typeof(MinutesPage).GetMethod("OnSaveClicked", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, [null, EventArgs.Empty]);
+        });
+        await Eventually(() => vm.Revisions.Count == 2);
+        Assert.Equal("<p>Budget <b>approved</b> for \"roof\" repairs.</p>", vm.SelectedRevisionHtml);
+        HostPlatform.Close(window);
+    }
+
+    [Fact]
+    public async Task BylawsWrittenInThePageEditorAreSavedAsRevisionsAndExported()
+    {
+        var (_, db, orgId, _, _) = await SeedAsync();
+        var vm = new BylawsViewModel(db, new DocumentExportService(), null!);
+        var (page, window) = await ShowAsync(() => new BylawsPage(vm, Microsoft.Extensions.Logging.Abstractions.NullLogger<BylawsPage>.Instance));
+        HostPlatform.Dispatcher.Invoke(() => ((AppShell)window.Page!).SelectedOrganization = new OrganizationEntity { OrganizationId = orgId, Name = "Test charity" });
+        await vm.LoadAsync();
+        await Eventually(() => vm.SelectedGroup is not null && !vm.OperationStatus.IsBusy);
+        var editor = HostPlatform.Dispatcher.Invoke(() => (HostWebViewHandler)page.FindByName<WebView>("EditorWebView").Handler!);
+        const string bylaws = "<h1>Bylaws</h1><p>Article 1: the charity is named <i>Test charity</i>.</p>";
+        await Eventually(() => HostPlatform.Dispatcher.Invoke(() => { editor.Type(bylaws); return editor.Text == bylaws; }));
+
+        vm.Reason = "Initial adoption";
+        void Click(string handler) => HostPlatform.Dispatcher.Invoke(() =>
+            typeof(BylawsPage).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, [null, EventArgs.Empty]));
+        Click("OnSaveClicked");
+        await Eventually(() => vm.Revisions.Count == 1);
+        Assert.Equal(bylaws, vm.Revisions[0].HtmlContent);
+        Assert.StartsWith("Initial adoption", vm.Revisions[0].DiffSummary);
+        var exports = SensitiveExportStorage.RootDirectory;
+        Click("OnExportHtmlClicked");
+        Click("OnExportRtfClicked");
+        await Eventually(() => Directory.Exists(exports) && Directory.GetFiles(exports, "Bylaws_*").Length == 2);
+        Assert.Contains("<i>Test charity</i>", File.ReadAllText(Directory.GetFiles(exports, "Bylaws_*.html").Single()));
+        Assert.Contains(@"{\rtf1", File.ReadAllText(Directory.GetFiles(exports, "Bylaws_*.rtf").Single()));
+        HostPlatform.Close(window);
     }
 
     [Fact]
