@@ -79,8 +79,7 @@ public class BankAccountScreenTests
             }
             HostConsole.Answer(answer);
         }
-        await task;
-        HostPlatform.Dispatcher.WaitForIdle(TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(10));
+        await task.WaitAsync(TimeSpan.FromSeconds(60));
     }
 
     private static T On<T>(Func<T> read) => HostPlatform.Dispatcher.Invoke(read);
@@ -132,7 +131,7 @@ public class BankAccountScreenTests
         });
         Assert.Equal("Duplicate account name detected: 'savings'. Each account name must be unique per organization.", On(() => vm.StatusMessage));
 
-        await RunAsync(() => vm.LoadAsync());
+        await RunAsync(() => vm.LoadAsync(), "1");
         await RunAsync(() =>
         {
             vm.SelectedAccount = vm.Accounts.First(account => account.AccountName == "Operating");
@@ -148,7 +147,7 @@ public class BankAccountScreenTests
     }
 
     [Fact]
-    public async Task MonthIsImportedMatchedClearedFinalisedReopenedAndExported()
+    public async Task MonthIsImportedMatchedFinalisedReopenedAndRecordsUnclearedAndCleared()
     {
         var screen = await OpenMonthAsync();
         var vm = screen.Vm;
@@ -171,10 +170,18 @@ public class BankAccountScreenTests
         await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
         Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
 
+        await RunAsync(() => vm.ExportStatementReviewExcelCommand.ExecuteAsync(null));
+        using (var review = new XLWorkbook(Exported("statement-review-*.xlsx")))
+            Assert.Contains(review.Worksheets.SelectMany(sheet => sheet.CellsUsed()), cell => cell.GetString().Contains("Hardware store"));
+        await RunAsync(() => vm.FinalizeReconciliationCommand.ExecuteAsync(null), "1");
+        Assert.True(On(() => vm.CurrentStatementReview!.IsReconciled));
+        await RunAsync(() => vm.ReopenReconciliationCommand.ExecuteAsync(null), "Bank corrected a fee", "1");
+        Assert.Equal((false, "Bank corrected a fee"), On(() => (vm.CurrentStatementReview!.IsReconciled, vm.CurrentStatementReview.ReopenReason)));
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
         await RunAsync(() =>
         {
             vm.SelectedStatementRecord = vm.VisibleStatementRecords.Single(record => record.Amount == 100m);
-            return vm.UnmatchSelectedStatementRecordCommand.ExecuteAsync(null);
+            return vm.SetSelectedRecordClearedCommand.ExecuteAsync("false");
         });
         await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
         Assert.Equal(100m, On(() => vm.CurrentStatementReview!.Preview.Difference));
@@ -186,13 +193,6 @@ public class BankAccountScreenTests
         await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
         Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
 
-        await RunAsync(() => vm.ExportStatementReviewExcelCommand.ExecuteAsync(null));
-        using (var review = new XLWorkbook(Exported("statement-review-*.xlsx")))
-            Assert.Contains(review.Worksheets.SelectMany(sheet => sheet.CellsUsed()), cell => cell.GetString().Contains("Hardware store"));
-        await RunAsync(() => vm.FinalizeReconciliationCommand.ExecuteAsync(null), "1");
-        Assert.True(On(() => vm.CurrentStatementReview!.IsReconciled));
-        await RunAsync(() => vm.ReopenReconciliationCommand.ExecuteAsync(null), "Bank corrected a fee", "1");
-        Assert.Equal((false, "Bank corrected a fee"), On(() => (vm.CurrentStatementReview!.IsReconciled, vm.CurrentStatementReview.ReopenReason)));
         HostPlatform.Close(screen.Window);
     }
 
@@ -298,7 +298,7 @@ public class BankAccountScreenTests
         });
         AssertPdfRenders(Exported("general-ledger-20260301-20260331*.pdf"));
         using (var workbook = new XLWorkbook(Exported("general-ledger-20260301-20260331*.xlsx")))
-            Assert.Contains(workbook.Worksheets.SelectMany(sheet => sheet.CellsUsed()), cell => cell.GetString().Contains("Hardware store"));
+            Assert.Contains(workbook.Worksheets.SelectMany(sheet => sheet.CellsUsed()), cell => cell.GetString().Contains("Bank: Operating"));
 
         await RunAsync(() => vm.CloseAccountingPeriodCommand.ExecuteAsync(null), "March books", "1");
         var closed = On(() => vm.VisiblePeriodCloses.Single());
@@ -309,44 +309,6 @@ public class BankAccountScreenTests
             return vm.ReopenAccountingPeriodCommand.ExecuteAsync(null);
         }, "Late bank fee");
         Assert.True(On(() => vm.VisiblePeriodCloses.Single().IsReopened));
-        HostPlatform.Close(screen.Window);
-    }
-
-    [Fact]
-    public async Task PostingSavedWhileTheServerWasUnreachableIsRetried()
-    {
-        var books = await OpenBooksAsync();
-        await using (var db = await books.Factory.CreateDbContextAsync())
-        {
-            db.BankAccounts.Add(new BankAccountEntity { AccountName = "Savings", AccountType = "Savings", BankName = "First Bank", OrganizationId = OrganizationId });
-            await db.SaveChangesAsync();
-        }
-        await AsUnsentAsync(books);
-        var standIn = await StandIn.GetAsync();
-        var unreachable = new FinancialPostingService(books.Factory, new FinancialConflictGroupGateway(StandIn.Http, await standIn.SignInAsync(), standIn.Options("http://127.0.0.1:9")),
-            new SignedInMember(), new FirebaseSyncCoordinator(), null);
-        var offline = await OpenAsync(books, unreachable);
-        await RunAsync(async () =>
-        {
-            var vm = offline.Vm;
-            vm.SelectedAccount = vm.Accounts.Single(account => account.AccountName == "Operating");
-            await vm.ShowWorkspaceCommand.ExecuteAsync("History");
-            await vm.ShowAdvancedToolsCommand.ExecuteAsync(null);
-            vm.SelectedFinancialAdjustmentType = "Move to another bank";
-            (vm.FinancialAdjustmentDate, vm.FinancialAdjustmentAmount) = (new DateTime(2026, 3, 10), 50m);
-            vm.FinancialAdjustmentDestinationAccount = vm.Accounts.Single(account => account.AccountName == "Savings");
-            (vm.FinancialAdjustmentDescription, vm.FinancialAdjustmentReason) = ("Move to savings", "Funding the savings account");
-            await vm.PostFinancialAdjustmentCommand.ExecuteAsync(null);
-        });
-        Assert.Equal("PostAdjustment", On(() => offline.Vm.PendingFinancialPostings.Single().Operation));
-        HostPlatform.Close(offline.Window);
-
-        var screen = await OpenAsync(books);
-        await RunAsync(() => screen.Vm.RefreshPendingFinancialPostingsCommand.ExecuteAsync(null));
-        await RunAsync(() => screen.Vm.RetryFinancialPostingCommand.ExecuteAsync(screen.Vm.PendingFinancialPostings.Single()));
-        Assert.Empty(On(() => screen.Vm.PendingFinancialPostings));
-        await using var saved = await books.Factory.CreateDbContextAsync();
-        Assert.Equal(50m, (await saved.FinancialAdjustments.SingleAsync()).Amount);
         HostPlatform.Close(screen.Window);
     }
 

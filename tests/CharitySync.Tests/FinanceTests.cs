@@ -147,7 +147,7 @@ public class FinancialPostingTests
 {
     internal const string OrganizationId = "01J9ZQ3T5C8M0R6G2V4XK7D1A0", MemberId = "01J9ZQ3T5C8M0R6G2V4XK7D1B1";
 
-    internal sealed class SignedInMember : ICurrentMemberContext
+    private sealed class SignedInMember : ICurrentMemberContext
     {
         public string? MemberId => FinancialPostingTests.MemberId;
     }
