@@ -136,6 +136,7 @@ public class FinanceScreenTests
         Assert.Contains(expenses.FilteredExpenses, row => row.Vendor == "Power Co");
 
         expenses.SelectedExpense = expenses.Expenses.First();
+        Assert.Equal(expenses.SelectedExpense.FundId, expenses.SelectedFund?.FundId);
         await expenses.DeleteExpenseCommand.ExecuteAsync(null);
         Assert.Empty(expenses.Expenses);
     }
