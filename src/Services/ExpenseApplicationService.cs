@@ -100,7 +100,10 @@ public sealed class ExpenseApplicationService(
                 }
                 else if (expense.ExpenseTransactionId is not null
                     && headers.TryGetValue(expense.ExpenseTransactionId, out header))
+                {
                     expense.ApprovalStatus = header.ApprovalStatus;
+                    (expense.ReceiptUri, expense.ReceiptDescription, expense.ExpenseVendorId) = (header.ReceiptUri, header.ReceiptDescription, header.ExpenseVendorId);
+                }
             }
         }
 

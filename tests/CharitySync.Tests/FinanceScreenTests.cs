@@ -154,6 +154,22 @@ public class FinanceScreenTests
     }
 
     [Fact]
+    public async Task ReopenedExpenseKeepsItsReceiptLink()
+    {
+        var (factory, organization) = await CreateAsync();
+        var payment = new ExpenseTransactionEntity { OrganizationId = organization.OrganizationId, ReceiptUri = "https://receipts.example.org/1.pdf", ReceiptDescription = "Invoice" };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(payment, new BudgetExpenseEntity { OrganizationId = organization.OrganizationId, ExpenseTransactionId = payment.ExpenseTransactionId, Amount = 10m });
+            await db.SaveChangesAsync();
+        }
+
+        var expense = Assert.Single(await new ExpenseApplicationService(factory).LoadExpensesAsync(organization.OrganizationId));
+
+        Assert.Equal((payment.ReceiptUri, payment.ReceiptDescription), (expense.ReceiptUri, expense.ReceiptDescription));
+    }
+
+    [Fact]
     public async Task ExpenseWithoutAmountShowsTheAppsMessage()
     {
         var (factory, expenses) = await OpenExpensesAsync();
