@@ -1,6 +1,10 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using CharitySync.Host;
 using CharitySync.Services;
+using CharitySync.Views;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CharitySync.Tests;
@@ -37,6 +41,37 @@ public sealed class SignInTests : IDisposable
 
         Assert.False(signedIn);
         Assert.True(string.IsNullOrWhiteSpace(auth.FirebaseIdentityNotice));
+    }
+
+    [Fact]
+    public async Task SignInThatEndsAtAnIdentityNoticeLeavesTheSignInPageIdle()
+    {
+        // The program as the host starts it, its packaged settings pointing at this stand-in.
+        var package = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "charitysync-tests", Guid.NewGuid().ToString("N"))).FullName;
+        var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "Raw", "appsettings.json")))!;
+        var options = new FirebaseSyncOptions();
+        StandInApp.PointAt(_backend, options);
+        settings["FirebaseSync"] = System.Text.Json.JsonSerializer.SerializeToNode(options);
+        File.WriteAllText(Path.Combine(package, "appsettings.json"), settings.ToJsonString());
+        HostPlatform.Install(Path.Combine(package, "data"), package);
+        var window = HostPlatform.Open(HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp));
+        var screen = new Screen(window);
+        void Idle() => HostPlatform.Dispatcher.WaitForIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(5));
+        Idle();
+        // A sign-in that no listed person has.
+        using (var http = new HttpClient())
+            (await http.PostAsJsonAsync(_backend.BaseUrl + "/identitytoolkit/v1/accounts:signUp?key=stand-in-api-key", new { email = "unlisted@charitysync.test", password = "Unlisted-Pass-1" }))
+                .EnsureSuccessStatusCode();
+
+        HostPlatform.Dispatcher.Invoke(() => new[] { "type LoginEmailEntry unlisted@charitysync.test", "type LoginPasswordEntry Unlisted-Pass-1", "click LoginButton" }.Select(screen.Run).ToList());
+        for (var waited = 0; HostConsole.OpenQuestions == 0 && waited < 300; waited++)
+            await Task.Delay(100);
+        Assert.True(HostConsole.Answer(string.Empty)); // "Return to Login" on the notice's choices
+        Idle();
+
+        var status = HostPlatform.Dispatcher.Invoke(() => ((LoginView)screen.Page!).LoginStatus);
+        Assert.Equal((false, string.Empty), (status.IsBusy, status.Message));
+        HostPlatform.Close(window);
     }
 
     /// <summary>

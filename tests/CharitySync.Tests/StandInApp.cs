@@ -97,18 +97,7 @@ internal static class StandInApp
     {
         var services = new ServiceCollection();
         services.AddLogging();
-        services.Configure<FirebaseSyncOptions>(options =>
-        {
-            options.Enabled = true;
-            options.FirebaseAuthoritativeAuthentication = true;
-            options.ApiKey = "stand-in-api-key";
-            options.FirebaseProjectId = "charitysync-stand-in";
-            options.IdentityToolkitBaseUrl = backend.BaseUrl + "/identitytoolkit/v1";
-            options.SecureTokenBaseUrl = backend.BaseUrl + "/securetoken/v1";
-            options.BaseUrl = backend.BaseUrl + "/rtdb";
-            foreach (var property in typeof(FirebaseSyncOptions).GetProperties().Where(p => p.Name.EndsWith("Endpoint") && p.PropertyType == typeof(string)))
-                property.SetValue(options, $"{backend.BaseUrl}/functions/{char.ToLowerInvariant(property.Name[0])}{property.Name[1..^"Endpoint".Length]}");
-        });
+        services.Configure<FirebaseSyncOptions>(options => PointAt(backend, options));
         services.Configure<OrganizationEntitlementOptions>(_ => { });
         services.AddSingleton<ISecureValueStore, MauiSecureValueStore>();
         services.AddSingleton<IDatabaseEncryptionKeyProvider, SecureStorageDatabaseEncryptionKeyProvider>();
@@ -158,5 +147,19 @@ internal static class StandInApp
         var provider = services.BuildServiceProvider();
         await provider.GetRequiredService<IAppInitializationService>().EnsureDatabaseReadyAsync();
         return provider;
+    }
+
+    /// <summary>The app's FirebaseSync settings pointed at the stand-in, as appsettings.Local.json points them.</summary>
+    public static void PointAt(StandInBackend backend, FirebaseSyncOptions options)
+    {
+        options.Enabled = true;
+        options.FirebaseAuthoritativeAuthentication = true;
+        options.ApiKey = "stand-in-api-key";
+        options.FirebaseProjectId = "charitysync-stand-in";
+        options.IdentityToolkitBaseUrl = backend.BaseUrl + "/identitytoolkit/v1";
+        options.SecureTokenBaseUrl = backend.BaseUrl + "/securetoken/v1";
+        options.BaseUrl = backend.BaseUrl + "/rtdb";
+        foreach (var property in typeof(FirebaseSyncOptions).GetProperties().Where(p => p.Name.EndsWith("Endpoint") && p.PropertyType == typeof(string)))
+            property.SetValue(options, $"{backend.BaseUrl}/functions/{char.ToLowerInvariant(property.Name[0])}{property.Name[1..^"Endpoint".Length]}");
     }
 }
