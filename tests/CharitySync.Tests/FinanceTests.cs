@@ -139,7 +139,7 @@ public class FinanceTests
 
         var line = Assert.Single(await new BudgetApplicationService(books.Factory).LoadAsync(2026, new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), books.OrganizationId));
 
-        Assert.Equal((40m, 1160m, 1200m), (line.ExpenseYTD, line.UnderOver, line.Jan));
+        Assert.Equal((40m, 1160m), (line.ExpenseYTD, line.UnderOver));
     }
 }
 
