@@ -76,6 +76,16 @@ public sealed class ExpenseApplicationService(
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
+        // The fund and bank account names the list shows.
+        var fundNames = await db.Funds.AsNoTracking()
+            .Where(item => string.IsNullOrWhiteSpace(organizationId) || item.OrganizationId == organizationId)
+            .ToDictionaryAsync(item => item.FundId, item => item.Name, cancellationToken).ConfigureAwait(false);
+        var accountNames = await db.BankAccounts.AsNoTracking()
+            .Where(item => string.IsNullOrWhiteSpace(organizationId) || item.OrganizationId == organizationId)
+            .ToDictionaryAsync(item => item.BankAccountId, item => item.AccountName, cancellationToken).ConfigureAwait(false);
+        foreach (var expense in expenses)
+            (expense.FundName, expense.BankAccountName) = (fundNames.GetValueOrDefault(expense.FundId ?? string.Empty), accountNames.GetValueOrDefault(expense.BankAccountId ?? string.Empty));
+
         // A grouped allocation takes its lifecycle state from its payment header.
         var transactionIds = expenses
             .Where(item => !string.IsNullOrWhiteSpace(item.ExpenseTransactionId))

@@ -154,19 +154,20 @@ public class FinanceScreenTests
     }
 
     [Fact]
-    public async Task ReopenedExpenseKeepsItsReceiptLink()
+    public async Task ReopenedExpenseKeepsItsReceiptLinkFundAndAccount()
     {
         var (factory, organization) = await CreateAsync();
         var payment = new ExpenseTransactionEntity { OrganizationId = organization.OrganizationId, ReceiptUri = "https://receipts.example.org/1.pdf", ReceiptDescription = "Invoice" };
         await using (var db = await factory.CreateDbContextAsync())
         {
-            db.AddRange(payment, new BudgetExpenseEntity { OrganizationId = organization.OrganizationId, ExpenseTransactionId = payment.ExpenseTransactionId, Amount = 10m });
+            db.AddRange(payment, new BudgetExpenseEntity { OrganizationId = organization.OrganizationId, ExpenseTransactionId = payment.ExpenseTransactionId, Amount = 10m,
+                FundId = db.Funds.Single(fund => fund.Name == "General").FundId, BankAccountId = db.BankAccounts.Single().BankAccountId });
             await db.SaveChangesAsync();
         }
 
         var expense = Assert.Single(await new ExpenseApplicationService(factory).LoadExpensesAsync(organization.OrganizationId));
 
-        Assert.Equal((payment.ReceiptUri, payment.ReceiptDescription), (expense.ReceiptUri, expense.ReceiptDescription));
+        Assert.Equal((payment.ReceiptUri, payment.ReceiptDescription, "General", "Operating"), (expense.ReceiptUri, expense.ReceiptDescription, expense.FundName, expense.BankAccountName));
     }
 
     [Fact]
