@@ -734,6 +734,7 @@ public partial class ExpensesViewModel : ObservableObject, IRecipient<SelectedOr
             {
                 Expenses.Add(e);
             }
+            await SyncExpenseCategoryNamesAsync(persist: false);
 
             Vendors = _accountingControls == null || string.IsNullOrWhiteSpace(_currentOrgId) ? new() :
                 new ObservableCollection<ExpenseVendorEntity>(await _accountingControls.LoadVendorsAsync(_currentOrgId));

@@ -134,6 +134,7 @@ public class FinanceScreenTests
             Assert.Single(rows.Select(row => row.ExpenseTransactionId).Distinct());
         }
         Assert.Contains(expenses.FilteredExpenses, row => row.Vendor == "Power Co");
+        Assert.Equal(["Rent", "Utilities"], expenses.Expenses.Select(row => row.CategoryName).Order());
 
         expenses.SelectedExpense = expenses.Expenses.First();
         Assert.Equal(expenses.SelectedExpense.FundId, expenses.SelectedFund?.FundId);
