@@ -134,8 +134,10 @@ public class FinanceScreenTests
             Assert.Single(rows.Select(row => row.ExpenseTransactionId).Distinct());
         }
         Assert.Contains(expenses.FilteredExpenses, row => row.Vendor == "Power Co");
+        Assert.Equal(["Rent", "Utilities"], expenses.Expenses.Select(row => row.CategoryName).Order());
 
         expenses.SelectedExpense = expenses.Expenses.First();
+        Assert.Equal(expenses.SelectedExpense.FundId, expenses.SelectedFund?.FundId);
         await expenses.DeleteExpenseCommand.ExecuteAsync(null);
         Assert.Empty(expenses.Expenses);
     }
@@ -150,6 +152,23 @@ public class FinanceScreenTests
         Assert.Equal("Power Co", expenses.SelectedVendor?.Name);
         await using var db = await factory.CreateDbContextAsync();
         Assert.Equal("Power Co", (await db.ExpenseVendors.SingleAsync()).Name);
+    }
+
+    [Fact]
+    public async Task ReopenedExpenseKeepsItsReceiptLinkFundAndAccount()
+    {
+        var (factory, organization) = await CreateAsync();
+        var payment = new ExpenseTransactionEntity { OrganizationId = organization.OrganizationId, ReceiptUri = "https://receipts.example.org/1.pdf", ReceiptDescription = "Invoice" };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(payment, new BudgetExpenseEntity { OrganizationId = organization.OrganizationId, ExpenseTransactionId = payment.ExpenseTransactionId, Amount = 10m,
+                FundId = db.Funds.Single(fund => fund.Name == "General").FundId, BankAccountId = db.BankAccounts.Single().BankAccountId });
+            await db.SaveChangesAsync();
+        }
+
+        var expense = Assert.Single(await new ExpenseApplicationService(factory).LoadExpensesAsync(organization.OrganizationId));
+
+        Assert.Equal((payment.ReceiptUri, payment.ReceiptDescription, "General", "Operating"), (expense.ReceiptUri, expense.ReceiptDescription, expense.FundName, expense.BankAccountName));
     }
 
     [Fact]
