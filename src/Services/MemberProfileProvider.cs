@@ -86,11 +86,12 @@ namespace CharitySync.Services
             member.Address.City = (profile.City ?? string.Empty).Trim();
             member.Address.State = (profile.State ?? string.Empty).Trim();
 
-            // A fresh primary phone and email are built from the profile each time; a null phone
-            // number or line type becomes an empty string, while a null carrier id is kept as
-            // null.
+            // The primary phone and email are built from the profile each time without an id, so
+            // they replace the member's main rows; a null phone number or line type becomes an
+            // empty string, while a null carrier id is kept as null.
             var phone = new PhoneNumberEntity
             {
+                PhoneNumberId = string.Empty,
                 MemberId = memberId,
                 Number = profile.Phone ?? string.Empty,
                 PhoneCarrierId = profile.PhoneCarrierId, // may be null
@@ -100,6 +101,7 @@ namespace CharitySync.Services
 
             var email = new EmailAddressEntity
             {
+                EmailAddressId = string.Empty,
                 MemberId = memberId,
                 Email = profile.Email ?? string.Empty,
                 IsPrimary = true,

@@ -135,7 +135,7 @@ namespace CharitySync.Views
 				RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
 				ColumnSpacing = 10,
 			};
-			var householdCheckBox = new CheckBox();
+			var householdCheckBox = new CheckBox { AutomationId = "GroupByHousehold" };
 			householdCheckBox.SetBinding(CheckBox.IsCheckedProperty, "GroupByHousehold");
 			householdCheckBox.SetBinding(VisualElement.IsEnabledProperty, "CanGroupByHousehold");
 			householdGrid.Children.Add(householdCheckBox);
@@ -228,7 +228,7 @@ namespace CharitySync.Views
 
 		private static Entry CreateEntry(string path)
 		{
-			var entry = new Entry();
+			var entry = new Entry { AutomationId = path };
 			entry.SetBinding(Entry.TextProperty, path);
 			entry.SetDynamicResource(VisualElement.BackgroundColorProperty, "ThemeSurface");
 			entry.SetDynamicResource(Entry.TextColorProperty, "MembersTextColor");
@@ -237,7 +237,7 @@ namespace CharitySync.Views
 
 		private static Picker CreatePicker(string itemsPath, string displayPath, string selectedPath)
 		{
-			var picker = new Picker();
+			var picker = new Picker { AutomationId = selectedPath };
 			picker.SetBinding(Picker.ItemsSourceProperty, itemsPath);
 			picker.ItemDisplayBinding = new Binding(displayPath);
 			picker.SetBinding(Picker.SelectedItemProperty, selectedPath);
@@ -248,7 +248,7 @@ namespace CharitySync.Views
 
 		private static DatePicker CreateDatePicker(string path)
 		{
-			var datePicker = new DatePicker();
+			var datePicker = new DatePicker { AutomationId = path };
 			datePicker.SetBinding(DatePicker.DateProperty, path);
 			datePicker.SetDynamicResource(DatePicker.TextColorProperty, "MembersTextColor");
 			return datePicker;

@@ -92,7 +92,7 @@ static class Functions
         store.Live(table).Select(item => item.Record).Where(row => values.Contains(Str(row, field)));
 
     static JsonArray Array(IEnumerable<JsonObject> rows, string key) =>
-        new(rows.DistinctBy(row => Str(row, key)).Select(row => (JsonNode)row.DeepClone()).ToArray());
+        new(rows.OrderByDescending(row => Num(row, "Version")).DistinctBy(row => Str(row, key)).Select(row => (JsonNode)row.DeepClone()).ToArray());
 
     static List<string?> EmailOwners(Store store, string? email) =>
         store.Live("EmailAddresses").Select(item => item.Record)

@@ -1,0 +1,232 @@
+using System.Text.RegularExpressions;
+using CharitySync.Data;
+using CharitySync.Data.Entities;
+using CharitySync.Host;
+using CharitySync.ViewModels;
+using CharitySync.Views;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CharitySync.Tests;
+
+/// <summary>
+/// The program as the host starts it (MauiProgram, the host's platform and commands), its
+/// settings pointed at a stand-in backend, signed in as the seeded administrator.
+/// </summary>
+public sealed class SignedInProgram : IDisposable
+{
+    private readonly string _settings = Path.Combine(AppContext.BaseDirectory, "appsettings.Local.json");
+    private readonly Screen _screen;
+    private readonly StandInBackend _backend = new();
+    public Microsoft.Maui.Controls.Window Window { get; }
+
+    public SignedInProgram()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "stubs", "Host", "appsettings.Local.json")))
+            root = root.Parent!;
+        File.WriteAllText(_settings, Regex.Replace(File.ReadAllText(Path.Combine(root.FullName, "stubs", "Host", "appsettings.Local.json")),
+            @"http://127\.0\.0\.1:\d+", _backend.BaseUrl));
+        TestPlatform.NewDataFolder();
+        HostConsole.Out = TextWriter.Null;
+        Window = HostPlatform.Open(HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp));
+        _screen = new Screen(Window);
+        Run("type LoginEmailEntry " + StandInApp.AdminEmail, "type LoginPasswordEntry " + StandInApp.AdminPassword, "click LoginButton");
+    }
+
+    /// <summary>Runs host commands one by one, letting the page settle after each.</summary>
+    public string? Run(params string[] commands)
+    {
+        string? output = null;
+        foreach (var command in commands)
+        {
+            output = HostPlatform.Dispatcher.Invoke(() => _screen.Run(command));
+            Settle();
+        }
+        return output;
+    }
+
+    /// <summary>Answers the open alert or confirmation.</summary>
+    public void Answer(string line)
+    {
+        Assert.True(HostConsole.Answer(line), "No question was open.");
+        Settle();
+    }
+
+    public string Show() => HostPlatform.Dispatcher.Invoke(_screen.Show);
+
+    public T Page<T>() where T : Microsoft.Maui.Controls.Page =>
+        Assert.IsType<T>(HostPlatform.Dispatcher.Invoke(() => HostPlatform.VisiblePage(Window)));
+
+    public string Text(string name) => HostPlatform.Dispatcher.Invoke(() =>
+        ((HostPlatform.VisiblePage(Window)!.FindByName(name) as Microsoft.Maui.Controls.Label)?.Text) ?? string.Empty);
+
+    public CharitySyncDbContext Database() => HostPlatform.Dispatcher.Invoke(() =>
+        HostPlatform.VisiblePage(Window)!.Handler!.MauiContext!.Services.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContext());
+
+    private void Settle()
+    {
+        HostPlatform.Dispatcher.WaitForIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(30));
+        HostPlatform.Dispatcher.Invoke(() => HostPlatform.ShowCurrentPage(Window));
+        HostPlatform.Dispatcher.WaitForIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(30));
+    }
+
+    public void Dispose()
+    {
+        HostConsole.CloseQuestions();
+        HostPlatform.Close(Window);
+        HostConsole.Out = Console.Out;
+        File.Delete(_settings);
+        _backend.Dispose();
+    }
+}
+
+/// <summary>
+/// The Organization administration jobs run on the page as the program joins it, with values
+/// typed into its controls.
+/// </summary>
+public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClassFixture<SignedInProgram>
+{
+    private void Open(string tab) => program.Run("go ///OrganizationAccessView", "click " + tab);
+
+    [Fact]
+    public void OverviewPreviewsEffectiveAccessAndOpensThePlanPage()
+    {
+        Open("TabOverviewBtn");
+        program.Run("pick EffectiveAccessMemberPicker First Administrator");
+        Assert.StartsWith("First Administrator can access", program.Text("EffectiveAccessSummary"));
+
+        program.Run("click PlanLicenseBtn");
+        program.Page<OrganizationLicensingView>();
+        Assert.Contains("The licensing server declined this request.", program.Show());
+        program.Run("back");
+    }
+
+    [Fact]
+    public void GroupsAreAddedWithMembersUpdatedAndDeleted()
+    {
+        Open("TabGroupsBtn");
+        program.Run("type GroupNameEntry Choir", "toggle First Administrator", "click Add");
+        using (var db = program.Database())
+        {
+            var choir = db.Groups.Single(group => group.GroupName == "Choir");
+            Assert.Single(db.GroupToMemberXrefs.Where(link => link.GroupId == choir.GroupId));
+        }
+
+        program.Run("pick GroupsPicker Choir", "type GroupDescriptionEntry Sunday choir", "click Update");
+        using (var db = program.Database())
+            Assert.Equal("Sunday choir", db.Groups.Single(group => group.GroupName == "Choir").GroupDescription);
+
+        program.Run("click Delete");
+        program.Answer("1");
+        using (var db = program.Database())
+            Assert.False(db.Groups.Any(group => group.GroupName == "Choir"));
+    }
+
+    [Fact]
+    public void RolesGetTheirOwnPageAccessTemplatesAreCopiedAndRolesDeleted()
+    {
+        string templateId;
+        using (var db = program.Database())
+        {
+            var other = new OrganizationEntity { Name = "Second Charity" };
+            var template = new RoleEntity { RoleName = "Usher", OrganizationId = other.OrganizationId };
+            var attendance = db.ViewNames.Single(view => view.ViewName == "AttendanceView");
+            db.AddRange(other, template, new RoleToViewXrefEntity { RoleId = template.RoleId, ViewNameId = attendance.ViewNameId, AccessLevel = ViewAccessLevel.Edit });
+            db.SaveChanges();
+            templateId = template.RoleId;
+        }
+        Open("TabRolesBtn");
+        program.Run("click SaveRoleBtn");
+        Assert.Contains("[StatusMessageLabel]: Role: Enter a role name.", program.Show());
+
+        program.Run("type RoleNameEntry Treasurer", "click SaveRoleBtn", "pick ViewsPicker IncomeView", "click AddRoleViewMappingBtn");
+        Open("TabRolesBtn");
+        var show = program.Show();
+        string treasurer, admin;
+        using (var db = program.Database())
+        {
+            treasurer = db.Roles.Single(role => role.RoleName == "Treasurer").RoleId;
+            admin = db.Roles.Single(role => role.RoleName == "Admin").RoleId;
+        }
+        Assert.Contains($"[OrganizationAdmin.Role.{treasurer}.View.IncomeView.Access]: on", show);
+        Assert.Contains($"[OrganizationAdmin.Role.{admin}.View.IncomeView.Access]: off", show);
+
+        program.Run("pick RoleTemplatesPicker Usher", "click CopyRoleTemplateBtn");
+        using (var db = program.Database())
+        {
+            var copy = db.Roles.Single(role => role.RoleName == "Usher" && role.OrganizationId == StandInApp.FirstCharity);
+            Assert.NotEqual(templateId, copy.RoleId);
+            Assert.True(db.RoleToViewXrefs.Any(map => map.RoleId == copy.RoleId && map.AccessLevel == ViewAccessLevel.Edit));
+        }
+
+        program.Run("pick RolesPicker Treasurer", "click DeleteRoleBtn");
+        program.Answer("1");
+        using (var db = program.Database())
+            Assert.False(db.Roles.Any(role => role.RoleName == "Treasurer"));
+    }
+
+    [Fact]
+    public void AMemberIsAddedThroughPeopleGivenARoleAndAnOverrideThenRemoved()
+    {
+        Open("TabOrgMembersBtn");
+        program.Run("click AddNewOrganizationUserBtn");
+        program.Page<MemberView>();
+        program.Run("type FirstNameEntry Ada", "type LastNameEntry Lovelace", "click SavePersonButton");
+
+        Open("TabMemberRolesBtn");
+        program.Run("toggle Admin role for Ada Lovelace");
+        using (var db = program.Database())
+        {
+            var ada = db.Members.Single(member => member.FirstName == "Ada").MemberId;
+            var membership = db.OrganizationMemberships.Single(link => link.MemberId == ada).OrganizationMembershipId;
+            Assert.True(db.OrganizationMemberRoles.Any(link => link.OrganizationMembershipId == membership));
+        }
+
+        // Overrides are offered for members holding a role directly: the administrator's
+        // Application Admin role, once it reaches a page in this organization.
+        string applicationAdmin;
+        using (var db = program.Database())
+            applicationAdmin = db.Roles.Single(role => role.RoleName == "Application Admin").RoleId;
+        Open("TabRolesBtn");
+        program.Run($"toggle OrganizationAdmin.Role.{applicationAdmin}.View.MemberView.Access");
+        program.Run("click ToggleAdvancedAdminBtn", "click TabMemberAccessBtn",
+            "pick MembersAccessPicker First", "pick MemberAccessViewsPicker MaintenanceView", "click GrantMemberEditViewBtn");
+        Assert.Contains("First Administrator: MaintenanceView", program.Show());
+        program.Run("select MemberViewAccessList MaintenanceView", "click RevokeMemberViewBtn");
+        Assert.DoesNotContain("First Administrator: MaintenanceView", program.Show());
+
+        Open("TabOrgMembersBtn");
+        program.Run("pick LinkedMembersPicker Ada Lovelace", "click RemoveMemberBtn");
+        program.Answer("1");
+        using (var db = program.Database())
+        {
+            var ada = db.Members.Single(member => member.FirstName == "Ada").MemberId;
+            Assert.False(db.OrganizationMemberships.Any(link => link.MemberId == ada));
+        }
+    }
+
+    [Fact]
+    public void ReferenceListsDefaultsPeopleFieldsAndThePollIntervalAreSaved()
+    {
+        Open("TabReferenceDataBtn");
+        program.Run("click AddFundBtn");
+        Assert.Contains("[StatusMessageLabel]: Fund: Enter a fund name.", program.Show());
+        program.Run("type NewFundEntry General", "click AddFundBtn", "pick FundsPicker General", "click SetDefaultFundBtn");
+        program.Run("toggle Household", "click Down", "click SavePeopleColumnsBtn");
+
+        Open("TabSyncSettingsBtn");
+        program.Run("type SyncPollIntervalEntry 20", "click SaveSyncSettingsBtn");
+        Assert.Contains("[StatusMessageLabel]: Sync settings: Enter a polling interval from 30 to 3600 seconds.", program.Show());
+        program.Run("type SyncPollIntervalEntry 600", "click SaveSyncSettingsBtn");
+
+        using var db = program.Database();
+        var general = db.Funds.Single(fund => fund.Name == "General");
+        Assert.Equal(general.FundId, db.OrganizationFinancialDefaults.Single(item => item.OrganizationId == StandInApp.FirstCharity).DefaultFundId);
+        var organization = db.Organizations.Single(item => item.OrganizationId == StandInApp.FirstCharity);
+        Assert.Equal(600, organization.SyncPollIntervalSeconds);
+        var columns = MemberListColumnCatalog.FromJson(organization.PeopleListColumnsJson);
+        Assert.Equal(["lastName", "firstName"], columns.Take(2).Select(column => column.Key));
+        Assert.False(columns.Single(column => column.Key == "household").IsVisible);
+    }
+}
