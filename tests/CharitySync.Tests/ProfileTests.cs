@@ -47,3 +47,41 @@ public sealed class ProfileTests : IDisposable
         Assert.Equal("Use the two-letter state abbreviation.", profile.StateError);
     }
 }
+
+/// <summary>My profile on the page as the program joins it, with the organisation the shell selected.</summary>
+public sealed class MyProfilePageTests(SignedInProgram program) : IClassFixture<SignedInProgram>
+{
+    [Fact]
+    public void MyDonationsCombineWithTheHouseholdAndSavingKeepsOneEmail()
+    {
+        string me;
+        using (var db = program.Database())
+        {
+            var membership = db.OrganizationMemberships.Single(link => link.OrganizationId == StandInApp.FirstCharity);
+            me = membership.MemberId;
+            var household = new Data.Entities.HouseholdEntity { Name = "Lee household", OrganizationId = StandInApp.FirstCharity };
+            var spouse = new Data.Entities.MemberEntity { FirstName = "Ann", LastName = "Lee" };
+            (membership.HouseholdId, membership.DateOfBirth, membership.HouseholdRelationship, membership.HouseholdGivingAccess) =
+                (household.HouseholdId, new DateTime(1970, 1, 1), Data.Entities.HouseholdRelationshipType.HeadOfHousehold, Data.Entities.HouseholdGivingAccessLevel.HouseholdDetails);
+            db.AddRange(household, spouse, new Data.Entities.OrganizationMembershipEntity
+            {
+                OrganizationId = StandInApp.FirstCharity, MemberId = spouse.MemberId, HouseholdId = household.HouseholdId,
+                Status = Data.Entities.OrganizationMembershipStatus.Approved,
+            });
+            foreach (var (donor, amount) in new[] { (me, 50m), (spouse.MemberId, 30m) })
+                db.Incomes.Add(new Data.Entities.IncomeEntity { DonorId = donor, Amount = amount, OrganizationId = StandInApp.FirstCharity, DonationDate = DateTime.Today });
+            db.SaveChanges();
+        }
+
+        program.Run("go ///UserDetailsView");
+        var profile = Assert.IsType<UserDetailsViewModel>(program.Page<Views.UserDetailsView>().BindingContext);
+        Assert.Equal(50m, profile.DonationsByYear.First().TotalAmount);
+        program.Run("toggle GroupByHousehold");
+        Assert.Equal(80m, profile.DonationsByYear.First().TotalAmount);
+        Assert.Equal(2, profile.DonationEntries.Count);
+
+        program.Run("type Phone 5035550100", "click Save");
+        using (var db = program.Database())
+            Assert.Single(db.EmailAddresses.Where(email => email.MemberId == me));
+    }
+}
