@@ -91,8 +91,9 @@ static class Functions
     static IEnumerable<JsonObject> LiveOf(Store store, string table, string field, ICollection<string?> values) =>
         store.Live(table).Select(item => item.Record).Where(row => values.Contains(Str(row, field)));
 
+    /// <summary>One copy per record id: the latest, where a record was written on two planes.</summary>
     static JsonArray Array(IEnumerable<JsonObject> rows, string key) =>
-        new(rows.OrderByDescending(row => Num(row, "Version")).DistinctBy(row => Str(row, key)).Select(row => (JsonNode)row.DeepClone()).ToArray());
+        new(rows.OrderByDescending(row => Num(row, "Version")).ThenByDescending(row => Num(row, "ServerUpdatedAtUtc")).DistinctBy(row => Str(row, key)).Select(row => (JsonNode)row.DeepClone()).ToArray());
 
     static List<string?> EmailOwners(Store store, string? email) =>
         store.Live("EmailAddresses").Select(item => item.Record)
