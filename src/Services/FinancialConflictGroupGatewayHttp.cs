@@ -204,20 +204,113 @@ public sealed class FinancialConflictGroupGateway(
     }
 
     /// <summary>
-    /// Parses a saved protected-history restoration request; anything else is refused.
+    /// Parses a saved protected-history restoration request (it names its command, organization,
+    /// the group it expects and the keys it restores); anything else is refused.
     /// </summary>
     internal static JsonDocument ReadProtectedRepairPayload(string payloadJson)
     {
-        var document = ReadInspectionPayload(payloadJson);
+        var document = ReadPayload(payloadJson);
         var root = document.RootElement;
-        if (!root.TryGetProperty("operation", out var operation) || operation.ValueKind != JsonValueKind.String
+        if (new[] { "commandId", "organizationId", "expectedGroupKind", "expectedGroupId", "sourceCommandId" }.Any(name =>
+                !root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(value.GetString()))
+            || !root.TryGetProperty("operation", out var operation) || operation.ValueKind != JsonValueKind.String
             || operation.GetString() != "RestoreProtectedHistoricalRecords"
-            || !root.TryGetProperty("records", out var records) || records.ValueKind != JsonValueKind.Array)
+            || !root.TryGetProperty("recordKeys", out var records) || records.ValueKind != JsonValueKind.Array)
         {
             document.Dispose();
             throw new InvalidOperationException("The saved protected-history repair request is malformed. Keep it for administrator review; nothing was sent.");
         }
         return document;
+    }
+
+    /// <summary>The server's stated reason for refusing a historical repair, in words for the reviewer.</summary>
+    internal static string HistoricalRepairFailureMessage(string responseJson)
+        => ServerMessage(responseJson) is { } error
+            ? $"The server refused the historical repair ({error})."
+            : "The server refused the historical repair.";
+
+    /// <summary>A command or statement identity as the server issues it: 1 to 128 visible characters.</summary>
+    internal static bool ProtectedIdentity(string? id)
+        => !string.IsNullOrEmpty(id) && id.Length <= 128 && !id.Any(c => char.IsWhiteSpace(c) || char.IsControl(c));
+
+    private static bool IsHash(string? value) => value is { Length: 64 } && value.All(Uri.IsHexDigit);
+
+    /// <summary>
+    /// The additional source commands of a multi-statement recovery: one to three identities,
+    /// trimmed, none equal to the primary source and none repeated.
+    /// </summary>
+    internal static string[] NormalizeProtectedSourceIds(string sourceCommandId, IReadOnlyList<string>? additionalSourceCommandIds)
+    {
+        var ids = (additionalSourceCommandIds ?? []).Select(id => id?.Trim() ?? string.Empty).ToArray();
+        if (ids.Length is < 1 or > 3 || ids.Any(id => !ProtectedIdentity(id) || id == sourceCommandId)
+            || ids.Distinct(StringComparer.Ordinal).Count() != ids.Length)
+            throw new InvalidOperationException("Multi-statement recovery needs one to three additional accepted statement command IDs, different from the primary and from each other. Nothing was requested.");
+        return ids;
+    }
+
+    /// <summary>
+    /// The protected-history answer must be for the organization, group and source command asked
+    /// about, carry its fingerprints and every list, and name its groups for a batch scope (the
+    /// primary group first).
+    /// </summary>
+    internal static void ValidateProtectedTransport(FinancialProtectedHistoricalSnapshot snapshot, string organizationId, string kind, string groupId, string sourceCommandId)
+    {
+        if (snapshot is null || snapshot.SchemaVersion != 3 || snapshot.OrganizationId != organizationId
+            || snapshot.Kind != kind || snapshot.GroupId != groupId || snapshot.SourceCommandId != sourceCommandId
+            || !IsHash(snapshot.Fingerprint) || !IsHash(snapshot.SourceProofHash)
+            || snapshot.Records is null || snapshot.MissingRecords is null || snapshot.RestoreRecords is null
+            || snapshot.ProtectedPeriods is null || snapshot.SourceStatements is null
+            || snapshot.Records.Concat(snapshot.MissingRecords).Concat(snapshot.RestoreRecords).Concat(snapshot.ProtectedPeriods).Any(row => row is null)
+            || (snapshot.RecoveryScope is null
+                ? snapshot.RecoveryGroups is not null
+                : snapshot.RecoveryGroups is not { Count: > 0 } groups || groups.Any(group => group is null)
+                    || groups[0].Kind != kind || groups[0].GroupId != groupId))
+            throw new InvalidOperationException("The server's protected-history answer is not the complete source proof for this group. Nothing was submitted.");
+    }
+
+    /// <summary>The typed snapshot the exact server packet holds, with that packet kept as its proof.</summary>
+    internal static FinancialProtectedHistoricalSnapshot DecodeProtectedProof(string proofJson)
+    {
+        using (ReadPayload(proofJson)) { }
+        return (JsonSerializer.Deserialize<FinancialProtectedHistoricalSnapshot>(proofJson, JsonOptions)
+                ?? throw new InvalidOperationException("The protected-history source packet is empty. Nothing was submitted."))
+            with { RawProofJson = proofJson };
+    }
+
+    /// <summary>
+    /// The statements of a multi-statement acceptance: the primary source's statement first, then
+    /// one for each additional source command, each with its request hash and bank account.
+    /// </summary>
+    internal static void ValidateProtectedSourceStatements(
+        string sourceCommandId,
+        IReadOnlyList<string>? additionalSourceCommandIds,
+        IReadOnlyList<FinancialProtectedHistoricalSourceStatement>? sourceStatements,
+        string? sourceRequestHash,
+        string? sourceStatementId,
+        string? sourceFingerprint)
+    {
+        if (additionalSourceCommandIds is null || sourceStatements is null
+            || sourceStatements.Count != additionalSourceCommandIds.Count + 1 || sourceStatements.Any(row => row is null)
+            || sourceStatements[0].SourceStatementId != sourceStatementId || sourceStatements[0].SourceRequestHash != sourceRequestHash
+            || sourceStatements[0].SourceFingerprint != sourceFingerprint
+            || sourceStatements.Any(row => !ProtectedIdentity(row.SourceStatementId) || !IsHash(row.SourceRequestHash) || string.IsNullOrWhiteSpace(row.BankAccountId))
+            || sourceStatements.Select(row => row.SourceStatementId).Distinct(StringComparer.Ordinal).Count() != sourceStatements.Count
+            || additionalSourceCommandIds.Any(id => !ProtectedIdentity(id) || id == sourceCommandId))
+            throw new InvalidOperationException("The accepted recovery does not name exactly one retained statement for each source command. No device records were replaced.");
+    }
+
+    /// <summary>
+    /// The historical-reference answer must be a reference review for the group asked about, with
+    /// its fingerprint, source records and both reference lists.
+    /// </summary>
+    internal static void ValidateReferenceSnapshotTransport(FinancialHistoricalReferenceSnapshot snapshot, string organizationId, string kind, string groupId)
+    {
+        if (snapshot is null || snapshot.SchemaVersion != 3 || snapshot.OrganizationId != organizationId
+            || snapshot.Kind != kind || snapshot.GroupId != groupId || !snapshot.ReferenceReview || !IsHash(snapshot.Fingerprint)
+            || snapshot.Records is null || snapshot.MissingRecords is null || snapshot.ReferenceRecords is null || snapshot.MissingReferences is null
+            || snapshot.Records.Count is < 1 or > 100 || snapshot.ReferenceRecords.Count + snapshot.MissingReferences.Count is < 1 or > 100
+            || snapshot.Records.Concat(snapshot.ReferenceRecords).Any(row => row is null) || snapshot.MissingReferences.Any(row => row is null))
+            throw new InvalidOperationException("The server's historical-reference answer is not a complete reference review for this group. Nothing was submitted.");
     }
 
     private static JsonDocument ReadPayload(string payloadJson)

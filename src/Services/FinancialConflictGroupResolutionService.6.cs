@@ -420,26 +420,27 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                     organizationId = review.OrganizationId,
                     tableName = conflict.TableName,
                     recordId = conflict.RecordId,
-                    action = "RepairHistorical",
-                    proposal.Kind,
-                    proposal.GroupId,
-                    rawFingerprint = raw.Fingerprint,
+                    operation = "RepairHistorical",
+                    schemaVersion = 3,
+                    groupKind = proposal.Kind,
+                    groupId = proposal.GroupId,
+                    expectedFingerprint = raw.Fingerprint,
                     records = proposal.Records.Select(row => new
                     {
-                        row.TableName,
-                        row.RecordId,
-                        row.Record
+                        tableName = row.TableName,
+                        recordId = row.RecordId,
+                        record = row.Record
                     }),
-                    clientVersions = proposal.Records.Select(row =>
+                    expectedVersions = proposal.Records.Select(row =>
                     {
                         // A proposed row without a raw server source is sent with client version
                         // 0.
                         FinancialConflictGroupRecord? source = raw.Records.FirstOrDefault(item => Key(item) == Key(row));
                         return new
                         {
-                            row.TableName,
-                            row.RecordId,
-                            Version = source is not null ? Property(source.Record, "Version").GetInt32() : 0
+                            tableName = row.TableName,
+                            recordId = row.RecordId,
+                            version = source is not null ? Property(source.Record, "Version").GetInt32() : 0
                         };
                     }),
                     sourceReferences = review.SourceReferences,
@@ -450,10 +451,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 });
                 string local = JsonSerializer.Serialize(new
                 {
-                    schemaVersion = 1,
-                    fingerprint = checkedReview.LocalFingerprint,
-                    raw,
-                    completeProposalJson = review.CompleteProposalJson
+                    FormatVersion = 1,
+                    LocalEvidenceFingerprint = checkedReview.LocalFingerprint,
+                    RawSnapshot = raw,
+                    CompleteProposalJson = review.CompleteProposalJson
                 });
                 // The local capture is capped at 2 MiB (2,097,152 UTF-8 bytes) and checked before
                 // the command row is created, so an oversized capture sends nothing.

@@ -45,8 +45,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         await PreflightHistoricalLocalEvidenceAsync(db, proposal.OrganizationId, ct).ConfigureAwait(false);
         // Local state includes external, cross-organization and queued-outcome rows so the
         // eligibility check sees everything that could conflict.
-        LocalState state = await ReadLocalAsync(db, proposal, conflict, ct, includeExternal: true,
-            includeCrossOrganization: true, includeQueuedOutcome: true).ConfigureAwait(false);
+        LocalState state = await ReadLocalAsync(db, proposal, conflict, ct, true, true, true).ConfigureAwait(false);
         await ValidateHistoricalRepairEligibilityAsync(db, state, proposal, raw, ct).ConfigureAwait(false);
         await RequireNoHistoricalRepairPendingAsync(db, proposal.OrganizationId, ct).ConfigureAwait(false);
         await EnsureReviewEditorAsync(db, member, proposal.OrganizationId, ct).ConfigureAwait(false);
@@ -58,7 +57,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             sourceReferences.Trim(), reason.Trim(), raw, localFingerprint);
         return new FinancialHistoricalRepairReview(proposal.OrganizationId, member, conflict.SyncConflictId,
             proposal.Kind, proposal.GroupId, proposalJson, sourceReferences.Trim(), reason.Trim(), fp,
-            RepairGuidance, proposal.Records.Select(Describe).ToArray(), Total(proposal.Records),
+            RepairGuidance, proposal.Records.Select(row => HistoricalRepairRecord(row, raw)).ToArray(), Total(proposal.Records),
             AllocationCount(proposal.Records), raw.Records.Count, raw.MissingRecords.Count, true,
             false, null, SafeHistoricalTotal(raw.Records))
         { Proposal = proposal, RawSnapshot = raw, LocalFingerprint = localFingerprint };
@@ -202,8 +201,8 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             throw new InvalidOperationException("Initial historical repair is limited to unposted, uncleared receipts and draft payments in open periods. Posted/deleted history requires its accounting correction workflow.");
         }
         // Dependencies are checked for the proposal and again for the present server rows alone.
-        await ValidateDependenciesAsync(db, state, proposal, ct, repair: true).ConfigureAwait(false);
-        await ValidateDependenciesAsync(db, state, proposal with { Records = raw.Records }, ct, repair: true).ConfigureAwait(false);
+        await ValidateDependenciesAsync(db, state, proposal, ct, true).ConfigureAwait(false);
+        await ValidateDependenciesAsync(db, state, proposal with { Records = raw.Records }, ct, true).ConfigureAwait(false);
     }
 
     /// <summary>Rejects before ToArray materialization, where over size is still outside the endpoint bound.</summary>
@@ -249,4 +248,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         // More than one matching incomplete request makes SingleOrDefault throw.
         return await query.SingleOrDefaultAsync(ct).ConfigureAwait(false);
     }
+
+    /// <summary>One proposed row as the review shows it, beside the server's current copy when the server holds it.</summary>
+    private static FinancialHistoricalRepairRecord HistoricalRepairRecord(FinancialConflictGroupRecord row, FinancialHistoricalRawSnapshot raw) =>
+        raw.Records.FirstOrDefault(item => Key(item) == Key(row)) is { } current
+            ? new(row.TableName, row.RecordId, true, row.Record.GetRawText(), current.Record.GetRawText())
+            : new(row.TableName, row.RecordId, false, row.Record.GetRawText());
 }

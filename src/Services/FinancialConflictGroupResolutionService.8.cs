@@ -63,8 +63,6 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         if (sources.Length is < 1 or > 2000 || reason.Length is < 1 or > 1000
             || Text(root, "expectedFingerprint") != raw.Fingerprint
             || !proposal.Records.Select(Key).Order(StringComparer.Ordinal).SequenceEqual(rows.Select(Key).Order(StringComparer.Ordinal))
-            || rows.Any(row => row.TableName == nameof(FinancialAllocationEntity)
-                && raw.Records.Single(x => RecordKey(x) == Key(row)).Record.GetProperty(nameof(FinancialAllocationEntity.GrantId)).ValueKind != JsonValueKind.Null)
             || expected.ValueKind != JsonValueKind.Array || expected.GetArrayLength() != rows.Length)
             throw new InvalidOperationException("The saved proposal or original server fingerprint does not match the immutable repair request. No request was sent.");
         var seenKeys = new HashSet<string>(StringComparer.Ordinal);
@@ -86,8 +84,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             command.Kind, command.GroupId, proposalJson, sources, reason,
             HashHistorical(command.PayloadJson + command.LocalFingerprint),
             "SAVED REQUEST ONLY: newer typed proposal/source notes are not included. Confirm this exact original command; do not create another repair. Explicit source-backed repair adds only missing server records to an incomplete, unposted receipt or draft payment. Existing server business values are retained. Source references are the reviewer's assertions, not documents verified by the app. No originals are inferred, no balancing entry is created and no bank reconciliation is performed. Device drafts, queues, conflicts and frozen original evidence remain unchanged; synchronize/restore the cache and separately review the whole transaction afterward.",
-            [.. proposal.Records.Select(row => new FinancialHistoricalRepairRecord(row.TableName, row.RecordId, row.Change,
-                PublicRecord(row.Record), FinancialWorkspaceBundle.PublicViewRecordFieldNames[(row.TableName, false)]))],
+            [.. proposal.Records.Select(row => HistoricalRepairRecord(row, raw))],
             Total(proposal.Records), AllocationCount(proposal.Records), raw.Records.Count, raw.MissingRecords.Count,
             false, true, command.CommandId, SafeHistoricalTotal(raw.Records))
         { Proposal = proposal, RawSnapshot = raw, ExactSavedPayload = command.PayloadJson };
@@ -243,7 +240,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     /// </summary>
     private static decimal? SafeHistoricalTotal(IEnumerable<FinancialConflictGroupRecord> rows) =>
         FinancialCorrectionSourcePicker.TryTotal(rows.Where(IsAllocation).Where(row => !Deleted(row))
-            .Select(row => TryMoney(row.Record, nameof(FinancialAllocationEntity.Amount), out var amount) ? amount : -1m),
+            .Select(row => TryMoney(row.Record, "Amount", out var amount) ? amount : -1m),
             out var total) ? total : null;
 
     /// <summary>

@@ -65,7 +65,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 organizationId = review.OrganizationId,
                 tableName = conflict.TableName,
                 recordId = conflict.RecordId,
-                kind = "RestoreProtectedHistoricalRecords",
+                operation = "RestoreProtectedHistoricalRecords",
                 expectedGroupKind = snapshot.Kind,
                 expectedGroupId = snapshot.GroupId,
                 sourceCommandId = snapshot.SourceCommandId,
@@ -470,5 +470,127 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         {
             throw new InvalidOperationException("A single-group request cannot accept an unsolicited batch result.");
         }
+    }
+
+    /// <summary>This device's side of the restored group: its rows, queue, conflicts and baselines.</summary>
+    private static async Task<string> ProtectedLocalFingerprintAsync(CharitySyncDbContext db, SyncConflictEntity conflict,
+        FinancialProtectedHistoricalSnapshot snapshot, CancellationToken ct)
+        => Fingerprint(await ReadLocalAsync(db, ProtectedOverlay(snapshot), conflict, ct, true, true, false).ConfigureAwait(false));
+
+    private static FinancialProtectedHistoricalRepairReview ProtectedReview(SyncConflictEntity conflict, string member,
+        FinancialProtectedHistoricalSnapshot snapshot, string sources, string reason, string fingerprint, bool pending)
+    {
+        var groups = ProtectedGroups(snapshot);
+        var restore = groups.SelectMany(group => group.RestoreRecords).ToArray();
+        return new FinancialProtectedHistoricalRepairReview(conflict.OrganizationId, member, conflict.SyncConflictId,
+            snapshot.Kind, snapshot.GroupId, snapshot.SourceCommandId, sources, reason, fingerprint, ProtectedRepairGuidance,
+            $"{restore.Length} absent original record(s) restored from source command {snapshot.SourceCommandId}; " +
+            $"{snapshot.ProtectedPeriods.Count} closed period(s) and every existing record, version and stamp stay unchanged.",
+            [.. groups.SelectMany(group => group.Records).Select(row => new FinancialHistoricalRepairRecord(row.TableName, row.RecordId, true, row.Record.GetRawText(), row.Record.GetRawText())),
+                .. restore.Select(row => new FinancialHistoricalRepairRecord(row.TableName, row.RecordId, false, row.Record.GetRawText()))],
+            Total(restore), groups.Sum(group => group.MissingRecords.Count), snapshot.SourceStatementId ?? string.Empty,
+            snapshot.SourceRequestHash ?? string.Empty, snapshot.SourceFingerprint ?? string.Empty, snapshot.ProtectedPeriods,
+            !pending, pending)
+        {
+            RecoveryScope = snapshot.RecoveryScope ?? "Group",
+            Groups = [.. groups.Select(group => new FinancialProtectedHistoricalGroupReview(group.Kind, group.GroupId, group.Records.Count, group.MissingRecords.Count))],
+            AdditionalSourceCommandIds = snapshot.AdditionalSourceCommandIds ?? [],
+            SourceStatements = snapshot.SourceStatements
+        };
+    }
+
+    private static Task<FinancialGroupCommandEntity?> ReadProtectedRepairCommandAsync(CharitySyncDbContext db, SyncConflictEntity conflict,
+        string member, CancellationToken ct)
+        => db.FinancialGroupCommands.AsNoTracking().SingleOrDefaultAsync(row => row.OrganizationId == conflict.OrganizationId
+            && row.MemberId == member && row.ConflictId == ProtectedRepairPrefix + conflict.SyncConflictId && row.CompletedUtc == null, ct);
+
+    /// <summary>The saved source proof a protected request was built from (its immutable capture).</summary>
+    private static FinancialProtectedHistoricalSnapshot ProtectedCapture(FinancialGroupCommandEntity command)
+    {
+        using var capture = JsonDocument.Parse(command.LocalFingerprint);
+        return Text(capture.RootElement, "proofJson") is { } proof
+            ? FinancialConflictGroupGateway.DecodeProtectedProof(proof)
+            : throw new InvalidOperationException("The immutable protected-history capture is missing its source proof. Keep the exact saved request.");
+    }
+
+    /// <summary>The saved request rebuilt as a review, for confirming that exact request only.</summary>
+    private static FinancialProtectedHistoricalRepairReview PendingProtectedRepairReview(SyncConflictEntity conflict, FinancialGroupCommandEntity command)
+    {
+        using var request = FinancialConflictGroupGateway.ReadProtectedRepairPayload(command.PayloadJson);
+        var root = request.RootElement;
+        var snapshot = ProtectedCapture(command);
+        if (Text(root, "commandId") != command.CommandId || Text(root, "organizationId") != command.OrganizationId
+            || Text(root, "expectedGroupKind") != command.Kind || Text(root, "expectedGroupId") != command.GroupId
+            || Text(root, "tableName") != conflict.TableName || Text(root, "recordId") != conflict.RecordId
+            || snapshot.Kind != command.Kind || snapshot.GroupId != command.GroupId)
+            throw new InvalidOperationException("The saved protected-history request identity is inconsistent. Keep its original evidence; nothing was sent.");
+        return ProtectedReview(conflict, command.MemberId, snapshot, Text(root, "sourceReferences") ?? string.Empty,
+            Text(root, "reason") ?? string.Empty, HashHistorical(command.PayloadJson + command.LocalFingerprint), true) with
+        {
+            CommandId = command.CommandId,
+            ExactSavedPayload = command.PayloadJson,
+            Snapshot = snapshot
+        };
+    }
+
+    /// <summary>
+    /// Sends (or, with a stored answer, replays) the exact saved request, checks the server
+    /// restored exactly the proven originals, and completes the command with its audit.
+    /// </summary>
+    private async Task ConfirmProtectedRepairCommandAsync(FinancialGroupCommandEntity command, string conflictId, CancellationToken ct)
+    {
+        EnsureSameMember(command.MemberId);
+        await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        var saved = await db.FinancialGroupCommands.SingleAsync(row => row.CommandId == command.CommandId
+            && row.MemberId == command.MemberId && row.OrganizationId == command.OrganizationId && row.CompletedUtc == null, ct).ConfigureAwait(false);
+        if (saved.PayloadJson != command.PayloadJson || saved.ConflictId != ProtectedRepairPrefix + conflictId)
+            throw new InvalidOperationException("The original protected-history request changed. Nothing was sent.");
+        await EnsureReviewEditorAsync(db, saved.MemberId, saved.OrganizationId, ct).ConfigureAwait(false);
+        var conflict = await RequireConflictAsync(db, conflictId, ct).ConfigureAwait(false);
+        var proof = ProtectedCapture(saved);
+        db.SuppressAuditInfo = true;
+        FinancialProtectedHistoricalRepairResult result;
+        if (saved.ServerResponseJson is null)
+        {
+            try
+            {
+                result = await gateway.SubmitProtectedHistoricalRepairAsync(saved.PayloadJson, ct).ConfigureAwait(false);
+            }
+            catch (FinancialGroupCommandRejectedException rejection) when (IsConfirmedRejection(saved, rejection.ServerResponseJson))
+            {
+                await FinancialGroupCommandStore.RecordResponseAsync(db, saved, rejection.ServerResponseJson, ct).ConfigureAwait(false);
+                var explanation = FinancialConflictGroupGateway.HistoricalRepairFailureMessage(rejection.ServerResponseJson)
+                    + " The server proved this exact restoration was not committed. Original queues and conflicts remain unresolved.";
+                await CompleteRejectedAsync(db, saved, explanation, ct).ConfigureAwait(false);
+                throw new FinancialGroupCommandRejectedException(explanation, rejection.ServerResponseJson);
+            }
+            ValidateProtectedAccepted(result, saved, proof, conflict);
+            await FinancialGroupCommandStore.RecordResponseAsync(db, saved, JsonSerializer.Serialize(result), ct).ConfigureAwait(false);
+        }
+        else
+        {
+            if (IsConfirmedRejection(saved, saved.ServerResponseJson))
+            {
+                await CompleteRejectedAsync(db, saved, "The exact protected-history restoration was not committed; original evidence remains unresolved.", ct).ConfigureAwait(false);
+                throw new FinancialGroupCommandRejectedException("The server proved this saved restoration was not committed. Preview again before any new restoration.", saved.ServerResponseJson);
+            }
+            result = JsonSerializer.Deserialize<FinancialProtectedHistoricalRepairResult>(saved.ServerResponseJson, JsonOptions)
+                ?? throw new InvalidOperationException("The saved protected-history result is unreadable. Its exact request remains retained.");
+            ValidateProtectedAccepted(result, saved, proof, conflict);
+        }
+        db.ChangeHistory.Add(new ChangeHistoryEntity
+        {
+            OrganizationId = saved.OrganizationId,
+            EntityType = "FinancialProtectedHistoricalRepair",
+            EntityId = saved.GroupId,
+            Action = "ProtectedHistoricalRecordsRestored",
+            IsRestorable = false,
+            ChangedByMemberId = saved.MemberId,
+            Summary = "Confirmed restoration of absent protected originals from their accepted source. Device records, queues, conflicts and closed periods remain unchanged; separate whole-transaction review is required.",
+            AfterJson = JsonSerializer.Serialize(new { commandId = saved.CommandId, requestPayload = saved.PayloadJson, result }),
+            ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+        });
+        FinancialGroupCommandStore.Complete(saved);
+        await db.SaveChangesAsync(ct).ConfigureAwait(false);
     }
 }

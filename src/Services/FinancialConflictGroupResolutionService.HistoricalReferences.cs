@@ -165,4 +165,21 @@ public sealed partial class FinancialConflictGroupResolutionService
         // is false and saved is true, and the payload is returned unchanged for resending.
         return new(command.OrganizationId, command.MemberId, conflict.SyncConflictId, command.Kind, command.GroupId, proposalJson, Text(root, "sourceReferences") ?? "", Text(root, "reason") ?? "", HashHistorical(command.PayloadJson + command.LocalFingerprint), "SAVED ARCHIVED-REFERENCE REQUEST ONLY. Newer typed labels or notes are not included. Restore only missing original-ID, same-organization historical labels as archived, reference-only records. This never activates funds/accounts/vendors/categories, changes money, creates a donor/login or changes an existing reference. Source references are reviewer assertions, not app-verified documents. All device records, queues, conflicts, baselines and original evidence remain unchanged.", ReferenceProtectionSummary(snapshot), proposal.References.Select(row => new FinancialHistoricalReferenceRecord(row.TableName, row.RecordId, row.Record.GetRawText(), null, "Saved original — confirm exact request")).ToArray(), false, true, command.CommandId) { Snapshot = snapshot, ProposedReferences = proposal.References, ExactSavedPayload = command.PayloadJson };
     }
+
+    /// <summary>
+    /// This device's side of a reference restoration: the source group's local rows, queue,
+    /// conflicts and baselines, and the local copy (or absence) of each proposed reference.
+    /// </summary>
+    static async Task<string> ReferenceLocalFingerprintAsync(CharitySyncDbContext db, SyncConflictEntity conflict,
+        FinancialHistoricalReferenceSnapshot snapshot, IReadOnlyList<FinancialConflictGroupRecord> references, CancellationToken ct)
+    {
+        var group = new FinancialConflictGroupSnapshot(snapshot.SchemaVersion, snapshot.OrganizationId, snapshot.Kind, snapshot.GroupId,
+            snapshot.Fingerprint, true, snapshot.Records);
+        var state = await ReadLocalAsync(db, group, conflict, ct, true, true, false).ConfigureAwait(false);
+        var labels = new List<string?>();
+        foreach (var row in references)
+            labels.Add(await FindReferenceAsync(db, row.TableName, row.RecordId, ct).ConfigureAwait(false) is { } local
+                ? LocalJson(db, local).GetRawText() : null);
+        return HashHistorical(Fingerprint(state) + JsonSerializer.Serialize(labels));
+    }
 }

@@ -49,7 +49,8 @@ public sealed record FinancialProtectedHistoricalGroup(
 public sealed record FinancialProtectedHistoricalSourceStatement(
     string SourceStatementId,
     string SourceRequestHash,
-    string SourceFingerprint);
+    string SourceFingerprint,
+    string BankAccountId);
 
 public sealed record FinancialProtectedHistoricalGroupReview(
     string Kind,
@@ -63,7 +64,7 @@ public sealed record FinancialProtectedHistoricalRepairResult(
     string RequestHash,
     long CommittedAtUtc,
     FinancialConflictGroupSnapshot Snapshot,
-    IReadOnlyList<FinancialProtectedHistoricalGroup>? RestoredGroups,
+    IReadOnlyList<FinancialConflictGroupSnapshot>? RestoredGroups,
     IReadOnlyList<FinancialHistoricalRepairKey>? RestoredRecordKeys,
     string SourceCommandId,
     IReadOnlyList<string>? AdditionalSourceCommandIds,
