@@ -289,6 +289,7 @@ public partial class AdminDataExplorerView : ContentPage
 
         var entry = new Entry
         {
+            AutomationId = property.Name,
             Text = value?.ToString() ?? string.Empty,
             ClearButtonVisibility = ClearButtonVisibility.WhileEditing,
             Keyboard = type == typeof(int) || type == typeof(long) ||
@@ -474,6 +475,9 @@ public partial class AdminDataExplorerView : ContentPage
         _vm.SelectedItem = null;
         _vm.StatusMessage = string.Empty;
         SetActiveTab(0);
+        // The reload resolves this page's access for the selected organization, which every
+        // tab's edit action checks.
+        await _vm.ForceReloadAsync();
         if (_vm.LoadAdminHealthCommand.CanExecute(null))
             await _vm.LoadAdminHealthCommand.ExecuteAsync(null);
     }

@@ -36,7 +36,7 @@ public partial class AdminDataExplorerView : Microsoft.Maui.Controls.ContentPage
         loadButton.SetBinding(Microsoft.Maui.Controls.Button.CommandProperty, nameof(AdminDataExplorerViewModel.LoadSyncUsageCommand));
         layout.Children.Add(loadButton);
 
-        var usersView = new Microsoft.Maui.Controls.CollectionView { SelectionMode = Microsoft.Maui.Controls.SelectionMode.Single };
+        var usersView = new Microsoft.Maui.Controls.CollectionView { SelectionMode = Microsoft.Maui.Controls.SelectionMode.Single, AutomationId = "SyncUsageUsersList" };
         usersView.SetBinding(Microsoft.Maui.Controls.ItemsView.ItemsSourceProperty, nameof(AdminDataExplorerViewModel.SyncUsageUsers));
         // TwoWay is needed so that tapping a row writes SelectedSyncUsageUser back to the view
         // model; with the default mode the selection would stay on the screen only and the detail
@@ -66,14 +66,14 @@ public partial class AdminDataExplorerView : Microsoft.Maui.Controls.ContentPage
         detailsView.SetBinding(Microsoft.Maui.Controls.ItemsView.ItemsSourceProperty, nameof(AdminDataExplorerViewModel.SyncUsageRequestDetails));
         layout.Children.Add(detailsView);
 
-        var requestLimitEntry = new Microsoft.Maui.Controls.Entry { Keyboard = Microsoft.Maui.Keyboard.Numeric };
+        var requestLimitEntry = new Microsoft.Maui.Controls.Entry { Keyboard = Microsoft.Maui.Keyboard.Numeric, AutomationId = "SyncDailyRequestLimitEntry" };
         // TwoWay sends the typed text back to the view model, which parses it when the save
         // command runs. The numeric keyboard only shapes input on the device, so the text can
         // still be anything and has to be checked there.
         requestLimitEntry.SetBinding(Microsoft.Maui.Controls.Entry.TextProperty, nameof(AdminDataExplorerViewModel.SelectedSyncDailyRequestLimitText), Microsoft.Maui.Controls.BindingMode.TwoWay);
         layout.Children.Add(requestLimitEntry);
 
-        var downloadLimitEntry = new Microsoft.Maui.Controls.Entry { Keyboard = Microsoft.Maui.Keyboard.Numeric };
+        var downloadLimitEntry = new Microsoft.Maui.Controls.Entry { Keyboard = Microsoft.Maui.Keyboard.Numeric, AutomationId = "SyncDailyDownloadLimitEntry" };
         downloadLimitEntry.SetBinding(Microsoft.Maui.Controls.Entry.TextProperty, nameof(AdminDataExplorerViewModel.SelectedSyncDailyDownloadLimitMiBText), Microsoft.Maui.Controls.BindingMode.TwoWay);
         layout.Children.Add(downloadLimitEntry);
 

@@ -102,6 +102,7 @@ public partial class AdminDataExplorerView : ContentPage
         var retrySelectedButton = new Button();
         // The caption comes from the view model rather than being fixed.
         retrySelectedButton.SetBinding(Button.TextProperty, nameof(AdminDataExplorerViewModel.RetrySelectedText));
+        retrySelectedButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.RequeueDeadLetterCommand));
         retrySelectedButton.SetBinding(VisualElement.IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanRetrySelected));
 
         var requeueDeadLetterButton = new Button { Text = "Requeue" };
@@ -112,7 +113,7 @@ public partial class AdminDataExplorerView : ContentPage
         pruneOutboxButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.PruneSyncOutboxCommand));
 
         // Multiple selection lets several failed items be picked at once.
-        var deadLettersView = new CollectionView { SelectionMode = SelectionMode.Multiple };
+        var deadLettersView = new CollectionView { SelectionMode = SelectionMode.Multiple, ItemTemplate = CreateSyncOutboxItemTemplate(), AutomationId = "DeadLettersList" };
         deadLettersView.SetBinding(ItemsView.ItemsSourceProperty, nameof(AdminDataExplorerViewModel.DeadLetters));
 
         var conflictSummaryLabel = new Label();
