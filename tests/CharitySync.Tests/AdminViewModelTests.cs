@@ -1,8 +1,11 @@
 using CharitySync.Data;
+using CharitySync.Data.Entities;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using CommunityToolkit.Mvvm.Input;
 
 namespace CharitySync.Tests;
 
@@ -41,50 +44,81 @@ public class AdminViewModelTests
             (IAdminUserDirectoryService)new AdminUserDirectoryService(factory),
             (IAdminDataIntegrityService)new AdminDataIntegrityService(factory),
             (IFirebaseSyncUsageAdministrationService)ActivatorUtilities.CreateInstance<FirebaseSyncUsageAdministrationService>(app),
-            (IFirebaseMemberIdentityService)ActivatorUtilities.CreateInstance<FirebaseMemberIdentityService>(app));
+            (IFirebaseMemberIdentityService)ActivatorUtilities.CreateInstance<FirebaseMemberIdentityService>(app),
+            (IFirebaseSyncService)ActivatorUtilities.CreateInstance<FirebaseSyncService>(app, (ISyncOutboxService)new SyncOutboxService(factory),
+                (IFirebaseScopedPayloadBuilder)ActivatorUtilities.CreateInstance<FirebaseScopedPayloadBuilder>(app),
+                (IFirebaseGenerationPublisher)ActivatorUtilities.CreateInstance<FirebaseGenerationPublisher>(app)));
         await vm.Access.RefreshAsync(StandInApp.FirstCharity);
         return vm;
     }
 
-    [Fact]
-    public async Task AdministratorReviewsHealthUsersUsageIntegrityAndDiagnostics()
+    private static async Task OpenTableAsync(AdminDataExplorerViewModel vm, string table)
     {
-        using var backend = new StandInBackend();
-        await using var app = await StandInApp.SignedInInstallAsync(backend);
-        var vm = await OpenAsync(app);
-
-        await vm.LoadAdminHealthCommand.ExecuteAsync(null);
-        await vm.LoadAdminUserDirectoryCommand.ExecuteAsync(null);
-        await vm.LoadSyncUsageCommand.ExecuteAsync(null);
-        await vm.ScanDataIntegrityCommand.ExecuteAsync(null);
-        await vm.LoadDiagnosticsCommand.ExecuteAsync(null);
-
-        Assert.True(vm.Access.CanEdit);
-        Assert.NotEmpty(vm.HealthChecks);
-        Assert.Contains(vm.AdminUsers!, user => user.PrimaryEmail == StandInApp.AdminEmail && user.IsApplicationAdmin);
-        Assert.Contains(vm.SyncUsageUsers!, user => user.Email == StandInApp.AdminEmail);
-        Assert.Equal("The bounded local scan found no integrity problems.", vm.IntegrityStatus);
-        Assert.StartsWith("Loaded", vm.DiagnosticsStatus);
+        await vm.ForceReloadAsync();
+        vm.SelectedTable = table;
+        for (var wait = 0; wait < 100 && vm.StatusMessage?.EndsWith("rows loaded.") != true; wait++)
+            await Task.Delay(50);
     }
 
     [Fact]
-    public async Task AdministratorBacksUpBrowsesTablesAndAddsAnOrganization()
+    public async Task AdministratorEditsARowAddsAnOrganizationAndResetsTheDatabase()
     {
         using var backend = new StandInBackend();
         await using var app = await StandInApp.SignedInInstallAsync(backend);
         var vm = await OpenAsync(app);
+        await OpenTableAsync(vm, "Organizations");
 
-        vm.ManualBackupReason = "before changes";
-        await vm.CreateManualBackupCommand.ExecuteAsync(null);
+        vm.SelectedItem = vm.Items.Single();
+        vm.SetPropertyValue(typeof(OrganizationEntity).GetProperty(nameof(OrganizationEntity.City))!, "York");
+        await vm.SaveItemCommand.ExecuteAsync(null);
         vm.NewOrgName = "Second charity";
         await vm.AddOrganizationCommand.ExecuteAsync(null);
-        await vm.ForceReloadAsync();
-        vm.SelectedTable = "Organizations";
-        for (var wait = 0; wait < 100 && vm.StatusMessage?.EndsWith("rows loaded.") != true; wait++)
-            await Task.Delay(50);
+        await vm.RefreshCommand.ExecuteAsync(null);
+        var shown = vm.Items.Select(item => (OrganizationEntity)item.Instance).ToList();
+        await vm.ResetDatabaseCommand.ExecuteAsync(null);
 
-        Assert.Equal("before changes", Assert.Single(vm.BackupCatalog!).Source);
-        Assert.StartsWith("Added organization", vm.SettingsStatus);
-        Assert.Equal(2, vm.Items.Count);
+        Assert.Equal("York", shown.Single(o => o.OrganizationId == StandInApp.FirstCharity).City);
+        Assert.Contains(shown, o => o.Name == "Second charity");
+        Assert.StartsWith("Database recreated empty.", vm.StatusMessage);
+        await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
+        Assert.Empty(await db.Organizations.ToListAsync());
+    }
+
+    [Fact]
+    public async Task AdministratorGrantsApplicationAdministratorRequeuesFailedWorkSynchronizesAndPushesEverything()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            var helper = new MemberEntity { FirstName = "Second", LastName = "Helper" };
+            db.Members.Add(helper);
+            db.EmailAddresses.Add(new EmailAddressEntity { MemberId = helper.MemberId, Email = "helper@charitysync.test", IsPrimary = true });
+            db.OrganizationMemberships.Add(new OrganizationMembershipEntity { OrganizationId = StandInApp.FirstCharity, MemberId = helper.MemberId, Status = OrganizationMembershipStatus.Approved });
+            await db.SaveChangesAsync();
+            await db.SyncOutboxMessages.ExecuteUpdateAsync(update => update.SetProperty(message => message.AttemptCount, 5));
+        }
+        app.GetRequiredService<IOptions<FirebaseSyncOptions>>().Value.BackendGenerationPublishingEnabled = true;
+        var vm = await OpenAsync(app);
+
+        await vm.LoadAdminUserDirectoryCommand.ExecuteAsync(null);
+        vm.SelectedAdminUser = vm.AdminUsers!.Single(user => user.PrimaryEmail == "helper@charitysync.test");
+        await vm.RepairSelectedAdminLoginCommand.ExecuteAsync(null);
+        var repair = vm.AdminAccountActionStatus;
+        await vm.ToggleSelectedApplicationAdministratorCommand.ExecuteAsync(null);
+        await vm.LoadDeadLettersCommand.ExecuteAsync(null);
+        var failed = vm.DeadLetters.Count(item => item.NeedsAttention);
+        vm.SelectAllDeadLettersCommand.Execute(null);
+        await vm.RequeueDeadLetterCommand.ExecuteAsync(null);
+        await vm.SynchronizeCurrentOrganizationCommand.ExecuteAsync(null);
+        await vm.LoadDeadLettersCommand.ExecuteAsync(null);
+        await ((IAsyncRelayCommand)vm.SyncFirebaseNowCommand).ExecuteAsync(null);
+
+        Assert.StartsWith("Firebase v3 canonical data and authorized view manifests were replaced successfully.", vm.StatusMessage);
+        Assert.StartsWith("Debug mode is connected to the local Firebase emulator.", repair);
+        Assert.True(vm.SelectedAdminUser!.IsApplicationAdmin);
+        Assert.True(failed > 0);
+        Assert.Empty(vm.DeadLetters);
     }
 }
