@@ -194,6 +194,29 @@ public class AdministrationTests
     }
 
     [Fact]
+    public async Task AppearancePageKeepsTheChosenPageAfterSignInForTheSignedInMember()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var auth = app.GetRequiredService<AuthService>();
+        var ui = CharitySync.Host.HostPlatform.Dispatcher;
+        ui.Invoke(() => MauiProgram.CreateMauiApp().Services.GetRequiredService<Microsoft.Maui.IApplication>());
+        var appearance = new AppearanceService();
+        appearance.Initialize();
+
+        ui.Invoke(() =>
+        {
+            var page = new AppearanceView(appearance, new PageUsageService(Preferences.Default), auth);
+            page.FindByName<Picker>("StartupDestinationPicker").SelectedIndex = 1;
+            page.FindByName<Picker>("PageLayoutPicker").SelectedIndex = 1;
+            ((IMenuItemController)page.ToolbarItems.Single(item => item.Text == "Apply")).Activate();
+        });
+
+        Assert.Equal(AppStartupDestination.LastUsedPage, new PageUsageService(Preferences.Default).GetStartupDestination(auth.GetCurrentMemberId()!));
+        Assert.Equal(AppPageLayoutPreference.Classic, appearance.Settings.PageLayout);
+    }
+
+    [Fact]
     public async Task DiagnosticsReadWhatTheLoggerWroteAndClearIt()
     {
         var folder = TestPlatform.NewDataFolder();
