@@ -60,9 +60,8 @@ public partial class AdminDataExplorerView : Microsoft.Maui.Controls.ContentPage
 
         layout.Children.Add(CreateBoundLabel(nameof(AdminDataExplorerViewModel.SyncUsageDetailsStatus)));
 
-        // The detail list has no selection mode and no item template, so each request detail
-        // appears as its default text form and cannot be selected.
-        var detailsView = new Microsoft.Maui.Controls.CollectionView();
+        // The detail list has no selection mode, so a request detail cannot be selected.
+        var detailsView = new Microsoft.Maui.Controls.CollectionView { ItemTemplate = CreateFirebaseUsageRequestDetailTemplate() };
         detailsView.SetBinding(Microsoft.Maui.Controls.ItemsView.ItemsSourceProperty, nameof(AdminDataExplorerViewModel.SyncUsageRequestDetails));
         layout.Children.Add(detailsView);
 
