@@ -47,16 +47,22 @@ public sealed record FinancialProtectedHistoricalGroup(
     string Fingerprint);
 
 public sealed record FinancialProtectedHistoricalSourceStatement(
+    string SourceCommandId,
     string SourceStatementId,
     string SourceRequestHash,
     string SourceFingerprint,
-    string BankAccountId);
+    string BankAccountId,
+    string? StatementStartDate,
+    string StatementEndDate);
 
 public sealed record FinancialProtectedHistoricalGroupReview(
     string Kind,
     string GroupId,
-    int RecordCount,
-    int MissingRecordCount);
+    int OriginalRecordCount,
+    int MissingRecordCount)
+{
+    public bool EntirelyMissing => MissingRecordCount == OriginalRecordCount;
+}
 
 public sealed record FinancialProtectedHistoricalRepairResult(
     bool Accepted,
