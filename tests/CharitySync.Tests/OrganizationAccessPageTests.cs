@@ -28,6 +28,9 @@ public sealed class SignedInProgram : IDisposable
         File.WriteAllText(_settings, Regex.Replace(File.ReadAllText(Path.Combine(root.FullName, "stubs", "Host", "appsettings.Local.json")),
             @"http://127\.0\.0\.1:\d+", _backend.BaseUrl));
         TestPlatform.NewDataFolder();
+        // Other tests run MainThread work inline; the program needs its UI thread back.
+        typeof(Microsoft.Maui.ApplicationModel.MainThread).GetMethod("SetCustomImplementation", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(null, [(Func<bool>)(() => HostPlatform.Dispatcher.IsUiThread), (Action<Action>)(action => HostPlatform.Dispatcher.Dispatch(action))]);
         HostConsole.Out = TextWriter.Null;
         Window = HostPlatform.Open(HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp));
         _screen = new Screen(Window);
@@ -82,8 +85,8 @@ public sealed class SignedInProgram : IDisposable
 }
 
 /// <summary>
-/// The Organization administration jobs run on the page as the program joins it, with values
-/// typed into its controls.
+/// The Organization administration and My profile jobs run on their pages as the program joins
+/// them, with values typed into their controls (one signed-in program per test run).
 /// </summary>
 public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClassFixture<SignedInProgram>
 {
@@ -228,5 +231,39 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
         var columns = MemberListColumnCatalog.FromJson(organization.PeopleListColumnsJson);
         Assert.Equal(["lastName", "firstName"], columns.Take(2).Select(column => column.Key));
         Assert.False(columns.Single(column => column.Key == "household").IsVisible);
+    }
+
+    [Fact]
+    public void MyDonationsCombineWithTheHouseholdAndSavingKeepsOneEmail()
+    {
+        string me;
+        using (var db = program.Database())
+        {
+            var membership = db.OrganizationMemberships.Single(link => link.OrganizationId == StandInApp.FirstCharity);
+            me = membership.MemberId;
+            var household = new Data.Entities.HouseholdEntity { Name = "Lee household", OrganizationId = StandInApp.FirstCharity };
+            var spouse = new Data.Entities.MemberEntity { FirstName = "Ann", LastName = "Lee" };
+            (membership.HouseholdId, membership.DateOfBirth, membership.HouseholdRelationship, membership.HouseholdGivingAccess) =
+                (household.HouseholdId, new DateTime(1970, 1, 1), Data.Entities.HouseholdRelationshipType.HeadOfHousehold, Data.Entities.HouseholdGivingAccessLevel.HouseholdDetails);
+            db.AddRange(household, spouse, new Data.Entities.OrganizationMembershipEntity
+            {
+                OrganizationId = StandInApp.FirstCharity, MemberId = spouse.MemberId, HouseholdId = household.HouseholdId,
+                Status = Data.Entities.OrganizationMembershipStatus.Approved,
+            });
+            foreach (var (donor, amount) in new[] { (me, 50m), (spouse.MemberId, 30m) })
+                db.Incomes.Add(new Data.Entities.IncomeEntity { DonorId = donor, Amount = amount, OrganizationId = StandInApp.FirstCharity, DonationDate = DateTime.Today });
+            db.SaveChanges();
+        }
+
+        program.Run("go ///UserDetailsView");
+        var profile = Assert.IsType<ViewModels.UserDetailsViewModel>(program.Page<UserDetailsView>().BindingContext);
+        Assert.Equal(50m, profile.DonationsByYear.First().TotalAmount);
+        program.Run("toggle GroupByHousehold");
+        Assert.Equal(80m, profile.DonationsByYear.First().TotalAmount);
+        Assert.Equal(2, profile.DonationEntries.Count);
+
+        program.Run("type Phone 5035550100", "click Save");
+        using (var db = program.Database())
+            Assert.Single(db.EmailAddresses.Where(email => email.MemberId == me));
     }
 }
