@@ -44,6 +44,27 @@ public sealed class FinancialConflictGroupGateway(
     }
 
     /// <summary>
+    /// Reads, for a source-backed repair of an incomplete group, the records of the group the server
+    /// holds and which of the proposed records it lacks.
+    /// </summary>
+    public async Task<FinancialHistoricalRawSnapshot> GetHistoricalRepairAsync(
+        string organizationId,
+        string tableName,
+        string recordId,
+        string kind,
+        string groupId,
+        IReadOnlyList<FinancialHistoricalRepairKey> proposedKeys,
+        CancellationToken cancellationToken = default)
+    {
+        var body = JsonSerializer.Serialize(new { action = "historicalRepair", organizationId, tableName, recordId, kind, groupId, proposedKeys }, JsonOptions);
+        var (status, reply) = await PostAsync(_options.FinancialConflictGroupEndpoint, nameof(FirebaseSyncOptions.FinancialConflictGroupEndpoint), body, cancellationToken).ConfigureAwait(false);
+        if (status != HttpStatusCode.OK)
+            throw new InvalidOperationException($"The historical repair evidence could not be read from the server ({(int)status}). No operation was submitted.");
+        return JsonSerializer.Deserialize<FinancialHistoricalRawSnapshot>(reply, JsonOptions)
+            ?? throw new InvalidOperationException("The server returned no historical repair evidence. No operation was submitted.");
+    }
+
+    /// <summary>
     /// Sends the saved request bytes unchanged, so the server's request hash is the hash of the
     /// exact saved payload. A refusal the server states is a rejection; any other failure leaves
     /// the outcome unknown.

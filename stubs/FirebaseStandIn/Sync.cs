@@ -174,6 +174,30 @@ static class Sync
         if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "organization_not_authorized");
         var (table, id) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
         if (store.Row(organizationId, table, id) is null) return Functions.Err(404, "financial_group_not_found");
+        // A repair review: the group's records with any other proposed record the organisation
+        // holds, and the proposed records it lacks.
+        if (Str(body, "action") == "historicalRepair")
+        {
+            var (kind, groupId) = (Str(body, "kind") ?? GroupKind(table), Str(body, "groupId") ?? id);
+            var present = GroupSnapshot(store, organizationId, kind, groupId, table, id)["records"]!.AsArray().Select(row => row!.DeepClone()).ToList();
+            var missing = new JsonArray();
+            foreach (var key in body["proposedKeys"]?.AsArray() ?? [])
+            {
+                var (keyTable, keyId) = (Str(key, "tableName") ?? "", Str(key, "recordId") ?? "");
+                if (present.Any(row => Str(row, "tableName") == keyTable && Str(row, "recordId") == keyId)) continue;
+                if (store.Row(organizationId, keyTable, keyId)?["record"] is JsonObject record)
+                    present.Add(new JsonObject { ["tableName"] = keyTable, ["recordId"] = keyId, ["record"] = record.DeepClone() });
+                else
+                    missing.Add(new JsonObject { ["tableName"] = keyTable, ["recordId"] = keyId });
+            }
+            var records = new JsonArray([.. present.OrderBy(row => Str(row, "tableName") + "/" + Str(row, "recordId"), StringComparer.Ordinal)]);
+            return Results.Json(new JsonObject
+            {
+                ["schemaVersion"] = 3, ["organizationId"] = organizationId, ["kind"] = kind, ["groupId"] = groupId,
+                ["fingerprint"] = Hash(Canonical.Write(records)), ["complete"] = missing.Count == 0, ["repairReview"] = true,
+                ["records"] = records, ["missingRecords"] = missing,
+            });
+        }
         return Results.Json(GroupSnapshot(store, organizationId, Str(body, "kind") ?? GroupKind(table), Str(body, "groupId") ?? id, table, id));
     }
 

@@ -96,4 +96,49 @@ public sealed class FinancialConflictGroupTests : IDisposable
         Assert.Null((await db.SyncConflicts.SingleAsync(row => row.SyncConflictId == conflictId)).ResolvedUtc);
         Assert.Equal(130m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
     }
+
+    [Fact]
+    public async Task MissingAllocationOfAReceiptIsRestoredOnTheServerFromASourceBackedRepair()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var gateway = app.GetRequiredService<IFinancialConflictGroupGateway>();
+        var server = (await gateway.GetAsync(StandInApp.FirstCharity, "Income", incomeId)).Records.Single();
+        // The reviewer's source: the receipt's persisted fields (not the server's command stamp) and
+        // a second allocation of it that never reached the server.
+        var original = JsonNode.Parse(server.Record.GetRawText())!.AsObject();
+        original.Remove("LastCommandId");
+        var missing = original.DeepClone().AsObject();
+        await using (var db = await factory.CreateDbContextAsync())
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+        {
+            var first = await db.Incomes.AsNoTracking().SingleAsync(row => row.IncomeId == incomeId);
+            var line = new IncomeEntity { OrganizationId = StandInApp.FirstCharity, Amount = 20m, DonationDate = first.DonationDate, BankAccountId = first.BankAccountId,
+                DonorTypeId = first.DonorTypeId, PaymentMethodId = first.PaymentMethodId, IncomeGroupId = incomeId, IncomeGroupTotal = 170m, IncomeGroupAllocationCount = 2 };
+            db.Incomes.Add(line);
+            await db.SaveChangesAsync();
+            (missing["IncomeId"], missing["Amount"], missing["IncomeGroupId"], missing["IncomeGroupTotal"], missing["IncomeGroupAllocationCount"]) = (line.IncomeId, 20m, incomeId, 170m, 2);
+        }
+        var proposal = new JsonObject
+        {
+            ["groupKind"] = "Receipt", ["groupId"] = incomeId,
+            ["records"] = new JsonArray(
+                new JsonObject { ["tableName"] = "Income", ["recordId"] = incomeId, ["record"] = original },
+                new JsonObject { ["tableName"] = "Income", ["recordId"] = (string)missing["IncomeId"]!, ["record"] = missing })
+        }.ToJsonString();
+
+        var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
+        var review = await resolution.PreviewHistoricalRepairAsync(conflictId, proposal, "Deposit slip 14", "Second line never synchronized");
+        Assert.Equal((1, 1, true), (review.CurrentServerRecordCount, review.MissingRecordCount, review.CanSubmit));
+        await resolution.SubmitHistoricalRepairAsync(review);
+
+        var repaired = await gateway.GetAsync(StandInApp.FirstCharity, "Income", incomeId);
+        Assert.Equal(20m, repaired.Records.Single(row => row.RecordId == (string)missing["IncomeId"]!).Record.GetProperty("Amount").GetDecimal());
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            Assert.Single(await db.ChangeHistory.Where(row => row.Action == "HistoricalFinancialSourceRepairAccepted").ToListAsync());
+            Assert.False(await db.FinancialGroupCommands.AnyAsync(row => row.CompletedUtc == null));
+        }
+    }
 }
