@@ -76,12 +76,10 @@ public sealed class RemoteRefreshPolicy : IRemoteRefreshPolicy
             ["Event"],
         ViewModels.TrainingViewModel =>
             ["Training", "Members"],
-#if NOT_YET_COMPILING
         ViewModels.BankAccountViewModel =>
             ["BankAccount", "BankStatement", "BankStatementImportSession", "Income",
              "BudgetExpense", "ExpenseTransaction", "ExpenseVendor", "FinancialAdjustment",
              "FinancialPeriodClose", "DepositBatch", "Fund"],
-#endif
         ViewModels.FinancialReportsViewModel =>
             ["Income", "Budget", "Funds", "BankAccount", "Members", "Households",
              "FinancialAdjustment"],
@@ -121,9 +119,7 @@ public sealed class RemoteRefreshPolicy : IRemoteRefreshPolicy
                 viewModel.SelectedDefinition is not null,
             ViewModels.TrainingViewModel viewModel =>
                 viewModel.SelectedSession is not null,
-#if NOT_YET_COMPILING
             ViewModels.BankAccountViewModel viewModel => viewModel.HasSelectedStatement,
-#endif
             _ => false
         };
     }
@@ -146,12 +142,10 @@ public sealed class RemoteRefreshPolicy : IRemoteRefreshPolicy
         ViewModels.EventsCalendarViewModel viewModel =>
             viewModel.SelectedDefinition?.EventDefinitionId,
         ViewModels.TrainingViewModel viewModel => viewModel.SelectedSession?.TrainingSessionId,
-#if NOT_YET_COMPILING
         ViewModels.BankAccountViewModel viewModel =>
             viewModel.SelectedStatement is null
                 ? null
                 : $"{viewModel.SelectedStatement.Account?.AccountName}:{viewModel.SelectedStatement.CycleDate:O}",
-#endif
         _ => null
     };
 

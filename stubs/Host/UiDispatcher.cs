@@ -66,10 +66,16 @@ public sealed class UiDispatcher : IDispatcher, IDispatcherProvider
     {
         var end = Environment.TickCount64 + (long)timeout.TotalMilliseconds;
         var poolQuietSince = Environment.TickCount64;
+        var (busyThreads, busySince) = (BusyPoolThreads(), Environment.TickCount64);
         while (Environment.TickCount64 < end)
         {
-            // Background work (database, network continuations) counts as activity too.
-            if (ThreadPool.PendingWorkItemCount > 0 || BusyPoolThreads() > IdlePoolThreads || HttpActivity.InFlight > 0)
+            // Background work (database, network continuations) counts as activity too; a pool
+            // thread that stays busy for a second unchanged (one that blocks for good) does not.
+            var busy = BusyPoolThreads();
+            if (busy != busyThreads)
+                (busyThreads, busySince) = (busy, Environment.TickCount64);
+            if (ThreadPool.PendingWorkItemCount > 0 || HttpActivity.InFlight > 0
+                || busy > IdlePoolThreads && Environment.TickCount64 - busySince < 1000)
                 poolQuietSince = Environment.TickCount64;
 
             if (_queue.Count == 0 && Volatile.Read(ref _running) == 0
