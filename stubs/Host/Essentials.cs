@@ -192,7 +192,9 @@ internal sealed class HostFilePicker : IFilePicker
     public async Task<FileResult?> PickAsync(PickOptions? options = null)
     {
         var path = await HostConsole.AskAsync($"File picker{(options?.PickerTitle is { } title ? " (" + title + ")" : string.Empty)}: type a file path, or nothing to cancel");
-        return string.IsNullOrWhiteSpace(path) ? null : new FileResult(Path.GetFullPath(path.Trim()));
+        // This machine keeps no registry of content types: a picked file gets the generic one, as a
+        // platform gives for an extension it does not know.
+        return string.IsNullOrWhiteSpace(path) ? null : new FileResult(Path.GetFullPath(path.Trim())) { ContentType = "application/octet-stream" };
     }
 
     public async Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null)
