@@ -294,9 +294,7 @@ public static class MauiProgram
 		builder.Services.AddSingleton<ISyncConflictResolutionService, SyncConflictResolutionService>();
 		builder.Services.AddSingleton<IFinancialConflictGroupGateway, FinancialConflictGroupGateway>();
 		builder.Services.AddSingleton<IFinancialConflictGroupResolutionService, FinancialConflictGroupResolutionService>();
-#if NOT_YET_COMPILING
 		builder.Services.AddSingleton<IFinancialGroupOutboxProcessor, FinancialGroupOutboxProcessor>();
-#endif
 		// The posting service reports changes through the app-wide messenger the pages listen on.
 		builder.Services.AddSingleton<IMessenger>(WeakReferenceMessenger.Default);
 		builder.Services.AddSingleton<FinancialPostingService>();

@@ -142,4 +142,15 @@ public interface IFinancialConflictGroupGateway
         CancellationToken cancellationToken = default) =>
         throw new InvalidOperationException(
             "Whole-transaction local replacement is not available in this installation. The saved operation must be retained.");
+
+    /// <summary>
+    /// Sends a saved whole-group request again, unchanged; the default throws before anything is
+    /// sent.
+    /// </summary>
+    Task<FinancialGroupCommandResult> SaveAsync(
+        string organizationId,
+        FinancialConflictGroupSaveRequest request,
+        CancellationToken cancellationToken = default) =>
+        throw new InvalidOperationException(
+            "Whole-transaction saving is not available in this installation. The saved operation must be retained.");
 }

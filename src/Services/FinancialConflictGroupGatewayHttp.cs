@@ -84,6 +84,14 @@ public sealed class FinancialConflictGroupGateway(
         return result;
     }
 
+    /// <summary>
+    /// Sends a saved whole-group request as its exact text, for the organization it names.
+    /// </summary>
+    public Task<FinancialGroupCommandResult> SaveAsync(string organizationId, FinancialConflictGroupSaveRequest request, CancellationToken cancellationToken = default)
+        => request.OrganizationId == organizationId
+            ? SubmitAsync(request.Payload.GetRawText(), cancellationToken)
+            : throw new InvalidOperationException("The saved financial request belongs to another organization. Nothing was sent.");
+
     private const string UnknownCommandOutcome = "The server did not answer the whole-transaction request; whether it was applied is unknown. Keep the saved request and retry it unchanged.";
 
     /// <summary>

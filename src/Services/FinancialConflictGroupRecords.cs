@@ -47,6 +47,17 @@ public sealed record FinancialConflictGroupSubmissionResult(
     }
 }
 
+/// <summary>A saved whole-group request sent again as it was saved (Payload is its JSON).</summary>
+public sealed record FinancialConflictGroupSaveRequest(
+    string OrganizationId,
+    string CommandId,
+    string Kind,
+    string GroupId,
+    JsonElement Payload);
+
+/// <summary>The server must finish processing a group before this device can apply it.</summary>
+public sealed class FinancialGroupServerProcessingRequiredException(string message) : InvalidOperationException(message);
+
 public sealed record FinancialGroupCommandResult(
     bool Accepted,
     string CommandId,

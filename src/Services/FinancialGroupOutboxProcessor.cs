@@ -31,18 +31,18 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                 // The oldest unfinished group command is found by its ConflictId. For an outbox
                 // save that value is "outbox:" followed by an id, and that id is then looked up as
                 // an outbox message id. Commands with any other ConflictId are never picked here.
-                var oldestGroupId = db.FinancialGroupCommands.Where(row => row.OrganizationId == organizationId && row.MemberId == memberId && row.CompletedUtc == null && row.ConflictId.StartsWith("outbox:", StringComparison.Ordinal)).OrderBy(row => row.CreatedUtc).ThenBy(row => row.CommandId).Select(row => row.ConflictId).FirstOrDefault();
+                var oldestGroupId = db.FinancialGroupCommands.Where(row => row.OrganizationId == organizationId && row.MemberId == memberId && row.CompletedUtc == null && row.ConflictId.StartsWith("outbox:")).OrderBy(row => row.CreatedUtc).ThenBy(row => row.CommandId).Select(row => row.ConflictId).FirstOrDefault();
                 // If the oldest command has no matching unprocessed message, the fallback is the
                 // oldest message already parked at five attempts. A parked group is therefore
                 // revisited and reported instead of stalling the loop forever.
-                seedId = oldestGroupId is null ? null : await db.SyncOutboxMessages.Where(row => row.OrganizationId == organizationId && row.ProcessedUtc == null && row.SyncOutboxMessageId == oldestGroupId).Select(row => row.SyncOutboxMessageId).SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false)
+                seedId = oldestGroupId is null ? null : await db.SyncOutboxMessages.Where(row => row.OrganizationId == organizationId && row.ProcessedUtc == null && row.SyncOutboxMessageId == oldestGroupId.Substring(7)).Select(row => row.SyncOutboxMessageId).SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false)
                     ?? await db.SyncOutboxMessages.Where(row => row.OrganizationId == organizationId && row.ProcessedUtc == null && row.AttemptCount >= 5).OrderBy(row => row.OccurredUtc).ThenBy(row => row.SyncOutboxMessageId).Select(row => row.SyncOutboxMessageId).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
             }
             if (seedId is null) return results;
             results.Add(await ProcessAsync(organizationId, memberId, seedId, cancellationToken).ConfigureAwait(false));
             // Stop at the first blocked result. Later groups can depend on this one's balance, and
             // processing them would hide the item the user must review first.
-            if (results[^1].Blocked) return results;
+            if (!results[^1].Completed) return results;
         }
         return results;
     }
@@ -139,23 +139,23 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                     long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     save.CommitAttemptUtc ??= now;
                     save.LastAttemptUtc = now;
-                    save.AttemptCount += 1;
+                    save.RetryAttemptCount += 1;
                     await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                     try
                     {
                         return await SubmitSavedAsync(save, cancellationToken).ConfigureAwait(false);
                     }
-                    catch (FinancialGroupCommandRejectedException exception) when (ConfirmedRejection(save, exception.ResponseJson))
+                    catch (FinancialGroupCommandRejectedException exception) when (ConfirmedRejection(save, exception.ServerResponseJson))
                     {
-                        MarkNeedsReview(db, order, group.Records, null, exception.ResponseJson ?? exception.Message, save.CommandId);
-                        db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = organizationId, EntityType = "FinancialGroupOutbox", EntityId = group.Id, Action = "FinancialGroupSaveRejected", Summary = exception.ResponseJson ?? exception.Message, BeforeJson = save.PayloadJson, AfterJson = save.LocalFingerprint, ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = memberId, IsRestorable = false });
+                        MarkNeedsReview(db, order, group.Records, null, exception.ServerResponseJson ?? exception.Message, save.CommandId);
+                        db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = organizationId, EntityType = "FinancialGroupOutbox", EntityId = group.Id, Action = "FinancialGroupSaveRejected", Summary = exception.ServerResponseJson ?? exception.Message, BeforeJson = save.PayloadJson, AfterJson = save.LocalFingerprint, ChangedAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ChangedByMemberId = memberId, IsRestorable = false });
                         // The rejected command is completed as Blocked in the same save as its
                         // conflicts and history, so it is never picked again by
                         // ProcessPendingAsync.
                         save.CompletedUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                        save.ResultKind = "Blocked"; save.ErrorCode = "financial_group_validation"; save.ErrorMessage = exception.ResponseJson ?? exception.Message;
+                        save.ResultKind = "Blocked"; save.ErrorCode = "financial_group_validation"; save.LastError = exception.ServerResponseJson ?? exception.Message;
                         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-                        return new FinancialGroupOutboxProcessResult(snapshot.group.Records.Select(row => row.TableName + "/" + row.RecordId).ToHashSet(), true, true, true, exception.ResponseJson ?? exception.Message, save.CommandId);
+                        return new FinancialGroupOutboxProcessResult(snapshot.group.Records.Select(row => row.TableName + "/" + row.RecordId).ToHashSet(), true, true, true, exception.ServerResponseJson ?? exception.Message, save.CommandId);
                     }
                     catch (Exception exception)
                     {
@@ -166,7 +166,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                         // `??=` keeps the first error code, so repeated failures do not overwrite
                         // an earlier, more specific code.
                         save.ErrorCode ??= "financial_group_save_attempted";
-                        save.ErrorMessage = exception.Message[..Math.Min(2000, exception.Message.Length)];
+                        save.LastError = exception.Message[..Math.Min(2000, exception.Message.Length)];
                         MarkNeedsReview(db, order, group.Records, null, "The exact transaction request was sent but the response was not confirmed. Pull refresh before trying again.", save.CommandId);
                         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                         return new FinancialGroupOutboxProcessResult(snapshot.group.Records.Select(row => row.TableName + "/" + row.RecordId).ToHashSet(), true, false, false, "Pull refresh, then open this transaction to finish the same exact request.", null);
@@ -229,7 +229,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
             // ExecuteUpdateAsync runs straight against SQLite and bypasses change tracking. It
             // runs after SaveChangesAsync so the conflicts and history are stored before every
             // matching command is closed as OperatorReviewPreserved.
-            await db.FinancialGroupCommands.Where(row => row.OrganizationId == organizationId && commandIds.Contains(row.CommandId) && row.CompletedUtc == null).ExecuteUpdateAsync(row => row.SetProperty(value => value.CompletedUtc, _ => DateTimeOffset.UtcNow.ToUnixTimeSeconds()).SetProperty(value => value.ResultKind, _ => "OperatorReviewPreserved").SetProperty(value => value.ErrorCode, _ => "financial_group_newer_edit_review").SetProperty(value => value.ErrorMessage, _ => "Newer financial edits remain pending for review; immutable transaction evidence was retained."), cancellationToken).ConfigureAwait(false);
+            await db.FinancialGroupCommands.Where(row => row.OrganizationId == organizationId && commandIds.Contains(row.CommandId) && row.CompletedUtc == null).ExecuteUpdateAsync(row => row.SetProperty(value => value.CompletedUtc, _ => DateTimeOffset.UtcNow.ToUnixTimeSeconds()).SetProperty(value => value.ResultKind, _ => "OperatorReviewPreserved").SetProperty(value => value.ErrorCode, _ => "financial_group_newer_edit_review").SetProperty(value => value.LastError, _ => "Newer financial edits remain pending for review; immutable transaction evidence was retained."), cancellationToken).ConfigureAwait(false);
             return new FinancialGroupOutboxProcessResult(snapshot.group.Records.Select(row => row.TableName + "/" + row.RecordId).ToHashSet(), true, false, false, "Newer edits need review. The immutable transaction request is preserved.", null);
         }
         catch (FinancialGroupServerProcessingRequiredException exception)
@@ -252,10 +252,10 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
     private async Task<FinancialGroupOutboxProcessResult> SubmitSavedAsync(FinancialGroupCommandEntity saved, CancellationToken ct)
     {
         Capture capture = ReadCapture(saved);
-        FinancialConflictGroupRecord request = RequestRecords(saved).First();
-        // Only the first request record is passed as the body. The server must return the complete
-        // group, and ValidateAccepted checks that.
-        FinancialGroupCommandResult result = await _gateway.SaveAsync(saved.OrganizationId, new FinancialConflictGroupSaveRequest(saved.OrganizationId, saved.CommandId, saved.Kind, saved.GroupId, request.Record)).ConfigureAwait(false);
+        // The saved request, with every record of the group, is the body. The server must return
+        // the complete group, and ValidateAccepted checks that.
+        using JsonDocument request = JsonDocument.Parse(saved.PayloadJson);
+        FinancialGroupCommandResult result = await _gateway.SaveAsync(saved.OrganizationId, new FinancialConflictGroupSaveRequest(saved.OrganizationId, saved.CommandId, saved.Kind, saved.GroupId, request.RootElement), ct).ConfigureAwait(false);
         await using (CharitySyncDbContext db = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false))
             ValidateAccepted(db, saved, result);
         return await ApplyAcceptedAsync(saved, capture, result.Snapshot, true, ct).ConfigureAwait(false);
@@ -377,7 +377,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                 groupTable = "Income";
                 // "outbox:" is seven characters, so [7..] yields the bare group id. For example,
                 // "outbox:r1" becomes "r1".
-                groupId = fund.IncomeId1Entity.IncomeGroupId[7..];
+                groupId = (await db.Incomes.IgnoreQueryFilters().Where(row => row.IncomeId == fund.IncomeId1).Select(row => row.IncomeGroupId).SingleAsync(ct).ConfigureAwait(false))![7..];
             }
             else
             {
@@ -393,7 +393,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
             foreach (IncomeEntity? income in await db.Incomes.Where(row => row.OrganizationId == org && row.IncomeGroupId == "outbox:" + groupId).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "Income"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(income)), JsonOptions); rows.Add("Income/" + income.IncomeId, new FinancialConflictGroupRecord("Income", income.IncomeId, value)); }
             // An allocation belongs to the receipt if either of its two incomes carries the group
             // id.
-            foreach (IncomeSplitFundAllocationEntity? fund in await db.IncomeSplitFundAllocations.Where(row => row.OrganizationId == org && (row.IncomeId1Entity.IncomeGroupId == "outbox:" + groupId || row.IncomeId2Entity.IncomeGroupId == "outbox:" + groupId)).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "IncomeSplitFundAllocation"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(fund)), JsonOptions); rows.Add("IncomeSplitFundAllocation/" + fund.IncomeSplitFundAllocationEntityId, new FinancialConflictGroupRecord("IncomeSplitFundAllocation", fund.IncomeSplitFundAllocationEntityId, value)); }
+            foreach (IncomeSplitFundAllocationEntity? fund in await db.IncomeSplitFundAllocations.Where(row => row.OrganizationId == org && db.Incomes.IgnoreQueryFilters().Any(income => (income.IncomeId == row.IncomeId1 || income.IncomeId == row.IncomeId2) && income.IncomeGroupId == "outbox:" + groupId)).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "IncomeSplitFundAllocation"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(fund)), JsonOptions); rows.Add("IncomeSplitFundAllocation/" + fund.IncomeSplitFundAllocationEntityId, new FinancialConflictGroupRecord("IncomeSplitFundAllocation", fund.IncomeSplitFundAllocationEntityId, value)); }
         }
         else
         {
@@ -423,13 +423,13 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
         // Only the first header's posting date is tested against closed periods. Both period
         // bounds are inclusive.
         if (group.Records.Any(row => row.TableName is "Income" or "ExpenseTransactions") && DateTime.TryParse(group.Records.Where(row => row.TableName is "Income" or "ExpenseTransactions").Select(row => Text(row.Record, row.TableName == "Income" ? "DateReceived" : "PurchasedAt")).FirstOrDefault(), out DateTime postingDate)) foreach (FinancialPeriodCloseEntity close in await db.FinancialPeriodCloses.Where(close => close.OrganizationId == org && !close.IsDeleted).ToListAsync(ct).ConfigureAwait(false)) if (postingDate.Date >= close.PeriodStart.Date && postingDate.Date <= close.PeriodEnd.Date) throw new InvalidOperationException("Reopen the locked financial period before changing a transaction in this date range.");
-        // Reconciliation drafts are searched for the first distinct bank account only. Discarded
-        // or deleted sessions and deleted items are ignored.
-        if (accounts.Length > 0) foreach (BankReconciliationSessionEntity session in await db.BankReconciliationSessions.Where(session => session.OrganizationId == org && session.BankAccountId == accounts[0] && session.Status != "Discarded" && !session.IsDeleted).ToListAsync(ct).ConfigureAwait(false)) if (await db.BankReconciliationSessionItems.AnyAsync(row => row.OrganizationId == org && row.BankReconciliationSessionId == session.Id && !row.IsDeleted && ((row.EntityType == "Income" && recordIds.Contains(row.EntityId)) || (row.EntityType == "Expense" && recordIds.Contains(row.EntityId) || row.FundTransactionId != null && recordIds.Contains(row.FundTransactionId))), ct).ConfigureAwait(false)) throw new InvalidOperationException("Discard the open bank reconciliation draft before changing reconciled entries.");
+        // Reconciliation drafts (statement cycles not yet finalised) are searched for the first
+        // distinct bank account only. Deleted cycles are ignored.
+        if (accounts.Length > 0) foreach (BankStatementCycleEntity session in await db.BankStatementCycles.Where(session => session.OrganizationId == org && session.BankAccountId == accounts[0] && !session.IsReconciled && !session.IsDeleted).ToListAsync(ct).ConfigureAwait(false)) if (await db.Incomes.AnyAsync(row => row.OrganizationId == org && row.ReconciledBankStatementCycleId == session.BankStatementCycleId && recordIds.Contains(row.IncomeId), ct).ConfigureAwait(false) || await db.ExpenseTransactions.AnyAsync(row => row.OrganizationId == org && row.ReconciledBankStatementCycleId == session.BankStatementCycleId && recordIds.Contains(row.ExpenseTransactionId), ct).ConfigureAwait(false)) throw new InvalidOperationException("Discard the open bank reconciliation draft before changing reconciled entries.");
         if (await HasPendingReferencesAsync(db, org, group.Records.Where(row => row.TableName == "IncomeSplitFundAllocation").ToArray(), ct).ConfigureAwait(false)) throw new InvalidOperationException("Send or preserve the pending allocation edit before changing this transaction.");
         // A receipt cannot be saved while any of its incomes has a pending allocation message
         // queued separately. That edit must travel with the whole receipt.
-        if (incomeIds.Length > 0) { var paths = incomeIds.Select(id => "Income/" + id).ToHashSet(StringComparer.Ordinal); paths.UnionWith((await db.SyncOutboxMessages.Where(row => row.OrganizationId == org && row.ProcessedUtc == null && row.TableName == "IncomeSplitFundAllocation").Select(row => row.PayloadJson).ToListAsync(ct).ConfigureAwait(false)).SelectMany(payload => { using JsonDocument document = JsonDocument.Parse(payload ?? "{}"); return new[] { Text(document.RootElement, "IncomeId1"), Text(document.RootElement, "IncomeId2") }; }).Where(id => incomeIds.Contains(id)).Select(id => "Income/" + id)); if (paths.Count > 0) foreach (string fund in await db.IncomeSplitFundAllocations.Where(row => row.OrganizationId == org && (incomeIds.Contains(row.IncomeId1Entity.IncomeId) || incomeIds.Contains(row.IncomeId2Entity.IncomeId))).Select(row => row.IncomeSplitFundAllocationEntityId).ToListAsync(ct).ConfigureAwait(false)) if (await db.SyncOutboxMessages.AnyAsync(row => row.OrganizationId == org && row.ProcessedUtc == null && row.TableName == "IncomeSplitFundAllocation" && row.RecordId == fund, ct).ConfigureAwait(false)) throw new InvalidOperationException("A pending allocation must be saved with the whole receipt first."); }
+        if (incomeIds.Length > 0) { var paths = incomeIds.Select(id => "Income/" + id).ToHashSet(StringComparer.Ordinal); paths.UnionWith((await db.SyncOutboxMessages.Where(row => row.OrganizationId == org && row.ProcessedUtc == null && row.TableName == "IncomeSplitFundAllocation").Select(row => row.PayloadJson).ToListAsync(ct).ConfigureAwait(false)).SelectMany(payload => { using JsonDocument document = JsonDocument.Parse(payload ?? "{}"); return new[] { Text(document.RootElement, "IncomeId1"), Text(document.RootElement, "IncomeId2") }; }).Where(id => incomeIds.Contains(id)).Select(id => "Income/" + id)); if (paths.Count > 0) foreach (string fund in await db.IncomeSplitFundAllocations.Where(row => row.OrganizationId == org && (incomeIds.Contains(row.IncomeId1) || incomeIds.Contains(row.IncomeId2!))).Select(row => row.IncomeSplitFundAllocationEntityId).ToListAsync(ct).ConfigureAwait(false)) if (await db.SyncOutboxMessages.AnyAsync(row => row.OrganizationId == org && row.ProcessedUtc == null && row.TableName == "IncomeSplitFundAllocation" && row.RecordId == fund, ct).ConfigureAwait(false)) throw new InvalidOperationException("A pending allocation must be saved with the whole receipt first."); }
     }
 
     private static async Task<List<SyncOutboxMessageEntity>> GroupMessagesAsync(CharitySyncDbContext db, string org, IReadOnlyList<FinancialConflictGroupRecord> records, CancellationToken ct)
@@ -567,62 +567,6 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
     /// <param name="Hash">Stable ordered payload/version fingerprint.</param>
     private sealed record CapturedMessage(string Id, string Table, string RecordId, string Hash);
     private sealed record Group(string Kind, string Id, string SeedTable, string SeedId, IReadOnlyList<FinancialConflictGroupRecord> Records);
-
-    /// <summary>Reopens this command's saved group after a child's edit makes queue validation impossible.</summary>
-    internal static async Task<bool> ReopenRejectedNewReceiptAfterEditAsync(CharitySyncDbContext db, string organizationId, string incomeId, CancellationToken cancellationToken = default)
-    {
-        IncomeEntity? changedIncome = await db.Incomes.IgnoreQueryFilters().AsNoTracking().SingleOrDefaultAsync(row => row.OrganizationId == organizationId && row.IncomeId == incomeId, cancellationToken).ConfigureAwait(false);
-        if (changedIncome?.IncomeGroupId.StartsWith("outbox:", StringComparison.Ordinal) is not true) return false;
-        // The serialised root minus its closing brace is used as a prefix. The payload must begin
-        // with exactly these five properties in this order.
-        string commandRoot = JsonSerializer.Serialize(new { organizationId, groupKind = "Receipt", groupId = changedIncome.IncomeGroupId[7..], operation = "Save", sourceView = "IncomeView" });
-        FinancialGroupCommandEntity? command = (await db.FinancialGroupCommands.Where(row => row.OrganizationId == organizationId && row.Kind == "Receipt" && row.GroupId == changedIncome.IncomeGroupId.Substring(7) && row.CompletedUtc != null && row.ConflictId.StartsWith("outbox:")).ToListAsync(cancellationToken).ConfigureAwait(false)).FirstOrDefault(row => IsRejectedNewReceipt(row) && row.PayloadJson.StartsWith(commandRoot[..^1], StringComparison.Ordinal));
-        if (command is null) return false;
-        InboxStateEntity? conflict = await db.InboxState.SingleOrDefaultAsync(row => row.OrganizationId == organizationId && row.ConflictId == command.ConflictId && row.ResolvedUtc == null, cancellationToken).ConfigureAwait(false);
-        if (conflict is null) return false;
-        string? headerId = null;
-        if (changedIncome.IncomeId == changedIncome.IncomeGroupId[7..]) headerId = changedIncome.IncomeId;
-        else headerId = (await db.IncomeSplitFundAllocations.IgnoreQueryFilters().Where(row => row.OrganizationId == organizationId && (row.IncomeId1Entity.IncomeId == incomeId || row.IncomeId2Entity.IncomeId == incomeId)).Select(row => "Income/" + row.IncomeId1Entity.IncomeGroupId.Substring(7)).SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false))?["Income/".Length..];
-        IReadOnlyList<FinancialConflictGroupRecord> records = RequestRecords(command);
-        // Three records, all at version 0, means the receipt was never committed on the server, so
-        // it can be reopened as a new receipt.
-        if (headerId != command.GroupId || records.Count != 3 || records.Any(value => Version(value.Record) != 0)) return false;
-        var queued = (await db.SyncOutboxMessages.Where(row => row.OrganizationId == organizationId && row.ProcessedUtc == null).ToListAsync(cancellationToken).ConfigureAwait(false)).Where(row => records.Any(value => value.TableName == row.TableName && value.RecordId == row.RecordId)).ToList();
-        // Every request record must still have a pending message and no other record may. This
-        // also guarantees that queued is non-empty for line 463.
-        if (queued.Select(row => row.TableName + "/" + row.RecordId).ToHashSet(StringComparer.Ordinal).SetEquals(records.Select(Key)) is not true) return false;
-        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        foreach (SyncOutboxMessageEntity value in queued)
-        {
-            // The old messages are closed, along with their open conflicts. The reopened command
-            // resends the original request instead of these messages.
-            value.ProcessedUtc = now; value.AttemptCount = 0; value.LastError = null;
-            SyncConflictEntity? conflictRow = await db.SyncConflicts.IgnoreQueryFilters().SingleOrDefaultAsync(row => row.OrganizationId == organizationId && row.TableName == value.TableName && row.RecordId == value.RecordId && row.ResolvedUtc == null, cancellationToken).ConfigureAwait(false);
-            if (conflictRow is not null) { conflictRow.ResolvedUtc = now; conflictRow.ResolvedByDeviceId = value.DeviceId; conflictRow.ResolvedByUserId = value.UserId; }
-        }
-        conflict.ResolvedUtc = now; conflict.ResolvedByDeviceId = queued[0].DeviceId; conflict.ResolvedByUserId = queued[0].UserId;
-        db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = organizationId, EntityType = "FinancialGroupOutbox", EntityId = command.GroupId, Action = "FinancialGroupSaveRecoveredAfterChildEdit", Summary = "Restored the one immutable receipt request after its unposted child was edited locally.", BeforeJson = command.PayloadJson, AfterJson = command.ServerResponseJson, ChangedAtUtc = now, ChangedByMemberId = command.MemberId, IsRestorable = false });
-        FinancialGroupCommandStore.Reopen(command);
-        // The attempt count is reset so the reopened command is not treated as parked on its next
-        // pass.
-        command.AttemptCount = 0;
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-        return true;
-    }
-    
-    private static bool IsRejectedNewReceipt(FinancialGroupCommandEntity command)
-    {
-        // Only a completed, confirmed rejection with error financial_reference_unavailable, for a
-        // three-row version-0 receipt saved from IncomeView, qualifies.
-        if (command.CompletedUtc is null || command.ConflictId != "outbox:" + command.CommandId || command.ServerResponseJson is null || ConfirmedRejection(command, command.ServerResponseJson) is false) return false;
-        using JsonDocument response = JsonDocument.Parse(command.ServerResponseJson);
-        if (HasAliases(response.RootElement) || Text(response.RootElement, "error") != "financial_reference_unavailable") return false;
-        using JsonDocument request = JsonDocument.Parse(command.PayloadJson); JsonElement root = request.RootElement;
-        JsonElement versions = Property(root, "expectedVersions");
-        if (HasAliases(root) || Text(root, "organizationId") != command.OrganizationId || Text(root, "commandId") != command.CommandId || Text(root, "groupKind") != "Receipt" || Text(root, "groupId") != command.GroupId || Text(root, "operation") != "Save" || Text(root, "sourceView") != "IncomeView" || versions.ValueKind != JsonValueKind.Array || versions.GetArrayLength() != 3) return false;
-        IReadOnlyList<FinancialConflictGroupRecord> records = RequestRecords(command);
-        return records.Count == 3 && versions.EnumerateArray().All(row => Property(row, "version") is { ValueKind: JsonValueKind.Number } element && element.TryGetInt32(out int value) && value == 0) && records.Select(Key).Order(StringComparer.Ordinal).SequenceEqual(versions.EnumerateArray().Select(row => Text(row, "tableName") + "/" + Text(row, "recordId")).Order(StringComparer.Ordinal), StringComparer.Ordinal);
-    }
 
     private static bool IsParkedByThisOutboxSave(string? json, string rejectedCommandId)
     {

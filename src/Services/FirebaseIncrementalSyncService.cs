@@ -182,11 +182,14 @@ public sealed partial class FirebaseIncrementalSyncService(
         }
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var scope = await scopeProvider.BuildCurrentAsync(db, cancellationToken).ConfigureAwait(false);
-        // Saved whole-transaction postings left pending ("use Sync now to recover") are sent again
-        // with their exact request, a few per cycle, before the row queue.
+        // Saved whole-transaction postings left pending ("use Sync now to recover") and whole-group
+        // outbox saves are sent again with their exact request, a few per cycle, before the row queue.
         var appliedFinancialTables = new HashSet<string>(StringComparer.Ordinal);
         if (includeOrganization && financialPosting is not null && currentMember?.MemberId is { } memberId)
             foreach (var handled in await financialPosting.ProcessPendingAsync(organizationId, memberId, MaximumFinancialGroupsPerSynchronization, cancellationToken).ConfigureAwait(false))
+                appliedFinancialTables.UnionWith(handled.AppliedTables ?? new HashSet<string>());
+        if (includeOrganization && financialGroupOutbox is not null && currentMember?.MemberId is { } outboxMemberId)
+            foreach (var handled in await financialGroupOutbox.ProcessPendingAsync(organizationId, outboxMemberId, MaximumFinancialGroupsPerSynchronization, cancellationToken).ConfigureAwait(false))
                 appliedFinancialTables.UnionWith(handled.AppliedTables ?? new HashSet<string>());
         var pushResult = await PushOutboxAsync(
                 db,

@@ -153,6 +153,7 @@ internal static class StandInApp
         services.AddSingleton<IFinancialConflictGroupGateway, FinancialConflictGroupGateway>();
         services.AddSingleton<IMessenger>(WeakReferenceMessenger.Default);
         services.AddSingleton<IFinancialPostingService, FinancialPostingService>();
+        services.AddSingleton<IFinancialGroupOutboxProcessor, FinancialGroupOutboxProcessor>();
         services.AddSingleton<IFirebaseIncrementalSyncService, FirebaseIncrementalSyncService>();
         services.AddSingleton<IRemoteSyncMonitorService, RemoteSyncMonitorService>();
         services.AddSingleton<ILocalDataCleanupService, LocalDataCleanupService>();

@@ -4,7 +4,9 @@ namespace CharitySync.Data.Entities;
 
 /// <summary>
 /// A queued group change held for sync; CompletedUtc stays null until it is done. CreatedUtc is in
-/// Unix seconds, and LastError and RetryAttemptCount record failed attempts.
+/// Unix seconds, and LastError and RetryAttemptCount record failed attempts. CommitAttemptUtc is
+/// stamped before the first send (the request may have reached the server from then on);
+/// ResultKind and ErrorCode record how a finished command ended.
 /// </summary>
 public sealed class FinancialGroupCommandEntity
 {
@@ -21,4 +23,8 @@ public sealed class FinancialGroupCommandEntity
     public string? LastError { get; set; }
     public string? ServerResponseJson { get; set; }
     public int RetryAttemptCount { get; set; }
+    public long? CommitAttemptUtc { get; set; }
+    public long? LastAttemptUtc { get; set; }
+    public string? ResultKind { get; set; }
+    public string? ErrorCode { get; set; }
 }

@@ -1451,6 +1451,9 @@ namespace CharitySync.Data.Migrations
                     b.Property<string>("CommandId")
                         .HasColumnType("TEXT");
 
+                    b.Property<long?>("CommitAttemptUtc")
+                        .HasColumnType("INTEGER");
+
                     b.Property<long?>("CompletedUtc")
                         .HasColumnType("INTEGER");
 
@@ -1461,6 +1464,9 @@ namespace CharitySync.Data.Migrations
                     b.Property<long>("CreatedUtc")
                         .HasColumnType("INTEGER");
 
+                    b.Property<string>("ErrorCode")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("GroupId")
                         .IsRequired()
                         .HasColumnType("TEXT");
@@ -1468,6 +1474,9 @@ namespace CharitySync.Data.Migrations
                     b.Property<string>("Kind")
                         .IsRequired()
                         .HasColumnType("TEXT");
+
+                    b.Property<long?>("LastAttemptUtc")
+                        .HasColumnType("INTEGER");
 
                     b.Property<string>("LastError")
                         .HasColumnType("TEXT");
@@ -1486,6 +1495,9 @@ namespace CharitySync.Data.Migrations
 
                     b.Property<string>("PayloadJson")
                         .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ResultKind")
                         .HasColumnType("TEXT");
 
                     b.Property<int>("RetryAttemptCount")

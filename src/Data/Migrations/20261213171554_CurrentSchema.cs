@@ -282,7 +282,11 @@ namespace CharitySync.Data.Migrations
                     CompletedUtc = table.Column<long>(type: "INTEGER", nullable: true),
                     LastError = table.Column<string>(type: "TEXT", nullable: true),
                     ServerResponseJson = table.Column<string>(type: "TEXT", nullable: true),
-                    RetryAttemptCount = table.Column<int>(type: "INTEGER", nullable: false)
+                    RetryAttemptCount = table.Column<int>(type: "INTEGER", nullable: false),
+                    CommitAttemptUtc = table.Column<long>(type: "INTEGER", nullable: true),
+                    LastAttemptUtc = table.Column<long>(type: "INTEGER", nullable: true),
+                    ResultKind = table.Column<string>(type: "TEXT", nullable: true),
+                    ErrorCode = table.Column<string>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
                 {

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 namespace CharitySync.Data.Migrations
 {
     [DbContext(typeof(CharitySyncDbContext))]
-    [Migration("20261213112743_CurrentSchema")]
+    [Migration("20261213171554_CurrentSchema")]
     partial class CurrentSchema
     {
         /// <inheritdoc />
@@ -1454,6 +1454,9 @@ namespace CharitySync.Data.Migrations
                     b.Property<string>("CommandId")
                         .HasColumnType("TEXT");
 
+                    b.Property<long?>("CommitAttemptUtc")
+                        .HasColumnType("INTEGER");
+
                     b.Property<long?>("CompletedUtc")
                         .HasColumnType("INTEGER");
 
@@ -1464,6 +1467,9 @@ namespace CharitySync.Data.Migrations
                     b.Property<long>("CreatedUtc")
                         .HasColumnType("INTEGER");
 
+                    b.Property<string>("ErrorCode")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("GroupId")
                         .IsRequired()
                         .HasColumnType("TEXT");
@@ -1471,6 +1477,9 @@ namespace CharitySync.Data.Migrations
                     b.Property<string>("Kind")
                         .IsRequired()
                         .HasColumnType("TEXT");
+
+                    b.Property<long?>("LastAttemptUtc")
+                        .HasColumnType("INTEGER");
 
                     b.Property<string>("LastError")
                         .HasColumnType("TEXT");
@@ -1489,6 +1498,9 @@ namespace CharitySync.Data.Migrations
 
                     b.Property<string>("PayloadJson")
                         .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ResultKind")
                         .HasColumnType("TEXT");
 
                     b.Property<int>("RetryAttemptCount")
