@@ -256,6 +256,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
         // the complete group, and ValidateAccepted checks that.
         using JsonDocument request = JsonDocument.Parse(saved.PayloadJson);
         FinancialGroupCommandResult result = await _gateway.SaveAsync(saved.OrganizationId, new FinancialConflictGroupSaveRequest(saved.OrganizationId, saved.CommandId, saved.Kind, saved.GroupId, request.RootElement), ct).ConfigureAwait(false);
+        saved.ServerResponseJson = JsonSerializer.Serialize(result);
         await using (CharitySyncDbContext db = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false))
             ValidateAccepted(db, saved, result);
         return await ApplyAcceptedAsync(saved, capture, result.Snapshot, true, ct).ConfigureAwait(false);
@@ -327,7 +328,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                 MarkNeedsReview(db, groupMessages, rows, fresh, "The whole transaction was accepted, but newer device edits remain pending. Review both versions; expected versions were not automatically rebased.", command.CommandId);
             }
             db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = command.OrganizationId, EntityType = "FinancialGroupOutbox", EntityId = command.GroupId, Action = changed ? "FinancialGroupSavedNewerEditsPreserved" : "FinancialGroupSaved", Summary = changed ? "Atomic save accepted; newer local allocations were preserved for explicit review." : "Saved the complete receipt or payment atomically; original queued records are retained in this audit.", BeforeJson = beforeJson, AfterJson = JsonSerializer.Serialize(new { command.CommandId, command.PayloadJson, command.ServerResponseJson, Snapshot = fresh! }), ChangedAtUtc = now, ChangedByMemberId = command.MemberId, IsRestorable = false });
-            FinancialGroupCommandStore.Complete(saved);
+            await FinancialGroupCommandStore.CompleteAsync(db, saved, command.ServerResponseJson!, ct).ConfigureAwait(false);
             // The member is checked again just before commit. If the signed-in member changed, the
             // throw disposes the transaction uncommitted and no local rows change.
             RequireMember(command.MemberId);

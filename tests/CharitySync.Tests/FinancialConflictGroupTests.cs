@@ -1,4 +1,7 @@
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
@@ -139,6 +142,67 @@ public sealed class FinancialConflictGroupTests : IDisposable
         {
             Assert.Single(await db.ChangeHistory.Where(row => row.Action == "HistoricalFinancialSourceRepairAccepted").ToListAsync());
             Assert.False(await db.FinancialGroupCommands.AnyAsync(row => row.CompletedUtc == null));
+        }
+    }
+
+    [Fact]
+    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var header = new ExpenseTransactionEntity { OrganizationId = StandInApp.FirstCharity, Vendor = "Hardware store", TotalAmount = 80m };
+        await using (var db = await factory.CreateDbContextAsync())
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+        {
+            db.AddRange(header, new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 50m },
+                new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 30m });
+            await db.SaveChangesAsync();
+        }
+        // The whole-payment save the outbox holds: the payment's records as this device holds them
+        // and a capture of the queued messages it stands for, keyed by the header's message.
+        string commandId;
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            static string Hash(object value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value))));
+            FinancialConflictGroupRecord Record(object row, string table, string id) => new(table, id,
+                JsonSerializer.SerializeToElement(db.Model.FindEntityType(row.GetType())!.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(row))));
+            var records = new[] { Record(await db.ExpenseTransactions.AsNoTracking().SingleAsync(), "ExpenseTransactions", header.ExpenseTransactionId) }
+                .Concat((await db.BudgetExpenses.AsNoTracking().ToListAsync()).Select(line => Record(line, "BudgetExpenses", line.BudgetExpenseId))).ToArray();
+            var messages = await db.SyncOutboxMessages.Where(row => row.ProcessedUtc == null && (row.TableName == "ExpenseTransactions" || row.TableName == "BudgetExpenses")).ToListAsync();
+            commandId = messages.Single(row => row.TableName == "ExpenseTransactions").SyncOutboxMessageId;
+            var payload = JsonSerializer.Serialize(new
+            {
+                commandId, organizationId = StandInApp.FirstCharity, groupKind = "Payment", groupId = header.ExpenseTransactionId, operation = "Save",
+                tableName = "ExpenseTransactions", recordId = header.ExpenseTransactionId,
+                expectedVersions = records.Select(row => new { tableName = row.TableName, recordId = row.RecordId, version = 0 }),
+                records = records.Select(row => new { tableName = row.TableName, recordId = row.RecordId, record = row.Record })
+            });
+            var capture = new
+            {
+                FormatVersion = 1, RecordsFingerprint = Hash(records.OrderBy(row => row.TableName + "/" + row.RecordId, StringComparer.Ordinal)),
+                Messages = messages.Select(row => new { Id = row.SyncOutboxMessageId, Table = row.TableName, row.RecordId,
+                    Hash = Hash(new { row.SyncOutboxMessageId, row.OrganizationId, row.TableName, row.RecordId, row.Operation, row.PayloadJson, row.ExpectedVersion, row.OccurredUtc }) })
+            };
+            db.FinancialGroupCommands.Add(new FinancialGroupCommandEntity
+            {
+                CommandId = commandId, OrganizationId = StandInApp.FirstCharity, MemberId = app.GetRequiredService<ICurrentMemberContext>().MemberId!, ConflictId = "outbox:" + commandId,
+                Kind = "Payment", GroupId = header.ExpenseTransactionId, PayloadJson = payload, LocalFingerprint = JsonSerializer.Serialize(capture)
+            });
+            await db.SaveChangesAsync();
+        }
+
+        Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+
+        var server = await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, "ExpenseTransactions", header.ExpenseTransactionId);
+        Assert.Equal(3, server.Records.Count(row => row.Record.GetProperty("LastCommandId").GetString() == commandId));
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            var command = await db.FinancialGroupCommands.SingleAsync(row => row.CommandId == commandId);
+            Assert.NotNull(command.CompletedUtc);
+            Assert.NotNull(command.CommitAttemptUtc);
+            Assert.Equal(1, (await db.ExpenseTransactions.SingleAsync()).Version);
+            Assert.False(await db.SyncConflicts.AnyAsync());
+            Assert.Single(await db.ChangeHistory.Where(row => row.Action == "FinancialGroupSaved").ToListAsync());
         }
     }
 }
