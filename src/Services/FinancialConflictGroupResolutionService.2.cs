@@ -453,12 +453,12 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
     }
 
     /// <summary>
-    /// Makes the reviewed Firebase group this device's copy: every server record replaces (or adds)
-    /// its local row and becomes the new server baseline, the group's unsent local changes are
-    /// retired, its open conflicts are resolved, and one audit entry records the choice. The caller
-    /// saves.
+    /// Makes the reviewed (or, after Use local, the confirmed) Firebase group this device's copy:
+    /// every server record replaces (or adds) its local row and becomes the new server baseline,
+    /// the group's unsent local changes are retired, its open conflicts are resolved, and one audit
+    /// entry records the choice. The caller saves.
     /// </summary>
-    void ApplyCurrentServerSnapshot(CharitySyncDbContext db, FinancialConflictGroupSnapshot snapshot, SyncConflictEntity conflict, string memberId)
+    void ApplyCurrentServerSnapshot(CharitySyncDbContext db, FinancialConflictGroupSnapshot snapshot, SyncConflictEntity conflict, string memberId, bool acceptedLocal = false)
     {
         EnsureSameMember(memberId);
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -479,7 +479,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             (message.ProcessedUtc, message.LastError) = (now, null);
         foreach (var open in db.SyncConflicts.Local.Where(row => row.ResolvedUtc == null && keys.Contains(row.TableName + "/" + row.RecordId)))
             open.ResolvedUtc = now;
-        db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = snapshot.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = snapshot.GroupId, Action = "SyncConflictGroupAcceptedServer", Summary = "The complete Firebase transaction was accepted; its current allocations replaced this device's copy together.", BeforeJson = conflict.LocalRecordJson, AfterJson = JsonSerializer.Serialize(snapshot), ChangedAtUtc = now, ChangedByMemberId = memberId, IsRestorable = false });
+        db.ChangeHistory.Add(new ChangeHistoryEntity { OrganizationId = snapshot.OrganizationId, EntityType = "FinancialConflictGroup", EntityId = snapshot.GroupId, Action = acceptedLocal ? "SyncConflictGroupAcceptedLocal" : "SyncConflictGroupAcceptedServer", Summary = acceptedLocal ? "Firebase atomically accepted the reviewed local transaction; its confirmed allocations replaced this device's copy together." : "The complete Firebase transaction was accepted; its current allocations replaced this device's copy together.", BeforeJson = conflict.LocalRecordJson, AfterJson = JsonSerializer.Serialize(snapshot), ChangedAtUtc = now, ChangedByMemberId = memberId, IsRestorable = false });
     }
 
     static void ValidateSnapshot(

@@ -35,6 +35,55 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 	public FinancialConflictGroupResolutionService(IDbContextFactory<CharitySyncDbContext> factory, IFinancialConflictGroupGateway gateway, ICurrentMemberContext currentMember, IFirebaseSyncCoordinator coordinator, AuthService? evidenceAuthService = null)
 	{ dbFactory = factory; this.gateway = gateway; this.currentMember = currentMember; syncCoordinator = coordinator; this.evidenceAuthService = evidenceAuthService; }
 
+	/// <summary>
+	/// Makes the reviewed local transaction Firebase's: the complete local group is sent as one
+	/// command that the server applies only while it still holds the reviewed group, and its
+	/// confirmed records become this device's copy. A saved request still awaiting confirmation
+	/// is retried exactly instead of building a new one.
+	/// </summary>
+	public Task AcceptLocalAsync(FinancialConflictGroupReview review, CancellationToken cancellationToken = default) => syncCoordinator.ExecuteAsync(async () =>
+	{
+		var ct = cancellationToken; var memberId = RequireMember();
+		await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+		var conflict = await RequireConflictAsync(db, review.ConflictId, ct).ConfigureAwait(false);
+		if (conflict.TableName != review.Snapshot.GroupTableName || conflict.RecordId != review.Snapshot.GroupId) throw new InvalidOperationException("This conflict row no longer identifies the reviewed whole transaction. Start a fresh review.");
+		var local = await ReadLocalAsync(db, review.Snapshot, conflict, ct, allowLinks: true, allowReplacementLink: true, requireAllAllocations: true).ConfigureAwait(false);
+		await FinancialPendingPostingGuard.RequireNoPendingAsync(db, review.OrganizationId, local.Records.Select(row => (row.TableName, row.RecordId)), ct).ConfigureAwait(false);
+		var command = await FinancialGroupCommandStore.GetPendingAsync(db, review.OrganizationId, memberId, review.Kind, review.GroupId, ct).ConfigureAwait(false);
+		if (command is not null && command.LocalFingerprint != review.LocalFingerprint) throw new InvalidOperationException("Confirm the previously saved transaction request before opening a new post-sync review. The original evidence remains saved.");
+		if (command is null)
+		{
+			if (Fingerprint(local) != review.LocalFingerprint) throw new InvalidOperationException("One or more local transaction records changed after review. Nothing was changed.");
+			await ValidateLocalChoiceAsync(db, local, review.Snapshot, conflict, ct).ConfigureAwait(false);
+			var payload = FinancialConflictGroupGateway.BuildReplacement(conflict.OrganizationId!, conflict.SyncConflictId, "accept-local-group", review.Snapshot, LocalProposalRecords(local, review.Snapshot), review.LocalFingerprint);
+			// The request is saved before it is sent, so an interrupted answer can be recovered
+			// with the same command ID instead of a second transaction.
+			command = await FinancialGroupCommandStore.CreateAsync(db, new FinancialGroupCommandEntity { CommandId = (string)payload["command"]!["commandId"]!, MemberId = memberId, OrganizationId = review.OrganizationId, Kind = review.Kind, GroupId = review.GroupId, ConflictId = conflict.SyncConflictId, PayloadJson = payload["command"]!.ToJsonString(), LocalFingerprint = review.LocalFingerprint }, ct).ConfigureAwait(false);
+			await db.SaveChangesAsync(ct).ConfigureAwait(false); EnsureSameMember(memberId);
+		}
+		FinancialGroupCommandResult result;
+		try
+		{
+			result = await gateway.SubmitAsync(command.PayloadJson, ct).ConfigureAwait(false);
+			ValidateCommandResult(db, command, result);
+		}
+		catch (FinancialGroupCommandRejectedException error) when (IsConfirmedRejection(command, error.ServerResponseJson))
+		{
+			command.ServerResponseJson = error.ServerResponseJson;
+			await CompleteRejectedAsync(db, command, "Firebase did not commit the reviewed whole transaction. No local allocations or queued messages were changed.", ct).ConfigureAwait(false);
+			throw;
+		}
+		catch (Exception)
+		{
+			await FinancialGroupCommandStore.WriteAuditAsync(db, command, "unknown-result", ct).ConfigureAwait(false);
+			await db.SaveChangesAsync(ct).ConfigureAwait(false);
+			throw;
+		}
+		await FinancialGroupCommandStore.CompleteAsync(db, command, JsonSerializer.Serialize(result), ct).ConfigureAwait(false);
+		ApplyCurrentServerSnapshot(db, result.Snapshot, conflict, memberId, acceptedLocal: true);
+		await db.SaveChangesAsync(ct).ConfigureAwait(false);
+	}, cancellationToken);
+
 	private static async Task ValidateLocalChoiceAsync(CharitySyncDbContext db, LocalState state, FinancialConflictGroupSnapshot server, SyncConflictEntity conflict, CancellationToken ct)
 	{
 		// Every server allocation must also exist on the device. A row that is missing locally is

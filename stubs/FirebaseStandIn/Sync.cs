@@ -258,9 +258,9 @@ static class Sync
             });
         }
         if (done[commandId] is JsonObject earlier) return Results.Json(earlier);
-        // A decision to keep the server's group as it is: accepted only while the group is still
-        // the reviewed version; nothing is written.
-        if (Str(body, "operation") == "accept-synced-group")
+        // A decision on a reviewed group (keep the server's, or replace it with the device's): taken
+        // only while the group is still the reviewed version.
+        if (Str(body, "operation") == "accept-synced-group" || body["expectedFingerprint"] is not null)
         {
             var (anchorTable, anchorId) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
             var current = store.Row(organizationId, anchorTable, anchorId) is null ? null
@@ -270,10 +270,12 @@ static class Sync
                 {
                     ["accepted"] = false, ["notCommitted"] = true, ["error"] = "financial_group_changed", ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText),
                 }, statusCode: 409);
-            return Results.Json(done[commandId] = new JsonObject
-            {
-                ["accepted"] = true, ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText), ["committedAtUtc"] = Now(), ["snapshot"] = current,
-            });
+            // Keeping the server's group writes nothing.
+            if (Str(body, "operation") == "accept-synced-group")
+                return Results.Json(done[commandId] = new JsonObject
+                {
+                    ["accepted"] = true, ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText), ["committedAtUtc"] = Now(), ["snapshot"] = current,
+                });
         }
         static (string? Table, string? Id) Target(JsonNode? item) =>
             (Str(item, "table") ?? Str(item, "tableName"), Str(item, "id") ?? Str(item, "recordId"));

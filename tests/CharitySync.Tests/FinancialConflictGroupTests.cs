@@ -82,6 +82,53 @@ public sealed class FinancialConflictGroupTests : IDisposable
     }
 
     [Fact]
+    public async Task ReceiptChangedOnTheServerAndOnThisDeviceIsResolvedToThisDevicesVersion()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+
+        var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
+        var review = await resolution.ReviewAsync(conflictId);
+        Assert.True(review.CanUseLocal, review.LocalChoiceGuidance);
+        await resolution.AcceptLocalAsync(review);
+
+        var server = (await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, "Income", incomeId)).Records.Single().Record;
+        await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
+        var income = await db.Incomes.SingleAsync(row => row.IncomeId == incomeId);
+        Assert.Equal((130m, 130m, server.GetProperty("Version").GetInt32()), (server.GetProperty("Amount").GetDecimal(), income.Amount, income.Version));
+        Assert.NotNull((await db.SyncConflicts.SingleAsync(row => row.SyncConflictId == conflictId)).ResolvedUtc);
+        Assert.False(await db.SyncOutboxMessages.AnyAsync(row => row.RecordId == incomeId && row.ProcessedUtc == null));
+        Assert.NotNull((await db.FinancialGroupCommands.SingleAsync(row => row.ConflictId == conflictId)).CompletedUtc);
+    }
+
+    [Fact]
+    public async Task UseLocalIsRefusedWhenTheServerGroupChangedAfterReviewAndNothingLocalChanges()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
+        var review = await resolution.ReviewAsync(conflictId);
+        var gateway = app.GetRequiredService<IFinancialConflictGroupGateway>();
+        var record = JsonNode.Parse((await gateway.GetAsync(StandInApp.FirstCharity, "Income", incomeId)).Records.Single().Record.GetRawText())!.AsObject();
+        record["Amount"] = 160m;
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
+        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
+        {
+            CommandId = "elsewhere-2", OrganizationId = StandInApp.FirstCharity, Table = "Income", SourceView = "MemberView",
+            RecordId = incomeId, Operation = "UpsertTable", ExpectedVersion = (int)record["Version"]!, Record = record
+        })).EnsureSuccessStatusCode();
+
+        await Assert.ThrowsAsync<FinancialGroupCommandRejectedException>(() => resolution.AcceptLocalAsync(review));
+
+        Assert.Equal(160m, (await gateway.GetAsync(StandInApp.FirstCharity, "Income", incomeId)).Records.Single().Record.GetProperty("Amount").GetDecimal());
+        await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
+        Assert.Equal(130m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
+        Assert.Null((await db.SyncConflicts.SingleAsync(row => row.SyncConflictId == conflictId)).ResolvedUtc);
+        Assert.NotNull((await db.FinancialGroupCommands.SingleAsync(row => row.ConflictId == conflictId)).CompletedUtc);
+    }
+
+    [Fact]
     public async Task ConflictEvidenceIsReviewedAndRecordedWithoutResolvingIt()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
