@@ -65,6 +65,46 @@ public sealed class FinancialConflictGroupGateway(
     }
 
     /// <summary>
+    /// Reads, for an archived-reference restoration, the surviving source group the server holds
+    /// and which of the named reference records it holds (in any state) or lacks.
+    /// </summary>
+    public async Task<FinancialHistoricalReferenceSnapshot> GetHistoricalReferencesAsync(
+        string organizationId,
+        string tableName,
+        string recordId,
+        string kind,
+        string groupId,
+        IReadOnlyList<FinancialHistoricalRepairKey> referenceKeys,
+        CancellationToken cancellationToken = default)
+    {
+        var body = JsonSerializer.Serialize(new { action = "historicalReferences", organizationId, tableName, recordId, kind, groupId, referenceKeys }, JsonOptions);
+        var (status, reply) = await PostAsync(_options.FinancialConflictGroupEndpoint, nameof(FirebaseSyncOptions.FinancialConflictGroupEndpoint), body, cancellationToken).ConfigureAwait(false);
+        if (status != HttpStatusCode.OK)
+            throw new InvalidOperationException($"The historical references could not be read from the server ({(int)status}). Nothing was submitted.");
+        return JsonSerializer.Deserialize<FinancialHistoricalReferenceSnapshot>(reply, JsonOptions)
+            ?? throw new InvalidOperationException("The server returned no historical-reference review. Nothing was submitted.");
+    }
+
+    /// <summary>
+    /// Sends a saved archived-reference restoration as its exact text; a refusal the server states
+    /// is a rejection, any other failure leaves the outcome unknown.
+    /// </summary>
+    public async Task<FinancialHistoricalReferenceResult> SubmitHistoricalReferencesAsync(string exactPayloadJson, CancellationToken cancellationToken = default)
+    {
+        using (ReadInspectionPayload(exactPayloadJson)) { }
+        var (status, reply) = await PostAsync(_options.FinancialGroupCommandEndpoint, nameof(FirebaseSyncOptions.FinancialGroupCommandEndpoint), exactPayloadJson, cancellationToken).ConfigureAwait(false);
+        if (status is HttpStatusCode.Conflict or HttpStatusCode.UnprocessableEntity)
+            throw new FinancialGroupCommandRejectedException(ServerMessage(reply) ?? "The server rejected the archived-reference restoration.", reply);
+        if (status != HttpStatusCode.OK)
+            throw new InvalidOperationException($"The archived-reference restoration's outcome is unknown ({(int)status}). Keep the exact request.");
+        var result = JsonSerializer.Deserialize<FinancialHistoricalReferenceResult>(reply, JsonOptions)
+            ?? throw new InvalidOperationException("The server's answer to the archived-reference restoration was empty. Keep the exact request.");
+        if (result.RequestHash != RequestHash(exactPayloadJson))
+            throw new InvalidOperationException("The server's answer does not belong to this exact archived-reference request. Keep the exact request.");
+        return result;
+    }
+
+    /// <summary>
     /// Sends the saved request bytes unchanged, so the server's request hash is the hash of the
     /// exact saved payload. A refusal the server states is a rejection; any other failure leaves
     /// the outcome unknown.

@@ -219,17 +219,17 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             {
                 commandId, organizationId = review.OrganizationId,
                 tableName = conflict.TableName, recordId = conflict.RecordId, operation = "RestoreHistoricalReferences",
-                transactionKind = review.Kind, groupId = review.GroupId,
-                snapshotFingerprint = fresh.Snapshot.Fingerprint,
+                groupKind = review.Kind, groupId = review.GroupId,
+                expectedFingerprint = fresh.Snapshot.Fingerprint,
                 records = fresh.Snapshot.Records.Select(row => new { row.TableName, row.RecordId, record = row.Record }),
                 referenceRecords = fresh.ProposedReferences.Select(row => new { row.TableName, row.RecordId, record = row.Record }),
                 sourceReferences = review.SourceReferences, reason = review.Reason, schemaVersion = 3,
-                clientVersion = FirebaseSyncContract.CurrentClientVersion, origin = "AdminDataExplorerView"
+                clientVersion = FirebaseSyncContract.CurrentClientVersion, sourceView = "AdminDataExplorerView"
             });
             // Local evidence keeps the exact snapshot, reference JSON and fingerprint that the
             // request was built from, so the saved outcome can later be compared with what was
             // reviewed.
-            var localEvidence = JsonSerializer.Serialize(new { kind = 1, snapshot = fresh.Snapshot, completeReferences = review.CompleteReferenceJson, fingerprint = currentLocal });
+            var localEvidence = JsonSerializer.Serialize(new { FormatVersion = 1, Snapshot = fresh.Snapshot, ReferenceProposalJson = review.CompleteReferenceJson, LocalEvidenceFingerprint = currentLocal });
             // 2 MiB is the bound for this stored capture alone, separate from the 8 MiB bound on
             // the review evidence.
             if (Encoding.UTF8.GetByteCount(localEvidence) > 2_097_152) throw new InvalidOperationException("The exact reference capture exceeds its safe bound. Nothing was submitted.");

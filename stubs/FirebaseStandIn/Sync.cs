@@ -198,6 +198,27 @@ static class Sync
                 ["records"] = records, ["missingRecords"] = missing,
             });
         }
+        // An archived-reference review: the surviving source group, and which named reference
+        // records the organisation holds (in any state) or lacks.
+        if (Str(body, "action") == "historicalReferences")
+        {
+            var source = GroupSnapshot(store, organizationId, Str(body, "kind") ?? GroupKind(table), Str(body, "groupId") ?? id, table, id);
+            var (held, lacking) = (new JsonArray(), new JsonArray());
+            foreach (var key in body["referenceKeys"]?.AsArray() ?? [])
+            {
+                var (keyTable, keyId) = (Str(key, "tableName") ?? "", Str(key, "recordId") ?? "");
+                if (store.Row(organizationId, keyTable, keyId)?["record"] is JsonObject record)
+                    held.Add(new JsonObject { ["tableName"] = keyTable, ["recordId"] = keyId, ["record"] = record.DeepClone() });
+                else
+                    lacking.Add(new JsonObject { ["tableName"] = keyTable, ["recordId"] = keyId });
+            }
+            source["repairReview"] = false;
+            source["missingRecords"] = new JsonArray();
+            source["referenceReview"] = true;
+            source["referenceRecords"] = held;
+            source["missingReferences"] = lacking;
+            return Results.Json(source);
+        }
         return Results.Json(GroupSnapshot(store, organizationId, Str(body, "kind") ?? GroupKind(table), Str(body, "groupId") ?? id, table, id));
     }
 
@@ -276,6 +297,40 @@ static class Sync
                 {
                     ["accepted"] = true, ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText), ["committedAtUtc"] = Now(), ["snapshot"] = current,
                 });
+        }
+        // An archived-reference restoration: each named label the organisation lacks is written back
+        // under its original ID as a deleted, reference-only record; none may exist already.
+        if (Str(body, "operation") == "RestoreHistoricalReferences")
+        {
+            var labels = body["referenceRecords"]?.AsArray() ?? [];
+            if (labels.Count == 0 || labels.Any(item => item?["record"] is not JsonObject || Str(item, "tableName") is null || Str(item, "recordId") is null))
+                return Functions.Err(400, "invalid_financial_group_command");
+            if (labels.Any(item => store.Row(organizationId, Str(item, "tableName")!, Str(item, "recordId")!) is not null))
+                return Results.Json(new JsonObject
+                {
+                    ["accepted"] = false, ["notCommitted"] = true, ["error"] = "historical_reference_exists", ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText),
+                }, statusCode: 409);
+            var restored = new JsonArray();
+            foreach (var item in labels)
+            {
+                var record = Stamp(item!["record"]!.DeepClone().AsObject(), 1, commandId, created: true);
+                (record["IsDeleted"], record["HistoricalReferenceOnly"]) = (true, true);
+                store.Put(organizationId, Str(item, "tableName")!, Str(item, "recordId")!, record, commandId, Str(body, "sourceView") ?? "", call.Caller!.MemberId, "RestoreHistoricalReferences");
+                restored.Add(new JsonObject { ["tableName"] = Str(item, "tableName"), ["recordId"] = Str(item, "recordId"), ["record"] = record.DeepClone() });
+            }
+            var (anchorTable, anchorId) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
+            var source = GroupSnapshot(store, organizationId, Str(body, "groupKind") ?? GroupKind(anchorTable), Str(body, "groupId") ?? anchorId, anchorTable, anchorId);
+            source["repairReview"] = false;
+            source["missingRecords"] = new JsonArray();
+            source["referenceReview"] = true;
+            source["referenceRecords"] = restored.DeepClone();
+            source["missingReferences"] = new JsonArray();
+            source["referenceRestoration"] = true;
+            source["restoredReferences"] = restored;
+            return Results.Json(done[commandId] = new JsonObject
+            {
+                ["accepted"] = true, ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText), ["committedAtUtc"] = Now(), ["snapshot"] = source,
+            });
         }
         static (string? Table, string? Id) Target(JsonNode? item) =>
             (Str(item, "table") ?? Str(item, "tableName"), Str(item, "id") ?? Str(item, "recordId"));

@@ -22,11 +22,11 @@ public sealed class FinancialConflictGroupTests : IDisposable
     /// on this device meanwhile: this device's upload meets the server's change and is kept as a
     /// conflict. Returns the income and the conflict.
     /// </summary>
-    private async Task<(string IncomeId, string ConflictId)> ReceiptInConflictAsync(ServiceProvider app)
+    private async Task<(string IncomeId, string ConflictId)> ReceiptInConflictAsync(ServiceProvider app, string? fundId = null)
     {
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
         var sync = app.GetRequiredService<IRemoteSyncMonitorService>();
-        var income = new IncomeEntity { OrganizationId = StandInApp.FirstCharity, Amount = 120m, DonationDate = new DateTime(2026, 3, 1) };
+        var income = new IncomeEntity { OrganizationId = StandInApp.FirstCharity, Amount = 120m, DonationDate = new DateTime(2026, 3, 1), FundId = fundId };
         await using (var db = await factory.CreateDbContextAsync())
         using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
         {
@@ -126,6 +126,45 @@ public sealed class FinancialConflictGroupTests : IDisposable
         Assert.Equal(130m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
         Assert.Null((await db.SyncConflicts.SingleAsync(row => row.SyncConflictId == conflictId)).ResolvedUtc);
         Assert.NotNull((await db.FinancialGroupCommands.SingleAsync(row => row.ConflictId == conflictId)).CompletedUtc);
+    }
+
+    [Fact]
+    public async Task FundLabelTheServerNeverHeldIsRestoredThereAsAnArchivedReference()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var fund = new FundEntity { OrganizationId = StandInApp.FirstCharity, Name = "Building fund" };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.Funds.Add(fund);
+            await db.SaveChangesAsync();
+            await db.SyncOutboxMessages.Where(row => row.RecordId == fund.FundId).ExecuteDeleteAsync();
+        }
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(app, fund.FundId);
+        var proposal = new JsonObject
+        {
+            ["groupKind"] = "Receipt", ["groupId"] = incomeId,
+            ["references"] = new JsonArray(new JsonObject
+            {
+                ["tableName"] = "Funds", ["recordId"] = fund.FundId,
+                ["record"] = new JsonObject { ["FundId"] = fund.FundId, ["OrganizationId"] = StandInApp.FirstCharity, ["Name"] = "Building fund" }
+            })
+        }.ToJsonString();
+
+        var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
+        var review = await resolution.PreviewHistoricalReferenceRestoreAsync(conflictId, proposal, "Fund register page 3", "The fund label never reached the server");
+        Assert.True(review.CanSubmit, review.Guidance);
+        await resolution.SubmitHistoricalReferenceRestoreAsync(review);
+
+        var server = await app.GetRequiredService<IFinancialConflictGroupGateway>().GetHistoricalReferencesAsync(
+            StandInApp.FirstCharity, "Income", incomeId, "Receipt", incomeId, [new FinancialHistoricalRepairKey("Funds", fund.FundId)]);
+        var label = server.ReferenceRecords.Single().Record;
+        Assert.Equal(("Building fund", true, true), (label.GetProperty("Name").GetString(), label.GetProperty("IsDeleted").GetBoolean(), label.GetProperty("HistoricalReferenceOnly").GetBoolean()));
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            Assert.Single(await db.ChangeHistory.Where(row => row.Action == "HistoricalArchivedReferencesRestored").ToListAsync());
+            Assert.False(await db.FinancialGroupCommands.AnyAsync(row => row.CompletedUtc == null));
+        }
     }
 
     [Fact]
