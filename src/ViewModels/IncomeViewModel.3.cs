@@ -366,7 +366,8 @@ public partial class IncomeViewModel : ObservableObject, IRecipient<SelectedOrga
         var validationMessage = GetSaveValidationMessage();
         if (validationMessage is not null)
         {
-            throw new InvalidOperationException(validationMessage);
+            OperationStatus.ShowWarning(validationMessage);
+            return;
         }
         OperationStatus.Begin(string.IsNullOrWhiteSpace(SelectedIncome!.IncomeId)
             ? "Adding income…" : "Saving income changes…");

@@ -257,14 +257,17 @@ public class FinanceScreenTests
     }
 
     [Fact]
-    public async Task DonationWithoutFundShowsTheAppsMessage()
+    public async Task DonationWithoutFundOrAmountShowsTheAppsMessage()
     {
         var (factory, income) = await OpenIncomeAsync();
         income.SelectedIncome.Amount = 50m;
+        await income.SaveIncomeCommand.ExecuteAsync(null);
+        Assert.Equal(("Select a fund.", "Select a fund."), (income.OperationStatus.Message, income.FundError));
 
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => income.SaveIncomeCommand.ExecuteAsync(null));
-
-        Assert.Equal(("Select a fund.", "Select a fund."), (refused.Message, income.FundError));
+        income.SelectedFund = income.Funds.Single(fund => fund.Name == "General");
+        income.SelectedIncome.Amount = 0m;
+        await income.SaveIncomeCommand.ExecuteAsync(null);
+        Assert.Equal(("Enter an amount greater than zero.", ""), (income.OperationStatus.Message, income.FundError));
         Assert.Empty(await SavedIncomeAsync(factory));
     }
 }
