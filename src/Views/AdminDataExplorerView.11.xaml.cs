@@ -35,13 +35,13 @@ public partial class AdminDataExplorerView : ContentPage
         var reviewReasonEditor = new Editor();
         reviewReasonEditor.SetBinding(Editor.TextProperty, new Binding("FinancialEvidenceReviewReason", BindingMode.TwoWay));
 
-        var recordButton = new Button();
+        var recordButton = new Button { Text = "Record evidence review" };
         // IsEnabled is bound separately from Command, so the button's enabled state follows
         // CanRecordFinancialEvidenceReview as well as whatever the command itself reports.
         recordButton.SetBinding(VisualElement.IsEnabledProperty, new Binding("CanRecordFinancialEvidenceReview"));
         recordButton.SetBinding(Button.CommandProperty, new Binding("RecordFinancialEvidenceReviewCommand"));
 
-        var clearButton = new Button();
+        var clearButton = new Button { Text = "Close review" };
         // This button and the one in the saved outcome panel share one command, so both clear the
         // same review state.
         clearButton.SetBinding(Button.CommandProperty, new Binding("ClearFinancialGroupReviewCommand"));
@@ -58,7 +58,7 @@ public partial class AdminDataExplorerView : ContentPage
         var savedGuidanceLabel = new Label();
         savedGuidanceLabel.SetBinding(Label.TextProperty, new Binding("SavedFinancialOutcomeReview.Guidance"));
 
-        var savedClearButton = new Button();
+        var savedClearButton = new Button { Text = "Close" };
         savedClearButton.SetBinding(Button.CommandProperty, new Binding("ClearFinancialGroupReviewCommand"));
 
         var savedOutcomePanel = new VerticalStackLayout

@@ -26,7 +26,7 @@ public partial class AdminDataExplorerView : ContentPage
         var reasonEditor = new Editor();
         reasonEditor.SetBinding(Editor.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalFinancialRecoveryReason), BindingMode.TwoWay);
 
-        var restoreButton = new Button();
+        var restoreButton = new Button { Text = "Restore records" };
         // The button's IsEnabled is bound here, and its command's CanExecute also controls
         // enablement in MAUI, so both must allow a restore before the button responds.
         restoreButton.SetBinding(IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanRestoreHistoricalFinancialRecords));
@@ -41,7 +41,7 @@ public partial class AdminDataExplorerView : ContentPage
         // separate gates.
         restorePanel.SetBinding(IsVisibleProperty, "HistoricalFinancialRecoveryReview.CanRestore");
 
-        var closeButton = new Button();
+        var closeButton = new Button { Text = "Close review" };
         // This close button runs the same clear command as the financial group review's close
         // button, but it has no IsEnabled binding. It stays clickable whenever the section is
         // shown.
@@ -86,7 +86,7 @@ public partial class AdminDataExplorerView : ContentPage
         acceptLocalButton.SetBinding(IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanAcceptLocalFinancialGroup));
         acceptLocalButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.AcceptLocalFinancialGroupCommand));
 
-        var closeButton = new Button();
+        var closeButton = new Button { Text = "Close review" };
         closeButton.SetBinding(IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanCloseFinancialGroupReview));
         closeButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.ClearFinancialGroupReviewCommand));
 

@@ -22,7 +22,7 @@ public partial class AdminDataExplorerView : ContentPage
         var restoreReasonEntry = new Entry();
         restoreReasonEntry.SetBinding(Entry.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalReferenceRestoreReason), BindingMode.TwoWay);
 
-        var previewButton = new Button();
+        var previewButton = new Button { Text = "Preview restore" };
         previewButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.PreviewHistoricalReferenceRestoreCommand));
         // Enablement is bound separately from the command, so the view model's flag alone decides
         // when preview is allowed.
@@ -46,15 +46,15 @@ public partial class AdminDataExplorerView : ContentPage
         var proposedJsonLabel = new Label();
         proposedJsonLabel.SetBinding(Label.TextProperty, nameof(AdminDataExplorerViewModel.SelectedHistoricalReferenceProposedJson));
 
-        var submitButton = new Button();
+        var submitButton = new Button { Text = "Submit restore" };
         submitButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.SubmitHistoricalReferenceRestoreCommand));
         submitButton.SetBinding(VisualElement.IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanSubmitHistoricalReferenceRestore));
 
-        var confirmButton = new Button();
+        var confirmButton = new Button { Text = "Confirm restore" };
         confirmButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.ConfirmHistoricalReferenceRestoreCommand));
         confirmButton.SetBinding(VisualElement.IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanConfirmHistoricalReferenceRestore));
 
-        var reviewProtectedRepairButton = new Button();
+        var reviewProtectedRepairButton = new Button { Text = "Protected repair" };
         reviewProtectedRepairButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.OpenProtectedHistoricalRepairCommand));
         reviewProtectedRepairButton.SetBinding(VisualElement.IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanOpenProtectedHistoricalRepair));
 
@@ -78,23 +78,23 @@ public partial class AdminDataExplorerView : ContentPage
         // until a review exists, so those buttons cannot be reached before a preview.
         reviewLayout.SetBinding(VisualElement.IsVisibleProperty, nameof(AdminDataExplorerViewModel.HasHistoricalReferenceReview));
 
-        var returnToSourceRepairButton = new Button();
+        var returnToSourceRepairButton = new Button { Text = "Back to source repair" };
         returnToSourceRepairButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.ReturnToHistoricalSourceRepairCommand));
         // Enabled state comes from CanCloseFinancialGroupReview rather than a restore-specific
         // flag, tying the way back to source repair to the group review state.
         returnToSourceRepairButton.SetBinding(VisualElement.IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanCloseFinancialGroupReview));
 
-        var clearReviewButton = new Button();
+        var clearReviewButton = new Button { Text = "Close review" };
         clearReviewButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.ClearFinancialGroupReviewCommand));
         // Visibility, not enablement, is bound here, so the clear button disappears entirely
         // outside the source repair workspace.
         clearReviewButton.SetBinding(VisualElement.IsVisibleProperty, nameof(AdminDataExplorerViewModel.IsHistoricalSourceRepairWorkspaceVisible));
 
-        var openRestoreButton = new Button();
+        var openRestoreButton = new Button { Text = "Restore references" };
         openRestoreButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.OpenHistoricalReferenceRestoreCommand));
         openRestoreButton.SetBinding(VisualElement.IsEnabledProperty, nameof(AdminDataExplorerViewModel.CanOpenHistoricalReferenceRestore));
 
-        var openProtectedRepairButton = new Button();
+        var openProtectedRepairButton = new Button { Text = "Protected repair" };
         // This command is also bound inside the review block; both buttons share one command and
         // one enabled flag, so they always agree on whether protected repair can open.
         openProtectedRepairButton.SetBinding(Button.CommandProperty, nameof(AdminDataExplorerViewModel.OpenProtectedHistoricalRepairCommand));
