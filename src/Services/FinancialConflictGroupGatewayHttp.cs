@@ -64,6 +64,56 @@ public sealed class FinancialConflictGroupGateway(
             ?? throw new InvalidOperationException("The server returned no historical repair evidence. No operation was submitted.");
     }
 
+    public Task<FinancialProtectedHistoricalSnapshot> GetProtectedHistoricalRepairAsync(string organizationId, string tableName, string recordId,
+        string kind, string groupId, string sourceCommandId, CancellationToken cancellationToken = default)
+        => GetProtectedProofAsync(organizationId, tableName, recordId, kind, groupId, sourceCommandId, null, null, cancellationToken);
+
+    public Task<FinancialProtectedHistoricalSnapshot> GetProtectedHistoricalStatementRepairAsync(string organizationId, string tableName, string recordId,
+        string kind, string groupId, string sourceCommandId, CancellationToken cancellationToken = default)
+        => GetProtectedProofAsync(organizationId, tableName, recordId, kind, groupId, sourceCommandId, "StatementBatch", null, cancellationToken);
+
+    public Task<FinancialProtectedHistoricalSnapshot> GetProtectedHistoricalMultiStatementRepairAsync(string organizationId, string tableName, string recordId,
+        string kind, string groupId, string sourceCommandId, IReadOnlyList<string> additionalSourceCommandIds, CancellationToken cancellationToken = default)
+        => GetProtectedProofAsync(organizationId, tableName, recordId, kind, groupId, sourceCommandId, "MultiStatementBatch",
+            NormalizeProtectedSourceIds(sourceCommandId, additionalSourceCommandIds), cancellationToken);
+
+    /// <summary>
+    /// Reads the server's proof of a group's protected originals from an accepted source command:
+    /// the exact packet is kept as the proof the typed snapshot is checked against.
+    /// </summary>
+    private async Task<FinancialProtectedHistoricalSnapshot> GetProtectedProofAsync(string organizationId, string tableName, string recordId,
+        string kind, string groupId, string sourceCommandId, string? recoveryScope, IReadOnlyList<string>? additionalSourceCommandIds, CancellationToken cancellationToken)
+    {
+        var body = JsonSerializer.Serialize(new { action = "protectedHistoricalRepair", organizationId, tableName, recordId, kind, groupId, sourceCommandId, recoveryScope, additionalSourceCommandIds }, JsonOptions);
+        var (status, reply) = await PostAsync(_options.FinancialConflictGroupEndpoint, nameof(FirebaseSyncOptions.FinancialConflictGroupEndpoint), body, cancellationToken).ConfigureAwait(false);
+        if (status != HttpStatusCode.OK)
+            throw new InvalidOperationException(ServerMessage(reply) is { } error
+                ? $"The server has no protected-history source proof for this group ({error}). Keep the original accepted-operation evidence."
+                : $"The protected-history source proof could not be read ({(int)status}). Keep the original accepted-operation evidence.");
+        var snapshot = DecodeProtectedProof(reply);
+        ValidateProtectedTransport(snapshot, organizationId, kind, groupId, sourceCommandId);
+        return snapshot;
+    }
+
+    /// <summary>
+    /// Sends a saved protected-history restoration as its exact text; a refusal the server states
+    /// is a rejection, any other failure leaves the outcome unknown.
+    /// </summary>
+    public async Task<FinancialProtectedHistoricalRepairResult> SubmitProtectedHistoricalRepairAsync(string exactPayloadJson, CancellationToken cancellationToken = default)
+    {
+        using (ReadProtectedRepairPayload(exactPayloadJson)) { }
+        var (status, reply) = await PostAsync(_options.FinancialGroupCommandEndpoint, nameof(FirebaseSyncOptions.FinancialGroupCommandEndpoint), exactPayloadJson, cancellationToken).ConfigureAwait(false);
+        if (status is HttpStatusCode.Conflict or HttpStatusCode.UnprocessableEntity)
+            throw new FinancialGroupCommandRejectedException(HistoricalRepairFailureMessage(reply), reply);
+        if (status != HttpStatusCode.OK)
+            throw new InvalidOperationException($"The protected-history restoration's outcome is unknown ({(int)status}). Keep the exact saved request.");
+        var result = JsonSerializer.Deserialize<FinancialProtectedHistoricalRepairResult>(reply, JsonOptions)
+            ?? throw new InvalidOperationException("The server's answer to the protected-history restoration was empty. Keep the exact saved request.");
+        if (result.RequestHash != RequestHash(exactPayloadJson))
+            throw new InvalidOperationException("The server's answer does not belong to this exact protected-history request. Keep the exact saved request.");
+        return result;
+    }
+
     /// <summary>
     /// Reads, for an archived-reference restoration, the surviving source group the server holds
     /// and which of the named reference records it holds (in any state) or lacks.

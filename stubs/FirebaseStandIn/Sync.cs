@@ -198,6 +198,12 @@ static class Sync
                 ["records"] = records, ["missingRecords"] = missing,
             });
         }
+        // Proof of a group's protected originals from an accepted statement result.
+        if (Str(body, "action") == "protectedHistoricalRepair")
+        {
+            var (proof, error) = ProtectedProof(store, organizationId, body);
+            return proof is null ? Functions.Err(404, error!) : Results.Json(proof);
+        }
         // An archived-reference review: the surviving source group, and which named reference
         // records the organisation holds (in any state) or lacks.
         if (Str(body, "action") == "historicalReferences")
@@ -246,6 +252,82 @@ static class Sync
         };
     }
 
+    /// <summary>The group a receipt or payment record belongs to: its header's id, or its own.</summary>
+    static string? MoneyGroup(string? table, JsonNode? record) => table switch
+    {
+        "Income" => Str(record, "IncomeGroupId") is { Length: > 0 } group ? group : Str(record, "IncomeId"),
+        "BudgetExpenses" => Str(record, "ExpenseTransactionId") is { Length: > 0 } group ? group : Str(record, "BudgetExpenseId"),
+        "ExpenseTransactions" => Str(record, "ExpenseTransactionId"),
+        _ => null,
+    };
+
+    /// <summary>Proof of a group's protected originals from the accepted Finalize Statement results
+    /// this organisation retains (the primary source and, for a multi-statement scope, the others):
+    /// each group's live records, the originals it no longer holds (absent or deleted) and those
+    /// originals as the statement accepted them. A single-group scope covers the named group's
+    /// monetary rows; a statement batch every group of the sources with an absent original.</summary>
+    static (JsonObject? Proof, string? Error) ProtectedProof(Store store, string organizationId, JsonObject body)
+    {
+        var (table, id) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
+        var (kind, groupId) = (Str(body, "kind") ?? Str(body, "expectedGroupKind") ?? GroupKind(table), Str(body, "groupId") ?? Str(body, "expectedGroupId") ?? id);
+        var scope = Str(body, "recoveryScope");
+        var done = Obj(store.Org(organizationId), "groupCommands");
+        var sourceIds = new[] { Str(body, "sourceCommandId") ?? "" }
+            .Concat(scope == "MultiStatementBatch" ? (body["additionalSourceCommandIds"] as JsonArray ?? []).Select(item => (string?)item ?? "") : []).ToList();
+        var sources = new List<(string CommandId, JsonObject Result, JsonNode Statement)>();
+        foreach (var sourceId in sourceIds)
+        {
+            var result = done[sourceId] as JsonObject;
+            var statement = (result?["snapshot"]?["records"] as JsonArray ?? []).FirstOrDefault(item => Str(item, "tableName") == "BankStatementCycles" && Flag(item!["record"], "IsReconciled"))?["record"];
+            if (!Flag(result, "accepted") || statement is null) return (null, "protected_source_not_found");
+            sources.Add((sourceId, result!, statement));
+        }
+        var originals = sources.SelectMany(source => source.Result["snapshot"]!["records"]!.AsArray())
+            .Where(item => MoneyGroup(Str(item, "tableName"), item!["record"]) is not null && (scope is not null || Str(item, "tableName") is "Income" or "BudgetExpenses"))
+            .DistinctBy(item => Str(item, "tableName") + "/" + Str(item, "recordId")).ToList();
+        bool Absent(JsonNode? item) => store.Row(organizationId, Str(item, "tableName")!, Str(item, "recordId")!)?["record"] is not JsonObject current || Flag(current, "IsDeleted");
+        var groupKeys = originals.Where(Absent).Select(item => (Kind: GroupKind(Str(item, "tableName")!), Group: MoneyGroup(Str(item, "tableName"), item!["record"])!))
+            .Where(key => scope is not null || key == (kind, groupId)).Prepend((Kind: kind, Group: groupId)).Distinct().ToList();
+        var groups = groupKeys.Select(key =>
+        {
+            var live = Rows(store.Org(organizationId)).Where(row => GroupKind((string)row["table"]!) == key.Kind && MoneyGroup((string?)row["table"], row["record"]) == key.Group && !Flag(row["record"], "IsDeleted"))
+                .Select(row => (JsonNode)new JsonObject { ["tableName"] = (string?)row["table"], ["recordId"] = (string?)row["id"], ["record"] = row["record"]!.DeepClone() })
+                .OrderBy(row => Str(row, "tableName") + "/" + Str(row, "recordId"), StringComparer.Ordinal).ToArray();
+            var missing = originals.Where(item => GroupKind(Str(item, "tableName")!) == key.Kind && MoneyGroup(Str(item, "tableName"), item!["record"]) == key.Group && Absent(item))
+                .Select(item => item!.DeepClone()).ToArray();
+            var records = new JsonArray(live);
+            return new JsonObject
+            {
+                ["kind"] = key.Kind, ["groupId"] = key.Group, ["records"] = records, ["missingRecords"] = new JsonArray(missing),
+                ["restoreRecords"] = new JsonArray([.. missing.Select(item => item.DeepClone())]), ["fingerprint"] = Hash(Canonical.Write(records)),
+            };
+        }).ToList();
+        var (start, end) = (sources.Min(source => Str(source.Statement, "StatementStartDate") ?? Str(source.Statement, "CycleDate")), sources.Max(source => Str(source.Statement, "CycleDate")));
+        var periods = Rows(store.Org(organizationId), "FinancialPeriodCloses").Select(row => row["record"]!)
+            .Where(close => !Flag(close, "IsDeleted") && !Flag(close, "IsReopened") && string.CompareOrdinal(Str(close, "PeriodStart"), end) <= 0 && string.CompareOrdinal(Str(close, "PeriodEnd"), start) >= 0)
+            .Select(close => (JsonNode)new JsonObject { ["tableName"] = "FinancialPeriodCloses", ["recordId"] = Str(close, "FinancialPeriodCloseId"), ["record"] = close.DeepClone() }).ToArray();
+        var primary = groups[0];
+        var multi = scope == "MultiStatementBatch";
+        return (new JsonObject
+        {
+            ["schemaVersion"] = 3, ["organizationId"] = organizationId, ["kind"] = kind, ["groupId"] = groupId, ["fingerprint"] = Str(primary, "fingerprint"),
+            ["records"] = primary["records"]!.DeepClone(), ["missingRecords"] = primary["missingRecords"]!.DeepClone(), ["restoreRecords"] = primary["restoreRecords"]!.DeepClone(),
+            ["recoveryScope"] = scope, ["recoveryGroups"] = scope is null ? null : new JsonArray([.. groups]),
+            ["protectedPeriods"] = new JsonArray(periods), ["sourceCommandId"] = sourceIds[0],
+            ["additionalSourceCommandIds"] = multi ? new JsonArray([.. sourceIds.Skip(1).Select(sourceId => (JsonNode)sourceId)]) : null,
+            ["sourceStatementId"] = Str(sources[0].Statement, "BankStatementCycleId"),
+            ["sourceStatements"] = new JsonArray([.. (multi ? sources : []).Select(source => (JsonNode)new JsonObject
+            {
+                ["sourceCommandId"] = source.CommandId, ["sourceStatementId"] = Str(source.Statement, "BankStatementCycleId"), ["sourceRequestHash"] = Str(source.Result, "requestHash"),
+                ["sourceFingerprint"] = Str(source.Result["snapshot"], "fingerprint"), ["bankAccountId"] = Str(source.Statement, "BankAccountId"),
+                ["statementStartDate"] = Str(source.Statement, "StatementStartDate"), ["statementEndDate"] = Str(source.Statement, "CycleDate"),
+            })]),
+            ["sourceFingerprint"] = Str(sources[0].Result["snapshot"], "fingerprint"),
+            ["sourceProofHash"] = Hash(Canonical.Write(new JsonArray([.. sources.Select(source => source.Result.DeepClone())]))),
+            ["sourceRequestHash"] = Str(sources[0].Result, "requestHash"),
+        }, null);
+    }
+
     static readonly Dictionary<(string Operation, string Table), string> ServerStamps = new()
     {
         [("CreateDeposit", "DepositBatches")] = "Posted", [("ReverseDeposit", "DepositBatches")] = "Reversed",
@@ -279,6 +361,46 @@ static class Sync
             });
         }
         if (done[commandId] is JsonObject earlier) return Results.Json(earlier);
+        // A protected-history restoration: the absent originals the proof names are written back
+        // exactly as the source statement accepted them, only while the proof is unchanged.
+        if (Str(body, "operation") == "RestoreProtectedHistoricalRecords")
+        {
+            var (proof, error) = ProtectedProof(store, organizationId, body);
+            var groups = proof is null ? [] : (proof["recoveryGroups"] as JsonArray ?? [proof]).OfType<JsonObject>().ToList();
+            static string Keys(IEnumerable<JsonNode?> rows) => string.Join("|", rows.Select(row => Str(row, "tableName") + "/" + Str(row, "recordId")).Order(StringComparer.Ordinal));
+            if (proof is null || Str(proof, "sourceProofHash") != Str(body, "sourceProofHash") || Str(proof, "fingerprint") != Str(body, "expectedFingerprint")
+                || Keys(groups.SelectMany(group => group["missingRecords"]!.AsArray())) != Keys(body["recordKeys"]?.AsArray() ?? []))
+                return Results.Json(new JsonObject
+                {
+                    ["accepted"] = false, ["notCommitted"] = true, ["error"] = error ?? "protected_source_changed", ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText),
+                }, statusCode: 409);
+            var restoredGroups = new JsonArray();
+            foreach (var group in groups)
+            {
+                foreach (var item in group["restoreRecords"]!.AsArray())
+                    store.Put(organizationId, Str(item, "tableName")!, Str(item, "recordId")!, item!["record"]!.DeepClone().AsObject(), commandId,
+                        Str(body, "clientSurface") ?? "", call.Caller!.MemberId, "RestoreProtectedHistoricalRecords");
+                var rows = new JsonArray([.. group["records"]!.AsArray().Concat(group["restoreRecords"]!.AsArray()).Select(row => row!.DeepClone())
+                    .OrderBy(row => Str(row, "tableName") + "/" + Str(row, "recordId"), StringComparer.Ordinal)]);
+                restoredGroups.Add(new JsonObject
+                {
+                    ["schemaVersion"] = 3, ["organizationId"] = organizationId, ["kind"] = Str(group, "kind"), ["groupId"] = Str(group, "groupId"),
+                    ["fingerprint"] = Hash(Canonical.Write(rows)), ["complete"] = true, ["records"] = rows,
+                });
+            }
+            var batch = proof!["recoveryGroups"] is JsonArray;
+            var multi = Str(proof, "recoveryScope") == "MultiStatementBatch";
+            return Results.Json(done[commandId] = new JsonObject
+            {
+                ["accepted"] = true, ["protectedRestoration"] = true, ["commandId"] = commandId, ["requestHash"] = Hash(call.RawText), ["committedAtUtc"] = Now(),
+                ["snapshot"] = restoredGroups[0]!.DeepClone(), ["restoredGroups"] = batch ? restoredGroups : null,
+                ["restoredRecordKeys"] = new JsonArray([.. groups.SelectMany(group => group["missingRecords"]!.AsArray())
+                    .Select(row => (JsonNode)new JsonObject { ["tableName"] = Str(row, "tableName"), ["recordId"] = Str(row, "recordId") })]),
+                ["sourceCommandId"] = Str(proof, "sourceCommandId"), ["additionalSourceCommandIds"] = multi ? proof["additionalSourceCommandIds"]!.DeepClone() : null,
+                ["sourceStatements"] = multi ? proof["sourceStatements"]!.DeepClone() : null, ["sourceProofHash"] = Str(proof, "sourceProofHash"),
+                ["recoveryScope"] = Str(proof, "recoveryScope"),
+            });
+        }
         // A decision on a reviewed group (keep the server's, or replace it with the device's): taken
         // only while the group is still the reviewed version.
         if (Str(body, "operation") == "accept-synced-group" || body["expectedFingerprint"] is not null)

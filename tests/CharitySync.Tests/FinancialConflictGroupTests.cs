@@ -17,6 +17,21 @@ public sealed class FinancialConflictGroupTests : IDisposable
 
     public void Dispose() => _backend.Dispose();
 
+    /// <summary>Another install changes (or deletes) a record the server holds.</summary>
+    private async Task ChangeElsewhereAsync(ServiceProvider app, string commandId, string table, string recordId, Action<JsonObject> change, string operation = "UpsertTable")
+    {
+        var server = await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, table, recordId);
+        var record = JsonNode.Parse(server.Records.Single(row => row.RecordId == recordId).Record.GetRawText())!.AsObject();
+        change(record);
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
+        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
+        {
+            CommandId = commandId, OrganizationId = StandInApp.FirstCharity, Table = table, SourceView = "MemberView",
+            RecordId = recordId, Operation = operation, ExpectedVersion = (int)record["Version"]!, Record = record
+        })).EnsureSuccessStatusCode();
+    }
+
     /// <summary>
     /// A receipt of 120 synchronized, corrected to 150 on the server by another install and to 130
     /// on this device meanwhile: this device's upload meets the server's change and is kept as a
@@ -38,17 +53,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
             await db.SaveChangesAsync();
         }
         Assert.True((await sync.SynchronizeNowAsync()).Succeeded);
-
-        var server = await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, "Income", income.IncomeId);
-        var record = JsonNode.Parse(server.Records.Single(row => row.RecordId == income.IncomeId).Record.GetRawText())!.AsObject();
-        record["Amount"] = 150m;
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
-        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
-        {
-            CommandId = "elsewhere-1", OrganizationId = StandInApp.FirstCharity, Table = "Income", SourceView = "MemberView",
-            RecordId = income.IncomeId, Operation = "UpsertTable", ExpectedVersion = (int)record["Version"]!, Record = record
-        })).EnsureSuccessStatusCode();
+        await ChangeElsewhereAsync(app, "elsewhere-1", "Income", income.IncomeId, record => record["Amount"] = 150m);
         await using (var db = await factory.CreateDbContextAsync())
         using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
         {
@@ -109,15 +114,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
         var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
         var review = await resolution.ReviewAsync(conflictId);
         var gateway = app.GetRequiredService<IFinancialConflictGroupGateway>();
-        var record = JsonNode.Parse((await gateway.GetAsync(StandInApp.FirstCharity, "Income", incomeId)).Records.Single().Record.GetRawText())!.AsObject();
-        record["Amount"] = 160m;
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
-        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
-        {
-            CommandId = "elsewhere-2", OrganizationId = StandInApp.FirstCharity, Table = "Income", SourceView = "MemberView",
-            RecordId = incomeId, Operation = "UpsertTable", ExpectedVersion = (int)record["Version"]!, Record = record
-        })).EnsureSuccessStatusCode();
+        await ChangeElsewhereAsync(app, "elsewhere-2", "Income", incomeId, record => record["Amount"] = 160m);
 
         await Assert.ThrowsAsync<FinancialGroupCommandRejectedException>(() => resolution.AcceptLocalAsync(review));
 
@@ -163,6 +160,62 @@ public sealed class FinancialConflictGroupTests : IDisposable
         await using (var db = await factory.CreateDbContextAsync())
         {
             Assert.Single(await db.ChangeHistory.Where(row => row.Action == "HistoricalArchivedReferencesRestored").ToListAsync());
+            Assert.False(await db.FinancialGroupCommands.AnyAsync(row => row.CompletedUtc == null));
+        }
+    }
+
+    [Fact]
+    public async Task AllocationDeletedOnTheServerAfterItsStatementWasFinalisedIsRestoredFromThatStatement()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var posting = (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>();
+        // A cleared receipt of 100 + 20, synchronized, and its March statement finalised.
+        var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = StandInApp.FirstCharity };
+        var donorType = new DonorTypeEntity { Name = "Individual", OrganizationId = StandInApp.FirstCharity };
+        var method = new PaymentMethodEntity { Name = "Cash", OrganizationId = StandInApp.FirstCharity };
+        IncomeEntity Line(decimal amount) => new() { OrganizationId = StandInApp.FirstCharity, Amount = amount, DonationDate = new DateTime(2026, 3, 2), Cleared = true,
+            BankAccountId = account.BankAccountId, DonorTypeId = donorType.DonorTypeId, PaymentMethodId = method.PaymentMethodId, IncomeGroupTotal = 120m, IncomeGroupAllocationCount = 2 };
+        var (first, second) = (Line(100m), Line(20m));
+        (first.IncomeGroupId, second.IncomeGroupId) = (first.IncomeId, first.IncomeId);
+        await using (var db = await factory.CreateDbContextAsync())
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+        {
+            db.AddRange(account, donorType, method, first, second);
+            await db.SaveChangesAsync();
+        }
+        var sync = app.GetRequiredService<IRemoteSyncMonitorService>();
+        Assert.True((await sync.SynchronizeNowAsync()).Succeeded);
+        var cycle = new BankStatementCycleEntity { OrganizationId = StandInApp.FirstCharity, BankAccountId = account.BankAccountId, StatementStartDate = new DateTime(2026, 3, 1), CycleDate = new DateTime(2026, 3, 31), StatementTotal = 120m };
+        await posting.SaveStatementAsync(StandInApp.FirstCharity, cycle);
+        await posting.FinalizeStatementAsync(StandInApp.FirstCharity, cycle.BankStatementCycleId);
+        string sourceCommandId;
+        await using (var db = await factory.CreateDbContextAsync())
+            sourceCommandId = (await db.FinancialGroupCommands.SingleAsync(row => row.GroupId == cycle.BankStatementCycleId && row.PayloadJson.Contains("\"FinalizeStatement\""))).CommandId;
+        // Another install deletes the 20 and edits the 100 while this device edits the 100 too.
+        await ChangeElsewhereAsync(app, "elsewhere-3", "Income", second.IncomeId, _ => { }, "Delete");
+        await ChangeElsewhereAsync(app, "elsewhere-4", "Income", first.IncomeId, record => record["Notes"] = "Corrected elsewhere");
+        await using (var db = await factory.CreateDbContextAsync())
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+        {
+            (await db.Incomes.SingleAsync(row => row.IncomeId == first.IncomeId)).Notes = "Corrected here";
+            await db.SaveChangesAsync();
+        }
+        await sync.SynchronizeNowAsync();
+        string conflictId;
+        await using (var db = await factory.CreateDbContextAsync())
+            conflictId = (await db.SyncConflicts.SingleAsync(row => row.RecordId == first.IncomeId && row.ResolvedUtc == null)).SyncConflictId;
+
+        var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
+        var review = await resolution.PreviewProtectedHistoricalRepairAsync(conflictId, sourceCommandId, "March statement, line 2", "The 20 was deleted after the statement was finalised");
+        Assert.Equal((true, 1, 20m), (review.CanSubmit, review.MissingRecordCount, review.RestoredTotal));
+        await resolution.SubmitProtectedHistoricalRepairAsync(review);
+
+        var restored = (await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, "Income", first.IncomeId)).Records.Single(row => row.RecordId == second.IncomeId).Record;
+        Assert.Equal((20m, false, cycle.BankStatementCycleId), (restored.GetProperty("Amount").GetDecimal(), restored.GetProperty("IsDeleted").GetBoolean(), restored.GetProperty("ReconciledBankStatementCycleId").GetString()));
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            Assert.Single(await db.ChangeHistory.Where(row => row.Action == "ProtectedHistoricalRecordsRestored").ToListAsync());
             Assert.False(await db.FinancialGroupCommands.AnyAsync(row => row.CompletedUtc == null));
         }
     }
