@@ -262,10 +262,10 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
             var memberId = RequireMember();
             await using var db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var conflict = await RequireConflictAsync(db, review.ConflictId, cancellationToken).ConfigureAwait(false);
-            // The review object comes from the caller. The conflict row must still identify the
-            // same group as the reviewed snapshot before anything is replayed or replaced.
-            if (conflict.TableName != review.Snapshot.GroupTableName
-                || conflict.RecordId != review.Snapshot.GroupId)
+            // The review object comes from the caller. The conflict row must still be a record of
+            // the reviewed group (a receipt's group id is not an income's id) before anything is
+            // replayed or replaced.
+            if (!review.Snapshot.Records.Any(row => row.TableName == conflict.TableName && row.RecordId == conflict.RecordId))
             {
                 throw new InvalidOperationException(
                     "This conflict row no longer identifies the reviewed whole transaction. Start a fresh review.");

@@ -46,7 +46,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
 		var ct = cancellationToken; var memberId = RequireMember();
 		await using var db = await dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 		var conflict = await RequireConflictAsync(db, review.ConflictId, ct).ConfigureAwait(false);
-		if (conflict.TableName != review.Snapshot.GroupTableName || conflict.RecordId != review.Snapshot.GroupId) throw new InvalidOperationException("This conflict row no longer identifies the reviewed whole transaction. Start a fresh review.");
+		if (!review.Snapshot.Records.Any(row => row.TableName == conflict.TableName && row.RecordId == conflict.RecordId)) throw new InvalidOperationException("This conflict row no longer identifies the reviewed whole transaction. Start a fresh review.");
 		var local = await ReadLocalAsync(db, review.Snapshot, conflict, ct, allowLinks: true, allowReplacementLink: true, requireAllAllocations: true).ConfigureAwait(false);
 		await FinancialPendingPostingGuard.RequireNoPendingAsync(db, review.OrganizationId, local.Records.Select(row => (row.TableName, row.RecordId)), ct).ConfigureAwait(false);
 		var command = await FinancialGroupCommandStore.GetPendingAsync(db, review.OrganizationId, memberId, review.Kind, review.GroupId, ct).ConfigureAwait(false);

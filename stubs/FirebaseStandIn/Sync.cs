@@ -165,21 +165,26 @@ static class Sync
         return Results.Json(new JsonObject { ["published"] = true, ["generationId"] = generation });
     }
 
-    /// <summary>FinancialConflictGroupEndpoint: the seed record and the records of its organisation
-    /// that refer to it, with a fingerprint over them.</summary>
+    /// <summary>FinancialConflictGroupEndpoint: the group of the seed record, with a fingerprint
+    /// over its records.</summary>
     public static IResult Group(Call call)
     {
         var (store, body) = (call.Store, call.Body);
         var organizationId = Str(body, "organizationId") ?? "";
         if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "organization_not_authorized");
         var (table, id) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
-        if (store.Row(organizationId, table, id) is null) return Functions.Err(404, "financial_group_not_found");
+        // The seed is the named record or, for a group id no record carries as its own, a record of
+        // that group.
+        if ((store.Row(organizationId, table, id) ?? Rows(store.Org(organizationId), table).FirstOrDefault(row => MoneyGroup(table, row["record"]) == id)) is not { } seed)
+            return Functions.Err(404, "financial_group_not_found");
+        // A receipt or payment is named by its group (a receipt's group id, a line's payment).
+        var namedGroup = Str(body, "groupId") ?? MoneyGroup(table, seed["record"]) ?? id;
         // A repair review: the group's records with any other proposed record the organisation
         // holds, and the proposed records it lacks.
         if (Str(body, "action") == "historicalRepair")
         {
-            var (kind, groupId) = (Str(body, "kind") ?? GroupKind(table), Str(body, "groupId") ?? id);
-            var present = GroupSnapshot(store, organizationId, kind, groupId, table, id)["records"]!.AsArray().Select(row => row!.DeepClone()).ToList();
+            var (kind, groupId) = (Str(body, "kind") ?? GroupKind(table), namedGroup);
+            var present = GroupSnapshot(store, organizationId, kind, groupId, table)["records"]!.AsArray().Select(row => row!.DeepClone()).ToList();
             var missing = new JsonArray();
             foreach (var key in body["proposedKeys"]?.AsArray() ?? [])
             {
@@ -208,7 +213,7 @@ static class Sync
         // records the organisation holds (in any state) or lacks.
         if (Str(body, "action") == "historicalReferences")
         {
-            var source = GroupSnapshot(store, organizationId, Str(body, "kind") ?? GroupKind(table), Str(body, "groupId") ?? id, table, id);
+            var source = GroupSnapshot(store, organizationId, Str(body, "kind") ?? GroupKind(table), namedGroup, table);
             var (held, lacking) = (new JsonArray(), new JsonArray());
             foreach (var key in body["referenceKeys"]?.AsArray() ?? [])
             {
@@ -225,7 +230,7 @@ static class Sync
             source["missingReferences"] = lacking;
             return Results.Json(source);
         }
-        return Results.Json(GroupSnapshot(store, organizationId, Str(body, "kind") ?? GroupKind(table), Str(body, "groupId") ?? id, table, id));
+        return Results.Json(GroupSnapshot(store, organizationId, Str(body, "kind") ?? GroupKind(table), namedGroup, table));
     }
 
     /// <summary>Receipts and payments are the financial groups; any other table names its own kind.</summary>
@@ -236,11 +241,14 @@ static class Sync
         _ => table,
     };
 
-    static JsonObject GroupSnapshot(Store store, string organizationId, string kind, string groupId, string table, string id)
+    /// <summary>A group's records: the row named by the group id and the rows that refer to it (a
+    /// receipt's or payment's only from its own tables), with a fingerprint over them.</summary>
+    static JsonObject GroupSnapshot(Store store, string organizationId, string kind, string groupId, string table)
     {
         var rows = Rows(store.Org(organizationId))
-            .Where(row => ((string)row["table"]! == table && (string)row["id"]! == id) ||
-                row["record"]!.AsObject().Any(field => field.Key != "OrganizationId" && Str(row["record"], field.Key) == id))
+            .Where(row => kind is not ("Receipt" or "Payment") || GroupKind((string)row["table"]!) == kind)
+            .Where(row => ((string)row["table"]! == table && (string)row["id"]! == groupId) ||
+                row["record"]!.AsObject().Any(field => field.Key != "OrganizationId" && Str(row["record"], field.Key) == groupId))
             .OrderBy(row => (string)row["table"]!, StringComparer.Ordinal).ThenBy(row => (string)row["id"]!, StringComparer.Ordinal)
             .Select(row => (JsonNode)new JsonObject { ["tableName"] = (string?)row["table"], ["recordId"] = (string?)row["id"], ["record"] = row["record"]!.DeepClone() })
             .ToArray();
@@ -407,7 +415,7 @@ static class Sync
         {
             var (anchorTable, anchorId) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
             var current = store.Row(organizationId, anchorTable, anchorId) is null ? null
-                : GroupSnapshot(store, organizationId, Str(body, "groupKind") ?? GroupKind(anchorTable), Str(body, "groupId") ?? anchorId, anchorTable, anchorId);
+                : GroupSnapshot(store, organizationId, Str(body, "groupKind") ?? GroupKind(anchorTable), Str(body, "groupId") ?? anchorId, anchorTable);
             if (current is null || Str(current, "fingerprint") != Str(body, "expectedFingerprint"))
                 return Results.Json(new JsonObject
                 {
@@ -441,7 +449,7 @@ static class Sync
                 restored.Add(new JsonObject { ["tableName"] = Str(item, "tableName"), ["recordId"] = Str(item, "recordId"), ["record"] = record.DeepClone() });
             }
             var (anchorTable, anchorId) = (Str(body, "tableName") ?? "", Str(body, "recordId") ?? "");
-            var source = GroupSnapshot(store, organizationId, Str(body, "groupKind") ?? GroupKind(anchorTable), Str(body, "groupId") ?? anchorId, anchorTable, anchorId);
+            var source = GroupSnapshot(store, organizationId, Str(body, "groupKind") ?? GroupKind(anchorTable), Str(body, "groupId") ?? anchorId, anchorTable);
             source["repairReview"] = false;
             source["missingRecords"] = new JsonArray();
             source["referenceReview"] = true;
