@@ -256,6 +256,77 @@ public class FinanceScreenTests
         Assert.Single(db.Incomes.Select(row => row.IncomeGroupId).Distinct());
     }
 
+    /// <summary>
+    /// Income listing a receipt split 70/30 between General and Building (5 March) and an older
+    /// cleared gift of 10 to General (1 March).
+    /// </summary>
+    private static async Task<IncomeViewModel> OpenIncomeListAsync()
+    {
+        var (factory, income) = await OpenIncomeAsync();
+        var receipt = Guid.NewGuid().ToString("N");
+        IncomeEntity Row(string fund, decimal amount, int day, string? group = null, bool cleared = false) => new()
+        {
+            OrganizationId = income.Funds.First().OrganizationId, DonorTypeId = income.DonorTypes.Single().DonorTypeId,
+            PaymentMethodId = income.PaymentMethods.Single().PaymentMethodId, BankAccountId = income.BankAccounts.Single().BankAccountId,
+            IncomeTypeId = income.IncomeTypes.Single().IncomeTypeId, FundId = income.Funds.Single(row => row.Name == fund).FundId,
+            Amount = amount, DonationDate = new DateTime(2026, 3, day), IncomeGroupId = group, Cleared = cleared,
+            IncomeGroupTotal = group is null ? null : 100m, IncomeGroupAllocationCount = group is null ? null : 2
+        };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(Row("General", 70m, 5, receipt), Row("Building", 30m, 5, receipt), Row("General", 10m, 1, cleared: true));
+            await db.SaveChangesAsync();
+        }
+        await income.LoadPageCommand.ExecuteAsync(false);
+        return income;
+    }
+
+    [Fact]
+    public async Task IncomeSearchForOneFundShowsItsWholeSplitReceipt()
+    {
+        var income = await OpenIncomeListAsync();
+
+        income.SearchQuery = "Building";
+
+        var receipt = Assert.Single(income.FilteredIncomes);
+        Assert.Equal((true, 100m), (receipt.IsTransactionSummary, receipt.DisplayAmount));
+    }
+
+    [Fact]
+    public async Task IncomeIsSortedByTheChosenColumnEachWay()
+    {
+        var income = await OpenIncomeListAsync();
+        Assert.Equal([100m, 10m], income.FilteredIncomes.Select(row => row.DisplayAmount));
+
+        income.SortCommand.Execute("Amount");
+        Assert.Equal([10m, 100m], income.FilteredIncomes.Select(row => row.DisplayAmount));
+        income.SortCommand.Execute("Amount");
+        Assert.Equal([100m, 10m], income.FilteredIncomes.Select(row => row.DisplayAmount));
+    }
+
+    [Fact]
+    public async Task IncomeListShowsEachFundAllocationOrEachReceipt()
+    {
+        var income = await OpenIncomeListAsync();
+
+        income.ShowFundAllocations = true;
+        Assert.Equal([10m, 30m, 70m], income.FilteredIncomes.Select(row => row.DisplayAmount).Order());
+        income.IsTransactionView = true;
+        Assert.Equal([10m, 100m], income.FilteredIncomes.Select(row => row.DisplayAmount).Order());
+    }
+
+    [Fact]
+    public async Task ClearedIncomeShowsItsPaymentStatusAndCannotBeEdited()
+    {
+        var income = await OpenIncomeListAsync();
+        Assert.Equal(["Undeposited", "Cleared"], income.FilteredIncomes.Select(row => row.TransactionStatus));
+
+        income.SelectedIncomeRow = income.FilteredIncomes.Single(row => row.Cleared);
+
+        Assert.False(income.CanEditReceipt);
+        Assert.StartsWith("This income is marked as cleared.", income.ReceiptEditIssue);
+    }
+
     [Fact]
     public async Task DonationWithoutFundOrAmountShowsTheAppsMessage()
     {
