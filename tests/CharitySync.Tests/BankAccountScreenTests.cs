@@ -20,7 +20,7 @@ namespace CharitySync.Tests;
 public class BankAccountScreenTests
 {
     /// <summary>An application holding the app's colours and styles and showing one page.</summary>
-    private sealed class PageApp : Application
+    internal sealed class PageApp : Application
     {
         private readonly Func<Page> _page;
 
@@ -57,7 +57,7 @@ public class BankAccountScreenTests
         return new(vm, window, books);
     }
 
-    private static async Task UntilAsync(Func<bool> done)
+    internal static async Task UntilAsync(Func<bool> done)
     {
         for (var wait = 0; !HostPlatform.Dispatcher.Invoke(done); wait++)
         {
@@ -67,7 +67,7 @@ public class BankAccountScreenTests
     }
 
     /// <summary>Runs a page action on the UI thread, giving each dialog it opens the next answer.</summary>
-    private static async Task RunAsync(Func<Task> action, params string[] answers)
+    internal static async Task RunAsync(Func<Task> action, params string[] answers)
     {
         var task = HostPlatform.Dispatcher.Invoke(action);
         foreach (var answer in answers)
@@ -82,7 +82,7 @@ public class BankAccountScreenTests
         await task.WaitAsync(TimeSpan.FromSeconds(60));
     }
 
-    private static T On<T>(Func<T> read) => HostPlatform.Dispatcher.Invoke(read);
+    internal static T On<T>(Func<T> read) => HostPlatform.Dispatcher.Invoke(read);
 
     /// <summary>The one export whose file name matches the pattern.</summary>
     private static string Exported(string pattern) =>

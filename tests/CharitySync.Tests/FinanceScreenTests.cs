@@ -4,6 +4,8 @@ using CharitySync.Host;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Hosting;
 
 namespace CharitySync.Tests;
 
@@ -340,5 +342,89 @@ public class FinanceScreenTests
         await income.SaveIncomeCommand.ExecuteAsync(null);
         Assert.Equal(("Enter an amount greater than zero.", ""), (income.OperationStatus.Message, income.FundError));
         Assert.Empty(await SavedIncomeAsync(factory));
+    }
+}
+
+/// <summary>
+/// The Expenses jobs that go through the server (clearing, approval and its retry) through the
+/// view model as its page binds it, over the stand-in's first organisation.
+/// </summary>
+public class ExpensePostingScreenTests
+{
+    private static async Task<string> AddPaymentAsync(FinancialPostingTests.Books books)
+    {
+        var paymentId = await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
+            null!, FinancialPostingTests.OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
+        await FinancialPostingTests.AsUnsentAsync(books);
+        return paymentId;
+    }
+
+    private static async Task<ExpensesViewModel> OpenAsync(FinancialPostingTests.Books books, AuthService? auth = null, FinancialPostingService? approvals = null)
+    {
+        var expenses = new ExpensesViewModel(new ExpenseApplicationService(books.Factory, books.Posting), auth,
+            accountingControls: new FinancialAccountingControlService(books.Factory, approvals ?? books.Posting, books.Posting), financialPosting: books.Posting);
+        expenses.Receive(new Messages.SelectedOrganizationChangedMessage(FinancialPostingTests.OrganizationId));
+        await BankAccountScreenTests.UntilAsync(() => expenses.Expenses.Count > 0 && !expenses.IsBusy);
+        return expenses;
+    }
+
+    [Fact]
+    public async Task ExpenseIsMarkedClearedAndUnclearedFromItsPage()
+    {
+        var books = await FinancialPostingTests.OpenBooksAsync();
+        await AddPaymentAsync(books);
+        var expenses = await OpenAsync(books);
+
+        expenses.SelectedExpense = expenses.Expenses.Single();
+        await expenses.ToggleExpenseClearedCommand.ExecuteAsync(expenses.SelectedExpense);
+        Assert.True(expenses.Expenses.Single().Cleared, expenses.OperationStatus.Message);
+        expenses.SelectedExpense = expenses.Expenses.Single();
+        await expenses.ToggleExpenseClearedCommand.ExecuteAsync(expenses.SelectedExpense);
+        Assert.False(expenses.Expenses.Single().Cleared, expenses.OperationStatus.Message);
+    }
+
+    /// <summary>An install signed in as the stand-in's administrator, with an account, a category and a fund in its first organisation.</summary>
+    private static async Task<(ServiceProvider App, FinancialPostingTests.Books Books)> SignedInBooksAsync(StandInBackend backend)
+    {
+        var app = await StandInApp.SignedInInstallAsync(backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = StandInApp.FirstCharity };
+        var category = new BudgetCategoryEntity { Name = "Supplies", OrganizationId = StandInApp.FirstCharity };
+        var fund = new FundEntity { Name = "General", OrganizationId = StandInApp.FirstCharity };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(account, category, fund);
+            await db.SaveChangesAsync();
+        }
+        return (app, new(factory, (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>(), account.BankAccountId, category.BudgetCategoryId, fund.FundId));
+    }
+
+    [Fact]
+    public async Task ExpenseIsSubmittedForApprovalAndItsSubmitterCanNeitherApproveNorRejectIt()
+    {
+        using var backend = new StandInBackend();
+        var (app, books) = await SignedInBooksAsync(backend);
+        await using var _ = app;
+        var paymentId = await AddPaymentAsync(books);
+        var expenses = new ExpensesViewModel(new ExpenseApplicationService(books.Factory, books.Posting), app.GetRequiredService<AuthService>(),
+            accountingControls: new FinancialAccountingControlService(books.Factory, books.Posting, books.Posting), financialPosting: books.Posting);
+        var builder = MauiApp.CreateBuilder();
+        builder.UseMauiApp(_ => new BankAccountScreenTests.PageApp(() => new Views.ExpensesView(expenses)));
+        var window = HostPlatform.Open(builder.Build());
+        await BankAccountScreenTests.RunAsync(() => { expenses.Receive(new Messages.SelectedOrganizationChangedMessage(StandInApp.FirstCharity)); return Task.CompletedTask; });
+        await BankAccountScreenTests.UntilAsync(() => expenses.Expenses.Count > 0 && !expenses.IsBusy);
+        Task Selected(Func<Task> command, params string[] answers) =>
+            BankAccountScreenTests.RunAsync(() => { expenses.SelectedExpense = expenses.Expenses.Single(); return command(); }, answers);
+
+        await Selected(() => expenses.SubmitForApprovalCommand.ExecuteAsync(null));
+        Assert.Equal("The complete payment was submitted for independent approval.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        await using (var db = await books.Factory.CreateDbContextAsync())
+            Assert.Equal("Pending", (await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId)).ApprovalStatus);
+        await Selected(() => expenses.ApproveExpenseCommand.ExecuteAsync(null));
+        Assert.Equal("The person who submitted this payment cannot approve or reject it.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        await Selected(() => expenses.RejectExpenseCommand.ExecuteAsync(null), "Duplicate invoice");
+        Assert.Equal("The person who submitted this payment cannot approve or reject it.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        HostPlatform.Close(window);
     }
 }
