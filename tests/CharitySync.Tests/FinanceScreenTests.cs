@@ -5,6 +5,7 @@ using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.Maui.Hosting;
 
 namespace CharitySync.Tests;
@@ -426,5 +427,42 @@ public class ExpensePostingScreenTests
         await Selected(() => expenses.RejectExpenseCommand.ExecuteAsync(null), "Duplicate invoice");
         Assert.Equal("The person who submitted this payment cannot approve or reject it.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
         HostPlatform.Close(window);
+    }
+
+    /// <summary>Sends each financial group command and loses the server's reply, as a dropped connection does.</summary>
+    private sealed class LostCommandReply(string commandEndpoint) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = await base.SendAsync(request, cancellationToken);
+            if (request.RequestUri?.AbsoluteUri.StartsWith(commandEndpoint, StringComparison.Ordinal) == true)
+                throw new HttpRequestException("The connection closed before the reply arrived.");
+            return response;
+        }
+    }
+
+    [Fact]
+    public async Task SubmissionWhoseReplyWasLostIsConfirmedByRetryingItsSavedRequest()
+    {
+        using var backend = new StandInBackend();
+        var (app, books) = await SignedInBooksAsync(backend);
+        await using var _ = app;
+        var paymentId = await AddPaymentAsync(books);
+        var options = app.GetRequiredService<IOptions<FirebaseSyncOptions>>();
+        var dropped = new FinancialPostingService(books.Factory,
+            new FinancialConflictGroupGateway(new HttpClient(new LostCommandReply(options.Value.FinancialGroupCommandEndpoint)), app.GetRequiredService<IFirebaseIdTokenProvider>(), options),
+            app.GetRequiredService<ICurrentMemberContext>(), app.GetRequiredService<IFirebaseSyncCoordinator>(), null);
+        var expenses = await OpenAsync(books, app.GetRequiredService<AuthService>(), dropped);
+
+        expenses.SelectedExpense = expenses.Expenses.Single();
+        await expenses.SubmitForApprovalCommand.ExecuteAsync(null);
+        Assert.Contains("do not submit a replacement", expenses.OperationStatus.Message);
+        await expenses.LoadPendingApprovalOperationsCommand.ExecuteAsync(null);
+        await expenses.RetryPendingApprovalCommand.ExecuteAsync(Assert.Single(expenses.PendingApprovalOperations));
+
+        Assert.Equal("The original saved payment approval was confirmed and its current server records were refreshed.", expenses.OperationStatus.Message);
+        Assert.Empty(expenses.PendingApprovalOperations);
+        await using var db = await books.Factory.CreateDbContextAsync();
+        Assert.Equal("Pending", (await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId)).ApprovalStatus);
     }
 }
