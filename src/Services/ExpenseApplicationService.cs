@@ -283,7 +283,7 @@ public sealed class ExpenseApplicationService(
         if (errors.Count > 0)
             throw new ValidationException(string.Join(Environment.NewLine, errors));
 
-        var normalizedVendor = transaction.Vendor.Trim();
+        var normalizedVendor = transaction.Vendor?.Trim();
         var header = existingHeader;
         var isNewHeader = header is null;
         header ??= new ExpenseTransactionEntity { OrganizationId = transaction.OrganizationId };

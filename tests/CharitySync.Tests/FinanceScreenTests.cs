@@ -187,6 +187,20 @@ public class FinanceScreenTests
         Assert.Empty(db.BudgetExpenses);
     }
 
+    [Fact]
+    public async Task ExpenseWithoutVendorIsSaved()
+    {
+        var (factory, expenses) = await OpenExpensesAsync();
+        expenses.SelectedCategoryOption = expenses.CategoryOptions.Single(option => option.RawCategory == "Rent");
+        expenses.SelectedBankAccount = expenses.BankAccounts.Single();
+        expenses.SelectedExpense.Amount = 25m;
+        await expenses.SaveExpenseCommand.ExecuteAsync(null);
+
+        Assert.False(expenses.OperationStatus.IsError, expenses.OperationStatus.Message);
+        await using var db = await factory.CreateDbContextAsync();
+        Assert.Null((await db.ExpenseTransactions.SingleAsync()).Vendor);
+    }
+
     private static async Task<(IDbContextFactory<CharitySyncDbContext> Factory, IncomeViewModel Income)> OpenIncomeAsync()
     {
         var (factory, organization) = await CreateAsync();
