@@ -4,6 +4,9 @@ using CharitySync.Host;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Microsoft.Maui.Hosting;
 
 namespace CharitySync.Tests;
 
@@ -184,6 +187,20 @@ public class FinanceScreenTests
         Assert.Empty(db.BudgetExpenses);
     }
 
+    [Fact]
+    public async Task ExpenseWithoutVendorIsSaved()
+    {
+        var (factory, expenses) = await OpenExpensesAsync();
+        expenses.SelectedCategoryOption = expenses.CategoryOptions.Single(option => option.RawCategory == "Rent");
+        expenses.SelectedBankAccount = expenses.BankAccounts.Single();
+        expenses.SelectedExpense.Amount = 25m;
+        await expenses.SaveExpenseCommand.ExecuteAsync(null);
+
+        Assert.False(expenses.OperationStatus.IsError, expenses.OperationStatus.Message);
+        await using var db = await factory.CreateDbContextAsync();
+        Assert.Null((await db.ExpenseTransactions.SingleAsync()).Vendor);
+    }
+
     private static async Task<(IDbContextFactory<CharitySyncDbContext> Factory, IncomeViewModel Income)> OpenIncomeAsync()
     {
         var (factory, organization) = await CreateAsync();
@@ -256,6 +273,77 @@ public class FinanceScreenTests
         Assert.Single(db.Incomes.Select(row => row.IncomeGroupId).Distinct());
     }
 
+    /// <summary>
+    /// Income listing a receipt split 70/30 between General and Building (5 March) and an older
+    /// cleared gift of 10 to General (1 March).
+    /// </summary>
+    private static async Task<IncomeViewModel> OpenIncomeListAsync()
+    {
+        var (factory, income) = await OpenIncomeAsync();
+        var receipt = Guid.NewGuid().ToString("N");
+        IncomeEntity Row(string fund, decimal amount, int day, string? group = null, bool cleared = false) => new()
+        {
+            OrganizationId = income.Funds.First().OrganizationId, DonorTypeId = income.DonorTypes.Single().DonorTypeId,
+            PaymentMethodId = income.PaymentMethods.Single().PaymentMethodId, BankAccountId = income.BankAccounts.Single().BankAccountId,
+            IncomeTypeId = income.IncomeTypes.Single().IncomeTypeId, FundId = income.Funds.Single(row => row.Name == fund).FundId,
+            Amount = amount, DonationDate = new DateTime(2026, 3, day), IncomeGroupId = group, Cleared = cleared,
+            IncomeGroupTotal = group is null ? null : 100m, IncomeGroupAllocationCount = group is null ? null : 2
+        };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(Row("General", 70m, 5, receipt), Row("Building", 30m, 5, receipt), Row("General", 10m, 1, cleared: true));
+            await db.SaveChangesAsync();
+        }
+        await income.LoadPageCommand.ExecuteAsync(false);
+        return income;
+    }
+
+    [Fact]
+    public async Task IncomeSearchForOneFundShowsItsWholeSplitReceipt()
+    {
+        var income = await OpenIncomeListAsync();
+
+        income.SearchQuery = "Building";
+
+        var receipt = Assert.Single(income.FilteredIncomes);
+        Assert.Equal((true, 100m), (receipt.IsTransactionSummary, receipt.DisplayAmount));
+    }
+
+    [Fact]
+    public async Task IncomeIsSortedByTheChosenColumnEachWay()
+    {
+        var income = await OpenIncomeListAsync();
+        Assert.Equal([100m, 10m], income.FilteredIncomes.Select(row => row.DisplayAmount));
+
+        income.SortCommand.Execute("Amount");
+        Assert.Equal([10m, 100m], income.FilteredIncomes.Select(row => row.DisplayAmount));
+        income.SortCommand.Execute("Amount");
+        Assert.Equal([100m, 10m], income.FilteredIncomes.Select(row => row.DisplayAmount));
+    }
+
+    [Fact]
+    public async Task IncomeListShowsEachFundAllocationOrEachReceipt()
+    {
+        var income = await OpenIncomeListAsync();
+
+        income.ShowFundAllocations = true;
+        Assert.Equal([10m, 30m, 70m], income.FilteredIncomes.Select(row => row.DisplayAmount).Order());
+        income.IsTransactionView = true;
+        Assert.Equal([10m, 100m], income.FilteredIncomes.Select(row => row.DisplayAmount).Order());
+    }
+
+    [Fact]
+    public async Task ClearedIncomeShowsItsPaymentStatusAndCannotBeEdited()
+    {
+        var income = await OpenIncomeListAsync();
+        Assert.Equal(["Undeposited", "Cleared"], income.FilteredIncomes.Select(row => row.TransactionStatus));
+
+        income.SelectedIncomeRow = income.FilteredIncomes.Single(row => row.Cleared);
+
+        Assert.False(income.CanEditReceipt);
+        Assert.StartsWith("This income is marked as cleared.", income.ReceiptEditIssue);
+    }
+
     [Fact]
     public async Task DonationWithoutFundOrAmountShowsTheAppsMessage()
     {
@@ -269,5 +357,126 @@ public class FinanceScreenTests
         await income.SaveIncomeCommand.ExecuteAsync(null);
         Assert.Equal(("Enter an amount greater than zero.", ""), (income.OperationStatus.Message, income.FundError));
         Assert.Empty(await SavedIncomeAsync(factory));
+    }
+}
+
+/// <summary>
+/// The Expenses jobs that go through the server (clearing, approval and its retry) through the
+/// view model as its page binds it, over the stand-in's first organisation.
+/// </summary>
+public class ExpensePostingScreenTests
+{
+    private static async Task<string> AddPaymentAsync(FinancialPostingTests.Books books)
+    {
+        var paymentId = await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
+            null!, FinancialPostingTests.OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
+            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
+        await FinancialPostingTests.AsUnsentAsync(books);
+        return paymentId;
+    }
+
+    private static async Task<ExpensesViewModel> OpenAsync(FinancialPostingTests.Books books, AuthService? auth = null, FinancialPostingService? approvals = null)
+    {
+        var expenses = new ExpensesViewModel(new ExpenseApplicationService(books.Factory, books.Posting), auth,
+            accountingControls: new FinancialAccountingControlService(books.Factory, approvals ?? books.Posting, books.Posting), financialPosting: books.Posting);
+        expenses.Receive(new Messages.SelectedOrganizationChangedMessage(FinancialPostingTests.OrganizationId));
+        await BankAccountScreenTests.UntilAsync(() => expenses.Expenses.Count > 0 && !expenses.IsBusy);
+        return expenses;
+    }
+
+    [Fact]
+    public async Task ExpenseIsMarkedClearedAndUnclearedFromItsPage()
+    {
+        var books = await FinancialPostingTests.OpenBooksAsync();
+        await AddPaymentAsync(books);
+        var expenses = await OpenAsync(books);
+
+        expenses.SelectedExpense = expenses.Expenses.Single();
+        await expenses.ToggleExpenseClearedCommand.ExecuteAsync(expenses.SelectedExpense);
+        Assert.True(expenses.Expenses.Single().Cleared, expenses.OperationStatus.Message);
+        expenses.SelectedExpense = expenses.Expenses.Single();
+        await expenses.ToggleExpenseClearedCommand.ExecuteAsync(expenses.SelectedExpense);
+        Assert.False(expenses.Expenses.Single().Cleared, expenses.OperationStatus.Message);
+    }
+
+    /// <summary>An install signed in as the stand-in's administrator, with an account, a category and a fund in its first organisation.</summary>
+    private static async Task<(ServiceProvider App, FinancialPostingTests.Books Books)> SignedInBooksAsync(StandInBackend backend)
+    {
+        var app = await StandInApp.SignedInInstallAsync(backend);
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        var account = new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = StandInApp.FirstCharity };
+        var category = new BudgetCategoryEntity { Name = "Supplies", OrganizationId = StandInApp.FirstCharity };
+        var fund = new FundEntity { Name = "General", OrganizationId = StandInApp.FirstCharity };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.AddRange(account, category, fund);
+            await db.SaveChangesAsync();
+        }
+        return (app, new(factory, (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>(), account.BankAccountId, category.BudgetCategoryId, fund.FundId));
+    }
+
+    [Fact]
+    public async Task ExpenseIsSubmittedForApprovalAndItsSubmitterCanNeitherApproveNorRejectIt()
+    {
+        using var backend = new StandInBackend();
+        var (app, books) = await SignedInBooksAsync(backend);
+        await using var _ = app;
+        var paymentId = await AddPaymentAsync(books);
+        var expenses = new ExpensesViewModel(new ExpenseApplicationService(books.Factory, books.Posting), app.GetRequiredService<AuthService>(),
+            accountingControls: new FinancialAccountingControlService(books.Factory, books.Posting, books.Posting), financialPosting: books.Posting);
+        var builder = MauiApp.CreateBuilder();
+        builder.UseMauiApp(_ => new BankAccountScreenTests.PageApp(() => new Views.ExpensesView(expenses)));
+        var window = HostPlatform.Open(builder.Build());
+        await BankAccountScreenTests.RunAsync(() => { expenses.Receive(new Messages.SelectedOrganizationChangedMessage(StandInApp.FirstCharity)); return Task.CompletedTask; });
+        await BankAccountScreenTests.UntilAsync(() => expenses.Expenses.Count > 0 && !expenses.IsBusy);
+        Task Selected(Func<Task> command, params string[] answers) =>
+            BankAccountScreenTests.RunAsync(() => { expenses.SelectedExpense = expenses.Expenses.Single(); return command(); }, answers);
+
+        await Selected(() => expenses.SubmitForApprovalCommand.ExecuteAsync(null));
+        Assert.Equal("The complete payment was submitted for independent approval.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        await using (var db = await books.Factory.CreateDbContextAsync())
+            Assert.Equal("Pending", (await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId)).ApprovalStatus);
+        await Selected(() => expenses.ApproveExpenseCommand.ExecuteAsync(null));
+        Assert.Equal("The person who submitted this payment cannot approve or reject it.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        await Selected(() => expenses.RejectExpenseCommand.ExecuteAsync(null), "Duplicate invoice");
+        Assert.Equal("The person who submitted this payment cannot approve or reject it.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        HostPlatform.Close(window);
+    }
+
+    /// <summary>Sends each financial group command and loses the server's reply, as a dropped connection does.</summary>
+    private sealed class LostCommandReply(string commandEndpoint) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = await base.SendAsync(request, cancellationToken);
+            if (request.RequestUri?.AbsoluteUri.StartsWith(commandEndpoint, StringComparison.Ordinal) == true)
+                throw new HttpRequestException("The connection closed before the reply arrived.");
+            return response;
+        }
+    }
+
+    [Fact]
+    public async Task SubmissionWhoseReplyWasLostIsConfirmedByRetryingItsSavedRequest()
+    {
+        using var backend = new StandInBackend();
+        var (app, books) = await SignedInBooksAsync(backend);
+        await using var _ = app;
+        var paymentId = await AddPaymentAsync(books);
+        var options = app.GetRequiredService<IOptions<FirebaseSyncOptions>>();
+        var dropped = new FinancialPostingService(books.Factory,
+            new FinancialConflictGroupGateway(new HttpClient(new LostCommandReply(options.Value.FinancialGroupCommandEndpoint)), app.GetRequiredService<IFirebaseIdTokenProvider>(), options),
+            app.GetRequiredService<ICurrentMemberContext>(), app.GetRequiredService<IFirebaseSyncCoordinator>(), null);
+        var expenses = await OpenAsync(books, app.GetRequiredService<AuthService>(), dropped);
+
+        expenses.SelectedExpense = expenses.Expenses.Single();
+        await expenses.SubmitForApprovalCommand.ExecuteAsync(null);
+        Assert.Contains("do not submit a replacement", expenses.OperationStatus.Message);
+        await expenses.LoadPendingApprovalOperationsCommand.ExecuteAsync(null);
+        await expenses.RetryPendingApprovalCommand.ExecuteAsync(Assert.Single(expenses.PendingApprovalOperations));
+
+        Assert.Equal("The original saved payment approval was confirmed and its current server records were refreshed.", expenses.OperationStatus.Message);
+        Assert.Empty(expenses.PendingApprovalOperations);
+        await using var db = await books.Factory.CreateDbContextAsync();
+        Assert.Equal("Pending", (await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId)).ApprovalStatus);
     }
 }
