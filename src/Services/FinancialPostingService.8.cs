@@ -203,7 +203,8 @@ public sealed partial class FinancialPostingService
 
     /// <summary>
     /// Clears every book item the selected suggestions name, whole (a deposit with all its
-    /// receipts, a payment with all its lines, one bank leg of an adjustment), and records the
+    /// receipts, a payment with all its lines, one bank leg of an adjustment), links it to the
+    /// statement as its match (what unmatching and unclearing remove), and records the
     /// import of the statement file, all in one statement submission. Returns the number of
     /// matches applied.
     /// </summary>
@@ -247,7 +248,7 @@ public sealed partial class FinancialPostingService
                     };
                     if (!hit) continue;
                     hits++;
-                    proposed[index] = Set(row, (side is null ? "Cleared" : side + "Cleared", true));
+                    proposed[index] = Set(row, (side + "Cleared", true), (side + "ReconciledBankStatementCycleId", cycle.BankStatementCycleId));
                 }
                 if (hits == 0)
                     throw new InvalidOperationException("A selected match is no longer an open item of this statement. Refresh the statement; no bank records were changed.");
@@ -315,13 +316,16 @@ public sealed partial class FinancialPostingService
             if (cycle.IsReconciled)
                 throw new InvalidOperationException("Reopen the finalized statement before removing its matches.");
             // A target names a receipt or receipt group, a deposit or a payment; its live rows
-            // linked to this statement lose the link and their clearing.
+            // linked to this statement lose the link and their clearing. A target naming one row
+            // takes the complete receipt, deposit or payment that row belongs to.
+            var seeds = group.Records.Where(row => requested.Any(target => target.MatchId == row.RecordId)).ToArray();
             bool Targeted(FinancialConflictGroupRecord row) => requested.Length == 0 || requested.Any(target => target.MatchKind switch
             {
                 StatementMatchKind.DepositBatch => Text(row.Record, "DepositBatchId") == target.MatchId,
                 StatementMatchKind.Expense or StatementMatchKind.ExpenseTransaction => row.RecordId == target.MatchId || Text(row.Record, "ExpenseTransactionId") == target.MatchId,
                 _ => row.RecordId == target.MatchId || Text(row.Record, "IncomeGroupId") == target.MatchId
-            });
+            }) || seeds.Any(seed => new[] { "DepositBatchId", "IncomeGroupId", "ExpenseTransactionId" }
+                .Any(field => Text(seed.Record, field) is { Length: > 0 } id && Text(row.Record, field) == id));
             var unmatched = group.Records.Select(row => row.TableName is "Income" or "BudgetExpenses" or "ExpenseTransactions" && !Deleted(row.Record)
                 && Text(row.Record, "ReconciledBankStatementCycleId") == bankStatementCycleId && Targeted(row)
                     ? Set(row, ("ReconciledBankStatementCycleId", null), ("ReconciledAtUtc", null), ("Cleared", false)) : row).ToArray();
