@@ -225,6 +225,76 @@ public class BankAccountScreenTests
     }
 
     [Fact]
+    public async Task StatementInterestIsPostedAsAClearedReceipt()
+    {
+        var books = await OpenBooksAsync();
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            var method = new PaymentMethodEntity { Name = "Bank", OrganizationId = OrganizationId };
+            var interest = new IncomeTypeEntity { Name = "Bank interest", OrganizationId = OrganizationId };
+            db.AddRange(method, interest, new OrganizationFinancialDefaultsEntity
+            {
+                OrganizationId = OrganizationId, DefaultFundId = books.FundId, DefaultPaymentMethodId = method.PaymentMethodId, DefaultIncomeTypeId = interest.IncomeTypeId
+            });
+            await db.SaveChangesAsync();
+        }
+        var screen = await OpenAsync(books);
+        var vm = screen.Vm;
+        await RunAsync(() =>
+        {
+            vm.AddStatementCommand.Execute(null);
+            (vm.SelectedStatement!.StatementStartDate, vm.SelectedStatement.CycleDate, vm.SelectedStatement.StatementTotal) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 2.5m);
+            vm.SelectedStatement.InterestEarnedText = "2.50";
+            return vm.SaveStatementsCommand.ExecuteAsync(null);
+        });
+
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            var receipt = await db.Incomes.SingleAsync();
+            Assert.Equal((2.5m, true, new DateTime(2026, 3, 31), "interest:" + (await db.BankStatementCycles.SingleAsync()).BankStatementCycleId),
+                (receipt.Amount, receipt.Cleared, receipt.DonationDate, receipt.TransactionId));
+        }
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task MatchedDepositIsUnmatchedWholeFromOneOfItsReceipts()
+    {
+        var books = await OpenBooksAsync();
+        var receipts = new[] { await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 3)), await AddIncomeAsync(books, 50m, new DateTime(2026, 3, 3)) };
+        await AsUnsentAsync(books);
+        await books.Posting.CreateDepositAsync(OrganizationId, books.AccountId, new DateTime(2026, 3, 4), "Slip 9", receipts.Select(row => row.IncomeId), MemberId);
+        var screen = await OpenAsync(books);
+        var vm = screen.Vm;
+        var csv = Path.Combine(FileSystem.AppDataDirectory, "march.csv");
+        await File.WriteAllTextAsync(csv, "Date,Description,Amount\n2026-03-04,Deposit,150.00\n");
+        await RunAsync(() =>
+        {
+            vm.AddStatementCommand.Execute(null);
+            (vm.SelectedStatement!.StatementStartDate, vm.SelectedStatement.CycleDate, vm.SelectedStatement.StatementTotal) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 150m);
+            return vm.SaveStatementsCommand.ExecuteAsync(null);
+        });
+        await RunAsync(() => vm.ImportStatementCsvCommand.ExecuteAsync(null), csv);
+        await RunAsync(() => vm.ApplyStatementMatchesCommand.ExecuteAsync(null));
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+
+        await RunAsync(() =>
+        {
+            vm.SelectedStatementRecord = vm.VisibleStatementRecords.Single(record => record.Amount == 100m);
+            Assert.True(vm.CanUnmatchSelectedStatementRecord);
+            return vm.UnmatchSelectedStatementRecordCommand.ExecuteAsync(null);
+        });
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(150m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+        await using var db = await books.Factory.CreateDbContextAsync();
+        Assert.All(await db.Incomes.ToListAsync(), row => Assert.Equal((false, null), (row.Cleared, row.ReconciledBankStatementCycleId)));
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
     public async Task TransferIsPostedReversedAndTheHistoryExported()
     {
         var books = await OpenBooksAsync();
