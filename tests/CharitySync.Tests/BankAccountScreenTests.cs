@@ -7,6 +7,8 @@ using CharitySync.Services;
 using CharitySync.ViewModels;
 using CharitySync.Views;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.Storage;
 using static CharitySync.Tests.FinancialPostingTests;
@@ -49,12 +51,17 @@ public class BankAccountScreenTests
     private static async Task<Opened> OpenAsync(Books books, IFinancialPostingService? posting = null)
     {
         var vm = CreateViewModel(books, posting ?? books.Posting);
+        return new(vm, await ShowAsync(vm), books);
+    }
+
+    private static async Task<Window> ShowAsync(BankAccountViewModel vm)
+    {
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp(_ => new PageApp(() => new BankAccountView(vm)));
         var window = HostPlatform.Open(builder.Build());
         await RunAsync(() => { vm.Receive(new SelectedOrganizationChangedMessage(OrganizationId)); return Task.CompletedTask; });
         await UntilAsync(() => vm.SelectedAccount is not null && !vm.IsBusy);
-        return new(vm, window, books);
+        return window;
     }
 
     private static async Task UntilAsync(Func<bool> done)
@@ -292,6 +299,48 @@ public class BankAccountScreenTests
         await using var db = await books.Factory.CreateDbContextAsync();
         Assert.All(await db.Incomes.ToListAsync(), row => Assert.Equal((false, null), (row.Cleared, row.ReconciledBankStatementCycleId)));
         HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task DepositLeftPendingIsConfirmedFromItsSavedRequest()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var factory = app.GetRequiredService<IDbContextFactory<Data.CharitySyncDbContext>>();
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            var (account, fund) = (new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = OrganizationId }, new FundEntity { Name = "General", OrganizationId = OrganizationId });
+            var (method, donorType) = (new PaymentMethodEntity { Name = "Cash", OrganizationId = OrganizationId }, new DonorTypeEntity { Name = "Individual", OrganizationId = OrganizationId });
+            db.AddRange(account, fund, method, donorType, new IncomeEntity
+            {
+                OrganizationId = OrganizationId, BankAccountId = account.BankAccountId, FundId = fund.FundId, PaymentMethodId = method.PaymentMethodId,
+                DonorTypeId = donorType.DonorTypeId, Amount = 100m, DonationDate = new DateTime(2026, 3, 3)
+            });
+            await db.SaveChangesAsync();
+        }
+        Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+        var posting = (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>();
+        var vm = new BankAccountViewModel(app.GetRequiredService<Data.DatabaseContext>(), new ApplicationDataSessionFactory(factory),
+            new FinancialReconciliationService(factory, posting), new BankStatementImportService(), new FinancialReportExportService(),
+            new FinancialAdjustmentService(factory, posting), app.GetRequiredService<AuthService>(), null, new FinancialAccountingControlService(factory, posting, posting), posting);
+        var window = await ShowAsync(vm);
+        var options = app.GetRequiredService<IOptions<FirebaseSyncOptions>>().Value;
+        var endpoint = options.FinancialGroupCommandEndpoint;
+        options.FinancialGroupCommandEndpoint = $"http://127.0.0.1:{StandIn.FreePort()}/functions/financialGroupCommand";
+        await RunAsync(() => vm.ShowWorkspaceCommand.ExecuteAsync("Deposits"));
+        await UntilAsync(() => vm.DepositCandidates.Count == 1);
+        await RunAsync(() =>
+        {
+            vm.DepositCandidates.Single().IsSelected = true;
+            return vm.CreateDepositBatchCommand.ExecuteAsync(null);
+        });
+        var saved = On(() => Assert.Single(vm.PendingFinancialPostings));
+
+        options.FinancialGroupCommandEndpoint = endpoint;
+        await RunAsync(() => vm.RetryFinancialPostingCommand.ExecuteAsync(saved), "1");
+        Assert.Equal((0, 100m, true), On(() => (vm.PendingFinancialPostings.Count, vm.SelectedDepositBatch!.TotalAmount,
+            vm.StatusMessage.StartsWith("The original financial posting is confirmed."))));
+        HostPlatform.Close(window);
     }
 
     [Fact]
