@@ -7,6 +7,8 @@ using CharitySync.Services;
 using CharitySync.ViewModels;
 using CharitySync.Views;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.Storage;
 using static CharitySync.Tests.FinancialPostingTests;
@@ -49,12 +51,17 @@ public class BankAccountScreenTests
     private static async Task<Opened> OpenAsync(Books books, IFinancialPostingService? posting = null)
     {
         var vm = CreateViewModel(books, posting ?? books.Posting);
+        return new(vm, await ShowAsync(vm), books);
+    }
+
+    private static async Task<Window> ShowAsync(BankAccountViewModel vm)
+    {
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp(_ => new PageApp(() => new BankAccountView(vm)));
         var window = HostPlatform.Open(builder.Build());
         await RunAsync(() => { vm.Receive(new SelectedOrganizationChangedMessage(OrganizationId)); return Task.CompletedTask; });
         await UntilAsync(() => vm.SelectedAccount is not null && !vm.IsBusy);
-        return new(vm, window, books);
+        return window;
     }
 
     internal static async Task UntilAsync(Func<bool> done)
@@ -222,6 +229,118 @@ public class BankAccountScreenTests
         await using var db = await screen.Books.Factory.CreateDbContextAsync();
         Assert.True((await db.DepositBatches.SingleAsync()).IsReversed);
         HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task StatementInterestIsPostedAsAClearedReceipt()
+    {
+        var books = await OpenBooksAsync();
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            var method = new PaymentMethodEntity { Name = "Bank", OrganizationId = OrganizationId };
+            var interest = new IncomeTypeEntity { Name = "Bank interest", OrganizationId = OrganizationId };
+            db.AddRange(method, interest, new OrganizationFinancialDefaultsEntity
+            {
+                OrganizationId = OrganizationId, DefaultFundId = books.FundId, DefaultPaymentMethodId = method.PaymentMethodId, DefaultIncomeTypeId = interest.IncomeTypeId
+            });
+            await db.SaveChangesAsync();
+        }
+        var screen = await OpenAsync(books);
+        var vm = screen.Vm;
+        await RunAsync(() =>
+        {
+            vm.AddStatementCommand.Execute(null);
+            (vm.SelectedStatement!.StatementStartDate, vm.SelectedStatement.CycleDate, vm.SelectedStatement.StatementTotal) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 2.5m);
+            vm.SelectedStatement.InterestEarnedText = "2.50";
+            return vm.SaveStatementsCommand.ExecuteAsync(null);
+        });
+
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            var receipt = await db.Incomes.SingleAsync();
+            Assert.Equal((2.5m, true, new DateTime(2026, 3, 31), "interest:" + (await db.BankStatementCycles.SingleAsync()).BankStatementCycleId),
+                (receipt.Amount, receipt.Cleared, receipt.DonationDate, receipt.TransactionId));
+        }
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task MatchedDepositIsUnmatchedWholeFromOneOfItsReceipts()
+    {
+        var books = await OpenBooksAsync();
+        var receipts = new[] { await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 3)), await AddIncomeAsync(books, 50m, new DateTime(2026, 3, 3)) };
+        await AsUnsentAsync(books);
+        await books.Posting.CreateDepositAsync(OrganizationId, books.AccountId, new DateTime(2026, 3, 4), "Slip 9", receipts.Select(row => row.IncomeId), MemberId);
+        var screen = await OpenAsync(books);
+        var vm = screen.Vm;
+        var csv = Path.Combine(FileSystem.AppDataDirectory, "march.csv");
+        await File.WriteAllTextAsync(csv, "Date,Description,Amount\n2026-03-04,Deposit,150.00\n");
+        await RunAsync(() =>
+        {
+            vm.AddStatementCommand.Execute(null);
+            (vm.SelectedStatement!.StatementStartDate, vm.SelectedStatement.CycleDate, vm.SelectedStatement.StatementTotal) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 150m);
+            return vm.SaveStatementsCommand.ExecuteAsync(null);
+        });
+        await RunAsync(() => vm.ImportStatementCsvCommand.ExecuteAsync(null), csv);
+        await RunAsync(() => vm.ApplyStatementMatchesCommand.ExecuteAsync(null));
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+
+        await RunAsync(() =>
+        {
+            vm.SelectedStatementRecord = vm.VisibleStatementRecords.Single(record => record.Amount == 100m);
+            Assert.True(vm.CanUnmatchSelectedStatementRecord);
+            return vm.UnmatchSelectedStatementRecordCommand.ExecuteAsync(null);
+        });
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(150m, On(() => vm.CurrentStatementReview!.Preview.Difference));
+        await using var db = await books.Factory.CreateDbContextAsync();
+        Assert.All(await db.Incomes.ToListAsync(), row => Assert.Equal((false, null), (row.Cleared, row.ReconciledBankStatementCycleId)));
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
+    public async Task DepositLeftPendingIsConfirmedFromItsSavedRequest()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var factory = app.GetRequiredService<IDbContextFactory<Data.CharitySyncDbContext>>();
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            var (account, fund) = (new BankAccountEntity { AccountName = "Operating", AccountType = "Checking", BankName = "First Bank", OrganizationId = OrganizationId }, new FundEntity { Name = "General", OrganizationId = OrganizationId });
+            var (method, donorType) = (new PaymentMethodEntity { Name = "Cash", OrganizationId = OrganizationId }, new DonorTypeEntity { Name = "Individual", OrganizationId = OrganizationId });
+            db.AddRange(account, fund, method, donorType, new IncomeEntity
+            {
+                OrganizationId = OrganizationId, BankAccountId = account.BankAccountId, FundId = fund.FundId, PaymentMethodId = method.PaymentMethodId,
+                DonorTypeId = donorType.DonorTypeId, Amount = 100m, DonationDate = new DateTime(2026, 3, 3)
+            });
+            await db.SaveChangesAsync();
+        }
+        Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+        var posting = (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>();
+        var vm = new BankAccountViewModel(app.GetRequiredService<Data.DatabaseContext>(), new ApplicationDataSessionFactory(factory),
+            new FinancialReconciliationService(factory, posting), new BankStatementImportService(), new FinancialReportExportService(),
+            new FinancialAdjustmentService(factory, posting), app.GetRequiredService<AuthService>(), null, new FinancialAccountingControlService(factory, posting, posting), posting);
+        var window = await ShowAsync(vm);
+        var options = app.GetRequiredService<IOptions<FirebaseSyncOptions>>().Value;
+        var endpoint = options.FinancialGroupCommandEndpoint;
+        options.FinancialGroupCommandEndpoint = $"http://127.0.0.1:{StandIn.FreePort()}/functions/financialGroupCommand";
+        await RunAsync(() => vm.ShowWorkspaceCommand.ExecuteAsync("Deposits"));
+        await UntilAsync(() => vm.DepositCandidates.Count == 1);
+        await RunAsync(() =>
+        {
+            vm.DepositCandidates.Single().IsSelected = true;
+            return vm.CreateDepositBatchCommand.ExecuteAsync(null);
+        });
+        var saved = On(() => Assert.Single(vm.PendingFinancialPostings));
+
+        options.FinancialGroupCommandEndpoint = endpoint;
+        await RunAsync(() => vm.RetryFinancialPostingCommand.ExecuteAsync(saved), "1");
+        Assert.Equal((0, 100m, true), On(() => (vm.PendingFinancialPostings.Count, vm.SelectedDepositBatch!.TotalAmount,
+            vm.StatusMessage.StartsWith("The original financial posting is confirmed."))));
+        HostPlatform.Close(window);
     }
 
     [Fact]
