@@ -273,7 +273,10 @@ public partial class OrganizationAccessView
 
     protected override void OnDisappearing()
     {
-        ClearUserUsageUi();
+        // A page pushed over this one (such as the confirmation an identity action awaits) leaves
+        // it the shell's current page, so the audit and its selected row stay; leaving clears them.
+        if (!ReferenceEquals(Shell.Current?.CurrentPage, this))
+            ClearUserUsageUi();
         // The source is taken out of the field before it is cancelled, so a load finishing at the
         // same moment does not dispose a source that is still being used here.
         var superseded = Interlocked.Exchange(ref _loadCancellation, null);

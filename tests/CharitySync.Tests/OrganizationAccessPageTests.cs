@@ -18,6 +18,7 @@ public sealed class SignedInProgram : IDisposable
     private readonly string _settings = Path.Combine(AppContext.BaseDirectory, "appsettings.Local.json");
     private readonly Screen _screen;
     private readonly StandInBackend _backend = new();
+    internal StandInBackend Backend => _backend;
     public Microsoft.Maui.Controls.Window Window { get; }
 
     public SignedInProgram()
@@ -207,6 +208,39 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
             var ada = db.Members.Single(member => member.FirstName == "Ada").MemberId;
             Assert.False(db.OrganizationMemberships.Any(link => link.MemberId == ada));
         }
+    }
+
+    [Fact]
+    public async Task AnOrphanedSignInIsDisabledFromTheIdentityAudit()
+    {
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Ivy", "type LastNameEntry Orphan",
+            "type EmailEntry ivy@example.org", "click SavePersonButton");
+        string membership;
+        using (var db = program.Database())
+        {
+            var ivy = db.Members.Single(member => member.FirstName == "Ivy").MemberId;
+            membership = db.OrganizationMemberships.Single(link => link.MemberId == ivy).OrganizationMembershipId;
+        }
+        // Another administrator's device removes her from the organization; this device has not
+        // synchronized since, so it still lists her and her sign-in shows as orphaned.
+        await program.Backend.CallAsAdministratorAsync("syncCommand", new
+        {
+            OrganizationId = StandInApp.FirstCharity, Table = "OrganizationMemberships", RecordId = membership, Operation = "Delete", CommandId = Guid.NewGuid().ToString("N"),
+        });
+
+        program.Run("go ///OrganizationAccessView", "click TabOverviewBtn", "click OverviewAdvancedBtn", "click TabTempPasswordBtn",
+            "click AuditFirebaseIdentitiesBtn", "select FirebaseIdentityAuditList ivy@example.org", "click DisableOrphanIdentityBtn",
+            "type AdminConfirmationPhrase DISABLE ivy@example.org", "type AdminConfirmationPassword " + StandInApp.AdminPassword,
+            "click ConfirmDestructiveAdminAction");
+        Assert.Contains("[StatusMessageLabel]: Orphan Login Disabled: ivy@example.org was disabled", program.Show());
+        var audit = HostPlatform.Dispatcher.Invoke(() => (IEnumerable<Services.FirebaseIdentityAuditItem>)
+            ((Microsoft.Maui.Controls.ItemsView)program.Page<OrganizationAccessView>().FindByName("FirebaseIdentityAuditList")).ItemsSource);
+        Assert.True(audit.Single(item => item.Email == "ivy@example.org").Disabled);
+
+        // The device then receives the removal, and the advanced sections are folded away again.
+        program.Run("click ToggleAdvancedAdminBtn");
+        Assert.True(HostPlatform.Dispatcher.Invoke(() => program.Page<OrganizationAccessView>().Handler!.MauiContext!.Services
+            .GetRequiredService<Services.IRemoteSyncMonitorService>().SynchronizeNowAsync()).Result.Succeeded);
     }
 
     [Fact]

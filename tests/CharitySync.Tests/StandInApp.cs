@@ -61,6 +61,16 @@ internal sealed class StandInBackend : IDisposable
             .EnsureSuccessStatusCode();
     }
 
+    /// <summary>Calls a function as the administrator signed in on another device.</summary>
+    public async Task CallAsAdministratorAsync(string function, object body)
+    {
+        using var http = new HttpClient();
+        var signIn = await (await http.PostAsJsonAsync($"{BaseUrl}/identitytoolkit/v1/accounts:signInWithPassword?key=stand-in-api-key",
+            new { email = StandInApp.AdminEmail, password = StandInApp.AdminPassword, returnSecureToken = true })).Content.ReadFromJsonAsync<System.Text.Json.Nodes.JsonObject>();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", signIn!["idToken"]!.ToString());
+        (await http.PostAsJsonAsync($"{BaseUrl}/functions/{function}", body)).EnsureSuccessStatusCode();
+    }
+
     public void Dispose()
     {
         _process.Kill(entireProcessTree: true);
