@@ -42,15 +42,15 @@ public partial class AdminDataExplorerView : ContentPage
         helpSwitch.SetBinding(Switch.IsToggledProperty, nameof(AdminDataExplorerViewModel.ShowHistoricalSourceRepairJsonHelp));
         section.Children.Add(helpSwitch);
 
-        var proposalEditor = new Editor { AutoSize = EditorAutoSizeOption.TextChanges };
+        var proposalEditor = new Editor { Placeholder = "Repair proposal JSON", AutoSize = EditorAutoSizeOption.TextChanges };
         proposalEditor.SetBinding(Editor.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalSourceRepairProposalJson));
         section.Children.Add(proposalEditor);
 
-        var sourceReferencesEditor = new Editor { AutoSize = EditorAutoSizeOption.TextChanges };
+        var sourceReferencesEditor = new Editor { Placeholder = "Repair source references", AutoSize = EditorAutoSizeOption.TextChanges };
         sourceReferencesEditor.SetBinding(Editor.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalSourceRepairSourceReferences));
         section.Children.Add(sourceReferencesEditor);
 
-        var reasonEntry = new Entry();
+        var reasonEntry = new Entry { Placeholder = "Repair reason" };
         reasonEntry.SetBinding(Entry.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalSourceRepairReason));
         section.Children.Add(reasonEntry);
 

@@ -29,10 +29,10 @@ public partial class AdminDataExplorerView : ContentPage
         var selectedJsonEditor = new Editor { IsReadOnly = true };
         selectedJsonEditor.SetBinding(Editor.TextProperty, new Binding("SelectedFinancialEvidenceJson"));
 
-        var sourceReferencesEntry = new Entry();
+        var sourceReferencesEntry = new Entry { Placeholder = "Evidence source references" };
         sourceReferencesEntry.SetBinding(Entry.TextProperty, new Binding("FinancialEvidenceSourceReferences", BindingMode.TwoWay));
 
-        var reviewReasonEditor = new Editor();
+        var reviewReasonEditor = new Editor { Placeholder = "Evidence review note" };
         reviewReasonEditor.SetBinding(Editor.TextProperty, new Binding("FinancialEvidenceReviewReason", BindingMode.TwoWay));
 
         var recordButton = new Button { Text = "Record evidence review" };

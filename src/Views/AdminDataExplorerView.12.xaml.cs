@@ -23,7 +23,7 @@ public partial class AdminDataExplorerView : ContentPage
         var missingRecordsView = new CollectionView();
         missingRecordsView.SetBinding(ItemsView.ItemsSourceProperty, "HistoricalFinancialRecoveryReview.MissingRecords");
 
-        var reasonEditor = new Editor();
+        var reasonEditor = new Editor { Placeholder = "Recovery reason" };
         reasonEditor.SetBinding(Editor.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalFinancialRecoveryReason), BindingMode.TwoWay);
 
         var restoreButton = new Button { Text = "Restore records" };

@@ -11,15 +11,15 @@ public partial class AdminDataExplorerView : ContentPage
         jsonHelpLabel.SetBinding(Label.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalReferenceJsonHelp));
         jsonHelpLabel.SetBinding(VisualElement.IsVisibleProperty, nameof(AdminDataExplorerViewModel.ShowHistoricalReferenceJsonHelp));
 
-        var proposalEditor = new Editor();
+        var proposalEditor = new Editor { Placeholder = "Reference restore proposal JSON" };
         // TwoWay keeps the typed proposal JSON in the view model, which the preview command reads;
         // a OneWay binding would leave the view model unaware of edits.
         proposalEditor.SetBinding(Editor.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalReferenceProposalJson), BindingMode.TwoWay);
 
-        var sourceReferencesEntry = new Entry();
+        var sourceReferencesEntry = new Entry { Placeholder = "Restore source references" };
         sourceReferencesEntry.SetBinding(Entry.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalReferenceSourceReferences), BindingMode.TwoWay);
 
-        var restoreReasonEntry = new Entry();
+        var restoreReasonEntry = new Entry { Placeholder = "Restore reason" };
         restoreReasonEntry.SetBinding(Entry.TextProperty, nameof(AdminDataExplorerViewModel.HistoricalReferenceRestoreReason), BindingMode.TwoWay);
 
         var previewButton = new Button { Text = "Preview restore" };
