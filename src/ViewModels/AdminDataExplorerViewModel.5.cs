@@ -53,6 +53,7 @@ public partial class AdminDataExplorerViewModel : ObservableObject
         RefreshCommand = new AsyncRelayCommand(LoadTableAsync);
         RefreshTablesCommand = new AsyncRelayCommand(async () => await LoadTablesAsync());
         ResetDatabaseCommand = new AsyncRelayCommand(ResetDatabaseAsync);
+        CleanupLocalDataCommand = new AsyncRelayCommand(RunLocalCleanupAsync);
         AddOrganizationCommand = new AsyncRelayCommand(AddOrganizationAsync);
         ExportDiagramCommand = new AsyncRelayCommand(ExportDiagramAsync);
         ImportSeedPackCommand = new AsyncRelayCommand(ImportSeedPackAsync);
