@@ -47,7 +47,8 @@ public class AdminViewModelTests
             (IFirebaseMemberIdentityService)ActivatorUtilities.CreateInstance<FirebaseMemberIdentityService>(app),
             (IFirebaseSyncService)ActivatorUtilities.CreateInstance<FirebaseSyncService>(app, (ISyncOutboxService)new SyncOutboxService(factory),
                 (IFirebaseScopedPayloadBuilder)ActivatorUtilities.CreateInstance<FirebaseScopedPayloadBuilder>(app),
-                (IFirebaseGenerationPublisher)ActivatorUtilities.CreateInstance<FirebaseGenerationPublisher>(app)));
+                (IFirebaseGenerationPublisher)ActivatorUtilities.CreateInstance<FirebaseGenerationPublisher>(app)),
+            (IFinancialConflictGroupResolutionService)ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app));
         await vm.Access.RefreshAsync(StandInApp.FirstCharity);
         return vm;
     }
@@ -75,10 +76,13 @@ public class AdminViewModelTests
         await vm.AddOrganizationCommand.ExecuteAsync(null);
         await vm.RefreshCommand.ExecuteAsync(null);
         var shown = vm.Items.Select(item => (OrganizationEntity)item.Instance).ToList();
+        await vm.CleanupLocalDataCommand.ExecuteAsync(null);
+        var cleanup = vm.StatusMessage;
         await vm.ResetDatabaseCommand.ExecuteAsync(null);
 
         Assert.Equal("York", shown.Single(o => o.OrganizationId == StandInApp.FirstCharity).City);
         Assert.Contains(shown, o => o.Name == "Second charity");
+        Assert.Equal("Local cleanup complete.", cleanup);
         Assert.StartsWith("Database recreated empty.", vm.StatusMessage);
         await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
         Assert.Empty(await db.Organizations.ToListAsync());
@@ -120,5 +124,26 @@ public class AdminViewModelTests
         Assert.True(vm.SelectedAdminUser!.IsApplicationAdmin);
         Assert.True(failed > 0);
         Assert.Empty(vm.DeadLetters);
+    }
+
+    [Fact]
+    public async Task AdministratorReviewsAReceiptInConflictAsAWholeAndKeepsTheFirebaseVersion()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var (incomeId, _) = await FinancialConflictGroupTests.ReceiptInConflictAsync(backend, app);
+        var vm = await OpenAsync(app);
+
+        await vm.LoadConflictsCommand.ExecuteAsync(null);
+        vm.Conflicts.Single().IsSelected = true;
+        await vm.ReviewFinancialGroupCommand.ExecuteAsync(null);
+        var review = vm.FinancialGroupReview!;
+        await vm.AcceptServerFinancialGroupCommand.ExecuteAsync(null);
+
+        Assert.Equal((130m, 150m), (review.LocalTotal, review.ServerTotal));
+        Assert.StartsWith("Accepted Firebase for the complete receipt.", vm.StatusMessage);
+        Assert.Empty(vm.Conflicts);
+        await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
+        Assert.Equal(150m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
     }
 }

@@ -19,7 +19,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     /// on this device meanwhile: this device's upload meets the server's change and is kept as a
     /// conflict. Returns the income and the conflict.
     /// </summary>
-    private async Task<(string IncomeId, string ConflictId)> ReceiptInConflictAsync(ServiceProvider app)
+    internal static async Task<(string IncomeId, string ConflictId)> ReceiptInConflictAsync(StandInBackend backend, ServiceProvider app)
     {
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
         var sync = app.GetRequiredService<IRemoteSyncMonitorService>();
@@ -41,7 +41,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
         record["Amount"] = 150m;
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
-        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
+        (await http.PostAsJsonAsync(backend.BaseUrl + "/functions/syncCommand", new
         {
             CommandId = "elsewhere-1", OrganizationId = StandInApp.FirstCharity, Table = "Income", SourceView = "MemberView",
             RecordId = income.IncomeId, Operation = "UpsertTable", ExpectedVersion = (int)record["Version"]!, Record = record
@@ -62,7 +62,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
 
         var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
         var review = await resolution.ReviewAsync(conflictId);
@@ -82,7 +82,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     public async Task ConflictEvidenceIsReviewedAndRecordedWithoutResolvingIt()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
         var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
 
         var review = await resolution.ReviewEvidenceAsync(conflictId);
@@ -102,7 +102,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
         var gateway = app.GetRequiredService<IFinancialConflictGroupGateway>();
         var server = (await gateway.GetAsync(StandInApp.FirstCharity, "Income", incomeId)).Records.Single();
         // The reviewer's source: the receipt's persisted fields (not the server's command stamp) and
