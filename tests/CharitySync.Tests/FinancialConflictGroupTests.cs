@@ -18,14 +18,14 @@ public sealed class FinancialConflictGroupTests : IDisposable
     public void Dispose() => _backend.Dispose();
 
     /// <summary>Another install changes (or deletes) a record the server holds.</summary>
-    private async Task ChangeElsewhereAsync(ServiceProvider app, string commandId, string table, string recordId, Action<JsonObject> change, string operation = "UpsertTable")
+    private static async Task ChangeElsewhereAsync(StandInBackend backend, ServiceProvider app, string commandId, string table, string recordId, Action<JsonObject> change, string operation = "UpsertTable")
     {
         var server = await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, table, recordId);
         var record = JsonNode.Parse(server.Records.Single(row => row.RecordId == recordId).Record.GetRawText())!.AsObject();
         change(record);
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
-        (await http.PostAsJsonAsync(_backend.BaseUrl + "/functions/syncCommand", new
+        (await http.PostAsJsonAsync(backend.BaseUrl + "/functions/syncCommand", new
         {
             CommandId = commandId, OrganizationId = StandInApp.FirstCharity, Table = table, SourceView = "MemberView",
             RecordId = recordId, Operation = operation, ExpectedVersion = (int)record["Version"]!, Record = record
@@ -37,7 +37,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     /// on this device meanwhile: this device's upload meets the server's change and is kept as a
     /// conflict. Returns the income and the conflict.
     /// </summary>
-    private async Task<(string IncomeId, string ConflictId)> ReceiptInConflictAsync(ServiceProvider app, string? fundId = null)
+    internal static async Task<(string IncomeId, string ConflictId)> ReceiptInConflictAsync(StandInBackend backend, ServiceProvider app, string? fundId = null)
     {
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
         var sync = app.GetRequiredService<IRemoteSyncMonitorService>();
@@ -53,7 +53,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
             await db.SaveChangesAsync();
         }
         Assert.True((await sync.SynchronizeNowAsync()).Succeeded);
-        await ChangeElsewhereAsync(app, "elsewhere-1", "Income", income.IncomeId, record => record["Amount"] = 150m);
+        await ChangeElsewhereAsync(backend, app, "elsewhere-1", "Income", income.IncomeId, record => record["Amount"] = 150m);
         await using (var db = await factory.CreateDbContextAsync())
         using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
         {
@@ -70,7 +70,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
 
         var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
         var review = await resolution.ReviewAsync(conflictId);
@@ -90,7 +90,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     public async Task ReceiptChangedOnTheServerAndOnThisDeviceIsResolvedToThisDevicesVersion()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
 
         var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
         var review = await resolution.ReviewAsync(conflictId);
@@ -110,11 +110,11 @@ public sealed class FinancialConflictGroupTests : IDisposable
     public async Task UseLocalIsRefusedWhenTheServerGroupChangedAfterReviewAndNothingLocalChanges()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
         var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
         var review = await resolution.ReviewAsync(conflictId);
         var gateway = app.GetRequiredService<IFinancialConflictGroupGateway>();
-        await ChangeElsewhereAsync(app, "elsewhere-2", "Income", incomeId, record => record["Amount"] = 160m);
+        await ChangeElsewhereAsync(_backend, app, "elsewhere-2", "Income", incomeId, record => record["Amount"] = 160m);
 
         await Assert.ThrowsAsync<FinancialGroupCommandRejectedException>(() => resolution.AcceptLocalAsync(review));
 
@@ -137,7 +137,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
             await db.SaveChangesAsync();
             await db.SyncOutboxMessages.Where(row => row.RecordId == fund.FundId).ExecuteDeleteAsync();
         }
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app, fund.FundId);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app, fund.FundId);
         var proposal = new JsonObject
         {
             ["groupKind"] = "Receipt", ["groupId"] = incomeId,
@@ -193,8 +193,8 @@ public sealed class FinancialConflictGroupTests : IDisposable
         await using (var db = await factory.CreateDbContextAsync())
             sourceCommandId = (await db.FinancialGroupCommands.SingleAsync(row => row.GroupId == cycle.BankStatementCycleId && row.PayloadJson.Contains("\"FinalizeStatement\""))).CommandId;
         // Another install deletes the 20 and edits the 100 while this device edits the 100 too.
-        await ChangeElsewhereAsync(app, "elsewhere-3", "Income", second.IncomeId, _ => { }, "Delete");
-        await ChangeElsewhereAsync(app, "elsewhere-4", "Income", first.IncomeId, record => record["Notes"] = "Corrected elsewhere");
+        await ChangeElsewhereAsync(_backend, app, "elsewhere-3", "Income", second.IncomeId, _ => { }, "Delete");
+        await ChangeElsewhereAsync(_backend, app, "elsewhere-4", "Income", first.IncomeId, record => record["Notes"] = "Corrected elsewhere");
         await using (var db = await factory.CreateDbContextAsync())
         using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
         {
@@ -224,7 +224,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     public async Task ConflictEvidenceIsReviewedAndRecordedWithoutResolvingIt()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
         var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
 
         var review = await resolution.ReviewEvidenceAsync(conflictId);
@@ -244,7 +244,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(app);
+        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
         var gateway = app.GetRequiredService<IFinancialConflictGroupGateway>();
         var server = (await gateway.GetAsync(StandInApp.FirstCharity, "Income", incomeId)).Records.Single();
         // The reviewer's source: the receipt's persisted fields (not the server's command stamp) and
