@@ -229,11 +229,11 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
         return row;
     }
 
-    private static FinancialConflictGroupRecord ClearAdjustmentStatementLinks(FinancialConflictGroupRecord row, BankStatementCycleEntity cycle)
+    private static FinancialConflictGroupRecord ClearAdjustmentStatementLinks(FinancialConflictGroupRecord row, BankStatementCycleEntity cycle, bool unclear = false)
     {
         foreach (var side in new[] { "Source", "Destination" })
             if (Text(row.Record, side + "ReconciledBankStatementCycleId") == cycle.BankStatementCycleId && Text(row.Record, side + "BankAccountId") == cycle.BankAccountId)
-                row = Set(row, (side + "ReconciledBankStatementCycleId", null), (side + "ReconciledAtUtc", null));
+                row = Set(unclear ? Set(row, (side + "Cleared", false)) : row, (side + "ReconciledBankStatementCycleId", null), (side + "ReconciledAtUtc", null));
         return row;
     }
 }

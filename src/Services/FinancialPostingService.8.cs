@@ -326,7 +326,12 @@ public sealed partial class FinancialPostingService
                 _ => row.RecordId == target.MatchId || Text(row.Record, "IncomeGroupId") == target.MatchId
             }) || seeds.Any(seed => new[] { "DepositBatchId", "IncomeGroupId", "ExpenseTransactionId" }
                 .Any(field => Text(seed.Record, field) is { Length: > 0 } id && Text(row.Record, field) == id));
-            var unmatched = group.Records.Select(row => row.TableName is "Income" or "BudgetExpenses" or "ExpenseTransactions" && !Deleted(row.Record)
+            // A correction is named by its bank line ("id|Source", "id:Destination:Fund:..."); only
+            // this account's leg loses its link and clearing.
+            var unmatched = group.Records.Select(row => row.TableName == "FinancialAdjustments" && !Deleted(row.Record)
+                && requested.Any(target => target.MatchKind == StatementMatchKind.FinancialAdjustment && target.MatchId.Split('|', ':')[0] == row.RecordId)
+                    ? ClearAdjustmentStatementLinks(row, cycle, unclear: true)
+                : row.TableName is "Income" or "BudgetExpenses" or "ExpenseTransactions" && !Deleted(row.Record)
                 && Text(row.Record, "ReconciledBankStatementCycleId") == bankStatementCycleId && Targeted(row)
                     ? Set(row, ("ReconciledBankStatementCycleId", null), ("ReconciledAtUtc", null), ("Cleared", false)) : row).ToArray();
             return await SaveAndSubmitAsync(db, organizationId, group, unmatched, "UnmatchStatement",

@@ -267,20 +267,29 @@ public class BankAccountScreenTests
     }
 
     [Fact]
-    public async Task MatchedDepositIsUnmatchedWholeFromOneOfItsReceipts()
+    public async Task MatchedDepositIsUnmatchedWholeFromOneOfItsReceiptsAndATransferByItsLeg()
     {
         var books = await OpenBooksAsync();
         var receipts = new[] { await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 3)), await AddIncomeAsync(books, 50m, new DateTime(2026, 3, 3)) };
         await AsUnsentAsync(books);
         await books.Posting.CreateDepositAsync(OrganizationId, books.AccountId, new DateTime(2026, 3, 4), "Slip 9", receipts.Select(row => row.IncomeId), MemberId);
+        var savings = new BankAccountEntity { AccountName = "Savings", AccountType = "Savings", BankName = "First Bank", OrganizationId = OrganizationId };
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.BankAccounts.Add(savings);
+            await db.SaveChangesAsync();
+        }
+        await new FinancialAdjustmentService(books.Factory, books.Posting).PostAsync(new FinancialAdjustmentDraft(FinancialAdjustmentType.Transfer,
+            OrganizationId, new DateTime(2026, 3, 10), 50m, books.AccountId, savings.BankAccountId, null!, "Move to savings", "Funding savings", MemberId));
         var screen = await OpenAsync(books);
         var vm = screen.Vm;
         var csv = Path.Combine(FileSystem.AppDataDirectory, "march.csv");
-        await File.WriteAllTextAsync(csv, "Date,Description,Amount\n2026-03-04,Deposit,150.00\n");
+        await File.WriteAllTextAsync(csv, "Date,Description,Amount\n2026-03-04,Deposit,150.00\n2026-03-10,Move to savings,-50.00\n");
         await RunAsync(() =>
         {
+            vm.SelectedAccount = vm.Accounts.Single(account => account.AccountName == "Operating");
             vm.AddStatementCommand.Execute(null);
-            (vm.SelectedStatement!.StatementStartDate, vm.SelectedStatement.CycleDate, vm.SelectedStatement.StatementTotal) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 150m);
+            (vm.SelectedStatement!.StatementStartDate, vm.SelectedStatement.CycleDate, vm.SelectedStatement.StatementTotal) = (new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), 100m);
             return vm.SaveStatementsCommand.ExecuteAsync(null);
         });
         await RunAsync(() => vm.ImportStatementCsvCommand.ExecuteAsync(null), csv);
@@ -296,8 +305,16 @@ public class BankAccountScreenTests
         });
         await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
         Assert.Equal(150m, On(() => vm.CurrentStatementReview!.Preview.Difference));
-        await using var db = await books.Factory.CreateDbContextAsync();
-        Assert.All(await db.Incomes.ToListAsync(), row => Assert.Equal((false, null), (row.Cleared, row.ReconciledBankStatementCycleId)));
+        await using (var db = await books.Factory.CreateDbContextAsync())
+            Assert.All(await db.Incomes.ToListAsync(), row => Assert.Equal((false, null), (row.Cleared, row.ReconciledBankStatementCycleId)));
+
+        await RunAsync(() =>
+        {
+            vm.SelectedStatementRecord = vm.VisibleStatementRecords.Single(record => record.Amount == -50m);
+            return vm.UnmatchSelectedStatementRecordCommand.ExecuteAsync(null);
+        });
+        await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
+        Assert.Equal(100m, On(() => vm.CurrentStatementReview!.Preview.Difference));
         HostPlatform.Close(screen.Window);
     }
 
