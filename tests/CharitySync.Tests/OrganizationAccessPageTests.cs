@@ -211,7 +211,7 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
     }
 
     [Fact]
-    public async Task AnOrphanedSignInIsDisabledFromTheIdentityAudit()
+    public void AnOrphanedSignInIsDisabledFromTheIdentityAudit()
     {
         program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Ivy", "type LastNameEntry Orphan",
             "type EmailEntry ivy@example.org", "click SavePersonButton");
@@ -223,10 +223,10 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
         }
         // Another administrator's device removes her from the organization; this device has not
         // synchronized since, so it still lists her and her sign-in shows as orphaned.
-        await program.Backend.CallAsAdministratorAsync("syncCommand", new
+        program.Backend.CallAsAdministratorAsync("syncCommand", new
         {
             OrganizationId = StandInApp.FirstCharity, Table = "OrganizationMemberships", RecordId = membership, Operation = "Delete", CommandId = Guid.NewGuid().ToString("N"),
-        });
+        }).GetAwaiter().GetResult();
 
         program.Run("go ///OrganizationAccessView", "click TabOverviewBtn", "click OverviewAdvancedBtn", "click TabTempPasswordBtn",
             "click AuditFirebaseIdentitiesBtn", "select FirebaseIdentityAuditList ivy@example.org", "click DisableOrphanIdentityBtn",

@@ -71,6 +71,27 @@ public class PeopleTests
     }
 
     [Fact]
+    public async Task PeopleAreSortedByTheChosenColumnAndColumnsAreHiddenAndMoved()
+    {
+        var (_, people, _) = await OpenPeopleAsync();
+        await AddPersonAsync(people, "Zoe", "Adams");
+        await AddPersonAsync(people, "Amy", "Brown");
+        Assert.Equal(["Adams", "Brown"], people.FilteredMembersView.Select(member => member.LastName));
+
+        people.SortCommand.Execute(nameof(MembersPrimaryInformationViewEntity.FirstName));
+        Assert.Equal(["Amy", "Zoe"], people.FilteredMembersView.Select(member => member.FirstName));
+        people.SortCommand.Execute(nameof(MembersPrimaryInformationViewEntity.FirstName));
+        Assert.Equal(["Zoe", "Amy"], people.FilteredMembersView.Select(member => member.FirstName));
+
+        people.MemberListColumns.Single(column => column.Key == "household").IsVisible = false;
+        people.SaveMemberListColumns();
+        people.MoveMemberListColumn(people.MemberListColumns.Single(column => column.Key == "lastName"), -1);
+        var saved = MemberListColumnCatalog.Load(null);
+        Assert.Equal(["lastName", "firstName"], saved.Take(2).Select(column => column.Key));
+        Assert.False(saved.Single(column => column.Key == "household").IsVisible);
+    }
+
+    [Fact]
     public async Task EditingAPersonSavesAddressAndHouseholdAndKeepsAMinorsGivingPrivate()
     {
         var (factory, people, organizationId) = await OpenPeopleAsync();
