@@ -443,6 +443,7 @@ public partial class BankAccountViewModel : IRecipient<SelectedOrganizationChang
         // New accounts are watched so any field edit marks account settings as unsaved.
         account.PropertyChanged += Account_PropertyChanged;
         Accounts.Add(account);
+        SelectedAccount = account;
         // Unlocking and switching to the settings workspace lets the new account's fields be
         // edited right away.
         AccountsLocked = false;

@@ -146,4 +146,38 @@ public class AdminViewModelTests
         await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
         Assert.Equal(150m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
     }
+
+    [Fact]
+    public async Task AdministratorRestoresTheServerLineOfAReceiptInConflictThatThisDeviceLost()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var (incomeId, _) = await FinancialConflictGroupTests.ReceiptInConflictAsync(backend, app);
+        // Another install adds a second line of 20 to the receipt; this device receives it and
+        // then loses its copy (an older database put back).
+        var first = (await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, "Income", incomeId)).Records.Single().Record;
+        var line = System.Text.Json.Nodes.JsonNode.Parse(first.GetRawText())!.AsObject();
+        var lineId = Guid.NewGuid().ToString("N");
+        (line["IncomeId"], line["Amount"], line["IncomeGroupId"], line["IncomeGroupTotal"], line["IncomeGroupAllocationCount"]) = (lineId, 20m, incomeId, 170m, 2);
+        await backend.CallAsAdministratorAsync("syncCommand", new { CommandId = "elsewhere-line", OrganizationId = StandInApp.FirstCharity, Table = "Income",
+            SourceView = "MemberView", RecordId = lineId, Operation = "UpsertTable", ExpectedVersion = 0, Record = line });
+        await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync();
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        await using (var db = await factory.CreateDbContextAsync())
+            await db.Incomes.IgnoreQueryFilters().Where(row => row.IncomeId == lineId).ExecuteDeleteAsync();
+        var vm = await OpenAsync(app);
+
+        await vm.LoadConflictsCommand.ExecuteAsync(null);
+        vm.Conflicts.Single().IsSelected = true;
+        await vm.ReviewHistoricalFinancialRecoveryCommand.ExecuteAsync(null);
+        var review = vm.HistoricalFinancialRecoveryReview!;
+        vm.HistoricalFinancialRecoveryReason = "Device restored from an older copy";
+        await vm.RestoreHistoricalFinancialRecordsCommand.ExecuteAsync(null);
+
+        Assert.True(review.CanRestore, review.Guidance);
+        Assert.Equal(lineId, review.MissingRecords.Single().RecordId);
+        Assert.StartsWith("Missing authenticated current server records were restored on this device.", vm.StatusMessage);
+        await using (var db = await factory.CreateDbContextAsync())
+            Assert.Equal(20m, (await db.Incomes.SingleAsync(row => row.IncomeId == lineId)).Amount);
+    }
 }

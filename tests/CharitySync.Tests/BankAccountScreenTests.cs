@@ -124,7 +124,7 @@ public class BankAccountScreenTests
         await RunAsync(() =>
         {
             vm.AddAccountCommand.Execute(null);
-            var added = vm.Accounts.Last();
+            var added = vm.SelectedAccount!;
             (added.BankName, added.AccountName) = ("First Bank", "Savings");
             return vm.SaveAccountsCommand.ExecuteAsync(null);
         });
