@@ -415,13 +415,9 @@ public class ExpensePostingScreenTests
         return (app, new(factory, (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>(), account.BankAccountId, category.BudgetCategoryId, fund.FundId));
     }
 
-    [Fact]
-    public async Task ExpenseIsSubmittedForApprovalAndItsSubmitterCanNeitherApproveNorRejectIt()
+    /// <summary>The Expenses page open in a window (its prompts are answered at the host's prompt), signed in as the install's current member.</summary>
+    private static async Task<(ExpensesViewModel Expenses, Window Window)> OpenPageAsync(ServiceProvider app, FinancialPostingTests.Books books)
     {
-        using var backend = new StandInBackend();
-        var (app, books) = await SignedInBooksAsync(backend);
-        await using var _ = app;
-        var paymentId = await AddPaymentAsync(books);
         var expenses = new ExpensesViewModel(new ExpenseApplicationService(books.Factory, books.Posting), app.GetRequiredService<AuthService>(),
             accountingControls: new FinancialAccountingControlService(books.Factory, books.Posting, books.Posting), financialPosting: books.Posting);
         var builder = MauiApp.CreateBuilder();
@@ -429,8 +425,21 @@ public class ExpensePostingScreenTests
         var window = HostPlatform.Open(builder.Build());
         await BankAccountScreenTests.RunAsync(() => { expenses.Receive(new Messages.SelectedOrganizationChangedMessage(StandInApp.FirstCharity)); return Task.CompletedTask; });
         await BankAccountScreenTests.UntilAsync(() => expenses.Expenses.Count > 0 && !expenses.IsBusy);
-        Task Selected(Func<Task> command, params string[] answers) =>
-            BankAccountScreenTests.RunAsync(() => { expenses.SelectedExpense = expenses.Expenses.Single(); return command(); }, answers);
+        return (expenses, window);
+    }
+
+    private static Task SelectedAsync(ExpensesViewModel expenses, Func<Task> command, params string[] answers) =>
+        BankAccountScreenTests.RunAsync(() => { expenses.SelectedExpense = expenses.Expenses.Single(); return command(); }, answers);
+
+    [Fact]
+    public async Task ExpenseIsSubmittedForApprovalAndItsSubmitterCanNeitherApproveNorRejectIt()
+    {
+        using var backend = new StandInBackend();
+        var (app, books) = await SignedInBooksAsync(backend);
+        await using var _ = app;
+        var paymentId = await AddPaymentAsync(books);
+        var (expenses, window) = await OpenPageAsync(app, books);
+        Task Selected(Func<Task> command, params string[] answers) => SelectedAsync(expenses, command, answers);
 
         await Selected(() => expenses.SubmitForApprovalCommand.ExecuteAsync(null));
         Assert.Equal("The complete payment was submitted for independent approval.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
@@ -440,6 +449,56 @@ public class ExpensePostingScreenTests
         Assert.Equal("The person who submitted this payment cannot approve or reject it.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
         await Selected(() => expenses.RejectExpenseCommand.ExecuteAsync(null), "Duplicate invoice");
         Assert.Equal("The person who submitted this payment cannot approve or reject it.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        HostPlatform.Close(window);
+    }
+
+    /// <summary>
+    /// A payment another member (listed by the administrator, signed in on this install) submitted;
+    /// the administrator then signs in again and opens the Expenses page.
+    /// </summary>
+    private static async Task<(ServiceProvider App, FinancialPostingTests.Books Books, string PaymentId)> SubmittedByAnotherMemberAsync(StandInBackend backend)
+    {
+        var (app, books) = await SignedInBooksAsync(backend);
+        var auth = await StandInApp.ListedPersonCreatesSignInAsync(backend, app, "treasurer@charitysync.test");
+        Assert.True((await auth.AuthenticateUser("treasurer@charitysync.test", "New-Person-7a", false)).IsSuccess);
+        var paymentId = await AddPaymentAsync(books);
+        await books.Posting.SubmitExpenseAsync(StandInApp.FirstCharity, paymentId, auth.GetCurrentMemberId()!);
+        auth.Logout();
+        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
+        return (app, books, paymentId);
+    }
+
+    [Fact]
+    public async Task ExpenseSubmittedByAnotherMemberIsApprovedFromThePage()
+    {
+        using var backend = new StandInBackend();
+        var (app, books, paymentId) = await SubmittedByAnotherMemberAsync(backend);
+        await using var _ = app;
+        var (expenses, window) = await OpenPageAsync(app, books);
+
+        await SelectedAsync(expenses, () => expenses.ApproveExpenseCommand.ExecuteAsync(null));
+
+        Assert.Equal("The complete payment was independently approved.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        await using var db = await books.Factory.CreateDbContextAsync();
+        var payment = await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId);
+        Assert.Equal(("Approved", app.GetRequiredService<AuthService>().GetCurrentMemberId()), (payment.ApprovalStatus, payment.ApprovedByMemberId));
+        HostPlatform.Close(window);
+    }
+
+    [Fact]
+    public async Task ExpenseSubmittedByAnotherMemberIsRejectedFromThePageWithTheReasonGivenAtThePrompt()
+    {
+        using var backend = new StandInBackend();
+        var (app, books, paymentId) = await SubmittedByAnotherMemberAsync(backend);
+        await using var _ = app;
+        var (expenses, window) = await OpenPageAsync(app, books);
+
+        await SelectedAsync(expenses, () => expenses.RejectExpenseCommand.ExecuteAsync(null), "No receipt attached");
+
+        Assert.Equal("The complete payment was rejected; the explanation is retained in its financial history.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        await using var db = await books.Factory.CreateDbContextAsync();
+        var payment = await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId);
+        Assert.Equal(("Rejected", "No receipt attached"), (payment.ApprovalStatus, payment.ApprovalNote));
         HostPlatform.Close(window);
     }
 
