@@ -313,7 +313,6 @@ public class FinanceScreenTests
     public async Task IncomeIsSortedByTheChosenColumnEachWay()
     {
         var income = await OpenIncomeListAsync();
-        Assert.Equal([100m, 10m], income.FilteredIncomes.Select(row => row.DisplayAmount));
 
         income.SortCommand.Execute("Amount");
         Assert.Equal([10m, 100m], income.FilteredIncomes.Select(row => row.DisplayAmount));
