@@ -51,6 +51,7 @@ public partial class AppShell : Shell
     public Command<string> NavigateCommand { get; }
     public Command LogoutCommand { get; }
     public Command RetrySyncCommand { get; }
+    public Command OrgMenuCommand { get; }
     private readonly SemaphoreSlim _remoteRefreshLock = new(1, 1);
     private readonly SemaphoreSlim _manualSyncLock = new(1, 1);
 
@@ -83,6 +84,7 @@ public partial class AppShell : Shell
         NavigateCommand = new Command<string>(async route => await NavigateFromFlyoutAsync(route));
         LogoutCommand = new Command(() => OnLogoutClicked(this, EventArgs.Empty));
         RetrySyncCommand = new Command(async () => await RetrySyncAsync());
+        OrgMenuCommand = new Command(() => OnOrgOverflowClicked(this, EventArgs.Empty));
         InitializeComponent();
         BindingContext = this;
         // The handler discards the task. RefreshVisiblePageFromRemoteAsync catches its own
