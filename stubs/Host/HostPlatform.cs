@@ -41,6 +41,8 @@ public static class HostPlatform
                     (Func<bool>)(() => Dispatcher.IsUiThread),
                     (Action<Action>)(action => Dispatcher.Dispatch(action)));
             }
+            else
+                Dispatcher.MeasureIdlePoolThreads();
         }
 
         var launcher = new HostLauncher(dataFolder);

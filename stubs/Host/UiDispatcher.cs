@@ -87,7 +87,23 @@ public sealed class UiDispatcher : IDispatcher, IDispatcherProvider
     }
 
     /// <summary>Pool threads the process keeps busy before the app runs (a test runner's own).</summary>
-    public int IdlePoolThreads { get; } = BusyPoolThreads();
+    public int IdlePoolThreads { get; private set; } = BusyPoolThreads();
+
+    /// <summary>
+    /// Measures <see cref="IdlePoolThreads"/> again before another install's app runs in the same
+    /// process (a test runner blocks more of its own threads once a test has awaited); the fewest
+    /// over a few samples, so a timer tick passing through is not counted.
+    /// </summary>
+    public void MeasureIdlePoolThreads()
+    {
+        var fewest = BusyPoolThreads();
+        for (var sample = 0; sample < 5; sample++)
+        {
+            Thread.Sleep(2);
+            fewest = Math.Min(fewest, BusyPoolThreads());
+        }
+        IdlePoolThreads = fewest;
+    }
 
     /// <summary>Pool threads running work now, not counting the caller.</summary>
     private static int BusyPoolThreads()
