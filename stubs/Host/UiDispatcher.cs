@@ -97,9 +97,9 @@ public sealed class UiDispatcher : IDispatcher, IDispatcherProvider
     public void MeasureIdlePoolThreads()
     {
         var fewest = BusyPoolThreads();
-        for (var sample = 0; sample < 5; sample++)
+        for (var sample = 0; sample < 20; sample++)
         {
-            Thread.Sleep(2);
+            Thread.Sleep(10);
             fewest = Math.Min(fewest, BusyPoolThreads());
         }
         IdlePoolThreads = fewest;
