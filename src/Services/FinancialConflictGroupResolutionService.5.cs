@@ -75,7 +75,7 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
                 (baseline.Version == remoteVersion && !SameHistoricalBaseline(baseline.ServerRecordJson, row.Record))))
                 blockers.Add(Key(row) + " has newer or ambiguous retained canonical evidence. An older/current observation cannot replace that history.");
         }
-        try { await ValidateHistoricalReferencesAsync(db, snapshot, ct).ConfigureAwait(false); }
+        try { await VerifyRestoredReferencesAsync(db, snapshot, ct).ConfigureAwait(false); }
         catch (InvalidOperationException error) { blockers.Add(error.Message); }
         // Counts compared records that have no trusted baseline; it is reported only and does not
         // block.
@@ -278,17 +278,4 @@ public sealed partial class FinancialConflictGroupResolutionService : IFinancial
         }
         finally { await db.DisposeAsync().ConfigureAwait(false); }
     }, cancellationToken);
-
-    /// <summary>
-    /// Every account, fund, type, vendor, category, deposit or statement a server record names must
-    /// be on this device (or be one of the group's own records) before the records are restored.
-    /// </summary>
-    static async Task ValidateHistoricalReferencesAsync(CharitySyncDbContext db, FinancialConflictGroupSnapshot snapshot, CancellationToken ct)
-    {
-        foreach (var row in snapshot.Records)
-            foreach (var (field, table) in ReferenceTables)
-                if (Text(row.Record, field) is { Length: > 0 } id && !snapshot.Records.Any(item => item.RecordId == id)
-                    && await FindReferenceAsync(db, table, id, ct).ConfigureAwait(false) is null)
-                    throw new InvalidOperationException($"{Key(row)} refers to {table}/{id}, which is not on this device. Restore or synchronize that reference first; none was inferred.");
-    }
 }

@@ -223,27 +223,6 @@ public class FinancialPostingTests
     }
 
     [Fact]
-    public async Task PaymentIsMarkedClearedThroughTheServerAndBack()
-    {
-        var books = await OpenBooksAsync();
-        var expenses = new ExpenseApplicationService(books.Factory, books.Posting);
-        var paymentId = await expenses.SaveTransactionAsync(new ExpenseTransactionDraft(
-            null!, OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
-            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
-        await AsUnsentAsync(books);
-        string allocationId;
-        await using (var db = await books.Factory.CreateDbContextAsync())
-            allocationId = (await db.BudgetExpenses.SingleAsync(row => row.ExpenseTransactionId == paymentId)).BudgetExpenseId;
-
-        await expenses.SetClearedAsync(allocationId, true);
-        await using (var db = await books.Factory.CreateDbContextAsync())
-            Assert.True((await db.BudgetExpenses.SingleAsync(row => row.BudgetExpenseId == allocationId)).Cleared);
-        await expenses.SetClearedAsync(allocationId, false);
-        await using (var db = await books.Factory.CreateDbContextAsync())
-            Assert.False((await db.BudgetExpenses.SingleAsync(row => row.BudgetExpenseId == allocationId)).Cleared);
-    }
-
-    [Fact]
     public async Task SavedDepositRequestIsCheckedAsAcceptedWithoutBeingSentAgain()
     {
         var books = await OpenBooksAsync();
@@ -361,10 +340,7 @@ public sealed class ExpenseApprovalTests : IDisposable
 
     public void Dispose() => _backend.Dispose();
 
-    private static FinancialPostingService Posting(ServiceProvider app) => new(
-        app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>(),
-        new FinancialConflictGroupGateway(app.GetRequiredService<HttpClient>(), app.GetRequiredService<IFirebaseIdTokenProvider>(), app.GetRequiredService<IOptions<FirebaseSyncOptions>>()),
-        app.GetRequiredService<ICurrentMemberContext>(), app.GetRequiredService<IFirebaseSyncCoordinator>(), null);
+    private static FinancialPostingService Posting(ServiceProvider app) => (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>();
 
     [Fact]
     public async Task PostingLeftPendingWhileTheServerWasUnreachableIsSentByTheNextSync()

@@ -23,13 +23,11 @@ public sealed class FinancialConflictGroupTests : IDisposable
         var server = await app.GetRequiredService<IFinancialConflictGroupGateway>().GetAsync(StandInApp.FirstCharity, table, recordId);
         var record = JsonNode.Parse(server.Records.Single(row => row.RecordId == recordId).Record.GetRawText())!.AsObject();
         change(record);
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", await app.GetRequiredService<IFirebaseIdTokenProvider>().GetIdTokenAsync());
-        (await http.PostAsJsonAsync(backend.BaseUrl + "/functions/syncCommand", new
+        await backend.CallAsAdministratorAsync("syncCommand", new
         {
             CommandId = commandId, OrganizationId = StandInApp.FirstCharity, Table = table, SourceView = "MemberView",
             RecordId = recordId, Operation = operation, ExpectedVersion = (int)record["Version"]!, Record = record
-        })).EnsureSuccessStatusCode();
+        });
     }
 
     /// <summary>
