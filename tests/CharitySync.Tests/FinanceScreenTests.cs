@@ -374,28 +374,18 @@ public class ExpensePostingScreenTests
         return paymentId;
     }
 
-    private static async Task<ExpensesViewModel> OpenAsync(FinancialPostingTests.Books books, AuthService? auth = null, FinancialPostingService? approvals = null)
-    {
-        var expenses = new ExpensesViewModel(new ExpenseApplicationService(books.Factory, books.Posting), auth,
-            accountingControls: new FinancialAccountingControlService(books.Factory, approvals ?? books.Posting, books.Posting), financialPosting: books.Posting);
-        expenses.Receive(new Messages.SelectedOrganizationChangedMessage(FinancialPostingTests.OrganizationId));
-        await BankAccountScreenTests.UntilAsync(() => expenses.Expenses.Count > 0 && !expenses.IsBusy);
-        return expenses;
-    }
-
     [Fact]
     public async Task ExpenseIsMarkedClearedAndUnclearedFromItsPage()
     {
         var books = await FinancialPostingTests.OpenBooksAsync();
         await AddPaymentAsync(books);
-        var expenses = await OpenAsync(books);
+        var (expenses, window) = await OpenPageAsync(books);
 
-        expenses.SelectedExpense = expenses.Expenses.Single();
-        await expenses.ToggleExpenseClearedCommand.ExecuteAsync(expenses.SelectedExpense);
-        Assert.True(expenses.Expenses.Single().Cleared, expenses.OperationStatus.Message);
-        expenses.SelectedExpense = expenses.Expenses.Single();
-        await expenses.ToggleExpenseClearedCommand.ExecuteAsync(expenses.SelectedExpense);
-        Assert.False(expenses.Expenses.Single().Cleared, expenses.OperationStatus.Message);
+        await SelectedAsync(expenses, () => expenses.ToggleExpenseClearedCommand.ExecuteAsync(expenses.SelectedExpense));
+        Assert.True(BankAccountScreenTests.On(() => expenses.Expenses.Single().Cleared), BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        await SelectedAsync(expenses, () => expenses.ToggleExpenseClearedCommand.ExecuteAsync(expenses.SelectedExpense));
+        Assert.False(BankAccountScreenTests.On(() => expenses.Expenses.Single().Cleared), BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        HostPlatform.Close(window);
     }
 
     /// <summary>An install signed in as the stand-in's administrator, with an account, a category and a fund in its first organisation.</summary>
@@ -414,15 +404,15 @@ public class ExpensePostingScreenTests
         return (app, new(factory, (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>(), account.BankAccountId, category.BudgetCategoryId, fund.FundId));
     }
 
-    /// <summary>The Expenses page open in a window (its prompts are answered at the host's prompt), signed in as the install's current member.</summary>
-    private static async Task<(ExpensesViewModel Expenses, Window Window)> OpenPageAsync(ServiceProvider app, FinancialPostingTests.Books books)
+    /// <summary>The Expenses page open in a window (its prompts are answered at the host's prompt), as the given member.</summary>
+    private static async Task<(ExpensesViewModel Expenses, Window Window)> OpenPageAsync(FinancialPostingTests.Books books, AuthService? auth = null, FinancialPostingService? approvals = null)
     {
-        var expenses = new ExpensesViewModel(new ExpenseApplicationService(books.Factory, books.Posting), app.GetRequiredService<AuthService>(),
-            accountingControls: new FinancialAccountingControlService(books.Factory, books.Posting, books.Posting), financialPosting: books.Posting);
+        var expenses = new ExpensesViewModel(new ExpenseApplicationService(books.Factory, books.Posting), auth,
+            accountingControls: new FinancialAccountingControlService(books.Factory, approvals ?? books.Posting, books.Posting), financialPosting: books.Posting);
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp(_ => new BankAccountScreenTests.PageApp(() => new Views.ExpensesView(expenses)));
         var window = HostPlatform.Open(builder.Build());
-        await BankAccountScreenTests.RunAsync(() => { expenses.Receive(new Messages.SelectedOrganizationChangedMessage(StandInApp.FirstCharity)); return Task.CompletedTask; });
+        await BankAccountScreenTests.RunAsync(() => { expenses.Receive(new Messages.SelectedOrganizationChangedMessage(FinancialPostingTests.OrganizationId)); return Task.CompletedTask; });
         await BankAccountScreenTests.UntilAsync(() => expenses.Expenses.Count > 0 && !expenses.IsBusy);
         return (expenses, window);
     }
@@ -437,7 +427,7 @@ public class ExpensePostingScreenTests
         var (app, books) = await SignedInBooksAsync(backend);
         await using var _ = app;
         var paymentId = await AddPaymentAsync(books);
-        var (expenses, window) = await OpenPageAsync(app, books);
+        var (expenses, window) = await OpenPageAsync(books, app.GetRequiredService<AuthService>());
         Task Selected(Func<Task> command, params string[] answers) => SelectedAsync(expenses, command, answers);
 
         await Selected(() => expenses.SubmitForApprovalCommand.ExecuteAsync(null));
@@ -473,7 +463,7 @@ public class ExpensePostingScreenTests
         using var backend = new StandInBackend();
         var (app, books, paymentId) = await SubmittedByAnotherMemberAsync(backend);
         await using var _ = app;
-        var (expenses, window) = await OpenPageAsync(app, books);
+        var (expenses, window) = await OpenPageAsync(books, app.GetRequiredService<AuthService>());
 
         await SelectedAsync(expenses, () => expenses.ApproveExpenseCommand.ExecuteAsync(null));
 
@@ -490,7 +480,7 @@ public class ExpensePostingScreenTests
         using var backend = new StandInBackend();
         var (app, books, paymentId) = await SubmittedByAnotherMemberAsync(backend);
         await using var _ = app;
-        var (expenses, window) = await OpenPageAsync(app, books);
+        var (expenses, window) = await OpenPageAsync(books, app.GetRequiredService<AuthService>());
 
         await SelectedAsync(expenses, () => expenses.RejectExpenseCommand.ExecuteAsync(null), "No receipt attached");
 
@@ -507,9 +497,10 @@ public class ExpensePostingScreenTests
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var response = await base.SendAsync(request, cancellationToken);
-            if (request.RequestUri?.AbsoluteUri.StartsWith(commandEndpoint, StringComparison.Ordinal) == true)
-                throw new HttpRequestException("The connection closed before the reply arrived.");
-            return response;
+            if (request.RequestUri?.AbsoluteUri.StartsWith(commandEndpoint, StringComparison.Ordinal) != true)
+                return response;
+            response.Dispose();
+            throw new HttpRequestException("The connection closed before the reply arrived.");
         }
     }
 
@@ -524,17 +515,17 @@ public class ExpensePostingScreenTests
         var dropped = new FinancialPostingService(books.Factory,
             new FinancialConflictGroupGateway(new HttpClient(new LostCommandReply(options.Value.FinancialGroupCommandEndpoint)), app.GetRequiredService<IFirebaseIdTokenProvider>(), options),
             app.GetRequiredService<ICurrentMemberContext>(), app.GetRequiredService<IFirebaseSyncCoordinator>(), null);
-        var expenses = await OpenAsync(books, app.GetRequiredService<AuthService>(), dropped);
+        var (expenses, window) = await OpenPageAsync(books, app.GetRequiredService<AuthService>(), dropped);
 
-        expenses.SelectedExpense = expenses.Expenses.Single();
-        await expenses.SubmitForApprovalCommand.ExecuteAsync(null);
-        Assert.Contains("do not submit a replacement", expenses.OperationStatus.Message);
-        await expenses.LoadPendingApprovalOperationsCommand.ExecuteAsync(null);
-        await expenses.RetryPendingApprovalCommand.ExecuteAsync(Assert.Single(expenses.PendingApprovalOperations));
+        await SelectedAsync(expenses, () => expenses.SubmitForApprovalCommand.ExecuteAsync(null));
+        Assert.Contains("do not submit a replacement", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        await BankAccountScreenTests.RunAsync(() => expenses.LoadPendingApprovalOperationsCommand.ExecuteAsync(null));
+        await BankAccountScreenTests.RunAsync(() => expenses.RetryPendingApprovalCommand.ExecuteAsync(Assert.Single(expenses.PendingApprovalOperations)));
 
-        Assert.Equal("The original saved payment approval was confirmed and its current server records were refreshed.", expenses.OperationStatus.Message);
-        Assert.Empty(expenses.PendingApprovalOperations);
+        Assert.Equal("The original saved payment approval was confirmed and its current server records were refreshed.", BankAccountScreenTests.On(() => expenses.OperationStatus.Message));
+        Assert.Empty(BankAccountScreenTests.On(() => expenses.PendingApprovalOperations));
         await using var db = await books.Factory.CreateDbContextAsync();
         Assert.Equal("Pending", (await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId)).ApprovalStatus);
+        HostPlatform.Close(window);
     }
 }
