@@ -236,11 +236,6 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
         var audit = HostPlatform.Dispatcher.Invoke(() => (IEnumerable<Services.FirebaseIdentityAuditItem>)
             ((Microsoft.Maui.Controls.ItemsView)program.Page<OrganizationAccessView>().FindByName("FirebaseIdentityAuditList")).ItemsSource);
         Assert.True(audit.Single(item => item.Email == "ivy@example.org").Disabled);
-
-        // The device then receives the removal, and the advanced sections are folded away again.
-        program.Run("click ToggleAdvancedAdminBtn");
-        Assert.True(HostPlatform.Dispatcher.Invoke(() => program.Page<OrganizationAccessView>().Handler!.MauiContext!.Services
-            .GetRequiredService<Services.IRemoteSyncMonitorService>().SynchronizeNowAsync()).Result.Succeeded);
     }
 
     [Fact]

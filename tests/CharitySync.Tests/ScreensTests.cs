@@ -356,8 +356,11 @@ public class ScreensTests
         await documents.UploadAsync(StandInApp.FirstCharity, vm.Session.TrainingSessionId!, Guid.NewGuid().ToString("N"), "handout.txt", "text/plain", new MemoryStream("Bring a pen"u8.ToArray()));
         await vm.SaveAsync();
 
-        await vm.OpenDocumentAsync(vm.Documents[0]);
-        Assert.False(vm.OperationStatus.IsError, vm.OperationStatus.Message);
+        var shown = new StringWriter();
+        CharitySync.Host.HostConsole.Out = shown;
+        try { await vm.OpenDocumentAsync(vm.Documents[0]); }
+        finally { CharitySync.Host.HostConsole.Out = Console.Out; }
+        Assert.Contains($"[Launcher] {backend.BaseUrl}/files/", shown.ToString());
         await vm.RemoveDocumentAsync(vm.Documents[0]);
         Assert.Empty(vm.Documents);
         Assert.Empty(await documents.ListAsync(StandInApp.FirstCharity, vm.Session.TrainingSessionId!));
