@@ -481,6 +481,8 @@ public class ExpensePostingScreenTests
         var (app, books, paymentId) = await SubmittedByAnotherMemberAsync(backend);
         await using var _ = app;
         var (expenses, window) = await OpenPageAsync(books, app.GetRequiredService<AuthService>());
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            books.Posting.DecideExpenseAsync(StandInApp.FirstCharity, paymentId, false, " ", app.GetRequiredService<AuthService>().GetCurrentMemberId()!));
 
         await SelectedAsync(expenses, () => expenses.RejectExpenseCommand.ExecuteAsync(null), "No receipt attached");
 

@@ -340,8 +340,6 @@ public sealed class ExpenseApprovalTests : IDisposable
 
     public void Dispose() => _backend.Dispose();
 
-    private static FinancialPostingService Posting(ServiceProvider app) => (FinancialPostingService)app.GetRequiredService<IFinancialPostingService>();
-
     [Fact]
     public async Task PostingLeftPendingWhileTheServerWasUnreachableIsSentByTheNextSync()
     {
@@ -376,38 +374,5 @@ public sealed class ExpenseApprovalTests : IDisposable
         db.AddRange(account, category, fund);
         await db.SaveChangesAsync();
         return (account.BankAccountId, category.BudgetCategoryId, fund.FundId);
-    }
-
-    [Fact]
-    public async Task PaymentSubmittedByOneMemberIsApprovedOrRejectedByAnother()
-    {
-        await using var app = await StandInApp.SignedInInstallAsync(_backend);
-        var auth = app.GetRequiredService<AuthService>();
-        var adminId = auth.GetCurrentMemberId()!;
-        var (accountId, categoryId, fundId) = await AddBooksAsync(app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>());
-        await StandInApp.ListedPersonCreatesSignInAsync(_backend, app, "treasurer@charitysync.test");
-        Assert.True((await auth.AuthenticateUser("treasurer@charitysync.test", "New-Person-7a", false)).IsSuccess);
-        var treasurerId = auth.GetCurrentMemberId()!;
-        var payments = new List<string>();
-        foreach (var amount in new[] { 40m, 25m })
-        {
-            var paymentId = await new ExpenseApplicationService(app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>()).SaveTransactionAsync(new ExpenseTransactionDraft(
-                null!, StandInApp.FirstCharity, accountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
-                [new ExpenseAllocationDraft(null!, categoryId, fundId, amount, false)]));
-            Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
-            await Posting(app).SubmitExpenseAsync(StandInApp.FirstCharity, paymentId, treasurerId);
-            payments.Add(paymentId);
-        }
-        auth.Logout();
-        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
-
-        await Posting(app).DecideExpenseAsync(StandInApp.FirstCharity, payments[0], true, null, adminId);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => Posting(app).DecideExpenseAsync(StandInApp.FirstCharity, payments[1], false, " ", adminId));
-        await Posting(app).DecideExpenseAsync(StandInApp.FirstCharity, payments[1], false, "No receipt", adminId);
-
-        await using var check = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
-        var headers = await check.ExpenseTransactions.Where(row => payments.Contains(row.ExpenseTransactionId)).ToDictionaryAsync(row => row.ExpenseTransactionId);
-        Assert.Equal(("Approved", adminId, treasurerId), (headers[payments[0]].ApprovalStatus, headers[payments[0]].ApprovedByMemberId, headers[payments[0]].SubmittedByMemberId));
-        Assert.Equal(("Rejected", "No receipt"), (headers[payments[1]].ApprovalStatus, headers[payments[1]].ApprovalNote));
     }
 }
