@@ -131,7 +131,7 @@ public class AdminViewModelTests
     {
         using var backend = new StandInBackend();
         await using var app = await StandInApp.SignedInInstallAsync(backend);
-        var (incomeId, _) = await FinancialConflictGroupTests.ReceiptInConflictAsync(backend, app);
+        var (incomeId, conflictId) = await FinancialConflictGroupTests.ReceiptInConflictAsync(backend, app);
         var vm = await OpenAsync(app);
 
         await vm.LoadConflictsCommand.ExecuteAsync(null);
@@ -145,6 +145,8 @@ public class AdminViewModelTests
         Assert.Empty(vm.Conflicts);
         await using var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
         Assert.Equal(150m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
+        Assert.False(await db.SyncOutboxMessages.AnyAsync(row => row.RecordId == incomeId && row.ProcessedUtc == null));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app).ReviewAsync(conflictId));
     }
 
     [Fact]

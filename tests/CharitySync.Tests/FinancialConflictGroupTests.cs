@@ -64,27 +64,6 @@ public sealed class FinancialConflictGroupTests : IDisposable
     }
 
     [Fact]
-    public async Task ReceiptChangedOnTheServerAndOnThisDeviceIsResolvedToTheServerVersion()
-    {
-        await using var app = await StandInApp.SignedInInstallAsync(_backend);
-        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
-        var (incomeId, conflictId) = await ReceiptInConflictAsync(_backend, app);
-
-        var resolution = ActivatorUtilities.CreateInstance<FinancialConflictGroupResolutionService>(app);
-        var review = await resolution.ReviewAsync(conflictId);
-        Assert.Equal((130m, 150m), (review.LocalTotal, review.ServerTotal));
-        await resolution.AcceptServerAsync(review);
-
-        await using (var db = await factory.CreateDbContextAsync())
-        {
-            Assert.Equal(150m, (await db.Incomes.SingleAsync(row => row.IncomeId == incomeId)).Amount);
-            Assert.NotNull((await db.SyncConflicts.SingleAsync(row => row.SyncConflictId == conflictId)).ResolvedUtc);
-            Assert.False(await db.SyncOutboxMessages.AnyAsync(row => row.RecordId == incomeId && row.ProcessedUtc == null));
-        }
-        await Assert.ThrowsAsync<InvalidOperationException>(() => resolution.ReviewAsync(conflictId));
-    }
-
-    [Fact]
     public async Task ReceiptChangedOnTheServerAndOnThisDeviceIsResolvedToThisDevicesVersion()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
