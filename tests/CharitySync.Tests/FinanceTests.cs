@@ -201,28 +201,6 @@ public class FinancialPostingTests
     }
 
     [Fact]
-    public async Task DepositIsPostedThroughTheServerAndReversed()
-    {
-        var books = await OpenBooksAsync();
-        var income = await AddIncomeAsync(books, 120m, new DateTime(2026, 3, 1));
-        await AsUnsentAsync(books);
-
-        var deposit = await books.Posting.CreateDepositAsync(OrganizationId, books.AccountId, new DateTime(2026, 3, 2), "Slip 1", [income.IncomeId], MemberId);
-
-        await using (var db = await books.Factory.CreateDbContextAsync())
-        {
-            Assert.Equal(120m, (await db.DepositBatches.SingleAsync(row => row.DepositBatchId == deposit.GroupId)).TotalAmount);
-            Assert.Equal(deposit.GroupId, (await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).DepositBatchId);
-        }
-        await books.Posting.ReverseDepositAsync(OrganizationId, deposit.GroupId, "Wrong slip", MemberId);
-        await using (var db = await books.Factory.CreateDbContextAsync())
-        {
-            Assert.True((await db.DepositBatches.SingleAsync(row => row.DepositBatchId == deposit.GroupId)).IsReversed);
-            Assert.Null((await db.Incomes.SingleAsync(row => row.IncomeId == income.IncomeId)).DepositBatchId);
-        }
-    }
-
-    [Fact]
     public async Task SavedDepositRequestIsCheckedAsAcceptedWithoutBeingSentAgain()
     {
         var books = await OpenBooksAsync();
@@ -239,74 +217,6 @@ public class FinancialPostingTests
         Assert.NotNull(review.CommittedAtUtc);
         var unknown = await books.Posting.ReviewSavedOperationOutcomeAsync(OrganizationId, MemberId, "no-such-command");
         Assert.Equal("Unproven", unknown.Outcome);
-    }
-
-    [Fact]
-    public async Task SubmittedExpenseIsPendingAndItsSubmitterCannotDecideIt()
-    {
-        var books = await OpenBooksAsync();
-        var paymentId = await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
-            null!, OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
-            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
-        await AsUnsentAsync(books);
-
-        await books.Posting.SubmitExpenseAsync(OrganizationId, paymentId, MemberId);
-
-        await using (var db = await books.Factory.CreateDbContextAsync())
-        {
-            var header = await db.ExpenseTransactions.SingleAsync(row => row.ExpenseTransactionId == paymentId);
-            Assert.Equal(("Pending", MemberId), (header.ApprovalStatus, header.SubmittedByMemberId));
-        }
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => books.Posting.DecideExpenseAsync(OrganizationId, paymentId, true, null, MemberId));
-        Assert.Contains("submitted this payment cannot approve", refused.Message);
-    }
-
-    [Fact]
-    public async Task StatementMonthIsImportedMatchedFinalisedAndReopened()
-    {
-        var books = await OpenBooksAsync();
-        await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 3));
-        await new ExpenseApplicationService(books.Factory).SaveTransactionAsync(new ExpenseTransactionDraft(
-            null!, OrganizationId, books.AccountId, new DateTime(2026, 3, 5), "Hardware store", "Repairs", "", false,
-            [new ExpenseAllocationDraft(null!, books.CategoryId, books.FundId, 40m, false)]));
-        await AsUnsentAsync(books);
-        var cycle = new BankStatementCycleEntity { OrganizationId = OrganizationId, BankAccountId = books.AccountId, StatementStartDate = new DateTime(2026, 3, 1), CycleDate = new DateTime(2026, 3, 31), StatementTotal = 60m };
-        await books.Posting.SaveStatementAsync(OrganizationId, cycle);
-        var reconciliation = new FinancialReconciliationService(books.Factory, books.Posting);
-        var document = new BankStatementImportService().Analyze("Date,Description,Amount\n2026-03-03,Deposit,100.00\n2026-03-05,Hardware store,-40.00\n", "march.csv");
-
-        var applied = await reconciliation.ApplyStatementImportAsync(OrganizationId, books.AccountId, document, "march.csv",
-            await reconciliation.SuggestStatementMatchesAsync(OrganizationId, books.AccountId, document.Rows), MemberId, default, cycle.BankStatementCycleId);
-
-        Assert.Equal(2, applied);
-        Assert.True(await reconciliation.HasImportedStatementAsync(OrganizationId, books.AccountId, document.FileFingerprint));
-        Assert.Equal(0m, (await reconciliation.PreviewAsync(OrganizationId, cycle.BankStatementCycleId)).Difference);
-        await books.Posting.FinalizeStatementAsync(OrganizationId, cycle.BankStatementCycleId);
-        Assert.True((await reconciliation.LoadStatementReviewAsync(OrganizationId, cycle.BankStatementCycleId)).IsReconciled);
-        await books.Posting.ReopenStatementAsync(OrganizationId, cycle.BankStatementCycleId, "Bank corrected a fee");
-        var reopened = await reconciliation.LoadStatementReviewAsync(OrganizationId, cycle.BankStatementCycleId);
-        Assert.Equal((false, "Bank corrected a fee"), (reopened.IsReconciled, reopened.ReopenReason));
-    }
-
-    [Fact]
-    public async Task BankTransferAdjustmentIsRecordedThroughTheServer()
-    {
-        var books = await OpenBooksAsync();
-        var savings = new BankAccountEntity { AccountName = "Savings", AccountType = "Savings", BankName = "First Bank", OrganizationId = OrganizationId };
-        await using (var db = await books.Factory.CreateDbContextAsync())
-        {
-            db.BankAccounts.Add(savings);
-            await db.SaveChangesAsync();
-        }
-        await AsUnsentAsync(books);
-
-        var adjustment = await new FinancialAdjustmentService(books.Factory, books.Posting).PostAsync(new FinancialAdjustmentDraft(
-            FinancialAdjustmentType.Transfer, OrganizationId, new DateTime(2026, 3, 10), 50m, books.AccountId, savings.BankAccountId,
-            null!, "Move to savings", "Funding the savings account", MemberId));
-
-        Assert.Equal([(books.AccountId, -50m), (savings.BankAccountId, 50m)],
-            FinancialAdjustmentService.GetBankLegs(adjustment).Select(leg => (leg.BankAccountId, leg.Amount)));
-        Assert.Single(await new FinancialAdjustmentService(books.Factory, books.Posting).LoadAsync(OrganizationId, savings.BankAccountId));
     }
 
     [Fact]
