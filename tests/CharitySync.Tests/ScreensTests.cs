@@ -251,7 +251,7 @@ public class ScreensTests
         var exports = SensitiveExportStorage.RootDirectory;
         Click("OnExportHtmlClicked");
         Click("OnExportRtfClicked");
-        await Eventually(() => Directory.Exists(exports) && Directory.GetFiles(exports, "Bylaws_*").Length == 2);
+        await Eventually(() => Directory.Exists(exports) && Directory.GetFiles(exports, "Bylaws_*").Count(file => new FileInfo(file).Length > 0) == 2);
         Assert.Contains("<i>Test charity</i>", File.ReadAllText(Directory.GetFiles(exports, "Bylaws_*.html").Single()));
         Assert.Contains(@"{\rtf1", File.ReadAllText(Directory.GetFiles(exports, "Bylaws_*.rtf").Single()));
         HostPlatform.Close(window);

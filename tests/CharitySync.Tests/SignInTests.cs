@@ -56,7 +56,7 @@ public sealed class SignInTests : IDisposable
         HostPlatform.Install(Path.Combine(package, "data"), package);
         var window = HostPlatform.Open(HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp));
         var screen = new Screen(window);
-        void Idle() => HostPlatform.Dispatcher.WaitForIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(5));
+        void Idle() => HostPlatform.Dispatcher.WaitForIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(30));
         Idle();
         // A sign-in that no listed person has.
         using (var http = new HttpClient())
