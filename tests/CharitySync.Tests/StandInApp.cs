@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using CharitySync.Data;
+using CharitySync.Host;
 using CharitySync.Data.Entities;
 using CharitySync.Messages;
 using CommunityToolkit.Mvvm.Messaging;
@@ -96,7 +97,8 @@ internal static class StandInApp
         var auth = app.GetRequiredService<AuthService>();
         Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
         await app.GetRequiredService<IAppInitializationService>().RunPostLoginTasksAsync(auth.GetCurrentMemberId()!, FirstCharity);
-        WeakReferenceMessenger.Default.Send(new SelectedOrganizationChangedMessage(FirstCharity));
+        // Sent on the UI thread, as the shell's organisation picker sends it.
+        HostPlatform.Dispatcher.Invoke(() => WeakReferenceMessenger.Default.Send(new SelectedOrganizationChangedMessage(FirstCharity)));
         return app;
     }
 
