@@ -56,12 +56,13 @@ public class FinanceScreenTests
         budget.UseOverrides = true;
         budget.SelectedItem!.Jan = 200m;
         budget.SelectedItem.Feb = 0m;
-        await budget.SaveCommand.ExecuteAsync(null);
+        // Saving and deleting run on the UI thread, as the page runs them: they tell the other pages.
+        await BankAccountScreenTests.RunAsync(() => budget.SaveCommand.ExecuteAsync(null));
         // Opened again and saved, the line keeps its month schedule.
         budget.UseOverrides = false;
         await budget.LoadCommand.ExecuteAsync(null);
         budget.SelectedItem = Assert.Single(budget.FilteredItems);
-        await budget.SaveCommand.ExecuteAsync(null);
+        await BankAccountScreenTests.RunAsync(() => budget.SaveCommand.ExecuteAsync(null));
 
         Assert.Equal("Utilities", Assert.Single(budget.FilteredItems).Category);
         await using (var db = await factory.CreateDbContextAsync())
@@ -77,7 +78,7 @@ public class FinanceScreenTests
         budget.SelectedItem = Assert.Single(budget.FilteredItems);
         Assert.Equal(2026, budget.SelectedItem.Year);
 
-        await budget.DeleteCommand.ExecuteAsync(null);
+        await BankAccountScreenTests.RunAsync(() => budget.DeleteCommand.ExecuteAsync(null));
         Assert.Empty(budget.FilteredItems);
     }
 
