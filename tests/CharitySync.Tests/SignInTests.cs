@@ -63,10 +63,13 @@ public sealed class SignInTests : IDisposable
             (await http.PostAsJsonAsync(_backend.BaseUrl + "/identitytoolkit/v1/accounts:signUp?key=stand-in-api-key", new { email = "unlisted@charitysync.test", password = "Unlisted-Pass-1" }))
                 .EnsureSuccessStatusCode();
 
-        HostPlatform.Dispatcher.Invoke(() => new[] { "type LoginEmailEntry unlisted@charitysync.test", "type LoginPasswordEntry Unlisted-Pass-1", "click LoginButton" }.Select(screen.Run).ToList());
+        for (var waited = 0; HostPlatform.Dispatcher.Invoke(() => screen.Page) is not LoginView && waited < 300; waited++)
+            await Task.Delay(100);
+        var typed = HostPlatform.Dispatcher.Invoke(() => new[] { "type LoginEmailEntry unlisted@charitysync.test", "type LoginPasswordEntry Unlisted-Pass-1", "click LoginButton" }.Select(screen.Run).ToList());
         for (var waited = 0; HostConsole.OpenQuestions == 0 && waited < 300; waited++)
             await Task.Delay(100);
-        Assert.True(HostConsole.Answer(string.Empty)); // "Return to Login" on the notice's choices
+        // "Return to Login" on the notice's choices.
+        Assert.True(HostConsole.Answer(string.Empty), string.Join(" ", typed) + HostPlatform.Dispatcher.Invoke(() => ((LoginView)screen.Page!).LoginStatus.Message));
         Idle();
 
         var status = HostPlatform.Dispatcher.Invoke(() => ((LoginView)screen.Page!).LoginStatus);
