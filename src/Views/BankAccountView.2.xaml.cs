@@ -28,7 +28,8 @@ public partial class BankAccountView : ContentPage
     }
 
     /// <summary>
-    /// Builds the workspace tabs, the read-only notice and the financial posting review sections.
+    /// Builds the workspace tabs, the read-only notice and the financial posting review sections
+    /// (the saved requests themselves are listed, with their row actions, in the page's XAML).
     /// </summary>
     private View CreateFinancialPostingLayout(IReadOnlyList<string> workspaceKeys)
     {
@@ -60,15 +61,6 @@ public partial class BankAccountView : ContentPage
         readOnlyNotice.SetBinding(IsVisibleProperty, "Access.IsReadOnly");
         readOnlyNotice.SetBinding(Label.TextProperty, "Access.ReadOnlyMessage");
 
-        var pendingSection = new VerticalStackLayout { Spacing = 8 };
-        pendingSection.SetBinding(IsVisibleProperty, nameof(BankAccountViewModel.HasPendingFinancialPostings));
-        var refreshPendingButton = new Button { Text = "Refresh pending postings" };
-        refreshPendingButton.SetBinding(Button.CommandProperty, nameof(BankAccountViewModel.RefreshPendingFinancialPostingsCommand));
-        var pendingList = new CollectionView();
-        pendingList.SetBinding(ItemsView.ItemsSourceProperty, nameof(BankAccountViewModel.PendingFinancialPostings));
-        pendingSection.Children.Add(refreshPendingButton);
-        pendingSection.Children.Add(pendingList);
-
         var savedOutcomeSection = new VerticalStackLayout { Spacing = 4 };
         savedOutcomeSection.SetBinding(IsVisibleProperty, nameof(BankAccountViewModel.HasSavedPostingOutcomeReview));
         savedOutcomeSection.Children.Add(CreateBoundLabel("SavedPostingOutcomeReview.OrganizationId"));
@@ -93,7 +85,11 @@ public partial class BankAccountView : ContentPage
         // when the count is 3.
         recoverySection.Children.Add(CreateBoundLabel("AcceptedPostingRecoveryReview.QueuedVersionCount", "Queued versions: {0}"));
         recoverySection.Children.Add(CreateBoundLabel("AcceptedPostingRecoveryReview.ConflictCount", "Conflicts: {0}"));
-        var differencesList = new CollectionView();
+        var differencesList = new CollectionView
+        {
+            AutomationId = "RecoveryDifferencesList",
+            ItemTemplate = new DataTemplate(() => CreateBoundLabel(nameof(FinancialPostingRecoveryDifference.Description)))
+        };
         differencesList.SetBinding(ItemsView.ItemsSourceProperty, "AcceptedPostingRecoveryReview.Differences");
         recoverySection.Children.Add(differencesList);
         var recoveryReasonEditor = new Editor { Placeholder = "Reason for accepting the recovery" };
@@ -111,7 +107,7 @@ public partial class BankAccountView : ContentPage
         return new VerticalStackLayout
         {
             Spacing = 12,
-            Children = { tabs, readOnlyNotice, reconcileSection, pendingSection, savedOutcomeSection, recoverySection }
+            Children = { tabs, readOnlyNotice, reconcileSection, savedOutcomeSection, recoverySection }
         };
     }
 

@@ -66,7 +66,21 @@ public partial class BankAccountView : ContentPage
         unmatchButton.SetBinding(Button.CommandProperty, nameof(BankAccountViewModel.UnmatchSelectedStatementRecordCommand));
         unmatchButton.SetBinding(IsEnabledProperty, nameof(BankAccountViewModel.CanUnmatchSelectedStatementRecord));
 
-        var allocationsView = new CollectionView();
+        // Each allocation row shows its fund, category and the amount included in the balance.
+        var allocationsView = new CollectionView
+        {
+            AutomationId = "StatementRecordAllocationsList",
+            ItemTemplate = new DataTemplate(() => new HorizontalStackLayout
+            {
+                Spacing = 8,
+                Children =
+                {
+                    CreateBoundLabel(nameof(StatementReviewAllocation.Fund)),
+                    CreateBoundLabel(nameof(StatementReviewAllocation.Category)),
+                    CreateBoundLabel(nameof(StatementReviewAllocation.IncludedAmount), "{0:N2}")
+                }
+            })
+        };
         allocationsView.SetBinding(ItemsView.ItemsSourceProperty, "SelectedStatementRecord.Allocations");
 
         var recordPanel = new VerticalStackLayout
@@ -159,8 +173,8 @@ public partial class BankAccountView : ContentPage
         var importButton = new Button { Text = "Import statement CSV" };
         importButton.SetBinding(Button.CommandProperty, nameof(BankAccountViewModel.ImportStatementCsvCommand));
 
-        // This button has only an enablement binding and no command, so tapping it does nothing.
         var applyMatchesButton = new Button { Text = "Apply matches" };
+        applyMatchesButton.SetBinding(Button.CommandProperty, nameof(BankAccountViewModel.ApplyStatementMatchesCommand));
         applyMatchesButton.SetBinding(IsEnabledProperty, nameof(BankAccountViewModel.CanApplyStatementMatches));
 
         var reconcileActions = new HorizontalStackLayout

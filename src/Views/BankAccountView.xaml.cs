@@ -20,17 +20,13 @@ public partial class BankAccountView : ContentPage
     {
         InitializeComponent();
         BindingContext = vm;
-        // The sections and row templates the builder pieces make, placed in the page's hosts.
+        // The sections and row templates the builder pieces make, placed in the page's hosts. The
+        // account, period, history-bar, import, deposit and correction builders are not placed: the
+        // XAML holds those sections whole, with their captions and row templates.
         OperationStatusHost.Content = CreateOperationStatusHost();
         FinancialPostingHost.Content = CreateFinancialPostingLayout(vm.WorkspaceOptions);
         UnsavedChangesHost.Content = CreateUnsavedChangesBar();
-        AccountsAndPeriodsHost.Content = BuildAccountsAndPeriodsSection();
-        HistoryRangeHost.Content = CreateHistoryWorkspaceRangeBar();
-        HistoryFilterHost.Content = CreateHistoryFilterBar();
         StatementReviewHost.Content = CreateStatementReviewSection();
-        StatementImportHost.Content = BuildStatementImportSection();
-        DepositAndAdjustmentHost.Content = BuildDepositAndAdjustmentSection();
-        FinancialAdjustmentHost.Content = BuildFinancialAdjustmentSection();
         StatementCyclesList.ItemTemplate = CreateStatementCycleTemplate();
         StatementMatchesList.ItemTemplate = CreateStatementRowTemplate();
         ExceptionsList.ItemTemplate = CreateReconciliationExceptionTemplate();

@@ -54,11 +54,38 @@ public class BankAccountScreenTests
         return new(vm, await ShowAsync(vm), books);
     }
 
-    private static async Task<Window> ShowAsync(BankAccountViewModel vm)
+    /// <summary>A page in a host window of its own.</summary>
+    internal static Window Open(Func<Page> page)
     {
         var builder = MauiApp.CreateBuilder();
-        builder.UseMauiApp(_ => new PageApp(() => new BankAccountView(vm)));
-        var window = HostPlatform.Open(builder.Build());
+        builder.UseMauiApp(_ => new PageApp(page));
+        return HostPlatform.Open(builder.Build());
+    }
+
+    /// <summary>
+    /// The page as the host shows it, checked for what a user must never see: a list row read as
+    /// its type name or record dump, a button without text.
+    /// </summary>
+    internal static string Shown(Window window)
+    {
+        var shown = On(new Screen(window).Show);
+        Assert.DoesNotContain("CharitySync.", shown);
+        Assert.DoesNotContain(" { ", shown);
+        Assert.DoesNotContain("button: \"\"", shown);
+        return shown;
+    }
+
+    /// <summary>The Bank account page as shown: each section once, so no list is an unnamed builder copy.</summary>
+    private static string ShownOnce(Window window)
+    {
+        var shown = Shown(window);
+        Assert.DoesNotContain("list: ", shown);
+        return shown;
+    }
+
+    private static async Task<Window> ShowAsync(BankAccountViewModel vm)
+    {
+        var window = Open(() => new BankAccountView(vm));
         await RunAsync(() => { vm.Receive(new SelectedOrganizationChangedMessage(OrganizationId)); return Task.CompletedTask; });
         await UntilAsync(() => vm.SelectedAccount is not null && !vm.IsBusy);
         return window;
@@ -130,6 +157,8 @@ public class BankAccountScreenTests
         });
         await using (var db = await screen.Books.Factory.CreateDbContextAsync())
             Assert.Equal(["Operating", "Savings"], await db.BankAccounts.OrderBy(row => row.AccountName).Select(row => row.AccountName).ToListAsync());
+        var settings = ShownOnce(screen.Window);
+        Assert.Contains("[AccountsList]: 2 rows", settings);
         await RunAsync(() =>
         {
             vm.AddAccountCommand.Execute(null);
@@ -173,6 +202,10 @@ public class BankAccountScreenTests
         Assert.StartsWith("The statement file could not be imported.", On(() => vm.OperationStatus.Message));
         await RunAsync(() => vm.ImportStatementCsvCommand.ExecuteAsync(null), csv);
         Assert.Equal(2, On(() => vm.SuggestedStatementMatchCount));
+        var import = ShownOnce(screen.Window);
+        Assert.Contains("[StatementMatchesList]: 2 rows", import);
+        Assert.Contains("label: Hardware store", import);
+        Assert.Contains("label: 2 suggested matches", import);
         await RunAsync(() => vm.ApplyStatementMatchesCommand.ExecuteAsync(null));
         await RunAsync(() => vm.ReviewStatementRecordsCommand.ExecuteAsync(null));
         Assert.Equal(0m, On(() => vm.CurrentStatementReview!.Preview.Difference));
@@ -222,6 +255,7 @@ public class BankAccountScreenTests
             return vm.CreateDepositBatchCommand.ExecuteAsync(null);
         });
         Assert.Equal(("Slip 7", 100m), On(() => (vm.SelectedDepositBatch!.Reference, vm.SelectedDepositBatch.TotalAmount)));
+        Assert.Contains("[DepositBatchesList]: 1 rows\n    date: 2026-03-04\n    label: Posted\n    entry: \"Slip 7\"", ShownOnce(screen.Window).ReplaceLineEndings("\n"));
         await RunAsync(() => vm.ExportDepositSlipCommand.ExecuteAsync(null));
         AssertPdfRenders(Exported("deposit-20260304-*.pdf"));
 
@@ -384,6 +418,7 @@ public class BankAccountScreenTests
             await vm.PostFinancialAdjustmentCommand.ExecuteAsync(null);
         });
         Assert.Equal("Operating → Savings", On(() => vm.VisibleFinancialAdjustmentHistory.Single().Accounts));
+        Assert.Contains("entry: \"Operating → Savings\"", ShownOnce(screen.Window));
 
         await RunAsync(() =>
         {
@@ -413,6 +448,7 @@ public class BankAccountScreenTests
             await vm.RefreshPeriodReadinessCommand.ExecuteAsync(null);
         });
         Assert.Equal(1, On(() => vm.PeriodStatementReadiness!.Accounts.Single().OpenStatementCount));
+        Assert.Contains("[ReadinessList]: 1 rows\n    label: Operating", ShownOnce(screen.Window).ReplaceLineEndings("\n"));
 
         await RunAsync(async () =>
         {
