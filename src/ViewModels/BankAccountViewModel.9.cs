@@ -455,5 +455,9 @@ public partial class BankAccountViewModel : IRecipient<SelectedOrganizationChang
     {
         if (!_suppressWorkspaceRefresh)
             HasUnsavedAccountChanges = true;
+        // A picker reads an account's name only when the account enters the list, so a renamed
+        // account is put back in its place for the pickers to show the new name.
+        if (e.PropertyName is nameof(BankAccount.AccountName) or nameof(BankAccount.BankName) && sender is BankAccount account && Accounts.IndexOf(account) is var index and >= 0)
+            Accounts[index] = account;
     }
 }

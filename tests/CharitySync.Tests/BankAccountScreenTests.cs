@@ -158,6 +158,7 @@ public class BankAccountScreenTests
         await using (var db = await screen.Books.Factory.CreateDbContextAsync())
             Assert.Equal(["Operating", "Savings"], await db.BankAccounts.OrderBy(row => row.AccountName).Select(row => row.AccountName).ToListAsync());
         var settings = ShownOnce(screen.Window);
+        Assert.Contains("picker [AccountPicker] Bank account: Savings of [Operating | Savings]", settings);
         Assert.Contains("[AccountsList]: 2 rows", settings);
         await RunAsync(() =>
         {
