@@ -147,6 +147,15 @@ public class FinancialReportsTests
         Assert.Equal("Operating", vm.SelectedBankAccount?.AccountName);
         Assert.Equal((120m, 30m, 150m, 0m), (vm.CheckRegisterStartingBalance, vm.CheckRegisterPeriodDeposits, vm.CheckRegisterPeriodWithdrawals, vm.CheckRegisterEndingBalance));
         ReportsTests.AssertPdfRenders(await ExportAsync(vm.ExportPdfCommand));
+
+        var window = BankAccountScreenTests.Open(() => new Views.FinancialReportsView(vm));
+        var page = new Screen(window);
+        HostPlatform.Dispatcher.Invoke(() => page.Run("pick ReportPicker Account Register"));
+        await BankAccountScreenTests.UntilAsync(() => page.Show().Contains("label: Withdrawal 150.00"));
+        var shown = BankAccountScreenTests.Shown(window).ReplaceLineEndings("\n");
+        Assert.Contains("label: 2025-12-10\n    label: Power Co\n    label: Deposit 0.00\n    label: Withdrawal 150.00\n    label: Balance -30.00", shown);
+        Assert.Contains("label: Ending balance: ", shown);
+        HostPlatform.Close(window);
     }
 
     [Fact]
