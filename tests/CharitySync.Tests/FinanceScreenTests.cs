@@ -282,21 +282,39 @@ public class FinanceScreenTests
     {
         var (factory, income) = await OpenIncomeAsync();
         var receipt = Guid.NewGuid().ToString("N");
-        IncomeEntity Row(string fund, decimal amount, int day, string? group = null, bool cleared = false) => new()
-        {
-            OrganizationId = income.Funds.First().OrganizationId, DonorTypeId = income.DonorTypes.Single().DonorTypeId,
-            PaymentMethodId = income.PaymentMethods.Single().PaymentMethodId, BankAccountId = income.BankAccounts.Single().BankAccountId,
-            IncomeTypeId = income.IncomeTypes.Single().IncomeTypeId, FundId = income.Funds.Single(row => row.Name == fund).FundId,
-            Amount = amount, DonationDate = new DateTime(2026, 3, day), IncomeGroupId = group, Cleared = cleared,
-            IncomeGroupTotal = group is null ? null : 100m, IncomeGroupAllocationCount = group is null ? null : 2
-        };
         await using (var db = await factory.CreateDbContextAsync())
         {
-            db.AddRange(Row("General", 70m, 5, receipt), Row("Building", 30m, 5, receipt), Row("General", 10m, 1, cleared: true));
+            db.AddRange(Row(income, "General", 70m, 5, receipt), Row(income, "Building", 30m, 5, receipt), Row(income, "General", 10m, 1, cleared: true));
             await db.SaveChangesAsync();
         }
         await income.LoadPageCommand.ExecuteAsync(false);
         return income;
+    }
+
+    /// <summary>A receipt line saved outside the page, from the page's own choices.</summary>
+    private static IncomeEntity Row(IncomeViewModel income, string fund, decimal amount, int day, string? group = null, bool cleared = false) => new()
+    {
+        OrganizationId = income.Funds.First().OrganizationId, DonorTypeId = income.DonorTypes.Single().DonorTypeId,
+        PaymentMethodId = income.PaymentMethods.Single().PaymentMethodId, BankAccountId = income.BankAccounts.Single().BankAccountId,
+        IncomeTypeId = income.IncomeTypes.Single().IncomeTypeId, FundId = income.Funds.Single(row => row.Name == fund).FundId,
+        Amount = amount, DonationDate = new DateTime(2026, 3, day), IncomeGroupId = group, Cleared = cleared,
+        IncomeGroupTotal = group is null ? null : 100m, IncomeGroupAllocationCount = group is null ? null : 2
+    };
+
+    [Fact]
+    public async Task ReloadOnThePageShowsAReceiptSavedElsewhere()
+    {
+        var (factory, income) = await OpenIncomeAsync();
+        var window = BankAccountScreenTests.Open(() => new Views.IncomeView(income));
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.Add(Row(income, "General", 25m, 2));
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Null(HostPlatform.Dispatcher.Invoke(() => new Screen(window).Run("click Reload")));
+        await BankAccountScreenTests.UntilAsync(() => income.Incomes.Count == 1);
+        HostPlatform.Close(window);
     }
 
     [Fact]
