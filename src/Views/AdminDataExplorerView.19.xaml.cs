@@ -43,6 +43,20 @@ public partial class AdminDataExplorerView : ContentPage
         });
     }
 
+    /// <summary>
+    /// A sync usage row: the account's name and its requests today against the daily limit.
+    /// </summary>
+    private static DataTemplate CreateFirebaseUsageUserTemplate() => new(() =>
+    {
+        var accountLabel = new Label();
+        accountLabel.SetBinding(Label.TextProperty, static (FirebaseSyncUsageUser user) => user.AccountName);
+
+        var requestsLabel = new Label();
+        requestsLabel.SetBinding(Label.TextProperty, static (FirebaseSyncUsageUser user) => user.TodayRequestsText, stringFormat: "Requests today: {0}");
+
+        return new HorizontalStackLayout { Spacing = 8, Children = { accountLabel, requestsLabel } };
+    });
+
     private static string BuildFirebaseDailyUsageRequestDetailsCsv(
         IEnumerable<FirebaseSyncUsageRequestDetail> details)
     {

@@ -36,7 +36,7 @@ public partial class AdminDataExplorerView : Microsoft.Maui.Controls.ContentPage
         loadButton.SetBinding(Microsoft.Maui.Controls.Button.CommandProperty, nameof(AdminDataExplorerViewModel.LoadSyncUsageCommand));
         layout.Children.Add(loadButton);
 
-        var usersView = new Microsoft.Maui.Controls.CollectionView { SelectionMode = Microsoft.Maui.Controls.SelectionMode.Single, AutomationId = "SyncUsageUsersList" };
+        var usersView = new Microsoft.Maui.Controls.CollectionView { SelectionMode = Microsoft.Maui.Controls.SelectionMode.Single, AutomationId = "SyncUsageUsersList", ItemTemplate = CreateFirebaseUsageUserTemplate() };
         usersView.SetBinding(Microsoft.Maui.Controls.ItemsView.ItemsSourceProperty, nameof(AdminDataExplorerViewModel.SyncUsageUsers));
         // TwoWay is needed so that tapping a row writes SelectedSyncUsageUser back to the view
         // model; with the default mode the selection would stay on the screen only and the detail

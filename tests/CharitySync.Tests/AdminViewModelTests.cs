@@ -1,5 +1,6 @@
 using CharitySync.Data;
 using CharitySync.Data.Entities;
+using CharitySync.Host;
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.EntityFrameworkCore;
@@ -59,6 +60,22 @@ public class AdminViewModelTests
         vm.SelectedTable = table;
         for (var wait = 0; wait < 100 && vm.StatusMessage?.EndsWith("rows loaded.") != true; wait++)
             await Task.Delay(50);
+    }
+
+    [Fact]
+    public async Task SyncUsageRowsNameEachAccountAndItsRequestsToday()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        var vm = await OpenAsync(app);
+        var window = BankAccountScreenTests.Open(() => new Views.AdminDataExplorerView(vm));
+
+        HostPlatform.Dispatcher.Invoke(() => new Screen(window).Run("click TabSyncUsageBtn"));
+        await BankAccountScreenTests.UntilAsync(() => new Screen(window).Show().Contains("Requests today: "));
+        var shown = BankAccountScreenTests.Shown(window).ReplaceLineEndings("\n");
+        var admin = vm.SyncUsageUsers.Single(user => user.Email == StandInApp.AdminEmail);
+        Assert.Contains($"[SyncUsageUsersList]: {vm.SyncUsageUsers.Count} rows\n    label: {admin.AccountName}\n    label: Requests today: {admin.TodayRequestsText}", shown);
+        HostPlatform.Close(window);
     }
 
     [Fact]
