@@ -169,8 +169,8 @@ namespace CharitySync.ViewModels
                     return "Every day" + timeDisplay;
                 }
 
-                // Weekly on list of days
-                if (dow.Contains(','))
+                // Weekly on a list of days (one day is a list of one: FRI)
+                if (dow.Split(',').All(d => d.Length == 3))
                 {
                     var dayNames = dow.Split(',').Select(d => d.ToLowerInvariant()).Select(d => d.Substring(0, 1).ToUpper() + d.Substring(1));
                     return $"Weekly on {string.Join(", ", dayNames)}" + timeDisplay;

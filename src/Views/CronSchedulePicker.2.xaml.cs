@@ -15,23 +15,23 @@ public partial class CronSchedulePicker : ContentPage
     {
         if (_monthlyDayRadio != null)
             _monthlyDayRadio.CheckedChanged += (_, _) =>
-                UpdateMonthlyRecurrenceMode();
+                OnMonthlyModeChanged();
 
         if (_monthlyTheRadio != null)
             _monthlyTheRadio.CheckedChanged += (_, _) =>
-                UpdateMonthlyRecurrenceMode();
+                OnMonthlyModeChanged();
 
         if (_yearlyDateRadio != null)
             _yearlyDateRadio.CheckedChanged += (_, _) =>
-                UpdateYearlyRecurrenceMode();
+                OnYearlyModeChanged();
 
         if (_yearlyTheRadio != null)
             _yearlyTheRadio.CheckedChanged += (_, _) =>
-                UpdateYearlyRecurrenceMode();
+                OnYearlyModeChanged();
 
         // Initialize correctly
-        UpdateMonthlyRecurrenceMode();
-        UpdateYearlyRecurrenceMode();
+        OnMonthlyModeChanged();
+        OnYearlyModeChanged();
     }
 
     private void UpdateVisibility()

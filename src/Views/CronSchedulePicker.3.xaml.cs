@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Graphics;
 
 namespace CharitySync.Views
@@ -79,11 +80,6 @@ namespace CharitySync.Views
         private Entry RecurrenceOccurrenceCountEntry = null!;
         private VerticalStackLayout EndOnDatePanel = null!;
         private DatePicker RecurrenceEndDatePicker = null!;
-
-        public CronSchedulePicker()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Builds the whole page in code. Only SingleGrid starts visible, so the five pattern
@@ -264,7 +260,8 @@ namespace CharitySync.Views
             var okButton = new Button { Text = "OK" };
             okButton.SetDynamicResource(VisualElement.BackgroundColorProperty, "ThemeSurfaceBrush");
             okButton.SetDynamicResource(Button.TextColorProperty, "ThemeTextPrimary");
-            okButton.Clicked += Ok_Clicked;
+            // OnOk returns the schedule with the end mode, end date and occurrence count the opener reads.
+            okButton.Clicked += OnOk;
 
             var border = new Border
             {
@@ -296,6 +293,18 @@ namespace CharitySync.Views
             border.SetDynamicResource(VisualElement.BackgroundProperty, "ThemePageBackgroundBrush");
 
             Content = new Grid { Children = { border } };
+
+            // The constructor finds these controls by name, as it would those of a XAML page (x:Name).
+            INameScope names = new NameScope();
+            NameScope.SetNameScope(this, names);
+            foreach (var field in typeof(CronSchedulePicker).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+            {
+                if (char.IsUpper(field.Name[0]) && field.GetValue(this) is Element element)
+                {
+                    names.RegisterName(field.Name, element);
+                    element.StyleId = field.Name;
+                }
+            }
         }
 
         /// <summary>

@@ -2,6 +2,9 @@ using CommunityToolkit.Maui.Views;
 
 namespace CharitySync.Views;
 
+/// <summary>How a recurring series ends; the picker's end-mode strings are these names.</summary>
+public enum RecurrenceEndMode { Never, AfterOccurrences, OnDate }
+
 public partial class CronSchedulePicker : ContentPage
 {
     private Picker? _typePicker;

@@ -162,6 +162,7 @@ public class ScreensTests
         Assert.Equal("Event name is required.", vm.NameError);
 
         vm.EditingName = "Food drive";
+        vm.EditorDate = new DateTime(2027, 1, 22);
         vm.EditorRecurrenceType = "Weekly";
         vm.EditorRecurrenceEndMode = "AfterOccurrences";
         vm.EditorRecurrenceOccurrenceCount = 4;
@@ -169,11 +170,37 @@ public class ScreensTests
         await using (var check = await factory.CreateDbContextAsync())
             Assert.Equal("Weekly", (await check.EventDefinitions.SingleAsync(e => e.Name == "Food drive")).RecurrenceType);
 
-        // The saved event stays selected; the page's Update button saves the edit.
+        // The saved event stays selected; the page's Update button saves the edit, with the
+        // schedule and end chosen in the recurrence picker that the editor opens.
         var (page, window) = await ShowAsync(() => new EventsCalendarView(vm));
+        static void Click(Page on, string text) => ((IButtonController)on.GetVisualTreeDescendants().OfType<Button>().Single(button => button.Text == text && button.IsVisible)).SendClicked();
+        async Task<List<DateTime>> UpdateWithRecurrenceAsync(string type, DateTime endDate, Action<CronSchedulePicker> choose)
+        {
+            HostPlatform.Dispatcher.Invoke(() => Click(page, "Choose recurrence"));
+            await Eventually(() => HostPlatform.Dispatcher.Invoke(() => HostPlatform.VisiblePage(window)) is CronSchedulePicker);
+            HostPlatform.Dispatcher.Invoke(() =>
+            {
+                HostPlatform.ShowCurrentPage(window);
+                var picker = (CronSchedulePicker)HostPlatform.VisiblePage(window)!;
+                picker.FindByName<Picker>("TypePicker").SelectedItem = type;
+                choose(picker);
+                picker.FindByName<Picker>("RecurrenceEndModePicker").SelectedItem = "On date";
+                picker.FindByName<DatePicker>("RecurrenceEndDatePicker").Date = endDate;
+                Click(picker, "OK");
+            });
+            await Eventually(() => vm.EditorRecurrenceType == type && vm.EditorRecurrenceEndDate == endDate);
+            HostPlatform.Dispatcher.Invoke(() => Click(page, "Update"));
+            await Eventually(() => !vm.OperationStatus.IsBusy);
+            await using var check = await factory.CreateDbContextAsync();
+            return await check.EventInstances.Where(i => !i.IsDeleted).Select(i => i.Start).OrderBy(start => start).ToListAsync();
+        }
         vm.EditingName = "Food bank drive";
-        HostPlatform.Dispatcher.Invoke(() => ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(button => button.Text == "Update" && button.IsVisible)).SendClicked());
-        await Eventually(() => vm.EventDefinitions.Any(e => e.Name == "Food bank drive"));
+        var weekly = await UpdateWithRecurrenceAsync("Weekly", new DateTime(2027, 2, 28), picker => picker.FindByName<CheckBox>("Fri").IsChecked = true);
+        Assert.Equal(Enumerable.Range(0, 6).Select(week => new DateTime(2027, 1, 22).AddDays(7 * week)), weekly.Select(start => start.Date));
+        Assert.StartsWith("Weekly on Fri", vm.RecurrenceSummary);
+        var monthly = await UpdateWithRecurrenceAsync("Monthly", new DateTime(2027, 6, 30), picker => picker.FindByName<Entry>("MonthlyDay").Text = "22");
+        Assert.Equal(Enumerable.Range(0, 6).Select(month => new DateTime(2027, 1, 22).AddMonths(month)), monthly.Select(start => start.Date));
+        Assert.Contains(vm.EventDefinitions, e => e.Name == "Food bank drive");
         HostPlatform.Close(window);
 
         vm.SelectedDefinition = vm.EventDefinitions.Single(e => e.Name == "Food bank drive");
@@ -225,6 +252,7 @@ public class ScreensTests
         });
         await Eventually(() => vm.Revisions.Count == 2);
         Assert.Equal("<p>Budget <b>approved</b> for \"roof\" repairs.</p>", vm.SelectedRevisionHtml);
+
         HostPlatform.Close(window);
     }
 
