@@ -535,7 +535,7 @@ public partial class MinutesViewModel : ObservableObject, IRecipient<SelectedOrg
     /// The exported file is always deleted after the share request, even if sharing fails. A
     /// missing file throws before any share is attempted.
     /// </summary>
-    private static async Task ShareExportAsync(string path, string title)
+    internal static async Task ShareExportAsync(string path, string title)
     {
         if (!File.Exists(path))
         {

@@ -247,7 +247,12 @@ public partial class MinutesPage : ContentPage
             return;
         }
         var html = await GetEditorHtmlAsync();
-        await _vm.ExportHtmlAsync(html);
+        // The exported file is shared as the Word and PDF exports are; left in the export cache it is
+        // deleted at the next start.
+        if (await _vm.ExportHtmlAsync(html) is { } path)
+        {
+            await MinutesViewModel.ShareExportAsync(path, "Export meeting minutes HTML");
+        }
     }
 
     private async void OnExportRtfClicked(object sender, EventArgs e)
@@ -257,7 +262,10 @@ public partial class MinutesPage : ContentPage
             return;
         }
         var html = await GetEditorHtmlAsync();
-        await _vm.ExportRtfAsync(html);
+        if (await _vm.ExportRtfAsync(html) is { } path)
+        {
+            await MinutesViewModel.ShareExportAsync(path, "Export meeting minutes RTF");
+        }
     }
 
     private async void OnExportDocxClicked(object sender, EventArgs e)

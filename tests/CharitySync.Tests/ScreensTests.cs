@@ -15,6 +15,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Storage;
 using PdfSharp.Fonts;
 
 namespace CharitySync.Tests;
@@ -253,6 +254,13 @@ public class ScreensTests
         await Eventually(() => vm.Revisions.Count == 2);
         Assert.Equal("<p>Budget <b>approved</b> for \"roof\" repairs.</p>", vm.SelectedRevisionHtml);
 
+        // Export HTML and Export RTF share their files, as Export Word and Export PDF do.
+        var shared = Path.Combine(Path.GetDirectoryName(FileSystem.CacheDirectory)!, "Shared");
+        foreach (var handler in new[] { "OnExportHtmlClicked", "OnExportRtfClicked" })
+            HostPlatform.Dispatcher.Invoke(() => typeof(MinutesPage).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, [null, EventArgs.Empty]));
+        await Eventually(() => Directory.Exists(shared) && Directory.GetFiles(shared, "Minutes_*").Count(file => new FileInfo(file).Length > 0) == 2);
+        Assert.Contains("<b>approved</b>", File.ReadAllText(Directory.GetFiles(shared, "Minutes_*.html").Single()));
+        Assert.Contains("roof", File.ReadAllText(Directory.GetFiles(shared, "Minutes_*.rtf").Single()));
         HostPlatform.Close(window);
     }
 
