@@ -211,6 +211,40 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task ADeletedWeeklySeriesStaysDeletedAfterARestartAndASync()
+    {
+        using var backend = new StandInBackend();
+        async Task<EventsCalendarViewModel> SyncedEventsAsync(ServiceProvider app)
+        {
+            TestThreadIsUiThread();
+            var synced = await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync();
+            Assert.True(synced.Succeeded, synced.Message);
+            var events = new EventsCalendarViewModel(app.GetRequiredService<DatabaseContext>());
+            events.Receive(new SelectedOrganizationChangedMessage(StandInApp.FirstCharity));
+            await Eventually(() => !events.IsBusy && events.Access.CanEdit);
+            await events.LoadAsync();
+            return events;
+        }
+
+        await using (var app = await StandInApp.SignedInInstallAsync(backend))
+        {
+            var events = await SyncedEventsAsync(app);
+            events.EditingName = "Weekly food bank";
+            events.EditorDate = new DateTime(2027, 1, 22);
+            events.EditorRecurrenceType = "Weekly";
+            events.EditorRecurrenceDaysOfWeek = "Weekly:0 0 10 ? * FRI *";
+            events.EditorRecurrenceEndDate = new DateTime(2027, 2, 28);
+            await events.SaveDefinitionAsync();
+            events = await SyncedEventsAsync(app);
+            events.SelectedDefinition = Assert.Single(events.EventDefinitions);
+            await events.DeleteDefinitionAsync();
+        }
+
+        await using var restarted = await StandInApp.SignedInInstallAsync(backend, restart: true);
+        Assert.Empty((await SyncedEventsAsync(restarted)).EventDefinitions);
+    }
+
+    [Fact]
     public async Task MinutesAreSavedAsRevisionsAndExportToFilesThatOpen()
     {
         var (_, db, orgId, _, _) = await SeedAsync();

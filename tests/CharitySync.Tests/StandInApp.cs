@@ -86,12 +86,13 @@ internal static class StandInApp
     public const string FirstCharity = "01J9ZQ3T5C8M0R6G2V4XK7D1A0";
 
     /// <summary>
-    /// A fresh install (its own data folder) signed in as the administrator with the first
-    /// organisation selected, as the shell leaves it after sign-in.
+    /// A fresh install (its own data folder; with restart, the current one started again) signed
+    /// in as the administrator with the first organisation selected, as the shell leaves it after sign-in.
     /// </summary>
-    public static async Task<ServiceProvider> SignedInInstallAsync(StandInBackend backend)
+    public static async Task<ServiceProvider> SignedInInstallAsync(StandInBackend backend, bool restart = false)
     {
-        TestPlatform.NewDataFolder();
+        if (!restart)
+            TestPlatform.NewDataFolder();
         var app = await StandInApp.StartAsync(backend);
         app.GetRequiredService<IRemoteSyncMonitorService>().Start();
         var auth = app.GetRequiredService<AuthService>();
