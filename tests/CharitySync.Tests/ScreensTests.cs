@@ -15,6 +15,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Storage;
 using PdfSharp.Fonts;
 
 namespace CharitySync.Tests;
@@ -162,6 +163,7 @@ public class ScreensTests
         Assert.Equal("Event name is required.", vm.NameError);
 
         vm.EditingName = "Food drive";
+        vm.EditorDate = new DateTime(2027, 1, 22);
         vm.EditorRecurrenceType = "Weekly";
         vm.EditorRecurrenceEndMode = "AfterOccurrences";
         vm.EditorRecurrenceOccurrenceCount = 4;
@@ -169,17 +171,77 @@ public class ScreensTests
         await using (var check = await factory.CreateDbContextAsync())
             Assert.Equal("Weekly", (await check.EventDefinitions.SingleAsync(e => e.Name == "Food drive")).RecurrenceType);
 
-        // The saved event stays selected; the page's Update button saves the edit.
+        // The saved event stays selected; the page's Update button saves the edit, with the
+        // schedule and end chosen in the recurrence picker that the editor opens.
         var (page, window) = await ShowAsync(() => new EventsCalendarView(vm));
+        static void Click(Page on, string text) => ((IButtonController)on.GetVisualTreeDescendants().OfType<Button>().Single(button => button.Text == text && button.IsVisible)).SendClicked();
+        async Task<List<DateTime>> UpdateWithRecurrenceAsync(string type, DateTime endDate, Action<CronSchedulePicker> choose)
+        {
+            HostPlatform.Dispatcher.Invoke(() => Click(page, "Choose recurrence"));
+            await Eventually(() => HostPlatform.Dispatcher.Invoke(() => HostPlatform.VisiblePage(window)) is CronSchedulePicker);
+            HostPlatform.Dispatcher.Invoke(() =>
+            {
+                HostPlatform.ShowCurrentPage(window);
+                var picker = (CronSchedulePicker)HostPlatform.VisiblePage(window)!;
+                picker.FindByName<Picker>("TypePicker").SelectedItem = type;
+                choose(picker);
+                picker.FindByName<Picker>("RecurrenceEndModePicker").SelectedItem = "On date";
+                picker.FindByName<DatePicker>("RecurrenceEndDatePicker").Date = endDate;
+                Click(picker, "OK");
+            });
+            await Eventually(() => vm.EditorRecurrenceType == type && vm.EditorRecurrenceEndDate == endDate);
+            HostPlatform.Dispatcher.Invoke(() => Click(page, "Update"));
+            await Eventually(() => !vm.OperationStatus.IsBusy);
+            await using var check = await factory.CreateDbContextAsync();
+            return await check.EventInstances.Where(i => !i.IsDeleted).Select(i => i.Start).OrderBy(start => start).ToListAsync();
+        }
         vm.EditingName = "Food bank drive";
-        HostPlatform.Dispatcher.Invoke(() => ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(button => button.Text == "Update" && button.IsVisible)).SendClicked());
-        await Eventually(() => vm.EventDefinitions.Any(e => e.Name == "Food bank drive"));
+        var weekly = await UpdateWithRecurrenceAsync("Weekly", new DateTime(2027, 2, 28), picker => picker.FindByName<CheckBox>("Fri").IsChecked = true);
+        Assert.Equal(Enumerable.Range(0, 6).Select(week => new DateTime(2027, 1, 22).AddDays(7 * week)), weekly.Select(start => start.Date));
+        Assert.StartsWith("Weekly on Fri", vm.RecurrenceSummary);
+        var monthly = await UpdateWithRecurrenceAsync("Monthly", new DateTime(2027, 6, 30), picker => picker.FindByName<Entry>("MonthlyDay").Text = "22");
+        Assert.Equal(Enumerable.Range(0, 6).Select(month => new DateTime(2027, 1, 22).AddMonths(month)), monthly.Select(start => start.Date));
+        Assert.Contains(vm.EventDefinitions, e => e.Name == "Food bank drive");
         HostPlatform.Close(window);
 
         vm.SelectedDefinition = vm.EventDefinitions.Single(e => e.Name == "Food bank drive");
         await vm.DeleteDefinitionAsync();
         await using (var check = await factory.CreateDbContextAsync())
             Assert.False(await check.EventDefinitions.AnyAsync(e => !e.IsDeleted));
+    }
+
+    [Fact]
+    public async Task ADeletedWeeklySeriesStaysDeletedAfterARestartAndASync()
+    {
+        using var backend = new StandInBackend();
+        async Task<EventsCalendarViewModel> SyncedEventsAsync(ServiceProvider app)
+        {
+            TestThreadIsUiThread();
+            var synced = await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync();
+            Assert.True(synced.Succeeded, synced.Message);
+            var events = new EventsCalendarViewModel(app.GetRequiredService<DatabaseContext>());
+            events.Receive(new SelectedOrganizationChangedMessage(StandInApp.FirstCharity));
+            await Eventually(() => !events.IsBusy && events.Access.CanEdit);
+            await events.LoadAsync();
+            return events;
+        }
+
+        await using (var app = await StandInApp.SignedInInstallAsync(backend))
+        {
+            var events = await SyncedEventsAsync(app);
+            events.EditingName = "Weekly food bank";
+            events.EditorDate = new DateTime(2027, 1, 22);
+            events.EditorRecurrenceType = "Weekly";
+            events.EditorRecurrenceDaysOfWeek = "Weekly:0 0 10 ? * FRI *";
+            events.EditorRecurrenceEndDate = new DateTime(2027, 2, 28);
+            await events.SaveDefinitionAsync();
+            events = await SyncedEventsAsync(app);
+            events.SelectedDefinition = Assert.Single(events.EventDefinitions);
+            await events.DeleteDefinitionAsync();
+        }
+
+        await using var restarted = await StandInApp.SignedInInstallAsync(backend, restart: true);
+        Assert.Empty((await SyncedEventsAsync(restarted)).EventDefinitions);
     }
 
     [Fact]
@@ -225,6 +287,14 @@ public class ScreensTests
         });
         await Eventually(() => vm.Revisions.Count == 2);
         Assert.Equal("<p>Budget <b>approved</b> for \"roof\" repairs.</p>", vm.SelectedRevisionHtml);
+
+        // Export HTML and Export RTF share their files, as Export Word and Export PDF do.
+        var shared = Path.Combine(Path.GetDirectoryName(FileSystem.CacheDirectory)!, "Shared");
+        foreach (var handler in new[] { "OnExportHtmlClicked", "OnExportRtfClicked" })
+            HostPlatform.Dispatcher.Invoke(() => typeof(MinutesPage).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, [null, EventArgs.Empty]));
+        await Eventually(() => Directory.Exists(shared) && Directory.GetFiles(shared, "Minutes_*").Count(file => new FileInfo(file).Length > 0) == 2);
+        Assert.Contains("<b>approved</b>", File.ReadAllText(Directory.GetFiles(shared, "Minutes_*.html").Single()));
+        Assert.Contains("roof", File.ReadAllText(Directory.GetFiles(shared, "Minutes_*.rtf").Single()));
         HostPlatform.Close(window);
     }
 
