@@ -115,8 +115,13 @@ public partial class DatabaseContext : IAsyncDisposable
     {
         await using var db = await _factory.CreateDbContextAsync();
 
+        // Global role links (direct overrides among them) and organisation roles held through memberships.
+        var links = db.RoleToMemberXrefs.AsNoTracking().Select(link => new { link.MemberId, link.RoleId })
+            .Union(from membership in db.OrganizationMemberships.AsNoTracking()
+                   join memberRole in db.OrganizationMemberRoles.AsNoTracking() on membership.OrganizationMembershipId equals memberRole.OrganizationMembershipId
+                   select new { membership.MemberId, memberRole.RoleId });
         var query = from member in db.Members.AsNoTracking()
-                    join link in db.RoleToMemberXrefs.AsNoTracking() on member.MemberId equals link.MemberId
+                    join link in links on member.MemberId equals link.MemberId
                     join role in db.Roles.AsNoTracking() on link.RoleId equals role.RoleId
                     join mapping in db.RoleToViewXrefs.AsNoTracking() on role.RoleId equals mapping.RoleId
                     join view in db.ViewNames.AsNoTracking() on mapping.ViewNameId equals view.ViewNameId

@@ -187,18 +187,20 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
             Assert.True(db.OrganizationMemberRoles.Any(link => link.OrganizationMembershipId == membership));
         }
 
-        // Overrides are offered for members holding a role directly: the administrator's
-        // Application Admin role, once it reaches a page in this organization.
-        string applicationAdmin;
+        // Ada holds the Admin role through her membership; once it reaches a page, she is offered
+        // an override, which lists and opens the page for her.
+        string admin;
         using (var db = program.Database())
-            applicationAdmin = db.Roles.Single(role => role.RoleName == "Application Admin").RoleId;
+            admin = db.Roles.Single(role => role.RoleName == "Admin").RoleId;
         Open("TabRolesBtn");
-        program.Run($"toggle OrganizationAdmin.Role.{applicationAdmin}.View.MemberView.Access");
+        program.Run($"toggle OrganizationAdmin.Role.{admin}.View.MemberView.Access");
         program.Run("click ToggleAdvancedAdminBtn", "click TabMemberAccessBtn",
-            "pick MembersAccessPicker First", "pick MemberAccessViewsPicker MaintenanceView", "click GrantMemberEditViewBtn");
-        Assert.Contains("First Administrator: MaintenanceView", program.Show());
-        program.Run("select MemberViewAccessList MaintenanceView", "click RevokeMemberViewBtn");
-        Assert.DoesNotContain("First Administrator: MaintenanceView", program.Show());
+            "pick MembersAccessPicker Ada", "pick MemberAccessViewsPicker MaintenanceView", "click GrantMemberEditViewBtn");
+        Assert.Contains("Ada Lovelace: MaintenanceView", program.Show());
+        program.Run("click TabOverviewBtn", "pick EffectiveAccessMemberPicker Ada Lovelace");
+        Assert.Contains("Maintenance — Can edit", program.Show());
+        program.Run("click TabMemberAccessBtn", "select MemberViewAccessList MaintenanceView", "click RevokeMemberViewBtn");
+        Assert.DoesNotContain("Ada Lovelace: MaintenanceView", program.Show());
 
         Open("TabOrgMembersBtn");
         program.Run("pick LinkedMembersPicker Ada Lovelace", "click RemoveMemberBtn");
