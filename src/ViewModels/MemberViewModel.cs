@@ -1846,7 +1846,9 @@ namespace CharitySync.ViewModels
                 OperationStatus.ShowWarning(LoginManagementStatus);
                 return;
             }
-            using var mutationScope = SyncMutationContext.Begin("MemberView", null);
+            // The member and contact rows carry no organization; their deletes are sent under the
+            // current one, where the save path wrote them.
+            using var mutationScope = SyncMutationContext.Begin("MemberView", _currentOrgId);
             if (string.IsNullOrWhiteSpace(MemberView.MemberId))
             {
                 return;

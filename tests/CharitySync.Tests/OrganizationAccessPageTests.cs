@@ -213,6 +213,22 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
     }
 
     [Fact]
+    public void APersonRetiredGloballyFromPeopleCanNoLongerSignIn()
+    {
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Rex", "type LastNameEntry Gone",
+            "type EmailEntry rex@example.org", "click SavePersonButton");
+        program.Backend.FollowMailAsync("rex@example.org", "PASSWORD_RESET", "Rex-Pass-7a").GetAwaiter().GetResult();
+        Assert.True(program.Backend.CallAsync("rex@example.org", "Rex-Pass-7a", "identityLink", new { }).GetAwaiter().GetResult().IsSuccessStatusCode);
+
+        program.Run("click RetireGloballyButton", "type AdminConfirmationPhrase RETIRE Rex Gone",
+            "type AdminConfirmationPassword " + StandInApp.AdminPassword, "click ConfirmDestructiveAdminAction");
+        Assert.Contains("globally retired and can no longer log in", program.Show());
+        // The retirement's deletes reached the backend, which finds no member for the sign-in.
+        Assert.Equal(System.Net.HttpStatusCode.Conflict,
+            program.Backend.CallAsync("rex@example.org", "Rex-Pass-7a", "identityLink", new { }).GetAwaiter().GetResult().StatusCode);
+    }
+
+    [Fact]
     public void AnOrphanedSignInIsDisabledFromTheIdentityAudit()
     {
         program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Ivy", "type LastNameEntry Orphan",

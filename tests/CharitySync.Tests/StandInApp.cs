@@ -63,13 +63,17 @@ internal sealed class StandInBackend : IDisposable
     }
 
     /// <summary>Calls a function as the administrator signed in on another device.</summary>
-    public async Task CallAsAdministratorAsync(string function, object body)
+    public async Task CallAsAdministratorAsync(string function, object body) =>
+        (await CallAsync(StandInApp.AdminEmail, StandInApp.AdminPassword, function, body)).EnsureSuccessStatusCode();
+
+    /// <summary>Signs in with the password, as the app does, and calls a function.</summary>
+    public async Task<HttpResponseMessage> CallAsync(string email, string password, string function, object body)
     {
         using var http = new HttpClient();
         var signIn = await (await http.PostAsJsonAsync($"{BaseUrl}/identitytoolkit/v1/accounts:signInWithPassword?key=stand-in-api-key",
-            new { email = StandInApp.AdminEmail, password = StandInApp.AdminPassword, returnSecureToken = true })).Content.ReadFromJsonAsync<System.Text.Json.Nodes.JsonObject>();
+            new { email, password, returnSecureToken = true })).Content.ReadFromJsonAsync<System.Text.Json.Nodes.JsonObject>();
         http.DefaultRequestHeaders.Authorization = new("Bearer", signIn!["idToken"]!.ToString());
-        (await http.PostAsJsonAsync($"{BaseUrl}/functions/{function}", body)).EnsureSuccessStatusCode();
+        return await http.PostAsJsonAsync($"{BaseUrl}/functions/{function}", body);
     }
 
     public void Dispose()
