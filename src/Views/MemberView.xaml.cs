@@ -32,6 +32,9 @@ public partial class MemberView : ContentPage
         // be shown again later.
         _modernContent           = Content;
         BindingContext           = viewModel;
+        // The modern tree holds its own context, as the classic view does: detached by a switch to
+        // classic, its pickers would otherwise write their emptied selections into the view model.
+        _modernContent.BindingContext = viewModel;
         _viewModel               = viewModel;
         _adminConfirmation       = adminConfirmation;
         _errors                  = errors;

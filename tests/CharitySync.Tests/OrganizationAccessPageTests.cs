@@ -229,6 +229,24 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
     }
 
     [Fact]
+    public void APersonTypedIntoTheClassicBlankFormIsSavedOnceAndActive()
+    {
+        program.Run("go ///AppearanceView", "pick PageLayoutPicker Classic", "click Apply");
+        try
+        {
+            program.Run("go ///MemberView", "type First Vic", "type Last Classic", "click Save");
+            Assert.Contains("Member saved", program.Show());
+        }
+        finally
+        {
+            program.Run("go ///AppearanceView", "pick PageLayoutPicker Modern", "click Apply");
+        }
+        using var db = program.Database();
+        var vic = db.Members.Single(member => member.FirstName == "Vic").MemberId;
+        Assert.Equal("Active", db.OrganizationMemberships.Single(link => link.MemberId == vic).DirectoryActivityStatus);
+    }
+
+    [Fact]
     public void AnOrphanedSignInIsDisabledFromTheIdentityAudit()
     {
         program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Ivy", "type LastNameEntry Orphan",
