@@ -37,7 +37,9 @@ public partial class DatabaseContext
                    IsPrimaryPhone = phone != null ? (phone.IsPrimary ? 1 : 0) : null,
                    PhoneCarrierId = phone != null ? phone.PhoneCarrierId : null,
                    TypeOfPhoneLineId = phone != null ? phone.TypeOfPhoneLineId : null,
-                   SendNotification = phone != null ? (phone.SendNotification ? 1 : 0) : null,
+                   // The save writes one flag to the phone and the email, so a person with only an
+                   // email shows (and keeps on the next save) the email's flag.
+                   SendNotification = phone != null ? (phone.SendNotification ? 1 : 0) : email != null ? (email.SendNotification ? 1 : 0) : null,
                    TypeOfPhone = line != null ? line.TypeOfPhone : null,
                    IsLandLine = line != null ? (line.IsLandLine ? 1 : 0) : null,
                    CellCarrier = carrier != null ? carrier.CellCarrier : null,

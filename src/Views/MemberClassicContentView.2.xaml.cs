@@ -14,6 +14,7 @@ public partial class MemberClassicContentView : ContentView
     {
         CellCarrier = new Picker
         {
+            Title = "Phone carrier",
             ItemDisplayBinding = new Binding(nameof(PhoneCarrierEntity.CellCarrier))
         };
         CellCarrier.SetBinding(Picker.ItemsSourceProperty, nameof(MemberViewModel.PhoneCarriers));
@@ -29,7 +30,7 @@ public partial class MemberClassicContentView : ContentView
 
         // SendNotification is bound by index, so the item order is the contract: 0 is "No" and 1
         // is "Yes". Reordering these items inverts the stored value.
-        var sendNotificationPicker = new Picker { ItemsSource = new[] { "No", "Yes" } };
+        var sendNotificationPicker = new Picker { AutomationId = "ClassicSendNotificationPicker", Title = "Send notification", ItemsSource = new[] { "No", "Yes" } };
         sendNotificationPicker.SetBinding(Picker.SelectedIndexProperty, "MemberView.SendNotification", BindingMode.TwoWay);
         // Two separate triggers watch the carrier picker. One disables this picker and the other
         // dims it. Both fire while no carrier is selected, and both revert once one is chosen.
@@ -56,6 +57,7 @@ public partial class MemberClassicContentView : ContentView
 
         var membershipPicker = new Picker
         {
+            Title = "Membership",
             ItemDisplayBinding = new Binding(nameof(MembershipDefinitionEntity.Name))
         };
         membershipPicker.SetBinding(Picker.ItemsSourceProperty, nameof(MemberViewModel.MembershipDefinitions));
@@ -63,6 +65,7 @@ public partial class MemberClassicContentView : ContentView
 
         var householdPicker = new Picker
         {
+            Title = "Household",
             ItemDisplayBinding = new Binding(nameof(HouseholdEntity.Name))
         };
         householdPicker.SetBinding(Picker.ItemsSourceProperty, nameof(MemberViewModel.Households));
@@ -73,6 +76,7 @@ public partial class MemberClassicContentView : ContentView
 
         var relationshipPicker = new Picker
         {
+            Title = "Relationship",
             ItemDisplayBinding = new Binding(nameof(HouseholdRelationshipChoice.Label))
         };
         relationshipPicker.SetBinding(Picker.ItemsSourceProperty, nameof(MemberViewModel.HouseholdRelationshipChoices));
@@ -100,6 +104,7 @@ public partial class MemberClassicContentView : ContentView
 
         var givingAccessPicker = new Picker
         {
+            Title = "Giving access",
             ItemDisplayBinding = new Binding(nameof(HouseholdGivingAccessChoice.Label))
         };
         givingAccessPicker.SetBinding(Picker.ItemsSourceProperty, nameof(MemberViewModel.HouseholdGivingAccessChoices));

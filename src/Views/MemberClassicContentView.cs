@@ -21,6 +21,8 @@ public partial class MemberClassicContentView : ContentView
     readonly ToolbarItem _clearToolbarItem;
     readonly ToolbarItem _saveToolbarItem;
     INotifyPropertyChanged? _memberViewNotifier;
+    // Built by CreateMemberDetailFields with the other member detail fields.
+    Picker CellCarrier = null!;
     bool _formattingPhone;
 
     // ── Expose any platform-defined ToolbarItems for the parent ContentPage ──
@@ -38,6 +40,10 @@ public partial class MemberClassicContentView : ContentView
         _viewModel = viewModel;
         _adminConfirmation = adminConfirmation;
         _errors = errors;
+        MemberDetailFieldsHost.Content = CreateMemberDetailFields();
+        // The built carrier picker records the chosen carrier on the member, as the phone type
+        // picker records the line type.
+        CellCarrier.SelectedIndexChanged += OnCarrierSelected;
 
         // The grid columns are built once here from the saved column settings and rebuilt after
         // every column change below.

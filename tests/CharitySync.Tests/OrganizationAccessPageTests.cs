@@ -229,21 +229,35 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
     }
 
     [Fact]
-    public void APersonTypedIntoTheClassicBlankFormIsSavedOnceAndActive()
+    public void PeopleOptedInOnEitherLayoutReceiveAGroupEmail()
     {
+        // Una opts in on the modern form and keeps it through a later edit.
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Una", "type LastNameEntry Modern",
+            "type EmailEntry una@example.org", "pick SendNotificationPicker Yes", "click SavePersonButton",
+            "click EditPersonButton", "type CityEntry Springfield", "click SavePersonButton");
+        // Vic is typed into the classic blank form: saved once, Active, opted in.
         program.Run("go ///AppearanceView", "pick PageLayoutPicker Classic", "click Apply");
         try
         {
-            program.Run("go ///MemberView", "type First Vic", "type Last Classic", "click Save");
+            program.Run("go ///MemberView", "type First Vic", "type Last Classic", "type Email vic@example.org",
+                "pick ClassicSendNotificationPicker Yes", "click Save");
             Assert.Contains("Member saved", program.Show());
         }
         finally
         {
             program.Run("go ///AppearanceView", "pick PageLayoutPicker Modern", "click Apply");
         }
-        using var db = program.Database();
-        var vic = db.Members.Single(member => member.FirstName == "Vic").MemberId;
-        Assert.Equal("Active", db.OrganizationMemberships.Single(link => link.MemberId == vic).DirectoryActivityStatus);
+        using (var db = program.Database())
+        {
+            var vic = db.Members.Single(member => member.FirstName == "Vic").MemberId;
+            Assert.Equal("Active", db.OrganizationMemberships.Single(link => link.MemberId == vic).DirectoryActivityStatus);
+        }
+
+        Open("TabGroupsBtn");
+        program.Run("type GroupNameEntry Ushers", "toggle Una Modern", "toggle Vic Classic", "click Add");
+        program.Run("go ///MessagingView", "toggle Messaging.ChannelToggle", "pick Groups Ushers", "type Messaging.EmailSubject Rota",
+            "type Messaging.MessageBody Sunday rota", "toggle Una Modern", "toggle Vic Classic", "click Send Email");
+        Assert.Contains("Sent 2 email(s).", program.Show());
     }
 
     [Fact]
