@@ -187,18 +187,20 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
             Assert.True(db.OrganizationMemberRoles.Any(link => link.OrganizationMembershipId == membership));
         }
 
-        // Overrides are offered for members holding a role directly: the administrator's
-        // Application Admin role, once it reaches a page in this organization.
-        string applicationAdmin;
+        // Ada holds the Admin role through her membership; once it reaches a page, she is offered
+        // an override, which lists and opens the page for her.
+        string admin;
         using (var db = program.Database())
-            applicationAdmin = db.Roles.Single(role => role.RoleName == "Application Admin").RoleId;
+            admin = db.Roles.Single(role => role.RoleName == "Admin").RoleId;
         Open("TabRolesBtn");
-        program.Run($"toggle OrganizationAdmin.Role.{applicationAdmin}.View.MemberView.Access");
+        program.Run($"toggle OrganizationAdmin.Role.{admin}.View.MemberView.Access");
         program.Run("click ToggleAdvancedAdminBtn", "click TabMemberAccessBtn",
-            "pick MembersAccessPicker First", "pick MemberAccessViewsPicker MaintenanceView", "click GrantMemberEditViewBtn");
-        Assert.Contains("First Administrator: MaintenanceView", program.Show());
-        program.Run("select MemberViewAccessList MaintenanceView", "click RevokeMemberViewBtn");
-        Assert.DoesNotContain("First Administrator: MaintenanceView", program.Show());
+            "pick MembersAccessPicker Ada", "pick MemberAccessViewsPicker MaintenanceView", "click GrantMemberEditViewBtn");
+        Assert.Contains("Ada Lovelace: MaintenanceView", program.Show());
+        program.Run("click TabOverviewBtn", "pick EffectiveAccessMemberPicker Ada Lovelace");
+        Assert.Contains("Maintenance — Can edit", program.Show());
+        program.Run("click TabMemberAccessBtn", "select MemberViewAccessList MaintenanceView", "click RevokeMemberViewBtn");
+        Assert.DoesNotContain("Ada Lovelace: MaintenanceView", program.Show());
 
         Open("TabOrgMembersBtn");
         program.Run("pick LinkedMembersPicker Ada Lovelace", "click RemoveMemberBtn");
@@ -208,6 +210,54 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
             var ada = db.Members.Single(member => member.FirstName == "Ada").MemberId;
             Assert.False(db.OrganizationMemberships.Any(link => link.MemberId == ada));
         }
+    }
+
+    [Fact]
+    public void APersonRetiredGloballyFromPeopleCanNoLongerSignIn()
+    {
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Rex", "type LastNameEntry Gone",
+            "type EmailEntry rex@example.org", "click SavePersonButton");
+        program.Backend.FollowMailAsync("rex@example.org", "PASSWORD_RESET", "Rex-Pass-7a").GetAwaiter().GetResult();
+        Assert.True(program.Backend.CallAsync("rex@example.org", "Rex-Pass-7a", "identityLink", new { }).GetAwaiter().GetResult().IsSuccessStatusCode);
+
+        program.Run("click RetireGloballyButton", "type AdminConfirmationPhrase RETIRE Rex Gone",
+            "type AdminConfirmationPassword " + StandInApp.AdminPassword, "click ConfirmDestructiveAdminAction");
+        Assert.Contains("globally retired and can no longer log in", program.Show());
+        // The retirement's deletes reached the backend, which finds no member for the sign-in.
+        Assert.Equal(System.Net.HttpStatusCode.Conflict,
+            program.Backend.CallAsync("rex@example.org", "Rex-Pass-7a", "identityLink", new { }).GetAwaiter().GetResult().StatusCode);
+    }
+
+    [Fact]
+    public void PeopleOptedInOnEitherLayoutReceiveAGroupEmail()
+    {
+        // Una opts in on the modern form and keeps it through a later edit.
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Una", "type LastNameEntry Modern",
+            "type EmailEntry una@example.org", "pick SendNotificationPicker Yes", "click SavePersonButton",
+            "click EditPersonButton", "type CityEntry Springfield", "click SavePersonButton");
+        // Vic is typed into the classic blank form: saved once, Active, opted in.
+        program.Run("go ///AppearanceView", "pick PageLayoutPicker Classic", "click Apply");
+        try
+        {
+            program.Run("go ///MemberView", "type First Vic", "type Last Classic", "type Email vic@example.org",
+                "pick ClassicSendNotificationPicker Yes", "click Save");
+            Assert.Contains("Member saved", program.Show());
+        }
+        finally
+        {
+            program.Run("go ///AppearanceView", "pick PageLayoutPicker Modern", "click Apply");
+        }
+        using (var db = program.Database())
+        {
+            var vic = db.Members.Single(member => member.FirstName == "Vic").MemberId;
+            Assert.Equal("Active", db.OrganizationMemberships.Single(link => link.MemberId == vic).DirectoryActivityStatus);
+        }
+
+        Open("TabGroupsBtn");
+        program.Run("type GroupNameEntry Ushers", "toggle Una Modern", "toggle Vic Classic", "click Add");
+        program.Run("go ///MessagingView", "toggle Messaging.ChannelToggle", "pick Groups Ushers", "type Messaging.EmailSubject Rota",
+            "type Messaging.MessageBody Sunday rota", "toggle Una Modern", "toggle Vic Classic", "click Send Email");
+        Assert.Contains("Sent 2 email(s).", program.Show());
     }
 
     [Fact]
