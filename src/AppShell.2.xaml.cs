@@ -206,6 +206,12 @@ public partial class AppShell : Shell
             // The flyout is available only while signed in. On phones the organization picker
             // stays hidden, and the overflow menu is used instead.
             shell.FlyoutBehavior = isLogged ? FlyoutBehavior.Flyout : FlyoutBehavior.Disabled;
+            // The flyout's organization and Sync now card is shown while signed in.
+            if (shell.FindByName<Border>("FlyoutOrganizationCard") is { } card)
+                card.IsVisible = isLogged;
+            // Home opens before the session is activated, so it is rebuilt for what the signed-in
+            // person may open.
+            (shell.CurrentPage as Views.LandingPage)?.RefreshHomeForAccess();
 
             var picker = shell.FindByName<Picker>("ShellOrgPicker");
             if (picker != null)

@@ -131,7 +131,7 @@ public partial class LandingPage : ContentPage
         ApplyLayoutMode();
     }
 
-    private void RefreshHomeForAccess()
+    internal void RefreshHomeForAccess()
     {
         CreateWheelItems();
         BuildTaskCards();

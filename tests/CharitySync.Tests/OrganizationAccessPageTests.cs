@@ -11,18 +11,24 @@ namespace CharitySync.Tests;
 
 /// <summary>
 /// The program as the host starts it (MauiProgram, the host's platform and commands), its
-/// settings pointed at a stand-in backend, signed in as the seeded administrator.
+/// settings pointed at a stand-in backend, signed in as the seeded administrator or another person.
 /// </summary>
 public sealed class SignedInProgram : IDisposable
 {
     private readonly string _settings = Path.Combine(AppContext.BaseDirectory, "appsettings.Local.json");
     private readonly Screen _screen;
-    private readonly StandInBackend _backend = new();
+    private readonly StandInBackend _backend;
+    private readonly bool _ownsBackend;
     internal StandInBackend Backend => _backend;
     public Microsoft.Maui.Controls.Window Window { get; }
 
-    public SignedInProgram()
+    public SignedInProgram() : this(new StandInBackend(), StandInApp.AdminEmail, StandInApp.AdminPassword, ownsBackend: true)
     {
+    }
+
+    internal SignedInProgram(StandInBackend backend, string email, string password, bool ownsBackend = false)
+    {
+        (_backend, _ownsBackend) = (backend, ownsBackend);
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "stubs", "Host", "appsettings.Local.json")))
             root = root.Parent!;
@@ -35,7 +41,7 @@ public sealed class SignedInProgram : IDisposable
         HostConsole.Out = TextWriter.Null;
         Window = HostPlatform.Open(HostPlatform.Dispatcher.Invoke(MauiProgram.CreateMauiApp));
         _screen = new Screen(Window);
-        Run("type LoginEmailEntry " + StandInApp.AdminEmail, "type LoginPasswordEntry " + StandInApp.AdminPassword, "click LoginButton");
+        Run("type LoginEmailEntry " + email, "type LoginPasswordEntry " + password, "click LoginButton");
     }
 
     /// <summary>Runs host commands one by one, letting the page settle after each.</summary>
@@ -81,7 +87,8 @@ public sealed class SignedInProgram : IDisposable
         HostPlatform.Close(Window);
         HostConsole.Out = Console.Out;
         File.Delete(_settings);
-        _backend.Dispose();
+        if (_ownsBackend)
+            _backend.Dispose();
     }
 }
 

@@ -89,6 +89,30 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
+    public async Task APersonWithNoRoleSignsInToAHomeOfTheAccountPagesAndCanSyncFromTheFlyout()
+    {
+        await using (var admin = await StandInApp.SignedInInstallAsync(_backend))
+            await StandInApp.ListedPersonCreatesSignInAsync(_backend, admin, "no.role@charitysync.test");
+        using var program = new SignedInProgram(_backend, "no.role@charitysync.test", "New-Person-7a");
+
+        for (var waited = 0; !program.Show().Contains("label: My profile") && waited < 300; waited++)
+            await Task.Delay(100);
+        var home = program.Show();
+        Assert.Contains("label: My profile", home);
+        Assert.Contains("label: Privacy & data", home);
+        Assert.Contains("flyout: picker [FlyoutOrganizationPicker]", home);
+        // Sync now ends at its "Synchronization" alert; this person has no organization to synchronize yet.
+        var shown = new StringWriter();
+        HostConsole.Out = shown;
+        program.Run("click FlyoutSyncStatusCard");
+        for (var waited = 0; !Printed().Contains("[Alert] Synchronization:") && waited < 300; waited++)
+            await Task.Delay(100);
+        HostConsole.Out = TextWriter.Null;
+        Assert.Contains("[Alert] Synchronization: Select an organization before synchronizing.", Printed());
+        string Printed() { lock (shown) return shown.ToString(); }
+    }
+
+    [Fact]
     public async Task InvitationsAreListedToTheInviteeAndAcceptedOrDeclined()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
