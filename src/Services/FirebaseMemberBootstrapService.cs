@@ -252,10 +252,9 @@ public sealed class FirebaseMemberBootstrapService : IFirebaseMemberBootstrapSer
         MemberBootstrapPayload payload,
         CancellationToken cancellationToken)
     {
-        // All memberships are loaded, including soft-filtered rows. ToDictionary throws if two
-        // local rows share the same organisation and member pair.
+        // Only live memberships are reused: a removed membership and the live one of a person who
+        // rejoined share the organisation and member pair.
         var localMemberships = await db.OrganizationMemberships
-            .IgnoreQueryFilters()
             .AsNoTracking()
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);

@@ -5,6 +5,7 @@ using CharitySync.Data.Entities;
 using CharitySync.Host;
 using CharitySync.Services;
 using CharitySync.Views;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CharitySync.Tests;
@@ -110,6 +111,25 @@ public sealed class SignInTests : IDisposable
         HostConsole.Out = TextWriter.Null;
         Assert.Contains("[Alert] Synchronization: Select an organization before synchronizing.", Printed());
         string Printed() { lock (shown) return shown.ToString(); }
+    }
+
+    [Fact]
+    public async Task AdministratorSignsInAgainAfterARemovedPersonRejoined()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var bob = new MemberEntity { FirstName = "Bob", LastName = "Rejoined" };
+        await using (var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync())
+        {
+            db.Add(bob);
+            db.AddRange(
+                new OrganizationMembershipEntity { OrganizationId = StandInApp.FirstCharity, MemberId = bob.MemberId, IsDeleted = true },
+                new OrganizationMembershipEntity { OrganizationId = StandInApp.FirstCharity, MemberId = bob.MemberId, Status = OrganizationMembershipStatus.Approved });
+            await db.SaveChangesAsync();
+        }
+        var auth = app.GetRequiredService<AuthService>();
+        auth.Logout();
+
+        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess, auth.FirebaseIdentityNotice);
     }
 
     [Fact]
