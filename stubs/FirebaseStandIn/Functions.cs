@@ -155,11 +155,12 @@ static class Functions
     static List<JsonObject> UsersOf(Store store, string? memberId) =>
         store.Users.Select(pair => pair.Value!.AsObject()).Where(user => memberId is not null && (string?)user["memberId"] == memberId).ToList();
 
-    /// <summary>PasswordResetPolicyEndpoint: {memberId, required}.</summary>
+    /// <summary>PasswordResetPolicyEndpoint: {memberId, required}; a member may clear, not set, its own flag.</summary>
     static IResult PasswordResetPolicy(Call call)
     {
         var memberId = Str(call.Body, "memberId");
-        if (!ManagesMember(call.Store, call.Caller!, memberId) || memberId == call.Caller!.MemberId && !Access.IsApplicationAdmin(call.Store, memberId))
+        if (!ManagesMember(call.Store, call.Caller!, memberId) ||
+            memberId == call.Caller!.MemberId && Flag(call.Body, "required") && !Access.IsApplicationAdmin(call.Store, memberId))
             return Err(403, "member_identity_not_authorized");
         var users = UsersOf(call.Store, memberId);
         if (users.Count == 0) return Err(404, "member_identity_not_found");

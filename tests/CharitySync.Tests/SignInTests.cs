@@ -153,16 +153,17 @@ public sealed class SignInTests : IDisposable
     [Fact]
     public async Task ChangedPasswordSignsInAndTheOldOneIsRefused()
     {
-        TestPlatform.NewDataFolder();
-        await using var app = await StandInApp.StartAsync(_backend);
-        var auth = app.GetRequiredService<AuthService>();
-        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
+        // A member (no Application Admin) changes its own password, which also clears its own reset flag.
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var auth = await StandInApp.ListedPersonCreatesSignInAsync(_backend, app, "changes.password@charitysync.test");
+        Assert.True((await auth.AuthenticateUser("changes.password@charitysync.test", "New-Person-7a", false)).IsSuccess);
 
-        var (changed, message) = await auth.ResetPasswordAsync(StandInApp.AdminEmail, StandInApp.AdminPassword, "Changed-Pass-8!");
+        var (changed, message) = await auth.ResetPasswordAsync("changes.password@charitysync.test", "New-Person-7a", "Changed-Pass-8!");
 
         Assert.True(changed, message);
-        Assert.False((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
-        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, "Changed-Pass-8!", false)).IsSuccess);
+        Assert.Equal("Password updated. Please sign in with the new password.", message);
+        Assert.False((await auth.AuthenticateUser("changes.password@charitysync.test", "New-Person-7a", false)).IsSuccess);
+        Assert.True((await auth.AuthenticateUser("changes.password@charitysync.test", "Changed-Pass-8!", false)).IsSuccess);
     }
 
     [Fact]
