@@ -270,8 +270,8 @@ static class Functions
         });
     }
 
-    /// <summary>AccountDeletionRequestEndpoint: recorded for an operator, unless the caller is the
-    /// last Application Admin or the last administrator of an organisation.</summary>
+    /// <summary>AccountDeletionRequestEndpoint: recorded for an operator and the caller's sign-in
+    /// disabled, unless the caller is the last Application Admin or the last administrator of an organisation.</summary>
     static IResult RequestDeletion(Call call)
     {
         var (store, memberId) = (call.Store, call.Caller!.MemberId);
@@ -286,6 +286,8 @@ static class Functions
         {
             ["requestId"] = id, ["uid"] = call.Caller.Uid, ["email"] = call.Caller.Email, ["memberId"] = memberId, ["requestedAtUtc"] = Now(),
         });
+        call.Caller.User["disabled"] = true;
+        Arr(call.Caller.User, "refreshTokens").Clear();
         return Results.Json(new JsonObject { ["accepted"] = true, ["message"] = "Your deletion request was recorded for review." });
     }
 }

@@ -332,6 +332,12 @@ public class AdministrationTests
         Assert.Contains(StandInApp.AdminEmail, await accountData.ExportAsync());
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => accountData.RequestDeletionAsync());
         Assert.Equal("Assign another application administrator before deleting this account.", refused.Message);
+
+        // A member's recorded deletion disables its sign-in at once.
+        var auth = await StandInApp.ListedPersonCreatesSignInAsync(backend, app, "leaving@charitysync.test");
+        Assert.True((await auth.AuthenticateUser("leaving@charitysync.test", "New-Person-7a", false)).IsSuccess);
+        Assert.True((await accountData.RequestDeletionAsync()).Accepted);
+        Assert.False((await auth.AuthenticateUser("leaving@charitysync.test", "New-Person-7a", false)).IsSuccess);
     }
 
     [Fact]
