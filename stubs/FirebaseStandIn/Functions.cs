@@ -227,7 +227,7 @@ static class Functions
                 return (JsonNode)new JsonObject
                 {
                     ["uid"] = (string)item.User["uid"]!, ["email"] = (string?)item.User["email"], ["memberId"] = item.MemberId ?? "",
-                    ["status"] = item.Orphan ? "orphaned_member" : "linked", ["disabled"] = Flag(item.User, "disabled"),
+                    ["status"] = item.Orphan ? "orphaned_member" : "healthy", ["disabled"] = Flag(item.User, "disabled"),
                     ["detail"] = item.Orphan ? "No active member holds this sign-in." : "Linked to an active member of this organization.",
                     ["lastSignInAtUtc"] = (string?)item.User["lastSignInAtUtc"], ["createdAtUtc"] = (string?)item.User["createdAtUtc"],
                     ["recordedChangesLast30Days"] = changes.Count,

@@ -236,7 +236,10 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
         }).GetAwaiter().GetResult();
 
         program.Run("go ///OrganizationAccessView", "click TabOverviewBtn", "click OverviewAdvancedBtn", "click TabTempPasswordBtn",
-            "click AuditFirebaseIdentitiesBtn", "select FirebaseIdentityAuditList ivy@example.org", "click DisableOrphanIdentityBtn",
+            "click AuditFirebaseIdentitiesBtn");
+        // The administrator's healthy sign-in is no issue; Ivy's orphaned one is.
+        Assert.Contains("[FirebaseIdentityAuditStatus]: Loaded 2 linked user(s); 1 account issue(s).", program.Show());
+        program.Run("select FirebaseIdentityAuditList ivy@example.org", "click DisableOrphanIdentityBtn",
             "type AdminConfirmationPhrase DISABLE ivy@example.org", "type AdminConfirmationPassword " + StandInApp.AdminPassword,
             "click ConfirmDestructiveAdminAction");
         Assert.Contains("[StatusMessageLabel]: Orphan Login Disabled: ivy@example.org was disabled", program.Show());
