@@ -142,7 +142,8 @@ static class Sync
     }
 
     /// <summary>GenerationPublishEndpoint: writes a new generation of whole tables into the tree and
-    /// points activeGeneration at it, for the global plane and each organisation sent.</summary>
+    /// points activeGeneration at it, for the global plane and each organisation sent; its rows become
+    /// the stored records that changes and snapshots serve.</summary>
     public static IResult Publish(Call call)
     {
         var (store, body) = (call.Store, call.Body);
@@ -150,8 +151,13 @@ static class Sync
         foreach (var (organizationId, _) in organizations)
             if (!Access.Allowed(store, call.Caller!, organizationId)) return Functions.Err(403, "organization_not_authorized");
         var generation = NewId();
-        void Write(string root, JsonNode? tables)
+        void Write(string root, string key, JsonNode? tables)
         {
+            foreach (var (table, rows) in tables?.AsObject() ?? [])
+                foreach (var (id, record) in rows?.AsObject() ?? [])
+                    if (record is JsonObject)
+                        store.Put(key, table, id, Stamp(record.DeepClone().AsObject(), Num(store.Row(key, table, id)?["record"], "Version") + 1, generation),
+                            generation, "", call.Caller!.MemberId, "Publish");
             SetPath(store.Tree, $"{root}/generations/{generation}/Tables", tables?.DeepClone() ?? new JsonObject());
             SetPath(store.Tree, $"{root}/activeGeneration", new JsonObject
             {
@@ -159,9 +165,9 @@ static class Sync
                 ["PublishedAtUtc"] = Now(), ["PublishedByUid"] = call.Caller!.Uid,
             });
         }
-        Write("sync/v2/global", body["globalTables"]);
+        Write("sync/v2/global", Global, body["globalTables"]);
         foreach (var (organizationId, publish) in organizations)
-            Write($"sync/v2/organizations/{organizationId}", publish?["tables"]);
+            Write($"sync/v2/organizations/{organizationId}", organizationId, publish?["tables"]);
         return Results.Json(new JsonObject { ["published"] = true, ["generationId"] = generation });
     }
 

@@ -117,6 +117,15 @@ public class AdminViewModelTests
         await vm.RequeueDeadLetterCommand.ExecuteAsync(null);
         await vm.SynchronizeCurrentOrganizationCommand.ExecuteAsync(null);
         await vm.LoadDeadLettersCommand.ExecuteAsync(null);
+        // A row that never went out as a change (as after a restore) reaches the backend only by
+        // the push of all data.
+        var choir = new GroupEntity { GroupName = "Pushed choir", GroupDescription = "", GroupAddress1 = "", GroupCity = "", GroupState = "", GroupZip = "", OrganizationId = StandInApp.FirstCharity };
+        await using (var db = await factory.CreateDbContextAsync())
+        {
+            db.Groups.Add(choir);
+            await db.SaveChangesAsync();
+            await db.SyncOutboxMessages.Where(message => message.RecordId == choir.GroupId).ExecuteDeleteAsync();
+        }
         await ((IAsyncRelayCommand)vm.SyncFirebaseNowCommand).ExecuteAsync(null);
 
         Assert.StartsWith("Firebase v3 canonical data and authorized view manifests were replaced successfully.", vm.StatusMessage);
@@ -124,6 +133,11 @@ public class AdminViewModelTests
         Assert.True(vm.SelectedAdminUser!.IsApplicationAdmin);
         Assert.True(failed > 0);
         Assert.Empty(vm.DeadLetters);
+        await using var second = await StandInApp.SignedInInstallAsync(backend);
+        var pulled = await second.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync();
+        Assert.True(pulled.Succeeded, pulled.Message);
+        await using var check = await second.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync();
+        Assert.True(await check.Groups.AnyAsync(group => group.GroupId == choir.GroupId));
     }
 
     [Fact]
