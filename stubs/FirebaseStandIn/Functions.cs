@@ -155,11 +155,12 @@ static class Functions
     static List<JsonObject> UsersOf(Store store, string? memberId) =>
         store.Users.Select(pair => pair.Value!.AsObject()).Where(user => memberId is not null && (string?)user["memberId"] == memberId).ToList();
 
-    /// <summary>PasswordResetPolicyEndpoint: {memberId, required}.</summary>
+    /// <summary>PasswordResetPolicyEndpoint: {memberId, required}; a member may clear, not set, its own flag.</summary>
     static IResult PasswordResetPolicy(Call call)
     {
         var memberId = Str(call.Body, "memberId");
-        if (!ManagesMember(call.Store, call.Caller!, memberId) || memberId == call.Caller!.MemberId && !Access.IsApplicationAdmin(call.Store, memberId))
+        if (!ManagesMember(call.Store, call.Caller!, memberId) ||
+            memberId == call.Caller!.MemberId && Flag(call.Body, "required") && !Access.IsApplicationAdmin(call.Store, memberId))
             return Err(403, "member_identity_not_authorized");
         var users = UsersOf(call.Store, memberId);
         if (users.Count == 0) return Err(404, "member_identity_not_found");
@@ -226,7 +227,7 @@ static class Functions
                 return (JsonNode)new JsonObject
                 {
                     ["uid"] = (string)item.User["uid"]!, ["email"] = (string?)item.User["email"], ["memberId"] = item.MemberId ?? "",
-                    ["status"] = item.Orphan ? "orphaned_member" : "linked", ["disabled"] = Flag(item.User, "disabled"),
+                    ["status"] = item.Orphan ? "orphaned_member" : "healthy", ["disabled"] = Flag(item.User, "disabled"),
                     ["detail"] = item.Orphan ? "No active member holds this sign-in." : "Linked to an active member of this organization.",
                     ["lastSignInAtUtc"] = (string?)item.User["lastSignInAtUtc"], ["createdAtUtc"] = (string?)item.User["createdAtUtc"],
                     ["recordedChangesLast30Days"] = changes.Count,
@@ -269,8 +270,8 @@ static class Functions
         });
     }
 
-    /// <summary>AccountDeletionRequestEndpoint: recorded for an operator, unless the caller is the
-    /// last Application Admin or the last administrator of an organisation.</summary>
+    /// <summary>AccountDeletionRequestEndpoint: recorded for an operator and the caller's sign-in
+    /// disabled, unless the caller is the last Application Admin or the last administrator of an organisation.</summary>
     static IResult RequestDeletion(Call call)
     {
         var (store, memberId) = (call.Store, call.Caller!.MemberId);
@@ -285,6 +286,8 @@ static class Functions
         {
             ["requestId"] = id, ["uid"] = call.Caller.Uid, ["email"] = call.Caller.Email, ["memberId"] = memberId, ["requestedAtUtc"] = Now(),
         });
+        call.Caller.User["disabled"] = true;
+        Arr(call.Caller.User, "refreshTokens").Clear();
         return Results.Json(new JsonObject { ["accepted"] = true, ["message"] = "Your deletion request was recorded for review." });
     }
 }

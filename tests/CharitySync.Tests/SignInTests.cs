@@ -5,6 +5,7 @@ using CharitySync.Data.Entities;
 using CharitySync.Host;
 using CharitySync.Services;
 using CharitySync.Views;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CharitySync.Tests;
@@ -89,6 +90,49 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
+    public async Task APersonWithNoRoleSignsInToAHomeOfTheAccountPagesAndCanSyncFromTheFlyout()
+    {
+        await using (var admin = await StandInApp.SignedInInstallAsync(_backend))
+            await StandInApp.ListedPersonCreatesSignInAsync(_backend, admin, "no.role@charitysync.test");
+        using var program = new SignedInProgram(_backend, "no.role@charitysync.test", "New-Person-7a");
+
+        for (var waited = 0; !program.Show().Contains("label: My profile") && waited < 300; waited++)
+            await Task.Delay(100);
+        var home = program.Show();
+        Assert.Contains("label: My profile", home);
+        Assert.Contains("label: Privacy & data", home);
+        Assert.Contains("flyout: picker [FlyoutOrganizationPicker]", home);
+        // Sync now ends at its "Synchronization" alert; this person has no organization to synchronize yet.
+        var shown = new StringWriter();
+        HostConsole.Out = shown;
+        program.Run("click FlyoutSyncStatusCard");
+        for (var waited = 0; !Printed().Contains("[Alert] Synchronization:") && waited < 300; waited++)
+            await Task.Delay(100);
+        HostConsole.Out = TextWriter.Null;
+        Assert.Contains("[Alert] Synchronization: Select an organization before synchronizing.", Printed());
+        string Printed() { lock (shown) return shown.ToString(); }
+    }
+
+    [Fact]
+    public async Task AdministratorSignsInAgainAfterARemovedPersonRejoined()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var bob = new MemberEntity { FirstName = "Bob", LastName = "Rejoined" };
+        await using (var db = await app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>().CreateDbContextAsync())
+        {
+            db.Add(bob);
+            db.AddRange(
+                new OrganizationMembershipEntity { OrganizationId = StandInApp.FirstCharity, MemberId = bob.MemberId, IsDeleted = true },
+                new OrganizationMembershipEntity { OrganizationId = StandInApp.FirstCharity, MemberId = bob.MemberId, Status = OrganizationMembershipStatus.Approved });
+            await db.SaveChangesAsync();
+        }
+        var auth = app.GetRequiredService<AuthService>();
+        auth.Logout();
+
+        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess, auth.FirebaseIdentityNotice);
+    }
+
+    [Fact]
     public async Task InvitationsAreListedToTheInviteeAndAcceptedOrDeclined()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
@@ -109,16 +153,17 @@ public sealed class SignInTests : IDisposable
     [Fact]
     public async Task ChangedPasswordSignsInAndTheOldOneIsRefused()
     {
-        TestPlatform.NewDataFolder();
-        await using var app = await StandInApp.StartAsync(_backend);
-        var auth = app.GetRequiredService<AuthService>();
-        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
+        // A member (no Application Admin) changes its own password, which also clears its own reset flag.
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var auth = await StandInApp.ListedPersonCreatesSignInAsync(_backend, app, "changes.password@charitysync.test");
+        Assert.True((await auth.AuthenticateUser("changes.password@charitysync.test", "New-Person-7a", false)).IsSuccess);
 
-        var (changed, message) = await auth.ResetPasswordAsync(StandInApp.AdminEmail, StandInApp.AdminPassword, "Changed-Pass-8!");
+        var (changed, message) = await auth.ResetPasswordAsync("changes.password@charitysync.test", "New-Person-7a", "Changed-Pass-8!");
 
         Assert.True(changed, message);
-        Assert.False((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, false)).IsSuccess);
-        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, "Changed-Pass-8!", false)).IsSuccess);
+        Assert.Equal("Password updated. Please sign in with the new password.", message);
+        Assert.False((await auth.AuthenticateUser("changes.password@charitysync.test", "New-Person-7a", false)).IsSuccess);
+        Assert.True((await auth.AuthenticateUser("changes.password@charitysync.test", "Changed-Pass-8!", false)).IsSuccess);
     }
 
     [Fact]
