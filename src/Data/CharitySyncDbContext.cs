@@ -879,7 +879,8 @@ namespace CharitySync.Data
                             Operation = GetBoolProperty(entry, "IsDeleted", false) ? "Delete" : "UpsertTable",
                             OrganizationId = GetStringProperty(entry, "OrganizationId", false)
                                 ?? GetStringProperty(entry, "OrganizationId", true)
-                                ?? (CanInheritMutationOrganization(tableName) ? SyncMutationContext.CurrentOrganizationId : null),
+                                ?? (CanInheritMutationOrganization(tableName) ? SyncMutationContext.CurrentOrganizationId : null)
+                                ?? GetRoleOrganizationId(entry),
                             SourceView = SyncMutationContext.CurrentView,
                             RecordId = recordId.ToString()!,
                             PayloadJson = SerializeSyncRecord(entry),
@@ -910,6 +911,19 @@ namespace CharitySync.Data
         /// </summary>
         private static bool CanInheritMutationOrganization(string tableName) =>
             tableName == "Members" || tableName == "EmailAddresses" || tableName == "PhoneNumbers";
+
+        /// <summary>
+        /// A row that links a role and has no organization of its own (a role's page access, a
+        /// member's role or override, an organization role assignment) belongs to its role's organization.
+        /// </summary>
+        private string? GetRoleOrganizationId(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry)
+        {
+            var roleId = GetStringProperty(entry, "RoleId", false);
+            var organizationId = roleId is null ? null
+                : Roles.Local.FirstOrDefault(role => role.RoleId == roleId)?.OrganizationId
+                    ?? Roles.AsNoTracking().IgnoreQueryFilters().Where(role => role.RoleId == roleId).Select(role => role.OrganizationId).FirstOrDefault();
+            return string.IsNullOrWhiteSpace(organizationId) ? null : organizationId;
+        }
 
         private void CaptureChangeHistory(long now)
         {

@@ -176,7 +176,8 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
         Open("TabOrgMembersBtn");
         program.Run("click AddNewOrganizationUserBtn");
         program.Page<MemberView>();
-        program.Run("type FirstNameEntry Ada", "type LastNameEntry Lovelace", "click SavePersonButton");
+        program.Run("type FirstNameEntry Ada", "type LastNameEntry Lovelace", "type EmailEntry ada@example.org", "click SavePersonButton");
+        program.Backend.FollowMailAsync("ada@example.org", "PASSWORD_RESET", "Ada-Pass-7a").GetAwaiter().GetResult();
 
         Open("TabMemberRolesBtn");
         program.Run("toggle Admin role for Ada Lovelace");
@@ -199,7 +200,17 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
         Assert.Contains("Ada Lovelace: MaintenanceView", program.Show());
         program.Run("click TabOverviewBtn", "pick EffectiveAccessMemberPicker Ada Lovelace");
         Assert.Contains("Maintenance — Can edit", program.Show());
-        program.Run("click TabMemberAccessBtn", "select MemberViewAccessList MaintenanceView", "click RevokeMemberViewBtn");
+        Assert.DoesNotContain("MaintenanceView_", program.Show());
+        // Synchronized, the override holds across sign-ins on this install: Ada is offered the page,
+        // and the administrator, signed in again, finds it listed.
+        program.Run("go ///AdminDataExplorerView", "click Sync now", "click LogoutToolbarItem",
+            "type LoginEmailEntry ada@example.org", "type LoginPasswordEntry Ada-Pass-7a", "click LoginButton");
+        Assert.Contains("Track facility and maintenance work.", program.Show());
+        program.Run("click LogoutToolbarItem", "type LoginEmailEntry " + StandInApp.AdminEmail,
+            "type LoginPasswordEntry " + StandInApp.AdminPassword, "click LoginButton");
+        program.Run("go ///OrganizationAccessView", "click ToggleAdvancedAdminBtn", "click TabMemberAccessBtn");
+        Assert.Contains("Ada Lovelace: MaintenanceView", program.Show());
+        program.Run("select MemberViewAccessList MaintenanceView", "click RevokeMemberViewBtn");
         Assert.DoesNotContain("Ada Lovelace: MaintenanceView", program.Show());
 
         Open("TabOrgMembersBtn");
