@@ -608,8 +608,7 @@ public sealed class AuthService
             .Select(role => role.RoleName)
             .ToListAsync()
             .ConfigureAwait(false);
-        // Direct roles are named "Direct_" + view name + "_" + organization id (GrantViewToMemberAsync).
-        foreach (var viewName in directViews.Select(name => name.Substring("Direct_".Length).Split('_')[0])
+        foreach (var viewName in directViews.Select(name => name.Substring("Direct_".Length))
             .Where(name => !string.IsNullOrWhiteSpace(name)))
         {
             if (permissions.GetValueOrDefault(viewName) < ViewAccessLevel.Edit) permissions[viewName] = ViewAccessLevel.Edit;

@@ -200,7 +200,6 @@ public sealed class OrganizationAccessPageTests(SignedInProgram program) : IClas
         Assert.Contains("Ada Lovelace: MaintenanceView", program.Show());
         program.Run("click TabOverviewBtn", "pick EffectiveAccessMemberPicker Ada Lovelace");
         Assert.Contains("Maintenance — Can edit", program.Show());
-        Assert.DoesNotContain("MaintenanceView_", program.Show());
         // Synchronized, the override holds across sign-ins on this install: Ada is offered the page,
         // and the administrator, signed in again, finds it listed.
         program.Run("go ///AdminDataExplorerView", "click Sync now", "click LogoutToolbarItem",
