@@ -27,8 +27,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
         public string BankName
         {
             get => _bankName;
-            set => SetProperty(ref
-                _bankName, value);
+            set { if (SetProperty(ref _bankName, value)) OnPropertyChanged(nameof(DisplayName)); }
         }
 
         public string AccountType
@@ -41,8 +40,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
         public string AccountName
         {
             get => _accountName;
-            set => SetProperty(ref
-                _accountName, value);
+            set { if (SetProperty(ref _accountName, value)) OnPropertyChanged(nameof(DisplayName)); }
         }
 
         public string DisplayName =>

@@ -148,9 +148,11 @@ public class BankAccountScreenTests
         var screen = await OpenAsync(await OpenBooksAsync());
         var vm = screen.Vm;
 
+        await RunAsync(() => { vm.AddAccountCommand.Execute(null); return Task.CompletedTask; });
+        // The new row is on screen before its names are typed.
+        ShownOnce(screen.Window);
         await RunAsync(() =>
         {
-            vm.AddAccountCommand.Execute(null);
             var added = vm.SelectedAccount!;
             (added.BankName, added.AccountName) = ("First Bank", "Savings");
             return vm.SaveAccountsCommand.ExecuteAsync(null);
@@ -160,6 +162,7 @@ public class BankAccountScreenTests
         var settings = ShownOnce(screen.Window);
         Assert.Contains("picker [AccountPicker] Bank account: Savings of [Operating | Savings]", settings);
         Assert.Contains("[AccountsList]: 2 rows", settings);
+        Assert.Contains("    label: Savings", settings);
         await RunAsync(() =>
         {
             vm.AddAccountCommand.Execute(null);
