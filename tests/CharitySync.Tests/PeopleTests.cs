@@ -133,4 +133,24 @@ public class PeopleTests
         Assert.True(await db.Members.AnyAsync(member => member.FirstName == "Bob"));
         Assert.False(await db.OrganizationMemberships.AnyAsync(link => link.OrganizationId == organizationId));
     }
+
+    [Fact]
+    public void APersonWithReadOnlyPeopleAccessCannotCreateAHousehold()
+    {
+        using var program = new SignedInProgram();
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Bea", "type LastNameEntry Reader",
+            "type EmailEntry bea@example.org", "click SavePersonButton");
+        program.Backend.FollowMailAsync("bea@example.org", "PASSWORD_RESET", "Bea-Pass-7a").GetAwaiter().GetResult();
+        program.Run("go ///OrganizationAccessView", "click TabRolesBtn", "type RoleNameEntry Reader", "click SaveRoleBtn");
+        string reader;
+        using (var db = program.Database())
+            reader = db.Roles.Single(role => role.RoleName == "Reader").RoleId;
+        // The Reader role has People at Read only (the switch's default level); Bea holds it.
+        program.Run("go ///OrganizationAccessView", "click TabRolesBtn", $"toggle OrganizationAdmin.Role.{reader}.View.MemberView.Access",
+            "click TabMemberRolesBtn", "toggle Reader role for Bea Reader", "go ///AdminDataExplorerView", "click Sync now", "click LogoutToolbarItem",
+            "type LoginEmailEntry bea@example.org", "type LoginPasswordEntry Bea-Pass-7a", "click LoginButton", "go ///MemberView", "click AddPersonToolbarItem");
+        var show = program.Show();
+        Assert.Contains("entry [NewHouseholdEntry]: \"\" (New household name) (disabled)", show);
+        Assert.Contains("button [CreateHouseholdButton]: \"Create household\" (disabled)", show);
+    }
 }
