@@ -334,7 +334,8 @@ public partial class OrganizationAccessView
         // The tab name is captured once so a tab switch during the awaits cannot mix one section's
         // loaders with another section's empty check and messages.
         var tabName = _activeTabName;
-        OperationStatus.Begin("Loading " + GetAdminSectionName(tabName) + "...");
+        var loading = "Loading " + GetAdminSectionName(tabName) + "...";
+        OperationStatus.Begin(loading);
         try
         {
             if (string.IsNullOrWhiteSpace(_selectedOrgId))
@@ -417,7 +418,9 @@ public partial class OrganizationAccessView
                 return;
             }
 
-            OperationStatus.Complete("");
+            // A status set while this load ran, such as the result of the page's own action, stays.
+            if (OperationStatus.Message == loading)
+                OperationStatus.Complete("");
         }
         catch (OperationCanceledException) when (next.IsCancellationRequested)
         {

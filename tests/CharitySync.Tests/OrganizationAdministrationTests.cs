@@ -98,4 +98,20 @@ public class OrganizationAdministrationTests
         Assert.Single(await check.Members.Where(m => m.FirstName == "Ann").ToListAsync());
         Assert.Single(await check.OrganizationMemberships.Where(link => link.MemberId == candidate.FirstMemberId && link.OrganizationId == organizationId).ToListAsync());
     }
+
+    [Fact]
+    public void AnAssignedSuccessorIsConfirmed()
+    {
+        using var program = new SignedInProgram();
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type FirstNameEntry Dana", "type LastNameEntry Deputy", "click SavePersonButton");
+        string admin;
+        using (var db = program.Database())
+            admin = db.Roles.Single(role => role.RoleName == "Admin").RoleId;
+        // Organization administration at Can edit makes Admin an administrator role to assign.
+        program.Run("go ///OrganizationAccessView", "click TabRolesBtn", $"toggle OrganizationAdmin.Role.{admin}.View.OrganizationAccessView.Access",
+            $"pick OrganizationAdmin.Role.{admin}.View.OrganizationAccessView.Level Can edit", "click TabOverviewBtn", "click OverviewAdvancedBtn",
+            "click TabLifecycleBtn", "pick LifecycleSuccessorPicker Dana Deputy", "pick LifecycleAdminRolePicker Admin", "click AssignLifecycleSuccessorBtn");
+        program.Answer("1");
+        Assert.Contains("[StatusMessageLabel]: Dana Deputy now has the Admin role. The change was synchronized.", program.Show());
+    }
 }
