@@ -880,7 +880,7 @@ namespace CharitySync.Data
                             OrganizationId = GetStringProperty(entry, "OrganizationId", false)
                                 ?? GetStringProperty(entry, "OrganizationId", true)
                                 ?? (CanInheritMutationOrganization(tableName) ? SyncMutationContext.CurrentOrganizationId : null)
-                                ?? GetRoleOrganizationId(entry),
+                                ?? GetLinkedOrganizationId(entry),
                             SourceView = SyncMutationContext.CurrentView,
                             RecordId = recordId.ToString()!,
                             PayloadJson = SerializeSyncRecord(entry),
@@ -913,16 +913,29 @@ namespace CharitySync.Data
             tableName == "Members" || tableName == "EmailAddresses" || tableName == "PhoneNumbers";
 
         /// <summary>
-        /// A row that links a role and has no organization of its own (a role's page access, a
-        /// member's role or override, an organization role assignment) belongs to its role's organization.
+        /// A row that links a role, group, meeting, training session or maintenance task and has no
+        /// organization of its own (a role's page access, a member's role or override, an
+        /// organization role assignment, a group member, a meeting headcount or minutes revision, a
+        /// training attendee, a task assignment) belongs to the organization of the row it links.
         /// </summary>
-        private string? GetRoleOrganizationId(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry)
+        private string? GetLinkedOrganizationId(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry)
         {
-            var roleId = GetStringProperty(entry, "RoleId", false);
-            var organizationId = roleId is null ? null
-                : Roles.Local.FirstOrDefault(role => role.RoleId == roleId)?.OrganizationId
-                    ?? Roles.AsNoTracking().IgnoreQueryFilters().Where(role => role.RoleId == roleId).Select(role => role.OrganizationId).FirstOrDefault();
+            var organizationId = GetLinkedOrganizationId(entry, Roles, "RoleId")
+                ?? GetLinkedOrganizationId(entry, Groups, "GroupId")
+                ?? GetLinkedOrganizationId(entry, Meetings, "MeetingId")
+                ?? GetLinkedOrganizationId(entry, TrainingSessions, "TrainingSessionId")
+                ?? GetLinkedOrganizationId(entry, MaintenanceTasks, "MaintenanceTaskEntityId");
             return string.IsNullOrWhiteSpace(organizationId) ? null : organizationId;
+        }
+
+        private string? GetLinkedOrganizationId<TLinked>(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry, DbSet<TLinked> linked, string key)
+            where TLinked : class
+        {
+            var id = GetStringProperty(entry, key, false);
+            if (id is null) return null;
+            var local = linked.Local.FirstOrDefault(row => Equals(Entry(row).Property(key).CurrentValue, id));
+            return local is not null ? GetStringProperty(Entry(local), "OrganizationId", false)
+                : linked.AsNoTracking().IgnoreQueryFilters().Where(row => EF.Property<string>(row, key) == id).Select(row => EF.Property<string?>(row, "OrganizationId")).FirstOrDefault();
         }
 
         private void CaptureChangeHistory(long now)

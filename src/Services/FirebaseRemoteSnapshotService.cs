@@ -48,16 +48,14 @@ public sealed class FirebaseRemoteSnapshotService : IFirebaseRemoteSnapshotServi
         // Pending ids come from both the database and the tracked-but-unsaved outbox rows.
         // Messages queued in this context before SaveChanges still protect their records. The
         // ordinal set makes id matching case-sensitive.
-        var pendingFinancialIds = financial
-            ? (await db.SyncOutboxMessages.AsNoTracking()
+        var pendingIds = (await db.SyncOutboxMessages.AsNoTracking()
                 .Where(message => message.ProcessedUtc == null && message.TableName == tableName && message.RecordId != null)
                 .Select(message => message.RecordId!)
                 .ToListAsync(cancellationToken).ConfigureAwait(false)
               ).Concat(db.SyncOutboxMessages.Local
                 .Where(message => !message.ProcessedUtc.HasValue && message.TableName == tableName)
                 .Select(message => message.RecordId))
-               .ToHashSet(StringComparer.Ordinal)
-            : [];
+               .ToHashSet(StringComparer.Ordinal);
         var hasChanges = false;
         var appliedCount = 0;
         long? maxRemoteTimestamp = null;
@@ -71,11 +69,11 @@ public sealed class FirebaseRemoteSnapshotService : IFirebaseRemoteSnapshotServi
                 await SyncServerBaselineStore
                     .RecordAsync(db, tableName!, key, value, cancellationToken)
                     .ConfigureAwait(false);
-                // A record with an unprocessed outbox message keeps its local edit. Applying the
-                // cloud copy here would overwrite a change that has not yet reached the server.
-                if (pendingFinancialIds.Contains(key))
-                    continue;
             }
+            // A record with an unprocessed outbox message keeps its local edit. Applying the
+            // cloud copy here would overwrite a change that has not yet reached the server.
+            if (pendingIds.Contains(key))
+                continue;
 
             var remoteUpdatedUtc = TryGetUpdatedUtc(value);
             var remoteEntity = JsonSerializer.Deserialize(value.GetRawText(), clrType, JsonOptions)
