@@ -233,9 +233,10 @@ public class ScreensTests
             events.EditorDate = new DateTime(2027, 1, 22);
             events.EditorRecurrenceType = "Weekly";
             events.EditorRecurrenceDaysOfWeek = "Weekly:0 0 10 ? * FRI *";
-            events.EditorRecurrenceEndDate = new DateTime(2027, 2, 28);
+            // 24 Fridays: more changes than one sync sends, so a pull comes between those sent.
+            events.EditorRecurrenceEndDate = new DateTime(2027, 6, 30);
             await events.SaveDefinitionAsync();
-            events = await SyncedEventsAsync(app);
+            await events.LoadAsync();
             events.SelectedDefinition = Assert.Single(events.EventDefinitions);
             await events.DeleteDefinitionAsync();
         }
