@@ -35,6 +35,43 @@ public sealed class SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task GroupMembersAddedOnOneInstallAreListedOnAnother()
+    {
+        string groupId, zedId;
+        await using (var first = await StandInApp.SignedInInstallAsync(_backend))
+        {
+            var people = first.GetRequiredService<DatabaseContext>();
+            using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+                zedId = (await people.AddMemberAsync(new MemberEntity { FirstName = "Zed", LastName = "Singer" }, null,
+                    new EmailAddressEntity { Email = "zed.singer@example.org", IsPrimary = true }, StandInApp.FirstCharity)).MemberId;
+            groupId = await people.AddGroupAsync(new GroupEntity { GroupName = "Choir", GroupDescription = "", GroupAddress1 = "", GroupCity = "", GroupState = "", GroupZip = "", OrganizationId = StandInApp.FirstCharity });
+            await people.SaveGroupMembersAsync(groupId, [first.GetRequiredService<AuthService>().GetCurrentMemberId()!, zedId]);
+            Assert.True((await first.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+        }
+
+        await using var second = await StandInApp.SignedInInstallAsync(_backend);
+        Assert.True((await second.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+        Assert.Contains(zedId, await second.GetRequiredService<DatabaseContext>().GetMemberIdsForGroupAsync(groupId));
+    }
+
+    [Fact]
+    public async Task TrainingAttendeesSavedOnOneInstallAreListedOnAnother()
+    {
+        var session = new TrainingSessionEntity { Course = "Safeguarding basics" };
+        await using (var first = await StandInApp.SignedInInstallAsync(_backend))
+        {
+            var attendee = new TrainingAttendanceEntity { MemberId = first.GetRequiredService<AuthService>().GetCurrentMemberId()! };
+            await new TrainingApplicationService(first.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>()).SaveAsync(session, [attendee], StandInApp.FirstCharity);
+            Assert.True((await first.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+        }
+
+        await using var second = await StandInApp.SignedInInstallAsync(_backend);
+        Assert.True((await second.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+        var training = new TrainingApplicationService(second.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>());
+        Assert.Single(await training.LoadAttendancesAsync(session.TrainingSessionId, StandInApp.FirstCharity));
+    }
+
+    [Fact]
     public async Task AutomaticSyncPullsAChangeMadeElsewhere()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
