@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using CharitySync.Data.Entities;
 using CharitySync.Services;
+using CharitySync.Messages;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace CharitySync.Data
 {
@@ -672,7 +674,10 @@ namespace CharitySync.Data
                     }
                 }
             }
+            var queued = ChangeTracker.Entries<SyncOutboxMessageEntity>().Any(entry => entry.State == EntityState.Added);
             var affected = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken).ConfigureAwait(false);
+            if (queued)
+                WeakReferenceMessenger.Default.Send(new LocalSyncOutboxChangedMessage(DateTimeOffset.UtcNow));
             return affected;
         }
 

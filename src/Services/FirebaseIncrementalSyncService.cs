@@ -162,9 +162,17 @@ public sealed partial class FirebaseIncrementalSyncService(
         }
         catch (OperationCanceledException) when (activeScopeToken.IsCancellationRequested)
         {
+            await syncStatus.MarkSyncCanceledAsync().ConfigureAwait(false);
             logger.LogDebug(
                 "Incremental synchronization for organization {OrganizationId} was canceled because the selected organization changed.",
                 organizationId);
+        }
+        catch (Exception exception)
+        {
+            await (exception is OperationCanceledException
+                ? syncStatus.MarkSyncCanceledAsync()
+                : syncStatus.MarkSyncFailedAsync(exception)).ConfigureAwait(false);
+            throw;
         }
     }
 
@@ -180,6 +188,7 @@ public sealed partial class FirebaseIncrementalSyncService(
         {
             return;
         }
+        syncStatus.MarkSyncStarted();
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var scope = await scopeProvider.BuildCurrentAsync(db, cancellationToken).ConfigureAwait(false);
         // Saved whole-transaction postings left pending ("use Sync now to recover") and whole-group
@@ -225,6 +234,7 @@ public sealed partial class FirebaseIncrementalSyncService(
         {
             WeakReferenceMessenger.Default.Send(notification);
         }
+        await syncStatus.MarkSyncCompletedAsync(cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<IReadOnlySet<SubmittedCommand>> PushOutboxAsync(

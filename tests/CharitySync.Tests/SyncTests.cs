@@ -72,6 +72,21 @@ public sealed class SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task FlyoutStatusWaitsForAQueuedSaveAndIsUpToDateOnceTheSyncSendsIt()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var status = app.GetRequiredService<IGlobalSyncStatusService>();
+        status.Start();
+        await ScreensTests.Eventually(() => status.StatusText == "Up to date");
+
+        await app.GetRequiredService<DatabaseContext>().AddGroupAsync(new GroupEntity { GroupName = "Choir", GroupDescription = "", GroupAddress1 = "", GroupCity = "", GroupState = "", GroupZip = "", OrganizationId = StandInApp.FirstCharity });
+        await ScreensTests.Eventually(() => status.StatusText == "Waiting (1)");
+
+        await app.GetRequiredService<IFirebaseIncrementalSyncService>().SynchronizeActiveOrganizationAsync(includeGlobal: true);
+        await ScreensTests.Eventually(() => status.StatusText == "Up to date");
+    }
+
+    [Fact]
     public async Task AutomaticSyncPullsAChangeMadeElsewhere()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
