@@ -167,11 +167,14 @@ public sealed partial class FirebaseIncrementalSyncService(
                 "Incremental synchronization for organization {OrganizationId} was canceled because the selected organization changed.",
                 organizationId);
         }
+        catch (OperationCanceledException)
+        {
+            await syncStatus.MarkSyncCanceledAsync().ConfigureAwait(false);
+            throw;
+        }
         catch (Exception exception)
         {
-            await (exception is OperationCanceledException
-                ? syncStatus.MarkSyncCanceledAsync()
-                : syncStatus.MarkSyncFailedAsync(exception)).ConfigureAwait(false);
+            await syncStatus.MarkSyncFailedAsync(exception).ConfigureAwait(false);
             throw;
         }
     }
