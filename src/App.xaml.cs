@@ -166,13 +166,14 @@ public partial class App : Application
         }
 
         // Parts without "=" are dropped, and only the first "=" splits a pair, so values may
-        // contain "=". Repeated keys, including ones that differ only in case, make ToDictionary
-        // throw.
+        // contain "=". Repeated keys, including ones that differ only in case, keep the first
+        // value.
         var values = uri.Query.TrimStart('?')
             .Split('&', StringSplitOptions.RemoveEmptyEntries)
             .Select(part => part.Split('=', 2))
             .Where(pair => pair.Length == 2)
-            .ToDictionary(pair => pair[0], pair => Uri.UnescapeDataString(pair[1]), StringComparer.OrdinalIgnoreCase);
+            .GroupBy(pair => pair[0], StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => Uri.UnescapeDataString(group.First()[1]), StringComparer.OrdinalIgnoreCase);
         values.TryGetValue("organizationId", out var organizationId);
         values.TryGetValue("code", out var code);
 

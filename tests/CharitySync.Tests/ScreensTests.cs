@@ -126,6 +126,15 @@ public class ScreensTests
     }
 
     [Fact]
+    public void ACheckInLinkThatRepeatsAKeyOpensSelfCheckInWithTheFirstValue()
+    {
+        using var program = new SignedInProgram();
+        program.Run($"link charitysync://check-in?organizationId={StandInApp.FirstCharity}&code=ABCD2345&Code=WXYZ6789");
+        program.Page<SelfCheckInView>();
+        Assert.Contains("[CheckInCodeEntry]: \"ABCD2345\"", program.Show());
+    }
+
+    [Fact]
     public async Task SelfCheckInResolvesTheCodeThenChecksTheChosenHouseholdIn()
     {
         var backend = new RecordingBackend(body => (string?)body["action"] switch
