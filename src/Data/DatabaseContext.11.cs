@@ -136,11 +136,11 @@ public partial class DatabaseContext : IAsyncDisposable
             .ConfigureAwait(false);
 
         // group roles per org
-        var grouped = data.GroupBy(x => x.Organization);
+        var grouped = data.GroupBy(x => x.Organization.OrganizationId);
 
         foreach (var group in grouped)
         {
-            results.Add((group.Key, group.Select(x => x.Role).ToList()));
+            results.Add((group.First().Organization, group.Select(x => x.Role).ToList()));
         }
 
         return results;
