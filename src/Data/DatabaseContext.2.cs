@@ -15,7 +15,8 @@ public partial class DatabaseContext : IAsyncDisposable
 {
     /// <summary>
     /// Replaces the whole attendance set for a meeting: every live row is removed and the given
-    /// rows are added, in one save. Rows already marked deleted are left in place.
+    /// rows are added, in one save; a given row with a stored row's key updates that row. Rows
+    /// already marked deleted are left in place.
     /// </summary>
     public async Task SaveAttendanceAsync(string meetingId, IEnumerable<AttendanceRecordEntity> rows)
     {
@@ -33,16 +34,22 @@ public partial class DatabaseContext : IAsyncDisposable
             .ToListAsync();
 
         // Removal and insert go through a single SaveChangesAsync, so a failed insert leaves the
-        // previous attendance intact.
-        db.AttendanceRecords.RemoveRange(existing);
+        // previous attendance intact. A stored row given again is updated, not removed and added,
+        // as one context cannot track two rows with the same key.
+        var given = rows.ToList();
+        db.AttendanceRecords.RemoveRange(existing.Where(e => !given.Any(r => r.AttendanceRecordId == e.AttendanceRecordId)));
 
-        foreach (var r in rows)
+        foreach (var r in given)
         {
             // The meeting and organization values set by the caller are always overwritten, so a
             // row cannot be filed under another meeting.
             r.MeetingId = meetingId;           // ensure correct meeting
             r.OrganizationId = orgId;          // ensure correct org
-            db.AttendanceRecords.Add(r);
+            var stored = existing.Find(e => e.AttendanceRecordId == r.AttendanceRecordId);
+            if (stored is null)
+                db.AttendanceRecords.Add(r);
+            else
+                (stored.MemberId, stored.Present, stored.OrganizationId) = (r.MemberId, r.Present, orgId);
         }
 
         await db.SaveChangesAsync();
@@ -309,7 +316,8 @@ public partial class DatabaseContext : IAsyncDisposable
 
         await using var db = await _factory.CreateDbContextAsync();
         // Names are compared ignoring case within the organization, and an existing row is
-        // returned instead of a duplicate. Deleted households are also matched and returned.
+        // returned instead of a duplicate. Deleted households are hidden by the soft-delete filter
+        // and not matched.
         var existing = await db.Households.FirstOrDefaultAsync(household =>
             household.OrganizationId == organizationId && household.Name.ToLower() == name.ToLower());
         if (existing is not null) return existing;

@@ -97,6 +97,21 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task AttendanceSavedAgainWithItsStoredRowsIsUpdated()
+    {
+        var (factory, db, orgId, groupId, memberIds) = await SeedAsync();
+        var meeting = await db.CreateOrGetAttendanceMeetingAsync(groupId, new DateTime(2026, 12, 6, 10, 0, 0), orgId, "Rehearsal", "None");
+        await db.SaveAttendanceAsync(meeting.MeetingId, memberIds.Select(id => new AttendanceRecordEntity { MemberId = id, Present = true }));
+        await using var check = await factory.CreateDbContextAsync();
+        var stored = await check.AttendanceRecords.AsNoTracking().ToListAsync();
+        stored.Single(r => r.MemberId == memberIds[1]).Present = false;
+
+        await db.SaveAttendanceAsync(meeting.MeetingId, stored);
+        Assert.Equal([memberIds[0]], check.AttendanceRecords.AsNoTracking().Where(r => r.Present).Select(r => r.MemberId));
+        Assert.Equal(2, check.AttendanceRecords.Count());
+    }
+
+    [Fact]
     public async Task ALeaderStartsCheckInAndAMemberChecksInWithItsLinkAtTheBackend()
     {
         using var backend = new StandInBackend();
