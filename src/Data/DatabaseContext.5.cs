@@ -31,10 +31,13 @@ public partial class DatabaseContext : IAsyncDisposable
         if (view is null)
             return false;
 
+        // A live mapping is preferred over a soft-deleted one for the same role and view.
         var mapping = await db.RoleToViewXrefs
+            .IgnoreQueryFilters()
+            .OrderBy(x => x.IsDeleted)
             .FirstOrDefaultAsync(x => x.RoleId == roleId && x.ViewNameId == viewNameId);
 
-        var previousAccessLevel = mapping?.AccessLevel ?? ViewAccessLevel.None;
+        var previousAccessLevel = mapping is { IsDeleted: false } ? mapping.AccessLevel : ViewAccessLevel.None;
         // Removing edit rights only matters for lock-out when the role held Edit or higher before
         // and drops below it, and only on an organization administration view; the ordering of
         // ViewAccessLevel values is what makes these comparisons work.
