@@ -26,7 +26,8 @@ public partial class DatabaseContext : IAsyncDisposable
 
         IQueryable<MaintenanceTaskEntity> query = db.MaintenanceTasks.AsQueryable();
 
-        // An empty organizationId applies no filter and returns tasks from every organization.
+        // An empty organizationId is rejected, so results never span organizations.
+        ArgumentException.ThrowIfNullOrWhiteSpace(organizationId);
         if (!string.IsNullOrWhiteSpace(organizationId))
         {
             query = query.Where(x => x.OrganizationId == organizationId);
