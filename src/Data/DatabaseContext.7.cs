@@ -1265,19 +1265,17 @@ public partial class DatabaseContext : IAsyncDisposable
 
             var actorForTargetScope = GetActingMemberIdForAuditAsync().Trim();
             var globalLinks = await db.GlobalMemberRolesEntity
-                .Where(item => item.RoleId != null && item.RoleId == previousOld)
+                .Where(item => item.RoleId != null && (item.RoleId == previousOld || item.RoleId == newRole))
                 .ToListAsync().ConfigureAwait(false);
-            // When no global link holds the previous role, the method returns early, and the
-            // organization role and body type rewrites below do not run.
-            if (globalLinks.Count == 0)
-                return true;
+            // When no global link holds the previous role, the organization role and body type
+            // rewrites below still run.
 
             // Members who hold both the previous and the target role globally land in
             // affectedMemberIds and are skipped here. Everyone else who holds the previous role
             // has it swapped for the target role.
             var globalPerMember = globalLinks.GroupBy(l => l.MemberId);
             var affectedMemberIds = globalPerMember
-                .Where(b => b.Any(x => string.Equals(x.RoleId, targetRole, StringComparison.OrdinalIgnoreCase)))
+                .Where(b => b.Any(x => string.Equals(x.RoleId, newRole, StringComparison.OrdinalIgnoreCase)))
                 .Select(b => b.Key)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
