@@ -333,10 +333,16 @@ public partial class DatabaseContext
             .Where(m => rows.Contains(m.MemberId))
             .ToListAsync();
 
-        // Only "Member" roles are loaded, so RoleName is "Member" whatever RoleId holds.
+        // The roles referenced by the assignments are loaded so each row shows its own role name.
+        var assignmentRoleIds = assignments
+            .Select(a => a.RoleId)
+            .OfType<string>()
+            .Distinct()
+            .ToList();
+
         var roles = await db.Roles
             .AsNoTracking()
-            .Where(r => r.RoleName == "Member" && (r.OrganizationId == string.Empty || r.OrganizationId == organizationId))
+            .Where(r => assignmentRoleIds.Contains(r.RoleId))
             .ToListAsync();
 
         var orgNames = await db.Organizations
@@ -348,8 +354,7 @@ public partial class DatabaseContext
             .Select(row =>
             {
                 var member = members.FirstOrDefault(m => string.Equals(m.MemberId, row.MemberId, StringComparison.OrdinalIgnoreCase));
-                var role = roles.FirstOrDefault(r => row.OrganizationId == r.OrganizationId)
-                    ?? roles.FirstOrDefault(r => string.IsNullOrWhiteSpace(r.OrganizationId));
+                var role = row.RoleId is null ? null : roles.FirstOrDefault(r => r.RoleId == row.RoleId);
                 return new OrganizationMemberRoleAssignment(
                     row.OrganizationId,
                     orgNames.TryGetValue(row.OrganizationId, out var orgName) ? orgName : "",

@@ -55,6 +55,16 @@ public class OrganizationAdministrationTests
     }
 
     [Fact]
+    public async Task RoleAssignmentsNameEachMembersOwnRole()
+    {
+        var (factory, organizationId) = await SeedOrganizationAsync(("Ann", "Lee", true));
+
+        var assignments = await new DatabaseContext(factory).GetOrganizationMemberRolesAsync(organizationId);
+
+        Assert.Equal("Admin", Assert.Single(assignments).RoleName);
+    }
+
+    [Fact]
     public async Task ReferenceListsAreKeptPerOrganization()
     {
         var (factory, organizationId) = await SeedOrganizationAsync(("Ann", "Lee", true));
