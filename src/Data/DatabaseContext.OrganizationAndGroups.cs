@@ -263,21 +263,23 @@ public partial class DatabaseContext
 		existing.GroupState = (group.GroupState ?? string.Empty).Trim();
 		existing.GroupZip = (group.GroupZip ?? string.Empty).Trim();
 
-		if (group.IsDefaultForMessaging && !string.IsNullOrWhiteSpace(group.OrganizationId))
+		var targetOrganizationId = string.IsNullOrWhiteSpace(group.OrganizationId) ? existing.OrganizationId : group.OrganizationId;
+
+		if (group.IsDefaultForMessaging && !string.IsNullOrWhiteSpace(targetOrganizationId))
 		{
 			// The group being edited is excluded, so it does not clear its own flag. Like the
 			// insert path, this update is committed immediately.
 			await db.Groups
-				.Where(item => item.OrganizationId == group.OrganizationId
+				.Where(item => item.OrganizationId == targetOrganizationId
 					&& item.GroupId != group.GroupId
 					&& item.IsDefaultForMessaging)
 				.ExecuteUpdateAsync(setters => setters.SetProperty(item => item.IsDefaultForMessaging, false));
 		}
 
-		if (group.IsPrimaryForAttendance && !string.IsNullOrWhiteSpace(group.OrganizationId))
+		if (group.IsPrimaryForAttendance && !string.IsNullOrWhiteSpace(targetOrganizationId))
 		{
 			var existingPrimaries = await db.Groups
-				.Where(item => item.OrganizationId == group.OrganizationId
+				.Where(item => item.OrganizationId == targetOrganizationId
 					&& item.GroupId != group.GroupId
 					&& item.IsPrimaryForAttendance)
 				.ToListAsync();
