@@ -119,8 +119,8 @@ internal static class DatabaseSecurityOptions
             SqliteConnection.ClearAllPools();
             // The original and its sidecars are kept under a token name until the encrypted copy
             // passes a second check at the real path.
-            MoveDatabaseAndSidecars(dbPath, backupPath);
             originalMoved = true;
+            MoveDatabaseAndSidecars(dbPath, backupPath);
             File.Move(encryptingPath, dbPath);
 
             if (!CanOpenDatabase(dbPath, encryptionKey))
@@ -139,7 +139,10 @@ internal static class DatabaseSecurityOptions
         {
             if (originalMoved && File.Exists(backupPath))
             {
-                TryDeleteDatabaseAndSidecars(dbPath);
+                if (File.Exists(dbPath))
+                {
+                    TryDeleteDatabaseAndSidecars(dbPath);
+                }
                 try
                 {
                     MoveDatabaseAndSidecars(backupPath, dbPath);
