@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace CharitySync.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(CharitySyncDbContext))]
-    [Migration("20260913225322_AddFinancialQueryIndexes")]
     public partial class AddFinancialQueryIndexes : Migration
     {
         /// <inheritdoc />
