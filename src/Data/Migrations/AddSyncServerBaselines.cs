@@ -13,7 +13,7 @@ namespace CharitySync.Data.Migrations;
 /// </summary>
 [DbContext(typeof(CharitySyncDbContext))]
 [Migration("20261016180000_AddSyncServerBaselines")]
-public sealed class AddSyncServerBaselines : Migration
+public sealed partial class AddSyncServerBaselines : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {
