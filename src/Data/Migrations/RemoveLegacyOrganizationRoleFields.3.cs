@@ -6,8 +6,6 @@ using CharitySync.Data;
 
 namespace CharitySync.Data.Migrations
 {
-    [DbContext(typeof(CharitySyncDbContext))]
-    [Migration("20260719114408_RemoveLegacyOrganizationRoleFields")]
     /// <inheritdoc />
     public partial class RemoveLegacyOrganizationRoleFields : Migration
     {
