@@ -135,7 +135,8 @@ public partial class AndroidLocalNotificationService
         }
 
         var requestCode = Math.Abs(HashCode.Combine(title, message, actionUrl ?? string.Empty, Environment.TickCount64));
-        var intent = new Intent(context, typeof(MemberHealthNotificationReceiver));
+        var intent = context.PackageManager?.GetLaunchIntentForPackage(context.PackageName!)
+            ?? throw new InvalidOperationException("Android could not resolve the app launch activity.");
 
         if (!string.IsNullOrWhiteSpace(actionUrl) &&
             Uri.TryCreate(actionUrl, UriKind.Relative, out var deepLink))
