@@ -206,7 +206,7 @@ public sealed class BankStatementImportService
             var block = matches[i].Groups[1].Value;
             var dateText = OfxValue(block, "DTPOSTED");
             var amountText = OfxValue(block, "TRNAMT");
-            if (!TryParseOfxDate(dateText, out var date) || !TryParseMoney(amountText, out var amount, invariant: false))
+            if (!TryParseOfxDate(dateText, out var date) || !TryParseMoney(amountText.Replace(',', '.'), out var amount, invariant: true))
                 throw new InvalidOperationException($"OFX/QFX transaction {i + 1} has an invalid date or amount.");
             // NAME and MEMO are joined with " - ", dropping blanks and a MEMO that repeats NAME,
             // ignoring case.

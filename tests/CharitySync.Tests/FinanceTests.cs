@@ -94,6 +94,24 @@ public class FinanceTests
     }
 
     [Fact]
+    public void OfxAmountsKeepTheirDecimalsUnderACommaCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var document = new BankStatementImportService().Analyze(
+                "<OFX><BANKTRANLIST><STMTTRN><DTPOSTED>20260305<TRNAMT>-40.00<NAME>Hardware store</STMTTRN>"
+                + "<STMTTRN><DTPOSTED>20260306<TRNAMT>-2,50<NAME>Service fee</STMTTRN></BANKTRANLIST></OFX>", "march.ofx");
+            Assert.Equal([-40m, -2.5m], document.Rows.Select(row => row.Amount));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public async Task UndepositedIncomeIsListedInTheReconciliationHealthReview()
     {
         var books = await CreateBooksAsync();
