@@ -119,17 +119,17 @@ public sealed class BudgetApplicationService : IBudgetApplicationService
             query = query.Where(item => item.OrganizationId == organizationId);
         }
 
-        // Categories already present in the target year are skipped, so running this again adds no
-        // duplicates. A null category id counts as empty, so at most one line without a category
-        // id is carried forward.
-        List<string> existing = await query.Where(item => item.Year == toYear).Select(item => item.BudgetCategoryId ?? "").ToListAsync(cancellationToken);
+        // Categories already present in the target year for the same organisation are skipped, so
+        // running this again adds no duplicates. A null category id counts as empty, so at most one
+        // line without a category id is carried forward per organisation.
+        List<string> existing = await query.Where(item => item.Year == toYear).Select(item => (item.OrganizationId ?? "") + "|" + (item.BudgetCategoryId ?? "")).ToListAsync(cancellationToken);
         HashSet<string> existingIds = existing.ToHashSet();
 
         var sourceItems = await query.Where(item => item.Year == fromYear).ToListAsync(cancellationToken);
 
         foreach (BudgetItemEntity item in sourceItems)
         {
-            if (existingIds.Contains(item.BudgetCategoryId ?? ""))
+            if (existingIds.Contains((item.OrganizationId ?? "") + "|" + (item.BudgetCategoryId ?? "")))
             {
                 continue;
             }
@@ -156,7 +156,7 @@ public sealed class BudgetApplicationService : IBudgetApplicationService
                 Nov = item.Nov,
                 Dec = item.Dec,
                 BudgetAnnualAmount = item.BudgetAnnualAmount,
-                OrganizationId = organizationId ?? item.OrganizationId,
+                OrganizationId = string.IsNullOrWhiteSpace(organizationId) ? item.OrganizationId : organizationId,
             });
         }
 
