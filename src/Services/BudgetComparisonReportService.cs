@@ -633,8 +633,8 @@ public static class BudgetComparisonReportService
 
     private static IReadOnlyList<object?> BudgetExportRow(BudgetComparisonAppRow row, int lastMonth)
     {
-        // This sums all twelve actual months, while planned stops at lastMonth.
-        var actual = row.ActualMonths.Sum();
+        // Both actual and planned stop at lastMonth.
+        var actual = row.ActualMonths.Take(lastMonth).Sum();
         var planned = row.PlannedMonths.Take(lastMonth).Sum();
         return Enumerable.Concat<object?>(
                 Enumerable.Concat<object?>([row.Category, row.PlannedMonths[lastMonth - 1]], row.ActualMonths.Cast<object?>()),

@@ -110,6 +110,17 @@ public class FinancialReportsTests
     }
 
     [Fact]
+    public void BudgetExportCountsActualsOnlyToTheEndMonth()
+    {
+        var actual = new decimal[12];
+        actual[11] = 150m;
+        var document = BudgetComparisonReportService.BuildBudgetDocument([new BudgetComparisonAppRow("Utilities", 1200m, Enumerable.Repeat(100m, 12).ToArray(), actual)],
+            new DateTime(2025, 1, 1), new DateTime(2025, 6, 30), "Cash basis");
+
+        Assert.Equal(new object?[] { 0m, 600m, 600m, 1200m, 1200m }, document.Sections[0].Rows[0].Skip(14));
+    }
+
+    [Fact]
     public async Task SummaryTotalsTheYearsRevenueExpensesAndWeeklyGiving()
     {
         var vm = await OpenAsync();
