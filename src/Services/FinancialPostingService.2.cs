@@ -153,21 +153,18 @@ public sealed partial class FinancialPostingService :
             var applied = new Dictionary<string, decimal>(StringComparer.Ordinal);
             foreach (var row in values.OrderBy(row => row.CreatedAtUtc).ThenBy(row => row.FinancialAdjustmentId, StringComparer.Ordinal))
             {
-                var amount = FinancialAdjustmentFundAllocations.Read(row);
+                var amount = FinancialAdjustmentFundAllocations.Read(row) ?? [new FinancialAdjustmentFundLeg(row.FundId ?? string.Empty, row.Amount)];
                 foreach (var portion in amount)
                     if (sourceFunds.TryGetValue(portion.FundId, out var available))
                     {
                         var before = applied.GetValueOrDefault(portion.FundId);
-                        applied[portion.FundId] = before + portion.Amount;
                         // An original correction consumes availability and a reversal restores it.
-                        // available starts from the full source amount for each portion, not from
-                        // the running total.
-                        available += row.ReversesFinancialAdjustmentId == null ? -portion.Amount : portion.Amount;
-                        // The second test rejects a portion once earlier portions have already
-                        // used up the fund's whole source amount. Example: with a source of 100
-                        // and an earlier 100 applied, any later portion, a reversal included,
-                        // fails.
-                        if (available < 0 || sourceFunds[portion.FundId] - before <= decimal.Zero)
+                        // The running usage is compared with the fund's full source amount.
+                        var after = before + (string.IsNullOrWhiteSpace(row.ReversesFinancialAdjustmentId) ? portion.Amount : -portion.Amount);
+                        applied[portion.FundId] = after;
+                        // Example: with a source of 100 and an earlier 100 applied, a further
+                        // original portion fails, while a reversal of it is accepted.
+                        if (after > available)
                             throw new InvalidOperationException("A correction sequence overapplies or reverses a fund that is no longer available.");
                     }
                     else if (simulate)

@@ -238,6 +238,20 @@ public class FinancialPostingTests
     }
 
     [Fact]
+    public async Task DonorRefundOfTheWholeGiftIsReversed()
+    {
+        var books = await OpenBooksAsync();
+        var income = await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 1));
+        await AsUnsentAsync(books);
+        var refund = await books.Posting.PostAdjustmentAsync(new FinancialAdjustmentDraft(FinancialAdjustmentType.DonorRefund, OrganizationId,
+            new DateTime(2026, 3, 5), 100m, books.AccountId, null!, income.IncomeId, "Refund", "Gift returned to the donor", MemberId));
+
+        var reversal = await books.Posting.ReverseAdjustmentAsync(OrganizationId, refund.FinancialAdjustmentId, new DateTime(2026, 3, 6), "Refunded in error", MemberId);
+
+        Assert.Equal(refund.FinancialAdjustmentId, reversal.ReversesFinancialAdjustmentId);
+    }
+
+    [Fact]
     public async Task PeriodIsClosedOnlyWhenReadyAndCanBeReopened()
     {
         var books = await OpenBooksAsync();
