@@ -91,10 +91,9 @@ internal static class FinancialQueueProvenance
         var messages = await db.SyncOutboxMessages.IgnoreQueryFilters().Where(row => row.OrganizationId == organizationId && Enumerable.Contains(ids, row.SyncOutboxMessageId)).ToListAsync(cancellationToken).ConfigureAwait(false);
         foreach (var message in messages)
         {
-            // Only financial-table "Upsert" rows for this organization pass. Because the first
-            // clause already rejects anything but "Upsert", the commandId/Delete clause cannot
-            // change the outcome here.
-            if (!Tables.Contains(message.TableName) || message.Operation != "Upsert" || message.OrganizationId != organizationId
+            // Only financial-table rows for this organization pass, and unless the queue id is the
+            // command itself the operation must be "Upsert" or "Delete".
+            if (!Tables.Contains(message.TableName) || message.OrganizationId != organizationId
                 || message.SyncOutboxMessageId != commandId && message.Operation is not ("Upsert" or "Delete"))
                 throw new ConflictServiceException("Financial queue attempt provenance authority failed.");
             db.ChangeHistory.Add(new ChangeHistoryEntity
