@@ -17,10 +17,13 @@ public sealed partial class FinancialReconciliationService
     {
         await using var database = _databaseService.CreateConnection();
 
-        // Only the 80 most recently created batches are listed. Batches are not filtered by
-        // organization or account here; those ids only narrow the legacy counts.
+        // Only the 80 most recently created batches are listed. When an organization or account id
+        // is given, batches are limited to it; those ids also narrow the legacy counts.
         var batches = await database.DepositBatches
             .AsNoTracking()
+            .Where(item =>
+                (organizationId == null || item.OrganizationId == organizationId) &&
+                (bankAccountId == null || item.BankAccountId == bankAccountId))
             .OrderByDescending(item => item.CreatedAt)
             .Take(80)
             .ToListAsync();
