@@ -29,15 +29,16 @@ public sealed partial class FinancialReconciliationService
 			.ThenBy(item => item.ExternalSourceReference == null ? string.Empty : item.ExternalSourceReference)
 			.ToListAsync(cancellationToken)
 			.ConfigureAwait(false);
-		// Expenses must fall inside the period even when reconciled here, unlike incomes and
-		// adjustment legs, which are also pulled in by a link to this cycle alone; an expense
-		// reconciled to this cycle but dated outside the range is not listed.
+		// Expenses inside the period count unless reconciled to another cycle; like incomes and
+		// adjustment legs, they are also pulled in by a link to this cycle alone, so an expense
+		// reconciled to this cycle but dated outside the range is still listed.
 		var expenses = await db.BudgetExpenses
 			.AsNoTracking()
 			.Where(item =>
 				item.BankAccountId == cycle.BankAccountId &&
-				item.ChargeDate >= start && item.ChargeDate < end &&
-				(!item.Cleared || string.IsNullOrEmpty(item.ReconciledBankStatementCycleId) ||
+				(item.ChargeDate >= start && item.ChargeDate < end &&
+				 (!item.Cleared || string.IsNullOrEmpty(item.ReconciledBankStatementCycleId) ||
+				  item.ReconciledBankStatementCycleId == cycle.BankStatementCycleId) ||
 				 item.ReconciledBankStatementCycleId == cycle.BankStatementCycleId))
 			.OrderBy(item => item.ChargeDate)
 			.ThenBy(item => item.Vendor == null ? string.Empty : item.Vendor.Trim())
