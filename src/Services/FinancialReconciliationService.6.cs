@@ -189,7 +189,7 @@ StringComparer.Ordinal)
                     end)
                 .AsNoTracking()
                 .ToListAsync(cancellationToken).ConfigureAwait(false))
-            .SelectMany(item => item.Kind switch
+            .SelectMany(IEnumerable<StatementReviewRecord> (item) => item.Kind switch
             {
                 FinancialAdjustmentKind.Fee =>
                 [
