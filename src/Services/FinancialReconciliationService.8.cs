@@ -175,7 +175,7 @@ public sealed partial class FinancialReconciliationService
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        var transactions = GroupTransactions(incomes);
+        var transactions = GroupTransactions(incomes).ToList();
         var deposits = await dbContext.DepositBatches
             .AsNoTracking()
             .Where(batch => batch.OrganizationId == organizationId && (bankAccountId == null || batch.BankAccountId == bankAccountId))
@@ -429,16 +429,13 @@ public sealed partial class FinancialReconciliationService
     private static IEnumerable<GroupedIncomeTransaction> GroupTransactions(IReadOnlyList<IncomeEntity> incomes)
     {
         // The record key collapses entries with an envelope number onto date, donor and
-        // description. Entries without one key on their own IncomeId. Because IncomeId is also
-        // part of the key, two incomes fall in the same group only when their IncomeIds are equal
-        // too.
+        // description. Entries without one key on their own IncomeId.
         return incomes
             .GroupBy(income => new
             {
                 RecordKey = string.IsNullOrWhiteSpace(income.EnvelopeNumber)
                     ? income.IncomeId
-                    : $"{income.IncomeDate:yyyyMMdd}|{income.DonorName}|{income.Description}",
-                Fallback = income.IncomeId
+                    : $"{income.IncomeDate:yyyyMMdd}|{income.DonorName}|{income.Description}"
             })
             .Select(group =>
             {
