@@ -490,7 +490,7 @@ public sealed class FinancialReportExportService : IFinancialReportExportService
         return columns.Select(column => availableWidth * Math.Max(0.25, column.WidthWeight) / totalWeight).ToArray();
     }
 
-    private static string FormatPdfValue(object? value, FinancialReportCellFormat format) => value is null ? string.Empty : format switch
+    private static string FormatPdfValue(object? value, FinancialReportCellFormat format) => value is null or "" ? string.Empty : format switch
     {
         FinancialReportCellFormat.Currency => Convert.ToDecimal(value, CultureInfo.InvariantCulture).ToString("C2", CultureInfo.CurrentCulture),
         FinancialReportCellFormat.IntegerOrText when value is string text => text,

@@ -87,7 +87,7 @@ public class ReportsTests
         HostPlatform.Install(Path.Combine(Path.GetTempPath(), "charitysync-tests", Guid.NewGuid().ToString("N")));
         var document = new FinancialReportExportDocument("Summary", "2025", [new FinancialReportExportSection("Funds",
             [new FinancialReportExportColumn("Fund"), new FinancialReportExportColumn("Total", FinancialReportCellFormat.Currency)],
-            [["General", 150m], ["Building", 25m]])]);
+            [["General", 150m], ["Building", 25m], ["Pending", ""]])]);
         var exports = new FinancialReportExportService();
 
         AssertPdfRenders(await exports.ExportPdfAsync(document, "Summary"));
