@@ -515,8 +515,19 @@ public sealed class FirebaseRemoteSnapshotService : IFirebaseRemoteSnapshotServi
             if (empty && foreignKey.Properties.All(property => property.IsNullable)) continue;
             // A partly filled key, or a blank required key, fails.
             if (values.Any(value => value is null || value is string text && string.IsNullOrWhiteSpace(text))) return false;
-            if (!await ExistsIgnoringQueryFiltersAsync(db, foreignKey.PrincipalEntityType, foreignKey.PrincipalKey, values, cancellationToken).ConfigureAwait(false)) return false;
+            if (!(foreignKey.PrincipalEntityType == entityType && IsTrackedPrincipal(db, foreignKey.PrincipalEntityType, foreignKey.PrincipalKey, values))
+                && !await ExistsIgnoringQueryFiltersAsync(db, foreignKey.PrincipalEntityType, foreignKey.PrincipalKey, values, cancellationToken).ConfigureAwait(false)) return false;
         }
         return true;
     }
+
+    /// <summary>
+    /// A parent added earlier in the same batch of a self-referencing table is not yet saved and
+    /// so is invisible to the raw query, so the change tracker is checked for it first.
+    /// </summary>
+    private static bool IsTrackedPrincipal(CharitySyncDbContext db, IEntityType principalType, IKey principalKey, object?[] values)
+        => db.ChangeTracker.Entries().Any(entry =>
+            entry.State != EntityState.Deleted
+            && principalType.ClrType.IsAssignableFrom(entry.Metadata.ClrType)
+            && principalKey.Properties.Select((property, i) => Equals(entry.Property(property.Name).CurrentValue, values[i])).All(match => match));
 }
