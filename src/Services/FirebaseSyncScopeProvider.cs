@@ -42,7 +42,8 @@ public sealed class FirebaseSyncScopeProvider : IFirebaseSyncScopeProvider
             .AsNoTracking()
             .Where(membership =>
                 organizationIds.Contains(membership.OrganizationId) &&
-                membership.Status == OrganizationMembershipStatus.Approved);
+                membership.Status == OrganizationMembershipStatus.Approved &&
+                !membership.IsDeleted);
 
         // Distinct applies here because one member can have approved memberships in several
         // organizations in scope.
@@ -157,7 +158,8 @@ public sealed class FirebaseSyncScopeProvider : IFirebaseSyncScopeProvider
             .AsNoTracking()
             .Where(membership =>
                 membership.OrganizationId == organizationId &&
-                membership.Status == OrganizationMembershipStatus.Approved);
+                membership.Status == OrganizationMembershipStatus.Approved &&
+                !membership.IsDeleted);
 
         var memberIds = await approvedMemberships
             .Select(membership => membership.MemberId)
