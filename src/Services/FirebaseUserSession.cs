@@ -27,6 +27,11 @@ public sealed class FirebaseUserSession : IFirebaseUserSession, IFirebaseIdToken
     /// 64-bit read is never torn.
     /// </summary>
     long _sessionRevision;
+    /// <summary>
+    /// Revision of a sign-in whose new credentials are not yet saved, or -1. While it matches the
+    /// current revision, the stored credentials still belong to the previous user.
+    /// </summary>
+    long _pendingSignInRevision = -1;
     string? _idToken;
     DateTimeOffset _expiresUtc;
     /// <summary>
@@ -91,46 +96,58 @@ public sealed class FirebaseUserSession : IFirebaseUserSession, IFirebaseIdToken
         // Sign-in keeps the stored credentials until the new ones are saved. Only the in-memory
         // session is cleared and older operations are invalidated.
         var attemptRevision = BeginIdentityAttempt(removePersisted: false, cancellationToken);
-        // The caller gets the revision before any network call, so it can later call TrySignOut
-        // for exactly this attempt and no newer one.
-        onStarted?.Invoke(attemptRevision);
-        RequireRevision(attemptRevision, cancellationToken);
-        var uri = IdentityToolkitUri("accounts:signInWithPassword");
-        using var response = await _httpClient.PostAsJsonAsync(
-            uri,
-            new { email, password, returnSecureToken = true },
-            cancellationToken).ConfigureAwait(false);
-        var body = await response.Content.ReadAsStringAsync(cancellationToken)
-            .ConfigureAwait(false);
-        // The response may arrive after a sign-out or a newer attempt. Rechecking here stops a
-        // stale result from being saved or from signing out the newer session.
-        RequireRevision(attemptRevision, cancellationToken);
-        if (!response.IsSuccessStatusCode)
+        try
         {
-            // Signs out only if this attempt still owns the revision, so a failure here cannot
-            // clear a session started later.
-            TrySignOut(attemptRevision);
-            throw CreateAuthenticationException(response.StatusCode, body);
-        }
+            // The caller gets the revision before any network call, so it can later call TrySignOut
+            // for exactly this attempt and no newer one.
+            onStarted?.Invoke(attemptRevision);
+            RequireRevision(attemptRevision, cancellationToken);
+            var uri = IdentityToolkitUri("accounts:signInWithPassword");
+            using var response = await _httpClient.PostAsJsonAsync(
+                uri,
+                new { email, password, returnSecureToken = true },
+                cancellationToken).ConfigureAwait(false);
+            var body = await response.Content.ReadAsStringAsync(cancellationToken)
+                .ConfigureAwait(false);
+            // The response may arrive after a sign-out or a newer attempt. Rechecking here stops a
+            // stale result from being saved or from signing out the newer session.
+            RequireRevision(attemptRevision, cancellationToken);
+            if (!response.IsSuccessStatusCode)
+            {
+                // Signs out only if this attempt still owns the revision, so a failure here cannot
+                // clear a session started later.
+                TrySignOut(attemptRevision);
+                throw CreateAuthenticationException(response.StatusCode, body);
+            }
 
-        var result = JsonSerializer.Deserialize<SignInResponse>(body);
-        if (string.IsNullOrWhiteSpace(result?.IdToken) ||
-            string.IsNullOrWhiteSpace(result.RefreshToken) ||
-            string.IsNullOrWhiteSpace(result.LocalId))
+            var result = JsonSerializer.Deserialize<SignInResponse>(body);
+            if (string.IsNullOrWhiteSpace(result?.IdToken) ||
+                string.IsNullOrWhiteSpace(result.RefreshToken) ||
+                string.IsNullOrWhiteSpace(result.LocalId))
+            {
+                TrySignOut(attemptRevision);
+                throw new InvalidOperationException(
+                    "Firebase user authentication did not return the required session tokens.");
+            }
+
+            await SaveSessionAsync(
+                result.RefreshToken,
+                result.LocalId,
+                result.Email ?? email,
+                result.IdToken,
+                result.ExpiresIn,
+                attemptRevision,
+                cancellationToken).ConfigureAwait(false);
+        }
+        finally
         {
-            TrySignOut(attemptRevision);
-            throw new InvalidOperationException(
-                "Firebase user authentication did not return the required session tokens.");
+            // An attempt that ends without saving while it still owns the revision leaves the
+            // previous user's stored credentials current again, as before the attempt.
+            lock (_sessionGate)
+            {
+                if (_pendingSignInRevision == attemptRevision) _pendingSignInRevision = -1;
+            }
         }
-
-        await SaveSessionAsync(
-            result.RefreshToken,
-            result.LocalId,
-            result.Email ?? email,
-            result.IdToken,
-            result.ExpiresIn,
-            attemptRevision,
-            cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<string?> GetIdTokenAsync(CancellationToken cancellationToken = default)
@@ -374,6 +391,7 @@ public sealed class FirebaseUserSession : IFirebaseUserSession, IFirebaseIdToken
             _sessionRevision++;
             ClearInMemorySession();
             if (removePersisted) RemoveCredentials();
+            else _pendingSignInRevision = _sessionRevision;
             return _sessionRevision;
         }
     }
@@ -550,6 +568,10 @@ public sealed class FirebaseUserSession : IFirebaseUserSession, IFirebaseIdToken
             var userId = await _credentials.GetAsync(UserIdKey).ConfigureAwait(false);
             var email = await _credentials.GetAsync(EmailKey).ConfigureAwait(false);
             RequireRevision(revision, cancellationToken);
+            lock (_sessionGate)
+            {
+                if (_pendingSignInRevision == revision) return (null, null, null);
+            }
             return (refresh, userId, email);
         }
         finally
@@ -587,6 +609,7 @@ public sealed class FirebaseUserSession : IFirebaseUserSession, IFirebaseIdToken
             lock (_sessionGate)
             {
                 RequireRevision(revision, cancellationToken);
+                _pendingSignInRevision = -1;
                 UserId = userId;
                 Email = email;
                 SetToken(idToken, expiresIn);

@@ -7,6 +7,8 @@ using CharitySync.Services;
 using CharitySync.Views;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 
 namespace CharitySync.Tests;
 
@@ -195,5 +197,47 @@ public sealed class SignInTests : IDisposable
         auth.Logout();
         await using var afterSignOut = await StandInApp.StartAsync(_backend);
         Assert.False(await afterSignOut.GetRequiredService<AuthService>().TryRestoreRememberedSessionAsync());
+    }
+
+    [Fact]
+    public async Task RememberedPersonSignsInOnTheDeviceWhileSignInServiceIsUnreachable()
+    {
+        TestPlatform.NewDataFolder();
+        await using (var first = await StandInApp.StartAsync(_backend))
+            Assert.True((await first.GetRequiredService<AuthService>().AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, true)).IsSuccess);
+
+        await using var restarted = await StandInApp.StartAsync(_backend);
+        restarted.GetRequiredService<IOptions<FirebaseSyncOptions>>().Value.IdentityToolkitBaseUrl = $"http://127.0.0.1:{StandIn.FreePort()}/identitytoolkit/v1";
+        var auth = restarted.GetRequiredService<AuthService>();
+
+        Assert.True((await auth.AuthenticateUser(StandInApp.AdminEmail, StandInApp.AdminPassword, true)).IsSuccess);
+        Assert.True(auth.IsOfflineSession);
+    }
+
+    [Fact]
+    public async Task TokenAskedForWhileSigningInAsAnotherPersonIsNotThePreviousPersons()
+    {
+        TestPlatform.NewDataFolder();
+        var options = new FirebaseSyncOptions();
+        StandInApp.PointAt(_backend, options);
+        var held = new TaskCompletionSource();
+        var session = new FirebaseUserSession(new HttpClient(new HeldSignIn(held.Task)), Options.Create(options), new SecureFirebaseCredentialStore(), NullLogger<FirebaseUserSession>.Instance);
+        await session.EnrollAsync("earlier@charitysync.test", "Earlier-Pass-1");
+
+        var signIn = session.SignInAsync(StandInApp.AdminEmail, StandInApp.AdminPassword);
+        Assert.Null(await session.GetIdTokenAsync());
+        held.SetResult();
+        await signIn;
+        Assert.Equal(StandInApp.AdminEmail, session.Email);
+    }
+
+    /// <summary>Holds each password sign-in until the test lets it through.</summary>
+    private sealed class HeldSignIn(Task held) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("accounts:signInWithPassword", StringComparison.Ordinal)) await held;
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 }
