@@ -159,10 +159,12 @@ public sealed class OrganizationReferenceDataService(
         var donorTypes = await donorTypesQuery
                 .OrderBy(d => d.Name)
                 .ToListAsync(cancellationToken);
-        // SingleOrDefault throws if more than one defaults row matches. That can happen when the
-        // query is left unfiltered. A missing row becomes an unsaved blank entity.
-        var defaults = await financialDefaultsQuery
-                              .SingleOrDefaultAsync(cancellationToken)
+        // SingleOrDefault throws if more than one defaults row matches, so an unfiltered query is
+        // not read. A missing row becomes an unsaved blank entity.
+        var defaults = (string.IsNullOrWhiteSpace(organizationId)
+                               ? null
+                               : await financialDefaultsQuery
+                                       .SingleOrDefaultAsync(cancellationToken))
                       ?? new OrganizationFinancialDefaultsEntity
                       {
                               OrganizationId = organizationId ?? string.Empty
@@ -211,6 +213,34 @@ public sealed class OrganizationReferenceDataService(
             CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(organizationId))
+        {
+            return false;
+        }
+
+        ReferencePermission? permission;
+        try
+        {
+            permission = await RequireMutationAsync(
+                    nameof(CharitySyncDbContext.IncomeTypes),
+                    organizationId,
+                    cancellationToken);
+            if (permission is not null)
+            {
+                await RequireAdditionalWriteAsync(
+                        nameof(CharitySyncDbContext.PaymentMethods),
+                        permission,
+                        cancellationToken);
+                await RequireAdditionalWriteAsync(
+                        nameof(CharitySyncDbContext.Incomes),
+                        permission,
+                        cancellationToken);
+                await RequireAdditionalWriteAsync(
+                        nameof(CharitySyncDbContext.OrganizationFinancialDefaults),
+                        permission,
+                        cancellationToken);
+            }
+        }
+        catch (InvalidOperationException)
         {
             return false;
         }
@@ -351,6 +381,7 @@ public sealed class OrganizationReferenceDataService(
                 }
             }
 
+            RequireCurrent(permission);
             await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }
 
