@@ -151,6 +151,12 @@ public sealed class TrainingApplicationService(IDbContextFactory<CharitySyncDbCo
             // FindAsync checks tracked entities first, so rows loaded above are updated in place.
             // A duplicate id in the request overwrites the entry added earlier in this loop.
             var existing = await db.TrainingAttendances.FindAsync([attendance.TrainingAttendanceId], cancellationToken).ConfigureAwait(false);
+            var existingSessionId = existing?.TrainingSessionId;
+            if (existing != null && !string.Equals(existingSessionId, session.TrainingSessionId, StringComparison.Ordinal)
+                && !await db.TrainingSessions.AnyAsync(item => item.TrainingSessionId == existingSessionId && item.OrganizationId == session.OrganizationId, cancellationToken).ConfigureAwait(false))
+            {
+                throw new InvalidOperationException("This training attendance belongs to a different organization.");
+            }
             if (existing == null) db.TrainingAttendances.Add(attendance);
             else db.Entry(existing).CurrentValues.SetValues(attendance);
         }
