@@ -157,13 +157,13 @@ public partial class AdminDataExplorerViewModel : ObservableObject
         var persisted = await syncUsageProjectionService.LoadProjectedUsageAsync(db, member, loadSnapshot.CurrentUser, loadSnapshot.LinkedMemberId, loadSnapshot.Organization, cancellationToken: CancellationToken.None);
         ReplaceUsageState(SelectedAdminSyncUsageState, persisted);
         RefreshSelectedSyncCounterEditor();
-        // The audit target falls back to the plain "Member" when no benevolent member is selected.
+        // The audit target is the member whose limit changed.
         // The stored values are taken from the reloaded projection, not from the text that was
         // typed.
         await AuditSecuritySettingChangeAsync(
             SecuritySettingAuditChange.Create(
                 SecuritySettingScope.IndividualMember,
-                SelectedBenevolentMember is null ? "Member" : $"Member:{SelectedBenevolentMember.Id}",
+                $"Member:{member.Id}",
                 "SyncCounter.MonthlyOverride",
                 persisted.EffectiveLimit,
                 persisted?.MonthlyLimitOverride,
