@@ -140,14 +140,16 @@ public partial class AdminDataExplorerViewModel : ObservableObject
                 new Microsoft.Maui.ApplicationModel.DataTransfer.ShareFileRequest(
                     "Save CharitySync portable recovery package",
                     new Microsoft.Maui.ApplicationModel.DataTransfer.ShareFile(packagePath, "application/octet-stream")));
+            // The share target may read the file after the sheet returns, so it is kept once shared.
+            packagePath = null;
             BackupCatalogStatus = "The portable recovery package is ready. Keep it and its recovery password in separate secure locations.";
         }
         catch (Exception ex) { BackupCatalogStatus = $"Portable recovery export failed: {GetRootErrorMessage(ex)}"; }
         finally
         {
             // Clearing the local only drops this reference to the password. The exported package
-            // file is deleted in every outcome, including after a successful share. TryDelete
-            // receives null if creation failed before a path was returned.
+            // file is deleted when the share request fails. TryDelete receives null if creation
+            // failed before a path was returned or the share request was made.
             recoveryPassword = string.Empty;
             Services.SensitiveExportStorage.TryDelete(packagePath);
         }
