@@ -286,7 +286,7 @@ public partial class AdminDataExplorerViewModel : ObservableObject
                 // ones.
                 if (prop.GetContainingForeignKeys().Any()) keys.Add("FK");
 
-                string keySuffix = keys.Count > 0 ? " " + string.Join(" ", keys) : string.Empty;
+                string keySuffix = keys.Count > 0 ? " " + string.Join(", ", keys) : string.Empty;
                 sb.AppendLine($" {typeName} {propName}{keySuffix}");
             }
             sb.AppendLine(" }");
