@@ -126,6 +126,8 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
     [ObservableProperty] private bool hasActiveCheckIn;
     [ObservableProperty] private string nfcCheckInLink = string.Empty;
     private byte[]? _checkInQrBytes;
+    private int _memberLoadVersion;
+    private int _historyLoadVersion;
 
     /// <summary>
     /// Example: 10 members with 6 present and 2 additional gives Present 6, Absent 4 and Total 8.
@@ -267,6 +269,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
     {
         Meetings.Clear();
         ResetMembersWithSubscriptions();
+        _historyLoadVersion++;
         MeetingHistory.Clear();
 
         if (SelectedGroup == null) return;
@@ -305,6 +308,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
 
         // Load member information and attendance
         ResetMembersWithSubscriptions();
+        var memberLoad = _memberLoadVersion;
         if (SelectedGroup != null)
         {
             var memberIds = await _db.GetMemberIdsForGroupAsync(SelectedGroup.GroupId);
@@ -312,7 +316,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
             if (memberIds.Count > 0)
             {
                 var allMembers = await _db.GetMembersAsync(_currentOrgId);
-                foreach (var member in allMembers.Where(mm => memberIds.Contains(mm.MemberId)))
+                foreach (var member in allMembers.Where(mm => memberLoad == _memberLoadVersion && memberIds.Contains(mm.MemberId)))
                 {
                     AddMemberWithSubscription(new MemberAttendance(member.MemberId, ($"{member.FirstName} {member.LastName}").Trim(), false));
                 }
@@ -320,7 +324,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
             else
             {
                 var allMembers = await _db.GetMembersAsync(_currentOrgId);
-                foreach (var member in allMembers)
+                foreach (var member in allMembers.Where(mm => memberLoad == _memberLoadVersion))
                 {
                     AddMemberWithSubscription(new MemberAttendance(member.MemberId, ($"{member.FirstName} {member.LastName}").Trim(), false));
                 }
@@ -396,6 +400,8 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
 
     private async Task LoadMeetingHistoryAsync(string groupId)
     {
+        var historyLoad = ++_historyLoadVersion;
+        var groupName = SelectedGroup?.GroupName ?? string.Empty;
         MeetingHistory.Clear();
 
         // Reads the list again instead of reusing Meetings, so it can run in the background
@@ -408,6 +414,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         {
             var hc = await _db.GetHeadcountForMeetingAsync(m.MeetingId);
             var records = await _db.GetAttendanceForMeetingAsync(m.MeetingId);
+            if (historyLoad != _historyLoadVersion) return;
 
             int headcount = hc?.GeneralCount ?? 0;
             int additional = hc?.AdditionalAttendees ?? 0;
@@ -452,7 +459,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
             {
                 MeetingId = m.MeetingId,
                 MeetingDate = m.MeetingDate,
-                GroupName = SelectedGroup?.GroupName ?? string.Empty,
+                GroupName = groupName,
                 Headcount = headcount,
                 PresentCount = total,
                 AbsentCount = absent
@@ -633,8 +640,8 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         if (Meetings.FirstOrDefault(m => m.MeetingId == meeting.MeetingId) == null)
             Meetings.Insert(0, meeting);
 
-        // Setting SelectedMeeting also starts OnSelectedMeetingChangedAsync, which loads members
-        // in the background alongside the load below.
+        // Setting SelectedMeeting also starts OnSelectedMeetingChangedAsync in the background; its
+        // member list is superseded by the load below.
         SelectedMeeting = meeting;
         MeetingDateTime = SelectedMeeting.MeetingDate;
 
@@ -689,6 +696,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
             // When no meeting is selected, the meeting is created or fetched first so the
             // attendance rows have a MeetingId to attach to.
             var meetingId = SelectedMeeting?.MeetingId;
+            MeetingEntity? createdMeeting = null;
             if (meetingId is null)
             {
                 if (MeetingDateTime is null)
@@ -710,9 +718,8 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
                 if (Meetings.FirstOrDefault(m => m.MeetingId == meeting.MeetingId) == null)
                     Meetings.Insert(0, meeting);
 
-                SelectedMeeting = meeting;
+                createdMeeting = meeting;
                 meetingId = meeting.MeetingId;
-                MeetingDateTime = SelectedMeeting.MeetingDate;
             }
 
             // Name and recurrence are written even for an existing meeting, because
@@ -751,6 +758,12 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
             });
 
             await _db.SaveAttendanceAsync(meetingId, list);
+
+            if (createdMeeting != null)
+            {
+                SelectedMeeting = createdMeeting;
+                MeetingDateTime = SelectedMeeting.MeetingDate;
+            }
 
             // The reload reapplies the newest-row-per-member rule to what was just written, so the
             // UI shows what is stored.
@@ -874,6 +887,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         foreach (var member in Members)
             member.PropertyChanged -= OnMemberAttendancePropertyChanged;
 
+        _memberLoadVersion++;
         Members.Clear();
         RefreshFilteredMembers();
         NotifyAttendanceSummaryChanged();
