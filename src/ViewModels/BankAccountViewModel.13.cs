@@ -20,10 +20,13 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
     [RelayCommand]
     private void AddAdjustment()
     {
-        SelectedAdjustment.Amount = 0;
-        SelectedAdjustment.IsIncrease = true;
-        SelectedAdjustment.Description = "Adjustment";
-        ReconciliationAdjustments.Add(SelectedAdjustment);
+        var adjustment = new BankReconAdjustment
+        {
+            Amount = 0,
+            IsIncrease = true,
+            Description = "Adjustment"
+        };
+        ReconciliationAdjustments.Add(adjustment);
         ReconcileWarning = "Enter target balance before checking difference";
         OnPropertyChanged(nameof(TotalUndeposited));
         OnPropertyChanged(nameof(DepositsInProcess));
@@ -401,9 +404,9 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
                 IncludeInDeposit = true
             }).ToList()
         };
-        // When the previous batch has a real date, the saved batch keeps that date rather than the
-        // newly entered deposit date.
-        if (previousBatch != null && previousBatch.Date != DateTime.MinValue)
+        // When no deposit date was entered and the previous batch has a real date, the saved batch
+        // keeps that date.
+        if (previousBatch != null && previousBatch.Date != DateTime.MinValue && DepositDate == DateTime.MinValue)
             batch.Date = previousBatch.Date;
         // The original creation time is carried over unless it was never set. Updated always takes
         // the current time.
@@ -413,7 +416,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
         batch.Updated = DateTime.Now;
         // The replacement is saved before the previous batch is reversed. If the save throws, the
         // old batch stays in place. A previous batch that is already Transmitted is not reversed.
-        batch.Status = DepositBatchStatus.Transmitted;
+        batch.Status = new DepositBatch().Status;
         await _depositBatchService.SaveBatchAsync(batch);
         if (previousBatch != null && previousBatch.Status != DepositBatchStatus.Transmitted)
             await _depositBatchService.ReverseBatchAsync(previousBatch.DepositBatchId);
