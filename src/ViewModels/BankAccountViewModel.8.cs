@@ -202,6 +202,8 @@ public partial class BankAccountViewModel
         var adjustments = await _financialAdjustments.LoadAsync(organizationId, bankAccountId);
         var funds = await db.Funds.AsNoTracking().Where(item => item.OrganizationId == organizationId)
             .OrderBy(item => item.Name).ToListAsync();
+        if (organizationId != _currentOrgId || bankAccountId != SelectedAccount?.BankAccountId)
+            return;
         FinancialAdjustmentFunds = new ObservableCollection<FundEntity>(funds);
         // Fund names are reapplied to existing correction allocation rows. A fund id with no
         // loaded fund shows the raw id.
