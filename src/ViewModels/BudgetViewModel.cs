@@ -232,7 +232,9 @@ public partial class BudgetViewModel : ObservableObject, IRecipient<SelectedOrga
             // off leaves the total as it is.
             if (SetProperty(ref _useOverrides, value) && _useOverrides)
             {
+                _suppressRecalc = true;
                 AnnualAmount = SumMonths(SelectedItem);
+                _suppressRecalc = false;
             }
         }
     }
@@ -336,7 +338,13 @@ public partial class BudgetViewModel : ObservableObject, IRecipient<SelectedOrga
         }
 
         using var mutation = Access.BeginMutation();
-        await _budgetService.CarryForwardAsync(Year - 1, Year, _currentOrgId);
+        if (!await ExecuteAsync(async () =>
+        {
+            await _budgetService.CarryForwardAsync(Year - 1, Year, _currentOrgId);
+        }, "Carrying Budget Forward..."))
+        {
+            return;
+        }
         await LoadAsync();
         await SyncFirebaseAsync();
     }
@@ -351,12 +359,9 @@ public partial class BudgetViewModel : ObservableObject, IRecipient<SelectedOrga
     [RelayCommand]
     public async Task LoadAsync()
     {
-        // A load already in progress makes this call return at once rather than wait, so
-        // overlapping triggers such as year and organization changes run only one load at a time.
-        if (!await _loadGate.WaitAsync(0))
-        {
-            return;
-        }
+        // A load already in progress makes this call wait for it to finish, so overlapping
+        // triggers such as year and organization changes run only one load at a time.
+        await _loadGate.WaitAsync();
 
         try
         {

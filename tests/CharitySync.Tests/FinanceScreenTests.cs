@@ -83,6 +83,21 @@ public class FinanceScreenTests
     }
 
     [Fact]
+    public async Task TurningMonthOverridesOnAgainKeepsTheEditedMonths()
+    {
+        var (factory, _) = await CreateAsync();
+        var budget = new BudgetViewModel(new BudgetApplicationService(factory)) { Year = 2025 };
+        budget.ClearForNewCommand.Execute(null);
+        budget.SelectedFrequency = "Monthly";
+        budget.AnnualAmount = 1200m;
+        budget.UseOverrides = true;
+        budget.SelectedItem!.Jan = 300m;
+        budget.UseOverrides = false;
+        budget.UseOverrides = true;
+        Assert.Equal((300m, 100m, 1400m), (budget.SelectedItem.Jan, budget.SelectedItem.Feb, budget.AnnualAmount));
+    }
+
+    [Fact]
     public async Task BudgetLineWithoutCategoryShowsTheAppsMessage()
     {
         var (factory, organization) = await CreateAsync();
