@@ -105,9 +105,12 @@ public partial class BylawsViewModel : ObservableObject, IRecipient<SelectedOrga
         await Access.RefreshAsync(_currentOrgId).ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(_currentOrgId))
         {
-            Groups.Clear();
-            SelectedGroup = null;
-            OperationStatus.ShowWarning("Select an organization before reviewing its bylaws.");
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                Groups.Clear();
+                SelectedGroup = null;
+                OperationStatus.ShowWarning("Select an organization before reviewing its bylaws.");
+            });
             return;
         }
         // The member lookup is cleared on every load so a previous organization's members are not
@@ -391,9 +394,16 @@ public partial class BylawsViewModel : ObservableObject, IRecipient<SelectedOrga
 
     private async Task ExportHtmlAsync(string? html)
     {
-        string path =
-            await _exportService.ExportHtmlAsync(html ?? string.Empty, BuildExportName()).ConfigureAwait(false);
-        await ShowAlertAsync("Exported HTML to: " + path);
+        try
+        {
+            string path =
+                await _exportService.ExportHtmlAsync(html ?? string.Empty, BuildExportName()).ConfigureAwait(false);
+            await ShowAlertAsync("Exported HTML to: " + path);
+        }
+        catch (Exception exception)
+        {
+            _taskErrors.ReportFailure(exception, OperationStatus, "exporting bylaws as HTML", "The bylaws could not be exported. Try again.");
+        }
     }
 
     private async Task ExportRtfAsync(string? html)
