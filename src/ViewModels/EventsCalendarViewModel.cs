@@ -705,7 +705,13 @@ namespace CharitySync.ViewModels
                 }
                 else
                 {
-                    def.CronExpression = $"0 {minute} {hour} * * ? *";
+                    def.CronExpression = EditorRecurrenceType.ToUpperInvariant() switch
+                    {
+                        "WEEKLY" => $"0 {minute} {hour} ? * {EditorDate.DayOfWeek.ToString()[..3].ToUpperInvariant()} *",
+                        "MONTHLY" => $"0 {minute} {hour} {EditorDate.Day} * ? *",
+                        "YEARLY" => $"0 {minute} {hour} {EditorDate.Day} {EditorDate.Month} ? *",
+                        _ => $"0 {minute} {hour} * * ? *"
+                    };
                 }
 
                 def.RecurrenceSummary = RecurrenceDisplay;
@@ -935,7 +941,7 @@ namespace CharitySync.ViewModels
                     && int.TryParse(monParts[0], out var start)
                     && int.TryParse(monParts[1], out var step))
                 {
-                    return (day.Month - start) % step == 0;
+                    return day.Month >= start && (day.Month - start) % step == 0;
                 }
             }
             return int.TryParse(mon, out var m) && m == day.Month;
@@ -1086,7 +1092,7 @@ namespace CharitySync.ViewModels
             }
 
             var dayByDate = result
-                .Where(d => d.Date != DateTime.MinValue && d.IsCurrentMonth)
+                .Where(d => d.Date != DateTime.MinValue)
                 .ToDictionary(d => d.Date.Date);
 
             foreach (var inst in instances)
@@ -1192,8 +1198,8 @@ namespace CharitySync.ViewModels
             {
                 if (!string.IsNullOrWhiteSpace(id))
                 {
-                    await _db.DeleteEventInstancesForDefinitionAsync(id).ConfigureAwait(false);
-                    await _db.DeleteEventDefinitionAsync(id).ConfigureAwait(false);
+                    await _db.DeleteEventInstancesForDefinitionAsync(id);
+                    await _db.DeleteEventDefinitionAsync(id);
                 }
 
                 // Remove the deleted definition from the loaded list.

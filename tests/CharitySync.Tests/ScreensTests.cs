@@ -235,6 +235,36 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task RepeatingEventsKeepTheirScheduleAndShowInAWeekAcrossMonths()
+    {
+        var (factory, db, orgId, _, _) = await SeedAsync();
+        var vm = new EventsCalendarViewModel(db);
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => !vm.IsBusy && vm.Access.CanEdit);
+        async Task<List<DateTime>> SaveNewAsync(string name, string type, DateTime date, string? cron)
+        {
+            vm.ClearEntry();
+            (vm.EditingName, vm.EditorRecurrenceType, vm.EditorDate, vm.EditorRecurrenceDaysOfWeek) = (name, type, date, cron);
+            vm.EditorRecurrenceEndDate = new DateTime(2027, 12, 31);
+            await vm.SaveDefinitionAsync();
+            await using var check = await factory.CreateDbContextAsync();
+            var id = (await check.EventDefinitions.SingleAsync(e => e.Name == name)).EventDefinitionId;
+            return await check.EventInstances.Where(i => i.EventDefinitionId == id).Select(i => i.Start.Date).OrderBy(start => start).ToListAsync();
+        }
+
+        // A weekly event without an editor expression repeats on its weekday, not every day.
+        var weekly = await SaveNewAsync("Sunday lunch", "Weekly", new DateTime(2027, 1, 31), null);
+        Assert.Equal([new DateTime(2027, 1, 31), new DateTime(2027, 2, 7)], weekly.Take(2));
+        // Every two months from March leaves out January.
+        var stepped = await SaveNewAsync("Board meeting", "Monthly", new DateTime(2027, 1, 1), "0 0 10 1 3/2 ? *");
+        Assert.Equal([3, 5, 7, 9, 11], stepped.Select(start => start.Month));
+
+        vm.SelectedDate = new DateTime(2027, 2, 3);
+        vm.ViewMode = CalendarViewMode.Week;
+        await Eventually(() => vm.DaysInView.FirstOrDefault(d => d.Date == new DateTime(2027, 1, 31))?.Events.Count == 1);
+    }
+
+    [Fact]
     public async Task ADeletedWeeklySeriesStaysDeletedAfterARestartAndASync()
     {
         using var backend = new StandInBackend();
