@@ -335,11 +335,25 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
             return;
         }
 
-        await IncomeReport.LoadAsync(StartDate, EndDate);
-        await PayrollReport.LoadAsync(month);
-        await LoadBankInterestSafeAsync();
+        try
+        {
+            await IncomeReport.LoadAsync(StartDate, EndDate);
+            await PayrollReport.LoadAsync(month);
+            await LoadBankInterestSafeAsync();
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
 
-        IsLoading = false;
+    private bool _reloadPending;
+
+    partial void OnIsLoadingChanged(bool value)
+    {
+        if (value || !_reloadPending) return;
+        _reloadPending = false;
+        _ = LoadReportsAsync();
     }
 
     /// <summary>
@@ -536,7 +550,7 @@ SELECT ba.name AS AccountName,
        ba.account_type AS AccountType,
        b.name AS BankName,
        COALESCE((SELECT SUM(a.amount) FROM adjustments a WHERE a.bank_accounts_id = ba.id AND a.organization_id = {0} AND a.description LIKE 'Interest%' AND a.description LIKE '%for this month%' AND a.record_date >= {1} AND a.record_date <= {2}), 0) AS PeriodInterest,
-       COALESCE((SELECT SUM(a2.amount) FROM adjustments a2 WHERE a2.bank_accounts_id = ba.id AND a2.organization_id = {0} AND a2.description LIKE 'Interest%' AND a2.description LIKE '%for this month%' AND a2.record_date <= {2}), 0) AS YtdInterest,
+       COALESCE((SELECT SUM(a2.amount) FROM adjustments a2 WHERE a2.bank_accounts_id = ba.id AND a2.organization_id = {0} AND a2.description LIKE 'Interest%' AND a2.description LIKE '%for this month%' AND a2.record_date >= {3} AND a2.record_date <= {2}), 0) AS YtdInterest,
        COALESCE((SELECT SUM(a3.amount) FROM adjustments a3 WHERE a3.bank_accounts_id = ba.id AND a3.organization_id = {0} AND a3.description LIKE 'Statement%' AND a3.record_date >= {1} AND a3.record_date <= {2}), 0) AS PeriodStatementTotal
 FROM bank_accounts ba
 JOIN banks b ON ba.banks_id = b.id
@@ -544,7 +558,7 @@ WHERE ba.organization_id = {0} AND ba.enabled = 1
 ORDER BY b.name, ba.name";
 
                 var bankInterestData = await db.Database.SqlQueryRaw<BankInterestRow>(bankInterestSql,
-                    bankInterestOrgId, StartDate.ToString("yyyy-MM-dd"), EndDate.AddDays(1).ToString("yyyy-MM-dd")).ToListAsync();
+                    bankInterestOrgId, StartDate.ToString("yyyy-MM-dd"), EndDate.AddDays(1).ToString("yyyy-MM-dd"), new DateTime(EndDate.Year, 1, 1).ToString("yyyy-MM-dd")).ToListAsync();
 
                 BankInterestRows.Clear();
                 foreach (var row in bankInterestData) BankInterestRows.Add(row);
@@ -721,8 +735,13 @@ ORDER BY b.name, ba.name";
 
     public void Receive(SelectedOrganizationChangedMessage message)
     {
-        // This runs without being awaited. A change that arrives during a load is dropped by the
-        // IsLoading guard.
+        // This runs without being awaited. A change that arrives during a load is queued and
+        // reloaded once that load ends.
+        if (IsLoading)
+        {
+            _reloadPending = true;
+            return;
+        }
         _ = LoadReportsAsync();
     }
 
