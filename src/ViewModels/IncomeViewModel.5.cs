@@ -57,6 +57,7 @@ namespace CharitySync.ViewModels
             }
 
             var incomeTypeName = SelectedIncome.IncomeTypeName;
+            var savedInKind = SelectedIncome.InKind;
             SelectedIncomeType = null;
             // Clearing the id stops a save from writing back a reference that no longer resolves.
             SelectedIncome.IncomeTypeId = null;
@@ -73,6 +74,8 @@ namespace CharitySync.ViewModels
             {
                 SelectedIncomeType = namedIncomeType;
                 SelectedIncome.IncomeTypeName = namedIncomeType.Name;
+                if (namedIncomeType.Name?.Equals("Donations – In-Kind", StringComparison.OrdinalIgnoreCase) ?? false)
+                    SelectedIncome.InKind = savedInKind;
                 SelectedIncome.HasMissingReferenceData = false;
                 SelectedIncome.MissingReferenceDataMessage = string.Empty;
                 return;
