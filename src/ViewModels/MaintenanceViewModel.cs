@@ -36,7 +36,7 @@ public partial class MaintenanceViewModel: CommunityToolkit.Mvvm.ComponentModel.
             // Types and Areas are replaced before RefreshTasksAsync runs so that its name lookups
             // see this organization's entries.
             await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() => { ReplaceCollection(this.Types, types); ReplaceCollection(this.Areas, areas); ReplaceCollection(this.Groups, groups); });
-            await this.RefreshTasksAsync(); this.OperationStatus.Clear();
+            this.OperationStatus.Clear(); await this.RefreshTasksAsync();
         } catch (System.Exception exception) { this._taskErrors.ReportFailure(exception, this.OperationStatus, "loading maintenance work", "Maintenance work could not be loaded. Try again."); }
     }
     public async System.Threading.Tasks.Task RefreshTasksAsync(System.DateTime? from = null, System.DateTime? to = null, CharitySync.Data.Entities.MaintenanceTaskStatus? status = null, string? quickSearch = null) {
@@ -71,14 +71,14 @@ public partial class MaintenanceViewModel: CommunityToolkit.Mvvm.ComponentModel.
         // An explicit group on the task is kept, and only an unset one takes the current group.
         // Assignments are written only when an id came back and a member list was given, so a null
         // list leaves assignments unchanged.
-        try { task.OrganizationId = this.OrganizationId; task.GroupId ??= this.GroupId; var id = await this._db.AddOrUpdateMaintenanceTaskAsync(task); if (!string.IsNullOrWhiteSpace(id) && assignedMemberIds is not null) await this._db.SetMaintenanceTaskAssignmentsAsync(id, assignedMemberIds); await this.RefreshTasksAsync(); this.OperationStatus.Complete("Work order created on this device. Synchronization is queued."); return id; } catch (System.Exception exception) { this._taskErrors.ReportFailure(exception, this.OperationStatus, "creating a maintenance work order", "The work order could not be created. Review the entry and try again."); return string.Empty; }
+        try { task.OrganizationId = this.OrganizationId; task.GroupId ??= this.GroupId; var id = await this._db.AddOrUpdateMaintenanceTaskAsync(task); if (!string.IsNullOrWhiteSpace(id) && assignedMemberIds is not null) await this._db.SetMaintenanceTaskAssignmentsAsync(id, assignedMemberIds); await this.RefreshTasksAsync(); if (!string.IsNullOrWhiteSpace(id)) this.OperationStatus.Complete("Work order created on this device. Synchronization is queued."); else this.OperationStatus.ShowWarning("The work order could not be created. Review the entry and try again."); return id; } catch (System.Exception exception) { this._taskErrors.ReportFailure(exception, this.OperationStatus, "creating a maintenance work order", "The work order could not be created. Review the entry and try again."); return string.Empty; }
     }
     public async System.Threading.Tasks.Task<bool> UpdateTaskAsync(CharitySync.Data.Entities.MaintenanceTaskEntity task, System.Collections.Generic.IEnumerable<string>? assignedMemberIds = null) {
         if (!this.Access.RequireEdit(this.OperationStatus, "save a maintenance task")) return false;
         this.OperationStatus.Begin("Saving work order..."); using var mutation = this.Access.BeginMutation();
         // With no organization selected, the task keeps its own organization id. The list is
         // refreshed even when nothing was saved.
-        try { task.OrganizationId = this.OrganizationId ?? task.OrganizationId; var id = await this._db.AddOrUpdateMaintenanceTaskAsync(task); var saved = !string.IsNullOrWhiteSpace(id); if (saved && assignedMemberIds is not null) await this._db.SetMaintenanceTaskAssignmentsAsync(task.MaintenanceTaskEntityId, assignedMemberIds); await this.RefreshTasksAsync(); if (saved) this.OperationStatus.Complete("Work order saved on this device. Synchronization is queued."); return saved; } catch (System.Exception exception) { this._taskErrors.ReportFailure(exception, this.OperationStatus, "saving a maintenance work order", "The work order could not be saved. Review the entry and try again."); return false; }
+        try { task.OrganizationId = string.IsNullOrWhiteSpace(this.OrganizationId) ? task.OrganizationId : this.OrganizationId; var id = await this._db.AddOrUpdateMaintenanceTaskAsync(task); var saved = !string.IsNullOrWhiteSpace(id); if (saved && assignedMemberIds is not null) await this._db.SetMaintenanceTaskAssignmentsAsync(task.MaintenanceTaskEntityId, assignedMemberIds); await this.RefreshTasksAsync(); if (saved) this.OperationStatus.Complete("Work order saved on this device. Synchronization is queued."); return saved; } catch (System.Exception exception) { this._taskErrors.ReportFailure(exception, this.OperationStatus, "saving a maintenance work order", "The work order could not be saved. Review the entry and try again."); return false; }
     }
     public async System.Threading.Tasks.Task<bool> DeleteTaskAsync(string taskId) {
         if (!this.Access.RequireEdit(this.OperationStatus, "delete a maintenance task")) return false;

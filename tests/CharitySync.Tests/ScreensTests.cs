@@ -404,6 +404,19 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task AFailedMaintenanceLoadShowsItsError()
+    {
+        var (factory, db, orgId, _, _) = await SeedAsync();
+        await using (var edit = await factory.CreateDbContextAsync())
+            await edit.Database.ExecuteSqlRawAsync("DROP TABLE MaintenanceTasks");
+        var vm = new MaintenanceViewModel(db);
+
+        await vm.InitializeAsync(orgId);
+
+        Assert.True(vm.OperationStatus.IsError);
+    }
+
+    [Fact]
     public async Task AMessageNeedsARecipientAndGoesThroughTheGatewayAsTextCallOrEmail()
     {
         var (factory, db, orgId, groupId, memberIds) = await SeedAsync();
