@@ -804,7 +804,7 @@ namespace CharitySync.ViewModels
                 // onto it.
                 var restored = restoredState is null ? null : PrepareEditorState(restoredState);
 
-                FilteredMembersView = new ObservableCollection<MembersPrimaryInformationViewEntity>(MembersView);
+                ApplyFilter();
                 _currentSortColumn = nameof(MembersPrimaryInformationViewEntity.LastName);
                 _currentSortAscending = true;
                 ApplySort();
@@ -1099,8 +1099,7 @@ namespace CharitySync.ViewModels
                     !string.IsNullOrWhiteSpace(_currentOrgId))
                 {
                     var matchingMemberIds = await _members
-                        .GetMemberIdsByEmailForOrganizationAsync(email, _currentOrgId)
-                        .ConfigureAwait(false);
+                        .GetMemberIdsByEmailForOrganizationAsync(email, _currentOrgId);
                     if (matchingMemberIds.Count > 0)
                     {
                         throw new InvalidOperationException(

@@ -71,6 +71,19 @@ public class PeopleTests
     }
 
     [Fact]
+    public async Task AReloadKeepsTheSearchText()
+    {
+        var (_, people, _) = await OpenPeopleAsync();
+        await AddPersonAsync(people, "Ann", "Lee");
+        await AddPersonAsync(people, "Bob", "Kim");
+        people.SearchQuery = "lee";
+
+        await people.LoadMembersAsync();
+
+        Assert.Equal("Lee", Assert.Single(people.FilteredMembersView).LastName);
+    }
+
+    [Fact]
     public async Task PeopleAreSortedByTheChosenColumnAndColumnsAreHiddenAndMoved()
     {
         var (_, people, _) = await OpenPeopleAsync();
