@@ -365,6 +365,7 @@ public partial class MinutesViewModel : ObservableObject, IRecipient<SelectedOrg
             Meetings.Insert(0, meeting);
         }
         SelectedMeeting = meeting;
+        await LoadRevisionsAsync();
 
         // If no revisions, seed from mail-merge template
         if (!Revisions.Any())
