@@ -128,6 +128,14 @@ public partial class OrganizationRecordsViewModel : ObservableObject
         // Rows and the cursor are cleared before the await so no stale next-page cursor can be
         // used while this read is pending.
         Rows.Clear(); _next = null; IsBusy = true;
+        // With no access scope captured, Current would always be false, so the read stops here
+        // with no page request.
+        if (actor is null)
+        {
+            IsBusy = false;
+            Status = "Sign in again to review organization records. Saved work has been kept.";
+            return;
+        }
         try
         {
             var page = await records.ReadPageAsync(organizationId, table.TableName, cursor, cancellation.Token);
@@ -152,7 +160,7 @@ public partial class OrganizationRecordsViewModel : ObservableObject
         {
             if (Current(generation, organizationId, actor) && SelectedTable == table) Status = "Records could not be loaded with the current access. Refresh access and retry. Saved work has been kept.";
         }
-        finally { if (Current(generation, organizationId, actor)) { IsBusy = false; NotifyCommands(); } }
+        finally { if (generation == _generation && _organizationId == organizationId) { IsBusy = false; NotifyCommands(); } }
     }
 
     /// <summary>
