@@ -123,7 +123,7 @@ public partial class OrganizationSyncIssuesViewModel : ObservableObject
             // Pruning is not awaited, so the status is set without waiting for it.
             _ = review.PruneCompletedItemsAsync();
         }
-        catch (OperationCanceledException) when (_page.IsCancellationRequested)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
         catch (Exception)
