@@ -31,6 +31,7 @@ namespace CharitySync.ViewModels
         private string _linkOrganizationId;
         private string _resolvedCode;
         private string? _resolvedMeetingId;
+        private bool _resolutionPending = true;
 
         [ObservableProperty]
         private string organizationName;
@@ -105,6 +106,8 @@ namespace CharitySync.ViewModels
             // Reset so that the first check-in for the new organization resolves the code again.
             _resolvedCode = string.Empty;
             _resolvedMeetingId = null;
+            _resolutionPending = true;
+            SelectedMeetingChoice = null;
         }
 
         public void ApplyCheckInLink(string organizationId, string code)
@@ -144,7 +147,7 @@ namespace CharitySync.ViewModels
                 // Resolve only when the code differs from the last resolved one, ignoring case. A
                 // second tap with the same code skips resolution and checks in with the current
                 // meeting and member selections.
-                if (!string.Equals(_resolvedCode, CheckInCode, StringComparison.OrdinalIgnoreCase))
+                if (_resolutionPending || !string.Equals(_resolvedCode, CheckInCode, StringComparison.OrdinalIgnoreCase))
                 {
                     StatusMessage = "Finding the intended meeting...";
                     var resolution = await _checkInService.ResolveAsync(
@@ -155,6 +158,7 @@ namespace CharitySync.ViewModels
                     RequiresMeetingSelection = resolution.SelectionRequired;
                     _resolvedCode = CheckInCode;
                     _resolvedMeetingId = resolution.MeetingId;
+                    _resolutionPending = false;
 
                     // Stop after resolving so the member can choose. When no choice is needed,
                     // execution falls through and one tap both resolves and checks in.

@@ -176,6 +176,28 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task SelfCheckInAfterAnOrganizationSwitchDoesNotUseTheOldMeeting()
+    {
+        var backend = new RecordingBackend(body => (string?)body["action"] switch
+        {
+            "resolve" => """{"selectionRequired":false,"meetingId":"m1","meetings":[{"meetingId":"m1","displayName":"Choir","meetingDate":"2026-12-06T10:00:00"}],"householdMembers":[{"memberId":"a","displayName":"Ada","isSelf":true}]}""",
+            _ => """{"meetingId":"m1","groupName":"Choir","meetingDate":"2026-12-06T10:00:00","alreadyCheckedIn":false,"checkedInCount":1}""",
+        });
+        var vm = new SelfCheckInViewModel(new AttendanceCheckInService(new HttpClient(backend), new FixedToken(),
+            Options.Create(new FirebaseSyncOptions { AttendanceCheckInEndpoint = "http://127.0.0.1:1/functions/attendanceCheckIn" })));
+        vm.SetOrganization("org1", "Test charity");
+        vm.CheckInCode = "abcd2345";
+        await vm.CheckInCommand.ExecuteAsync(null);
+        Assert.True(vm.IsComplete);
+
+        vm.SetOrganization("org2", "Other charity");
+        await vm.CheckInCommand.ExecuteAsync(null);
+
+        Assert.Equal(2, backend.Bodies.Count);
+        Assert.Equal("Enter the check-in code shown at the meeting.", vm.StatusMessage);
+    }
+
+    [Fact]
     public async Task AnEventNeedsANameAndIsSavedEditedOnThePageAndDeleted()
     {
         var (factory, db, orgId, _, _) = await SeedAsync();
