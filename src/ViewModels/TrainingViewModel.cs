@@ -105,7 +105,8 @@ namespace CharitySync.ViewModels
             HasSavedSession = true;
 
             // load related data
-            _ = LoadAttendeesForSessionAsync(value.TrainingSessionId);
+            ReplaceAttendees(Array.Empty<TrainingAttendanceEntity>());
+            _ = LoadAttendeesForSelectedSessionAsync(value.TrainingSessionId);
             _ = LoadDocumentsForSessionAsync(value.TrainingSessionId);
         }
 
@@ -222,6 +223,18 @@ namespace CharitySync.ViewModels
             catch (Exception exception)
             {
                 _taskErrors.ReportFailure(exception, OperationStatus, "loading training documents", "Training documents could not be loaded from cloud storage.");
+            }
+        }
+
+        private async Task LoadAttendeesForSelectedSessionAsync(string sessionId)
+        {
+            try
+            {
+                await LoadAttendeesForSessionAsync(sessionId);
+            }
+            catch (Exception exception)
+            {
+                _taskErrors.ReportFailure(exception, OperationStatus, "loading training attendees", "Training attendees could not be loaded.");
             }
         }
 

@@ -500,6 +500,31 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task AnotherSessionWhoseAttendeesFailToLoadShowsNoneOfThePreviousOnes()
+    {
+        var (factory, _, orgId, _, memberIds) = await SeedAsync();
+        var firstAid = new TrainingSessionEntity { OrganizationId = orgId, Course = "First aid" };
+        await using (var edit = await factory.CreateDbContextAsync())
+        {
+            edit.AddRange(firstAid, new TrainingSessionEntity { OrganizationId = orgId, Course = "CPR" },
+                new TrainingAttendanceEntity { TrainingSessionId = firstAid.TrainingSessionId, MemberId = memberIds[0] });
+            await edit.SaveChangesAsync();
+        }
+        var vm = new TrainingViewModel(new TrainingApplicationService(factory), new PdfSharpExportService());
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => vm.PriorSessions.Count == 2);
+        vm.SelectedSession = vm.PriorSessions.Single(s => s.Course == "First aid");
+        await Eventually(() => vm.Attendees.Count == 1);
+        await using (var edit = await factory.CreateDbContextAsync())
+            await edit.Database.ExecuteSqlRawAsync("DROP TABLE TrainingAttendances");
+
+        vm.SelectedSession = vm.PriorSessions.Single(s => s.Course == "CPR");
+
+        await Eventually(() => vm.OperationStatus.IsError);
+        Assert.Empty(vm.Attendees);
+    }
+
+    [Fact]
     public async Task TrainingDocumentsAreOpenedAndRemovedThroughTheDocumentFunction()
     {
         using var backend = new StandInBackend();
