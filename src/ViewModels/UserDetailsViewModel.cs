@@ -18,6 +18,7 @@ public class UserDetailsViewModel : ObservableObject
     private readonly MemberProfileProvider _profiles;
     private readonly IOperationErrorReporter? _errors;
     private readonly LatestOrganizationTaskRunner _organizationLoads;
+    private bool _organizationReloadPending;
     public OperationStatus OperationStatus { get; } = new();
     private bool _isBusy;
     /// <summary>
@@ -132,8 +133,8 @@ public class UserDetailsViewModel : ObservableObject
 
     private async Task LoadAsync()
     {
-        // Loads do not overlap: a Refresh or organization change arriving mid-load is dropped, not
-        // queued.
+        // Loads do not overlap: a Refresh arriving mid-load is dropped, not queued; an organization
+        // change is queued by Receive and runs once the current operation ends.
         if (IsBusy) return;
         IsBusy = true;
         OperationStatus.Begin("Loading your profile and donation summary…");
@@ -180,6 +181,7 @@ public class UserDetailsViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            RunPendingOrganizationReload();
         }
     }
 
@@ -212,7 +214,7 @@ public class UserDetailsViewModel : ObservableObject
             OperationStatus.Complete("Profile saved on this device. Synchronization is queued.");
         }
         catch (Exception exception) { OperationStatus.Fail(Report(exception, "saving your profile", "Your profile was not saved. Review the fields and try again.")); }
-        finally { IsBusy = false; }
+        finally { IsBusy = false; RunPendingOrganizationReload(); }
     }
 
     private bool ValidateProfile()
@@ -279,6 +281,13 @@ public class UserDetailsViewModel : ObservableObject
     /// </summary>
     private string Report(Exception exception, string operation, string userMessage) => _errors?.Report(exception, operation, userMessage) ?? userMessage + " Details: " + DiagnosticPrivacy.Sanitize(exception.GetBaseException().Message);
 
+    private void RunPendingOrganizationReload()
+    {
+        if (!_organizationReloadPending) return;
+        _organizationReloadPending = false;
+        _ = LoadAsync();
+    }
+
     /// <summary>
     /// Reloads go through the runner keyed by organization id, which keeps only the latest
     /// organization's load.
@@ -286,7 +295,7 @@ public class UserDetailsViewModel : ObservableObject
     public void Receive(SelectedOrganizationChangedMessage message)
         => _organizationLoads.Run(
             message.OrganizationId,
-            async (_, _) => await LoadAsync(),
+            async (_, _) => { if (IsBusy) _organizationReloadPending = true; else await LoadAsync(); },
             OperationStatus,
             "loading the user profile after an organization change",
             "Your profile could not be loaded for the selected organization.");
