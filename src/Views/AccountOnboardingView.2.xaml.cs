@@ -374,14 +374,16 @@ public partial class AccountOnboardingView : ContentPage
         SetupSignInPanel.IsVisible = true;
         VerifiedAccountPanel.IsVisible = false;
         SetupSignOutButton.IsVisible = false;
+        SetupSignInButton.IsEnabled = OperatingSystem.IsWindows();
+        SetupRegisterButton.IsEnabled = OperatingSystem.IsWindows();
         // An empty or whitespace message resets the status to idle instead of showing a blocked
         // notice.
         SetupStatus = string.IsNullOrWhiteSpace(message) ? OperationStatus.Idle() : OperationStatus.Blocked(message, isTemporary);
     }
 
     /// <summary>
-    /// The panels are hidden and both sign-in buttons disabled. Nothing here re-enables them, so
-    /// ShowSignIn later shows the panel with the buttons still disabled.
+    /// The panels are hidden and both sign-in buttons disabled. ShowSignIn re-enables them on
+    /// Windows when the sign-in panel is shown again.
     /// </summary>
     private void ShowUnavailable(string message, bool isTemporary = false)
     {
