@@ -76,19 +76,21 @@ public partial class AdminDataExplorerView : ContentPage
         {
             // The null-conditional reads let a null element yield a row of empty fields instead of
             // throwing.
-            foreach ((var requestTypeText, var downloaded, var requestedAtText, var scopeText, var detailText) in details.Select(detail => (
+            foreach ((var requestTypeText, var downloaded, var requestedAtText, var scopeText, var detailText, var reasonText) in details.Select(detail => (
                 detail?.RequestTypeText,
                 detail?.DownloadedText,
                 detail?.RequestedAtText,
                 detail?.ScopeText,
-                detail?.DetailText)))
+                detail?.DetailText,
+                detail?.ReasonText)))
             {
                 rows.Add(string.Join(',',
                     EscapeCsv(requestTypeText),
                     EscapeCsv(downloaded),
                     EscapeCsv(requestedAtText),
                     EscapeCsv(scopeText),
-                    EscapeCsv(detailText)));
+                    EscapeCsv(detailText),
+                    EscapeCsv(reasonText)));
             }
         }
 
