@@ -25,7 +25,16 @@ public partial class AdminDataExplorerView : ContentPage
     }
 
     private async void OnRefreshTapped(object? sender, EventArgs e)
-        => await LoadAsync(force: true);
+    {
+        try
+        {
+            await LoadAsync(force: true);
+        }
+        catch (Exception ex)
+        {
+            SummaryLabel.Text = $"Refresh failed: {ex.Message}";
+        }
+    }
 
     private async Task LoadAsync(bool force)
     {
