@@ -8,6 +8,7 @@ namespace CharitySync.Views
     {
         private readonly AttendanceModalViewModel _viewModel;
         private PathF _path = new PathF();
+        private PointF _panStart;
 
         public AttendanceModal(AttendanceModalViewModel vm)
         {
@@ -20,6 +21,7 @@ namespace CharitySync.Views
             SignatureView.Drawable = new SignatureDrawable(_path);
 
             // Gesture
+            SignatureView.StartInteraction += OnStartInteraction;
             var pan = new PanGestureRecognizer();
             pan.PanUpdated += OnPanUpdated;
             SignatureView.GestureRecognizers.Add(pan);
@@ -44,11 +46,16 @@ namespace CharitySync.Views
             SignatureView.Invalidate();
         }
 
+        private void OnStartInteraction(object sender, TouchEventArgs e)
+        {
+            _panStart = e.Touches[0];
+        }
+
         private void OnPanUpdated(object sender, PanUpdatedEventArgs e)
         {
-            // TotalX and TotalY are offsets from where the current pan began.
-            var x = (float)e.TotalX;
-            var y = (float)e.TotalY;
+            // TotalX and TotalY are offsets from where the current pan began, so the touch-down point is added.
+            var x = _panStart.X + (float)e.TotalX;
+            var y = _panStart.Y + (float)e.TotalY;
 
             // Completed and Canceled add no point, but the view is still redrawn below.
             if (e.StatusType == GestureStatus.Started)
