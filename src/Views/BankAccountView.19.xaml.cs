@@ -28,6 +28,7 @@ public partial class BankAccountView : ContentPage
                     Padding = new Thickness(2), CornerRadius = 3
                 };
                 actionBtn.SetDynamicResource(Button.FontFamilyProperty, "AppFont");
+                Grid.SetColumn(actionBtn, 1);
                 actionBtn.Clicked += async (bs, be) => {
                     var input = await DisplayPromptAsync(
                         isCurrency ? "Select Currency" : "New Record",
