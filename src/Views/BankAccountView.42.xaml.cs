@@ -91,11 +91,13 @@ public partial class BankAccountView : ContentPage
         row.AdjustmentType = string.IsNullOrWhiteSpace(row.AdjustmentType) ? "correction" : row.AdjustmentType.Trim().ToLowerInvariant();
         row.EffectiveDate = RoundingHelper.RoundDate(row.EffectiveDate);
         row.Amount = RoundingHelper.RoundMoney(row.Amount);
-        await vm.SaveAdjustmentRowAsync(row);
 
         // If normalising left every field unchanged, no confirmation is shown.
         if (original == (row.AdjustmentType, row.Amount, row.EffectiveDate, row.Description))
+        {
+            await vm.SaveAdjustmentRowAsync(row);
             return;
+        }
 
         var dateText = row.EffectiveDate.ToString("yyyy-MM-dd");
         // Invariant culture keeps the amount as "12.50" whatever the device locale.
