@@ -2,12 +2,12 @@ namespace CharitySync.Views;
 
 using Microsoft.Maui.Controls;
 
-public class BankAccountView : ContentPage
+public partial class BankAccountView : ContentPage
 {
     /// <summary>
     /// Private and sealed, so only this page can create or use it.
     /// </summary>
-    private sealed class ViewState
+    private sealed partial class ViewState
     {
         public ViewState()
         {
