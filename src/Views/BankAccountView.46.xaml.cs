@@ -210,11 +210,11 @@ public partial class BankAccountView : ContentPage
                 ImportProgressIndicator.IsVisible = false;
                 ImportProgressIndicator.IsRunning = false;
                 RunImportsButton.IsEnabled = true;
-                // The sync button stays visible only while the view model still reports busy and
-                // suppression is off; Add and Edit show exactly when it is hidden.
-                RunImportsButton.IsVisible = viewModel.IsBusy && !ShouldSuppressBusy(viewModel);
-                AddTransactionButton.IsVisible = !RunImportsButton.IsVisible;
-                EditTransactionButton.IsVisible = !RunImportsButton.IsVisible;
+                // The sync button is hidden only while the view model still reports busy and
+                // suppression is off; Add and Edit show exactly when it is shown.
+                RunImportsButton.IsVisible = !viewModel.IsBusy || ShouldSuppressBusy(viewModel);
+                AddTransactionButton.IsVisible = RunImportsButton.IsVisible;
+                EditTransactionButton.IsVisible = RunImportsButton.IsVisible;
                 RunImportsButton.Text = viewModel.IsBusy ? "Syncing..." : "Sync";
             });
         }
