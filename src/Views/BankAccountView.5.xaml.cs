@@ -31,10 +31,7 @@ public partial class BankAccountView : ContentPage
             statementNameEntry,
             customMappingSwitch,
             BuildStatementMappingEditor(),
-            BuildStatementMappingEditor(),
             BuildStatementMatchSummary(),
-            BuildStatementMatchSummary(),
-            BuildStatementMatchList(),
             BuildStatementMatchList(),
             BuildDepositBatchSection()
         };
