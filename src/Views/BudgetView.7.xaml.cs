@@ -16,6 +16,7 @@ public partial class BudgetView : ContentPage
     public BudgetView(BudgetViewModel viewModel, SearchFilterBarViewModel searchFilterBar, ColumnPickerViewModel columnPicker)
     {
         InitializeComponent();
+        BindingContext = viewModel;
         _searchFilterBar = searchFilterBar;
         _columnPicker = columnPicker;
 
