@@ -12,6 +12,7 @@ public partial class BudgetView : ContentPage
     {
         InitializeComponent();
 
+        BindingContext = viewModel;
         searchFilterBar.BindingContext = viewModel;
         // Filter events are wired only when an items model exists.
         if (viewModel.ItemsModel is not null)
