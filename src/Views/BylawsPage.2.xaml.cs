@@ -164,7 +164,7 @@ public partial class BylawsPage : ContentPage
             // get labels 3, 2 and 1. A null SavedBy shows as "(unknown)" and a null DiffSummary as
             // an empty string.
             var labels = versions
-                .Select((v, i) => (label: versions.Count - i, savedOn: v.SavedOn.ToLocalTime(), author: v.SavedBy ?? "(unknown)", diff: v.DiffSummary ?? ""))
+                .Select((v, i) => new { Label = versions.Count - i, CreatedUtc = v.SavedOn, AuthorDisplayName = v.SavedBy ?? "(unknown)", DiffSummary = v.DiffSummary ?? "" })
                 .ToList();
             // The list is assigned on the main thread because it is a UI property.
             MainThread.BeginInvokeOnMainThread(() => BylawsHistoryList.ItemsSource = labels);
