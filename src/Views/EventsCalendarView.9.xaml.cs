@@ -135,13 +135,13 @@ public partial class EventsCalendarView : ContentPage
                 }
             };
 
-            // Clear, Apply and Close all send EventCalendarFilter.None to the same command, so the
-            // view model sees the same parameter for each.
+            // Apply and Close send EventCalendarFilter.None to the same command, so the view model
+            // sees the same parameter for each; Clear runs the clear command.
             var clearButton = new Button
             {
                 Text = "Clear",
                 CommandParameter = EventCalendarFilter.None,
-                Command = vm.ApplyFilterCommand
+                Command = vm.ClearFilterCommand
             };
             var applyButton = new Button
             {
