@@ -1,6 +1,7 @@
 using CharitySync.Services;
 using CharitySync.ViewModels;
 using Microsoft.Extensions.Logging;
+using System.Globalization;
 
 namespace CharitySync.Views;
 
@@ -13,8 +14,8 @@ public partial class FinancialReportsView : ContentPage
         ViewModel = AppServices.GetRequiredService<FinancialReportsViewModel>();
         BindingContext = ViewModel;
 
-        // Entries show MM/dd/yyyy, but GetParsedDate parses with the current culture, so typed
-        // dates round-trip only where that culture reads month first.
+        // Entries show MM/dd/yyyy, and GetParsedDate parses that same month-first pattern, so typed
+        // dates round-trip in any culture.
         StartDateEntry.Text = ViewModel.StartDateInput?.ToString("MM/dd/yyyy") ?? string.Empty;
         EndDateEntry.Text = ViewModel.EndDateInput?.ToString("MM/dd/yyyy") ?? string.Empty;
         ResortContentVisibility();
@@ -76,10 +77,10 @@ public partial class FinancialReportsView : ContentPage
             if (_viewModel is not null)
             {
                 _viewModel.PropertyChanged += ViewModel_PropertyChanged;
-                // Setting the view model reads the entries, which are still empty here, so both
-                // dates start as null before line 20 writes them back.
-                _viewModel.StartDateInput = GetParsedDate(StartDateEntry.Text);
-                _viewModel.EndDateInput = GetParsedDate(EndDateEntry.Text);
+                // Setting the view model fills the entries from its dates, so any existing range
+                // is kept.
+                StartDateEntry.Text = _viewModel.StartDateInput?.ToString("MM/dd/yyyy") ?? string.Empty;
+                EndDateEntry.Text = _viewModel.EndDateInput?.ToString("MM/dd/yyyy") ?? string.Empty;
             }
         }
     }
@@ -121,7 +122,7 @@ public partial class FinancialReportsView : ContentPage
             return null;
         }
         // Partial or invalid text becomes null, clearing the date while the user is still typing.
-        if (DateOnly.TryParse(dateString, out var result))
+        if (DateOnly.TryParseExact(dateString, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.None, out var result))
         {
             return result;
         }
