@@ -46,8 +46,15 @@ public partial class FinancialReportsView : ContentPage
     {
         if (e.PropertyName == nameof(FinancialReportsViewModel.CheckRegisterRows))
         {
-            // A replaced collection brings new rows that have no handler yet.
+            // A replaced collection brings new rows that have no handler yet, and its later
+            // changes must be followed too.
+            if (sender is FinancialReportsViewModel replacedViewModel)
+            {
+                replacedViewModel.CheckRegisterRows.CollectionChanged -= CheckRegisterRows_CollectionChanged;
+                replacedViewModel.CheckRegisterRows.CollectionChanged += CheckRegisterRows_CollectionChanged;
+            }
             AttachCheckRegisterRows();
+            UpdateTreasurerReportBar();
         }
         if (e.PropertyName is nameof(FinancialReportsViewModel.TreasurerReportAccountBalance)
             or nameof(FinancialReportsViewModel.TreasurerReportHasAccurateBalance)
