@@ -71,8 +71,6 @@ public partial class IncomeView : ContentPage
     private void OnRowTapped(object sender, TappedEventArgs e)
     {
         if (((View)sender!).BindingContext is not IncomeViewModel vm) return;
-        vm.IsExpanded = !vm.IsExpanded;
-        vm.FilteredIncomes = [];    // force re-bind by clearing the collection
         // A parameter that is not an IncomeModelViewEntity sets the selection to null.
         vm.SelectedIncomeRow = e.Parameter as IncomeModelViewEntity;                    // store tapped item
     }
