@@ -144,7 +144,7 @@ public partial class MemberClassicContentView : ContentView
     }
 
     /// <summary>
-    /// Handle Type of Phone picker selection - store the selected phone line type ID in ViewModel for save
+    /// Handle Type of Phone picker selection - store the selected phone line type index in ViewModel for save
     /// </summary>
     private void OnTypeOfPhoneChanged(object? sender, EventArgs e)
     {
@@ -164,8 +164,8 @@ public partial class MemberClassicContentView : ContentView
                 bindable.BindingContext is MemberViewModel memberVm && 
                 memberVm.PhoneLineTypes.Contains(phoneLineType))
             {
-                // A phone line type without an ID is stored as 0.
-                memberVm.SelectedTypeOfPhone = phoneLineType.TypeOfPhoneLineId ?? 0;
+                // The bound property holds the picker index, not the ID.
+                memberVm.SelectedTypeOfPhone = picker.SelectedIndex;
                 break;
             }
             parent = parent.Parent;
@@ -173,7 +173,7 @@ public partial class MemberClassicContentView : ContentView
     }
 
     /// <summary>
-    /// Handle Cell Carrier picker selection - store the selected carrier ID in ViewModel for save
+    /// Handle Cell Carrier picker selection - store the selected carrier index in ViewModel for save
     /// </summary>
     private void OnCellCarrierChanged(object? sender, EventArgs e)
     {
@@ -190,8 +190,8 @@ public partial class MemberClassicContentView : ContentView
                 bindable.BindingContext is MemberViewModel memberVm && 
                 memberVm.PhoneCarriers.Contains(carrier))
             {
-                // A carrier without an ID is stored as 0.
-                memberVm.SelectedCarrier = carrier.CellCarrierId ?? 0;
+                // The bound property holds the picker index, not the ID.
+                memberVm.SelectedCarrier = picker.SelectedIndex;
                 break;
             }
             parent = parent.Parent;
