@@ -428,6 +428,8 @@ public partial class MemberClassicContentView : ContentView
             // Only digits are kept, so pasted text in any layout such as "123.456.7890" or "+1 123
             // 456 7890" is reduced before formatting.
             string digits = new(oldText.Where(char.IsDigit).ToArray());
+            // A leading "+" marks a country code, so only the last ten digits are the local number.
+            if (oldText.TrimStart().StartsWith('+') && digits.Length > 10) digits = digits[^10..];
             // Caps input at ten digits; anything typed past the tenth is dropped.
             if (digits.Length > 10) digits = digits[..10];
             // Builds the display mask progressively. For example, "12" becomes "(12", "12345"

@@ -166,4 +166,12 @@ public class PeopleTests
         Assert.Contains("entry [NewHouseholdEntry]: \"\" (New household name) (disabled)", show);
         Assert.Contains("button [CreateHouseholdButton]: \"Create household\" (disabled)", show);
     }
+
+    [Fact]
+    public void APhoneNumberPastedWithACountryCodeKeepsItsTenDigitsOnTheClassicLayout()
+    {
+        using var program = new SignedInProgram();
+        program.Run("go ///AppearanceView", "pick PageLayoutPicker Classic", "click Apply", "go ///MemberView", "type \"Phone number\" +1 503 555 0100");
+        Assert.Equal("5035550100", ((MemberViewModel)program.Page<Views.MemberView>().BindingContext).MemberView.PhoneNumber);
+    }
 }
