@@ -10,8 +10,8 @@ public partial class MemberClassicContentView : ContentView
     public MemberClassicContentView()
     {
         InitializeComponent();
-        // Subscribed once per view instance; TypeOfPhone is replaced in BuildMemberLayout, and a
-        // Picker created there does not carry this handler.
+        // Subscribed once per view instance; TypeOfPhone is replaced in BuildMemberLayout, which
+        // subscribes the Picker it creates as well.
         TypeOfPhone.SelectedIndexChanged += TypeOfPhone_SelectedIndexChanged;
     }
 
@@ -124,6 +124,7 @@ public partial class MemberClassicContentView : ContentView
             ItemDisplayBinding = BindingBase.Create(static (TypeOfPhoneLineEntity phone) => phone.TypeOfPhone, BindingMode.TwoWay)
         };
         TypeOfPhone.SetBinding(Picker.ItemsSourceProperty, static (MemberViewModel vm) => vm.PhoneLineTypes, BindingMode.TwoWay);
+        TypeOfPhone.SelectedIndexChanged += TypeOfPhone_SelectedIndexChanged;
         // Selection is bound by index, so SelectedTypeOfPhone is read as a position in
         // PhoneLineTypes; -1 means nothing is selected.
         TypeOfPhone.SetBinding(Picker.SelectedIndexProperty, static (MemberViewModel vm) => vm.SelectedTypeOfPhone, BindingMode.TwoWay);
