@@ -73,7 +73,7 @@ public partial class MemberView : ContentPage
 
                 // Moves the caret by the change in length; typing "1234" gives "(123) 4", so a
                 // caret at 4 moves to 7, capped at the text end.
-                entry.CursorPosition = Math.Min(formatted.Length, caret + (formatted.Length - text.Length));
+                entry.CursorPosition = Math.Max(0, Math.Min(formatted.Length, caret + (formatted.Length - text.Length)));
             }
 
             // Keep ViewModel/Domain User property numeric digits only

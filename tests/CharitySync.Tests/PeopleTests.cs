@@ -168,6 +168,22 @@ public class PeopleTests
     }
 
     [Fact]
+    public void DeletingThePhoneNumbersFirstDigitMovesTheCaretToTheStart()
+    {
+        using var program = new SignedInProgram();
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type PhoneEntry 1234");
+        var page = program.Page<Views.MemberView>();
+        // Deleting the first digit of "(123) 4", the caret after it, leaves "(23) 4" with the caret at 1.
+        Host.HostPlatform.Dispatcher.Invoke(() =>
+        {
+            var phone = (Microsoft.Maui.Controls.Entry)page.FindByName("PhoneEntry");
+            phone.CursorPosition = 1;
+            phone.Text = "(23) 4";
+            Assert.Equal(("(234", 0), (phone.Text, phone.CursorPosition));
+        });
+    }
+
+    [Fact]
     public void APhoneNumberPastedWithACountryCodeKeepsItsTenDigitsOnTheClassicLayout()
     {
         using var program = new SignedInProgram();
