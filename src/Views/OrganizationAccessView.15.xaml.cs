@@ -125,10 +125,12 @@ public partial class OrganizationAccessView : ContentPage
                     item.IsSelected = row.Members.Any(m => m.Id == item.Member.Id);
                 }
 
-                // The set holds member ids, and campaign toggles are checked when their wrapped id
-                // is in it. This relies on campaign toggles carrying campaign ids in the same id
-                // space.
-                var campaignIds = row.Members.Select(m => m.Id).ToHashSet();
+                // The set holds the active campaign ids of the selected members, and campaign
+                // toggles are checked when their wrapped campaign id is in it.
+                var campaignIds = otherActive.Where(t => t.IsSelected)
+                    .Select(t => t.Member.ActiveCampaignId ?? default)
+                    .Where(cid => cid > 0)
+                    .ToHashSet();
                 Action<IEnumerable<CampaignMemberToggle>> markChecked = items =>
                 {
                     foreach (var item in items)
