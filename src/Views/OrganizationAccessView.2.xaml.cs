@@ -238,7 +238,15 @@ public partial class OrganizationAccessView
         }
 
         _memberId = currentUserId;
-        _isApplicationAdmin = await _db.IsApplicationAdminAsync(currentUserId);
+        try
+        {
+            _isApplicationAdmin = await _db.IsApplicationAdminAsync(currentUserId);
+        }
+        catch (Exception exception)
+        {
+            _isApplicationAdmin = false;
+            OperationStatus.Fail(ReportError(exception, "checking administrator access", "Administrator access could not be checked."));
+        }
         if (FindByName("MemberMergeAdminRoot") is View memberMergeAdminRoot)
         {
             memberMergeAdminRoot.IsVisible = _isApplicationAdmin;
@@ -264,6 +272,10 @@ public partial class OrganizationAccessView
                 ClearUserUsageUi();
                 _orgMembers.Clear();
                 UpdateTempPasswordMembersUI();
+                _lifecycleAssessment = null;
+                _remoteLifecycleState = null;
+                _preparedLifecycleBackupSha256 = null;
+                _preparedLifecycleAssessmentSha256 = null;
             }
             _selectedOrgId = organization.OrganizationId;
         }
