@@ -342,7 +342,14 @@ namespace CharitySync.Views
             if (sender is not Picker picker || picker.SelectedItem is not MemberEntity selectedMember)
                 return;
 
-            await ShowMemberOrganizationsAsync(selectedMember.MemberId);
+            try
+            {
+                await ShowMemberOrganizationsAsync(selectedMember.MemberId);
+            }
+            catch (Exception exception)
+            {
+                OperationStatus.Fail(ReportError(exception, "loading member organizations", "Member organizations could not be loaded."));
+            }
         }
 
         private async Task<IReadOnlyList<MemberOrganizationMembershipSummary>> ShowMemberOrganizationsAsync(string memberId)
