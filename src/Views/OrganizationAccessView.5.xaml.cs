@@ -170,8 +170,8 @@ namespace CharitySync.Views
             // The entity is built with only a name. The organization is passed separately to
             // AddAsync.
             var entity = new PaymentMethodEntity { Name = name };
-            // This commit has no catch around it, so an InvalidOperationException from AddAsync
-            // leaves the async void handler.
+            // CommitReferenceChangeAsync shows an InvalidOperationException from AddAsync and
+            // returns false, so it does not leave the async void handler.
             if (!await CommitReferenceChangeAsync(
                     referenceScope,
                     (org, token) => _referenceData.AddAsync(entity, referenceScope.OrganizationId, token)))
