@@ -130,19 +130,28 @@ public partial class OrganizationAccessView
         }
         // Describe the blast radius so an administrator can detect an accidental selection before removing
         // the user's only organization access.
-        var memberships = await _db.GetOrganizationMembershipsForMemberAsync(member.MemberId);
-        var isAppAdmin = await _db.IsApplicationAdminAsync(member.MemberId);
-        var otherOrganizations = memberships
-            .Where(item => item.OrganizationId != _selectedOrgId)
-            .Select(item => item.OrganizationName)
-            .ToList();
-        // App admins keep global access, so their message takes priority over the
-        // last-organization warning.
-        var impact = isAppAdmin
-            ? "Their Application Admin access remains. They will no longer appear in this organization's People list unless added as a member again."
-            : otherOrganizations.Count == 0
-            ? "This is the member's last organization. Their person record and sign-in will remain, but they will have no organization access."
-            : $"They will remain a member of: {string.Join(", ", otherOrganizations)}.";
+        string impact;
+        try
+        {
+            var memberships = await _db.GetOrganizationMembershipsForMemberAsync(member.MemberId);
+            var isAppAdmin = await _db.IsApplicationAdminAsync(member.MemberId);
+            var otherOrganizations = memberships
+                .Where(item => item.OrganizationId != _selectedOrgId)
+                .Select(item => item.OrganizationName)
+                .ToList();
+            // App admins keep global access, so their message takes priority over the
+            // last-organization warning.
+            impact = isAppAdmin
+                ? "Their Application Admin access remains. They will no longer appear in this organization's People list unless added as a member again."
+                : otherOrganizations.Count == 0
+                ? "This is the member's last organization. Their person record and sign-in will remain, but they will have no organization access."
+                : $"They will remain a member of: {string.Join(", ", otherOrganizations)}.";
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Membership Removal Failed", ex.Message, "OK");
+            return;
+        }
         if (!await DisplayAlert(
             "Remove Organization Membership",
             $"Remove {member.FullName} from only this organization?\n\n{impact}",
@@ -160,6 +169,11 @@ public partial class OrganizationAccessView
         catch (InvalidOperationException ex)
         {
             await DisplayAlert("Membership Removal Blocked", ex.Message, "OK");
+            return;
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Membership Removal Failed", ex.Message, "OK");
             return;
         }
         // Reload members, roles and the role toggles before publishing so the UI and subscribers
