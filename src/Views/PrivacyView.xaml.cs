@@ -13,6 +13,7 @@ public partial class PrivacyView : ContentPage
     private readonly AuthService _auth;
     private readonly IAdminActionConfirmationService _confirmation;
     private readonly IOperationErrorReporter _errors;
+    private string? _sharedExportPath;
 
     public PrivacyView(
         IAccountDataService accountData,
@@ -35,6 +36,14 @@ public partial class PrivacyView : ContentPage
         AccountDataPanel.IsVisible = await _auth.IsAuthenticatedAsync();
     }
 
+    private void DeleteSharedExport()
+    {
+        if (_sharedExportPath == null)
+            return;
+        SensitiveExportStorage.TryDelete(_sharedExportPath);
+        _sharedExportPath = null;
+    }
+
     private static Task OpenUrlAsync(string url) => Launcher.Default.OpenAsync(new Uri(url));
     private async void OpenPrivacyPolicy_Clicked(object sender, EventArgs e) => await OpenUrlAsync(PrivacyUrl);
     private async void OpenSupport_Clicked(object sender, EventArgs e) => await OpenUrlAsync(SupportUrl);
@@ -42,6 +51,7 @@ public partial class PrivacyView : ContentPage
 
     private async void ExportData_Clicked(object sender, EventArgs e)
     {
+        DeleteSharedExport();
         SetBusy(true, "Preparing your export…");
         try
         {
@@ -56,12 +66,14 @@ public partial class PrivacyView : ContentPage
                     Title = "CharitySync personal data export",
                     File = new ShareFile(path)
                 });
+                _sharedExportPath = path;
             }
             finally
             {
-                // The plaintext export is removed once sharing returns or fails, so no copy of the
-                // personal data stays in app storage after the share sheet.
-                SensitiveExportStorage.TryDelete(path);
+                // The plaintext export is removed at once if sharing fails. After a share it is kept
+                // until the next export starts or the app restarts, as the receiving app may still read it.
+                if (_sharedExportPath != path)
+                    SensitiveExportStorage.TryDelete(path);
             }
         }
         catch (Exception ex)
