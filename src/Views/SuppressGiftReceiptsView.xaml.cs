@@ -102,7 +102,7 @@ public partial class SuppressGiftReceiptsView : ContentPage
 
             // The file name includes the device id, so generating again for the same device
             // overwrites the earlier image.
-            var tempFilePath = Path.Combine(Path.GetTempPath(), $"gift-receipt-qr-{device.Id}.png");
+            var tempFilePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"gift-receipt-qr-{device.Id}.png");
             await File.WriteAllBytesAsync(tempFilePath, qrPngBytes);
 
             var tempFileUri = new Uri(tempFilePath).AbsoluteUri;
