@@ -23,6 +23,7 @@ public partial class TrainingView
         AttachSignatureHandlers();
 
         BindingContext = viewModel;
+        HandlerChanged += (_, _) => HookPointer();
         HookPointer();
     }
 
