@@ -2,6 +2,8 @@ using Microsoft.UI.Xaml;
 
 namespace CharitySync.WinUI;
 
+using AppServices = Services;
+
 /// <summary>
 /// Provides application-specific behavior to supplement the default Application class.
 /// </summary>
@@ -18,12 +20,12 @@ public partial class App : MauiWinUIApplication
 		{
 			// Known harmless exceptions are marked handled before logging so they neither crash
 			// the app nor fill the log.
-			if (Services.ExpectedCancellationExceptionPolicy.ShouldHandle(args.Exception))
+			if (AppServices.ExpectedCancellationExceptionPolicy.ShouldHandle(args.Exception))
 			{
 				args.Handled = true;
 				return;
 			}
-			if (Services.WindowsMenuItemExceptionPolicy.ShouldHandle(args.Exception))
+			if (AppServices.WindowsMenuItemExceptionPolicy.ShouldHandle(args.Exception))
 			{
 				args.Handled = true;
 				return;
