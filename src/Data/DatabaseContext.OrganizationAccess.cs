@@ -256,7 +256,7 @@ public partial class DatabaseContext
 
         var roles = await db.Roles
             .AsNoTracking()
-            .Where(r => r.RoleName == "Member" && (r.OrganizationId == string.Empty || rowOrganizationIds.Contains(r.OrganizationId)))
+            .Where(r => rows.Select(row => row.RoleId).Contains(r.RoleId))
             .ToListAsync();
 
         var orgNames = await db.Organizations
@@ -270,10 +270,8 @@ public partial class DatabaseContext
                 // IDs are compared case-insensitively here, while the SQL filters above compare
                 // them exactly.
                 var member = members.FirstOrDefault(m => string.Equals(m.MemberId, row.MemberId, StringComparison.OrdinalIgnoreCase));
-                // This picks a "Member" role name for display and prefers the organization's own
-                // role. It ignores row.RoleId, so every row shows "Member".
-                var role = roles.FirstOrDefault(r => row.OrganizationId == r.OrganizationId)
-                    ?? roles.FirstOrDefault(r => string.IsNullOrWhiteSpace(r.OrganizationId));
+                // Each row shows the name of its own role.
+                var role = roles.FirstOrDefault(r => r.RoleId == row.RoleId);
                 return new OrganizationMemberRoleAssignment(
                     row.OrganizationId,
                     orgNames.TryGetValue(row.OrganizationId, out var orgName) ? orgName : "",
