@@ -408,9 +408,16 @@ public partial class BylawsViewModel : ObservableObject, IRecipient<SelectedOrga
 
     private async Task ExportRtfAsync(string? html)
     {
-        string path =
-            await _exportService.ExportRtfAsync(html ?? string.Empty, BuildExportName()).ConfigureAwait(false);
-        await ShowAlertAsync("Exported RTF to: " + path);
+        try
+        {
+            string path =
+                await _exportService.ExportRtfAsync(html ?? string.Empty, BuildExportName()).ConfigureAwait(false);
+            await ShowAlertAsync("Exported RTF to: " + path);
+        }
+        catch (Exception exception)
+        {
+            _taskErrors.ReportFailure(exception, OperationStatus, "exporting bylaws as RTF", "The bylaws could not be exported. Try again.");
+        }
     }
 
     private static Task ShowAlertAsync(string message)
