@@ -722,16 +722,16 @@ namespace CharitySync.ViewModels
                 }
 
                 var isUpdate = !string.IsNullOrWhiteSpace(def.EventDefinitionId);
-                await _db.AddOrUpdateEventDefinitionAsync(def).ConfigureAwait(false);
+                await _db.AddOrUpdateEventDefinitionAsync(def);
 
                 if (isUpdate)
                 {
                     // Remove generated occurrences so they are rebuilt from the saved definition.
-                    await _db.DeleteEventInstancesForDefinitionAsync(def.EventDefinitionId).ConfigureAwait(false);
+                    await _db.DeleteEventInstancesForDefinitionAsync(def.EventDefinitionId);
                 }
 
                 // Generate instances including the day selected in the editor
-                await GenerateFutureInstancesAsync(def, new[] { EditorDate.Year, EditorDate.Year + 1 }).ConfigureAwait(false);
+                await GenerateFutureInstancesAsync(def, new[] { EditorDate.Year, EditorDate.Year + 1 });
 
                 // Keep the saved event selected so repeated saves work in the editor
                 SelectedDefinition = def;
