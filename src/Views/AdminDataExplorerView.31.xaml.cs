@@ -126,5 +126,15 @@ public partial class AdminDataExplorerView : ContentPage
                 : $"Showing {Results.Count} {EntitySelector.SelectedItem} records.";
     }
 
-    private async void OnRefreshClicked(object? sender, EventArgs e) => await LoadAsync();
+    private async void OnRefreshClicked(object? sender, EventArgs e)
+    {
+        try
+        {
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            ResultsStatusLabel.Text = $"Refresh failed: {ex.Message}";
+        }
+    }
 }
