@@ -448,7 +448,7 @@ public partial class MemberClassicContentView : ContentView
                 // Moves the caret by the change in text length so it stays after the digit just
                 // typed. Example: typing the fourth digit into "(123" turns it into "(123) 4",
                 // five characters longer, so a caret at 4 moves to 9, capped at the new length.
-                entry.CursorPosition = Math.Min(formatted.Length, oldCursor + (formatted.Length - oldText.Length));
+                entry.CursorPosition = Math.Max(0, Math.Min(formatted.Length, oldCursor + (formatted.Length - oldText.Length)));
             }
             // The view model stores the bare digits, not the formatted text, and is written only
             // when they differ, so no change notification is raised for an unchanged number.
