@@ -54,6 +54,8 @@ public partial class MemberView : ContentPage
 
             // Keep digits only, limit to 10
             var digits = new string(text.Where(char.IsDigit).ToArray());
+            // A leading "+" marks a country code, so only the last ten digits are the local number.
+            if (text.TrimStart().StartsWith('+') && digits.Length > 10) digits = digits.Substring(digits.Length - 10);
             if (digits.Length > 10) digits = digits.Substring(0, 10);
 
             // Partial input is formatted as typed: "12" gives "(12", "12345" gives "(123) 45", and
