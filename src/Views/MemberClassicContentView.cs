@@ -428,6 +428,8 @@ public partial class MemberClassicContentView : ContentView
             // Only digits are kept, so pasted text in any layout such as "123.456.7890" or "+1 123
             // 456 7890" is reduced before formatting.
             string digits = new(oldText.Where(char.IsDigit).ToArray());
+            // A leading "+" marks a country code, so only the last ten digits are the local number.
+            if (oldText.TrimStart().StartsWith('+') && digits.Length > 10) digits = digits[^10..];
             // Caps input at ten digits; anything typed past the tenth is dropped.
             if (digits.Length > 10) digits = digits[..10];
             // Builds the display mask progressively. For example, "12" becomes "(12", "12345"
@@ -446,7 +448,7 @@ public partial class MemberClassicContentView : ContentView
                 // Moves the caret by the change in text length so it stays after the digit just
                 // typed. Example: typing the fourth digit into "(123" turns it into "(123) 4",
                 // five characters longer, so a caret at 4 moves to 9, capped at the new length.
-                entry.CursorPosition = Math.Min(formatted.Length, oldCursor + (formatted.Length - oldText.Length));
+                entry.CursorPosition = Math.Max(0, Math.Min(formatted.Length, oldCursor + (formatted.Length - oldText.Length)));
             }
             // The view model stores the bare digits, not the formatted text, and is written only
             // when they differ, so no change notification is raised for an unchanged number.

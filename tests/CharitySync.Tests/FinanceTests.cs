@@ -94,6 +94,24 @@ public class FinanceTests
     }
 
     [Fact]
+    public void OfxAmountsKeepTheirDecimalsUnderACommaCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var document = new BankStatementImportService().Analyze(
+                "<OFX><BANKTRANLIST><STMTTRN><DTPOSTED>20260305<TRNAMT>-40.00<NAME>Hardware store</STMTTRN>"
+                + "<STMTTRN><DTPOSTED>20260306<TRNAMT>-2,50<NAME>Service fee</STMTTRN></BANKTRANLIST></OFX>", "march.ofx");
+            Assert.Equal([-40m, -2.5m], document.Rows.Select(row => row.Amount));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public async Task UndepositedIncomeIsListedInTheReconciliationHealthReview()
     {
         var books = await CreateBooksAsync();
@@ -217,6 +235,20 @@ public class FinancialPostingTests
         Assert.NotNull(review.CommittedAtUtc);
         var unknown = await books.Posting.ReviewSavedOperationOutcomeAsync(OrganizationId, MemberId, "no-such-command");
         Assert.Equal("Unproven", unknown.Outcome);
+    }
+
+    [Fact]
+    public async Task DonorRefundOfTheWholeGiftIsReversed()
+    {
+        var books = await OpenBooksAsync();
+        var income = await AddIncomeAsync(books, 100m, new DateTime(2026, 3, 1));
+        await AsUnsentAsync(books);
+        var refund = await books.Posting.PostAdjustmentAsync(new FinancialAdjustmentDraft(FinancialAdjustmentType.DonorRefund, OrganizationId,
+            new DateTime(2026, 3, 5), 100m, books.AccountId, null!, income.IncomeId, "Refund", "Gift returned to the donor", MemberId));
+
+        var reversal = await books.Posting.ReverseAdjustmentAsync(OrganizationId, refund.FinancialAdjustmentId, new DateTime(2026, 3, 6), "Refunded in error", MemberId);
+
+        Assert.Equal(refund.FinancialAdjustmentId, reversal.ReversesFinancialAdjustmentId);
     }
 
     [Fact]

@@ -71,6 +71,19 @@ public class PeopleTests
     }
 
     [Fact]
+    public async Task AReloadKeepsTheSearchText()
+    {
+        var (_, people, _) = await OpenPeopleAsync();
+        await AddPersonAsync(people, "Ann", "Lee");
+        await AddPersonAsync(people, "Bob", "Kim");
+        people.SearchQuery = "lee";
+
+        await people.LoadMembersAsync();
+
+        Assert.Equal("Lee", Assert.Single(people.FilteredMembersView).LastName);
+    }
+
+    [Fact]
     public async Task PeopleAreSortedByTheChosenColumnAndColumnsAreHiddenAndMoved()
     {
         var (_, people, _) = await OpenPeopleAsync();
@@ -152,5 +165,29 @@ public class PeopleTests
         var show = program.Show();
         Assert.Contains("entry [NewHouseholdEntry]: \"\" (New household name) (disabled)", show);
         Assert.Contains("button [CreateHouseholdButton]: \"Create household\" (disabled)", show);
+    }
+
+    [Fact]
+    public void DeletingThePhoneNumbersFirstDigitMovesTheCaretToTheStart()
+    {
+        using var program = new SignedInProgram();
+        program.Run("go ///MemberView", "click AddPersonToolbarItem", "type PhoneEntry 1234");
+        var page = program.Page<Views.MemberView>();
+        // Deleting the first digit of "(123) 4", the caret after it, leaves "(23) 4" with the caret at 1.
+        Host.HostPlatform.Dispatcher.Invoke(() =>
+        {
+            var phone = (Microsoft.Maui.Controls.Entry)page.FindByName("PhoneEntry");
+            phone.CursorPosition = 1;
+            phone.Text = "(23) 4";
+            Assert.Equal(("(234", 0), (phone.Text, phone.CursorPosition));
+        });
+    }
+
+    [Fact]
+    public void APhoneNumberPastedWithACountryCodeKeepsItsTenDigitsOnTheClassicLayout()
+    {
+        using var program = new SignedInProgram();
+        program.Run("go ///AppearanceView", "pick PageLayoutPicker Classic", "click Apply", "go ///MemberView", "type \"Phone number\" +1 503 555 0100");
+        Assert.Equal("5035550100", ((MemberViewModel)program.Page<Views.MemberView>().BindingContext).MemberView.PhoneNumber);
     }
 }

@@ -97,6 +97,21 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task AttendanceSavedAgainWithItsStoredRowsIsUpdated()
+    {
+        var (factory, db, orgId, groupId, memberIds) = await SeedAsync();
+        var meeting = await db.CreateOrGetAttendanceMeetingAsync(groupId, new DateTime(2026, 12, 6, 10, 0, 0), orgId, "Rehearsal", "None");
+        await db.SaveAttendanceAsync(meeting.MeetingId, memberIds.Select(id => new AttendanceRecordEntity { MemberId = id, Present = true }));
+        await using var check = await factory.CreateDbContextAsync();
+        var stored = await check.AttendanceRecords.AsNoTracking().ToListAsync();
+        stored.Single(r => r.MemberId == memberIds[1]).Present = false;
+
+        await db.SaveAttendanceAsync(meeting.MeetingId, stored);
+        Assert.Equal([memberIds[0]], check.AttendanceRecords.AsNoTracking().Where(r => r.Present).Select(r => r.MemberId));
+        Assert.Equal(2, check.AttendanceRecords.Count());
+    }
+
+    [Fact]
     public async Task ALeaderStartsCheckInAndAMemberChecksInWithItsLinkAtTheBackend()
     {
         using var backend = new StandInBackend();
@@ -126,6 +141,15 @@ public class ScreensTests
     }
 
     [Fact]
+    public void ACheckInLinkThatRepeatsAKeyOpensSelfCheckInWithTheFirstValue()
+    {
+        using var program = new SignedInProgram();
+        program.Run($"link charitysync://check-in?organizationId={StandInApp.FirstCharity}&code=ABCD2345&Code=WXYZ6789");
+        program.Page<SelfCheckInView>();
+        Assert.Contains("[CheckInCodeEntry]: \"ABCD2345\"", program.Show());
+    }
+
+    [Fact]
     public async Task SelfCheckInResolvesTheCodeThenChecksTheChosenHouseholdIn()
     {
         var backend = new RecordingBackend(body => (string?)body["action"] switch
@@ -149,6 +173,28 @@ public class ScreensTests
         var checkIn = backend.Bodies[1];
         Assert.Equal(("check_in", "org1", "m1"), ((string?)checkIn["action"], (string?)checkIn["organizationId"], (string?)checkIn["meetingId"]));
         Assert.Equal(["a", "b"], checkIn["memberIds"]!.AsArray().Select(id => (string?)id));
+    }
+
+    [Fact]
+    public async Task SelfCheckInAfterAnOrganizationSwitchDoesNotUseTheOldMeeting()
+    {
+        var backend = new RecordingBackend(body => (string?)body["action"] switch
+        {
+            "resolve" => """{"selectionRequired":false,"meetingId":"m1","meetings":[{"meetingId":"m1","displayName":"Choir","meetingDate":"2026-12-06T10:00:00"}],"householdMembers":[{"memberId":"a","displayName":"Ada","isSelf":true}]}""",
+            _ => """{"meetingId":"m1","groupName":"Choir","meetingDate":"2026-12-06T10:00:00","alreadyCheckedIn":false,"checkedInCount":1}""",
+        });
+        var vm = new SelfCheckInViewModel(new AttendanceCheckInService(new HttpClient(backend), new FixedToken(),
+            Options.Create(new FirebaseSyncOptions { AttendanceCheckInEndpoint = "http://127.0.0.1:1/functions/attendanceCheckIn" })));
+        vm.SetOrganization("org1", "Test charity");
+        vm.CheckInCode = "abcd2345";
+        await vm.CheckInCommand.ExecuteAsync(null);
+        Assert.True(vm.IsComplete);
+
+        vm.SetOrganization("org2", "Other charity");
+        await vm.CheckInCommand.ExecuteAsync(null);
+
+        Assert.Equal(2, backend.Bodies.Count);
+        Assert.Equal("Enter the check-in code shown at the meeting.", vm.StatusMessage);
     }
 
     [Fact]
@@ -208,6 +254,36 @@ public class ScreensTests
         await vm.DeleteDefinitionAsync();
         await using (var check = await factory.CreateDbContextAsync())
             Assert.False(await check.EventDefinitions.AnyAsync(e => !e.IsDeleted));
+    }
+
+    [Fact]
+    public async Task RepeatingEventsKeepTheirScheduleAndShowInAWeekAcrossMonths()
+    {
+        var (factory, db, orgId, _, _) = await SeedAsync();
+        var vm = new EventsCalendarViewModel(db);
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => !vm.IsBusy && vm.Access.CanEdit);
+        async Task<List<DateTime>> SaveNewAsync(string name, string type, DateTime date, string? cron)
+        {
+            vm.ClearEntry();
+            (vm.EditingName, vm.EditorRecurrenceType, vm.EditorDate, vm.EditorRecurrenceDaysOfWeek) = (name, type, date, cron);
+            vm.EditorRecurrenceEndDate = new DateTime(2027, 12, 31);
+            await vm.SaveDefinitionAsync();
+            await using var check = await factory.CreateDbContextAsync();
+            var id = (await check.EventDefinitions.SingleAsync(e => e.Name == name)).EventDefinitionId;
+            return await check.EventInstances.Where(i => i.EventDefinitionId == id).Select(i => i.Start.Date).OrderBy(start => start).ToListAsync();
+        }
+
+        // A weekly event without an editor expression repeats on its weekday, not every day.
+        var weekly = await SaveNewAsync("Sunday lunch", "Weekly", new DateTime(2027, 1, 31), null);
+        Assert.Equal([new DateTime(2027, 1, 31), new DateTime(2027, 2, 7)], weekly.Take(2));
+        // Every two months from March leaves out January.
+        var stepped = await SaveNewAsync("Board meeting", "Monthly", new DateTime(2027, 1, 1), "0 0 10 1 3/2 ? *");
+        Assert.Equal([3, 5, 7, 9, 11], stepped.Select(start => start.Month));
+
+        vm.SelectedDate = new DateTime(2027, 2, 3);
+        vm.ViewMode = CalendarViewMode.Week;
+        await Eventually(() => vm.DaysInView.FirstOrDefault(d => d.Date == new DateTime(2027, 1, 31))?.Events.Count == 1);
     }
 
     [Fact]
@@ -350,6 +426,19 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task AFailedMaintenanceLoadShowsItsError()
+    {
+        var (factory, db, orgId, _, _) = await SeedAsync();
+        await using (var edit = await factory.CreateDbContextAsync())
+            await edit.Database.ExecuteSqlRawAsync("DROP TABLE MaintenanceTasks");
+        var vm = new MaintenanceViewModel(db);
+
+        await vm.InitializeAsync(orgId);
+
+        Assert.True(vm.OperationStatus.IsError);
+    }
+
+    [Fact]
     public async Task AMessageNeedsARecipientAndGoesThroughTheGatewayAsTextCallOrEmail()
     {
         var (factory, db, orgId, groupId, memberIds) = await SeedAsync();
@@ -408,6 +497,31 @@ public class ScreensTests
         Assert.Equal("First aid", session.Course);
         Assert.Equal(memberIds[0], (await check.TrainingAttendances.SingleAsync(a => a.TrainingSessionId == session.TrainingSessionId)).MemberId);
         Assert.True(PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(new PdfSharpExportService().ExportTraining(vm))).PageCount > 0);
+    }
+
+    [Fact]
+    public async Task AnotherSessionWhoseAttendeesFailToLoadShowsNoneOfThePreviousOnes()
+    {
+        var (factory, _, orgId, _, memberIds) = await SeedAsync();
+        var firstAid = new TrainingSessionEntity { OrganizationId = orgId, Course = "First aid" };
+        await using (var edit = await factory.CreateDbContextAsync())
+        {
+            edit.AddRange(firstAid, new TrainingSessionEntity { OrganizationId = orgId, Course = "CPR" },
+                new TrainingAttendanceEntity { TrainingSessionId = firstAid.TrainingSessionId, MemberId = memberIds[0] });
+            await edit.SaveChangesAsync();
+        }
+        var vm = new TrainingViewModel(new TrainingApplicationService(factory), new PdfSharpExportService());
+        vm.Receive(new SelectedOrganizationChangedMessage(orgId));
+        await Eventually(() => vm.PriorSessions.Count == 2);
+        vm.SelectedSession = vm.PriorSessions.Single(s => s.Course == "First aid");
+        await Eventually(() => vm.Attendees.Count == 1);
+        await using (var edit = await factory.CreateDbContextAsync())
+            await edit.Database.ExecuteSqlRawAsync("DROP TABLE TrainingAttendances");
+
+        vm.SelectedSession = vm.PriorSessions.Single(s => s.Course == "CPR");
+
+        await Eventually(() => vm.OperationStatus.IsError);
+        Assert.Empty(vm.Attendees);
     }
 
     [Fact]
