@@ -1,9 +1,0 @@
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace CharitySync.Data.Migrations
-{
-    public partial class AddFundTransferDestination : Migration
-    {
-    }
-}

@@ -1,8 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace CharitySync.Data.Migrations
-{
-    public partial class AddStatementPeriodStart : Migration
-    {
-    }
-}

@@ -1,5 +1,0 @@
-namespace CharitySync.Services;
-
-public sealed partial class FirebaseIncrementalSyncService : IFirebaseIncrementalSyncService
-{
-}

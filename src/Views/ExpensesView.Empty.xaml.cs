@@ -1,5 +1,0 @@
-namespace CharitySync.Views;
-
-public partial class ExpensesView : ContentPage
-{
-}

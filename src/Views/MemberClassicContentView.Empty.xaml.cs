@@ -1,8 +1,0 @@
-using CharitySync.ViewModels;
-using Microsoft.Maui.Controls;
-
-namespace CharitySync.Views;
-
-public partial class MemberClassicContentView : ContentView
-{
-}

@@ -1,4 +1,0 @@
-namespace CharitySync.Views;
-public partial class UserDetailsView : ContentPage
-{
-}
