@@ -1048,7 +1048,7 @@ namespace CharitySync.Data
                 .Where(property => !IsAuditMetadata(property.Metadata.Name))
                 .ToDictionary(
                     property => property.Metadata.Name,
-                    property => useOriginal ? property.OriginalValue : (object?)property.CurrentValue,
+                    property => useOriginal ? property.OriginalValue : property.CurrentValue,
                     StringComparer.Ordinal);
             return System.Text.Json.JsonSerializer.Serialize(values);
         }
@@ -1059,7 +1059,7 @@ namespace CharitySync.Data
             // the audit and version fields.
             var values = entry.Properties.ToDictionary(
                 property => property.Metadata.Name,
-                property => (object?)property.CurrentValue,
+                property => property.CurrentValue,
                 StringComparer.Ordinal);
             return System.Text.Json.JsonSerializer.Serialize(values);
         }

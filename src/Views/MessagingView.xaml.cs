@@ -36,7 +36,7 @@ public partial class MessagingView : ContentPage
         var picker = (Picker)sender;
         if (picker.SelectedItem != null)
         {
-            (BindingContext as MessagingViewModel)?.UpdateGroupCommand.Execute(picker.SelectedItem as object);
+            (BindingContext as MessagingViewModel)?.UpdateGroupCommand.Execute(picker.SelectedItem);
         }
     }
     private async void OrganizationOverride_Toggled(object sender, ToggledEventArgs e)
