@@ -21,9 +21,7 @@ public sealed class ByteArrayToImageSourceConverter : IValueConverter
 
         // The factory may run more than once; each call returns a new read-only stream over the
         // copy.
-        var imageSource = ImageSource.FromStream(() => new MemoryStream(snapshot, writable: false));
-
-        return imageSource;
+        return ImageSource.FromStream(() => new MemoryStream(snapshot, writable: false));
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

@@ -68,8 +68,7 @@ public sealed partial class FinancialPostingService : IFinancialPostingService, 
                     _ => throw new InvalidOperationException("Select a complete matched receipt, payment or deposit.")
                 };
                 // The unmatch path returns its own result and skips the clearing save below.
-                FinancialPostingResult unmatched = await UnmatchStatementAsync(organizationId, statement.BankStatementCycleId, [target], cancellationToken).ConfigureAwait(false);
-                return unmatched;
+                return await UnmatchStatementAsync(organizationId, statement.BankStatementCycleId, [target], cancellationToken).ConfigureAwait(false);
             }
         }
         // A submitted or rejected payment can still have an approval record waiting. Do not let clearing hide it as data

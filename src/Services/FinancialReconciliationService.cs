@@ -352,10 +352,8 @@ public sealed partial class FinancialReconciliationService
         if (candidate.Kind == StatementMatchKind.Expense)
         {
             var candidateLastDate = candidate.LastDate ?? candidate.Date;
-            var datesAgreeWithCheckNumber = BankCheckReference.CanMatch(row.Description, candidate.Date, row.TransactionDate, candidate.LedgerDescription, candidate.Memo) &&
-                                            BankCheckReference.CanMatch(row.Description, candidateLastDate, row.TransactionDate, candidate.LedgerDescription, candidate.Memo);
-
-            return datesAgreeWithCheckNumber;
+            return BankCheckReference.CanMatch(row.Description, candidate.Date, row.TransactionDate, candidate.LedgerDescription, candidate.Memo) &&
+                   BankCheckReference.CanMatch(row.Description, candidateLastDate, row.TransactionDate, candidate.LedgerDescription, candidate.Memo);
         }
 
         // Non-expense candidates are refused for a row that carries a check reference.
