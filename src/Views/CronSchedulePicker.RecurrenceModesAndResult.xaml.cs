@@ -145,16 +145,16 @@ public partial class CronSchedulePicker : ContentPage
             {
                 if (f[2].Contains('#') || f[2].EndsWith('L'))
                 {
-                    if (int.TryParse(f[1].Substring(1), out int m1) && m1 >= 1 && m1 <= 12)
+                    if (int.TryParse(f[1].Substring(1), out int monthNumber) && monthNumber >= 1 && monthNumber <= 12)
                     {
-                        string aq = f[2];
+                        string weekdayToken = f[2];
                         int pos = 0;
                         bool hasL = false;
                         string dow;
-                        if (aq.EndsWith('L')) { dow = aq[..^1]; hasL = true; }
-                        else if (aq.Contains('#'))
+                        if (weekdayToken.EndsWith('L')) { dow = weekdayToken[..^1]; hasL = true; }
+                        else if (weekdayToken.Contains('#'))
                         {
-                            string[] parts = aq.Split('#');
+                            string[] parts = weekdayToken.Split('#');
                             dow = parts[0];
                             // The Quartz ordinal "#1".."#4" becomes a zero-based picker index
                             // here. A missing or out-of-range ordinal leaves it at 0, the first
@@ -162,7 +162,7 @@ public partial class CronSchedulePicker : ContentPage
                             if (parts.Length == 2 && int.TryParse(parts[1], out int p) && p >= 1 && p <= 4)
                                 pos = p - 1;
                         }
-                        else dow = aq;
+                        else dow = weekdayToken;
 
                         int dowIdx = Array.IndexOf(
                             new[] { "SUN", "MON", "TUE", "WED", "THU", "FRI", "SAT" },
@@ -171,7 +171,7 @@ public partial class CronSchedulePicker : ContentPage
                         {
                             _yearlyDateRadio.IsChecked = false;
                             _yearlyTheRadio.IsChecked = true;
-                            _yearlyTheMonthPicker.SelectedIndex = m1 - 1;
+                            _yearlyTheMonthPicker.SelectedIndex = monthNumber - 1;
                             _yearlyWeekdayPicker.SelectedIndex = dowIdx;
                             // Index 4 is the "Last" entry, used for the "L" suffix.
                             _yearlyOrdinalPicker.SelectedIndex = hasL ? 4 : pos;
@@ -190,7 +190,7 @@ public partial class CronSchedulePicker : ContentPage
             bool initialized = false;
             // At least two digits are required, so a single-digit first field never takes the
             // day-of-month path.
-            if (digits.Length >= 2 && int.TryParse(digits, out int d9) && d9 >= 1 && d9 <= 31)
+            if (digits.Length >= 2 && int.TryParse(digits, out int dayOfMonth) && dayOfMonth >= 1 && dayOfMonth <= 31)
             {
                 // Only the first later token containing a slash is read as the month step, so
                 // "1/3" gives every 3 months. With no such token the step is 1.
@@ -203,7 +203,7 @@ public partial class CronSchedulePicker : ContentPage
 
                 _monthlyDayRadio.IsChecked = true;
                 _monthlyTheRadio.IsChecked = false;
-                _monthlyDay.Text = d9.ToString();
+                _monthlyDay.Text = dayOfMonth.ToString();
                 _monthlyInterval.Text = step.ToString();
                 initialized = true;
             }
@@ -267,14 +267,14 @@ public partial class CronSchedulePicker : ContentPage
             var map = new[] { "SUN", "MON", "TUE", "WED", "THU", "FRI", "SAT" };
             // The first later token that looks like a weekday list is used. "?" and "*" leave
             // every day box as it was.
-            string mws = f.Skip(1).FirstOrDefault(t =>
+            string weekdayList = f.Skip(1).FirstOrDefault(t =>
                 t.Contains('-') || t.Contains(',') ||
                 map.Any(d => t.Contains(d))) ?? "?";
 
             _weeklyAllDay.IsChecked = true;
             _weeklyStartTime.Time = TimeSpan.Zero;
 
-            if (mws.Equals("MON-FRI", StringComparison.OrdinalIgnoreCase))
+            if (weekdayList.Equals("MON-FRI", StringComparison.OrdinalIgnoreCase))
             {
                 _sun.IsChecked = false;
                 _mon.IsChecked = true;
@@ -284,11 +284,11 @@ public partial class CronSchedulePicker : ContentPage
                 _fri.IsChecked = true;
                 _sat.IsChecked = false;
             }
-            else if (mws != "?" && mws != "*")
+            else if (weekdayList != "?" && weekdayList != "*")
             {
                 // Boxes are only ever set here, never cleared, so days checked earlier stay
                 // checked.
-                foreach (string dd in mws.Split(','))
+                foreach (string dd in weekdayList.Split(','))
                 {
                     string d = dd.ToUpperInvariant();
                     if (d == "SUN") _sun.IsChecked = true;
@@ -349,7 +349,7 @@ public partial class CronSchedulePicker : ContentPage
 
                 string dom = f[3];
                 string mon = f[4];
-                string dmw = f[5];
+                string weekdayToken = f[5];
 
                 // Detect plain DATE mode first:
                 // "5" → radio should be DATE
@@ -374,20 +374,20 @@ public partial class CronSchedulePicker : ContentPage
                 _monthlyTheRadio.IsChecked = true;
 
                 // fill ordinal selection
-                if (dmw.EndsWith('L'))
+                if (weekdayToken.EndsWith('L'))
                 {
-                    SetMonthlyWeekday(dmw[..^1]);
+                    SetMonthlyWeekday(weekdayToken[..^1]);
                     _monthlyWeekPicker.SelectedIndex = 4;
                 }
-                else if (dmw.Contains('#'))
+                else if (weekdayToken.Contains('#'))
                 {
-                    string[] parts = dmw.Split('#');
+                    string[] parts = weekdayToken.Split('#');
                     SetMonthlyWeekday(parts[0]);
 
                     // A Quartz ordinal of 1 to 4 is mapped to a zero-based picker index. Anything
                     // else leaves the picker as it was.
-                    if (int.TryParse(parts[1], out int day) && day >= 1 && day <= 4)
-                        _monthlyWeekPicker.SelectedIndex = day - 1;
+                    if (int.TryParse(parts[1], out int ordinal) && ordinal >= 1 && ordinal <= 4)
+                        _monthlyWeekPicker.SelectedIndex = ordinal - 1;
                 }
 
                 _monthlyInterval2.Text = mon.Contains('/')
@@ -435,11 +435,11 @@ public partial class CronSchedulePicker : ContentPage
                 }
                 else if (dayOfWeekToken.Contains('#'))
                 {
-                    string[] doc = dayOfWeekToken.Split('#');
-                    SetYearlyWeekday(doc[0]);
+                    string[] parts = dayOfWeekToken.Split('#');
+                    SetYearlyWeekday(parts[0]);
 
-                    if (int.TryParse(doc[1], out int dom_) && dom_ >= 1 && dom_ <= 4)
-                        _yearlyOrdinalPicker.SelectedIndex = dom_ - 1;
+                    if (int.TryParse(parts[1], out int ordinal) && ordinal >= 1 && ordinal <= 4)
+                        _yearlyOrdinalPicker.SelectedIndex = ordinal - 1;
                 }
                 break;
         }
