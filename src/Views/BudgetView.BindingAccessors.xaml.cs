@@ -13,11 +13,11 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// Replaces the whole collection rather than editing it. A null view model drops the write.
     /// </summary>
-    private static void SetFilteredItems(BudgetViewModel src, ObservableCollection<BudgetItemEntity> fsrc)
+    private static void SetFilteredItems(BudgetViewModel src, ObservableCollection<BudgetItemEntity> value)
     {
         if (src is not null)
         {
-            src.FilteredItems = fsrc;
+            src.FilteredItems = value;
         }
     }
 
@@ -34,7 +34,7 @@ public partial class BudgetView : ContentPage
     /// null view model returns default, (null, false), so the binding can use its fallback instead
     /// of treating null as a real value.
     /// </summary>
-    private static (BudgetItemEntity fsrc, bool incl) GetSelectedItem(BudgetViewModel src)
+    private static (BudgetItemEntity Value, bool IsAssigned) GetSelectedItem(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -48,11 +48,11 @@ public partial class BudgetView : ContentPage
     /// A null view model makes the write a no-op, so a two-way binding pushing a value before the
     /// context is set never throws.
     /// </summary>
-    private static void SetSelectedItem(BudgetViewModel src, BudgetItemEntity fsrc)
+    private static void SetSelectedItem(BudgetViewModel src, BudgetItemEntity value)
     {
         if (src is not null)
         {
-            src.SelectedItem = fsrc;
+            src.SelectedItem = value;
         }
     }
 
@@ -65,7 +65,7 @@ public partial class BudgetView : ContentPage
     /// Several bindings read IsExpanded through their own getter and setter pairs. All of them
     /// point at the same property, so writing through one updates every view bound to it.
     /// </summary>
-    private static (bool fsrc, bool incl) GetIsExpanded(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetIsExpanded(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -75,11 +75,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetIsExpanded(BudgetViewModel src, bool fsrc)
+    private static void SetIsExpanded(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.IsExpanded = fsrc;
+            src.IsExpanded = value;
         }
     }
 
@@ -88,7 +88,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (bool fsrc, bool incl) GetIsExpanded2(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetIsExpanded2(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -98,11 +98,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetIsExpanded2(BudgetViewModel src, bool fsrc)
+    private static void SetIsExpanded2(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.IsExpanded = fsrc;
+            src.IsExpanded = value;
         }
     }
 
@@ -114,7 +114,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// The command is only read. There is no setter, so the binding is one-way.
     /// </summary>
-    private static (IRelayCommand fsrc, bool incl) GetToggleVisibilityCommand(BudgetViewModel src)
+    private static (IRelayCommand Value, bool IsAssigned) GetToggleVisibilityCommand(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -132,7 +132,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// ButtonImage is two-way. A null view model gives (null, false).
     /// </summary>
-    private static (string fsrc, bool incl) GetButtonImage(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetButtonImage(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -142,11 +142,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetButtonImage(BudgetViewModel src, string fsrc)
+    private static void SetButtonImage(BudgetViewModel src, string value)
     {
         if (src is not null)
         {
-            src.ButtonImage = fsrc;
+            src.ButtonImage = value;
         }
     }
 
@@ -155,7 +155,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (IRelayCommand fsrc, bool incl) GetToggleVisibilityCommand2(BudgetViewModel src)
+    private static (IRelayCommand Value, bool IsAssigned) GetToggleVisibilityCommand2(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -170,7 +170,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (bool fsrc, bool incl) GetIsExpanded3(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetIsExpanded3(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -180,11 +180,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetIsExpanded3(BudgetViewModel src, bool fsrc)
+    private static void SetIsExpanded3(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.IsExpanded = fsrc;
+            src.IsExpanded = value;
         }
     }
 
@@ -197,7 +197,7 @@ public partial class BudgetView : ContentPage
     /// One-way. A null view model gives default(OperationStatus) with the flag false, so the
     /// default member must not be read as a real status.
     /// </summary>
-    private static (OperationStatus fsrc, bool incl) GetOperationStatus(BudgetViewModel src)
+    private static (OperationStatus Value, bool IsAssigned) GetOperationStatus(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -216,7 +216,7 @@ public partial class BudgetView : ContentPage
     /// Both parts of the path must be present: null view model or null Access gives (false, false),
     /// so the binding falls back rather than showing a read-only state.
     /// </summary>
-    private static (bool fsrc, bool incl) GetIsReadOnly(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetIsReadOnly(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -252,7 +252,7 @@ public partial class BudgetView : ContentPage
     /// Same two-step path as IsReadOnly. A missing view model or Access yields (null, false), not
     /// an empty message.
     /// </summary>
-    private static (string fsrc, bool incl) GetReadOnlyMessage(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetReadOnlyMessage(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -280,7 +280,7 @@ public partial class BudgetView : ContentPage
     /// CanEdit follows the same two-step path. With no Access, the result is (false, false), so
     /// editing is never reported as allowed by default.
     /// </summary>
-    private static (bool fsrc, bool incl) GetCanEdit(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetCanEdit(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -307,7 +307,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// EditingCategory is two-way and carries the category text being edited.
     /// </summary>
-    private static (string fsrc, bool incl) GetEditingCategory(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetEditingCategory(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -317,11 +317,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetEditingCategory(BudgetViewModel src, string fsrc)
+    private static void SetEditingCategory(BudgetViewModel src, string value)
     {
         if (src is not null)
         {
-            src.EditingCategory = fsrc;
+            src.EditingCategory = value;
         }
     }
 
@@ -333,7 +333,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// CategoryError has a setter, so the view can write an error back as well as show it.
     /// </summary>
-    private static (string fsrc, bool incl) GetCategoryError(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetCategoryError(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -343,11 +343,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetCategoryError(BudgetViewModel src, string fsrc)
+    private static void SetCategoryError(BudgetViewModel src, string value)
     {
         if (src is not null)
         {
-            src.CategoryError = fsrc;
+            src.CategoryError = value;
         }
     }
 
@@ -359,7 +359,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// The option list is read only, with no setter. A null view model gives (null, false).
     /// </summary>
-    private static (IReadOnlyList<string> fsrc, bool incl) GetFrequencyOptions(BudgetViewModel src)
+    private static (IReadOnlyList<string> Value, bool IsAssigned) GetFrequencyOptions(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -374,7 +374,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (string fsrc, bool incl) GetSelectedFrequency(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetSelectedFrequency(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -384,11 +384,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetSelectedFrequency(BudgetViewModel src, string fsrc)
+    private static void SetSelectedFrequency(BudgetViewModel src, string value)
     {
         if (src is not null)
         {
-            src.SelectedFrequency = fsrc;
+            src.SelectedFrequency = value;
         }
     }
 
@@ -401,7 +401,7 @@ public partial class BudgetView : ContentPage
     /// ShowStartMonth is one-way. Whether the start-month picker shows is decided only by the view
     /// model.
     /// </summary>
-    private static (bool fsrc, bool incl) GetShowStartMonth(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetShowStartMonth(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -416,7 +416,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (IReadOnlyList<int> fsrc, bool incl) GetStartMonthOptions(BudgetViewModel src)
+    private static (IReadOnlyList<int> Value, bool IsAssigned) GetStartMonthOptions(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -434,7 +434,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// A null view model yields (0, false). Because the flag is false, the 0 is not a chosen month.
     /// </summary>
-    private static (int fsrc, bool incl) GetSelectedStartMonth(BudgetViewModel src)
+    private static (int Value, bool IsAssigned) GetSelectedStartMonth(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -447,11 +447,11 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// Writes the picked month back. A null view model makes this a no-op.
     /// </summary>
-    private static void SetSelectedStartMonth(BudgetViewModel src, int fsrc)
+    private static void SetSelectedStartMonth(BudgetViewModel src, int value)
     {
         if (src is not null)
         {
-            src.SelectedStartMonth = fsrc;
+            src.SelectedStartMonth = value;
         }
     }
 
@@ -464,7 +464,7 @@ public partial class BudgetView : ContentPage
     /// Always returns the value unchanged with the flag true. An int item can never be null, so
     /// there is no fallback.
     /// </summary>
-    private static (int fsrc, bool incl) GetMonthNumber(int src)
+    private static (int Value, bool IsAssigned) GetMonthNumber(int src)
     {
         return (src, true);
     }
@@ -473,7 +473,7 @@ public partial class BudgetView : ContentPage
     /// Several two-way bindings share UseOverrides, two per month row. A write from any of them
     /// toggles overrides for every row.
     /// </summary>
-    private static (bool fsrc, bool incl) GetUseOverrides(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetUseOverrides(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -483,11 +483,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetUseOverrides(BudgetViewModel src, bool fsrc)
+    private static void SetUseOverrides(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.UseOverrides = fsrc;
+            src.UseOverrides = value;
         }
     }
 
@@ -500,7 +500,7 @@ public partial class BudgetView : ContentPage
     /// MonthLabels must hold at least one entry. Indexing a shorter list throws instead of
     /// returning the (null, false) fallback, which only covers a null view model or a null list.
     /// </summary>
-    private static (string fsrc, bool incl) GetMonthLabel0(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetMonthLabel0(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -532,7 +532,7 @@ public partial class BudgetView : ContentPage
     /// First of the two bindings on UseOverrides for month row 0. Its behaviour matches the main
     /// UseOverrides pair.
     /// </summary>
-    private static (bool fsrc, bool incl) GetUseOverridesMonth0A(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetUseOverridesMonth0A(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -542,11 +542,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetUseOverridesMonth0A(BudgetViewModel src, bool fsrc)
+    private static void SetUseOverridesMonth0A(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.UseOverrides = fsrc;
+            src.UseOverrides = value;
         }
     }
 
@@ -555,7 +555,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (bool fsrc, bool incl) GetUseOverridesMonth0B(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetUseOverridesMonth0B(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -565,11 +565,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetUseOverridesMonth0B(BudgetViewModel src, bool fsrc)
+    private static void SetUseOverridesMonth0B(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.UseOverrides = fsrc;
+            src.UseOverrides = value;
         }
     }
 
@@ -582,7 +582,7 @@ public partial class BudgetView : ContentPage
     /// Each month row also binds SelectedItem two-way, so a write here changes the item selected
     /// for the whole page.
     /// </summary>
-    private static (BudgetItemEntity fsrc, bool incl) GetSelectedItemMonth0(BudgetViewModel src)
+    private static (BudgetItemEntity Value, bool IsAssigned) GetSelectedItemMonth0(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -592,11 +592,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetSelectedItemMonth0(BudgetViewModel src, BudgetItemEntity fsrc)
+    private static void SetSelectedItemMonth0(BudgetViewModel src, BudgetItemEntity value)
     {
         if (src is not null)
         {
-            src.SelectedItem = fsrc;
+            src.SelectedItem = value;
         }
     }
 
@@ -609,7 +609,7 @@ public partial class BudgetView : ContentPage
     /// MonthOrder must hold at least one entry. On a null view model or a null list the result is
     /// (0, false), and the 0 is not a month number to use.
     /// </summary>
-    private static (int fsrc, bool incl) GetMonthOrder0(BudgetViewModel src)
+    private static (int Value, bool IsAssigned) GetMonthOrder0(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -636,7 +636,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// Same as entry 0, but the list must hold at least two labels or the indexer throws.
     /// </summary>
-    private static (string fsrc, bool incl) GetMonthLabel1(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetMonthLabel1(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -660,7 +660,7 @@ public partial class BudgetView : ContentPage
         return src.MonthLabels;
     }
 
-    private static (bool fsrc, bool incl) GetUseOverridesMonth1A(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetUseOverridesMonth1A(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -670,11 +670,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetUseOverridesMonth1A(BudgetViewModel src, bool fsrc)
+    private static void SetUseOverridesMonth1A(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.UseOverrides = fsrc;
+            src.UseOverrides = value;
         }
     }
 
@@ -683,7 +683,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (bool fsrc, bool incl) GetUseOverridesMonth1B(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetUseOverridesMonth1B(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -693,11 +693,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetUseOverridesMonth1B(BudgetViewModel src, bool fsrc)
+    private static void SetUseOverridesMonth1B(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.UseOverrides = fsrc;
+            src.UseOverrides = value;
         }
     }
 
@@ -706,7 +706,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (BudgetItemEntity fsrc, bool incl) GetSelectedItemMonth1(BudgetViewModel src)
+    private static (BudgetItemEntity Value, bool IsAssigned) GetSelectedItemMonth1(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -716,11 +716,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetSelectedItemMonth1(BudgetViewModel src, BudgetItemEntity fsrc)
+    private static void SetSelectedItemMonth1(BudgetViewModel src, BudgetItemEntity value)
     {
         if (src is not null)
         {
-            src.SelectedItem = fsrc;
+            src.SelectedItem = value;
         }
     }
 
@@ -732,7 +732,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// Needs at least two entries in MonthOrder; a shorter list throws rather than falling back.
     /// </summary>
-    private static (int fsrc, bool incl) GetMonthOrder1(BudgetViewModel src)
+    private static (int Value, bool IsAssigned) GetMonthOrder1(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -759,7 +759,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// Needs at least three labels.
     /// </summary>
-    private static (string fsrc, bool incl) GetMonthLabel2(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetMonthLabel2(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -783,7 +783,7 @@ public partial class BudgetView : ContentPage
         return src.MonthLabels;
     }
 
-    private static (bool fsrc, bool incl) GetUseOverridesMonth2A(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetUseOverridesMonth2A(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -793,11 +793,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetUseOverridesMonth2A(BudgetViewModel src, bool fsrc)
+    private static void SetUseOverridesMonth2A(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.UseOverrides = fsrc;
+            src.UseOverrides = value;
         }
     }
 
@@ -806,7 +806,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (bool fsrc, bool incl) GetUseOverridesMonth2B(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetUseOverridesMonth2B(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -816,11 +816,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetUseOverridesMonth2B(BudgetViewModel src, bool fsrc)
+    private static void SetUseOverridesMonth2B(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.UseOverrides = fsrc;
+            src.UseOverrides = value;
         }
     }
 
@@ -829,7 +829,7 @@ public partial class BudgetView : ContentPage
         return src;
     }
 
-    private static (BudgetItemEntity fsrc, bool incl) GetSelectedItemMonth2(BudgetViewModel src)
+    private static (BudgetItemEntity Value, bool IsAssigned) GetSelectedItemMonth2(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -839,11 +839,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetSelectedItemMonth2(BudgetViewModel src, BudgetItemEntity fsrc)
+    private static void SetSelectedItemMonth2(BudgetViewModel src, BudgetItemEntity value)
     {
         if (src is not null)
         {
-            src.SelectedItem = fsrc;
+            src.SelectedItem = value;
         }
     }
 
@@ -855,7 +855,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// Needs at least three entries in MonthOrder.
     /// </summary>
-    private static (int fsrc, bool incl) GetMonthOrder2(BudgetViewModel src)
+    private static (int Value, bool IsAssigned) GetMonthOrder2(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -882,7 +882,7 @@ public partial class BudgetView : ContentPage
     /// <summary>
     /// Needs at least four labels.
     /// </summary>
-    private static (string fsrc, bool incl) GetMonthLabel3(BudgetViewModel src)
+    private static (string Value, bool IsAssigned) GetMonthLabel3(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -906,7 +906,7 @@ public partial class BudgetView : ContentPage
         return src.MonthLabels;
     }
 
-    private static (bool fsrc, bool incl) GetUseOverridesMonth3A(BudgetViewModel src)
+    private static (bool Value, bool IsAssigned) GetUseOverridesMonth3A(BudgetViewModel src)
     {
         if (src is not null)
         {
@@ -916,11 +916,11 @@ public partial class BudgetView : ContentPage
         return default;
     }
 
-    private static void SetUseOverridesMonth3A(BudgetViewModel src, bool fsrc)
+    private static void SetUseOverridesMonth3A(BudgetViewModel src, bool value)
     {
         if (src is not null)
         {
-            src.UseOverrides = fsrc;
+            src.UseOverrides = value;
         }
     }
 
