@@ -184,7 +184,7 @@ namespace CharitySync.Views
 			entriesList.SetBinding(BindableLayout.ItemsSourceProperty, "DonationEntries");
 			var entriesCard = CreateCard(entriesStack);
 			var entryTemplate = new DataTemplate();
-			entryTemplate.LoadTemplate = new dtt().LoadDataTemplate;
+			entryTemplate.LoadTemplate = new DonationEntryTemplate().LoadDataTemplate;
 			BindableLayout.SetItemTemplate(entriesList, entryTemplate);
 			entriesStack.Children.Add(entriesList);
 			mainStack.Children.Add(entriesCard);

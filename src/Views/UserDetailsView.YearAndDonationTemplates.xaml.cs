@@ -42,7 +42,7 @@ public partial class UserDetailsView
         });
     }
 
-    private sealed partial class dtt
+    private sealed partial class DonationEntryTemplate
     {
         /// <summary>
         /// Builds one donation card per item; the bindings resolve by name against a DonationEntry
