@@ -1,7 +1,6 @@
 using System.Text.Json;
 using CharitySync.Data;
 using CharitySync.Data.Entities;
-using FirebaseSyncRecord = CharitySync.Services.FinancialConflictGroupRecord;
 using Microsoft.EntityFrameworkCore;
 
 namespace CharitySync.Services;
@@ -15,7 +14,7 @@ public sealed partial class FinancialPostingService
     /// are removed and names are sorted ordinally, so two records with the same business values
     /// produce identical text.
     /// </summary>
-    private static string BusinessJson(CharitySyncDbContext db, FirebaseSyncRecord row, string[] ignored = null)
+    private static string BusinessJson(CharitySyncDbContext db, FinancialConflictGroupRecord row, string[] ignored = null)
     {
         var entityType = EntityType(db, row.TableName);
         var entity = JsonSerializer.Deserialize(row.Record.GetRawText(), entityType.ClrType, JsonOptions);
@@ -37,7 +36,7 @@ public sealed partial class FinancialPostingService
     /// including unknown ones, is carried over unchanged. The last value given for a repeated name
     /// wins.
     /// </summary>
-    private static FirebaseSyncRecord Set(FirebaseSyncRecord row, params (string, object)[] values)
+    private static FinancialConflictGroupRecord Set(FinancialConflictGroupRecord row, params (string, object)[] values)
     {
         var fields = row.Record.EnumerateObject()
             .ToDictionary(property => property.Name, property => property.Value, StringComparer.Ordinal);
@@ -103,10 +102,10 @@ public sealed partial class FinancialPostingService
     /// Ordinal ordering on "table/id" gives a stable, culture-independent order for the records in
     /// a submission.
     /// </summary>
-    private static FirebaseSyncRecord[] Ordered(IEnumerable<FirebaseSyncRecord> rows) =>
+    private static FinancialConflictGroupRecord[] Ordered(IEnumerable<FinancialConflictGroupRecord> rows) =>
         rows.OrderBy(Key, StringComparer.Ordinal).ToArray();
 
-    private static string Key(FirebaseSyncRecord row) => row.TableName + "/" + row.RecordId;
+    private static string Key(FinancialConflictGroupRecord row) => row.TableName + "/" + row.RecordId;
 
     private static JsonElement Property(JsonElement row, string name)
     {
