@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using dbm = DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.EntityFrameworkCore;
 using System.IO.Compression;
 using System.Security.Cryptography;
