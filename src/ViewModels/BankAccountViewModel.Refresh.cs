@@ -183,7 +183,7 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
                         ? new DateTime(s.CycleDate.Year, s.CycleDate.Month, 1)
                         : previousCycle.CycleDate.Date.AddDays(1));
 
-                var s2 = new BankStatementCycle
+                var cycle = new BankStatementCycle
                 {
                     BankStatementCycleId = s.BankStatementCycleId,
                     Account = account,
@@ -199,8 +199,8 @@ public partial class BankAccountViewModel : ObservableObject, IRecipient<Selecte
                     , ReopenedByMemberId = s.ReopenedByMemberId
                     , ReopenReason = s.ReopenReason
                 };
-                s2.PropertyChanged += Cycle_PropertyChanged;
-                Statements.Add(s2);
+                cycle.PropertyChanged += Cycle_PropertyChanged;
+                Statements.Add(cycle);
             }
             RefreshStatementYearFilters();
             RefreshVisibleStatements();
