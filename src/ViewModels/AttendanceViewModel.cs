@@ -368,11 +368,11 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
                     .First()
                     .Present,
                 StringComparer.Ordinal);
-        foreach (var mw in Members)
+        foreach (var member in Members)
         {
             // A member with no attendance row, or whose newest row says absent, shows as absent;
             // rows for IDs not on the roster are ignored.
-            mw.IsPresent = presentByMember.TryGetValue(mw.MemberId, out var present) && present;
+            member.IsPresent = presentByMember.TryGetValue(member.MemberId, out var present) && present;
         }
 
         // notify UI that presence information may have changed
