@@ -389,12 +389,12 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         AdditionalAttendees = 0;
         if (SelectedMeeting == null) return;
 
-        var hc = await _db.GetHeadcountForMeetingAsync(SelectedMeeting.MeetingId);
-        if (hc != null)
+        var meetingHeadcount = await _db.GetHeadcountForMeetingAsync(SelectedMeeting.MeetingId);
+        if (meetingHeadcount != null)
         {
-            Headcount = hc.GeneralCount;
-            AdditionalAttendees = hc.AdditionalAttendees;
-            UseHeadcountOnly = hc.IsHeadcountOnly;
+            Headcount = meetingHeadcount.GeneralCount;
+            AdditionalAttendees = meetingHeadcount.AdditionalAttendees;
+            UseHeadcountOnly = meetingHeadcount.IsHeadcountOnly;
         }
     }
 
@@ -412,13 +412,13 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         // meeting first.
         foreach (var m in meetings.OrderByDescending(x => x.MeetingDate))
         {
-            var hc = await _db.GetHeadcountForMeetingAsync(m.MeetingId);
+            var meetingHeadcount = await _db.GetHeadcountForMeetingAsync(m.MeetingId);
             var records = await _db.GetAttendanceForMeetingAsync(m.MeetingId);
             if (historyLoad != _historyLoadVersion) return;
 
-            int headcount = hc?.GeneralCount ?? 0;
-            int additional = hc?.AdditionalAttendees ?? 0;
-            bool hcOnly = hc?.IsHeadcountOnly ?? false;
+            int headcount = meetingHeadcount?.GeneralCount ?? 0;
+            int additional = meetingHeadcount?.AdditionalAttendees ?? 0;
+            bool hcOnly = meetingHeadcount?.IsHeadcountOnly ?? false;
 
             // The dedupe rule matches LoadAttendanceAsync so the history totals agree with what
             // the member list shows when that meeting is opened.
