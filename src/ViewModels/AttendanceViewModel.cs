@@ -418,7 +418,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
 
             int headcount = meetingHeadcount?.GeneralCount ?? 0;
             int additional = meetingHeadcount?.AdditionalAttendees ?? 0;
-            bool hcOnly = meetingHeadcount?.IsHeadcountOnly ?? false;
+            bool headcountOnly = meetingHeadcount?.IsHeadcountOnly ?? false;
 
             // The dedupe rule matches LoadAttendanceAsync so the history totals agree with what
             // the member list shows when that meeting is opened.
@@ -436,7 +436,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
             int absent;
             // In headcount-only mode the stored count is both capacity and attendance, and nobody
             // is counted absent.
-            if (hcOnly)
+            if (headcountOnly)
             {
                 total = headcount;
                 presentCount = headcount;
