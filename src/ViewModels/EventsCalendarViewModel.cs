@@ -1097,8 +1097,8 @@ namespace CharitySync.ViewModels
 
             foreach (var inst in instances)
             {
-                var dic = inst.Start.Date;
-                if (dayByDate.TryGetValue(dic, out var day))
+                var startDate = inst.Start.Date;
+                if (dayByDate.TryGetValue(startDate, out var day))
                 {
                     if (!defsById.TryGetValue(inst.EventDefinitionId, out var def))
                         def = new EventDefinitionEntity { Name = string.Empty };
