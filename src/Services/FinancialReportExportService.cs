@@ -368,7 +368,7 @@ public sealed class FinancialReportExportService : IFinancialReportExportService
             var sectionFont = new XFont("Arial", 11, XFontStyleEx.Bold);
             var widths = CalculateColumnWidths(Width, section.Columns);
             var header = section.Columns.Select((column, index) =>
-                    (IReadOnlyList<string>)WrapPdfText(_graphics, column.Header, headerFont, widths[index] - 8))
+                    WrapPdfText(_graphics, column.Header, headerFont, widths[index] - 8))
                 .ToArray();
             var headerHeight = Math.Max(24, header.Max(lines => lines.Count) * (headerFont.GetHeight() + 1) + 8);
             // Keep at least the heading and header/data start together. A new page is otherwise better than an orphaned section.
@@ -402,7 +402,7 @@ public sealed class FinancialReportExportService : IFinancialReportExportService
                 var font = total ? boldCellFont : cellFont;
                 var lineHeight = font.GetHeight() + 1;
                 var cells = section.Columns.Select((column, index) =>
-                        (IReadOnlyList<string>)WrapPdfText(_graphics, FormatPdfValue(index < row.Count ? row[index] : null, column.Format),
+                        WrapPdfText(_graphics, FormatPdfValue(index < row.Count ? row[index] : null, column.Format),
                             font, widths[index] - 8))
                     .ToArray();
                 var totalLines = cells.Max(lines => lines.Count);
