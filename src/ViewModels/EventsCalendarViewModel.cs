@@ -251,8 +251,7 @@ namespace CharitySync.ViewModels
 
                 // Unknown - show raw editor cron. Do not append the definition's stored RecurrenceSummary
                 // until the editor cron is updated; otherwise recurrence changes will not be reflected immediately.
-                var baseSummary = cron;
-                return baseSummary;
+                return cron;
             }
         }
 
