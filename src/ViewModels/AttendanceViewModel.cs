@@ -279,8 +279,8 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         if (Access.CanEdit && !string.IsNullOrWhiteSpace(_currentOrgId))
             await _db.EnsureRecurringAttendanceOccurrencesAsync(SelectedGroup.GroupId, _currentOrgId, DateTime.Now);
 
-        var ms = await _db.GetMeetingsForGroupAsync(SelectedGroup.GroupId, _currentOrgId);
-        foreach (var m in ms)
+        var meetings = await _db.GetMeetingsForGroupAsync(SelectedGroup.GroupId, _currentOrgId);
+        foreach (var m in meetings)
             Meetings.Add(m);
 
         _ = LoadMeetingHistoryAsync(SelectedGroup.GroupId);
