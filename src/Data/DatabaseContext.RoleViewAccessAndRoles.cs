@@ -460,8 +460,8 @@ public partial class DatabaseContext : IAsyncDisposable
 
     public async Task<List<MaintenanceTypeEntity>> GetMaintenanceTypesAsync(string organizationId)
     {
-        using var ef = await _factory.CreateDbContextAsync();
-        return await ef.MaintenanceTypes
+        using var db = await _factory.CreateDbContextAsync();
+        return await db.MaintenanceTypes
             .Where(x => x.OrganizationId == organizationId)
             .OrderBy(x => x.Name)
             .ToListAsync();
@@ -469,8 +469,8 @@ public partial class DatabaseContext : IAsyncDisposable
 
     public async Task<List<MaintenanceAreaEntity>> GetMaintenanceAreasAsync(string organizationId)
     {
-        using var ef = await _factory.CreateDbContextAsync();
-        return await ef.MaintenanceAreas
+        using var db = await _factory.CreateDbContextAsync();
+        return await db.MaintenanceAreas
             .Where(x => x.OrganizationId == organizationId)
             .OrderBy(x => x.Name)
             .ToListAsync();
