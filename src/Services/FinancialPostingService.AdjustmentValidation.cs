@@ -153,8 +153,8 @@ public sealed partial class FinancialPostingService :
             var applied = new Dictionary<string, decimal>(StringComparer.Ordinal);
             foreach (var row in values.OrderBy(row => row.CreatedAtUtc).ThenBy(row => row.FinancialAdjustmentId, StringComparer.Ordinal))
             {
-                var amount = FinancialAdjustmentFundAllocations.Read(row) ?? [new FinancialAdjustmentFundLeg(row.FundId ?? string.Empty, row.Amount)];
-                foreach (var portion in amount)
+                var portions = FinancialAdjustmentFundAllocations.Read(row) ?? [new FinancialAdjustmentFundLeg(row.FundId ?? string.Empty, row.Amount)];
+                foreach (var portion in portions)
                     if (sourceFunds.TryGetValue(portion.FundId, out var available))
                     {
                         var before = applied.GetValueOrDefault(portion.FundId);
