@@ -590,15 +590,13 @@ public partial class MinutesViewModel : ObservableObject, IRecipient<SelectedOrg
         // The placeholders are replaced by plain, case-sensitive string substitution. Names and
         // the group name are inserted without HTML escaping, and the agenda and notes placeholders
         // are always left blank.
-        var content = tpl
+        return tpl
             .Replace("{{MeetingDate}}", SelectedMeeting?.MeetingDate.ToString("yyyy-MM-dd") ?? "")
             .Replace("{{GroupName}}", SelectedGroup?.GroupName ?? "")
             .Replace("{{AttendeesPresent}}", string.Join(", ", presentNames))
             .Replace("{{AbsentMembers}}", string.Join(", ", absentNames))
             .Replace("{{AgendaItems}}", "")
             .Replace("{{Notes}}", "");
-
-        return content;
     }
 
     private (int Added, int Removed, string Summary) BuildDiff(string oldHtml, string newHtml)
