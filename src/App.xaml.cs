@@ -187,9 +187,9 @@ public partial class App : Application
             // Missing values become empty strings, and both values are escaped again because they
             // were unescaped when parsed. This stops them from adding extra parameters to the
             // route.
-            var payload = Uri.EscapeDataString(organizationId ?? string.Empty);
+            var escapedOrganizationId = Uri.EscapeDataString(organizationId ?? string.Empty);
             var sessionCode = Uri.EscapeDataString(code ?? string.Empty);
-            await Shell.Current.GoToAsync($"///SelfCheckInView?organizationId={payload}&code={sessionCode}");
+            await Shell.Current.GoToAsync($"///SelfCheckInView?organizationId={escapedOrganizationId}&code={sessionCode}");
         });
     }
 }
