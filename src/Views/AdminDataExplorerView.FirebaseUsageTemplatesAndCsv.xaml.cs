@@ -76,7 +76,7 @@ public partial class AdminDataExplorerView : ContentPage
         {
             // The null-conditional reads let a null element yield a row of empty fields instead of
             // throwing.
-            foreach ((var requestTypeText, var downloaded, var requestedAtText, var scopeText, var detailText, var reasonText) in details.Select(detail => (
+            foreach ((var requestTypeText, var downloadedText, var requestedAtText, var scopeText, var detailText, var reasonText) in details.Select(detail => (
                 detail?.RequestTypeText,
                 detail?.DownloadedText,
                 detail?.RequestedAtText,
@@ -86,7 +86,7 @@ public partial class AdminDataExplorerView : ContentPage
             {
                 rows.Add(string.Join(',',
                     EscapeCsv(requestTypeText),
-                    EscapeCsv(downloaded),
+                    EscapeCsv(downloadedText),
                     EscapeCsv(requestedAtText),
                     EscapeCsv(scopeText),
                     EscapeCsv(detailText),
