@@ -279,8 +279,8 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         if (Access.CanEdit && !string.IsNullOrWhiteSpace(_currentOrgId))
             await _db.EnsureRecurringAttendanceOccurrencesAsync(SelectedGroup.GroupId, _currentOrgId, DateTime.Now);
 
-        var ms = await _db.GetMeetingsForGroupAsync(SelectedGroup.GroupId, _currentOrgId);
-        foreach (var m in ms)
+        var meetings = await _db.GetMeetingsForGroupAsync(SelectedGroup.GroupId, _currentOrgId);
+        foreach (var m in meetings)
             Meetings.Add(m);
 
         _ = LoadMeetingHistoryAsync(SelectedGroup.GroupId);
@@ -368,11 +368,11 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
                     .First()
                     .Present,
                 StringComparer.Ordinal);
-        foreach (var mw in Members)
+        foreach (var member in Members)
         {
             // A member with no attendance row, or whose newest row says absent, shows as absent;
             // rows for IDs not on the roster are ignored.
-            mw.IsPresent = presentByMember.TryGetValue(mw.MemberId, out var present) && present;
+            member.IsPresent = presentByMember.TryGetValue(member.MemberId, out var present) && present;
         }
 
         // notify UI that presence information may have changed
@@ -389,12 +389,12 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         AdditionalAttendees = 0;
         if (SelectedMeeting == null) return;
 
-        var hc = await _db.GetHeadcountForMeetingAsync(SelectedMeeting.MeetingId);
-        if (hc != null)
+        var meetingHeadcount = await _db.GetHeadcountForMeetingAsync(SelectedMeeting.MeetingId);
+        if (meetingHeadcount != null)
         {
-            Headcount = hc.GeneralCount;
-            AdditionalAttendees = hc.AdditionalAttendees;
-            UseHeadcountOnly = hc.IsHeadcountOnly;
+            Headcount = meetingHeadcount.GeneralCount;
+            AdditionalAttendees = meetingHeadcount.AdditionalAttendees;
+            UseHeadcountOnly = meetingHeadcount.IsHeadcountOnly;
         }
     }
 
@@ -412,13 +412,13 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
         // meeting first.
         foreach (var m in meetings.OrderByDescending(x => x.MeetingDate))
         {
-            var hc = await _db.GetHeadcountForMeetingAsync(m.MeetingId);
+            var meetingHeadcount = await _db.GetHeadcountForMeetingAsync(m.MeetingId);
             var records = await _db.GetAttendanceForMeetingAsync(m.MeetingId);
             if (historyLoad != _historyLoadVersion) return;
 
-            int headcount = hc?.GeneralCount ?? 0;
-            int additional = hc?.AdditionalAttendees ?? 0;
-            bool hcOnly = hc?.IsHeadcountOnly ?? false;
+            int headcount = meetingHeadcount?.GeneralCount ?? 0;
+            int additional = meetingHeadcount?.AdditionalAttendees ?? 0;
+            bool headcountOnly = meetingHeadcount?.IsHeadcountOnly ?? false;
 
             // The dedupe rule matches LoadAttendanceAsync so the history totals agree with what
             // the member list shows when that meeting is opened.
@@ -436,7 +436,7 @@ public partial class AttendanceViewModel : ObservableObject, IRecipient<Selected
             int absent;
             // In headcount-only mode the stored count is both capacity and attendance, and nobody
             // is counted absent.
-            if (hcOnly)
+            if (headcountOnly)
             {
                 total = headcount;
                 presentCount = headcount;

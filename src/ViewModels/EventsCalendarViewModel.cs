@@ -251,8 +251,7 @@ namespace CharitySync.ViewModels
 
                 // Unknown - show raw editor cron. Do not append the definition's stored RecurrenceSummary
                 // until the editor cron is updated; otherwise recurrence changes will not be reflected immediately.
-                var baseSummary = cron;
-                return baseSummary;
+                return cron;
             }
         }
 
@@ -1097,8 +1096,8 @@ namespace CharitySync.ViewModels
 
             foreach (var inst in instances)
             {
-                var dic = inst.Start.Date;
-                if (dayByDate.TryGetValue(dic, out var day))
+                var startDate = inst.Start.Date;
+                if (dayByDate.TryGetValue(startDate, out var day))
                 {
                     if (!defsById.TryGetValue(inst.EventDefinitionId, out var def))
                         def = new EventDefinitionEntity { Name = string.Empty };
