@@ -31,7 +31,7 @@ public sealed class FirebaseIdentityLinkService : IFirebaseIdentityLinkService
         // instead of failing.
         if (string.IsNullOrWhiteSpace(_options.IdentityLinkEndpoint))
             return FirebaseIdentityLinkStatus.Skipped;
-        var idToken = await (_userSession)
+        var idToken = await _userSession
             .GetIdTokenAsync(cancellationToken).ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(idToken)) return FirebaseIdentityLinkStatus.Skipped;
 

@@ -338,10 +338,7 @@ public partial class BudgetViewModel : ObservableObject, IRecipient<SelectedOrga
         }
 
         using var mutation = Access.BeginMutation();
-        if (!await ExecuteAsync(async () =>
-        {
-            await _budgetService.CarryForwardAsync(Year - 1, Year, _currentOrgId);
-        }, "Carrying Budget Forward..."))
+        if (!await ExecuteAsync(() => _budgetService.CarryForwardAsync(Year - 1, Year, _currentOrgId), "Carrying Budget Forward..."))
         {
             return;
         }
