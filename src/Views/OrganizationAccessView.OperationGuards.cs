@@ -96,13 +96,13 @@ public partial class OrganizationAccessView
     ];
 
     /// <summary>
-    /// Saving needs at least AddOnly on the table; any level ranked below AddOnly returns false.
+    /// Saving needs Edit on the table; any level ranked below Edit returns false.
     /// </summary>
     private bool CanSaveReferenceTable(string table) =>
         ReferenceLevel(table) >= ViewAccessLevel.Edit;
 
     /// <summary>
-    /// Deleting uses the same AddOnly threshold as saving, so a user who may save a reference table
+    /// Deleting uses the same Edit threshold as saving, so a user who may save a reference table
     /// may also delete from it.
     /// </summary>
     private bool CanDeleteReferenceTable(string table) =>
