@@ -57,10 +57,12 @@ public partial class BankAccountView : ContentPage
 
             var totalAmount = new Entry { Keyboard = Keyboard.Numeric };
             totalAmount.SetBinding(Entry.TextProperty, new Binding(nameof(BankAccountViewModel.DepositBatchRow.TotalAmount), BindingMode.TwoWay));
+            totalAmount.SetBinding(VisualElement.IsEnabledProperty, CreateCanEditBinding());
             grid.Add(totalAmount, 3, 0);
 
             var allocationCount = new Entry { Keyboard = Keyboard.Numeric };
             allocationCount.SetBinding(Entry.TextProperty, new Binding(nameof(BankAccountViewModel.DepositBatchRow.AllocationCount), BindingMode.TwoWay));
+            allocationCount.SetBinding(VisualElement.IsEnabledProperty, CreateCanEditBinding());
             grid.Add(allocationCount, 4, 0);
 
             return grid;

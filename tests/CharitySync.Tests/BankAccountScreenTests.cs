@@ -270,6 +270,25 @@ public class BankAccountScreenTests
     }
 
     [Fact]
+    public async Task DepositRowsCannotBeChangedWithoutEditRights()
+    {
+        var screen = await OpenMonthAsync();
+        var vm = screen.Vm;
+        await RunAsync(() => vm.ShowWorkspaceCommand.ExecuteAsync("Deposits"));
+        await UntilAsync(() => vm.DepositCandidates.Count == 1);
+        await RunAsync(() =>
+        {
+            vm.DepositCandidates.Single().IsSelected = true;
+            return vm.CreateDepositBatchCommand.ExecuteAsync(null);
+        });
+        await RunAsync(() => { vm.Access.AccessLevel = ViewAccessLevel.Read; return Task.CompletedTask; });
+        // After the row's date and status: its reference, total and allocation count entries.
+        var row = ShownOnce(screen.Window).ReplaceLineEndings("\n").Split("[DepositBatchesList]: 1 rows\n")[1].Split('\n').Skip(2).Take(3);
+        Assert.All(row, line => Assert.EndsWith("(disabled)", line));
+        HostPlatform.Close(screen.Window);
+    }
+
+    [Fact]
     public async Task StatementInterestIsPostedAsAClearedReceipt()
     {
         var books = await OpenBooksAsync();
