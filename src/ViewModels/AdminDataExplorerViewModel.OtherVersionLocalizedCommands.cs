@@ -192,8 +192,9 @@ public partial class AdminDataExplorerViewModel : ObservableObject
                 StatusMessage = Loc.Get("ProfilePermissionDenied");
                 return;
             }
-            // A member without a linked user is repaired against the current user's id.
-            var repairUserId = managedMember.UserId ?? loadSnapshot.CurrentUser.Id;
+            // A member without a linked user is repaired with no user id, never against the
+            // current user's own account.
+            var repairUserId = managedMember.UserId;
 
             // An organization switch needs a danger confirmation. When the switch succeeds, no
             // separate login repair is run and the completion is recorded with an empty email.
