@@ -159,7 +159,7 @@ public sealed partial class FinancialConflictGroupResolutionService
             // Each distinct non-blank BankAccountId found across the rows must resolve locally.
             // Account rows are appended so account changes also alter the fingerprint.
             foreach (var reference in rows.Select(row => Text(row.Record, "BankAccountId"))
-                .Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.Ordinal)) {
+                .Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.Ordinal).ToList()) {
                 var account = await FindReferenceAsync(db, "BankAccounts", reference!, ct).ConfigureAwait(false);
                 if (account is null)
                     throw new InvalidOperationException($"{reference} is selected by the proposed group but its account is not available locally. Refresh or restore the account before completing the group.");
