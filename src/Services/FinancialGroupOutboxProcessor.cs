@@ -115,12 +115,14 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
             {
                 // The most recent commit attempt is examined first. A save that already has
                 // CommitAttemptUtc may have reached the server, so it is never resent from here;
-                // the loop only records that it was submitted and stops.
+                // the loop records that it was submitted, takes the server's answer kept from that
+                // attempt, if any, as the known snapshot once it is confirmed, and stops.
                 foreach (FinancialGroupCommandEntity save in saves.OrderByDescending(row => row.CommitAttemptUtc ?? row.CreatedUtc))
                 {
                     if (save.CommitAttemptUtc.HasValue)
                     {
                         submitted = true;
+                        if (save.ServerResponseJson is not null && JsonSerializer.Deserialize<FinancialGroupCommandResult>(save.ServerResponseJson, JsonOptions) is { } answer) { ValidateAccepted(db, save, answer); known = answer.Snapshot; }
                         break;
                     }
                     // A save whose ConflictId, kind or group id no longer matches is superseded.
@@ -197,14 +199,14 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                 // All income rows must name at most one parent group, and that parent must be this
                 // group's id. A mix means rows from two receipts were gathered together.
                 if (parentIds.Length > 1 || parentIds.Length == 1 && parentIds[0] != group.Id) validate = false;
-                // Each parent's IncomeGroupTotal must equal the sum of Amount over every record,
-                // and IncomeGroupAllocationCount must equal the record count. For example, amounts
+                // Each parent's IncomeGroupTotal must equal the sum of Amount over every income,
+                // and IncomeGroupAllocationCount must equal the income count. For example, amounts
                 // 60 and 40 need a total of 100 and a count of 2. Money throws
                 // InvalidOperationException on a missing or non-cent amount, and the outer handler
                 // turns that into a result.
                 if (validate)
                     foreach (var parent in records.Where(row => Text(row.Record, "IncomeGroupId") is { Length: > 0 }))
-                        if (Money(parent.Record, "IncomeGroupTotal") != records.Sum(row => Money(row.Record, "Amount")) || Property(parent.Record, "IncomeGroupAllocationCount").ValueKind != JsonValueKind.Number || !Property(parent.Record, "IncomeGroupAllocationCount").TryGetInt32(out int count) || count != records.Length) validate = false;
+                        if (Money(parent.Record, "IncomeGroupTotal") != records.Where(row => row.TableName == "Income").Sum(row => Money(row.Record, "Amount")) || Property(parent.Record, "IncomeGroupAllocationCount").ValueKind != JsonValueKind.Number || !Property(parent.Record, "IncomeGroupAllocationCount").TryGetInt32(out int count) || count != records.Count(row => row.TableName == "Income")) validate = false;
             }
             else
             {
@@ -213,7 +215,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                 // A payment has at most one header. With no header it must have exactly one line.
                 // With a header, its id must be the group id, every line must point to it, and a
                 // live header's TotalAmount must equal the sum of line amounts.
-                if (transactions.Length > 1 || transactions.Length == 0 && budget.Length != 1 || transactions.Length == 1 && (transactions[0].RecordId != group.Id || records.Any(row => row.TableName == "BudgetExpenses" && Text(row.Record, "ExpenseTransactionId") != group.Id) || Deleted(transactions[0].Record) ? records.Length != 0 : Money(transactions[0].Record, "TotalAmount") != records.Sum(row => Money(row.Record, "Amount")) || records.Length == 0)) validate = false;
+                if (transactions.Length > 1 || transactions.Length == 0 && budget.Length != 1 || transactions.Length == 1 && (transactions[0].RecordId != group.Id || records.Any(row => row.TableName == "BudgetExpenses" && Text(row.Record, "ExpenseTransactionId") != group.Id) || Deleted(transactions[0].Record) ? budget.Length != 0 : Money(transactions[0].Record, "TotalAmount") != budget.Sum(row => Money(row.Record, "Amount")) || budget.Length == 0)) validate = false;
             }
             if (validate)
             {
@@ -223,7 +225,9 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                 try { await ValidateUnpostedAsync(db, organizationId, group with { Records = records }, cancellationToken).ConfigureAwait(false); }
                 catch (InvalidOperationException) { validate = false; }
             }
-            if (validate) return await ApplyAcceptedAsync(saves.Last(), capture, known, submitted, cancellationToken).ConfigureAwait(false);
+            // Only a known server snapshot is applied. Without one (no save left, or an attempt
+            // whose answer never came back) the group is parked for review below.
+            if (validate && known is not null) return await ApplyAcceptedAsync(saves.Last(), capture, known, submitted, cancellationToken).ConfigureAwait(false);
             MarkNeedsReview(db, order, records, known, "A newer allocation needs review; the complete receipt or payment was not overwritten.");
             await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             // ExecuteUpdateAsync runs straight against SQLite and bypasses change tracking. It

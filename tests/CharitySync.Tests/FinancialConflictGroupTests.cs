@@ -261,8 +261,10 @@ public sealed class FinancialConflictGroupTests : IDisposable
         }
     }
 
-    [Fact]
-    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped)
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
@@ -304,6 +306,18 @@ public sealed class FinancialConflictGroupTests : IDisposable
                 CommandId = commandId, OrganizationId = StandInApp.FirstCharity, MemberId = app.GetRequiredService<ICurrentMemberContext>().MemberId!, ConflictId = "outbox:" + commandId,
                 Kind = "Payment", GroupId = header.ExpenseTransactionId, PayloadJson = payload, LocalFingerprint = JsonSerializer.Serialize(capture)
             });
+            await db.SaveChangesAsync();
+        }
+        // Or an earlier attempt sent it and kept the server's answer, and the app stopped before
+        // applying it.
+        if (answeredBeforeTheAppStopped)
+        {
+            await using var db = await factory.CreateDbContextAsync();
+            var command = await db.FinancialGroupCommands.SingleAsync();
+            using var request = JsonDocument.Parse(command.PayloadJson);
+            var answer = await app.GetRequiredService<IFinancialConflictGroupGateway>().SaveAsync(StandInApp.FirstCharity,
+                new FinancialConflictGroupSaveRequest(StandInApp.FirstCharity, commandId, "Payment", header.ExpenseTransactionId, request.RootElement));
+            (command.CommitAttemptUtc, command.ServerResponseJson) = (DateTimeOffset.UtcNow.ToUnixTimeSeconds(), JsonSerializer.Serialize(answer));
             await db.SaveChangesAsync();
         }
 
