@@ -131,9 +131,9 @@ public sealed partial class FinancialReconciliationService
             .GroupBy(item => item.ExpenseTransactionId ?? item.BudgetExpenseId, StringComparer.Ordinal)
             .Select(group => CreateExpenseQueueItem(group.ToList(), asOf)));
 
-        // Adjustments are fetched when either leg touches the account, then only the legs for this
-        // account are kept. A transfer between two legs of this same account can therefore yield
-        // two items.
+        // Adjustments are fetched when either leg touches the account, then only the unreconciled
+        // legs for this account are kept. A transfer between two legs of this same account can
+        // therefore yield two items.
         var staleAdjustments = await db.FinancialAdjustments.AsNoTracking()
             .Where(item => item.OrganizationId == organizationId
                 && !item.IsDeleted
@@ -143,7 +143,7 @@ public sealed partial class FinancialReconciliationService
             .ConfigureAwait(false);
         queue.AddRange(staleAdjustments
             .SelectMany(FinancialAdjustmentService.GetBankLegs)
-            .Where(item => item.BankAccountId == bankAccountId)
+            .Where(item => item.BankAccountId == bankAccountId && string.IsNullOrWhiteSpace(item.ReconciledBankStatementCycleId))
             .Select(item => new ReconciliationExceptionItem(
                 ReconciliationExceptionKind.StaleFinancialAdjustment,
                 item.FinancialAdjustmentId,

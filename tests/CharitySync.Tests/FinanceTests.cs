@@ -124,6 +124,24 @@ public class FinanceTests
     }
 
     [Fact]
+    public async Task OldAdjustmentLeavesTheHealthReviewOnceReconciled()
+    {
+        var books = await CreateBooksAsync();
+        var open = new FinancialAdjustmentEntity { OrganizationId = books.OrganizationId, AdjustmentType = "Transfer", Amount = 20m, EffectiveDate = new DateTime(2026, 1, 10), SourceBankAccountId = books.AccountId, Description = "To savings" };
+        var reconciled = new FinancialAdjustmentEntity { OrganizationId = books.OrganizationId, AdjustmentType = "Transfer", Amount = 30m, EffectiveDate = new DateTime(2026, 1, 12), SourceBankAccountId = books.AccountId, Description = "To savings", SourceCleared = true, SourceReconciledBankStatementCycleId = "january" };
+        await using (var db = await books.Factory.CreateDbContextAsync())
+        {
+            db.FinancialAdjustments.AddRange(open, reconciled);
+            await db.SaveChangesAsync();
+        }
+
+        var review = await new FinancialReconciliationService(books.Factory).LoadHealthReviewAsync(books.OrganizationId, books.AccountId, new DateTime(2026, 3, 1));
+
+        var item = Assert.Single(review.Exceptions);
+        Assert.Equal((ReconciliationExceptionKind.StaleFinancialAdjustment, open.FinancialAdjustmentId, -20m), (item.Kind, item.RecordId, item.Amount));
+    }
+
+    [Fact]
     public async Task PeriodIsNotReadyToCloseUntilItsStatementIsReconciled()
     {
         var books = await CreateBooksAsync();
