@@ -331,11 +331,11 @@ public sealed partial class FinancialReconciliationService
         }
 
         // The opening balance is saved before the batch is marked reconciled. Transfer detail is
-        // validated before it is accepted, so a fee mismatch throws before anything is accepted.
+        // validated first, so a fee mismatch throws before anything is saved or accepted.
+        ValidateReconciledTransferDetail(screenState.MatchingTransactions);
         await ReconciliationService.SaveFormattedBeforeReconciledOpeningBalanceAsync(screenState).ConfigureAwait(false);
 
         ReconciliationService.ReconcileBatchInOpenDb(selectedBatch);
-        ValidateReconciledTransferDetail(screenState.MatchingTransactions);
         await ReconciliationService.AcceptReconciledTransferDetailAsync(screenState.MatchingTransactions).ConfigureAwait(false);
 
         // Bank statements: link every just-reconciled item (donations AND transfers)
