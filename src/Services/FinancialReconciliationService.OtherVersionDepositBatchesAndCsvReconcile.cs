@@ -163,6 +163,8 @@ public sealed partial class FinancialReconciliationService
                     DepositSplitDatabaseService.ExpenseFundAllocations(database)
                         .FundAllocation.Any(a => batchIds.Contains(a.DepositBatchId!)))
                 .ToListAsync())
+                // The allocation set is the same for every matching expense, so it is counted once.
+                .Take(1)
                 .SelectMany(e => DepositSplitDatabaseService.ExpenseFundAllocations(database).FundAllocation)
                 .GroupBy(a => a.DepositBatchId!)
                 .Select(g => new { Id = g.Key, Count = g.Count() })
