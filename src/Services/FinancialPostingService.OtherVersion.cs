@@ -962,6 +962,7 @@ public sealed partial class FinancialPostingService
             // Every reviewed transaction in the document must correspond one-to-one with a
             // supplied row on reference, date, amount and all three hashes.
             if (statementSessions != null && (statementSessions.Length != rows.Length || statementSessions.Any(item =>
+                    !rows.Any(row => string.Equals(row.BankTransactionId, item.BankTransactionId, StringComparison.Ordinal)) ||
                     NormalizedBankReferenceNumber(item.ReferenceNumber) != NormalizedBankReferenceNumber(rows.SingleOrDefault(row =>
                         string.Equals(row.BankTransactionId, item.BankTransactionId, StringComparison.Ordinal)).BankReferenceNumber) ||
                     StatementDate(item.Date) != StatementDate(rows.SingleOrDefault(row =>
