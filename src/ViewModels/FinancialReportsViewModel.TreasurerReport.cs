@@ -177,8 +177,9 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
         foreach (var row in BuildTreasurerReceiptRows(incomeActivities, periodStart))
             TreasurerReceiptRows.Add(row);
 
-        // Interest cycles are limited to those dated on or before the first day of the period.
-        var interestCycles = bankCycles.Where(item => item.CycleDate <= periodStart);
+        // Interest cycles are limited to those of the selected year dated on or before the first
+        // day of the period.
+        var interestCycles = bankCycles.Where(item => item.CycleDate >= yearStart && item.CycleDate <= periodStart);
         foreach (var row in BuildBankInterestRows(accounts, interestCycles, interestIncomes, periodStart.Month))
             TreasurerInterestRows.Add(row);
 
@@ -323,10 +324,10 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
                 AccountName = account.AccountName,
             };
 
-            // Cycles run to the end of the selected year, so months after the report month can be
-            // filled too.
+            // Cycles run from the start to the end of the selected year, so months after the report
+            // month can be filled too, and no earlier year's statement fills a month.
             foreach (var monthGroup in bankCycles
-                .Where(item => item.BankAccountId == account.BankAccountId)
+                .Where(item => item.BankAccountId == account.BankAccountId && item.CycleDate >= yearStart)
                 .GroupBy(item => item.CycleDate.Month))
             {
                 // Months holds twelve slots indexed from zero. When an account has several cycles
