@@ -177,9 +177,8 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
         foreach (var row in BuildTreasurerReceiptRows(incomeActivities, periodStart))
             TreasurerReceiptRows.Add(row);
 
-        // Interest cycles are limited to those of the selected year dated on or before the first
-        // day of the period.
-        var interestCycles = bankCycles.Where(item => item.CycleDate >= yearStart && item.CycleDate <= periodStart);
+        // Interest cycles are limited to those of the selected year up to the end of the period.
+        var interestCycles = bankCycles.Where(item => item.CycleDate >= yearStart && item.CycleDate < periodEndExclusive);
         foreach (var row in BuildBankInterestRows(accounts, interestCycles, interestIncomes, periodStart.Month))
             TreasurerInterestRows.Add(row);
 

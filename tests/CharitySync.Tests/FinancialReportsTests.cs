@@ -19,7 +19,7 @@ namespace CharitySync.Tests;
 /// </summary>
 public class FinancialReportsTests
 {
-    private static async Task<FinancialReportsViewModel> OpenAsync(Action<FinancialReportsViewModel>? choose = null, Func<BankAccountEntity, object>? also = null)
+    private static async Task<FinancialReportsViewModel> OpenAsync(Action<FinancialReportsViewModel>? choose = null, Func<BankAccountEntity, object[]>? also = null)
     {
         var (factory, organizationId) = await ReportsTests.SeedGiftsAsync();
         await using (var db = await factory.CreateDbContextAsync())
@@ -30,7 +30,7 @@ public class FinancialReportsTests
                 new BudgetItemEntity { Category = "Utilities", Year = 2025, BudgetAnnualAmount = 1200m, OrganizationId = organizationId },
                 new BudgetExpenseEntity { BudgetCategoryId = utilities.BudgetCategoryId, FundId = (await db.Funds.SingleAsync()).FundId, BankAccountId = account.BankAccountId,
                     Amount = 150m, Vendor = "Power Co", DateOccurred = new DateTime(2025, 12, 10), OrganizationId = organizationId });
-            if (also != null) db.Add(also(account));
+            if (also != null) db.AddRange(also(account));
             await db.SaveChangesAsync();
             await db.Incomes.ExecuteUpdateAsync(income => income.SetProperty(item => item.BankAccountId, account.BankAccountId));
         }
@@ -150,16 +150,21 @@ public class FinancialReportsTests
     }
 
     [Fact]
-    public async Task TreasurerReportBankBalancesAndInterestAreTheSelectedYears()
+    public async Task TreasurerReportBankBalancesAndInterestAreTheSelectedYearsToTheReportMonth()
     {
-        var vm = await OpenAsync(page => { page.SelectedYear = 2025; page.SelectedReportMonth = 12; },
-            account => new BankStatementCycleEntity { BankAccountId = account.BankAccountId, OrganizationId = account.OrganizationId,
-                CycleDate = new DateTime(2024, 3, 28), StatementTotal = 500m, InterestEarned = 2m });
+        var vm = await OpenAsync(page => { page.SelectedYear = 2025; page.SelectedReportMonth = 12; }, account =>
+        [
+            new BankStatementCycleEntity { BankAccountId = account.BankAccountId, OrganizationId = account.OrganizationId,
+                CycleDate = new DateTime(2024, 3, 28), StatementTotal = 500m, InterestEarned = 2m },
+            new BankStatementCycleEntity { BankAccountId = account.BankAccountId, OrganizationId = account.OrganizationId,
+                CycleDate = new DateTime(2025, 12, 31), StatementTotal = 800m, InterestEarned = 3m },
+        ]);
 
         await vm.SelectTabAsync(FinancialReportTab.Treasurer);
 
         Assert.All(vm.TreasurerBankBalanceRows, row => Assert.Equal(0m, row.Months[2]));
-        Assert.Empty(vm.TreasurerInterestRows);
+        var interest = Assert.Single(vm.TreasurerInterestRows);
+        Assert.Equal((3m, 3m, 800m), (interest.PeriodInterest, interest.YtdInterest, interest.PeriodStatementTotal));
     }
 
     [Fact]
