@@ -24,6 +24,7 @@ public partial class MinutesViewModel : ObservableObject, IRecipient<SelectedOrg
     private readonly IDocumentExportService _export;
     private readonly IPdfExportService _pdf;
     private readonly LatestOrganizationTaskRunner _organizationLoads;
+    private readonly AuthService? _authService;
     private string? _currentOrgId;
     private long _groupLoadVersion;
     private long _revisionLoadVersion;
@@ -81,6 +82,7 @@ public partial class MinutesViewModel : ObservableObject, IRecipient<SelectedOrg
         _export = export;
         _pdf = pdf;
         _organizationLoads = organizationLoads ?? new LatestOrganizationTaskRunner(null);
+        _authService = authService;
         Access = new(authService, "MinutesPage", "Meeting minutes");
         // Registration happens before the initial organization check so that no change message is
         // missed. The weak registration keeps the messenger from holding this view model alive.
@@ -440,10 +442,10 @@ public partial class MinutesViewModel : ObservableObject, IRecipient<SelectedOrg
         // It is used both as the diff baseline and as the parent link.
         var previous = Revisions.FirstOrDefault();
         var diff = BuildDiff(previous?.HtmlContent ?? string.Empty, html ?? string.Empty);
-        // The first member returned becomes the author. When there are no members, the author ID
-        // and display name are null.
+        // The signed-in member becomes the author. When no member is signed in or found, the author
+        // ID and display name are null.
         var author = (await _db.SelectMembersAsync())
-            .FirstOrDefault();
+            .FirstOrDefault(member => member.MemberId == _authService?.GetCurrentMemberId());
 
         var revision = new MeetingMinutesRevisionEntity
         {

@@ -376,6 +376,31 @@ public class ScreensTests
     }
 
     [Fact]
+    public async Task MinutesSavedByTheSignedInMemberAreAttributedToThatMember()
+    {
+        using var backend = new StandInBackend();
+        await using var app = await StandInApp.SignedInInstallAsync(backend);
+        TestThreadIsUiThread();
+        var db = app.GetRequiredService<DatabaseContext>();
+        // Listed ahead of First Administrator, who saves the minutes.
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+            await db.AddMemberAsync(new MemberEntity { FirstName = "Aaron", LastName = "Aaronson" }, null,
+                new EmailAddressEntity { Email = "aaron@example.org", IsPrimary = true }, StandInApp.FirstCharity);
+        await db.AddGroupAsync(new GroupEntity { GroupName = "Choir", GroupDescription = "", GroupAddress1 = "", GroupCity = "", GroupState = "", GroupZip = "", OrganizationId = StandInApp.FirstCharity });
+        var auth = app.GetRequiredService<AuthService>();
+        var vm = new MinutesViewModel(db, new DocumentExportService(), new PdfSharpExportService(), auth);
+        vm.Receive(new SelectedOrganizationChangedMessage(StandInApp.FirstCharity));
+        await Eventually(() => vm.Groups.Count == 1 && vm.Access.CanEdit);
+        vm.SelectedGroup = vm.Groups[0];
+        vm.MeetingName = "December meeting";
+        await vm.CreateOrLoadMeetingAsync();
+        await vm.SaveRevisionAsync("<p>Budget approved.</p>");
+
+        Assert.Equal(2, vm.Revisions.Count);
+        Assert.All(vm.Revisions, revision => Assert.Equal((auth.GetCurrentMemberId(), "First Administrator"), (revision.AuthorMemberId, revision.AuthorDisplayName)));
+    }
+
+    [Fact]
     public async Task BylawsWrittenInThePageEditorAreSavedAsRevisionsAndExported()
     {
         var (_, db, orgId, _, _) = await SeedAsync();
