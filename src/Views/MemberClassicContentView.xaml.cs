@@ -16,8 +16,8 @@ public partial class MemberClassicContentView : ContentView
     }
 
     /// <summary>
-    /// Copies the chosen phone entity's ConnectionType into the view model, since the Picker's
-    /// SelectedIndex binding alone only carries a position, not the entity's own value.
+    /// Copies the chosen phone entity's position into the view model, which holds the picker
+    /// index (the SelectedIndex binding reads it back as a position in PhoneLineTypes).
     /// </summary>
     private void TypeOfPhone_SelectedIndexChanged(object? sender, EventArgs e)
     {
@@ -31,7 +31,7 @@ public partial class MemberClassicContentView : ContentView
         if (TypeOfPhone.SelectedItem is not TypeOfPhoneLineEntity selectedPhone)
             return;
 
-        vm.SelectedTypeOfPhone = selectedPhone.ConnectionType;
+        vm.SelectedTypeOfPhone = TypeOfPhone.SelectedIndex;
     }
 
     /// <summary>
