@@ -117,8 +117,8 @@ public partial class DatabaseContext : IAsyncDisposable
 
         var results = new List<(OrganizationEntity Organization, List<RoleEntity> Roles)>();
 
-        // Inner joins drop organizations where the member holds no role, and deleted roles and
-        // organizations are not filtered here.
+        // Inner joins drop organizations where the member holds no role. Deleted role assignments
+        // are filtered here; deleted roles and organizations are not.
         var data = await context.OrganizationMemberships
             .AsNoTracking()
             .Where(m => m.MemberId == memberId && !m.IsDeleted)
@@ -128,7 +128,7 @@ public partial class DatabaseContext : IAsyncDisposable
                 Organization = x.o,
                 MembershipId = x.m.OrganizationMembershipId
             })
-            .Join(context.OrganizationMemberRoles, x => x.MembershipId, r => r.OrganizationMembershipId,
+            .Join(context.OrganizationMemberRoles.Where(r => !r.IsDeleted), x => x.MembershipId, r => r.OrganizationMembershipId,
                 (x, r) => new { x.Organization, r.RoleId })
             .Join(context.Roles, x => x.RoleId, ro => ro.RoleId,
                 (x, ro) => new { x.Organization, Role = ro })
