@@ -380,8 +380,8 @@ public partial class DatabaseContext : IAsyncDisposable
     }
 
     /// <summary>
-    /// Returns every donor type with a non-blank name, sorted by name. The organization id is
-    /// checked only for being blank and does not filter the rows.
+    /// Returns the organization's donor types with a non-blank name, sorted by name. A blank
+    /// organization id returns none.
     /// </summary>
     public async Task<List<DonorTypeEntity>> GetDonorTypesAsync(string organizationId)
     {
@@ -392,7 +392,7 @@ public partial class DatabaseContext : IAsyncDisposable
         try
         {
             var query = db.DonorTypes
-                .Where(d => d.Name != null && d.Name.Trim().Length > 0)
+                .Where(d => d.OrganizationId == organizationId && d.Name != null && d.Name.Trim().Length > 0)
                 .Select(d => new { d.DonorTypeId, d.Name, d.SelectMembers })
                 .OrderBy(d => d.Name);
             var items = await query.ToListAsync().ConfigureAwait(false);
