@@ -263,15 +263,16 @@ public partial class BylawsPage : ContentPage
         {
             if (doc.KreuzungDocumentId is { } docId)
             {
-                // Kreuzung-backed: save current collab doc as a named revision
+                // Kreuzung-backed: the current collab doc is only shown in the preview. No named
+                // revision is saved for it, so no "Version Created" banner is shown.
                 var ws = App.Services.GetRequiredService<KreuzungWorkspaceService>();
-                // Get the current HTML and label it
                 var html = await ws.GetDocumentHtmlAsync(docId);
                 // The preview is replaced only when the workspace returns some HTML.
                 if (!string.IsNullOrEmpty(html))
                 {
                     BylawsDocumentPreview.Html = html;
                 }
+                return;
             }
             else
             {
