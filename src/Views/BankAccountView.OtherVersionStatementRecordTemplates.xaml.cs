@@ -60,8 +60,8 @@ public partial class BankAccountView : ContentPage
         // status is chosen.
         int num = filterValueDataCollection.IndexOf(ViewModel.FilterValue ?? "") + 1;
         // Wraps to the first status after the last one. If no records come back, the list is empty
-        // and First() throws.
-        ViewModel.FilterValue = num >= filterValueDataCollection.Count ? filterValueDataCollection.First() : filterValueDataCollection[num];
+        // and the filter stays as it was.
+        ViewModel.FilterValue = num >= filterValueDataCollection.Count ? filterValueDataCollection.FirstOrDefault(ViewModel.FilterValue) : filterValueDataCollection[num];
         RefreshBoundRecordGrids();
     }
     /// <summary>
