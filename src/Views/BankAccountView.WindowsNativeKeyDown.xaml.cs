@@ -78,8 +78,8 @@ public partial class BankAccountView : ContentPage
         if (BindingContext is not BankAccountViewModel vm || vm.IsLoading || vm.IsBusy)
             return;
 
-        await vm.HandleReconciliationNavigationKeyAsync(e.Key);
         e.Handled = true;
+        await vm.HandleReconciliationNavigationKeyAsync(e.Key);
     }
 #endif
 
