@@ -631,14 +631,15 @@ ORDER BY b.name, ba.name";
         foreach (var donor in donors)
         {
             // This is a deferred query handed to the generator, which runs it. Each row's Address
-            // is built from the organization's city and state taken from preferences.
+            // is the donor's city and state; a donor with no address gets an empty one.
+            var donorAddress = donor.City == null ? "" : $"{donor.City.Municipality}, {donor.City.StateProvince?.Name}";
             var donationData = AppDbContext.Instance.Incomes
                 .Where(i => i.OrganizationId == orgId && !i.IsRetired && i.RecordDate.Year == year && i.Source.Person.Id == donor.Id)
                 .AsNoTracking()
                 .Select(i => new TaxReportRow
                 {
                     DonorName = donor.Name,
-                    Address = $"{cityName}, {stateName}",
+                    Address = donorAddress,
                     Amount = (decimal?)i.Amount,
                     IncomeType = (IncomeType?)i.IncomeType,
                     TransactionId = i.Id
