@@ -287,28 +287,29 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
         var totalBudget = budgetItems.Sum(item => ResolveBudgetMonths(item).Sum());
         var budgetedExpenses = budgetItems.Sum(item => GetBudgetedAmountThrough(item, periodStart.Month));
         // Only current-fund spending counts as actual, because budgets are not fund-coded and
-        // appear under Current. An expense with no fund maps to an empty name.
+        // appear under Current; the Benevolent column takes the benevolent fund's own figures. An
+        // expense with no fund maps to an empty name.
         var actualExpenses = yearExpenses
             .Where(item => IsCurrentFund(fundNames.GetValueOrDefault(item.FundId ?? string.Empty, string.Empty)))
             .Sum(item => item.Amount);
-        var currentExpenses = yearExpenses
-            .Where(item => IsCurrentFund(fundNames.GetValueOrDefault(item.FundId ?? string.Empty, string.Empty)))
+        var benevolentExpenses = yearExpenses
+            .Where(item => IsBenevolentFund(fundNames.GetValueOrDefault(item.FundId ?? string.Empty, string.Empty)))
             .Sum(item => item.Amount);
         var receiptsToDate = yearIncomes
             .Where(item => IsCurrentFund(fundNames.GetValueOrDefault(item.FundId ?? string.Empty, string.Empty)))
             .Sum(item => item.Amount);
-        var currentReceipts = yearIncomes
-            .Where(item => IsCurrentFund(fundNames.GetValueOrDefault(item.FundId ?? string.Empty, string.Empty)))
+        var benevolentReceipts = yearIncomes
+            .Where(item => IsBenevolentFund(fundNames.GetValueOrDefault(item.FundId ?? string.Empty, string.Empty)))
             .Sum(item => item.Amount);
 
         foreach (var row in new[]
         {
             new TreasurerBudgetComparisonRow("Total Budget", totalBudget, decimal.Zero),
             new TreasurerBudgetComparisonRow("YTD Budgeted Expenses", budgetedExpenses, decimal.Zero),
-            new TreasurerBudgetComparisonRow("YTD Actual Expenses", actualExpenses, currentExpenses),
-            new TreasurerBudgetComparisonRow("YTD Receipts", receiptsToDate, currentReceipts),
-            new TreasurerBudgetComparisonRow("YTD Receipts to Budgeted Expenses", receiptsToDate - budgetedExpenses, currentReceipts),
-            new TreasurerBudgetComparisonRow("YTD Receipts to Actual Expenses", receiptsToDate - actualExpenses, currentReceipts - currentExpenses),
+            new TreasurerBudgetComparisonRow("YTD Actual Expenses", actualExpenses, benevolentExpenses),
+            new TreasurerBudgetComparisonRow("YTD Receipts", receiptsToDate, benevolentReceipts),
+            new TreasurerBudgetComparisonRow("YTD Receipts to Budgeted Expenses", receiptsToDate - budgetedExpenses, benevolentReceipts),
+            new TreasurerBudgetComparisonRow("YTD Receipts to Actual Expenses", receiptsToDate - actualExpenses, benevolentReceipts - benevolentExpenses),
         })
         {
             TreasurerBudgetComparisonRows.Add(row);

@@ -144,6 +144,8 @@ public class FinancialReportsTests
 
         Assert.Equal(30m, vm.TreasurerReceiptRows.Sum(row => row.GrandTotal));
         Assert.Equal((30m, 150m), (vm.TreasurerCurrentReceipts, vm.TreasurerCurrentExpenses));
+        // The gifts and the payment are all in the General fund, so the Benevolent column holds nothing.
+        Assert.All(vm.TreasurerBudgetComparisonRows, row => Assert.Equal(0m, row.BenevolentAmount));
         Assert.Equal(7, vm.TreasurerSections.Count);
         ReportsTests.AssertPdfRenders(await ExportAsync(vm.ExportPdfCommand));
         AssertWorkbookHolds(await ExportAsync(vm.ExportExcelCommand), "Treasurer's Report - December 2025");
