@@ -390,6 +390,9 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                 groupId = income.IncomeGroupId[7..];
             }
         }
+        // A payment line belongs to its header's group, or is its own group when it has none.
+        else if (groupTable == "BudgetExpenses" && await db.BudgetExpenses.IgnoreQueryFilters().Where(row => row.OrganizationId == org && row.BudgetExpenseId == id).Select(row => row.ExpenseTransactionId).SingleOrDefaultAsync(ct).ConfigureAwait(false) is { Length: > 0 } headerId)
+            groupId = headerId;
         var rows = new Dictionary<string, FinancialConflictGroupRecord>(StringComparer.Ordinal);
         if (groupTable == "Income")
         {
@@ -403,7 +406,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
         else
         {
             foreach (ExpenseTransactionEntity? header in await db.ExpenseTransactions.Where(row => row.OrganizationId == org && row.ExpenseTransactionId == groupId).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "ExpenseTransactions"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(header)), JsonOptions); rows.Add("ExpenseTransactions/" + header.ExpenseTransactionId, new FinancialConflictGroupRecord("ExpenseTransactions", header.ExpenseTransactionId, value)); }
-            foreach (BudgetExpenseEntity? line in await db.BudgetExpenses.Where(row => row.OrganizationId == org && row.ExpenseTransactionId == groupId).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "BudgetExpenses"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(line)), JsonOptions); rows.Add("BudgetExpenses/" + line.BudgetExpenseId, new FinancialConflictGroupRecord("BudgetExpenses", line.BudgetExpenseId, value)); }
+            foreach (BudgetExpenseEntity? line in await db.BudgetExpenses.Where(row => row.OrganizationId == org && (row.ExpenseTransactionId == groupId || row.BudgetExpenseId == groupId)).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "BudgetExpenses"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(line)), JsonOptions); rows.Add("BudgetExpenses/" + line.BudgetExpenseId, new FinancialConflictGroupRecord("BudgetExpenses", line.BudgetExpenseId, value)); }
         }
         // Records are sorted by table and then id with ordinal comparison. The same rows then
         // always produce the same Fingerprint.

@@ -264,7 +264,8 @@ public sealed class FinancialConflictGroupTests : IDisposable
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped)
+    [InlineData(false, "BudgetExpenses")]
+    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped, string keyedBy = "ExpenseTransactions")
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
@@ -277,7 +278,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
             await db.SaveChangesAsync();
         }
         // The whole-payment save the outbox holds: the payment's records as this device holds them
-        // and a capture of the queued messages it stands for, keyed by the header's message.
+        // and a capture of the queued messages it stands for, keyed by the header's message or a line's.
         string commandId;
         await using (var db = await factory.CreateDbContextAsync())
         {
@@ -287,7 +288,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
             var records = new[] { Record(await db.ExpenseTransactions.AsNoTracking().SingleAsync(), "ExpenseTransactions", header.ExpenseTransactionId) }
                 .Concat((await db.BudgetExpenses.AsNoTracking().ToListAsync()).Select(line => Record(line, "BudgetExpenses", line.BudgetExpenseId))).ToArray();
             var messages = await db.SyncOutboxMessages.Where(row => row.ProcessedUtc == null && (row.TableName == "ExpenseTransactions" || row.TableName == "BudgetExpenses")).ToListAsync();
-            commandId = messages.Single(row => row.TableName == "ExpenseTransactions").SyncOutboxMessageId;
+            commandId = messages.First(row => row.TableName == keyedBy).SyncOutboxMessageId;
             var payload = JsonSerializer.Serialize(new
             {
                 commandId, organizationId = StandInApp.FirstCharity, groupKind = "Payment", groupId = header.ExpenseTransactionId, operation = "Save",
