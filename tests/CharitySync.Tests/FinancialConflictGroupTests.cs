@@ -265,7 +265,8 @@ public sealed class FinancialConflictGroupTests : IDisposable
     [InlineData(false)]
     [InlineData(true)]
     [InlineData(false, "BudgetExpenses")]
-    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped, string keyedBy = "ExpenseTransactions")
+    [InlineData(true, "ExpenseTransactions", false)]
+    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped, string keyedBy = "ExpenseTransactions", bool answerKept = true)
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
@@ -309,8 +310,8 @@ public sealed class FinancialConflictGroupTests : IDisposable
             });
             await db.SaveChangesAsync();
         }
-        // Or an earlier attempt sent it and kept the server's answer, and the app stopped before
-        // applying it.
+        // Or an earlier attempt sent it and kept the server's answer (or lost it), and the app
+        // stopped before applying it.
         if (answeredBeforeTheAppStopped)
         {
             await using var db = await factory.CreateDbContextAsync();
@@ -318,7 +319,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
             using var request = JsonDocument.Parse(command.PayloadJson);
             var answer = await app.GetRequiredService<IFinancialConflictGroupGateway>().SaveAsync(StandInApp.FirstCharity,
                 new FinancialConflictGroupSaveRequest(StandInApp.FirstCharity, commandId, "Payment", header.ExpenseTransactionId, request.RootElement));
-            (command.CommitAttemptUtc, command.ServerResponseJson) = (DateTimeOffset.UtcNow.ToUnixTimeSeconds(), JsonSerializer.Serialize(answer));
+            (command.CommitAttemptUtc, command.ServerResponseJson) = (DateTimeOffset.UtcNow.ToUnixTimeSeconds(), answerKept ? JsonSerializer.Serialize(answer) : null);
             await db.SaveChangesAsync();
         }
 
@@ -331,6 +332,8 @@ public sealed class FinancialConflictGroupTests : IDisposable
             var command = await db.FinancialGroupCommands.SingleAsync(row => row.CommandId == commandId);
             Assert.NotNull(command.CompletedUtc);
             Assert.NotNull(command.CommitAttemptUtc);
+            // With no answer to apply, the payment is kept for review and its save closed.
+            if (!answerKept) { Assert.Equal("OperatorReviewPreserved", command.ResultKind); return; }
             Assert.Equal(1, (await db.ExpenseTransactions.SingleAsync()).Version);
             Assert.False(await db.SyncConflicts.AnyAsync());
             Assert.Single(await db.ChangeHistory.Where(row => row.Action == "FinancialGroupSaved").ToListAsync());
