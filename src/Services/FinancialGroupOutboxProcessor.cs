@@ -212,10 +212,12 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
             {
                 FinancialConflictGroupRecord[] transactions = records.Where(row => row.TableName == "ExpenseTransactions").ToArray();
                 FinancialConflictGroupRecord[] budget = records.Where(row => row.TableName == "BudgetExpenses").ToArray();
+                FinancialConflictGroupRecord[] live = budget.Where(row => !Deleted(row.Record)).ToArray();
                 // A payment has at most one header. With no header it must have exactly one line.
-                // With a header, its id must be the group id, every line must point to it, and a
-                // live header's TotalAmount must equal the sum of line amounts.
-                if (transactions.Length > 1 || transactions.Length == 0 && budget.Length != 1 || transactions.Length == 1 && (transactions[0].RecordId != group.Id || records.Any(row => row.TableName == "BudgetExpenses" && Text(row.Record, "ExpenseTransactionId") != group.Id) || Deleted(transactions[0].Record) ? budget.Length != 0 : Money(transactions[0].Record, "TotalAmount") != budget.Sum(row => Money(row.Record, "Amount")) || budget.Length == 0)) validate = false;
+                // With a header, its id must be the group id, every line must point to it, a
+                // deleted header must have no live lines, and a live header's TotalAmount must
+                // equal the sum of live line amounts.
+                if (transactions.Length > 1 || transactions.Length == 0 && budget.Length != 1 || transactions.Length == 1 && (transactions[0].RecordId != group.Id || records.Any(row => row.TableName == "BudgetExpenses" && Text(row.Record, "ExpenseTransactionId") != group.Id) || (Deleted(transactions[0].Record) ? live.Length != 0 : Money(transactions[0].Record, "TotalAmount") != live.Sum(row => Money(row.Record, "Amount")) || live.Length == 0))) validate = false;
             }
             if (validate)
             {

@@ -266,16 +266,18 @@ public sealed class FinancialConflictGroupTests : IDisposable
     [InlineData(true)]
     [InlineData(false, "BudgetExpenses")]
     [InlineData(true, "ExpenseTransactions", false)]
-    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped, string keyedBy = "ExpenseTransactions", bool answerKept = true)
+    [InlineData(true, "ExpenseTransactions", true, true)]
+    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped, string keyedBy = "ExpenseTransactions", bool answerKept = true, bool deleted = false)
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
-        var header = new ExpenseTransactionEntity { OrganizationId = StandInApp.FirstCharity, Vendor = "Hardware store", TotalAmount = 80m };
+        // Or a payment deleted whole, header and lines, as deleting it on the Expenses page leaves it.
+        var header = new ExpenseTransactionEntity { OrganizationId = StandInApp.FirstCharity, Vendor = "Hardware store", TotalAmount = 80m, IsDeleted = deleted };
         await using (var db = await factory.CreateDbContextAsync())
         using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
         {
-            db.AddRange(header, new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 50m },
-                new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 30m });
+            db.AddRange(header, new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 50m, IsDeleted = deleted },
+                new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 30m, IsDeleted = deleted });
             await db.SaveChangesAsync();
         }
         // The whole-payment save the outbox holds: the payment's records as this device holds them
@@ -286,8 +288,8 @@ public sealed class FinancialConflictGroupTests : IDisposable
             static string Hash(object value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value))));
             FinancialConflictGroupRecord Record(object row, string table, string id) => new(table, id,
                 JsonSerializer.SerializeToElement(db.Model.FindEntityType(row.GetType())!.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(row))));
-            var records = new[] { Record(await db.ExpenseTransactions.AsNoTracking().SingleAsync(), "ExpenseTransactions", header.ExpenseTransactionId) }
-                .Concat((await db.BudgetExpenses.AsNoTracking().ToListAsync()).Select(line => Record(line, "BudgetExpenses", line.BudgetExpenseId))).ToArray();
+            var records = new[] { Record(await db.ExpenseTransactions.IgnoreQueryFilters().AsNoTracking().SingleAsync(), "ExpenseTransactions", header.ExpenseTransactionId) }
+                .Concat((await db.BudgetExpenses.IgnoreQueryFilters().AsNoTracking().ToListAsync()).Select(line => Record(line, "BudgetExpenses", line.BudgetExpenseId))).ToArray();
             var messages = await db.SyncOutboxMessages.Where(row => row.ProcessedUtc == null && (row.TableName == "ExpenseTransactions" || row.TableName == "BudgetExpenses")).ToListAsync();
             commandId = messages.First(row => row.TableName == keyedBy).SyncOutboxMessageId;
             var payload = JsonSerializer.Serialize(new
@@ -334,7 +336,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
             Assert.NotNull(command.CommitAttemptUtc);
             // With no answer to apply, the payment is kept for review and its save closed.
             if (!answerKept) { Assert.Equal("OperatorReviewPreserved", command.ResultKind); return; }
-            Assert.Equal(1, (await db.ExpenseTransactions.SingleAsync()).Version);
+            Assert.Equal(1, (await db.ExpenseTransactions.IgnoreQueryFilters().SingleAsync()).Version);
             Assert.False(await db.SyncConflicts.AnyAsync());
             Assert.Single(await db.ChangeHistory.Where(row => row.Action == "FinancialGroupSaved").ToListAsync());
         }
