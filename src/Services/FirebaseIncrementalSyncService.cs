@@ -898,9 +898,9 @@ public sealed partial class FirebaseIncrementalSyncService(
             }
             catch (FirebaseIncrementalSyncService.DailyUploadLimitException exception)
             {
-                // The limited message is retained at the retry ceiling. The other batch rows are
-                // reset to zero with the limit text, and the loop stops so nothing else is sent
-                // against an exhausted allocation.
+                // The limited message is retained at the retry ceiling. The batch rows after it that
+                // were not deliberately skipped are reset to zero with the limit text, and the loop
+                // stops so nothing else is sent against an exhausted allocation.
                 message.AttemptCount = message.AttemptCount < MaximumOutboxAttempts
                     ? MaximumOutboxAttempts
                     : message.AttemptCount;
@@ -908,8 +908,10 @@ public sealed partial class FirebaseIncrementalSyncService(
                 await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
                 // The unused tail of the chosen calendar-day allocation should retry later, not fail one by one.
-                var deferredMessages = messages.Where(candidate =>
+                var deferredMessages = messages.SkipWhile(candidate =>
                         candidate.SyncOutboxMessageId != message.SyncOutboxMessageId)
+                    .Skip(1)
+                    .Where(candidate => !skippedMessageIds.Contains(candidate.SyncOutboxMessageId))
                     .ToArray();
                 foreach (var deferred in deferredMessages)
                 {

@@ -87,6 +87,32 @@ public sealed class SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task ChangeRefusedEarlierInTheBatchKeepsItsErrorWhenTheDailyDeleteLimitStopsTheBatch()
+    {
+        await using var app = await StandInApp.SignedInInstallAsync(_backend);
+        var groupId = await app.GetRequiredService<DatabaseContext>().AddGroupAsync(new GroupEntity { GroupName = "Choir", GroupDescription = "", GroupAddress1 = "", GroupCity = "", GroupState = "", GroupZip = "", OrganizationId = StandInApp.FirstCharity });
+        Assert.True((await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync()).Succeeded);
+        var guard = app.GetRequiredService<IFirebaseDailyUsageGuard>();
+        for (var used = 0; used < FirebaseDailyUsageGuard.MaximumDeletes; used++)
+            await guard.ReserveDeleteOperationAsync(StandInApp.FirstCharity, "Groups", "earlier-" + used);
+
+        // A queued change with no payload, refused before the group's delete meets today's limit.
+        var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
+        await using (var db = await factory.CreateDbContextAsync())
+        using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
+        {
+            db.SyncOutboxMessages.Add(new SyncOutboxMessageEntity { SyncOutboxMessageId = "broken", OrganizationId = StandInApp.FirstCharity, TableName = "Groups", OccurredUtc = 1 });
+            db.Groups.Remove(await db.Groups.SingleAsync(group => group.GroupId == groupId));
+            await db.SaveChangesAsync();
+        }
+        await app.GetRequiredService<IRemoteSyncMonitorService>().SynchronizeNowAsync();
+
+        await using var check = await factory.CreateDbContextAsync();
+        var broken = await check.SyncOutboxMessages.SingleAsync(message => message.SyncOutboxMessageId == "broken");
+        Assert.Equal(("Invalid local synchronization payload.", 1), (broken.LastError, broken.AttemptCount));
+    }
+
+    [Fact]
     public async Task AutomaticSyncPullsAChangeMadeElsewhere()
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
