@@ -212,10 +212,12 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
             {
                 FinancialConflictGroupRecord[] transactions = records.Where(row => row.TableName == "ExpenseTransactions").ToArray();
                 FinancialConflictGroupRecord[] budget = records.Where(row => row.TableName == "BudgetExpenses").ToArray();
+                FinancialConflictGroupRecord[] live = budget.Where(row => !Deleted(row.Record)).ToArray();
                 // A payment has at most one header. With no header it must have exactly one line.
-                // With a header, its id must be the group id, every line must point to it, and a
-                // live header's TotalAmount must equal the sum of line amounts.
-                if (transactions.Length > 1 || transactions.Length == 0 && budget.Length != 1 || transactions.Length == 1 && (transactions[0].RecordId != group.Id || records.Any(row => row.TableName == "BudgetExpenses" && Text(row.Record, "ExpenseTransactionId") != group.Id) || Deleted(transactions[0].Record) ? budget.Length != 0 : Money(transactions[0].Record, "TotalAmount") != budget.Sum(row => Money(row.Record, "Amount")) || budget.Length == 0)) validate = false;
+                // With a header, its id must be the group id, every line must point to it, a
+                // deleted header must have no live lines, and a live header's TotalAmount must
+                // equal the sum of live line amounts.
+                if (transactions.Length > 1 || transactions.Length == 0 && budget.Length != 1 || transactions.Length == 1 && (transactions[0].RecordId != group.Id || records.Any(row => row.TableName == "BudgetExpenses" && Text(row.Record, "ExpenseTransactionId") != group.Id) || (Deleted(transactions[0].Record) ? live.Length != 0 : Money(transactions[0].Record, "TotalAmount") != live.Sum(row => Money(row.Record, "Amount")) || live.Length == 0))) validate = false;
             }
             if (validate)
             {
@@ -233,7 +235,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
             // ExecuteUpdateAsync runs straight against SQLite and bypasses change tracking. It
             // runs after SaveChangesAsync so the conflicts and history are stored before every
             // matching command is closed as OperatorReviewPreserved.
-            await db.FinancialGroupCommands.Where(row => row.OrganizationId == organizationId && commandIds.Contains(row.CommandId) && row.CompletedUtc == null).ExecuteUpdateAsync(row => row.SetProperty(value => value.CompletedUtc, _ => DateTimeOffset.UtcNow.ToUnixTimeSeconds()).SetProperty(value => value.ResultKind, _ => "OperatorReviewPreserved").SetProperty(value => value.ErrorCode, _ => "financial_group_newer_edit_review").SetProperty(value => value.LastError, _ => "Newer financial edits remain pending for review; immutable transaction evidence was retained."), cancellationToken).ConfigureAwait(false);
+            await db.FinancialGroupCommands.Where(row => row.OrganizationId == organizationId && commandIds.Contains(row.CommandId) && row.CompletedUtc == null).ExecuteUpdateAsync(row => row.SetProperty(value => value.CompletedUtc, DateTimeOffset.UtcNow.ToUnixTimeSeconds()).SetProperty(value => value.ResultKind, _ => "OperatorReviewPreserved").SetProperty(value => value.ErrorCode, _ => "financial_group_newer_edit_review").SetProperty(value => value.LastError, _ => "Newer financial edits remain pending for review; immutable transaction evidence was retained."), cancellationToken).ConfigureAwait(false);
             return new FinancialGroupOutboxProcessResult(snapshot.group.Records.Select(row => row.TableName + "/" + row.RecordId).ToHashSet(), true, false, false, "Newer edits need review. The immutable transaction request is preserved.", null);
         }
         catch (FinancialGroupServerProcessingRequiredException exception)
@@ -390,6 +392,9 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
                 groupId = income.IncomeGroupId[7..];
             }
         }
+        // A payment line belongs to its header's group, or is its own group when it has none.
+        else if (groupTable == "BudgetExpenses" && await db.BudgetExpenses.IgnoreQueryFilters().Where(row => row.OrganizationId == org && row.BudgetExpenseId == id).Select(row => row.ExpenseTransactionId).SingleOrDefaultAsync(ct).ConfigureAwait(false) is { Length: > 0 } headerId)
+            groupId = headerId;
         var rows = new Dictionary<string, FinancialConflictGroupRecord>(StringComparer.Ordinal);
         if (groupTable == "Income")
         {
@@ -403,7 +408,7 @@ public sealed class FinancialGroupOutboxProcessor : IFinancialGroupOutboxProcess
         else
         {
             foreach (ExpenseTransactionEntity? header in await db.ExpenseTransactions.Where(row => row.OrganizationId == org && row.ExpenseTransactionId == groupId).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "ExpenseTransactions"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(header)), JsonOptions); rows.Add("ExpenseTransactions/" + header.ExpenseTransactionId, new FinancialConflictGroupRecord("ExpenseTransactions", header.ExpenseTransactionId, value)); }
-            foreach (BudgetExpenseEntity? line in await db.BudgetExpenses.Where(row => row.OrganizationId == org && row.ExpenseTransactionId == groupId).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "BudgetExpenses"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(line)), JsonOptions); rows.Add("BudgetExpenses/" + line.BudgetExpenseId, new FinancialConflictGroupRecord("BudgetExpenses", line.BudgetExpenseId, value)); }
+            foreach (BudgetExpenseEntity? line in await db.BudgetExpenses.Where(row => row.OrganizationId == org && (row.ExpenseTransactionId == groupId || row.BudgetExpenseId == groupId)).IgnoreQueryFilters().ToListAsync(ct).ConfigureAwait(false)) { var e = db.Model.GetEntityTypes().Single(i => i.GetTableName() == "BudgetExpenses"); var value = JsonSerializer.SerializeToElement(e.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(line)), JsonOptions); rows.Add("BudgetExpenses/" + line.BudgetExpenseId, new FinancialConflictGroupRecord("BudgetExpenses", line.BudgetExpenseId, value)); }
         }
         // Records are sorted by table and then id with ordinal comparison. The same rows then
         // always produce the same Fingerprint.

@@ -264,30 +264,34 @@ public sealed class FinancialConflictGroupTests : IDisposable
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped)
+    [InlineData(false, "BudgetExpenses")]
+    [InlineData(true, "ExpenseTransactions", false)]
+    [InlineData(true, "ExpenseTransactions", true, true)]
+    public async Task PaymentSavedWholeInTheOutboxIsSentBySyncAndItsCommittedVersionKept(bool answeredBeforeTheAppStopped, string keyedBy = "ExpenseTransactions", bool answerKept = true, bool deleted = false)
     {
         await using var app = await StandInApp.SignedInInstallAsync(_backend);
         var factory = app.GetRequiredService<IDbContextFactory<CharitySyncDbContext>>();
-        var header = new ExpenseTransactionEntity { OrganizationId = StandInApp.FirstCharity, Vendor = "Hardware store", TotalAmount = 80m };
+        // Or a payment deleted whole, header and lines, as deleting it on the Expenses page leaves it.
+        var header = new ExpenseTransactionEntity { OrganizationId = StandInApp.FirstCharity, Vendor = "Hardware store", TotalAmount = 80m, IsDeleted = deleted };
         await using (var db = await factory.CreateDbContextAsync())
         using (SyncMutationContext.Begin("MemberView", StandInApp.FirstCharity))
         {
-            db.AddRange(header, new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 50m },
-                new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 30m });
+            db.AddRange(header, new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 50m, IsDeleted = deleted },
+                new BudgetExpenseEntity { OrganizationId = StandInApp.FirstCharity, ExpenseTransactionId = header.ExpenseTransactionId, Amount = 30m, IsDeleted = deleted });
             await db.SaveChangesAsync();
         }
         // The whole-payment save the outbox holds: the payment's records as this device holds them
-        // and a capture of the queued messages it stands for, keyed by the header's message.
+        // and a capture of the queued messages it stands for, keyed by the header's message or a line's.
         string commandId;
         await using (var db = await factory.CreateDbContextAsync())
         {
             static string Hash(object value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value))));
             FinancialConflictGroupRecord Record(object row, string table, string id) => new(table, id,
                 JsonSerializer.SerializeToElement(db.Model.FindEntityType(row.GetType())!.GetProperties().ToDictionary(p => p.Name, p => p.PropertyInfo!.GetValue(row))));
-            var records = new[] { Record(await db.ExpenseTransactions.AsNoTracking().SingleAsync(), "ExpenseTransactions", header.ExpenseTransactionId) }
-                .Concat((await db.BudgetExpenses.AsNoTracking().ToListAsync()).Select(line => Record(line, "BudgetExpenses", line.BudgetExpenseId))).ToArray();
+            var records = new[] { Record(await db.ExpenseTransactions.IgnoreQueryFilters().AsNoTracking().SingleAsync(), "ExpenseTransactions", header.ExpenseTransactionId) }
+                .Concat((await db.BudgetExpenses.IgnoreQueryFilters().AsNoTracking().ToListAsync()).Select(line => Record(line, "BudgetExpenses", line.BudgetExpenseId))).ToArray();
             var messages = await db.SyncOutboxMessages.Where(row => row.ProcessedUtc == null && (row.TableName == "ExpenseTransactions" || row.TableName == "BudgetExpenses")).ToListAsync();
-            commandId = messages.Single(row => row.TableName == "ExpenseTransactions").SyncOutboxMessageId;
+            commandId = messages.First(row => row.TableName == keyedBy).SyncOutboxMessageId;
             var payload = JsonSerializer.Serialize(new
             {
                 commandId, organizationId = StandInApp.FirstCharity, groupKind = "Payment", groupId = header.ExpenseTransactionId, operation = "Save",
@@ -308,8 +312,8 @@ public sealed class FinancialConflictGroupTests : IDisposable
             });
             await db.SaveChangesAsync();
         }
-        // Or an earlier attempt sent it and kept the server's answer, and the app stopped before
-        // applying it.
+        // Or an earlier attempt sent it and kept the server's answer (or lost it), and the app
+        // stopped before applying it.
         if (answeredBeforeTheAppStopped)
         {
             await using var db = await factory.CreateDbContextAsync();
@@ -317,7 +321,7 @@ public sealed class FinancialConflictGroupTests : IDisposable
             using var request = JsonDocument.Parse(command.PayloadJson);
             var answer = await app.GetRequiredService<IFinancialConflictGroupGateway>().SaveAsync(StandInApp.FirstCharity,
                 new FinancialConflictGroupSaveRequest(StandInApp.FirstCharity, commandId, "Payment", header.ExpenseTransactionId, request.RootElement));
-            (command.CommitAttemptUtc, command.ServerResponseJson) = (DateTimeOffset.UtcNow.ToUnixTimeSeconds(), JsonSerializer.Serialize(answer));
+            (command.CommitAttemptUtc, command.ServerResponseJson) = (DateTimeOffset.UtcNow.ToUnixTimeSeconds(), answerKept ? JsonSerializer.Serialize(answer) : null);
             await db.SaveChangesAsync();
         }
 
@@ -330,7 +334,9 @@ public sealed class FinancialConflictGroupTests : IDisposable
             var command = await db.FinancialGroupCommands.SingleAsync(row => row.CommandId == commandId);
             Assert.NotNull(command.CompletedUtc);
             Assert.NotNull(command.CommitAttemptUtc);
-            Assert.Equal(1, (await db.ExpenseTransactions.SingleAsync()).Version);
+            // With no answer to apply, the payment is kept for review and its save closed.
+            if (!answerKept) { Assert.Equal("OperatorReviewPreserved", command.ResultKind); return; }
+            Assert.Equal(1, (await db.ExpenseTransactions.IgnoreQueryFilters().SingleAsync()).Version);
             Assert.False(await db.SyncConflicts.AnyAsync());
             Assert.Single(await db.ChangeHistory.Where(row => row.Action == "FinancialGroupSaved").ToListAsync());
         }
