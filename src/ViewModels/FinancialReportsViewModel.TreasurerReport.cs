@@ -234,8 +234,8 @@ public partial class FinancialReportsViewModel : ObservableObject, IRecipient<Se
             incomePredicate: item => benevolentFundIds.Contains(item.FundId),
             expensePredicate: item => benevolentFundIds.Contains(item.FundId),
             adjustmentFundPredicate: fundId => benevolentFundIds.Contains(fundId));
-        // The special total sums only the rows shown, and those exclude funds without activity. A
-        // fund with a balance but no activity therefore adds nothing to the beginning balance.
+        // The special total sums only the rows shown. A row is shown when any of its four parts,
+        // the beginning balance included, is not zero, so a fund with only a balance still counts.
         var special = new TreasurerSpecialFundRow
         {
             FundName = "TOTAL SPEC. FUNDS",
