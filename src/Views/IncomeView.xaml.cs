@@ -63,8 +63,8 @@ public partial class IncomeView : ContentPage
 
     private void OnSortClicked(object? sender, EventArgs e)
     {
-        if (((View)sender!).BindingContext is not IncomeViewModel { SortCommand: { } sort } vm) return;
-        sort.Execute((sender as Button)?.CommandParameter);    // the column, as the page's sort buttons pass it
+        if (((View)sender!).BindingContext is not IncomeViewModel vm) return;
+        vm.SortCommand.Execute((sender as Button)?.CommandParameter);    // the column, as the page's sort buttons pass it
     }
 
     private void OnRowTapped(object sender, TappedEventArgs e)
